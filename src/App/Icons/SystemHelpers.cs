@@ -1,0 +1,338 @@
+/*
+ * Supplies static helpers and extension methods that give code on an older runtime the
+ * conveniences of newer ones: random bytes, file moves, string splitting and replacing, dictionary
+ * and sequence lookups, cancellable HTTP reads, stream writes, killing processes, argument
+ * quoting, EC key import and signature checks. The helpers are independent of each other, except
+ * that ExtremeBy backs MaxBy and MinBy, Contiene backs ImportEcPublicKey, and the nested
+ * ArgumentCollection backs CreateArgumentList. The only state anywhere is an ArgumentCollection's
+ * reference to the ProcessStartInfo whose Arguments string it extends. Error messages, the
+ * separator, the quote prefix and the external command all come from Resources.Messages.
+ */
+#nullable enable
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace App.Icons
+{
+    static class SystemHelpers
+    {
+        // ─────────────── utilidades básicas
+
+        // Bytes aleatorios criptográficamente seguros.
+        public static byte[] GenerateRandomBytes(int aa)
+        {
+            // A length of zero gives an empty array, and a negative length throws when the array
+            // is created.
+            var ab = new byte[aa];
+            // The using declaration disposes the generator when the method returns, after the
+            // buffer is filled.
+            using var ac = System.Security.Cryptography.RandomNumberGenerator.Create();
+            ac.GetBytes(ab);
+            return ab;
+        }
+
+        public static int GetProcessId()
+        {
+            // Id is read before the Process object is disposed at the end of the method.
+            using var aa = System.Diagnostics.Process.GetCurrentProcess();
+            return aa.Id;
+        }
+
+        // Versión genérica de Enum.IsDefined.
+        public static Boolean IsEnumDefined<TEnum>(TEnum aa) where TEnum : struct, Enum
+            => Enum.IsDefined(typeof(TEnum), aa);
+
+        // Equivalente a File.Move(origen, destino, overwrite).
+        public static void MoveFileReplacing(String aa, String ab, Boolean ac)
+        {
+            // The destination is deleted only when overwriting is requested, so with ac false an
+            // existing destination makes File.Move throw. Between the delete and the move, neither
+            // file is at the destination path.
+            if (ac && File.Exists(ab)) File.Delete(ab);
+            File.Move(aa, ab);
+        }
+
+        // Crea una instancia del tipo sin ejecutar ningún constructor.
+        public static Object CreateUninitializedObject(Type aa) => FormatterServices.GetUninitializedObject(aa);
+
+        // ─────────────── helpers de String
+
+        // StringSplitOptions.TrimEntries = 2 (System.StringSplitOptions de .NET Core).
+        // En .NET Framework no existe; polyfilleamos para código compartido.
+        public static StringSplitOptions GetTrimOptions() => (StringSplitOptions)2;
+
+        // Split por un carácter que respeta TrimEntries y RemoveEmptyEntries.
+        public static String[] SplitAndTrim(this String aa, Char ab, StringSplitOptions ac)
+        {
+            // Flag 2 is tested as a bit, and empty entries are checked after trimming. With both
+            // flags, "a, ,b" split on ',' gives ["a","b"]. With only RemoveEmptyEntries, the " "
+            // entry is kept.
+            var ad = (ac & (StringSplitOptions) 2) != 0;  // TrimEntries
+            var ae = (ac & StringSplitOptions.RemoveEmptyEntries) != 0;
+            var af = new List<String>();
+            foreach (var ai in aa.Split(ab)) { var aj = ad ? ai.Trim() : ai; if (ae && aj.Length == 0) continue; af.Add(aj); }
+            return af.ToArray();
+        }
+        /// <summary>
+        /// The last element holds the unsplit remainder, so "a=b=c" with '=' and a count of 2 gives
+        /// ["a","b=c"].
+        /// </summary>
+        public static String[] SplitLimited(this String aa, Char ab, Int32 ac, StringSplitOptions ad = StringSplitOptions.None) => aa.Split(new[] { ab }, ac, ad);
+
+        // Reemplaza todas las apariciones usando el comparador indicado.
+        public static String ReplaceWithComparison(this String aa, String ab, String? nuevo, StringComparison ac)
+        {
+            // An empty search string is rejected because IndexOf would match it at every position,
+            // and the loop would never end.
+            if (string.IsNullOrEmpty(ab)) throw new ArgumentException(Resources.Messages.hO(), Resources.Messages.ho());
+            var ad = new System.Text.StringBuilder();
+            var ae = 0;
+            Int32 af;
+            // The search resumes after each match, so matches never overlap: replacing "aa" with
+            // "b" in "aaa" gives "ba".
+            while ((af = aa.IndexOf(ab, ae, ac)) >= 0)
+            {
+                // A null replacement appends nothing, so every match is removed.
+                ad.Append(aa, ae, af - ae).Append(nuevo);
+                ae = af + ab.Length;
+            }
+            // The text after the last match, or all of it if nothing matched, is copied unchanged.
+            return ad.Append(aa, ae, aa.Length - ae).ToString();
+        }
+
+        // ─────────────── helpers de diccionarios y secuencias
+
+        // Carga los valores de la entrada en variables con a mano.
+        public static void Deconstruct<TK, TV>(this System.Collections.Generic.KeyValuePair<TK, TV> par, out TK aa, out TV ab)
+        {
+            // This lets a foreach over a dictionary unpack each entry as (key, value).
+            aa = par.Key;
+            ab = par.Value;
+        }
+
+        // Obtiene el valor de la clave en el diccionario o `default` si no existe.
+        public static TV? GetValueOrDefault<TK, TV>(this IReadOnlyDictionary<TK, TV> d, TK clave) =>
+            d.TryGetValue(clave, out var aa) == false ? default : aa;
+
+        // Obtiene el valor del diccionario o #2 si no existe.
+        public static TV GetValueOrFallback<TK, TV>(this IReadOnlyDictionary<TK, TV> aa, TK ab, TV ac) =>
+            aa.TryGetValue(ab, out var ad) == false ? ac : ad;
+
+        // Empareja los elementos de dos secuencias en tuplas.
+        public static IEnumerable<(TA, TB)> ZipPairs<TA, TB>(this IEnumerable<TA> aa, IEnumerable<TB> ab) =>
+            aa.Zip(ab, (ac, ad) => (ac, ad));
+
+        // `OrderByDescending(x => x.v).First()`
+        public static T? MaxBy<T, TK>(this System.Collections.Generic.IEnumerable<T> lista, Func<T, TK> clave)  =>
+            ExtremeBy(lista, clave, 1);
+
+        // `OrderBy(x => x.v).First()`
+        public static T? MinBy<T, TK>(this System.Collections.Generic.IEnumerable<T> lista, Func<T, TK> clave)  =>
+            ExtremeBy(lista, clave, -1);
+
+        // Extrae el elemento mínimo o máximo de la secuencia por clave en una sola pasada.
+        static T? ExtremeBy<T, TK>(System.Collections.Generic.IEnumerable<T> lista, Func<T, TK> clave, Int32 aa)
+        {
+            var ab = Comparer<TK>.Default;
+            using var ac = lista.GetEnumerator();
+            // An empty sequence returns default (null or zero) instead of throwing.
+            if (!ac.MoveNext()) return default;
+            var ad = ac.Current; var ae = clave(ad);
+            // The multiplier aa (1 for MaxBy, -1 for MinBy) flips the comparison. Only a strictly
+            // better key replaces the current pick, so ties keep the earliest element. With keys
+            // 3, 5, 5, MaxBy returns the first element with 5. Each key is computed once per
+            // element.
+            while (ac.MoveNext()) { var ag = clave(ac.Current); if (aa * ab.Compare(ag, ae) > 0) { ad = ac.Current; ae = ag; } }
+            return ad;
+        }
+
+        // Filtra la secuencia eliminando elementos con claves ya vistas.
+        public static IEnumerable<T> DistinctBy<T, TK>(this IEnumerable<T> aa, Func<T, TK> ab)
+        {
+            // The method is deferred, so a fresh set is built on each enumeration, and the first
+            // element with each key is the one kept.
+            var ac = new HashSet<TK>();
+            foreach (var ae in aa) if (ac.Add(ab(ae))) yield return ae;
+        }
+
+        // Devuelve el primer elemento que satisface el predicado o #2 si no se encuentra.
+        public static T FirstOrFallback<T>(this IEnumerable<T> aa, Func<T, bool> ab, T ac)
+        {
+            // The fallback is returned for an empty sequence as well as when nothing matches.
+            foreach (var ae in aa) if (ab(ae)) return ae;
+            return ac;
+        }
+
+        // ─────────────── extensiones async C# clásico
+
+        // Lee el contenido del `HttpContent` como string cancelando la operación si el token se cancela.
+        public static async Task<String> ReadStringAsync(this HttpContent aa, CancellationToken ab)
+        { ab.ThrowIfCancellationRequested(); return await aa.ReadAsStringAsync().ConfigureAwait(false); }
+
+        // Lee el contenido del HttpContent como array de bytes cancelando la operación si el token se cancela.
+        public static async Task<Byte[]> ReadBytesAsync(this HttpContent aa, CancellationToken ab)
+        { ab.ThrowIfCancellationRequested(); return await aa.ReadAsByteArrayAsync().ConfigureAwait(false); }
+
+        // Obtiene el stream de lectura del contenido del `HttpContent` cancelando la operación si el token se cancela.
+        public static async Task<Stream> ReadStreamAsync(this HttpContent aa, CancellationToken ab)
+        { ab.ThrowIfCancellationRequested(); return await aa.ReadAsStreamAsync().ConfigureAwait(false); }
+
+        // Envía un GET a la URL y devuelve el cuerpo como string (EnsureSuccessStatusCode).
+        public static async Task<String> FetchStringAsync(this HttpClient aa, String ab, CancellationToken ac)
+        {
+            // GetAsync with its default completion option buffers the whole body before returning,
+            // so the token also covers the download. The response is disposed after the body is
+            // read.
+            using var resp = await aa.GetAsync(ab, ac).ConfigureAwait(false);
+            // A non-success status throws HttpRequestException before the body is read.
+            resp.EnsureSuccessStatusCode();
+            return await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
+        }
+
+        // Envía un GET a la URL y devuelve el cuerpo como bytes (EnsureSuccessStatusCode).
+        public static async Task<Byte[]> FetchBytesAsync(this HttpClient aa, String ab, CancellationToken ac)
+        {
+            using var resp = await aa.GetAsync(ab, ac).ConfigureAwait(false);
+            resp.EnsureSuccessStatusCode();
+            return await resp.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+        }
+
+        // ReadAsync(array) clásico → ReadAsync(buffer, offset, count, ct).
+        public static System.Threading.Tasks.Task<int> ReadChunkAsync(this Stream aa, Byte[] ab, CancellationToken ac = default) => aa.ReadAsync(ab, 0, ab.Length, ac);
+        // WriteAsync(array) clásico → WriteAsync(buffer, offset, count, ct).
+        public static System.Threading.Tasks.Task WriteChunkAsync(this Stream aa, Byte[] ab, CancellationToken ac = default) => aa.WriteAsync(ab, 0, ab.Length, ac);
+        // WriteAsync(ReadOnlyMemory<byte>) — el del Framework solo acepta (array,offset,count).
+        // Toma el backing array del ReadOnlyMemory y escribe el rango exacto sin copiar.
+        public static System.Threading.Tasks.Task WriteMemoryAsync(this Stream aa, ReadOnlyMemory<Byte> buffer, CancellationToken ab = default)
+        {
+            // Memory backed by an array is written as its exact segment. Other memory, such as
+            // native memory, is first copied into a new array.
+            if (System.Runtime.InteropServices.MemoryMarshal.TryGetArray(buffer, out ArraySegment<Byte> ac))
+                return aa.WriteAsync(ac.Array!, ac.Offset, ac.Count, ab);
+            var ad = buffer.ToArray();
+            return aa.WriteAsync(ad, 0, ad.Length, ab);
+        }
+
+        // Process.Kill(entireProcessTree) no existe en el Framework: se lanza un comando
+        // externo que termina el árbol y, si el proceso sigue vivo, se llama a Process.Kill().
+        public static void KillProcessTree(this Process aa, Boolean ab)
+        {
+            // Without tree mode, only this process is killed.
+            if (!ab) { aa.Kill(); return; }
+            try
+            {
+                // The command and its argument prefix come from resources, with the target's Id
+                // appended. Shell execution is off and no window is created.
+                using var ac = Process.Start(new ProcessStartInfo(Resources.Messages.hP(), Resources.Messages.hp() + aa.Id) { CreateNoWindow = true, UseShellExecute = false });
+                // The wait is up to 5000 ms. The method continues even if the command is still
+                // running.
+                ac?.WaitForExit(5000);
+            }
+            catch { }
+            // The fallback kills only the root process, and only if the tree command left it
+            // alive.
+            if (!aa.HasExited) aa.Kill();
+        }
+
+        // ArgumentList no existe en el Framework: colección que añade cada argumento
+        // entrecomillado a `Arguments` al insertarlo.
+        public static System.Collections.ObjectModel.Collection<String> CreateArgumentList(ProcessStartInfo aa) => new ArgumentCollection(aa);
+
+        /// <summary>
+        /// Arguments only ever grows by appending. The insert index changes only the collection
+        /// order, and removing or replacing items leaves Arguments unchanged.
+        /// </summary>
+        private sealed class ArgumentCollection : System.Collections.ObjectModel.Collection<String>
+        {
+            private readonly ProcessStartInfo _psi;
+            public ArgumentCollection(ProcessStartInfo aa) { _psi = aa; }
+            protected override void InsertItem(Int32 index, String item)
+            {
+                base.InsertItem(index, item);
+                // The first argument is assigned on its own. Each later one is joined to the
+                // existing text with a separator from resources.
+                _psi.Arguments = string.IsNullOrEmpty(_psi.Arguments) ? Quote(item) : _psi.Arguments + Resources.Messages.bv() + Quote(item);
+            }
+
+            static String Quote(String aa)
+            {
+                // A non-empty argument with no whitespace or double quote is passed bare. An empty
+                // argument is still quoted so that it counts as an argument.
+                if (aa.Length > 0 && aa.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0) return aa;
+                // The builder is seeded from a resource string before the escaped body is added.
+                var ab = new System.Text.StringBuilder(Resources.Messages.UP());
+                for (var ac = 0; ac < aa.Length; ac++)
+                {
+                    var ad = 0;
+                    // This counts a run of backslashes, whose meaning depends on what follows it.
+                    while (ac < aa.Length && aa[ac] == '\\') { ad++; ac++; }
+                    // At the end of the argument, backslashes are doubled so that they do not
+                    // escape the closing quote: a b\ becomes "a b\\".
+                    if (ac == aa.Length) { ab.Append('\\', ad * 2); break; }
+                    // Before a double quote, n backslashes become 2n+1 and the quote is escaped.
+                    // Backslashes before any other character are kept as they are.
+                    if (aa[ac] == '"') ab.Append('\\', ad * 2 + 1).Append('"');
+                    else ab.Append('\\', ad).Append(aa[ac]);
+                }
+                return ab.Append('"').ToString();
+            }
+        }
+
+        // Importa una clave pública EC desde un SubjectPublicKeyInfo DER. La curva se
+        // determina buscando su OID:
+        //  - P-256 → OID `1.2.840.10045.3.1.7` (DER: 2A 86 48 CE 3D 03 01 07)
+        //  - P-384 → OID `1.3.132.0.34` (DER: 2B 81 04 00 22)
+        // El punto no comprimido va al final, en el BIT STRING.
+        public static void ImportEcPublicKey(this System.Security.Cryptography.ECDsa ec, ReadOnlySpan<Byte> aa, out Int32 ab)
+        {
+            // The input is copied to an array so that Contiene and LINQ can work on it.
+            var ac = aa.ToArray();
+            // The two arrays are searched for anywhere in the input. The first array is tried
+            // first, so it wins if both occur.
+            Byte[] ad = [0x2A, 0x86, 0x48, 0xCE, 0x3D, 0x03, 0x01, 0x07];
+            Byte[] ae = [0x2B, 0x81, 0x04, 0x00, 0x22];
+            Int32 af; System.Security.Cryptography.ECCurve ag;
+            // af is the length of one coordinate in bytes, which sets the expected size of the
+            // point.
+            if (Contiene(ac, ad)) { af = 32; ag = System.Security.Cryptography.ECCurve.NamedCurves.nistP256; }
+            else if (Contiene(ac, ae)) { af = 48; ag = System.Security.Cryptography.ECCurve.NamedCurves.nistP384; }
+            else throw new System.Security.Cryptography.CryptographicException(Resources.Messages.hQ());
+            // El punto no comprimido P-256/P-384 en DER es 65/97 octetos (tag 04 + 2×longitud).
+            Int32 ah = ac.Length - (2 * af + 1);
+            // Input too short to hold the point, or without the 0x04 uncompressed marker at ah, is
+            // rejected, so compressed points are not accepted.
+            if (ah < 0 || ac[ah] != 0x04) throw new System.Security.Cryptography.CryptographicException(Resources.Messages.hq());
+            ec.ImportParameters(new System.Security.Cryptography.ECParameters
+            {
+                Curve = ag,
+                Q = new System.Security.Cryptography.ECPoint { X = ac.Skip(ah + 1).Take(af).ToArray(), Y = ac.Skip(ah + 1 + af).Take(af).ToArray() }
+            });
+            // The whole input length is reported as the number of bytes read.
+            ab = ac.Length;
+        }
+
+        /// <summary>
+        /// Contiene tries every start offset where the pattern fits and compares the pattern byte
+        /// by byte.
+        /// </summary>
+        private static Boolean Contiene(Byte[] aa, Byte[] ab) { for (Int32 ac = 0; ac + ab.Length <= aa.Length; ac++) { var ad = 0; while (ad < ab.Length && aa[ac + ad] == ab[ad]) ad++; if (ad == ab.Length) return true; } return false; }
+
+        // Verifica la firma solo en el formato que admite ECDsa.VerifyData del Framework;
+        // cualquier otro formato lanza NotSupportedException.
+        public static Boolean VerifyDataStrict(this System.Security.Cryptography.ECDsa aa, Byte[] ab, Byte[] ac, System.Security.Cryptography.HashAlgorithmName ad, Annotations.DSASignatureFormat ae)
+        {
+            // Only fixed-field concatenated signatures are accepted. Any other format throws
+            // before verification is attempted.
+            if (ae != Annotations.DSASignatureFormat.IeeeP1363FixedFieldConcatenation) throw new NotSupportedException(Resources.Messages.hR());
+            // A signature that does not match returns false rather than throwing.
+            return aa.VerifyData(ab, ac, ad);
+        }
+    }
+}

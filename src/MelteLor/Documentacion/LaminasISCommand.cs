@@ -1,0 +1,522 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
+using Annotations;
+using MelteLor.Comun;
+
+namespace MelteLor.Documentacion
+{
+    /// <summary>
+    /// Genera, para los sistemas IS, una lámina por planta y sistema que solo
+    /// muestra las tuberías de ese sistema y su leyenda.
+    /// </summary>
+    [Transaction(TransactionMode.Manual)]
+    public class LaminasISCommand : ComandoSeguro
+    {
+        private const string Titulo = "Láminas IS por sistema";
+        private const string Prefijo = "PB IS ";
+        // Factor para pasar de metros a pies (unidad interna de Revit).
+        private const double MetrosAPies = 1.0 / 0.3048;
+        private const double Mm = 1.0 / 304.8;
+
+        /// <summary>
+        /// Sistemas IS para los que se generan láminas.
+        /// </summary>
+        private static readonly SystemDefinition[] Sistemas = new[]
+        {
+            new SystemDefinition(SistemasIS.Pvc, "PB IS 18 PVC POR PLANTA", "PB IS 18 - FONTANERÍA - PVC - %0 PLANTA", 1, new[] { "PLANTA - YELOW", "PLANTA - BLUE", "SECCIÓN - YELOW" }),
+            new SystemDefinition(SistemasIS.AguaPotable, "PB IS 13 TQPA POR PLANTA", "PB IS 13 - FONTANERÍA - TQPA - %0 PLANTA", 2, new[] { "PLANTA - YELOW" }),
+            new SystemDefinition(SistemasIS.AguasPluviales, "PB IS 38 AGUA RESIDUAL POR PLANTA", "PB IS 38 - FONTANERÍA - AGUA RESIDUAL - %0 PLANTA", 3, new[] { "PLANTA - GREEN", "PLANTA - ROJO" }),
+            new SystemDefinition(SistemasIS.AguasResiduales, "PB IS 32 AGUA PLUVIAL POR PLANTA", "PB IS 32 - FONTANERÍA - AGUA PLUVIAL - %0 PLANTA", 4, new[] { "PLANTA - GREEN", "PLANTA - LEYENDA" }),
+        };
+
+        #region Generación de las láminas
+
+        internal static (string, string, string, string) IsDefaultRoomName(string h)
+        {
+            Match i = Regex.Match(h ?? "", @"^(\d{2,3})\.(\d{2,3})(.*?)([A-Z]{3}).*$");
+
+            if (!i.Success)
+            {
+                return (null, null, null, "");
+            }
+
+            return (i.Groups[1].Value, i.Groups[2].Value, i.Groups[4].Value, i.Groups[3].Value);
+        }
+
+        private static string GetUniqueSheetNumber(Document h, string raiz, string sub, string i, int j, ElementId k)
+        {
+            string m = (raiz != null)
+                ? string.Format("PB IS {0} {1} {2} {3}", raiz, sub, i, j)
+                : string.Format("PB IS {0} POR PLANTA", j);
+
+            HashSet<string> n = new HashSet<string>(from ViewSheet u in new FilteredElementCollector(h).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
+                                                   where u.Id != k
+                                                   select u.SheetNumber);
+
+            if (!n.Contains(m))
+            {
+                return m;
+            }
+
+            if (raiz == null)
+            {
+                for (int o = j + 1; o < 100; o++)
+                {
+                    if (!n.Contains(string.Format("PB IS {0} POR PLANTA", o)))
+                    {
+                        return string.Format("PB IS {0} POR PLANTA", o);
+                    }
+                }
+            }
+
+            int p = 1;
+
+            while (true)
+            {
+                if (!n.Contains(m + " " + ((p > 1) ? p.ToString() : "")))
+                {
+                    return m + " " + ((p > 1) ? p.ToString() : "");
+                }
+
+                p++;
+            }
+        }
+
+        internal static void CopySheetParameters(Document h, ViewSheet i, ViewSheet j)
+        {
+            CopyMatchingParameters(i, j);
+
+            Element k = new FilteredElementCollector(h, i.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).FirstElement();
+            Element l = new FilteredElementCollector(h, j.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).FirstElement();
+
+            if (k != null && l != null && k.GetTypeId() == l.GetTypeId())
+            {
+                CopyMatchingParameters(k, l);
+            }
+        }
+
+        /// <summary>
+        /// Quita las diacríticas (acentos, diéresis, tildes) de un texto en mayúsculas,
+        /// para poder comparar nombres independientemente de cómo se escriban.
+        /// </summary>
+        private static string RemoveDiacritics(string h)
+        {
+            string m = h.ToUpperInvariant().Normalize(NormalizationForm.FormD);
+            StringBuilder i = new StringBuilder();
+
+            foreach (var j in m)
+            {
+                if (CharUnicodeInfo.GetUnicodeCategory(j) != UnicodeCategory.NonSpacingMark)
+                {
+                    i.Append(j);
+                }
+            }
+
+            return i.ToString();
+        }
+
+        private static ParameterFilterElement GetOrCreateSystemFilter(Document h, SystemDefinition i, Dictionary<ElementId, string> j)
+        {
+            string nombre = "Filtro IS - " + i.Vista;
+
+            ParameterFilterElement l = new FilteredElementCollector(h).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().FirstOrDefault(x => x.Name == nombre);
+
+            List<ElementId> m = new List<ElementId>
+            {
+                new ElementId(BuiltInCategory.OST_PipeCurves),
+                new ElementId(BuiltInCategory.OST_PipeFitting),
+                new ElementId(BuiltInCategory.OST_PipeAccessory),
+                new ElementId(BuiltInCategory.OST_FlexPipeCurves)
+            };
+
+            ElementId param = new ElementId(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM);
+
+            List<ElementFilter> n = j.Where(k => k.Value == i.Clave)
+                .Select(k => (ElementFilter)new ElementParameterFilter(ParameterFilterRuleFactory.CreateNotEqualsRule(param, k.Key)))
+                .ToList();
+
+            ElementFilter o = n.Count == 1 ? n[0] : new LogicalAndFilter(n);
+
+            if (l != null)
+            {
+                l.SetCategories(m);
+                l.SetElementFilter(o);
+                return l;
+            }
+
+            return ParameterFilterElement.Create(h, nombre, m, o);
+        }
+
+
+        private static ParameterFilterElement GetOrCreateSystemsFilter(Document h)
+        {
+            ParameterFilterElement i = new FilteredElementCollector(h).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().FirstOrDefault(j => j.Name == "IS Sistemas");
+
+            if (i != null)
+            {
+                return i;
+            }
+
+            var k = new List<ElementId>
+            {
+                new ElementId(BuiltInCategory.OST_PipeCurves),
+                new ElementId(BuiltInCategory.OST_PipeFitting),
+                new ElementId(BuiltInCategory.OST_PipeAccessory),
+                new ElementId(BuiltInCategory.OST_FlexPipeCurves)
+            };
+
+            FilterRule rule = ParameterFilterRuleFactory.CreateHasValueParameterRule(new ElementId(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM));
+
+            return ParameterFilterElement.Create(h, "IS Sistemas", k, new ElementParameterFilter(rule));
+        }
+
+        private static (XYZ, XYZ) GetPipeBounds(List<Pipe> h)
+        {
+            List<double> i = new List<double>();
+            List<double> j = new List<double>();
+
+            foreach (Pipe q in h)
+            {
+                if (!(q.Location is LocationCurve curva))
+                    continue;
+
+                foreach (XYZ l in new[] { curva.Curve.GetEndPoint(0), curva.Curve.GetEndPoint(1) })
+                {
+                    i.Add(l.X);
+                    j.Add(l.Y);
+                }
+            }
+
+            i.Sort();
+            j.Sort();
+
+            double k = 1.5 * MetrosAPies;
+
+            double m = GetPercentile(i, 0.015) - k;
+            double n = GetPercentile(j, 0.015) - k;
+            double o = GetPercentile(i, 0.985) + k;
+            double p = GetPercentile(j, 0.985) + k;
+
+            return (new XYZ(m, n, 0.0), new XYZ(o, p, 0.0));
+        }
+
+        /// <summary>
+        /// Ajusta el "Rango de vistas" de la planta del sistema: plano superior a 2,8 m
+        /// y corte a 1,2 m sobre el nivel; el inferior y la profundidad de vista se
+        /// calculan a partir de las tuberías del nivel.
+        /// </summary>
+        private static void AdjustViewRange(ViewPlan h, Level i, string j, IEnumerable<Pipe> k)
+        {
+            double y = ComputeViewDepth(i, k, (j == SistemasIS.AguaPotable || j == SistemasIS.AguasResiduales) ? -0.9 : -0.3);
+            PlanViewRange l = h.GetViewRange();
+
+            var p = new (PlanViewPlane Plane, double offsetMetros)[]
+            {
+                (PlanViewPlane.TopClipPlane, 2.8),
+                (PlanViewPlane.CutPlane, 1.2),
+                (PlanViewPlane.BottomClipPlane, y),
+                (PlanViewPlane.ViewDepthPlane, y)
+            };
+
+            foreach (var (Plane, offsetMetros) in p)
+            {
+                l.SetLevelId(Plane, i.Id);
+                l.SetOffset(Plane, offsetMetros * (1.0 / 0.3048)); // metros a pies
+            }
+
+            try
+            {
+                h.SetViewRange(l);
+            }
+            catch (Exception)
+            {
+                // Si el cambio no se puede aplicar (p. ej. niveles extraños en el modelo),
+                // la vista simplemente conserva su rango original.
+            }
+        }
+
+        /// <summary>
+        /// Cota (en metros, respecto al nivel) del plano inferior del rango de vistas:
+        /// toma los tubos casi horizontales y la cota más baja de sus cajas, menos
+        /// 0,1 m. El resultado no baja de -3 m si no hay niveles inferiores con
+        /// tuberías, ni de -1,5 m si los hay. Sin tubos devuelve el valor por defecto.
+        /// </summary>
+        internal static double ComputeViewDepth(Level h, IEnumerable<Element> i, double j)
+        {
+            double z0 = h.ProjectElevation;
+            double l = double.MaxValue;
+
+            foreach (Element k in i)
+            {
+                if (!(k.Location is LocationCurve curva))
+                    continue;
+
+                XYZ p0 = curva.Curve.GetEndPoint(0);
+                XYZ p1 = curva.Curve.GetEndPoint(1);
+                double longitud = p0.DistanceTo(p1);
+
+                if (longitud < 1e-6 || Math.Abs(p1.Z - p0.Z) / longitud >= 0.5)
+                    continue;
+
+                BoundingBoxXYZ bb = k.get_BoundingBox(null);
+
+                if (bb != null)
+                {
+                    l = Math.Min(l, bb.Min.Z);
+                }
+            }
+
+            if (l == double.MaxValue)
+            {
+                return j;
+            }
+
+            HashSet<long> conTubos = new HashSet<long>(new FilteredElementCollector(h.Document).OfClass(typeof(MEPCurve)).Cast<MEPCurve>().Where(m => m.ReferenceLevel != null).Select(m => m.ReferenceLevel.Id.Value));
+
+            bool b = !new FilteredElementCollector(h.Document).OfClass(typeof(Level)).Cast<Level>().Any(m => m.ProjectElevation < z0 - 1e-6 && conTubos.Contains(m.Id.Value));
+
+            return Math.Max(Math.Min(j, b ? -3.0 : -1.5), Math.Min(j, (l - z0) / MetrosAPies - 0.1));
+        }
+
+        private static bool IsSystemSheet(Document h, ViewSheet i)
+        {
+            string n = RemoveDiacritics(i.Name ?? "");
+
+            bool esSistemaPv = n.Contains("IS") && Sistemas.Any(s =>
+                n.StartsWith(RemoveDiacritics(s.Nombre) + " ", StringComparison.Ordinal));
+
+            bool esPlanoVinculo = Sistemas.Any(s => n == RemoveDiacritics(s.Nombre));
+
+            if (!esSistemaPv && !esPlanoVinculo)
+            {
+                return false;
+            }
+
+            return i.GetAllViewports().All(vpId =>
+                h.GetElement(vpId) is Viewport vp &&
+                h.GetElement(vp.ViewId) is View vist &&
+                (vist.ViewType == ViewType.Legend || vist.Name.StartsWith("IS - ", StringComparison.Ordinal)));
+        }
+
+        /// <summary>
+        /// Devuelve, para cada vínculo cargado del documento, su identificador, el
+        /// título del documento vinculado y si se ignora en la lámina.
+        /// </summary>
+        internal static List<(ElementId id, string nombre, bool ignorado)> BuildLinkList(Document h)
+        {
+            string i = ParseLinkName(h.Title).Item1;
+            List<(ElementId, string, bool)> j = new List<(ElementId, string, bool)>();
+
+            foreach (RevitLinkInstance l in new FilteredElementCollector(h).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>())
+            {
+                Document m = null;
+                try { m = l.GetLinkDocument(); } catch (Exception) { }
+
+                if (m != null)
+                {
+                    string n = m.Title ?? "";
+                    j.Add((l.Id, n, IsSameZone(n, i)));
+                }
+            }
+
+            return j;
+        }
+
+        /// <summary>
+        /// Indica si un vínculo se ignora: su zona es distinta de la del documento
+        /// anfitrión (ambas numéricas y no nulas), o su código de disciplina es uno
+        /// de los que no se anotan en la lámina.
+        /// </summary>
+        internal static bool IsSameZone(string h, string zonaHost)
+        {
+            var (zonaLink, matriz) = ParseLinkName(h);
+
+            if (int.TryParse(zonaLink, out int i)
+                && int.TryParse(zonaHost, out int j)
+                && i != 0 && j != 0 && i != j)
+            {
+                return true;
+            }
+
+            return matriz != null
+                && (matriz.StartsWith("LM", StringComparison.Ordinal)
+                 || matriz.StartsWith("GR", StringComparison.Ordinal)
+                 || matriz == "AAY"
+                 || matriz == "AAZ"
+                 || matriz == "AAP"
+                 || matriz == "R25X"
+                 || matriz == "R25X_"
+                 || matriz == "R25X_FP");
+        }
+
+        private static (string, string) ParseLinkName(string h)
+        {
+            Match i = Regex.Match(RemoveDiacritics(h ?? ""), @"^(?:(\d+)[._-])?([A-Z0-9_]+)");
+
+            if (!i.Success)
+            {
+                return (null, null);
+            }
+
+            return (i.Groups[1].Success ? i.Groups[1].Value : null, i.Groups[2].Value);
+        }
+
+        /// <summary>
+        /// Oculta en la vista los vínculos ignorados; el resto, y los que no se
+        /// pueden ocultar, se muestran en medio tono.
+        /// </summary>
+        internal static void ApplyLinkVisibility(Document h, View i, List<(ElementId id, string nombre, bool ignorado)> vinculos)
+        {
+            if (vinculos.Count == 0)
+            {
+                return;
+            }
+
+            try
+            {
+                ElementId id = new ElementId(BuiltInCategory.OST_RvtLinks);
+
+                if (i.CanCategoryBeHidden(id))
+                {
+                    i.SetCategoryHidden(id, false);
+                }
+            }
+            catch (Exception) { }
+
+            OverrideGraphicSettings medio = new OverrideGraphicSettings().SetHalftone(true);
+
+            List<ElementId> ids = new List<ElementId>();
+
+            foreach (var (id, _, ignorado) in vinculos)
+            {
+                bool ocultado = false;
+
+                if (ignorado)
+                {
+                    try
+                    {
+                        Element vincular = h.GetElement(id);
+                        ocultado = (vincular != null) && vincular.CanBeHidden(i) && !vincular.IsHidden(i);
+                    }
+                    catch (Exception) { }
+                }
+
+                if (ocultado)
+                {
+                    ids.Add(id);
+                }
+                else
+                {
+                    AplicarMedioTono(id);
+                }
+            }
+
+            if (ids.Count > 0)
+            {
+                try
+                {
+                    i.HideElements(ids);
+                }
+                catch (Exception)
+                {
+                    foreach (ElementId id in ids)
+                    {
+                        AplicarMedioTono(id);
+                    }
+                }
+            }
+
+            void AplicarMedioTono(ElementId elemento)
+            {
+                try
+                {
+                    i.SetElementOverrides(elemento, medio);
+                }
+                catch (Exception) { }
+            }
+        }
+
+        internal static string BuildLinkSummary(List<(ElementId id, string nombre, bool ignorado)> vinculos)
+        {
+            List<string> evaluados = (from v in vinculos where !v.ignorado select v.nombre).ToList();
+            List<string> ignorados = (from v in vinculos where v.ignorado select v.nombre).ToList();
+
+            return string.Format("Vinculos evaluados: {0}", evaluados.Count)
+                + ((evaluados.Count > 0) ? "\n" + string.Join("\n", evaluados) + "\n" : "")
+                + string.Format("\nVinculos ignorados: {0}", ignorados.Count)
+                + ((ignorados.Count > 0) ? "\n" + string.Join("\n", ignorados) + "\n" : "")
+                + "\n";
+        }
+
+        private static ElementType GetMostUsedPlanViewportType(Document h)
+        {
+            var i = new FilteredElementCollector(h).OfClass(typeof(Viewport)).Cast<Viewport>()
+                .Where(v => h.GetElement(v.ViewId) is ViewPlan);
+
+            var j = i.GroupBy(v => v.GetTypeId()).OrderByDescending(g => g.Count()).FirstOrDefault();
+
+            return (j == null) ? null : h.GetElement(j.Key) as ElementType;
+        }
+
+        #endregion
+
+
+        #region Recogida de datos IS
+
+        internal static void CopyMatchingParameters(Autodesk.Revit.DB.Element h, Autodesk.Revit.DB.Element i)
+        {
+            if (h == null || i == null) return;
+
+            foreach (Parameter p in h.Parameters)
+            {
+                if (p.IsReadOnly || !p.HasValue) continue;
+
+                // No se copian el número, el nombre, la fecha y la escala de la lámina,
+                // ni los parámetros que fijan el tipo del elemento.
+                var bip = (p.Definition as Autodesk.Revit.DB.InternalDefinition)?.BuiltInParameter ?? Autodesk.Revit.DB.BuiltInParameter.INVALID;
+                if (bip == Autodesk.Revit.DB.BuiltInParameter.SHEET_NUMBER
+                    || bip == Autodesk.Revit.DB.BuiltInParameter.SHEET_NAME
+                    || bip == Autodesk.Revit.DB.BuiltInParameter.SHEET_ISSUE_DATE
+                    || bip == Autodesk.Revit.DB.BuiltInParameter.SHEET_SCALE
+                    || bip == Autodesk.Revit.DB.BuiltInParameter.ELEM_TYPE_PARAM
+                    || bip == Autodesk.Revit.DB.BuiltInParameter.ELEM_FAMILY_PARAM
+                    || bip == Autodesk.Revit.DB.BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM
+                    || bip == Autodesk.Revit.DB.BuiltInParameter.SYMBOL_ID_PARAM) continue;
+
+                Parameter q = i.get_Parameter(p.Definition);
+
+                if (q == null || q.IsReadOnly || q.StorageType != p.StorageType) continue;
+
+                try
+                {
+                    switch (p.StorageType)
+                    {
+                        case StorageType.String: q.Set(p.AsString() ?? ""); break;
+                        case StorageType.Integer: q.Set(p.AsInteger()); break;
+                        case StorageType.Double: q.Set(p.AsDouble()); break;
+                    }
+                }
+                catch (Exception) { }
+            }
+        }
+
+        #endregion
+        internal static double GetPercentile(List<double> h, double i)
+        {
+            return h[ValueHelpers.Clamp((int)Math.Round(i * (h.Count - 1)), 0, h.Count - 1)];
+        }
+
+        /// <summary>
+        /// Un sistema de instalación IS: su clave (valor del parámetro de sistema)
+        /// sirve para localizar sus tubos, y todo lo demás se deriva de ella.
+        /// </summary>
+        private sealed record SystemDefinition(string Clave, string Nombre, string Vista, int Orden, string[] Leyenda);
+    }
+}

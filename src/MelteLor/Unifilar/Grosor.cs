@@ -1,0 +1,8 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
+
+namespace MelteLor.Unifilar
+{
+    /// <summary>Grosor de línea.</summary>
+    public enum Grosor { Fino, Grueso }
+}
