@@ -9,7 +9,7 @@
  * static and share only the Tolerance constant.
  */
 using Autodesk.Revit.DB;
-using Resources;
+using static Resources;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -233,7 +233,7 @@ namespace App.Icons
                 return;
             }
 
-            plan.Errors.Add(string.Format(Messages.NetworkSplit, orphans.Count, string.Join(Messages.ListSeparator, orphans.Take(8).Select(o => o.Tag))));
+            plan.Errors.Add(string.Format(Messages.NetworkSplit, orphans.Count, string.Join(Messages.ListSeparator(), orphans.Take(8).Select(o => o.Tag))));
         }
 
         /// <summary>

@@ -10,7 +10,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Resources;
+using static Resources;
 
 namespace MelteLor.Comun;
 

@@ -16,7 +16,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using MelteLor.Comun;
-using Resources;
+using static Resources;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -19,7 +19,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Resources;
+using static Resources;
 using MelteLor.Comun;
 using MelteLor.Instalaciones;
 using Annotations;

@@ -57,7 +57,7 @@ public class JuegoPlanosCommand : ComandoSeguro
             new(Messages.JuegoPlanosClaveApilar, Messages.JuegoPlanosNombreApilar, Messages.JuegoPlanosCortoApilar, Messages.JuegoPlanosComandoApilar, Messages.JuegoPlanosValores),
             new(Messages.JuegoPlanosClaveCotasExt, Messages.JuegoPlanosNombreCotasExt, Messages.JuegoPlanosCortoCotasExt, Messages.JuegoPlanosComandoCotasExt, Messages.JuegoPlanosValores),
             new(Messages.JuegoPlanosClaveNumeracion, Messages.JuegoPlanosNombreNumeracion, Messages.JuegoPlanosCortoNumeracion, Messages.JuegoPlanosComandoNumeracion, Messages.JuegoPlanosValores),
-            new(Messages.JuegoPlanosClaveCarpinteria2p, Messages.JuegoPlanosNombreCarpinteria2p + (nRecintos == 0 ? Messages.JuegoPlanosNombreCarpinteria2pExtra : Messages.Vacio), Messages.JuegoPlanosCortoCarpinteria2p, Messages.JuegoPlanosComandoCarpinteria2p, Messages.JuegoPlanosValores),
+            new(Messages.JuegoPlanosClaveCarpinteria2p, Messages.JuegoPlanosNombreCarpinteria2p + (nRecintos == 0 ? Messages.JuegoPlanosNombreCarpinteria2pExtra : Messages.Vacio()), Messages.JuegoPlanosCortoCarpinteria2p, Messages.JuegoPlanosComandoCarpinteria2p, Messages.JuegoPlanosValores),
             new(Messages.JuegoPlanosClaveTextos, Messages.JuegoPlanosNombreTextos, Messages.JuegoPlanosCortoTextos, Messages.JuegoPlanosComandoTextos, Messages.JuegoPlanosValores),
             new(Messages.JuegoPlanosClaveMedicion, Messages.JuegoPlanosNombreMedicion, Messages.JuegoPlanosCortoMedicion, Messages.JuegoPlanosComandoMedicion, Messages.JuegoPlanosValores),
             new(Messages.JuegoPlanosClaveLaminas, Messages.JuegoPlanosNombreLaminas, Messages.JuegoPlanosCortoLaminas, Messages.JuegoPlanosComandoLaminas, Messages.JuegoPlanosValores),
@@ -176,7 +176,7 @@ public class JuegoPlanosCommand : ComandoSeguro
         // dentro is true between a start marker and the next end marker, status line or result
         // line. Plain lines count only while it is true.
         bool dentro = false;
-        foreach (string linea in salida.Replace(Messages.RetornoCarro, Messages.Vacio).Split('\n'))
+        foreach (string linea in salida.Replace(Messages.RetornoCarro(), Messages.Vacio()).Split('\n'))
         {
             if (linea.StartsWith(Messages.MarcaInicio)) { dentro = true; continue; }
             // Status lines, and warning or error lines, are kept even outside a block. A warning
@@ -188,7 +188,7 @@ public class JuegoPlanosCommand : ComandoSeguro
                 estado.Add(linea.Substring(linea.IndexOf(':') + 1).Trim());
                 dentro = false;
             }
-            else if (linea.StartsWith(Messages.PrefijoAviso) || linea.StartsWith(Messages.PrefijoError)) { detalle.Add(linea.Length > 300 ? linea.Substring(0, 300) + Messages.Elipsis : linea); }
+            else if (linea.StartsWith(Messages.PrefijoAviso) || linea.StartsWith(Messages.PrefijoError)) { detalle.Add(linea.Length > 300 ? linea.Substring(0, 300) + Messages.Elipsis() : linea); }
             else if (linea.StartsWith(Messages.MarcaFin) || linea.StartsWith(Messages.MarcaFinAlterna))
             { dentro = false; continue; }
             else

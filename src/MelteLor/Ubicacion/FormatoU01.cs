@@ -12,7 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Resources;
+using static Resources;
 
 namespace MelteLor.Ubicacion
 {

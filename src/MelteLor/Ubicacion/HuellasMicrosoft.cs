@@ -17,7 +17,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Annotations;
 using App.Icons;
-using Resources;
+using static Resources;
 
 namespace MelteLor.Ubicacion;
 
