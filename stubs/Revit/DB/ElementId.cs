@@ -5,6 +5,8 @@ namespace Autodesk.Revit.DB
     public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
     {
         public ElementId(long value) { Value = value; }
+        public ElementId(BuiltInCategory category) : this((long)category) { }
+        public ElementId(BuiltInParameter parameter) : this((long)parameter) { }
 
         public long Value { get; }
 

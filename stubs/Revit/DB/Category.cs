@@ -1,0 +1,24 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class Category
+    {
+        private static readonly Dictionary<BuiltInCategory, Category> Todas = new();
+
+        public Category(BuiltInCategory builtInCategory, string name = null)
+        {
+            BuiltInCategory = builtInCategory;
+            Name = name ?? builtInCategory.ToString();
+            Id = new ElementId((long)builtInCategory);
+        }
+
+        public ElementId Id { get; }
+        public string Name { get; }
+        public BuiltInCategory BuiltInCategory { get; }
+
+        public static Category GetCategory(Document document, BuiltInCategory categoryId)
+        {
+            lock (Todas) return Todas.TryGetValue(categoryId, out var c) ? c : Todas[categoryId] = new Category(categoryId);
+        }
+    }
+}
