@@ -347,30 +347,6 @@ namespace Geometry
 
 
         /// <summary>
-        /// Deletes every warning so a transaction can commit quietly. If any message has a severity
-        /// other than warning, it asks for a rollback instead.
-        /// </summary>
-        private sealed class FailureWarningSuppressor : IFailuresPreprocessor
-        {
-            public FailureProcessingResult PreprocessFailures(FailuresAccessor fa)
-            {
-                bool errorSerio = false;
-                foreach (FailureMessageAccessor fm in fa.GetFailureMessages())
-                {
-                    if (fm.GetSeverity() == FailureSeverity.Warning)
-                    {
-                        fa.DeleteWarning(fm);
-                    }
-                    else
-                    {
-                        errorSerio = true;
-                    }
-                }
-                return errorSerio ? FailureProcessingResult.ProceedWithRollBack : FailureProcessingResult.Continue;
-            }
-        }
-
-        /// <summary>
         /// Installs a SinAvisos instance as the transaction's failures preprocessor;
         /// ApplyFormworkTypes calls this right after starting its transaction.
         /// </summary>
@@ -381,14 +357,14 @@ namespace Geometry
             tx.SetFailureHandlingOptions(opt);
         }
         /// <summary>
-        /// Installs FailureWarningSuppressor, clears failures after a rollback and turns off forced
+        /// Installs SinAvisos, clears failures after a rollback and turns off forced
         /// modal handling. It must be called on a started transaction before Commit for the
         /// handling to apply.
         /// </summary>
         public static void ApplyFailureHandling(Transaction tx)
         {
             FailureHandlingOptions opt = tx.GetFailureHandlingOptions();
-            opt.SetFailuresPreprocessor(new FailureWarningSuppressor());
+            opt.SetFailuresPreprocessor(new SinAvisos());
             opt.SetClearAfterRollback(true);
             opt.SetForcedModalHandling(false);
             tx.SetFailureHandlingOptions(opt);

@@ -3,7 +3,7 @@
  * project document and the command name, then routes args to one handler that either reads the
  * model or changes it. Every change runs through RunInTransaction, so one handler call is one
  * named transaction that commits whole or rolls back whole, with warnings removed by
- * FailureWarningRemover. Lengths go in and come out in meters and are converted to and from
+ * MelteLor.Comun.SinAvisos. Lengths go in and come out in meters and are converted to and from
  * Revit's internal feet by MetersToInternal and InternalToMeters. All JSON reading goes through
  * the Get* helpers, which return null for a missing or wrong-typed key and leave defaults to the
  * caller; failures surface as exceptions.
@@ -930,7 +930,7 @@ namespace App.Icons
             using (var trans = new Transaction(doc, Messages.ahc() + nombre))
             {
                 FailureHandlingOptions opciones = trans.GetFailureHandlingOptions();
-                opciones.SetFailuresPreprocessor(new FailureWarningRemover());
+                opciones.SetFailuresPreprocessor(new MelteLor.Comun.SinAvisos());
                 trans.SetFailureHandlingOptions(opciones);
                 trans.Start();
                 try
@@ -1148,23 +1148,5 @@ namespace App.Icons
             [Messages.ahL()] = BuiltInCategory.OST_Grids,
             [Messages.Ju()] = BuiltInCategory.OST_Rebar,
         };
-
-        /// <summary>
-        /// Runs when a transaction from RunInTransaction commits. It deletes every warning-level
-        /// failure and returns Continue, so warnings raised by a handler's changes are dropped.
-        /// Errors are left in place for Revit's normal failure handling.
-        /// </summary>
-        private sealed class FailureWarningRemover : IFailuresPreprocessor
-        {
-            public FailureProcessingResult PreprocessFailures(FailuresAccessor fa)
-            {
-                foreach (FailureMessageAccessor mensaje in fa.GetFailureMessages())
-                {
-                    if (mensaje.GetSeverity() == FailureSeverity.Warning)
-                        fa.DeleteWarning(mensaje);
-                }
-                return FailureProcessingResult.Continue;
-            }
-        }
     }
 }
