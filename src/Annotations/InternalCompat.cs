@@ -422,3 +422,12 @@ namespace Annotations
         }
     }
 }
+
+namespace MelteLor
+{
+    /// <summary>Where a wall is attached; WallAttachmentExtensions takes it.</summary>
+    internal enum AttachmentLocation
+    {
+        Top
+    }
+}

@@ -72,7 +72,7 @@ internal static partial class GeometryHelpers
 
         // The margin is capped at a quarter of the curve length, so a short curve is never given a
         // margin wider than itself.
-        finder.margen = Math.Min(Tolerance, finder.largo / 4);
+        finder.margen = Math.Min(Tol, finder.largo / 4);
 
         // inicio is the start of the slice still open, t is the last sampled position, and topPrev
         // is the level found there; these three carry over between steps.

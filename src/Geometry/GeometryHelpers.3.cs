@@ -324,7 +324,7 @@ internal static partial class GeometryHelpers
                 double tMin = puntos.Min(p => (p - origen).DotProduct(dir));
                 double tMax = puntos.Max(p => (p - origen).DotProduct(dir));
                 if (tMax - tMin < MinViga || z1 - z0 < MinViga) continue;
-                var base_ = puntos.Where(p => Math.Abs(p.Z - z0) < Tolerance)
+                var base_ = puntos.Where(p => Math.Abs(p.Z - z0) < Tol)
                     .Select(p => (p - origen).DotProduct(dir))
                     .ToList();
                 // Faces whose bottom edge covers less than 90% of the full width are rejected. For
@@ -393,10 +393,10 @@ internal static partial class GeometryHelpers
         List<BoxElement> ladoNegativo, List<BoxElement> transversales)
     {
         double zMedio = (tramo.StartOffset + tramo.EndOffset) / 2.0;
-        // Spans are sampled on a line shifted Tolerance to the negative side of the face, at the
+        // Spans are sampled on a line shifted Tol to the negative side of the face, at the
         // run's mid elevation.
-        var ocupados = GetIntervalsAlongLine(tramo.Start - tramo.Normal.Multiply(Tolerance),
-            tramo.End - tramo.Normal.Multiply(Tolerance), zMedio, ladoNegativo);
+        var ocupados = GetIntervalsAlongLine(tramo.Start - tramo.Normal.Multiply(Tol),
+            tramo.End - tramo.Normal.Multiply(Tol), zMedio, ladoNegativo);
         var huecos = new List<(double, double)>();
         double cursor = 0.0;
         // The returned spans are walked in order, and the gaps between them become free intervals.
@@ -411,8 +411,8 @@ internal static partial class GeometryHelpers
         // Spans on the positive side, sampled the same way, are passed together with the
         // negative-side gaps and the blocks from walls along the run.
         return ExtractFaceLoops(
-            GetIntervalsAlongLine(tramo.Start + tramo.Normal.Multiply(Tolerance),
-                tramo.End + tramo.Normal.Multiply(Tolerance), zMedio, ladoPositivo),
+            GetIntervalsAlongLine(tramo.Start + tramo.Normal.Multiply(Tol),
+                tramo.End + tramo.Normal.Multiply(Tol), zMedio, ladoPositivo),
             huecos.Concat(GetBlockedIntervals(tramo, zMedio, transversales)).ToList());
     }
 

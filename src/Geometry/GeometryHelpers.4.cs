@@ -3,7 +3,7 @@
  * its loaded links, and cuts slab outlines around columns. Free stretches are measured as
  * distances from the curve start: the curve is intersected with the solids of nearby elements, and
  * the gaps between the covered intervals are kept. Elements are wrapped as BoxElement values, with
- * links carrying their total transform. Bounding-box prefilters widened by Tolerance skip elements
+ * links carrying their total transform. Bounding-box prefilters widened by Tol skip elements
  * before any solid operation. Every kept piece must be at least MinTramo long, and slab cutting
  * returns null whenever no column removed anything.
  */
@@ -37,8 +37,8 @@ internal static partial class GeometryHelpers {
         foreach (var element in elements) {
             var bb = element.Caja;
             if (bb is null) continue;
-            if (bb.Max.X < xMin - Tolerance || bb.Min.X > xMax + Tolerance ||
-                bb.Max.Y < yMin - Tolerance || bb.Min.Y > yMax + Tolerance ||
+            if (bb.Max.X < xMin - Tol || bb.Min.X > xMax + Tol ||
+                bb.Max.Y < yMin - Tol || bb.Min.Y > yMax + Tol ||
                 bb.Max.Z < baseZ || bb.Min.Z > baseZ)
                 continue;
             foreach (var s in element.Solidos) {
@@ -100,7 +100,7 @@ internal static partial class GeometryHelpers {
 
     /// <summary>
     /// Returns (start, end, top) tuples in distances along the segment. The sampling line starts
-    /// start along the direction, nudged off the face by Tolerance along the normal, and runs end -
+    /// start along the direction, nudged off the face by Tol along the normal, and runs end -
     /// start. Its vertical range is from StartOffset + MinBanda to EndOffset plus a fixed margin.
     /// </summary>
     public static List<(double, double, double)> CollectWallSpans(List<BoxElement> elements, LayerSegment segment, double start, double end) {
@@ -108,7 +108,7 @@ internal static partial class GeometryHelpers {
         var dir = segment.Direction;
         foreach (var (a, b, h) in SampleLinePlacements(
                      elements,
-                     segment.Start + dir.Multiply(start) + segment.Normal.Multiply(Tolerance),
+                     segment.Start + dir.Multiply(start) + segment.Normal.Multiply(Tol),
                      dir,
                      end - start,
                      segment.StartOffset + MinBanda,
@@ -134,15 +134,15 @@ internal static partial class GeometryHelpers {
     }
 
     public static bool PointHitsAnySolid(XYZ point, IEnumerable<BoxElement> elements) {
-        var linea = Line.CreateBound(point - XYZ.BasisZ.Multiply(Tolerance),
-                                     point + XYZ.BasisZ.Multiply(Tolerance));
+        var linea = Line.CreateBound(point - XYZ.BasisZ.Multiply(Tol),
+                                     point + XYZ.BasisZ.Multiply(Tol));
         foreach (var element in elements) {
             var bb = element.Caja;
             if (bb is null) continue;
             if (
-                point.X < bb.Min.X - Tolerance || point.X > bb.Max.X + Tolerance ||
-                point.Y < bb.Min.Y - Tolerance || point.Y > bb.Max.Y + Tolerance ||
-                point.Z < bb.Min.Z - Tolerance || point.Z > bb.Max.Z + Tolerance)
+                point.X < bb.Min.X - Tol || point.X > bb.Max.X + Tol ||
+                point.Y < bb.Min.Y - Tol || point.Y > bb.Max.Y + Tol ||
+                point.Z < bb.Min.Z - Tol || point.Z > bb.Max.Z + Tol)
                 continue;
             foreach (var s in element.Solidos) {
                 try {
@@ -419,14 +419,14 @@ internal static partial class GeometryHelpers {
     }
 
     /// <summary>
-    /// Non-line curves stay whole. They copy Anf and Sep from a contour Line within Tolerance of
+    /// Non-line curves stay whole. They copy Anf and Sep from a contour Line within Tol of
     /// their midpoint; failing that, they use FindFirstCrossingType and false.
     /// </summary>
     private static IEnumerable<BoundaryCurve> SplitCurveAroundColumns(Curve curve, List<List<BoundaryCurve>> contour, List<BoxElement> columns, double zMedio) {
         if (curve is not Line) {
             var m = curve.Evaluate(0.5, true);
             var t = contour.SelectMany(b => b).FirstOrDefault(e =>
-                e.C is Line && e.C.Distance(m) < Tolerance);
+                e.C is Line && e.C.Distance(m) < Tol);
             return [new(curve, t?.Anf ?? FindFirstCrossingType(curve, columns, zMedio),
                                     t?.Sep ?? false)];
         }
@@ -435,16 +435,16 @@ internal static partial class GeometryHelpers {
         var largo = curve.Length;
         var claros = new List<(double, double, BoundaryCurve)>();
         foreach (var e in contour.SelectMany(b => b)) {
-            // Only contour lines with both endpoints within Tolerance of the infinite line through
+            // Only contour lines with both endpoints within Tol of the infinite line through
             // the curve count as coinciding.
-            if (e.C is not Line || DistanceFromLine(e.C.GetEndPoint(0)) > Tolerance || DistanceFromLine(e.C.GetEndPoint(1)) > Tolerance) continue;
+            if (e.C is not Line || DistanceFromLine(e.C.GetEndPoint(0)) > Tol || DistanceFromLine(e.C.GetEndPoint(1)) > Tol) continue;
             var a1 = (e.C.GetEndPoint(0) - p).DotProduct(u);
             var b1 = (e.C.GetEndPoint(1) - p).DotProduct(u);
             // The projected interval is clipped to the curve, e.g. (-2,4) on length 10 becomes
             // (0,4).
             var a2 = Math.Max(0, Math.Min(a1, b1));
             var b2 = Math.Min(largo, Math.Max(a1, b1));
-            if (b2 - a2 > Tolerance) claros.Add((a2, b2, e));
+            if (b2 - a2 > Tol) claros.Add((a2, b2, e));
         }
 
         var res = new List<BoundaryCurve>();
@@ -453,16 +453,16 @@ internal static partial class GeometryHelpers {
         // Sep. Example on length 10 with (0,4) and (6,10): (0,4) from the contour, (4,6) new,
         // (6,10) from the contour.
         foreach (var (a, b, e) in claros.OrderBy(c => c.Item1)) {
-            // An interval ending within Tolerance of pos adds nothing; a partial overlap starts at
+            // An interval ending within Tol of pos adds nothing; a partial overlap starts at
             // pos.
-            if (b <= pos + Tolerance) continue;
-            if (a > pos + Tolerance) AddSegment(pos, a);
+            if (b <= pos + Tol) continue;
+            if (a > pos + Tol) AddSegment(pos, a);
             res.Add(new(Line.CreateBound(p + u * Math.Max(pos, a), p + u * b),
                                        e.Anf, e.Sep));
             pos = b;
         }
 
-        if (largo > pos + Tolerance) AddSegment(pos, largo);
+        if (largo > pos + Tol) AddSegment(pos, largo);
         return res;
 
         double DistanceFromLine(XYZ point) {

@@ -73,12 +73,12 @@ internal static partial class GeometryHelpers
     private static string?[] CreateLayerTypes<T>(Document w, Func<T, bool> x, (string nom, string mat, double largo, Color color)[] tipos, bool y = false) where T : HostObjAttributes
     {
         // With exacto set, a name matches only if the type's structure width equals largo / 100 /
-        // FeetToMeters within Tolerance. Since the area check below multiplies by FeetToMeters to
+        // Ft within Tol. Since the area check below multiplies by Ft to
         // get square meters, largo is read in centimeters: a largo of 20 becomes 0.2 /
-        // FeetToMeters feet.
+        // Ft feet.
         string? BuscarNombre(string nom, double largo, bool exacto) =>
             (from r in new FilteredElementCollector(w).OfClass(typeof(T)).Cast<T>()
-             where r.Name == nom && (!exacto || r.GetCompoundStructure()?.GetWidth() is double ancho && Math.Abs(ancho - largo / 100 / FeetToMeters) < Tolerance)
+             where r.Name == nom && (!exacto || r.GetCompoundStructure()?.GetWidth() is double ancho && Math.Abs(ancho - largo / 100 / Ft) < Tol)
              select r.Name).FirstOrDefault();
 
         // Only names missing from the document are created; an existing type keeps its current
@@ -105,7 +105,7 @@ internal static partial class GeometryHelpers
                     T duplicado = (T)baseTipo.Duplicate(nom);
                     // Finish1 is the layer function of the single layer, and the material is found
                     // or created under the type's own name.
-                    CompoundStructure compoundStructure = CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Finish1, largo / 100 / FeetToMeters, GetOrCreateMaterial(w, nom, red));
+                    CompoundStructure compoundStructure = CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Finish1, largo / 100 / Ft, GetOrCreateMaterial(w, nom, red));
                     // The end cap is copied from the base structure so the new single-layer
                     // structure keeps that setting.
                     compoundStructure.EndCap = baseTipo.GetCompoundStructure().EndCap;
@@ -159,10 +159,10 @@ internal static partial class GeometryHelpers
         Transform derivadas = w.ComputeDerivatives(0.5, true);
         XYZ u = derivadas.BasisX.Normalize();
         // (u.Y, -u.X, 0) is the tangent turned 90 degrees clockwise in plan, so the probe sits
-        // Tolerance to the right of the curve: a tangent of (1,0,0) gives an offset of
-        // (0,-Tolerance,0).
-        XYZ q = WithZ(derivadas.Origin + new XYZ(u.Y, -u.X, 0) * Tolerance, y);
-        Line vertical = Line.CreateBound(q - XYZ.BasisZ * Tolerance, q + XYZ.BasisZ * Tolerance);
+        // Tol to the right of the curve: a tangent of (1,0,0) gives an offset of
+        // (0,-Tol,0).
+        XYZ q = WithZ(derivadas.Origin + new XYZ(u.Y, -u.X, 0) * Tol, y);
+        Line vertical = Line.CreateBound(q - XYZ.BasisZ * Tol, q + XYZ.BasisZ * Tol);
         // Boxes are tested in list order, and the first whose solids give any intersection segment
         // with the probe is returned, or null.
         return x.FirstOrDefault(b => b.Solidos.Any(s => s.IntersectWithCurve(vertical, new SolidCurveIntersectionOptions()).SegmentCount > 0));
@@ -264,7 +264,7 @@ internal static partial class GeometryHelpers
                     List<XYZ> poli = GetLoopPoints(c);
                     // Outer loops smaller than 0.01 square meters are dropped, together with their
                     // holes.
-                    if (!(Math.Abs(ComputeSignedArea(poli)) * FeetToMeters * FeetToMeters < 0.01))
+                    if (!(Math.Abs(ComputeSignedArea(poli)) * Ft * Ft < 0.01))
                     {
                         List<CurveLoop> l = [c];
                         // A hole is attached to each outer loop that contains the start of its

@@ -249,9 +249,9 @@ namespace Geometry
 
             internal double GetCajaMinZRounded(BoxElement box)
             {
-                // The minimum Z is multiplied by FeetToMeters before rounding to two decimals, so
+                // The minimum Z is multiplied by Ft before rounding to two decimals, so
                 // boxes whose bottoms differ only past the second decimal give equal keys.
-                return Math.Round(box.Caja.Min.Z * FeetToMeters, 2);
+                return Math.Round(box.Caja.Min.Z * Ft, 2);
             }
 
             // Bucle principal con más de 0,02 m² de área.

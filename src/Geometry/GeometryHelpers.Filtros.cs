@@ -1,7 +1,7 @@
 /*
  * Supplies the small predicate and projection objects that the GeometryHelpers queries pass to
  * LINQ calls, each holding the values the lambda needs as fields. Most of them filter a
- * BuildingElement by comparing its bounding box Caja with a region or level heights, and each
+ * BoxElement by comparing its bounding box Caja with a region or level heights, and each
  * returns false when Caja is null. Others match wall layers and type names through
  * Formulario.ContainsIgnoringAccents, move curve loops to a new height, or cast vertical lines
  * through solids. SolidEnumerator walks a GeometryElement lazily and yields its usable solids,
@@ -83,7 +83,7 @@ internal static partial class GeometryHelpers
         /// Widens the XY range by tolerance on both sides but uses strict comparisons on Z, so an
         /// element that only touches zMin or zMax is excluded.
         /// </summary>
-        internal bool IsInBounds(BuildingElement element)
+        internal bool IsInBounds(BoxElement element)
         {
             BoundingBoxXYZ box = element.Caja;
             return box != null
@@ -98,7 +98,7 @@ internal static partial class GeometryHelpers
         /// box top plus tolerance. Otherwise the level stays null and the top is zMax. When the
         /// level is null, the comparison with zMin is false, so no clamp happens.
         /// </summary>
-        internal IEnumerable<(Solid, double?, double)> GetSolidLevels(BuildingElement element)
+        internal IEnumerable<(Solid, double?, double)> GetSolidLevels(BoxElement element)
         {
             var projector = new SolidLevelProjector();
             projector.finder = this;
@@ -156,7 +156,7 @@ internal static partial class GeometryHelpers
     private sealed class SolidLevelProjector
     {
         public double? plano;
-        public BuildingElement wall;
+        public BoxElement wall;
         public SolidIntersectionFinder finder;
 
         internal (Solid, double?, double) ProjectSolid(Solid solid)
@@ -262,7 +262,7 @@ internal static partial class GeometryHelpers
         /// raised by the same constant 3.280839895013123. With zPiso 0 and zTope 10, the bottom
         /// must lie between about 3.28 and 13.28.
         /// </summary>
-        internal bool IsWithinFloor(BuildingElement element)
+        internal bool IsWithinFloor(BoxElement element)
         {
             BoundingBoxXYZ box = element.Caja;
             return box != null
@@ -300,7 +300,7 @@ internal static partial class GeometryHelpers
         /// Same constant raise as FloorBoxFilter, but the upper limit comes from the top of bounds
         /// instead of a separate level.
         /// </summary>
-        internal bool IsAboveFloor(BuildingElement element)
+        internal bool IsAboveFloor(BoxElement element)
         {
             BoundingBoxXYZ box = element.Caja;
             return box != null
@@ -329,7 +329,7 @@ internal static partial class GeometryHelpers
     {
         public double zPiso;
 
-        internal bool IsAboveFloor(BuildingElement element)
+        internal bool IsAboveFloor(BoxElement element)
         {
             BoundingBoxXYZ box = element.Caja;
             return box != null && box.Min.Z >= zPiso + 3.280839895013123;
@@ -346,7 +346,7 @@ internal static partial class GeometryHelpers
         /// Keeps elements in the XY region whose top lies within tolerance of zPiso, above or below
         /// it.
         /// </summary>
-        internal bool IsTopOnLevel(BuildingElement element)
+        internal bool IsTopOnLevel(BoxElement element)
         {
             BoundingBoxXYZ box = element.Caja;
             return box != null
@@ -367,7 +367,7 @@ internal static partial class GeometryHelpers
         /// Selects elements inside the XY region whose bottom starts at least the constant above
         /// zPiso and below fondoLosa minus Holgura, and whose top rises past zCielo.
         /// </summary>
-        internal bool IsInVoid(BuildingElement element)
+        internal bool IsInVoid(BoxElement element)
         {
             BoundingBoxXYZ box = element.Caja;
             return box != null
@@ -389,7 +389,7 @@ internal static partial class GeometryHelpers
         /// Uses the same bounds and heights as CeilingVoidFilter and returns the same result for
         /// the same fields.
         /// </summary>
-        internal bool IsInBand(BuildingElement element)
+        internal bool IsInBand(BoxElement element)
         {
             BoundingBoxXYZ box = element.Caja;
             return box != null
@@ -463,10 +463,10 @@ internal static partial class GeometryHelpers
     {
         public Transform transform;
 
-        internal BuildingElement CreateWall(Element element)
+        internal BoxElement CreateWall(Element element)
         {
             // Every element built here shares the same transform instance.
-            return new BuildingElement(element, transform);
+            return new BoxElement(element, transform);
         }
     }
 
@@ -521,12 +521,12 @@ internal static partial class GeometryHelpers
     private sealed class ContourProjector
     {
         public double contourZ;
-        public List<List<CurveEntry>> contorno;
-        public List<BuildingElement> columnas;
+        public List<List<BoundaryCurve>> contorno;
+        public List<BoxElement> columnas;
         public double baseZ;
         public double height;
         public Func<Curve, Curve> curveProjector;
-        public Func<Curve, IEnumerable<CurveEntry>> curveColumns;
+        public Func<Curve, IEnumerable<BoundaryCurve>> curveColumns;
 
         internal Curve ProjectCurve(Curve curve)
         {
@@ -538,7 +538,7 @@ internal static partial class GeometryHelpers
         /// Splits the curve at the mid height of the range: with baseZ 0 and height 10, the columns
         /// are checked at 5.
         /// </summary>
-        internal IEnumerable<CurveEntry> GetColumnsForCurve(Curve curve)
+        internal IEnumerable<BoundaryCurve> GetColumnsForCurve(Curve curve)
         {
             return SplitCurveAroundColumns(curve, contorno, columnas, baseZ + height / 2d);
         }
@@ -549,8 +549,8 @@ internal static partial class GeometryHelpers
         public Curve curve;
         public XYZ origin;
         public XYZ direction;
-        public List<CurveEntry> res;
-        public List<BuildingElement> columnas;
+        public List<BoundaryCurve> res;
+        public List<BoxElement> columnas;
         public double zMedio;
 
         /// <summary>
@@ -570,7 +570,7 @@ internal static partial class GeometryHelpers
         internal void AddSegment(double start, double end)
         {
             Line line = Line.CreateBound(origin + direction * start, origin + direction * end);
-            res.Add(new CurveEntry(line, FindFirstCrossingType(line, columnas, zMedio), false));
+            res.Add(new BoundaryCurve(line, FindFirstCrossingType(line, columnas, zMedio), false));
         }
     }
 
@@ -580,14 +580,14 @@ internal static partial class GeometryHelpers
         public ContourLineSplitter splitter;
 
         /// <summary>
-        /// Needs entry.C to lie within Tolerance of both end points of the splitter's curve and of
+        /// Needs entry.C to lie within Tol of both end points of the splitter's curve and of
         /// point at the same time.
         /// </summary>
-        internal bool IsNearEndpoints(CurveEntry entry)
+        internal bool IsNearEndpoints(BoundaryCurve entry)
         {
-            return entry.C.Distance(splitter.curve.GetEndPoint(0)) < Tolerance
-                && entry.C.Distance(splitter.curve.GetEndPoint(1)) < Tolerance
-                && entry.C.Distance(point) < Tolerance;
+            return entry.C.Distance(splitter.curve.GetEndPoint(0)) < Tol
+                && entry.C.Distance(splitter.curve.GetEndPoint(1)) < Tol
+                && entry.C.Distance(point) < Tol;
         }
     }
 
@@ -598,15 +598,15 @@ internal static partial class GeometryHelpers
         public Func<Solid, bool> solidTest;
 
         /// <summary>
-        /// Does a cheap XY test against the box, widened by Tolerance, before any solid test. The
+        /// Does a cheap XY test against the box, widened by Tol, before any solid test. The
         /// intersection delegate is created on the first use and then reused for later elements.
         /// </summary>
-        internal bool HasSolidAbove(BuildingElement element)
+        internal bool HasSolidAbove(BoxElement element)
         {
             BoundingBoxXYZ box = element.Caja;
             if (box != null
-                && point.X > box.Min.X - Tolerance && point.X < box.Max.X + Tolerance
-                && point.Y > box.Min.Y - Tolerance && point.Y < box.Max.Y + Tolerance)
+                && point.X > box.Min.X - Tol && point.X < box.Max.X + Tol
+                && point.Y > box.Min.Y - Tol && point.Y < box.Max.Y + Tol)
             {
                 return element.Solidos.Any(solidTest ?? (solidTest = IntersectsVertical));
             }
@@ -689,13 +689,13 @@ internal static partial class GeometryHelpers
 
         /// <summary>
         /// When exacto is set, the compound width is compared with cm divided by 100 and by
-        /// FeetToMeters, within 0.0016404199475065617. A type with no compound structure counts as
+        /// Ft, within 0.0016404199475065617. A type with no compound structure counts as
         /// width 0. When exacto is not set, every type passes.
         /// </summary>
         internal bool HasWidth(T0 type, double cm)
         {
             if (exacto)
-                return Math.Abs((type.GetCompoundStructure()?.GetWidth() ?? 0d) - cm / 100d / FeetToMeters) < 0.0016404199475065617;
+                return Math.Abs((type.GetCompoundStructure()?.GetWidth() ?? 0d) - cm / 100d / Ft) < 0.0016404199475065617;
             return true;
         }
 
@@ -764,6 +764,9 @@ internal static partial class GeometryHelpers
         }
     }
 
+    // SolidEnumerator: its other half (GetEnumerator, Reset, Current) is missing and nothing uses it,
+    // so it stays out of the build.
+#if SOLID_ENUMERATOR
     private sealed partial class SolidEnumerator : IEnumerable<Solid>, IEnumerable, IEnumerator<Solid>, IDisposable, IEnumerator
     {
         /// <summary>
@@ -914,4 +917,5 @@ internal static partial class GeometryHelpers
 
         Solid IEnumerator<Solid>.Current => current;
     }
+#endif
 }

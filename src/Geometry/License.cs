@@ -49,7 +49,7 @@ namespace Geometry
                 App.Icons.SystemHelpers.ImportEcPublicKey(ecdsa, System.Convert.FromBase64String(clavePublica), out _);
                 // The signature must be the fixed-length r‖s concatenation, not DER.
                 if (!App.Icons.SystemHelpers.VerifyDataStrict(ecdsa, payload, firma, HashAlgorithmName.SHA256,
-                    Annotations.DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+                    System.Security.Cryptography.DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
                     return null;
                 // The payload is parsed only after the signature check passes.
                 using var documento = JsonDocument.Parse(Encoding.UTF8.GetString(payload));

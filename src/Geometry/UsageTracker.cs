@@ -9,6 +9,7 @@
 using Autodesk.Revit.UI;
 using MelteLor.Comun;
 using MelteLor.Ia.Nube;
+using RegistroUso = MelteLor.Comun.RegistroUso;
 using System;
 using System.Diagnostics;
 using System.Threading;

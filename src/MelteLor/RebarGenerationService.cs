@@ -1518,7 +1518,7 @@ namespace MelteLor
             CustomSpacingFormula.Layout layout = CustomSpacingFormula.Build(runs);
             if (layout == null) return false;
 
-            if (!RebarExtensions.SupportsCustomSpacing(_doc, layout.Formula))
+            if (!RevitExtensions.SupportsCustomSpacing(_doc, layout.Formula))
             {
                 result.Warnings.Add(
                     $"La formula \"{layout.Formula}\" no esta disponible en el modelo. " +
@@ -1544,7 +1544,7 @@ namespace MelteLor
             accessor.ScaleToBox(origin, width2d, depth2d);
             // Called with the layout's formula and array length after the shape is scaled, then
             // the counters take the layout's bar count.
-            RebarExtensions.ThrowCustomSpacingUnsupported(
+            RevitExtensions.ThrowCustomSpacingUnsupported(
                 accessor, layout.Formula, layout.ArrayLength, true, true, true);
 
             ApplyPresentation(rebar, def.Options, view);
@@ -1680,7 +1680,7 @@ namespace MelteLor
             {
                 layout = CustomSpacingFormula.Build(runs);
                 if (layout != null &&
-                    !RebarExtensions.SupportsCustomSpacing(_doc, layout.Formula))
+                    !RevitExtensions.SupportsCustomSpacing(_doc, layout.Formula))
                 {
                     result.Warnings.Add(
                         $"La formula \"{layout.Formula}\" no esta disponible en el modelo. " +
@@ -1704,7 +1704,7 @@ namespace MelteLor
 
                 if (single.IsRebarShapeDriven())
                 {
-                    RebarExtensions.ThrowCustomSpacingUnsupported(
+                    RevitExtensions.ThrowCustomSpacingUnsupported(
                         single.GetShapeDrivenAccessor(),
                         layout.Formula, layout.ArrayLength, true, true, true);
 

@@ -326,11 +326,11 @@ namespace App.Icons
 
         // Verifica la firma solo en el formato que admite ECDsa.VerifyData del Framework;
         // cualquier otro formato lanza NotSupportedException.
-        public static Boolean VerifyDataStrict(this System.Security.Cryptography.ECDsa aa, Byte[] ab, Byte[] ac, System.Security.Cryptography.HashAlgorithmName ad, Annotations.DSASignatureFormat ae)
+        public static Boolean VerifyDataStrict(this System.Security.Cryptography.ECDsa aa, Byte[] ab, Byte[] ac, System.Security.Cryptography.HashAlgorithmName ad, System.Security.Cryptography.DSASignatureFormat ae)
         {
             // Only fixed-field concatenated signatures are accepted. Any other format throws
             // before verification is attempted.
-            if (ae != Annotations.DSASignatureFormat.IeeeP1363FixedFieldConcatenation) throw new NotSupportedException(Resources.Messages.hR());
+            if (ae != System.Security.Cryptography.DSASignatureFormat.IeeeP1363FixedFieldConcatenation) throw new NotSupportedException(Resources.Messages.hR());
             // A signature that does not match returns false rather than throwing.
             return aa.VerifyData(ab, ac, ad);
         }

@@ -1,21 +1,12 @@
 /*
- * Holds the AI mode switch and a local copy of the server rates in credits, so a charge can be
- * estimated before it is spent.
+ * Holds a local copy of the server rates in credits, so a charge can be estimated before it is
+ * spent (the AI mode switch, ModoIa, is in ConfigIa.cs).
  */
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 
 namespace MelteLor.Ia.Nube
 {
-    /// <summary>
-    /// Desarrollador comes first, so it is the value of an unassigned ModoIa.
-    /// </summary>
-    public enum ModoIa
-    {
-        Desarrollador,
-        Servidor,
-    }
-
     /// <summary>
     /// Tarifas del servidor, en créditos. Un crédito vale 0,01 USD.
     /// Esto es el eco local para estimar antes de gastar.
