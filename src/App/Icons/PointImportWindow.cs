@@ -21,6 +21,9 @@ using Microsoft.Win32;
 using MelteLor.Comun;
 using MelteLor.Topografia;
 using Messages = Resources.Messages;
+using ComboBox = System.Windows.Controls.ComboBox;
+using Grid = System.Windows.Controls.Grid;
+using TextBox = System.Windows.Controls.TextBox;
 
 namespace App.Icons
 {

@@ -36,7 +36,7 @@ public class DetalleIaCommand : ComandoSeguro
     protected override Result Ejecutar(ExternalCommandData commandData, ref string message, ElementSet elements)
     {
         // The command stops as Cancelled when the gate refuses it, before any document access.
-        if (!App.Icons.LicenseGate.IsCommandAllowed(commandData.Application, GetType(), true)) return Result.Cancelled;
+        if (!global::App.Icons.LicenseGate.IsCommandAllowed(commandData.Application, GetType(), true)) return Result.Cancelled;
         var uiApp = commandData.Application;
         var uiDoc = uiApp.ActiveUIDocument;
         if (uiDoc == null) { message = Resources.Messages.ZU(); return Result.Failed; }
