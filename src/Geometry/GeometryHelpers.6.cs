@@ -88,14 +88,14 @@ namespace Geometry
             public static Func<FilteredElementCollector, IEnumerable<Element>> NonTypeCategoryEight;
             public static Func<Wall, bool> WallHasBasicTypeTest;
             public static Func<FilteredElementCollector, IEnumerable<Element>> NonTypeCategoryNine;
-            public static Func<List<CurveItem>, IEnumerable<CurveItem>> ListAsEnumerableFunc;
-            public static Func<CurveItem, Curve> CurveOfItemFunc;
-            public static Func<List<CurveItem>, IEnumerable<Curve>> CurvesOfItemsFunc;
+            public static Func<List<BoundaryCurve>, IEnumerable<BoundaryCurve>> ListAsEnumerableFunc;
+            public static Func<BoundaryCurve, Curve> CurveOfItemFunc;
+            public static Func<List<BoundaryCurve>, IEnumerable<Curve>> CurvesOfItemsFunc;
             public static Func<Curve, double> CurveLengthFunc;
             public static Func<Curve, Curve> ReversedCurveFunc;
-            public static Func<List<CurveItem>, IEnumerable<CurveItem>> ListAsEnumerableFuncCopy;
-            public static Func<List<CurveItem>, IEnumerable<CurveItem>> ListAsEnumerableFuncSecond;
-            public static Func<(double, double, CurveItem), double> TripleFirstValueFunc;
+            public static Func<List<BoundaryCurve>, IEnumerable<BoundaryCurve>> ListAsEnumerableFuncCopy;
+            public static Func<List<BoundaryCurve>, IEnumerable<BoundaryCurve>> ListAsEnumerableFuncSecond;
+            public static Func<(double, double, BoundaryCurve), double> TripleFirstValueFunc;
             public static Func<CurveLoop, bool> IsCounterclockwiseLoopTest;
             public static Func<Curve, IEnumerable<XYZ>> CurvePointsFunc;
             public static Func<WallType, bool> IsBasicWallTypeTest;
@@ -365,16 +365,16 @@ namespace Geometry
                 return GeometryHelpers.IsCandidateWallType(wall.WallType);
             }
 
-            internal IEnumerable<CurveItem> AsEnumerableOfT(List<CurveItem> items) => items;
+            internal IEnumerable<BoundaryCurve> AsEnumerableOfT(List<BoundaryCurve> items) => items;
 
-            internal IEnumerable<Curve> SelectCurves(List<CurveItem> items)
+            internal IEnumerable<Curve> SelectCurves(List<BoundaryCurve> items)
             {
                 // The selection is lazy, so each item's Curve is read only when the result is
                 // enumerated, not when this method returns.
                 return items.Select(CurveOfItemFunc ?? (CurveOfItemFunc = SharedInstance.GetCurve));
             }
 
-            internal Curve GetCurve(CurveItem item) => item.Curve;
+            internal Curve GetCurve(BoundaryCurve item) => item.C;
 
             internal double GetCurveLength(Curve curve) => curve.Length;
 
@@ -384,11 +384,11 @@ namespace Geometry
             /// </summary>
             internal Curve ReverseCurve(Curve curve) => curve.CreateReversed();
 
-            internal IEnumerable<CurveItem> AsEnumerableOfTCopy(List<CurveItem> items) => items;
+            internal IEnumerable<BoundaryCurve> AsEnumerableOfTCopy(List<BoundaryCurve> items) => items;
 
-            internal IEnumerable<CurveItem> AsEnumerableOfTSecond(List<CurveItem> items) => items;
+            internal IEnumerable<BoundaryCurve> AsEnumerableOfTSecond(List<BoundaryCurve> items) => items;
 
-            internal double GetTripleFirst((double, double, CurveItem) triple) => triple.Item1;
+            internal double GetTripleFirst((double, double, BoundaryCurve) triple) => triple.Item1;
 
             internal bool IsCounterclockwiseLoop(CurveLoop loop)
             {

@@ -1,0 +1,10 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
+    {
+        public List<GeometryObject> Objetos { get; } = new();
+        public IEnumerator<GeometryObject> GetEnumerator() => Objetos.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
