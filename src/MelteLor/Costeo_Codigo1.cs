@@ -5,6 +5,14 @@
  */
 namespace MelteLor
 {
+    public enum BarRole { Corner, Face }
+
+    public enum BeamBarRole { Top, Bottom, Skin, NodeTop, NodeBottom, SpanExtra, NegativeLeft, NegativeRight }
+
+    public enum BeamSupportKind { Column, Wall, WallPanel, FreeEnd }
+
+    public enum DesignCode { E060, Aci318 }
+
     public enum DiagnosticSeverity { Info, Warning, Error }
 
     public enum FoundationKind { Isolated, Slab, Continuous }

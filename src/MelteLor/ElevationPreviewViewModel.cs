@@ -337,7 +337,7 @@ namespace MelteLor
                 double u = X(placement.U);
                 double yTop = Y(visibleTop);
                 double yArrange = Y(bottom);
-                Brush stroke = placement.Role == PlacementRole.Corner
+                Brush stroke = placement.Role == BarRole.Corner
                     ? PreviewBrushes.BarCorner
                     : PreviewBrushes.BarFace;
                 // Each bar runs from the base up to the visible top, lap included, so it

@@ -1302,7 +1302,7 @@ namespace MelteLor
                                 b.U * PieM, b.V * PieM, z2),
                         },
                         Radio = Math.Max(0.005, d * PieM / 2),
-                        Color = b.Role == BarRole.BoundaryCorner
+                        Color = b.Role == SketchBarRole.Boundary
                             ? ColorBarraEsquina : ColorBarraCara,
                         Capa = Visor3DCapa.Barras,
                     });

@@ -408,7 +408,7 @@ namespace MelteLor
                 // At an intermediate node the loop runs forward along u from tieOffset to Length.
                 // At other nodes each end extends by Length when a leg lies that way; otherwise it
                 // stops a tieOffset short of the node's half width.
-                if (node.Kind == NodeKind.NodoIntermedio)
+                if (node.Kind == PlacaNodeKind.Junction)
                 {
                     tieCenter = node.Position + u * tieOffset;
                     adjacentCenter = node.Position + u * definition.Length;

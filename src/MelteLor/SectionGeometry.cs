@@ -38,7 +38,7 @@ namespace MelteLor
             // bar type it is zero.
             double bendDiameter=definition.Stirrups.BarType?.BarModelDiameter??0;
             var placements=RebarGenerationService.SolveLongitudinalLayout(geometry,definition.Longitudinal,bendDiameter,cover);
-            foreach(var bar in placements) sketch.AddBar(bar.U,bar.V,bar.BarType,bar.Role==BarPlacementRole.Corner?SketchBarRole.Corner:SketchBarRole.Face);
+            foreach(var bar in placements) sketch.AddBar(bar.U,bar.V,bar.BarType,bar.Role==BarRole.Corner?SketchBarRole.Corner:SketchBarRole.Face);
             AddPerimeterTie(sketch,definition.Stirrups.BarType,definition.Stirrups.HookType);
             return sketch;
         }

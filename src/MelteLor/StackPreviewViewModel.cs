@@ -210,7 +210,7 @@ public sealed class StackPreviewViewModel : ObservableObject
                 Top = barTopY,
                 DeltaX = 0,
                 DeltaY = barBottomY - barTopY,
-                Stroke = bar.Role == ColumnZoneRole.Corner ? PreviewBrushes.BarCorner : PreviewBrushes.BarFace,
+                Stroke = bar.Role == BarRole.Corner ? PreviewBrushes.BarCorner : PreviewBrushes.BarFace,
                 StrokeThickness = 1.3,
                 ZIndex = 4
             });
