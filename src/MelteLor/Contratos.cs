@@ -103,6 +103,9 @@ namespace MelteLor
             out NetworkSlopeDefinition? definition);
     }
 
+    /// <summary>Un nivel que Revit AI puede editar: su nombre y su detalle.</summary>
+    public sealed record NivelCorteIa(string Nombre, string Detalle);
+
     /// <summary>
     /// API interna y segura del croquis para que Revit AI edite la previsualización
     /// sin atornillarse a la ventana de WPF. El procesador de comandos es un orquestador:

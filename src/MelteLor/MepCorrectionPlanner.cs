@@ -119,7 +119,7 @@ namespace MelteLor
                 }
                 finally{settings.ProposedPieces=null;settings.CheckCorrectionClearance=false;}
             }
-            throw new InvalidOperationException(Localization.Text("BendCapFailed",reason));
+            throw new InvalidOperationException(Localization.Text("BendCapFailed",(object)reason));
         }
 
         public MepRoutePreview Apply(IReadOnlyList<CurveElement> lines,PipeRunDefinition current,MepCorrectionProposal proposal)

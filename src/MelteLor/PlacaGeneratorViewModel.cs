@@ -18,7 +18,7 @@ using System.Linq;
 using System.Windows.Media;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using MelteLor.Localization;
+using static MelteLor.Localization;
 using Color = System.Windows.Media.Color;
 
 namespace MelteLor

@@ -36,7 +36,7 @@ namespace MelteLor
     {
         public double Width { get; set; }
         public double Height { get; set; }
-        public Geometry? Data { get; set; }
+        public System.Windows.Media.Geometry? Data { get; set; }
         public Brush? Stroke { get; set; }
         public double StrokeThickness { get; set; } = 1.5;
     }

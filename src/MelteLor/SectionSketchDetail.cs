@@ -118,7 +118,7 @@ namespace MelteLor
         /// Returns an empty group when fewer than two points remain. Otherwise it returns one
         /// frozen PathGeometry that holds the tie figure and any hook figures.
         /// </summary>
-        public static Geometry Draw(
+        public static System.Windows.Media.Geometry Draw(
             SectionSketch sketch,
             SketchTie tie,
             Func<SectionPoint, Point> project,

@@ -51,7 +51,7 @@ namespace MelteLor
 
         public RebarShape? Shape { get; }
         public string DisplayName { get; }
-        public Geometry? BrowserGeometry { get; }
+        public System.Windows.Media.Geometry? BrowserGeometry { get; }
         public int StraightCount { get; }
         public int CurvedCount { get; }
         public double AspectRatio { get; }
@@ -91,7 +91,7 @@ namespace MelteLor
 
         public override string ToString() => DisplayName;
 
-        private static Geometry BuildFallbackGeometry()
+        private static System.Windows.Media.Geometry BuildFallbackGeometry()
         {
             var g = new StreamGeometry();
             using (var ctx = g.Open())
@@ -111,7 +111,7 @@ namespace MelteLor
 
         // 組合給定 RebarShape 的瀏覽器曲線至單一 WPF StreamGeometry。
         // 繪製平面取形狀在三個 XYZ 軸向中跨度最大的兩軸（捨去跨度最小的軸）。
-        private static Geometry? BuildCombinedGeometry(
+        private static System.Windows.Media.Geometry? BuildCombinedGeometry(
             RebarShape shape, out int straightCount, out int curvedCount, out double aspectRatio)
         {
             // Out parameters must be assigned before every early return, so an unreadable shape

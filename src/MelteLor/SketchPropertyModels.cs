@@ -16,7 +16,6 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Autodesk.Revit.UI;
 using Annotations;
-using MelteLor.Uplift.Abstractions;
 
 namespace MelteLor
 {

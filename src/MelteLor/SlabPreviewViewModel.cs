@@ -6,7 +6,6 @@
  * the cross section. With a null layout the scene and summary are cleared.
  */
 using System.Linq;
-using MelteLor.Analysis;
 
 namespace MelteLor
 {

@@ -6,7 +6,6 @@
  */
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
-using MelteLor.Analysis;
 
 namespace MelteLor
 {

@@ -12,7 +12,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Media;
 using App.Icons;
-using MelteLor.Infrastructure;
 
 namespace MelteLor
 {
