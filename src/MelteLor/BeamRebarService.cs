@@ -408,7 +408,7 @@ namespace MelteLor
                     RebarHookOrientation hookOrientation = bar.IsTop ? RebarHookOrientation.Left : RebarHookOrientation.Right;
                     termProvider.TerminationOrientationAtStart = hookOrientation;
                     termProvider.TerminationOrientationAtEnd = hookOrientation;
-                    rebar = RebarFactory.CreateFromCurves(this._doc, RebarStyle.Standard, rebarBarType, host, normal, lineCurves, termProvider, true, true);
+                    rebar = RebarFactory.CreateRebar(this._doc, RebarStyle.Standard, rebarBarType, host, normal, lineCurves, termProvider, true, true);
                 }
                 if (rebar == null)
                 {
@@ -619,7 +619,7 @@ namespace MelteLor
                     curves = (IList<Curve>)curves.Select<Curve, Curve>((Func<Curve, Curve>)(c => c.CreateTransformed(transform))).ToList<Curve>();
                     beamDirection = transform.OfVector(beamDirection);
                 }
-                rha2 = RebarFactory.CreateFromCurves(this._doc, RebarStyle.StirrupTie, def.Stirrups.BarType, host, beamDirection, curves, termProvider, true, true);
+                rha2 = RebarFactory.CreateRebar(this._doc, RebarStyle.StirrupTie, def.Stirrups.BarType, host, beamDirection, curves, termProvider, true, true);
             }
             return rha2;
         }

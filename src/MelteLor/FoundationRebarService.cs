@@ -305,7 +305,7 @@ namespace MelteLor
                 terminations.TerminationOrientationAtStart = orientation;
                 terminations.TerminationOrientationAtEnd = orientation;
 
-                rebar = global::Annotations.RebarFactory.CreateFromCurves(
+                rebar = global::Annotations.RebarFactory.CreateRebar(
                     _doc, RebarStyle.Standard, set.BarType, foundation,
                     spacingAxis, curves, terminations,
                     true, true);

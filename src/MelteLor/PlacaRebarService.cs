@@ -493,7 +493,7 @@ namespace MelteLor
                 termination.HookTypeIdAtStart = ElementId.InvalidElementId;
                 termination.HookTypeIdAtEnd = ElementId.InvalidElementId;
 
-                Rebar rebar = RebarFactory.CreateLine(
+                Rebar rebar = RebarFactory.CreateRebar(
                     _doc, RebarStyle.Standard, barType, host, hookNormal, curves, termination,
                     true, true);
 
@@ -556,7 +556,7 @@ namespace MelteLor
                 termination.TerminationOrientationAtStart = orientation;
                 termination.TerminationOrientationAtEnd = orientation;
 
-                rebar = RebarFactory.CreateLine(
+                rebar = RebarFactory.CreateRebar(
                     _doc, RebarStyle.StirrupTie, definition.Horizontal.BarType, host, XYZ.BasisZ, curves, termination,
                     true, true);
             }
@@ -674,7 +674,7 @@ namespace MelteLor
                                 t.TerminationOrientationAtStart = orientation;
                                 t.TerminationOrientationAtEnd = orientation;
 
-                                return RebarFactory.CreateLine(
+                                return RebarFactory.CreateRebar(
                                     _doc, RebarStyle.StirrupTie, be.TieBarType, host, XYZ.BasisZ, c, t,
                                     true, true);
                             }
@@ -742,7 +742,7 @@ namespace MelteLor
                                 t.TerminationOrientationAtStart = RebarHookOrientation.Left;
                                 t.TerminationOrientationAtEnd = RebarHookOrientation.Left;
 
-                                return RebarFactory.CreateLine(
+                                return RebarFactory.CreateRebar(
                                     _doc, RebarStyle.StirrupTie, crossBar, host, XYZ.BasisZ, c, t,
                                     true, true);
                             }

@@ -1070,7 +1070,7 @@ namespace MelteLor
                     terminations.TerminationOrientationAtStart = hookOrientation;
                     terminations.TerminationOrientationAtEnd = hookOrientation;
 
-                    Rebar createdBar = RebarFactory.CreateFromCurves(
+                    Rebar createdBar = RebarFactory.CreateRebar(
                         _doc, RebarStyle.Standard, placement.BarType, element,
                         normal, curves, terminations, true, true);
 
@@ -1518,7 +1518,7 @@ namespace MelteLor
             CustomSpacingFormula.Layout layout = CustomSpacingFormula.Build(runs);
             if (layout == null) return false;
 
-            if (!RebarExtensions.SupportsCustomSpacing(_doc, layout.Formula))
+            if (!RevitExtensions.SupportsCustomSpacing(_doc, layout.Formula))
             {
                 result.Warnings.Add(
                     $"La formula \"{layout.Formula}\" no esta disponible en el modelo. " +
@@ -1544,7 +1544,7 @@ namespace MelteLor
             accessor.ScaleToBox(origin, width2d, depth2d);
             // Called with the layout's formula and array length after the shape is scaled, then
             // the counters take the layout's bar count.
-            RebarExtensions.ThrowCustomSpacingUnsupported(
+            RevitExtensions.ThrowCustomSpacingUnsupported(
                 accessor, layout.Formula, layout.ArrayLength, true, true, true);
 
             ApplyPresentation(rebar, def.Options, view);
@@ -1607,7 +1607,7 @@ namespace MelteLor
 
                 // Si la forma resultante no queda cerrada, se vuelve a crear
                 // con la otra variante.
-                Rebar stirrup = RebarFactory.CreateFromCurves(
+                Rebar stirrup = RebarFactory.CreateRebar(
                     _doc, RebarStyle.StirrupTie, barType, host, normal, lines, terminations, true, true);
 
                 if (stirrup != null)
@@ -1619,7 +1619,7 @@ namespace MelteLor
                     if (shape != null && !ShapeInfo.EsCerrada(shape))
                     {
                         _doc.Delete(stirrup.Id);
-                        stirrup = RebarFactory.CreateFromCurves(
+                        stirrup = RebarFactory.CreateRebar(
                             _doc, RebarStyle.StirrupTie, barType, host, normal, lines,
                             terminations, false, true);
                     }
@@ -1680,7 +1680,7 @@ namespace MelteLor
             {
                 layout = CustomSpacingFormula.Build(runs);
                 if (layout != null &&
-                    !RebarExtensions.SupportsCustomSpacing(_doc, layout.Formula))
+                    !RevitExtensions.SupportsCustomSpacing(_doc, layout.Formula))
                 {
                     result.Warnings.Add(
                         $"La formula \"{layout.Formula}\" no esta disponible en el modelo. " +
@@ -1704,7 +1704,7 @@ namespace MelteLor
 
                 if (single.IsRebarShapeDriven())
                 {
-                    RebarExtensions.ThrowCustomSpacingUnsupported(
+                    RevitExtensions.ThrowCustomSpacingUnsupported(
                         single.GetShapeDrivenAccessor(),
                         layout.Formula, layout.ArrayLength, true, true, true);
 
@@ -1909,7 +1909,7 @@ namespace MelteLor
                     // follows the circle is returned.
                     foreach (bool closeByRaising in new[] { true, false })
                     {
-                        Rebar nt = RebarFactory.CreateFromCurves(
+                        Rebar nt = RebarFactory.CreateRebar(
                             _doc, RebarStyle.StirrupTie, barType, host, normalVec, best, terminations,
                             closeByRaising, true);
 

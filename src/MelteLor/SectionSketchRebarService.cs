@@ -111,7 +111,7 @@ namespace MelteLor
                     terms.HookTypeIdAtEnd = ResolveHook(options.EndHook, RebarStyle.Standard,
                         $"barra longitudinal {bar.Id}", result);
 
-                    var rebar = RebarFactory.CreateFromCurves(_doc,
+                    var rebar = RebarFactory.CreateRebar(_doc,
                         RebarStyle.Standard, bar.BarType!, host,
                         startFrame.U, curves, terms, true, true);
 
@@ -287,7 +287,7 @@ namespace MelteLor
                 // Ties take the frame normal as their plane normal, while longitudinal bars take
                 // the frame's U direction; both flags let Revit reuse a matching shape or create
                 // one.
-                return RebarFactory.CreateFromCurves(_doc,
+                return RebarFactory.CreateRebar(_doc,
                     RebarStyle.StirrupTie, tie.BarType!, host,
                     frame.Normal, curves, terms, true, true);
             }

@@ -213,7 +213,7 @@ namespace MelteLor
             }
 
             // frame.V for along-span runs and frame.U otherwise. It is passed to
-            // RebarFactory.Create and also enters the hook orientation cross product.
+            // RebarFactory.CreateRebar and also enters the hook orientation cross product.
             XYZ barAxis = run.AlongSpan ? frame.V : frame.U;
             IList<Curve> curves = new List<Curve> { Line.CreateBound(start, end) };
 
@@ -245,7 +245,7 @@ namespace MelteLor
                     terminations.TerminationOrientationAtEnd = orientation;
                 }
 
-                rebar = RebarFactory.Create(
+                rebar = RebarFactory.CreateRebar(
                     _doc,
                     RebarStyle.Standard,
                     run.BarType,

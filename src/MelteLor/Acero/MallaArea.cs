@@ -64,7 +64,7 @@ public static class MallaArea
         {
             // The two flags allow an existing shape to be reused or a new one to be created. A
             // null result becomes an exception.
-            return RebarFactory.CreateFromCurves(doc, RebarStyle.Standard, barra, anfitrion, normal, curvas, d, true, true)
+            return RebarFactory.CreateRebar(doc, RebarStyle.Standard, barra, anfitrion, normal, curvas, d, true, true)
                 ?? throw new InvalidOperationException("No se pudo crear la barra de malla.");
         }
     }

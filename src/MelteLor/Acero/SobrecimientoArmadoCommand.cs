@@ -275,7 +275,7 @@ public partial class SobrecimientoArmadoCommand : ComandoSeguro
                 Rebar nueva = null;
                 // Sin terminaciones: barra recta.
                 using (var blanco = new BarTerminationsData(doc))
-                    nueva = RebarFactory.CreateFromCurves(doc, RebarStyle.Standard, tipo,
+                    nueva = RebarFactory.CreateRebar(doc, RebarStyle.Standard, tipo,
                         sobrecimiento, f.AxisY, curvas, blanco, true, true);
                 // A failed bar is reported and skipped without counting; the remaining positions
                 // are still tried.
@@ -322,7 +322,7 @@ public partial class SobrecimientoArmadoCommand : ComandoSeguro
                         terminaciones.TerminationOrientationAtEnd = desde;
                         // The normal is AxisX because the stirrup's plane is perpendicular to the
                         // footing axis.
-                        estribos = RebarFactory.CreateFromCurves(doc, RebarStyle.StirrupTie, tipoEstribo,
+                        estribos = RebarFactory.CreateRebar(doc, RebarStyle.StirrupTie, tipoEstribo,
                             sobrecimiento, f.AxisX, curvas, terminaciones, true, true);
                     }
                     if (estribos == null) avisos.Add(quien + Recursos.T("Revit no ha podido colocar los estribos."));

@@ -3,5 +3,9 @@ namespace Autodesk.Revit.DB.Structure
 {
     public class RebarBarType : ElementType
     {
+        public double BarModelDiameter { get; set; }
+        public double BarNominalDiameter { get; set; }
+        public double StandardHookBendDiameter { get; set; }
+        public double StirrupTieBendDiameter { get; set; }
     }
 }

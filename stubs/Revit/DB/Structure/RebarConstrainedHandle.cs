@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB.Structure
 {
     public class RebarConstrainedHandle
     {
+        public RebarHandleType HandleType { get; set; }
+
+        public RebarHandleType GetHandleType() => HandleType;
     }
 }

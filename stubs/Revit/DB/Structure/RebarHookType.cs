@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB.Structure
 {
     public class RebarHookType : ElementType
     {
+        public double HookAngle { get; set; }
+        public double StraightLineMultiplier { get; set; }
+        public RebarStyle Style { get; set; }
     }
 }

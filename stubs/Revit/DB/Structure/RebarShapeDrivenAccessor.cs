@@ -1,7 +1,33 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB.Structure
 {
-    public class RebarShapeDrivenAccessor
+    public class RebarShapeDrivenAccessor : IDisposable
     {
+        private readonly Rebar _rebar;
+
+        public RebarShapeDrivenAccessor(Rebar rebar) { _rebar = rebar; }
+
+        public void SetLayoutAsSingle()
+        {
+            _rebar.NumberOfBarPositions = 1;
+            _rebar.Spacing = 0;
+        }
+
+        public void SetLayoutAsNumberWithSpacing(int numberOfBarPositions, double spacing, bool barsOnNormalSide, bool includeFirstBar, bool includeLastBar)
+        {
+            if (numberOfBarPositions < 1) throw new Autodesk.Revit.Exceptions.ArgumentException("numberOfBarPositions");
+            _rebar.NumberOfBarPositions = numberOfBarPositions - (includeFirstBar ? 0 : 1) - (includeLastBar ? 0 : 1);
+            _rebar.Spacing = spacing;
+            _rebar.BarsOnNormalSide = barsOnNormalSide;
+        }
+
+        /// <summary>Fits the bar's loop to the box from origin along xVec and yVec.</summary>
+        public void ScaleToBox(XYZ origin, XYZ xVec, XYZ yVec)
+        {
+            XYZ p0 = origin, p1 = origin + xVec, p2 = origin + xVec + yVec, p3 = origin + yVec;
+            _rebar.Curves = new List<Curve> { Line.CreateBound(p0, p1), Line.CreateBound(p1, p2), Line.CreateBound(p2, p3), Line.CreateBound(p3, p0) };
+        }
+
+        public void Dispose() { }
     }
 }
