@@ -37,5 +37,24 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() { }
         public override string ToString() => $"{GetType().Name} {Id} {Name}";
+
+        public Location Location { get; set; }
+        public BoundingBoxXYZ BoundingBox { get; set; }
+        public GeometryElement Geometry { get; set; }
+
+        /// <summary>The box the element was given, else the box of its solids.</summary>
+        public BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            if (BoundingBox != null || Geometry == null) return BoundingBox;
+            var boxes = Geometry.OfType<Solid>().Select(s => s.GetBoundingBox()).ToList();
+            if (boxes.Count == 0) return null;
+            return new BoundingBoxXYZ
+            {
+                Min = new XYZ(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z)),
+                Max = new XYZ(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z))
+            };
+        }
+
+        public GeometryElement get_Geometry(Options options) => Geometry;
     }
 }

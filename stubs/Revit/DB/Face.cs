@@ -3,5 +3,14 @@ namespace Autodesk.Revit.DB
 {
     public class Face : GeometryObject
     {
+        public virtual double Area { get; set; }
+        public Reference Reference { get; set; }
+        public EdgeArrayArray EdgeLoops { get; set; } = new EdgeArrayArray();
+
+        public virtual IntersectionResult Project(XYZ point) => null;
+        public virtual bool IsInside(UV point) => false;
+
+        public IList<CurveLoop> GetEdgesAsCurveLoops() =>
+            EdgeLoops.Select(loop => CurveLoop.Create(loop.Select(e => e.AsCurve()).ToList())).ToList();
     }
 }

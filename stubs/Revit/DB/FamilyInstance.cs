@@ -3,5 +3,11 @@ namespace Autodesk.Revit.DB
 {
     public class FamilyInstance : Element
     {
+        public FamilySymbol Symbol { get; set; }
+        public Transform Transform { get; set; } = Transform.Identity;
+        public GeometryElement OriginalGeometry { get; set; }
+
+        public Transform GetTransform() => Transform;
+        public GeometryElement GetOriginalGeometry(Options options) => OriginalGeometry ?? get_Geometry(options);
     }
 }

@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class Floor : Element
     {
+        public FloorType FloorType => Document?.GetElement(TypeId) as FloorType;
+        public ElementId SketchId { get; set; } = ElementId.InvalidElementId;
+        public double SpanDirectionAngle { get; set; }
     }
 }

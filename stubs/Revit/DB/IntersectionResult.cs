@@ -7,5 +7,7 @@ namespace Autodesk.Revit.DB
         public XYZ XYZPoint { get; }
         public double Parameter { get; }
         public double Distance { get; }
+
+        public UV UVPoint { get; set; }
     }
 }

@@ -1,7 +1,58 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB
 {
+    /// <summary>A flat polygonal face: its outer loop of points, its outward normal and a UV frame at Origin.</summary>
     public class PlanarFace : Face
     {
+        private readonly List<XYZ> _points;
+
+        public PlanarFace(IList<XYZ> points, XYZ outwardNormal)
+        {
+            _points = points.ToList();
+            FaceNormal = outwardNormal.Normalize();
+            Origin = _points[0];
+            XVector = (_points[1] - _points[0]).Normalize();
+            YVector = FaceNormal.CrossProduct(XVector).Normalize();
+            var edges = new EdgeArray();
+            for (int i = 0; i < _points.Count; i++) edges.Append(new Edge(Line.CreateBound(_points[i], _points[(i + 1) % _points.Count])));
+            EdgeLoops.Append(edges);
+        }
+
+        public XYZ FaceNormal { get; }
+        public XYZ Origin { get; }
+        public XYZ XVector { get; }
+        public XYZ YVector { get; }
+
+        public override double Area
+        {
+            get
+            {
+                var uv = _points.Select(ToUV).ToList();
+                double a = 0;
+                for (int i = 0; i < uv.Count; i++) a += uv[i].U * uv[(i + 1) % uv.Count].V - uv[(i + 1) % uv.Count].U * uv[i].V;
+                return Math.Abs(a) / 2;
+            }
+            set { }
+        }
+
+        private UV ToUV(XYZ p) => new UV((p - Origin).DotProduct(XVector), (p - Origin).DotProduct(YVector));
+
+        public override IntersectionResult Project(XYZ point)
+        {
+            double h = (point - Origin).DotProduct(FaceNormal);
+            XYZ onPlane = point - FaceNormal * h;
+            return new IntersectionResult(onPlane, 0, Math.Abs(h)) { UVPoint = ToUV(onPlane) };
+        }
+
+        public override bool IsInside(UV point)
+        {
+            var uv = _points.Select(ToUV).ToList();
+            bool inside = false;
+            for (int i = 0, j = uv.Count - 1; i < uv.Count; j = i++)
+                if ((uv[i].V > point.V) != (uv[j].V > point.V)
+                    && point.U < (uv[j].U - uv[i].U) * (point.V - uv[i].V) / (uv[j].V - uv[i].V) + uv[i].U)
+                    inside = !inside;
+            return inside;
+        }
     }
 }

@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class View : Element
     {
+        public bool IsTemplate { get; set; }
     }
 }

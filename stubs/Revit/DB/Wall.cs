@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class Wall : Element
     {
+        public WallType WallType => Document?.GetElement(TypeId) as WallType;
+        public Structure.StructuralWallUsage StructuralUsage { get; set; }
     }
 }

@@ -1,0 +1,12 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class GeometryInstance : GeometryObject
+    {
+        public Transform Transform { get; set; } = Transform.Identity;
+        public GeometryElement SymbolGeometry { get; set; } = new GeometryElement();
+
+        public GeometryElement GetSymbolGeometry() => SymbolGeometry;
+        public GeometryElement GetInstanceGeometry() => new GeometryElement(SymbolGeometry.Select(o => o is Solid s ? (GeometryObject)SolidUtils.CreateTransformed(s, Transform) : o));
+    }
+}
