@@ -177,7 +177,7 @@ public sealed class BeamRebarDefinition
             {
                 BarType = PickBarType(barTypes, Units.CmToFeet(0.95)),
                 HookType = hook,
-                FormulaText = BeamStirrupDefinition.DefaultFormula,
+                FormulaText = Resources.Messages.DefaultStirrupFormula(),
                 UseFormula = true
             }
         };

@@ -56,5 +56,5 @@ namespace MelteLor
 
     public enum StackIssueSeverity { Warning, Error }
 
-    public enum Visor3DCapa { Barras, Estribos, Concreto, Apoyos }
+    public enum Visor3DCapa { Barras, Estribos, Concreto, Apoyos, Inferior, Superior }
 }

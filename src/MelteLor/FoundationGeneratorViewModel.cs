@@ -47,10 +47,10 @@ namespace MelteLor
             var barTypes = BarTypeInfo.LoadAll(doc);
             var hookTypes = HookTypeInfo.LoadAll(doc, Autodesk.Revit.DB.Structure.RebarStyle.Standard);
 
-            BottomMesh = new MeshViewModel(MeshLayer.Bottom, "Malla inferior", expanded: true,
-                longestSpan: _selected.LongestDirection, barTypes: barTypes, hookTypes: hookTypes);
-            TopMesh = new MeshViewModel(MeshLayer.Top, "Malla superior", expanded: false,
-                longestSpan: _selected.LongestDirection, barTypes: barTypes, hookTypes: hookTypes);
+            BottomMesh = new MeshViewModel(MeshLayer.Bottom, "Malla inferior", enabled: true,
+                outerDirection: _selected.LongestDirection, barTypes: barTypes, hookTypes: hookTypes);
+            TopMesh = new MeshViewModel(MeshLayer.Top, "Malla superior", enabled: false,
+                outerDirection: _selected.LongestDirection, barTypes: barTypes, hookTypes: hookTypes);
 
             Options = new FoundationOptionsViewModel(foundations);
             Preview = new FoundationPreviewViewModel();

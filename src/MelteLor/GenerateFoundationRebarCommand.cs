@@ -149,7 +149,7 @@ namespace MelteLor
         private static List<Element> SelectionHelper(UIDocument uidoc)
         {
             var doc = uidoc.Document;
-            var preFilter = new StructuralFoundationSelectionFilter(doc, anyMultiSelectable: true);
+            var preFilter = new StructuralFoundationSelectionFilter(doc);
             var previa = ModoPrueba.SeleccionOActual(uidoc)
                 .Select(doc.GetElement)
                 .Where(e => preFilter.AllowElement(e))

@@ -170,8 +170,7 @@ namespace MelteLor
         private static List<Element> SelectionHelper(UIDocument uidoc)
         {
             var doc = uidoc.Document;
-            var preFilter = new StructuralColumnSelectionFilter(
-                doc, anyMultiSelectable: true, requireSingleSelection: false);
+            var preFilter = new StructuralColumnSelectionFilter(doc);
             // Pre-selección: una o varias válidas; las no estructurales (ni muros) se excluyen.
             var preSeleccion = ModoPrueba.SeleccionOActual(uidoc)
                 .Select(doc.GetElement)

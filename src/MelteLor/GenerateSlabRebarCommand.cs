@@ -159,7 +159,7 @@ namespace MelteLor
             Document doc = uidoc.Document;
             // The same filter screens both the pre-selection and the picker, so both paths accept
             // the same elements.
-            ISelectionFilter filter = new SlabSelectionFilter(doc, allowLinks: true);
+            ISelectionFilter filter = new SlabSelectionFilter(doc);
 
             // Pre-selection if it holds floors, the picker otherwise.
             List<Floor> selected = MelteLor.Comun.ModoPrueba.SeleccionOActual(uidoc)

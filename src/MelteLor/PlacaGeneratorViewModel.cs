@@ -471,9 +471,9 @@ namespace MelteLor
             var barTypes = BarTypeInfo.LoadAll(doc);
             var hookTypes = HookTypeInfo.LoadAll(doc, RebarStyle.StirrupTie);
             Vertical = new DistributedRunViewModel(Strings.PlacaVerticalTitle,
-                Strings.PlacaVerticalDesc, barTypes, hookTypes, allowInclinedStart: false);
+                Strings.PlacaVerticalDesc, barTypes, hookTypes, supportsHooks: false);
             Horizontal = new DistributedRunViewModel(Strings.PlacaHorizontalTitle,
-                Strings.PlacaHorizontalDesc, barTypes, hookTypes, allowInclinedStart: true);
+                Strings.PlacaHorizontalDesc, barTypes, hookTypes, supportsHooks: true);
             Options = new PlacaOptionsViewModel(placas);
             Lap = new LapViewModel();
             // Stacks and positions must exist before boundary rows are loaded and before any
@@ -1297,9 +1297,9 @@ namespace MelteLor
                         Puntos = new[]
                         {
                             new System.Windows.Media.Media3D.Point3D(
-                                b.U * PieM, b.V * PieM, z1),
+                                b.HorizontalPosition * PieM, b.VerticalPosition * PieM, z1),
                             new System.Windows.Media.Media3D.Point3D(
-                                b.U * PieM, b.V * PieM, z2),
+                                b.HorizontalPosition * PieM, b.VerticalPosition * PieM, z2),
                         },
                         Radio = Math.Max(0.005, d * PieM / 2),
                         Color = b.Role == SketchBarRole.Boundary
@@ -1338,7 +1338,7 @@ namespace MelteLor
                                 escena.Tubos.Add(new Visor3DTubo
                                 {
                                     Puntos = puntos.Select(b => new System.Windows.Media.Media3D.Point3D(
-                                        b.U * PieM, b.V * PieM, z)).ToList(),
+                                        b.HorizontalPosition * PieM, b.VerticalPosition * PieM, z)).ToList(),
                                     Cerrado = cerrado && puntos.Count > 2,
                                     Radio = r,
                                     Color = color,

@@ -21,6 +21,11 @@ public sealed class RelayCommand : ICommand
         _canExecute = canExecute;
     }
 
+    public RelayCommand(Action execute, Func<bool>? canExecute = null)
+        : this(_ => execute(), canExecute == null ? null : _ => canExecute())
+    {
+    }
+
     public event EventHandler? CanExecuteChanged;
 
     /// <summary>

@@ -1544,7 +1544,7 @@ namespace MelteLor
                 if (tie.NodeIds.Count < 2) continue;
                 bool selected = tie.Id == _selectedTie;
                 Brush stroke = tie.Kind == SketchTieKind.Closed ? PreviewBrushes.Stirrup : PreviewBrushes.StirrupJoint;
-                Geometry geometry = SectionSketchDetail.Draw(_sketch, tie, ToScreen, _scale);
+                System.Windows.Media.Geometry geometry = SectionSketchDetail.Draw(_sketch, tie, ToScreen, _scale);
                 double thickness = Math.Max(1.5, (tie.BarType?.BarModelDiameter ?? 0) * _scale);
                 if (_flaggedTies.Contains(tie.Id))
                     Ties.Add(new PreviewPath { Data = geometry, Stroke = PreviewBrushes.Problem, StrokeThickness = thickness + 6 });

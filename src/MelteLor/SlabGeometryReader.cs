@@ -447,6 +447,52 @@ namespace MelteLor
         }
 
         /// <summary>
+        /// The columns that pass through the slab, each as the span and cross range of its box in
+        /// the slab's frame, clipped to the slab.
+        /// </summary>
+        private List<SlabRegion> GetObstacles(SlabGeometry slab)
+        {
+            var obstacles = new List<SlabRegion>();
+            var bb = slab.Floor.get_BoundingBox(null);
+            if (bb == null)
+            {
+                return obstacles;
+            }
+            var search = new Outline(
+                new XYZ(bb.Min.X - EdgeSnap, bb.Min.Y - EdgeSnap, bb.Min.Z - VerticalSlack),
+                new XYZ(bb.Max.X + EdgeSnap, bb.Max.Y + EdgeSnap, bb.Max.Z + VerticalSlack));
+            foreach (var column in new FilteredElementCollector(_doc)
+                         .OfCategory(BuiltInCategory.OST_StructuralColumns)
+                         .WhereElementIsNotElementType()
+                         .WherePasses(new BoundingBoxIntersectsFilter(search)))
+            {
+                var cb = column.get_BoundingBox(null);
+                if (cb == null)
+                {
+                    continue;
+                }
+                var corners = new[]
+                {
+                    new XYZ(cb.Min.X, cb.Min.Y, cb.Min.Z), new XYZ(cb.Max.X, cb.Min.Y, cb.Min.Z),
+                    new XYZ(cb.Min.X, cb.Max.Y, cb.Min.Z), new XYZ(cb.Max.X, cb.Max.Y, cb.Min.Z),
+                };
+                double spanMin = Math.Max(slab.SpanMin, corners.Min(slab.Frame.SpanOf));
+                double spanMax = Math.Min(slab.SpanMax, corners.Max(slab.Frame.SpanOf));
+                double crossMin = Math.Max(slab.CrossMin, corners.Min(slab.Frame.CrossOf));
+                double crossMax = Math.Min(slab.CrossMax, corners.Max(slab.Frame.CrossOf));
+                if (spanMax - spanMin < MinimumOverlap || crossMax - crossMin < MinimumOverlap)
+                {
+                    continue;
+                }
+                obstacles.Add(new SlabRegion
+                {
+                    SpanMin = spanMin, SpanMax = spanMax, CrossMin = crossMin, CrossMax = crossMax, Label = column.Name,
+                });
+            }
+            return obstacles;
+        }
+
+        /// <summary>
         /// The document's straight grid lines, flattened to plan, read once.
         /// </summary>
         private List<(string Name, XYZ Point, XYZ Direction)> Grids()

@@ -43,7 +43,7 @@ public sealed class SlabRebarDefinition
     /// The property is get-only, so the dictionary is created once and is only filled or cleared,
     /// never replaced.
     /// </summary>
-    public System.Collections.Generic.Dictionary<long, (Autodesk.Revit.DB.XYZ, bool)> SpanByHost { get; }= new Dictionary<long, (Autodesk.Revit.DB.XYZ, bool)>();
+    public System.Collections.Generic.Dictionary<long, (Autodesk.Revit.DB.XYZ? Direction, bool Shortest)> SpanByHost { get; }= new Dictionary<long, (Autodesk.Revit.DB.XYZ? Direction, bool Shortest)>();
 
     /// <summary>
     /// Subtracts the topping from the thickness passed in, which must be in the same units. A 25 cm

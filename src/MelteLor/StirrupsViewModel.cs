@@ -166,7 +166,7 @@ namespace MelteLor
             // new 4@15 zone goes to index 2 and the remainder moves to index 3. Without a
             // remainder, the zone is appended.
             int insertAt = remainder == null ? Zones.Count : Zones.IndexOf(remainder);
-            Zones.Insert(insertAt, new StirrupZoneViewModel(quantity: 4, spacingCm: 15.0, remainderOfOptimum: false));
+            Zones.Insert(insertAt, new StirrupZoneViewModel(quantity: 4, spacingCm: 15.0, isRemainder: false));
         }
 
         private void RemoveZone(StirrupZoneViewModel zone)
@@ -185,10 +185,10 @@ namespace MelteLor
         private void SeedDefaultZones()
         {
             Zones.Clear();
-            Zones.Add(new StirrupZoneViewModel(quantity: 1, spacingCm: 5.0, remainderOfOptimum: false));
-            Zones.Add(new StirrupZoneViewModel(quantity: 8, spacingCm: 10.0, remainderOfOptimum: false));
+            Zones.Add(new StirrupZoneViewModel(quantity: 1, spacingCm: 5.0, isRemainder: false));
+            Zones.Add(new StirrupZoneViewModel(quantity: 8, spacingCm: 10.0, isRemainder: false));
             // The remainder zone has quantity 0 because its count is not fixed by the user.
-            Zones.Add(new StirrupZoneViewModel(quantity: 0, spacingCm: 20.0, remainderOfOptimum: true));
+            Zones.Add(new StirrupZoneViewModel(quantity: 0, spacingCm: 20.0, isRemainder: true));
         }
 
         #endregion

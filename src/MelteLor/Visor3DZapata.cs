@@ -68,7 +68,7 @@ namespace MelteLor
 
                     // AlongX bars run from a to b on x at a fixed y. Every other direction is
                     // drawn along y at a fixed x.
-                    Point3D[] puntos = set.Direction == MeshBarSetDirection.AlongX
+                    Point3D[] puntos = set.Direction == MeshDirection.X
                         ? new[] { P(a, transversal, set.Elevation, fondo), P(b, transversal, set.Elevation, fondo) }
                         : new[] { P(transversal, a, set.Elevation, fondo), P(transversal, b, set.Elevation, fondo) };
 

@@ -104,7 +104,7 @@ namespace MelteLor
         public string Title => Node.Describe();
 
         /// <summary>"Edge" or "Corner", for the summary line.</summary>
-        public string Kind => Node.Kind == PlacaNodeKind.Corner ? "Corner" : "Edge";
+        public string Kind => Node.Kind == PlacaNodeKind.Junction ? "Corner" : "Edge";
 
         /// <summary>How many closed ties one boundary element takes: one per distinct
         /// leg direction of the node (directions whose cosine reaches 0.9 count once),

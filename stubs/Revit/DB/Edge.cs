@@ -10,5 +10,7 @@ namespace Autodesk.Revit.DB
         public Curve AsCurve() => _curve;
         public double ApproximateLength => _curve.Length;
         public XYZ Evaluate(double parameter) => _curve.Evaluate(parameter, true);
+
+        public IList<XYZ> Tessellate() => _curve.Tessellate();
     }
 }

@@ -1,0 +1,15 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    /// <summary>Names a unit or spec; a unit also holds how many internal units one of it makes.</summary>
+    public class ForgeTypeId
+    {
+        public ForgeTypeId(string typeId, double internalPerUnit = 1.0) { TypeId = typeId; InternalPerUnit = internalPerUnit; }
+
+        public string TypeId { get; }
+        public double InternalPerUnit { get; }
+
+        public override bool Equals(object obj) => obj is ForgeTypeId o && o.TypeId == TypeId;
+        public override int GetHashCode() => TypeId.GetHashCode();
+    }
+}
