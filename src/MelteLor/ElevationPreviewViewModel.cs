@@ -209,7 +209,7 @@ namespace MelteLor
                 {
                     Left = BodyLeft + BodyWidth + 10d,
                     Top = zoneCenter - 8d,
-                    Text = string.Concat(run.Count.ToString(Plugin.Culture), " × @ ", Units.FeetToCm(run.Spacing).ToString("N1", Plugin.Culture)),
+                    Text = string.Concat(run.Count.ToString(System.Globalization.CultureInfo.CurrentCulture), " × @ ", Units.FeetToCm(run.Spacing).ToString("N1", System.Globalization.CultureInfo.CurrentCulture)),
                     Fill = stroke,
                     ZIndex = 6,
                 });
@@ -238,7 +238,7 @@ namespace MelteLor
                 {
                     Left = 6d,
                     Top = yLevel - 15d,
-                    Text = string.Concat(level.Name, " · ", (Units.FeetToCm(level.Elevation) / 100d).ToString("N2", Plugin.Culture), " m"),
+                    Text = string.Concat(level.Name, " · ", (Units.FeetToCm(level.Elevation) / 100d).ToString("N2", System.Globalization.CultureInfo.CurrentCulture), " m"),
                     Fill = PreviewBrushes.Level,
                     ZIndex = 7,
                 });

@@ -142,13 +142,13 @@ namespace MelteLor
 
             // Generate is enabled only while HasErrors is false; the HasErrors setter raises
             // CanExecuteChanged so the button follows each recompute.
-            GenerateCommand = new RelayCommand(delegate { if (CloseRequested != null) { CloseRequested(true); } }, delegate { return !_hasErrors; });
-            CancelCommand = new RelayCommand(delegate { if (CloseRequested != null) { CloseRequested(false); } });
+            GenerateCommand = new RelayCommand(() => { if (CloseRequested != null) { CloseRequested(true); } }, () => { return !_hasErrors; });
+            CancelCommand = new RelayCommand(() => { if (CloseRequested != null) { CloseRequested(false); } });
             ReseedSketchCommand = new RelayCommand(ReseedSketch);
             // Together with the decrement command, keeps stepping within 4 to 60 bars; the
             // CircularBarCount setter refreshes both CanExecute states after each step.
-            IncrementCircularBarsCommand = new RelayCommand(delegate { CircularBarCount = CircularBarCount + 1; }, delegate { return _circularBarCount < MaxCircularBarStepper; });
-            DecrementCircularBarsCommand = new RelayCommand(delegate { CircularBarCount = CircularBarCount - 1; }, delegate { return _circularBarCount > 4; });
+            IncrementCircularBarsCommand = new RelayCommand(() => { CircularBarCount = CircularBarCount + 1; }, () => { return _circularBarCount < MaxCircularBarStepper; });
+            DecrementCircularBarsCommand = new RelayCommand(() => { CircularBarCount = CircularBarCount - 1; }, () => { return _circularBarCount > 4; });
 
             // Subscriptions are made after all child view models exist and after the
             // base-detection defaults are set, so the single Recompute below sees the final

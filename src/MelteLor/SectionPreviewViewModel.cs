@@ -365,10 +365,10 @@ namespace MelteLor
                 Bars.Add(new PreviewBar
                 {
                     Left = x - diameter / 2, Top = y - diameter / 2, Diameter = diameter,
-                    Fill = placement.Role == RebarRole.Corner ? PreviewBrushes.BarCorner : PreviewBrushes.BarFace,
+                    Fill = placement.Role == BarRole.Corner ? PreviewBrushes.BarCorner : PreviewBrushes.BarFace,
                     ToolTip = (_geometry.IsCircular
                         ? Strings.PreviewCircularBar
-                        : placement.Role == RebarRole.Corner ? Strings.PreviewCornerBar : Strings.PreviewFaceBar)
+                        : placement.Role == BarRole.Corner ? Strings.PreviewCornerBar : Strings.PreviewFaceBar)
                         + Environment.NewLine + "Ø " + Units.FeetToCm(placement.BarType.BarNominalDiameter).ToString("0.0")
                         + " cm; X=" + Units.FeetToCm(placement.U).ToString("0.0")
                         + ", Y=" + Units.FeetToCm(placement.V).ToString("0.0"),

@@ -135,6 +135,11 @@ namespace MelteLor
     public static class SlabBastonNotation
     {
         private static readonly double InchToMm = 25.4;
+        /// <summary>Examples of the notation, with two lengths and with one.</summary>
+        public const string Example = "2Ø12 1.2-1.5";
+        public const string ExampleOneSided = "2Ø12 1.2";
+        public const string ExampleLength = "1.2-1.5";
+        public const string ExampleLengthOneSided = "1.2";
 
         public sealed class Reading
         {

@@ -62,7 +62,7 @@ namespace MelteLor
         /// flips it in height.
         /// </para>
         /// </summary>
-        public List<(double, double)> Points(double endSpan, double depth, int outward, int sense, int arcSteps)
+        public List<(double Pos, double Depth)> Points(double endSpan, double depth, int outward, int sense, int arcSteps)
         {
             var points = new List<(double, double)>();
             // Step counts below one are raised to one, so the list always holds at least the

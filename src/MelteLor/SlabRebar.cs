@@ -37,6 +37,16 @@ public sealed class SlabRebarOptions
 /// </summary>
 public sealed class SlabRebarDefinition
 {
+    /// <summary>Texts of the negative-bar rows, withheld like the other text tables: each returns its name.</summary>
+    public static class Words
+    {
+        public static string PushToZero => nameof(PushToZero);
+        public static string BastonWaitsForIt => nameof(BastonWaitsForIt);
+        public static string BastonGoesTo => nameof(BastonGoesTo);
+        public static string BastonInsteadOfTheRow => nameof(BastonInsteadOfTheRow);
+        public static string BastonBlank => nameof(BastonBlank);
+    }
+
     public Autodesk.Revit.DB.XYZ? SpanDirectionOverride { get; set; }
 
     /// <summary>

@@ -195,12 +195,12 @@ public sealed class SlabSupportNegativeRow : ObservableObject
             }
             var groups = _reading.Groups;
             // A reading with no groups falls back to the start bar and a count of 1.
-            Diameter = FindDiameter(groups.Count > 0 ? groups[0].bar : _startBar()) ?? ExtraDiameters.FirstOrDefault();
-            Count = groups.Count > 0 ? groups[0].count : 1;
+            Diameter = FindDiameter(groups.Count > 0 ? groups[0].Bar : _startBar()) ?? ExtraDiameters.FirstOrDefault();
+            Count = groups.Count > 0 ? groups[0].Count : 1;
             // Diameter2 is set before HasSecond, so the default second size in HasSecond is not
             // applied. A size that is not found is left as it was, because the setter ignores
             // null.
-            if (groups.Count > 1) { Diameter2 = FindDiameter(groups[1].bar); Count2 = groups[1].count; }
+            if (groups.Count > 1) { Diameter2 = FindDiameter(groups[1].Bar); Count2 = groups[1].Count; }
             HasSecond = groups.Count > 1;
             // Lengths within 0.005 show as one value: 1.20 and 1.203 give "1.20", while 1.20 and
             // 0.90 give "1.20 / 0.90".

@@ -56,5 +56,10 @@ namespace Autodesk.Revit.DB
         }
 
         public GeometryElement get_Geometry(Options options) => Geometry;
+
+        private readonly Dictionary<Guid, ExtensibleStorage.Entity> _entities = new();
+        public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) =>
+            schema != null && _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
+        public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
     }
 }

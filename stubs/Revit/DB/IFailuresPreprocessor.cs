@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public interface IFailuresPreprocessor
     {
+        FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor);
     }
 }

@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class WallType : ElementType
     {
+        public WallKind Kind { get; set; } = WallKind.Basic;
     }
 }

@@ -1,7 +1,23 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
+    /// <summary>A schema: registered once per GUID for the whole session, as the host does.</summary>
     public class Schema
     {
+        private static readonly Dictionary<Guid, Schema> Registered = new();
+
+        internal Schema(Guid guid, string name, IEnumerable<string> fields)
+        {
+            GUID = guid;
+            SchemaName = name;
+            FieldNames = fields.ToList();
+            Registered[guid] = this;
+        }
+
+        public Guid GUID { get; }
+        public string SchemaName { get; }
+        public IList<string> FieldNames { get; }
+
+        public static Schema Lookup(Guid guid) => Registered.TryGetValue(guid, out var s) ? s : null;
     }
 }
