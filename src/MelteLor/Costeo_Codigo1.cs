@@ -5,6 +5,14 @@
  */
 namespace MelteLor
 {
+    public enum BarRole { Corner, Face }
+
+    public enum BeamBarRole { Top, Bottom, Skin, NodeTop, NodeBottom, SpanExtra, NegativeLeft, NegativeRight }
+
+    public enum BeamSupportKind { Column, Wall, WallPanel, FreeEnd }
+
+    public enum DesignCode { E060, Aci318 }
+
     public enum DiagnosticSeverity { Info, Warning, Error }
 
     public enum FoundationKind { Isolated, Slab, Continuous }
@@ -48,5 +56,5 @@ namespace MelteLor
 
     public enum StackIssueSeverity { Warning, Error }
 
-    public enum Visor3DCapa { Barras, Estribos, Concreto, Apoyos }
+    public enum Visor3DCapa { Barras, Estribos, Concreto, Apoyos, Inferior, Superior }
 }

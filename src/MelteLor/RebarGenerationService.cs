@@ -1070,7 +1070,7 @@ namespace MelteLor
                     terminations.TerminationOrientationAtStart = hookOrientation;
                     terminations.TerminationOrientationAtEnd = hookOrientation;
 
-                    Rebar createdBar = RebarFactory.CreateFromCurves(
+                    Rebar createdBar = RebarFactory.CreateRebar(
                         _doc, RebarStyle.Standard, placement.BarType, element,
                         normal, curves, terminations, true, true);
 
@@ -1607,7 +1607,7 @@ namespace MelteLor
 
                 // Si la forma resultante no queda cerrada, se vuelve a crear
                 // con la otra variante.
-                Rebar stirrup = RebarFactory.CreateFromCurves(
+                Rebar stirrup = RebarFactory.CreateRebar(
                     _doc, RebarStyle.StirrupTie, barType, host, normal, lines, terminations, true, true);
 
                 if (stirrup != null)
@@ -1619,7 +1619,7 @@ namespace MelteLor
                     if (shape != null && !ShapeInfo.EsCerrada(shape))
                     {
                         _doc.Delete(stirrup.Id);
-                        stirrup = RebarFactory.CreateFromCurves(
+                        stirrup = RebarFactory.CreateRebar(
                             _doc, RebarStyle.StirrupTie, barType, host, normal, lines,
                             terminations, false, true);
                     }
@@ -1909,7 +1909,7 @@ namespace MelteLor
                     // follows the circle is returned.
                     foreach (bool closeByRaising in new[] { true, false })
                     {
-                        Rebar nt = RebarFactory.CreateFromCurves(
+                        Rebar nt = RebarFactory.CreateRebar(
                             _doc, RebarStyle.StirrupTie, barType, host, normalVec, best, terminations,
                             closeByRaising, true);
 

@@ -37,13 +37,23 @@ public sealed class SlabRebarOptions
 /// </summary>
 public sealed class SlabRebarDefinition
 {
+    /// <summary>Texts of the negative-bar rows, withheld like the other text tables: each returns its name.</summary>
+    public static class Words
+    {
+        public static string PushToZero => nameof(PushToZero);
+        public static string BastonWaitsForIt => nameof(BastonWaitsForIt);
+        public static string BastonGoesTo => nameof(BastonGoesTo);
+        public static string BastonInsteadOfTheRow => nameof(BastonInsteadOfTheRow);
+        public static string BastonBlank => nameof(BastonBlank);
+    }
+
     public Autodesk.Revit.DB.XYZ? SpanDirectionOverride { get; set; }
 
     /// <summary>
     /// The property is get-only, so the dictionary is created once and is only filled or cleared,
     /// never replaced.
     /// </summary>
-    public System.Collections.Generic.Dictionary<long, (Autodesk.Revit.DB.XYZ, bool)> SpanByHost { get; }= new Dictionary<long, (Autodesk.Revit.DB.XYZ, bool)>();
+    public System.Collections.Generic.Dictionary<long, (Autodesk.Revit.DB.XYZ? Direction, bool Shortest)> SpanByHost { get; }= new Dictionary<long, (Autodesk.Revit.DB.XYZ? Direction, bool Shortest)>();
 
     /// <summary>
     /// Subtracts the topping from the thickness passed in, which must be in the same units. A 25 cm

@@ -5,5 +5,8 @@ namespace Autodesk.Revit.DB
     {
         Warning,
         Error,
+        None,
+        DocumentCorruption,
+
     }
 }

@@ -3,5 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class FailuresAccessor
     {
+        public List<FailureMessageAccessor> Messages { get; } = new();
+
+        public IList<FailureMessageAccessor> GetFailureMessages() => Messages.ToList();
+        public void DeleteWarning(FailureMessageAccessor failure) => Messages.Remove(failure);
     }
 }

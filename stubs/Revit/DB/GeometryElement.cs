@@ -6,5 +6,8 @@ namespace Autodesk.Revit.DB
         public List<GeometryObject> Objetos { get; } = new();
         public IEnumerator<GeometryObject> GetEnumerator() => Objetos.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        private readonly List<GeometryObject> _objects = new();
+
+        public GeometryElement(IEnumerable<GeometryObject> objects = null) { if (objects != null) _objects.AddRange(objects); }
     }
 }

@@ -3,5 +3,20 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 {
     public class Schema
     {
+        private static readonly Dictionary<Guid, Schema> Registered = new();
+
+        internal Schema(Guid guid, string name, IEnumerable<string> fields)
+        {
+            GUID = guid;
+            SchemaName = name;
+            FieldNames = fields.ToList();
+            Registered[guid] = this;
+        }
+
+        public Guid GUID { get; }
+        public string SchemaName { get; }
+        public IList<string> FieldNames { get; }
+
+        public static Schema Lookup(Guid guid) => Registered.TryGetValue(guid, out var s) ? s : null;
     }
 }
