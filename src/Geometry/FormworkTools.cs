@@ -1020,5 +1020,9 @@ namespace Geometry
             lines.Add("De esas, enfrentadas a mano (automático no pudo): " + sal.Invertidas);
             lines.AddRange(sal.Errores);
         }
+
+        /// <summary>Nivel del elemento (null si no tiene uno).</summary>
+        public static Level? GetElementLevel(Document doc, Element element)
+            => doc.GetElement(element.LevelId) as Level;
     }
 }

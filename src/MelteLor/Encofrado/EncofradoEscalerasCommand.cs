@@ -7,6 +7,7 @@
  * exist, because it reads the Pendientes list those walls filled and regenerates the document
  * before measuring them.
  */
+using App.Icons;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
@@ -33,6 +34,85 @@ namespace MelteLor.Encofrado
         /// by MeasureFaceOverlapRatio.
         /// </summary>
         private const double CasiVertical = 0.5; // |normal.Z| por debajo de esto cuenta como vertical
+
+        protected override Result Ejecutar(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            if (!LicenseGate.IsCommandAllowed(commandData.Application, GetType(), true))
+            {
+                return Result.Cancelled;
+            }
+            UIDocument uIDocument = FormworkTools.GetActiveUIDocument(commandData, ref message);
+            if (uIDocument == null)
+            {
+                return Result.Failed;
+            }
+            Document document = uIDocument.Document;
+            IList<Element> escaleras;
+            try
+            {
+                escaleras = MelteLor.Comun.Seleccion.Elementos(uIDocument, Titulo, new BuiltInCategory[] { BuiltInCategory.OST_Stairs });
+            }
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+            {
+                return Result.Cancelled;
+            }
+            if (escaleras.Count == 0)
+            {
+                return Result.Cancelled;
+            }
+            FormworkTools.ApplyFormworkTypes(document);
+            Formulario formulario = new Formulario(Titulo, "Costados, contrapasos y fondos de las escaleras seleccionadas.");
+            formulario.BotonAceptar = Resources.Messages.CreateButton();
+            formulario.Nivel(Resources.Messages.LevelField(), Resources.Messages.LevelLabel(), document, false, null);
+            formulario.Tipo<WallType>(Resources.Messages.WallTypeField(), Resources.Messages.WallTypeLabel(), document, FormworkTools.MakeWallTypeExistsPredicate(document), FormworkTools.TipoEscaleras);
+            formulario.Tipo<FloorType>(FormworkTools.TipoEscalerasFondo, "Tipo del fondo", document, FormworkTools.MakeFloorTypeExistsPredicate(document), FormworkTools.TipoEscalerasFondo);
+            if (!formulario.Mostrar(commandData.Application))
+            {
+                return Result.Cancelled;
+            }
+            Level nivel = formulario.LeerNivel(Resources.Messages.LevelField());
+            WallType tipoMuro = formulario.LeerTipo<WallType>(Resources.Messages.WallTypeField());
+            FloorType tipoSuelo = formulario.LeerTipo<FloorType>(FormworkTools.TipoEscalerasFondo);
+            if (nivel == null || tipoMuro == null || tipoSuelo == null)
+            {
+                Informe.Mostrar(Titulo, Resources.Messages.LevelOrTypeMissing(), null);
+                return Result.Cancelled;
+            }
+            List<string> avisos = new List<string>();
+            int creados = Generar(document, escaleras, tipoMuro, tipoSuelo, nivel, avisos);
+            Informe.Mostrar(Titulo, FormworkTools.BuildNoteText(creados + " elementos de encofrado en " + escaleras.Count + " escaleras", creados, avisos), avisos);
+            return Result.Succeeded;
+        }
+
+        /// <summary>
+        /// En una transacción: procesa cada sólido de las escaleras válidas y corrige al final las
+        /// bases de los muros. Devuelve cuántos elementos creó; los avisos van a la lista.
+        /// </summary>
+        public static int Generar(Document doc, IList<Element> escaleras, WallType tipoMuro, FloorType tipoSuelo, Level nivel, List<string> avisos)
+        {
+            BuildContext d = new BuildContext(doc, tipoMuro, tipoSuelo, nivel);
+            using (Transaction t = new Transaction(doc, Titulo))
+            {
+                t.Start();
+                FormworkTools.SuppressWarnings(t);
+                foreach (Element e in escaleras)
+                {
+                    if (!EsEscaleraValida(doc, e) || FormworkTools.TryNumberPreviousElement(doc, e, d.Esp, avisos, tipoMuro.Id, tipoSuelo.Id))
+                    {
+                        continue;
+                    }
+                    foreach (Solid sol in FormworkTools.GetSolids(e, d.Opt))
+                    {
+                        ProcesarSolido(d, e, sol);
+                    }
+                }
+                CorregirBases(d);
+                t.Commit();
+            }
+            avisos.Add(d.Costados + " costados, " + d.Contrapasos + " contrapasos, " + d.Fondos + " fondos");
+            avisos.AddRange(d.Avisos);
+            return d.Creados.Count;
+        }
 
         /// <summary>
         /// Non-stair elements always pass. A stair fails as soon as one of its runs has a type

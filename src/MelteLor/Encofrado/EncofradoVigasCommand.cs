@@ -11,10 +11,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using App.Icons;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
+using Autodesk.Revit.UI;
 using Geometry;
 using MelteLor.Comun;
 
@@ -24,6 +26,106 @@ namespace MelteLor.Encofrado
     public class EncofradoVigasCommand : ComandoSeguro
     {
         private const string Titulo = "Encofrado de vigas (lateral y fondo)";
+
+        protected override Result Ejecutar(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            if (!LicenseGate.IsCommandAllowed(commandData.Application, GetType(), true))
+            {
+                return Result.Cancelled;
+            }
+            UIDocument uIDocument = FormworkTools.GetActiveUIDocument(commandData, ref message);
+            if (uIDocument == null)
+            {
+                return Result.Failed;
+            }
+            Document document = uIDocument.Document;
+            IList<Element> vigas;
+            try
+            {
+                vigas = MelteLor.Comun.Seleccion.Elementos(uIDocument, Titulo, new BuiltInCategory[] { BuiltInCategory.OST_StructuralFraming });
+            }
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+            {
+                return Result.Cancelled;
+            }
+            if (vigas.Count == 0)
+            {
+                return Result.Cancelled;
+            }
+            FormworkTools.ApplyFormworkTypes(document);
+            MelteLor.Comun.Formulario formulario = new MelteLor.Comun.Formulario(Titulo, "Laterales, tapas y fondo de las vigas seleccionadas.");
+            formulario.BotonAceptar = Resources.Messages.CreateButton();
+            formulario.Nivel(Resources.Messages.LevelField(), Resources.Messages.LevelLabel(), document, false, null);
+            formulario.Tipo<WallType>(Resources.Messages.WallTypeField(), Resources.Messages.WallTypeLabel(), document, FormworkTools.MakeWallTypeExistsPredicate(document), FormworkTools.TipoVigasLados);
+            formulario.Tipo<FloorType>(FormworkTools.TipoVigasFondo, "Tipo del fondo", document, FormworkTools.MakeFloorTypeExistsPredicate(document), null);
+            if (!formulario.Mostrar(commandData.Application))
+            {
+                return Result.Cancelled;
+            }
+            Level level = formulario.LeerNivel(Resources.Messages.LevelField());
+            WallType wallType = formulario.LeerTipo<WallType>(Resources.Messages.WallTypeField());
+            FloorType floorType = formulario.LeerTipo<FloorType>(FormworkTools.TipoVigasFondo);
+            if (level == null || wallType == null || floorType == null)
+            {
+                MelteLor.Comun.Informe.Mostrar(Titulo, Resources.Messages.LevelOrTypeMissing(), null);
+                return Result.Cancelled;
+            }
+            List<string> informe = new List<string>();
+            int creados = Generar(document, vigas, level, wallType, floorType, informe);
+            MelteLor.Comun.Informe.Mostrar(Titulo, FormworkTools.BuildNoteText(creados.ToString() + " elementos de encofrado en " + vigas.Count.ToString() + " vigas", creados, informe), informe);
+            return Result.Succeeded;
+        }
+
+        /// <summary>
+        /// En una transacción: por viga, fondo del ancho de la viga y laterales que bajan el
+        /// espesor del fondo (el perímetro queda restado al fondo), y tapas en los tramos libres
+        /// de sus extremos. Devuelve cuántos elementos creó.
+        /// </summary>
+        public static int Generar(Document doc, IList<Element> vigas, Level level, WallType wallType, FloorType floorType, List<string> informe)
+        {
+            int creados = 0;
+            Options options = FormworkTools.CreateGeometryOptions();
+            double espesor = wallType.Width;
+            using (Transaction transaction = new Transaction(doc, Titulo))
+            {
+                transaction.Start();
+                FormworkTools.SuppressWarnings(transaction);
+                foreach (Element beam in vigas)
+                {
+                    if (FormworkTools.TryNumberPreviousElement(doc, beam, espesor, informe, wallType.Id, floorType.Id))
+                        continue;
+                    try
+                    {
+                        WallSectionBuilder.SectionFrame2? frame = WallSectionBuilder.SectionFrame2.DeViga(beam, options);
+                        if (frame == null)
+                        {
+                            informe.Add(Resources.Messages.ElementPrefix() + beam.Id.Value.ToString() + Resources.Messages.NoSolidsSuffix());
+                            continue;
+                        }
+                        MeasureBeamSlope(beam, frame, options, out double slope, out double zBottom, out double zTop);
+                        Floor fondo = slope != 0.0
+                            ? CreateSlopedBottomFloor(doc, frame, frame.TMin, frame.TMax, 0.0, slope, zBottom, floorType, level, 0.0)
+                            : CreateBottomFloor(doc, frame, frame.TMin, frame.TMax, 0.0, floorType, level, zBottom - FormworkTools.GetElevation(level));
+                        creados += fondo != null ? 1 : 0;
+                        foreach (double side in new double[] { -1.0, 1.0 })
+                        {
+                            CreateSideWall(doc, frame, frame.TMin, frame.TMax, side, espesor, slope, zBottom - espesor, zTop, wallType, level, 0.0);
+                            creados++;
+                        }
+                        foreach ((PlanarFace face, double from, double to) in FindFreeEndSegments(doc, beam, frame, options, slope, zBottom, zTop))
+                        {
+                            creados += CreateFaceWall(doc, face, frame, from, to, espesor, wallType, level, -espesor) != null ? 1 : 0;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        informe.Add(Resources.Messages.ElementPrefix() + beam.Id.Value.ToString() + Resources.Messages.ErrorSeparator() + ex.Message);
+                    }
+                }
+                transaction.Commit();
+            }
+            return creados;
+        }
 
         // ---------- Datos de la viga ----------
 
@@ -152,7 +254,7 @@ namespace MelteLor.Encofrado
                     .ToList();
                 // Probe distances start at the -SemiAncho edge, so subtracting SemiAncho centres
                 // them: with SemiAncho 0.5, an interval (0, 0.5) becomes (-0.5, 0).
-                foreach (ValueTuple<double, double> valueTuple in FormworkTools.IntersectIntervalLists(samples, 2.0 * frame.SemiAncho, 0.16404199475065617))
+                foreach (ValueTuple<double, double> valueTuple in FormworkTools.FindFreeIntervals(samples, 2.0 * frame.SemiAncho, 0.16404199475065617))
                 {
                     retorno.Add(new ValueTuple<PlanarFace, double, double>(
                         endFace,

@@ -159,7 +159,7 @@ namespace MelteLor.Encofrado
         /// informe. Missing solids, missing height and a failed offset are logged and return 0
         /// rather than throwing.
         /// </summary>
-        private static int CrearEncofradoZapata(Document doc, Element zapata, Options opciones, double grosor, Level nivel, WallType tipoMuro, double cotaNivel, List<string> informe)
+        public static int CrearEncofradoZapata(Document doc, Element zapata, Options opciones, double grosor, Level nivel, WallType tipoMuro, double cotaNivel, List<string> informe)
         {
             List<Solid> solidos = FormworkTools.GetSolids(zapata, opciones);
             if (solidos.Count == 0)

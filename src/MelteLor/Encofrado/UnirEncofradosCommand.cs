@@ -2,7 +2,7 @@
  * Asks for formwork walls and floors, then for structural framing or foundation elements, and
  * drops any element from the second pick that was also in the first. It then joins the formwork to
  * the remaining elements in one transaction. The joining, and the counts of joins and inverted
- * joins, come from FormworkTools.JoinFormworkWithBeams, which receives bounding boxes computed
+ * joins, come from FormworkTools.JoinWithObstacles, which receives bounding boxes computed
  * beforehand. The result is shown as a summary with report lines.
  */
 using System;
@@ -84,7 +84,7 @@ namespace MelteLor.Encofrado
                 FormworkTools.SuppressWarnings(transaction);
                 // All joins happen in one committed transaction, and the returned report carries
                 // the Uniones and Invertidas counts used in the summary.
-                resultado = FormworkTools.JoinFormworkWithBeams(document, encofrados, bounds);
+                resultado = FormworkTools.JoinWithObstacles(document, encofrados, bounds);
                 transaction.Commit();
             }
             List<string> informe = new List<string>();
