@@ -53,5 +53,8 @@ namespace Autodesk.Revit.DB
             _elements.Clear();
             foreach (var kv in snapshot) _elements[kv.Key] = kv.Value;
         }
+
+        public ApplicationServices.Application Application { get; set; } = new ApplicationServices.Application();
+        public View ActiveView { get; set; }
     }
 }

@@ -37,5 +37,22 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() { }
         public override string ToString() => $"{GetType().Name} {Id} {Name}";
+
+        public Location Location { get; set; }
+        /// <summary>Stand-in only: the element's solids, as a test or a creation method gives them.</summary>
+        public List<GeometryObject> Geometria { get; } = new();
+        /// <summary>Stand-in only: the geometry get_Geometry hands out (creation methods build theirs).</summary>
+        protected internal virtual IEnumerable<GeometryObject> BuildGeometry() => Geometria;
+        public GeometryElement get_Geometry(Options options) => new GeometryElement(BuildGeometry());
+        public BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            var boxes = BuildGeometry().OfType<Solid>().Select(s => s.GetBoundingBox()).ToList();
+            if (boxes.Count == 0) return null;
+            return new BoundingBoxXYZ
+            {
+                Min = new XYZ(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z)),
+                Max = new XYZ(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z)),
+            };
+        }
     }
 }

@@ -1,0 +1,13 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public abstract class Face : GeometryObject
+    {
+        public abstract double Area { get; }
+        public abstract IList<CurveLoop> GetEdgesAsCurveLoops();
+        public abstract BoundingBoxUV GetBoundingBox();
+        public abstract XYZ Evaluate(UV params_);
+        public abstract bool IsInside(UV point);
+        public abstract XYZ ComputeNormal(UV point);
+    }
+}

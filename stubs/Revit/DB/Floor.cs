@@ -1,0 +1,42 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    /// <summary>
+    /// A floor holds its outline, level and height offset (its top face) and its type's thickness;
+    /// its solid is the prism under the outline. A slope arrow is kept but not modelled.
+    /// </summary>
+    public class Floor : Element
+    {
+        private List<XYZ> _outline;
+
+        public FloorType FloorType => Document?.GetElement(TypeId) as FloorType;
+        /// <summary>Stand-in only: the slope given at creation.</summary>
+        public double Pendiente { get; private set; }
+
+        public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId)
+        {
+            var floor = new Floor { TypeId = floorTypeId, LevelId = levelId, _outline = profile[0].Select(c => c.GetEndPoint(0)).ToList() };
+            document.Add(floor);
+            floor.AddParameter(BuiltInParameter.LEVEL_PARAM, levelId);
+            floor.AddParameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM, 0.0);
+            floor.AddParameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL, 0);
+            return floor;
+        }
+
+        public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId, bool structural, Line slopeArrow, double slope)
+        {
+            Floor floor = Create(document, profile, floorTypeId, levelId);
+            floor.Pendiente = slope;
+            return floor;
+        }
+
+        protected internal override IEnumerable<GeometryObject> BuildGeometry()
+        {
+            double grosor = FloorType?.Grosor ?? 0;
+            if (_outline == null || grosor <= 0) return Geometria;
+            double top = ((Document?.GetElement(get_Parameter(BuiltInParameter.LEVEL_PARAM).AsElementId()) as Level)?.ProjectElevation ?? 0)
+                + get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).AsDouble();
+            return new GeometryObject[] { new Solid(_outline.Select(p => new XYZ(p.X, p.Y, top - grosor)).ToList(), grosor) };
+        }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class FloorType : ElementType
+    {
+        /// <summary>Stand-in only: the thickness the type's floors are built with.</summary>
+        public double Grosor { get; set; }
+    }
+}
