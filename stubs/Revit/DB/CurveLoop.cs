@@ -62,5 +62,26 @@ namespace Autodesk.Revit.DB
 
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        /// <summary>
+        /// A closed loop of lines moved sideways by the distance (positive to the right of each line
+        /// seen from the normal); corners are where consecutive moved lines meet.
+        /// </summary>
+        public static CurveLoop CreateViaOffset(CurveLoop original, double offsetDist, XYZ normal)
+        {
+            var lines = original.Select(c => c as Line ?? throw new Exceptions.ArgumentException("Only lines are offset.")).ToList();
+            var moved = lines.Select(l => (P: l.GetEndPoint(0) + l.Direction.CrossProduct(normal).Normalize() * offsetDist, D: l.Direction)).ToList();
+            var corners = new List<XYZ>();
+            for (int i = 0; i < moved.Count; i++)
+            {
+                var (p, d) = moved[(i + moved.Count - 1) % moved.Count];
+                var (q, e) = moved[i];
+                double den = d.X * e.Y - d.Y * e.X;
+                if (Math.Abs(den) < 1e-12) { corners.Add(q); continue; }
+                double t = ((q.X - p.X) * e.Y - (q.Y - p.Y) * e.X) / den;
+                corners.Add(new XYZ(p.X + d.X * t, p.Y + d.Y * t, q.Z));
+            }
+            return Create(corners.Select((c, i) => (Curve)Line.CreateBound(c, corners[(i + 1) % corners.Count])).ToList());
+        }
     }
 }

@@ -3,5 +3,14 @@ namespace Autodesk.Revit.DB
 {
     public class ElementType : Element
     {
+
+        /// <summary>A new type of the same class under the new name, added to the same document.</summary>
+        public virtual ElementType Duplicate(string name)
+        {
+            var copy = (ElementType)Activator.CreateInstance(GetType())!;
+            copy.Name = name;
+            copy.Category = Category;
+            return Document.Add(copy);
+        }
     }
 }

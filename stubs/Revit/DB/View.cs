@@ -3,5 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class View : Element
     {
+
+        public bool IsTemplate { get; set; }
+        public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Coordination;
+        public bool HasViewDiscipline() => true;
     }
 }

@@ -4,5 +4,10 @@ namespace Autodesk.Revit.DB
     public class WallType : ElementType
     {
         public double Width { get; set; }
+
+        public WallKind Kind { get; set; } = WallKind.Basic;
+        private CompoundStructure _estructura;
+        public CompoundStructure GetCompoundStructure() => _estructura;
+        public void SetCompoundStructure(CompoundStructure structure) { _estructura = structure; Width = structure.GetWidth(); }
     }
 }

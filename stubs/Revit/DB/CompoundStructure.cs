@@ -1,0 +1,20 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class CompoundStructure
+    {
+        private List<CompoundStructureLayer> _layers = new();
+        public int StructuralMaterialIndex { get; set; }
+
+        public static CompoundStructure CreateSingleLayerCompoundStructure(MaterialFunctionAssignment layerFunction, double width, ElementId materialId)
+        {
+            var cs = new CompoundStructure();
+            cs._layers.Add(new CompoundStructureLayer(width, layerFunction, materialId));
+            return cs;
+        }
+
+        public void SetLayers(IList<CompoundStructureLayer> layers) => _layers = layers.ToList();
+        public IList<CompoundStructureLayer> GetLayers() => _layers.ToList();
+        public double GetWidth() => _layers.Sum(l => l.Width);
+    }
+}
