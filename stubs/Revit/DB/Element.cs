@@ -61,5 +61,9 @@ namespace Autodesk.Revit.DB
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) =>
             schema != null && _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
         public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
+        /// <summary>Stand-in only: the element's solids, as a test or a creation method gives them.</summary>
+        public List<GeometryObject> Geometria { get; } = new();
+        /// <summary>Stand-in only: the geometry get_Geometry hands out (creation methods build theirs).</summary>
+        protected internal virtual IEnumerable<GeometryObject> BuildGeometry() => Geometria;
     }
 }

@@ -12,5 +12,8 @@ namespace Autodesk.Revit.DB
 
         public IList<CurveLoop> GetEdgesAsCurveLoops() =>
             EdgeLoops.Select(loop => CurveLoop.Create(loop.Select(e => e.AsCurve()).ToList())).ToList();
+        public abstract BoundingBoxUV GetBoundingBox();
+        public abstract XYZ Evaluate(UV params_);
+        public abstract XYZ ComputeNormal(UV point);
     }
 }

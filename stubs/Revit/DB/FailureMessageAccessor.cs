@@ -10,5 +10,8 @@ namespace Autodesk.Revit.DB
 
         public FailureSeverity GetSeverity() => Severity;
         public string GetDescriptionText() => Description;
+        private readonly FailureSeverity _severity;
+        /// <summary>Stand-in only: a failure message of the given severity.</summary>
+        public FailureMessageAccessor(FailureSeverity severity) { _severity = severity; }
     }
 }

@@ -5,5 +5,8 @@ namespace Autodesk.Revit.DB
     {
         Continue,
         ProceedWithRollBack,
+        ProceedWithCommit,
+        WaitForUserInput,
+
     }
 }

@@ -3,5 +3,11 @@ namespace Autodesk.Revit.DB
 {
     public class FloorType : HostObjAttributes
     {
+        /// <summary>Stand-in only: the thickness the type's floors are built with.</summary>
+        public double Grosor { get; set; }
+
+        private CompoundStructure _estructura;
+        public CompoundStructure GetCompoundStructure() => _estructura;
+        public void SetCompoundStructure(CompoundStructure structure) { _estructura = structure; Grosor = structure.GetWidth(); }
     }
 }

@@ -8,5 +8,8 @@ namespace Autodesk.Revit.DB
 
         public GeometryElement GetSymbolGeometry() => SymbolGeometry;
         public GeometryElement GetInstanceGeometry() => new GeometryElement(SymbolGeometry.Select(o => o is Solid s ? (GeometryObject)SolidUtils.CreateTransformed(s, Transform) : o));
+        private readonly GeometryElement _geometry;
+        /// <summary>Stand-in only: an instance whose geometry is already placed in model coordinates.</summary>
+        public GeometryInstance(GeometryElement geometry) { _geometry = geometry; }
     }
 }

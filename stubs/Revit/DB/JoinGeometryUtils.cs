@@ -8,5 +8,14 @@ namespace Autodesk.Revit.DB
         public static bool AreElementsJoined(Document document, Element first, Element second) => false;
         public static bool IsCuttingElementInJoin(Document document, Element first, Element second) => false;
         public static void SwitchJoinOrder(Document document, Element first, Element second) { }
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Document, List<(ElementId Corta, ElementId Cortado)>> Uniones = new();
+        private static List<(ElementId Corta, ElementId Cortado)> De(Document d) => Uniones.GetOrCreateValue(d);
+        private static int Indice(Document d, Element a, Element b) => De(d).FindIndex(u => (u.Corta == a.Id && u.Cortado == b.Id) || (u.Corta == b.Id && u.Cortado == a.Id));
+
+        public static void JoinGeometry(Document document, Element firstElement, Element secondElement)
+        {
+            if (AreElementsJoined(document, firstElement, secondElement)) throw new Exceptions.ArgumentException("The elements are already joined.");
+            De(document).Add((firstElement.Id, secondElement.Id));
+        }
     }
 }

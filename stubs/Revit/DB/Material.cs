@@ -3,5 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public class Material : Element
     {
+        public Color Color { get; set; }
+        public bool UseRenderAppearanceForShading { get; set; }
+        public string MaterialClass { get; set; } = "";
+
+        public static ElementId Create(Document document, string name) => document.Add(new Material { Name = name }).Id;
     }
 }

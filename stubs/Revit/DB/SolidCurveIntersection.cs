@@ -9,5 +9,6 @@ namespace Autodesk.Revit.DB
 
         public int SegmentCount => _segments.Count;
         public Curve GetCurveSegment(int index) => _segments[index];
+        internal SolidCurveIntersection(List<Curve> segments) { _segments = segments; }
     }
 }

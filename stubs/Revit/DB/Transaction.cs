@@ -50,5 +50,6 @@ namespace Autodesk.Revit.DB
         private FailureHandlingOptions _failureOptions = new FailureHandlingOptions();
         public FailureHandlingOptions GetFailureHandlingOptions() => _failureOptions;
         public void SetFailureHandlingOptions(FailureHandlingOptions options) => _failureOptions = options;
+        private FailureHandlingOptions _failureHandling = new FailureHandlingOptions();
     }
 }

@@ -4,5 +4,9 @@ namespace Autodesk.Revit.DB
     public class WallType : HostObjAttributes
     {
         public WallKind Kind { get; set; } = WallKind.Basic;
+        public double Width { get; set; }
+        private CompoundStructure _estructura;
+        public CompoundStructure GetCompoundStructure() => _estructura;
+        public void SetCompoundStructure(CompoundStructure structure) { _estructura = structure; Width = structure.GetWidth(); }
     }
 }
