@@ -106,7 +106,7 @@ namespace MelteLor.Acero
                 rebars = porHuesped.Values.SelectMany(g => g);
             }
 
-            // tipos and saltados are handed to MetradoServicio.A on every bar position; saltados
+            // tipos and saltados are handed to MetradoServicio.GetBarWeight on every bar position; saltados
             // is shown, without duplicates, at the end of the report.
             Dictionary<ElementId, (string Tipo, double Diametro, double Masa)> tipos
                 = new Dictionary<ElementId, (string, double, double)>();
@@ -128,7 +128,7 @@ namespace MelteLor.Acero
                         + ((host as FamilyInstance)?.Symbol?.Name ?? host.Name)).Trim());
                 foreach (RebarPositionTools.BarPosition d in RebarPositionTools.EnumerateBarPositions(rebar))
                 {
-                    (string tipo, double diametroMM, double masaKg) = MetradoServicio.A(d.Tipo, tipos, saltados);
+                    (string tipo, double diametroMM, double masaKg) = MetradoServicio.GetBarWeight(d.Tipo, tipos, saltados);
                     // A group is created only when its first piece arrives, so every group later
                     // has at least one piece and at least one plan.
                     if (!grupos.TryGetValue(tipo, out (double Diametro, double Masa, List<RebarPiece> Piezas) grupo))

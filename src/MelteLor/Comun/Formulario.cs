@@ -286,7 +286,7 @@ namespace MelteLor.Comun
         }
 
         /// <summary>El diámetro en mm que dice un texto, en milímetros o en pulgadas; null si no lo dice.</summary>
-        private static double? Diametro(string o)
+        internal static double? Diametro(string o)
         {
             // Normalises the text by trimming it and replacing two marker substrings with
             // Messages.bu() before parsing.

@@ -24,6 +24,8 @@ namespace MelteLor.Metrados;
 /// </summary>
 public static class ParametrosMetrado
 {
+    /// <summary>Nombre del archivo de parámetros compartidos del motor MelteLor.</summary>
+    public const string ArchivoCompartidos = "MelteLor_parametros.txt";
     /// <summary>Definición de un parámetro compartido: nombre + GUID fijo.</summary>
     public sealed record Definicion(
       string Nombre, Guid Guid, bool Longitud, string Descripcion);
@@ -99,7 +101,7 @@ public static class ParametrosMetrado
         // Path.Combine gives a path under the user's roaming application data folder.
         string rutaSp = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "MelteLor", Paths.ArchivoCompartidos);
+            "MelteLor", ArchivoCompartidos);
         // CreateDirectory does nothing when the folder already exists, so repeated runs are
         // harmless.
         _ = Directory.CreateDirectory(Path.GetDirectoryName(rutaSp) !);

@@ -94,7 +94,7 @@ namespace MelteLor.Metrados
             // come from Llenar's result.
             Informe.Mostrar(Titulo,
                 string.Format(Resources.Messages.BIw(), resultado.Elementos, resultado.Acero)
-                + (tablas.Count > 0 ? Resources.Messages.BIX() + string.Join(Resources.Messages.gX(), tablas.Select(n => n.Replace(Parametros.PrefijoTabla, ""))) + "." : "")
+                + (tablas.Count > 0 ? Resources.Messages.BIX() + string.Join(Resources.Messages.gX(), tablas.Select(n => n.Replace(TablasMetrado.Prefijo, ""))) + "." : "")
                 + Resources.Messages.BIx(),
                 resultado.Avisos);
             return Result.Succeeded;

@@ -456,7 +456,7 @@ namespace MelteLor.Metrados
                 // Each distinct bar type among the placed bars is checked once.
                 foreach (RebarBarType tipo in barras.Select(e => e.GetTypeId()).Distinct().Select(id => doc.GetElement(id)).OfType<RebarBarType>())
                 {
-                    (string, double, double) datos = MetradoServicio.A(tipo, cache, notas);
+                    (string, double, double) datos = MetradoServicio.GetBarWeight(tipo, cache, notas);
                     // The first and third items of the returned tuple serve as the diameter label
                     // and the expected kg/m. An expected value of zero or less skips the check for
                     // that type.

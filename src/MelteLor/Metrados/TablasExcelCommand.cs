@@ -49,11 +49,11 @@ namespace MelteLor.Metrados
                 .OrderBy(v => v.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
             if (tablas.Count == 0) { TaskDialog.Show(Titulo, "No hay tablas de planificación en el modelo."); return Result.Cancelled; }
 
-            int metradoCount = tablas.Count(t => t.Name.StartsWith(Parametros.PrefijoTabla));
+            int metradoCount = tablas.Count(t => t.Name.StartsWith(TablasMetrado.Prefijo));
             var fmt = new Formulario(Titulo, $"Se exportarán las {tablas.Count} tablas del modelo a Excel (en cuarentena):");
             fmt.BotonAceptar = "Exportar";
             var opciones = new List<string> { $"Exportar las {tablas.Count} tablas del modelo" };
-            if (metradoCount > 0) opciones.Add($"Sólo las {metradoCount} del metrado (prefijo {Parametros.PrefijoTabla})");
+            if (metradoCount > 0) opciones.Add($"Sólo las {metradoCount} del metrado (prefijo {TablasMetrado.Prefijo})");
             // When prefixed schedules exist, option 1 (only those) is preselected.
             fmt.Opcion("alcance", "Qué tablas exportar", opciones, metradoCount > 0 ? 1 : 0, true);
             fmt.SiNo("abrir", "Abrir el Excel al terminar", true);
@@ -62,7 +62,7 @@ namespace MelteLor.Metrados
             // Index 1 exists only when metradoCount is greater than zero, so otherwise every
             // schedule is exported.
             List<ViewSchedule> exportar = fmt.LeerOpcion("alcance") == 1
-                ? tablas.Where(t => t.Name.StartsWith(Parametros.PrefijoTabla)).ToList()
+                ? tablas.Where(t => t.Name.StartsWith(TablasMetrado.Prefijo)).ToList()
                 : tablas;
 
             var xlsx = new Xlsx();
@@ -75,7 +75,7 @@ namespace MelteLor.Metrados
                 {
                     // Replace removes every occurrence of the prefix from the sheet name, while
                     // the sheet title keeps the full schedule name.
-                    string hoja = Limpia(tabla.Name.Replace(Parametros.PrefijoTabla, ""), usados);
+                    string hoja = Limpia(tabla.Name.Replace(TablasMetrado.Prefijo, ""), usados);
                     Hoja h = xlsx.Hoja(hoja).Titulo(tabla.Name);
                     // Only the body section is read, so the sizes and cells come from it alone.
                     TableSectionData sec = tabla.GetTableData().GetSectionData(SectionType.Body);
