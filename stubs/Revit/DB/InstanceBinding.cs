@@ -1,7 +1,9 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB
 {
-    public class InstanceBinding
+    public class InstanceBinding : Binding
     {
-    }
+            public InstanceBinding(CategorySet categories) { Categories = categories; }
+        public CategorySet Categories { get; }
+}
 }

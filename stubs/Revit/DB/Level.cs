@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class Level : Element
     {
-    }
+            public double Elevation { get; set; }
+}
 }

@@ -1,0 +1,16 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class FormatOptions
+    {
+            public FormatOptions() { }
+        public FormatOptions(ForgeTypeId unitTypeId) { UnitTypeId = unitTypeId; }
+        public ForgeTypeId UnitTypeId { get; }
+        public double Accuracy { get; set; } = 0.01;
+        /// <summary>Stand-in only: internal units (ft, ft², ft³) to the display unit.</summary>
+        internal double Convert(double v) => UnitTypeId?.TypeId switch
+        {
+        "m" => v * 0.3048, "mm" => v * 304.8, "m2" => v * 0.09290304, "m3" => v * 0.028316846592, "kg/m" => v / 0.3048, _ => v,
+        };
+}
+}
