@@ -11,7 +11,7 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>Stand-in: the shared-parameter file named by SharedParametersFilename, kept in memory; null when it does not exist.</summary>
         public Autodesk.Revit.DB.DefinitionFile OpenSharedParameterFile()
         {
-        if (string.IsNullOrEmpty(SharedParametersFilename) || !File.Exists(SharedParametersFilename)) return null;
+        if (string.IsNullOrEmpty(SharedParametersFilename) || !System.IO.File.Exists(SharedParametersFilename)) return null;
         lock (_sharedFiles) return _sharedFiles.TryGetValue(SharedParametersFilename, out var f) ? f : _sharedFiles[SharedParametersFilename] = new Autodesk.Revit.DB.DefinitionFile(SharedParametersFilename);
         }
         /// <summary>The stand-in cannot read .rvt files.</summary>
