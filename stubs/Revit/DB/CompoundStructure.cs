@@ -16,5 +16,6 @@ namespace Autodesk.Revit.DB
         public void SetLayers(IList<CompoundStructureLayer> layers) => _layers = layers.ToList();
         public IList<CompoundStructureLayer> GetLayers() => _layers.ToList();
         public double GetWidth() => _layers.Sum(l => l.Width);
+            public List<CompoundStructureLayer> Layers { get; } = new();
     }
 }

@@ -65,5 +65,11 @@ namespace Autodesk.Revit.DB
         public List<GeometryObject> Geometria { get; } = new();
         /// <summary>Stand-in only: the geometry get_Geometry hands out (creation methods build theirs).</summary>
         protected internal virtual IEnumerable<GeometryObject> BuildGeometry() => Geometria;
+            /// <summary>Stand-in only: what get_Geometry gives (solids the test or creation method set).</summary>
+        public List<GeometryObject> GeometryObjects { get; } = new();
+        /// <summary>Stand-in only: volume (ft³) of each material the element is made of.</summary>
+        public Dictionary<ElementId, double> MaterialVolumes { get; } = new();
+        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => returnPaintMaterials ? new List<ElementId>() : MaterialVolumes.Keys.ToList();
+        public double GetMaterialVolume(ElementId materialId) => MaterialVolumes.TryGetValue(materialId, out var v) ? v : 0.0;
     }
 }

@@ -11,5 +11,6 @@ namespace Autodesk.Revit.DB
 
         public override bool Equals(object obj) => obj is ForgeTypeId o && o.TypeId == TypeId;
         public override int GetHashCode() => TypeId.GetHashCode();
+            public ForgeTypeId(string typeId) { TypeId = typeId; }
     }
 }

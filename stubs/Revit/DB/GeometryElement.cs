@@ -9,5 +9,6 @@ namespace Autodesk.Revit.DB
         private readonly List<GeometryObject> _objects = new();
 
         public GeometryElement(IEnumerable<GeometryObject> objects = null) { if (objects != null) _objects.AddRange(objects); }
+            public GeometryElement() { }
     }
 }

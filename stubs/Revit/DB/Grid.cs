@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB
     public class Grid : Element
     {
         public Curve Curve { get; set; }
+        public bool IsCurved => Curve is not Line;
     }
 }

@@ -17,5 +17,9 @@ namespace Autodesk.Revit.DB
             if (AreElementsJoined(document, firstElement, secondElement)) throw new Exceptions.ArgumentException("The elements are already joined.");
             De(document).Add((firstElement.Id, secondElement.Id));
         }
+        public static void UnjoinGeometry(Document document, Element a, Element b)
+        {
+        if (document.Joins.RemoveAll(j => (j.Cutting == a.Id && j.Cut == b.Id) || (j.Cutting == b.Id && j.Cut == a.Id)) == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("The elements are not joined.");
+        }
     }
 }

@@ -8,5 +8,6 @@ namespace Autodesk.Revit.DB
         public string MaterialClass { get; set; } = "";
 
         public static ElementId Create(Document document, string name) => document.Add(new Material { Name = name }).Id;
+        public ElementId StructuralAssetId { get; set; } = ElementId.InvalidElementId;
     }
 }

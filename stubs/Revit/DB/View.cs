@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB
         public bool IsTemplate { get; set; }
         public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Coordination;
         public bool HasViewDiscipline() => true;
+        public bool CanBePrinted { get; set; } = true;
     }
 }

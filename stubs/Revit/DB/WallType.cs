@@ -8,5 +8,6 @@ namespace Autodesk.Revit.DB
         private CompoundStructure _estructura;
         public CompoundStructure GetCompoundStructure() => _estructura;
         public void SetCompoundStructure(CompoundStructure structure) { _estructura = structure; Width = structure.GetWidth(); }
+        public CompoundStructure CompoundStructure { get; set; }
     }
 }

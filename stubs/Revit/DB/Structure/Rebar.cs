@@ -70,5 +70,7 @@ namespace Autodesk.Revit.DB.Structure
         public IList<Curve> GetTransformedCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius,
             MultiplanarOption multiplanarOption, int barPositionIndex) =>
             GetCenterlineCurves(adjustForSelfIntersection, suppressHooks, suppressBendRadius, multiplanarOption, barPositionIndex);
+        public double TotalLength { get; set; }
+        public int Quantity { get; set; } = 1;
     }
 }

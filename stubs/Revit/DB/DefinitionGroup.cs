@@ -1,0 +1,10 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class DefinitionGroup
+    {
+            public DefinitionGroup(string name) { Name = name; }
+        public string Name { get; }
+        public Definitions Definitions { get; } = new Definitions();
+}
+}
