@@ -4,7 +4,6 @@
  * a point on a level at elevation 3 gets Z 3 instead of 0.
  */
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
 
 namespace MelteLor.Topografia
 {

@@ -70,7 +70,7 @@ namespace MelteLor.Topografia
         /// menos de 5 km. null si falta la geolocalización, la latitud está fuera del rango UTM,
         /// no hay Project Base Point o ninguna zona concuerda.
         /// </summary>
-        public static (double este, double norte, int zona, bool sur)? PuntoBaseReal(Document doc)
+        public static (double lat, double lon, int zona, bool sur)? PuntoBaseReal(Document doc)
         {
             var site = doc.SiteLocation;
             // Revit stores latitude and longitude in radians; they are converted to degrees here.
@@ -98,8 +98,8 @@ namespace MelteLor.Topografia
                 // A zone is accepted only if the site's own latitude and longitude, projected into
                 // it, land within 5000 m of the base point's shared position.
                 if (Math.Sqrt(Math.Pow(referencia.Este - e, 2) + Math.Pow(referencia.Norte - n, 2)) >= 5000) continue;
-                // The first accepted zone wins, and the returned pair is the result of ALatLon,
-                // not the UTM metres.
+                // The first accepted zone wins; the base point's latitude and longitude come from
+                // ALatLon, followed by the zone and hemisphere.
                 var (la, lo) = Utm.ALatLon(e, n, zona, sur);
                 return (la, lo, zona, sur);
             }
@@ -118,7 +118,7 @@ namespace MelteLor.Topografia
             Transform compartidoAInterno = InternoACompartido(doc).Inverse;
             // Only the project mode anchors at the project base point. Other modes use the
             // internal origin, and so does a project with no base point.
-            XYZ origenProyecto = ubicacion == ModoUbicacion.EnProyecto
+            XYZ origenProyecto = ubicacion == ModoUbicacion.CentroEnPuntoBase
                 ? (BasePoint.GetProjectBasePoint(doc)?.Position ?? XYZ.Zero) : XYZ.Zero;
             var resultado = new System.Collections.Generic.List<XYZ>();
             foreach (var p in puntos)

@@ -329,7 +329,7 @@ public static partial class AlturasGoogle
       // the stream ends, and a short stream leaves the rest zero.
       if (Compresion == 8 || Compresion == 32946)
       {
-        using var z = new DeflateDecoder(new MemoryStream(datos), CompressionMode.Decompress, false);
+        using var z = new ZLibStream(new MemoryStream(datos), CompressionMode.Decompress, false);
         for (int leidos = 0, q; leidos < n && (q = z.Read(d, leidos, n - leidos)) > 0; )
           leidos += q;
       }

@@ -59,7 +59,7 @@ namespace MelteLor.Ubicacion
             // point is not read and the user must type a coordinate.
             bool aislado = Math.Abs(lat0) < TopeVereda && Math.Abs(lon0) < TopeVereda
                            || (Math.Abs(lat0 - 40.42) < 0.3 && Math.Abs(lon0 + 3.70) < 0.3);
-            (double lat, double lon, int huso, bool norte)? pb = null;
+            (double lat, double lon, int huso, bool sur)? pb = null;
             // PuntoBaseReal may return null. When it returns a point, that point's latitude and
             // longitude replace the site location as the starting centre.
             if (!aislado) pb = MelteLor.Topografia.UbicacionTerreno.PuntoBaseReal(doc);
@@ -76,7 +76,7 @@ namespace MelteLor.Ubicacion
             // that the site location is used, naming the Revit city when EsCiudadDeRevit accepts
             // it.
             form.Nota(pb != null
-                ? string.Format(Messages.bps(), pb.Value.huso, pb.Value.norte ? Messages.aBe() : Messages.aBE()) + Messages.bpT()
+                ? string.Format(Messages.bps(), pb.Value.huso, pb.Value.sur ? Messages.aBe() : Messages.aBE()) + Messages.bpT()
                 : Messages.bpR() + (MelteLor.Topografia.UbicacionTerreno.EsCiudadDeRevit(sl)
                     ? Messages.bpr() + sl.PlaceName + Messages.bpS()
                     : Messages.bu()));
@@ -144,7 +144,7 @@ namespace MelteLor.Ubicacion
                 if (d > 5.0)
                 {
                     avisoUbic = string.Format(Messages.bQK(), d.ToString(Messages.Xx(), CultureInfo.GetCultureInfo(Messages.aiR())),
-                        pb.Value.huso, pb.Value.norte ? Messages.aBe() : Messages.aBE())
+                        pb.Value.huso, pb.Value.sur ? Messages.aBe() : Messages.aBE())
                         + Messages.bQk();
                     pb = null;
                 }
@@ -191,13 +191,14 @@ namespace MelteLor.Ubicacion
             string jsonArboles = null;
             var huellas = new List<HuellasMicrosoft.Huella>();
             Overture.Resultado overture = null;
-            AlturasMicrosoft alturas = null;
+            AlturasGoogle.Mapa alturas = null;
             // When a base point survived the distance check, its UTM zone and hemisphere are
             // forced, so the centre lines up with the project's coordinates. Otherwise
             // Utm.DesdeLatLon is given nulls.
             MelteLor.Topografia.PuntoUtm centro = pb != null
-                ? MelteLor.Topografia.Utm.DesdeLatLon(lat, lon, pb.Value.huso, pb.Value.norte)
+                ? MelteLor.Topografia.Utm.DesdeLatLon(lat, lon, pb.Value.huso, pb.Value.sur)
                 : MelteLor.Topografia.Utm.DesdeLatLon(lat, lon, null, null);
+            var cx = new ContextoVolumetria { doc = doc, centro = centro, radio = radio, nivel = nivel };
             // In test mode a numeric setting equal to 1 skips the Overture step entirely, which
             // exercises the OSM fallback.
             bool probarSinOverture = ModoPrueba.Activo && ModoPrueba.ObtenerNumero(Messages.bQR(), out double vSin) && vSin == 1;
@@ -225,8 +226,7 @@ namespace MelteLor.Ubicacion
                         try
                         {
                             p(0, Messages.bQr());
-                            overture = await Overture.ConsultarAsync(
-                                ventana3114.Item1, ventana3114.Item2, ventana3114.Item3, ventana3114.Item4);
+                            overture = await Overture.LeerAsync(lat, lon, radio, conPistas, conVerde, m => p(0, m), ct);
                         }
                         catch (Exception ex)
                         {
@@ -237,7 +237,7 @@ namespace MelteLor.Ubicacion
                         try
                         {
                             p(lArboles, Messages.bQS());
-                            jsonArboles = await Osm.ConsultarAsync(consultaArboles);
+                            jsonArboles = await DescargaOsm.DescargarAsync(consultaArboles, TimeSpan.FromSeconds(45), ct);
                         }
                         catch (Exception ex) { fallaArboles = ex.Message; }
 
@@ -246,8 +246,7 @@ namespace MelteLor.Ubicacion
                         p(lAlturas, Messages.bQs());
                         try
                         {
-                            alturas = await AlturasMicrosoft.ConsultarAsync(
-                                ventana3114.Item1, ventana3114.Item2, ventana3114.Item3, ventana3114.Item4);
+                            alturas = await AlturasGoogle.LeerAsync(centro.Zona, centro.Sur, ventana3114, m => p(lAlturas, m), ct);
                         }
                         catch (Exception ex) { fallaAlturas = ex.Message; }
                     }
@@ -286,12 +285,12 @@ namespace MelteLor.Ubicacion
                             async (p, ct) =>
                             {
                                 p(0, Messages.bQr());
-                                try { json = await Osm.ConsultarAsync(consulta); }
+                                try { json = await DescargaOsm.DescargarAsync(consulta, TimeSpan.FromSeconds(45), ct); }
                                 catch (Exception ex) { fallaOsm = ex.Message; }
                                 if (bajarHuellas)
                                 {
                                     p(1, Messages.bQV());
-                                    try { huellas = await HuellasMicrosoft.Edificios.ConsultarAsync(lat, lon, radio); }
+                                    try { huellas = await HuellasMicrosoft.LeerAsync(lat, lon, radio, m => p(1, m), ct); }
                                     catch (Exception ex) { fallaMicrosoft = ex.Message; }
                                 }
                             }))
@@ -331,8 +330,8 @@ namespace MelteLor.Ubicacion
                 {
                     // A parse error is turned into an OSM failure, so it gets the same handling as
                     // a failed download further down.
-                    edificios = Parsear(json);
-                    if (conPistas) pistas = PistasDe(json);
+                    edificios = ParseFootprints(json);
+                    if (conPistas) pistas = LeerVias(json);
                     if (conVerde)
                     {
                         // ParseZoneLayout yields both polygons and trees. On the OSM path the
@@ -381,16 +380,17 @@ namespace MelteLor.Ubicacion
             // trusted, so centring on the base point is used instead.
             if (avisoUbic != null && modo == MelteLor.Topografia.ModoUbicacion.CoordenadasCompartidas)
                 modo = MelteLor.Topografia.ModoUbicacion.CentroEnPuntoBase;
+            cx.modo = modo;
 
             // Extra footprints are kept only where DesdePerimetro against the already parsed
             // outlines is at most one third. This avoids drawing the same building twice from two
             // sources.
             if (huellas.Count > 0)
             {
-                var carasIa = edificios.Select(ContornoProyectado).ToList();
+                var carasIa = edificios.Select(cx.ProjectFootprint).ToList();
                 foreach (var h in huellas)
                 {
-                    if (DesdePerimetro(h.Contorno.Select(ProyectarPunto).ToList(), carasIa) <= 1.0 / 3.0)
+                    if (EstimarAreaFraccion(h.Contorno.Select(cx.ProjectPoint).ToList(), carasIa) <= 1.0 / 3.0)
                         edificios.Add(new BuildingFootprint(h.Id, h.Contorno, h.Altura, null,
                                                             Messages.bu(), Messages.bu(), true, h.Fuente, null));
                 }
@@ -398,41 +398,46 @@ namespace MelteLor.Ubicacion
 
             // The lot filter is always applied. The buildings it removes are listed in delLote
             // only when that option is ticked, and then they are reported as warnings.
-            var finales = edificios.Where(DentroDelRadio).ToList();
+            var finales = edificios.Where(cx.TouchesSite).ToList();
             var delLote = form.LeerSiNo(Messages.bQD())
-                ? finales.Where(EsDelLote).ToList() : new List<BuildingFootprint>();
-            finales = finales.Where(FueraDelLote).ToList();
+                ? finales.Where(cx.ContainsSiteCenter).ToList() : new List<BuildingFootprint>();
+            cx.delLote = delLote;
+            finales = finales.Where(cx.IsOutsideLot).ToList();
             // When nothing remains, the message names the radius and, if a lot building was found,
             // the street of the first one, so the user knows why the result is empty.
             if (finales.Count == 0)
             {
                 Comun.Aviso.Mostrar(Messages.bpp(),
                     delLote.Count > 0
-                        ? string.Format(Messages.bqd(), radio, NombreCalle(delLote[0]))
+                        ? string.Format(Messages.bqd(), radio, cx.DescribeFootprint(delLote[0]))
                         : string.Format(Messages.bqD(), radio));
                 return Result.Cancelled;
             }
             foreach (var h in delLote)
-                avisos.Add(Messages.bqE() + NombreCalle(h) + Messages.bqe());
+                avisos.Add(Messages.bqE() + cx.DescribeFootprint(h) + Messages.bqe());
 
             // Satellite heights are merged before drawing, so the height cascade below can use
             // AlturaSat.
+            cx.alturas = alturas;
             if (alturas != null)
-                finales = finales.Select(AplicarAlturaSatelite).ToList();
+                finales = finales.Select(cx.WithSatelliteHeight).ToList();
 
             string origenAltura = overture != null ? Messages.bqF() : Messages.aRv();
             double z0 = nivel.ProjectElevation;
+            cx.z0 = z0;
             // The centre is projected the same way as all the other geometry and dropped to the
             // chosen level's elevation. Every height below is measured from that z0.
-            var cProy = ToXYZ(new[] { (lat, lon) })[0];
+            var cProy = cx.ToInternalPoints(new[] { (lat, lon) })[0];
             var cI = new XYZ(cProy.X, cProy.Y, z0);
+            cx.cI = cI;
             // Both zones read the same option and differ only in the boolean passed to
             // ZonaIntermediaCaja. Each is null when the option is off. Their Item1–Item4 are used
             // below as minimum X, minimum Y, maximum X and maximum Y.
             var zonaArb = !form.LeerSiNo(Messages.bQE()) ? null
-                : ZonaIntermediaCaja(doc, radio * PiesPorMetro, true);
+                : LimitesDelModelo(doc, radio * PiesPorMetro, true);
             var zonaVias = !form.LeerSiNo(Messages.bQE()) ? null
-                : ZonaIntermediaCaja(doc, radio * PiesPorMetro, false);
+                : LimitesDelModelo(doc, radio * PiesPorMetro, false);
+            cx.zonaVias = zonaVias;
 
             int nAltura = 0, nEstim = 0, nAlturaSat = 0, nAlturaEstim = 0, edif = 0, huellasIa = 0;
             int nPistas = 0, nPatios = 0, net = 0, nVerdes = 0, nArboles = 0, sinAltura = 0;
@@ -473,18 +478,18 @@ namespace MelteLor.Ubicacion
 
                 // Material returns the id of a material with this name and colour; the extra
                 // strings are passed through to it.
-                var matEntorno = Material(doc, Messages.bqg(), new Color(236, 236, 232),
+                var matEntorno = ObtenerMaterial(doc, Messages.bqg(), new Color(236, 236, 232),
                     Messages.bqH(), Messages.bqh(), Messages.bqI(), Messages.bqi(), Messages.bqJ());
-                var matHorm = Material(doc, Messages.bqj(), new Color(212, 213, 214),
+                var matHorm = ObtenerMaterial(doc, Messages.bqj(), new Color(212, 213, 214),
                     Messages.bqH(), Messages.bqJ(), Messages.bqi(), Messages.ht());
-                var matSuelo = Material(doc, Messages.bqK(), new Color(168, 168, 164), Messages.ht(), Messages.bqH(), Messages.bqJ());
-                var matViaEnt = Material(doc, Messages.bqk(), new Color(112, 114, 118),
+                var matSuelo = ObtenerMaterial(doc, Messages.bqK(), new Color(168, 168, 164), Messages.ht(), Messages.bqH(), Messages.bqJ());
+                var matViaEnt = ObtenerMaterial(doc, Messages.bqk(), new Color(112, 114, 118),
                     Messages.bqL(), Messages.bql(), Messages.bqM(), Messages.ht());
-                var matPatio = Material(doc, Messages.bqm(), new Color(196, 194, 188),
+                var matPatio = ObtenerMaterial(doc, Messages.bqm(), new Color(196, 194, 188),
                     Messages.ht(), Messages.anm(), Messages.bqN(), Messages.bqn());
                 // The mask comes from the building zone. Buildings, green areas and paths are cut
                 // against it so nothing is drawn inside that zone.
-                Solid mascaraZona = MascaraZona(matEntorno, zonaArb);
+                Solid mascaraZona = cx.CreateZoneBox(matEntorno, zonaArb);
 
                 // Stores the full-height solid and plan box of each non-footprint building, so
                 // footprint buildings drawn later can be cut where they overlap them.
@@ -527,18 +532,18 @@ namespace MelteLor.Ubicacion
                     }
                     try
                     {
-                        var loop = BuildCurveLoop(ToXYZ(e.Contorno));
+                        var loop = BuildCurveLoop(cx.ToInternalPoints(e.Contorno));
                         // A null loop means the outline could not be closed into a valid loop, so
                         // the building is skipped without an error.
                         if (loop == null) continue;
 
                         // A building that Sobre finds on the masked zone is counted in net and
                         // skipped.
-                        if (mascaraZona != null && Sobre(loop, altura, mascaraZona, matEntorno)) { net++; continue; }
+                        if (mascaraZona != null && IntersectaSolido(loop, altura, mascaraZona, matEntorno)) { net++; continue; }
                         // With split-by-floors on, the massing is cut into one piece per floor;
                         // otherwise it is a single piece.
                         var partes = BuildSplitSolids(loop, altura, porPisos ? pisos : 1, matEdif, matSuelo);
-                        var (hx0, hy0, hx1, hy1) = Caja(loop);
+                        var (hx0, hy0, hx1, hy1) = LimitesDelContorno(loop);
                         // Parsed buildings come first in finales and footprints were appended
                         // after them. Each footprint building can therefore be cut by the holes of
                         // all overlapping parsed buildings, and is dropped if nothing is left.
@@ -555,7 +560,7 @@ namespace MelteLor.Ubicacion
                                 // The hole runs from 1 m below the level to 500 m above it, so it
                                 // always fully contains any overlapping footprint mass. A failure
                                 // here just means no hole is recorded for this building.
-                                huecosEdificios.Add((ExtrudePolygon(loop.Select(GetCurveAnchor).ToList(),
+                                huecosEdificios.Add((ExtrudePolygon(loop.Select(CacheDelegados.Instance.GetCurveAnchor).ToList(),
                                     z0 - 1.0 * PiesPorMetro, 500 * PiesPorMetro, matEdif), hx0, hy0, hx1, hy1));
                             }
                             catch { }
@@ -611,13 +616,13 @@ namespace MelteLor.Ubicacion
                         // One of them is drawn later as a cycle path.
                         if (tipo == Messages.bqu() || tipo == Messages.bqV() || tipo == Messages.bqv()) continue;
 
-                        var ruta = ToXYZ(carril.Eje);
+                        var ruta = cx.ToInternalPoints(carril.Eje);
                         double anchoVia = Osm.AnchoVia(carril.Tipo, carril.Ancho) * PiesPorMetro;
                         // A per-road sidewalk width overrides the form value, and the side setting
                         // decides whether the left, the right or both sides are widened.
                         double anchoVer = (carril.AnchoVereda ?? anchoVereda) * PiesPorMetro;
-                        double sobI = carril.Vereda is SideOption.Todos or SideOption.Izquierda ? anchoVer : 0;
-                        double sobD = carril.Vereda is SideOption.Todos or SideOption.Derecha ? anchoVer : 0;
+                        double sobI = carril.Vereda is SideOption.Ambos or SideOption.Izquierda ? anchoVer : 0;
+                        double sobD = carril.Vereda is SideOption.Ambos or SideOption.Derecha ? anchoVer : 0;
 
                         var cuerpos = new List<Solid>();
                         // This type only ever becomes paving, so it needs the sidewalk option.
@@ -693,7 +698,7 @@ namespace MelteLor.Ubicacion
                     // the result as one shape.
                     var superficieVias = SubtractSolid(
                         SubtractSolid(UnionSolids(calzadas), discoVias, BooleanOperationsType.Intersect),
-                        MascaraZona(matViaEnt, zonaVias), BooleanOperationsType.Difference);
+                        cx.CreateZoneBox(matViaEnt, zonaVias), BooleanOperationsType.Difference);
                     if (superficieVias.Count > 0)
                     {
                         var ds = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
@@ -716,7 +721,7 @@ namespace MelteLor.Ubicacion
                         superficieVeredas = SubtractSolid(superficieVeredas, hueco, BooleanOperationsType.Difference);
                     superficieVeredas = SubtractSolid(
                         SubtractSolid(superficieVeredas, discoVeredas, BooleanOperationsType.Intersect),
-                        MascaraZona(matPatio, zonaVias), BooleanOperationsType.Difference);
+                        cx.CreateZoneBox(matPatio, zonaVias), BooleanOperationsType.Difference);
                     if (superficieVeredas.Count > 0)
                     {
                         var dr = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
@@ -731,24 +736,24 @@ namespace MelteLor.Ubicacion
                 // --- zonas verdes y árboles ---
                 if (verdes.Count > 0 || arboles.Count > 0)
                 {
-                    var matCesped = Material(doc, Messages.bqY(), new Color(122, 158, 92),
+                    var matCesped = ObtenerMaterial(doc, Messages.bqY(), new Color(122, 158, 92),
                         Messages.bqy(), Messages.bqZ(), Messages.bqz(), Messages.bRA(), Messages.bRa(), Messages.bRB());
-                    var matCopa = Material(doc, Messages.bRb(), new Color(86, 128, 68),
+                    var matCopa = ObtenerMaterial(doc, Messages.bRb(), new Color(86, 128, 68),
                         Messages.bqy(), Messages.bqz(), Messages.bRA(), Messages.bRa(), Messages.bRB(), Messages.bqJ());
-                    var matTronco = Material(doc, Messages.bRC(), new Color(112, 86, 64),
+                    var matTronco = ObtenerMaterial(doc, Messages.bRC(), new Color(112, 86, 64),
                         Messages.aOA(), Messages.bRc(), Messages.bRD(), Messages.bRd());
                     // The green disc reaches 0.03 m above the level, slightly above the sidewalks,
                     // and clips the green areas to the circle.
                     Solid discoVerde = CreateCylinder(cI, radio * PiesPorMetro, z0 - 0.14 * PiesPorMetro, 0.17 * PiesPorMetro, matCesped);
                     var veredasVerde = UnionSolids(veredas);
-                    var matTierra = Material(doc, Messages.bRE(), new Color(184, 104, 78), Messages.ht(), Messages.bqJ(), Messages.anm());
-                    var matAgua = Material(doc, Messages.bRe(), new Color(96, 150, 192),
+                    var matTierra = ObtenerMaterial(doc, Messages.bRE(), new Color(184, 104, 78), Messages.ht(), Messages.bqJ(), Messages.anm());
+                    var matAgua = ObtenerMaterial(doc, Messages.bRe(), new Color(96, 150, 192),
                         Messages.bRF(), Messages.bRf(), Messages.bRG(), Messages.bRg());
                     foreach (var zona in verdes)
                     {
                         try
                         {
-                            var lz = BuildCurveLoop(ToXYZ(zona.Contorno));
+                            var lz = BuildCurveLoop(cx.ToInternalPoints(zona.Contorno));
                             if (lz == null) continue;
                             // The zone type picks earth, water or grass. Non-grass zones are also
                             // moved by TranslateSolid.
@@ -768,7 +773,7 @@ namespace MelteLor.Ubicacion
                             solidos = SubtractSolid(solidos, mascaraZona, BooleanOperationsType.Difference);
                             if (solidos.Count == 0) continue;
                             if (matZona != matCesped)
-                                solidos = solidos.Select(TranslateSolid).ToList();
+                                solidos = solidos.Select(CacheDelegados.Instance.TranslateSolid).ToList();
 
                             var dz = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
                             dz.ApplicationId = Messages.bAO();
@@ -796,7 +801,7 @@ namespace MelteLor.Ubicacion
                         // than 0.5 m.
                         double alto = arbol.Altura ?? altArbol;
                         double copa = arbol.Copa ?? alto * 0.6;
-                        var puntosArbol = ToXYZ(arbol.Puntos);
+                        var puntosArbol = cx.ToInternalPoints(arbol.Puntos);
                         // A tree row is resampled every 6 m, so one line yields evenly spaced
                         // trees.
                         if (arbol.Fila) puntosArbol = ResamplePolyline(puntosArbol, 6.0 * PiesPorMetro);
@@ -842,20 +847,20 @@ namespace MelteLor.Ubicacion
                 // --- mobiliario urbano y sendas ---
                 if (pistas.Count > 0 || puntos.Count > 0)
                 {
-                    var matPintura = Material(doc, Messages.bRN(), new Color(242, 242, 236),
+                    var matPintura = ObtenerMaterial(doc, Messages.bRN(), new Color(242, 242, 236),
                         Messages.bqh(), Messages.bqJ(), Messages.bqI(), Messages.bRn());
-                    var matMetal = Material(doc, Messages.bRO(), new Color(52, 54, 58),
+                    var matMetal = ObtenerMaterial(doc, Messages.bRO(), new Color(52, 54, 58),
                         Messages.bRo(), Messages.Z(), Messages.bRP(), Messages.bqJ());
-                    var matMadera = Material(doc, Messages.bRp(), new Color(146, 104, 70),
+                    var matMadera = ObtenerMaterial(doc, Messages.bRp(), new Color(146, 104, 70),
                         Messages.aOA(), Messages.bRc(), Messages.bRD());
-                    var matSendero = Material(doc, Messages.bRQ(), new Color(212, 204, 186),
+                    var matSendero = ObtenerMaterial(doc, Messages.bRQ(), new Color(212, 204, 186),
                         Messages.ht(), Messages.bRq(), Messages.anm());
-                    var matCiclovia = Material(doc, Messages.bRR(), new Color(176, 76, 66),
+                    var matCiclovia = ObtenerMaterial(doc, Messages.bRR(), new Color(176, 76, 66),
                         Messages.bqL(), Messages.bqJ(), Messages.bql());
                     // Paint lies 0.136 m below the level, just 4 mm above the road top at 0.14 m
                     // below, and is 8 mm thick.
                     double zPintura = z0 - 0.136 * PiesPorMetro;
-                    var ejes = pistas.Where(ShouldKeepSpace).Select(EjeProyectado).ToList();
+                    var ejes = pistas.Where(CacheDelegados.Instance.ShouldKeepSpace).Select(cx.GetRoadAxis).ToList();
 
                     var marcas = new List<Solid>();
                     foreach (var (eje, anchoEje) in ejes)
@@ -875,7 +880,7 @@ namespace MelteLor.Ubicacion
                             {
                                 var c0 = a0 + dir * s;
                                 var c1 = a0 + dir * (s + 3.0 * PiesPorMetro);
-                                if (DentroDelBorde(c0) && DentroDelBorde(c1))
+                                if (cx.IsInRange(c0) && cx.IsInRange(c1))
                                 {
                                     try
                                     {
@@ -887,7 +892,7 @@ namespace MelteLor.Ubicacion
                             }
                         }
                     }
-                    Cascarones(marcas, Messages.bRr(), Messages.bRS(), Messages.BAI());
+                    cx.CreateDirectShape(marcas, Messages.bRr(), Messages.bRS(), Messages.BAI());
                     nMarcas = marcas.Count;
 
                     var cebras = new List<Solid>();
@@ -896,11 +901,11 @@ namespace MelteLor.Ubicacion
                     var bancos = new List<Solid>();
                     foreach (var punto in puntos)
                     {
-                        var pp = ToXYZ(new[] { (punto.Lat, punto.Lon) })[0];
+                        var pp = cx.ToInternalPoints(new[] { (punto.Lat, punto.Lon) })[0];
                         var sitio = new XYZ(pp.X, pp.Y, z0);
                         // Points outside the edge test are ignored for all kinds of street
                         // furniture.
-                        if (!DentroDelBorde(sitio)) continue;
+                        if (!cx.IsInRange(sitio)) continue;
                         try
                         {
                             if (punto.Tipo == Messages.bpn())
@@ -929,7 +934,7 @@ namespace MelteLor.Ubicacion
                                 // with a plate above it.
                                 var pie = dist < 6.0 * PiesPorMetro && ancho > 0 ? sitio + perp * (ancho / 2 + 0.4 * PiesPorMetro) : sitio;
                                 senales.Add(CreateCylinder(pie, 0.06 * PiesPorMetro, z0, 3.2 * PiesPorMetro, matMetal));
-                                senales.Add(ExtrudePolygon(Rectangulo(pie, 0.15 * PiesPorMetro, 0.15 * PiesPorMetro),
+                                senales.Add(ExtrudePolygon(EsquinasRectangulo(pie, 0.15 * PiesPorMetro, 0.15 * PiesPorMetro),
                                     z0 + 3.2 * PiesPorMetro, 0.9 * PiesPorMetro, matMetal));
                                 nSenales++;
                             }
@@ -945,26 +950,49 @@ namespace MelteLor.Ubicacion
                             {
                                 // A bench is a seat at 0.4 m with two supports set 0.65 m to each
                                 // side of its point.
-                                bancos.Add(ExtrudePolygon(Rectangulo(sitio, 0.8 * PiesPorMetro, 0.22 * PiesPorMetro),
+                                bancos.Add(ExtrudePolygon(EsquinasRectangulo(sitio, 0.8 * PiesPorMetro, 0.22 * PiesPorMetro),
                                     z0 + 0.4 * PiesPorMetro, 0.06 * PiesPorMetro, matMadera));
-                                bancos.Add(ExtrudePolygon(Rectangulo(sitio + new XYZ(-0.65 * PiesPorMetro, 0, 0), 0.05 * PiesPorMetro, 0.15 * PiesPorMetro),
+                                bancos.Add(ExtrudePolygon(EsquinasRectangulo(sitio + new XYZ(-0.65 * PiesPorMetro, 0, 0), 0.05 * PiesPorMetro, 0.15 * PiesPorMetro),
                                     z0, 0.4 * PiesPorMetro, matMetal));
-                                bancos.Add(ExtrudePolygon(Rectangulo(sitio + new XYZ(0.65 * PiesPorMetro, 0, 0), 0.05 * PiesPorMetro, 0.15 * PiesPorMetro),
+                                bancos.Add(ExtrudePolygon(EsquinasRectangulo(sitio + new XYZ(0.65 * PiesPorMetro, 0, 0), 0.05 * PiesPorMetro, 0.15 * PiesPorMetro),
                                     z0, 0.4 * PiesPorMetro, matMetal));
                                 nBancos++;
                             }
                         }
                         catch { }
                     }
-                    Cascarones(cebras, Messages.bRs(), Messages.bRT(), Messages.bRt());
-                    Cascarones(senales, Messages.bRU(), Messages.bRu(), Messages.bRV());
-                    Cascarones(farolas, Messages.bRv(), Messages.bRW(), Messages.bRw());
-                    Cascarones(bancos, Messages.bRX(), Messages.bRx(), Messages.bRY());
-                    var poligonosVerdes = verdes.Where(ShouldKeepShape).Select(ContornoDeZona).ToList();
+                    cx.CreateDirectShape(cebras, Messages.bRs(), Messages.bRT(), Messages.bRt());
+                    cx.CreateDirectShape(senales, Messages.bRU(), Messages.bRu(), Messages.bRV());
+                    cx.CreateDirectShape(farolas, Messages.bRv(), Messages.bRW(), Messages.bRw());
+                    cx.CreateDirectShape(bancos, Messages.bRX(), Messages.bRx(), Messages.bRY());
+                    var poligonosVerdes = verdes.Where(CacheDelegados.Instance.ShouldKeepShape).Select(cx.ProjectPolygon).ToList();
+
+                    // Eje de vía más cercano al punto: dirección unitaria del tramo, ancho de la vía y distancia en planta.
+                    (XYZ, double, double) FindNearestEdge(XYZ q)
+                    {
+                        (XYZ, double, double) mejor = (XYZ.BasisX, 0, double.MaxValue);
+                        foreach (var (eje, anchoEje) in ejes)
+                            for (int i = 0; i + 1 < eje.Count; i++)
+                            {
+                                var d = new XYZ(eje[i + 1].X - eje[i].X, eje[i + 1].Y - eje[i].Y, 0);
+                                double l2 = d.X * d.X + d.Y * d.Y;
+                                if (l2 < 1e-12) continue;
+                                double t = Math.Max(0, Math.Min(1, ((q.X - eje[i].X) * d.X + (q.Y - eje[i].Y) * d.Y) / l2));
+                                double dist = Math.Sqrt(Math.Pow(eje[i].X + t * d.X - q.X, 2) + Math.Pow(eje[i].Y + t * d.Y - q.Y, 2));
+                                if (dist < mejor.Item3) mejor = (d / Math.Sqrt(l2), anchoEje, dist);
+                            }
+                        return mejor;
+                    }
+                    // Vértice (lat, lon) de una senda que cae dentro de alguna zona verde.
+                    bool IsInGreenArea((double X, double Y) v)
+                    {
+                        var (e, n) = cx.ProjectPoint(v);
+                        return poligonosVerdes.Any(poli => EnPoligono(poli, e, n));
+                    }
 
                     var sendas = new List<Solid>();
                     var ciclovias = new List<Solid>();
-                    foreach (var senda in pistas.Where(IsStandardSpace))
+                    foreach (var senda in pistas.Where(CacheDelegados.Instance.IsStandardSpace))
                     {
                         // Only paths with at least one vertex inside a green area are drawn. Cycle
                         // paths are the type that was left out of the carriageway earlier.
@@ -973,7 +1001,7 @@ namespace MelteLor.Ubicacion
                         // Default widths are 2.4 m for cycle paths and 1.8 m for paths. The slab
                         // starts 0.01 m above the level and is 0.035 m thick.
                         double anchoSenda = (senda.Ancho ?? (esCiclovia ? 2.4 : 1.8)) * PiesPorMetro;
-                        foreach (var (a0, a1) in EnumerateSegmentPairs(ToXYZ(senda.Eje), cI, radio * PiesPorMetro))
+                        foreach (var (a0, a1) in EnumerateSegmentPairs(cx.ToInternalPoints(senda.Eje), cI, radio * PiesPorMetro))
                         {
                             try
                             {
@@ -985,16 +1013,16 @@ namespace MelteLor.Ubicacion
                         nSendas++;
                     }
                     if (sendas.Count > 0)
-                        Cascarones(SubtractSolid(UnionSolids(sendas), MascaraZona(matSendero, zonaArb), BooleanOperationsType.Difference),
+                        cx.CreateDirectShape(SubtractSolid(UnionSolids(sendas), cx.CreateZoneBox(matSendero, zonaArb), BooleanOperationsType.Difference),
                             Messages.bRy(), Messages.bRZ(), Messages.bRz());
                     if (ciclovias.Count > 0)
-                        Cascarones(SubtractSolid(UnionSolids(ciclovias), MascaraZona(matCiclovia, zonaArb), BooleanOperationsType.Difference),
+                        cx.CreateDirectShape(SubtractSolid(UnionSolids(ciclovias), cx.CreateZoneBox(matCiclovia, zonaArb), BooleanOperationsType.Difference),
                             Messages.brA(), Messages.bra(), Messages.brB());
                 }
 
                 // AplicarAjustes runs before the commit, so its changes land in the same
                 // transaction.
-                AplicarAjustes(doc);
+                AsegurarVista3D(doc);
                 tc.Commit();
             }
 

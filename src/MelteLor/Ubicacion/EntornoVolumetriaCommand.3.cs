@@ -292,7 +292,7 @@ namespace MelteLor.Ubicacion
             // Fewer than 2 or more than 80 cuts, or bands of 1.5 ft or less, give one unsplit
             // solid.
             if (cortes < 2 || cortes > 80 || tramo <= 1.5)
-                return new List<Solid> { ExtrudeLoop(contorno, 0, altura, material) };
+                return new List<Solid> { ExtruirDesdeCota(contorno, 0, altura, material) };
             // The joint is first tried with the inward-offset outline and then with the outline
             // itself; a null offset is skipped.
             foreach (CurveLoop junta in new[] { OffsetLoop(contorno, 0.32808398950131235), contorno })
@@ -306,9 +306,9 @@ namespace MelteLor.Ubicacion
                         bool ultimo = i == cortes - 1;
                         // Every band but the last is shortened by the 0.15 joint height, so the
                         // bands and joints stack without overlap up to the full height.
-                        solidos.Add(ExtrudeLoop(contorno, i * tramo, ultimo ? tramo : tramo - 0.15, material));
+                        solidos.Add(ExtruirDesdeCota(contorno, i * tramo, ultimo ? tramo : tramo - 0.15, material));
                         if (!ultimo)
-                            solidos.Add(ExtrudeLoop(junta, (i + 1) * tramo - 0.15, 0.15, materialJunta));
+                            solidos.Add(ExtruirDesdeCota(junta, (i + 1) * tramo - 0.15, 0.15, materialJunta));
                     }
                     return solidos;
                 }
@@ -318,7 +318,7 @@ namespace MelteLor.Ubicacion
             }
             // Reached only when both joint outlines failed; returns the same single solid as the
             // early exit.
-            return new List<Solid> { ExtrudeLoop(contorno, 0, altura, material) };
+            return new List<Solid> { ExtruirDesdeCota(contorno, 0, altura, material) };
         }
 
         /// <summary>Desplaza el contorno hacia dentro (de los dos desplazamientos, el de menor área);
@@ -522,6 +522,41 @@ namespace MelteLor.Ubicacion
             if (union != null) resultado.Insert(0, union);
             return resultado;
         }
+
+        /// <summary>Rectángulo envolvente en planta de una huella.</summary>
+        private sealed class PlanBounds
+        {
+            public double x0, x1, y0, y1;
+
+            internal bool IntersectsBounds(List<(double x, double y)> poli)
+                => poli.Count > 0 && poli.Min(p => p.x) <= x1 && poli.Max(p => p.x) >= x0
+                   && poli.Min(p => p.y) <= y1 && poli.Max(p => p.y) >= y0;
+        }
+
+        /// <summary>Lleva cada punto a la cota z.</summary>
+        private sealed class ElevationSetter
+        {
+            public double z;
+
+            internal XYZ WithElevation(XYZ p) => new XYZ(p.X, p.Y, z);
+        }
+
+        /// <summary>Tramos consecutivos de la polilínea que pasan a menos de <paramref name="alcance"/> del centro, en planta.</summary>
+        private static IEnumerable<(XYZ, XYZ)> EnumerateSegmentPairs(IList<XYZ> ruta, XYZ centro, double alcance)
+        {
+            for (int i = 0; i + 1 < ruta.Count; i++)
+            {
+                XYZ a = ruta[i], b = ruta[i + 1];
+                double dx = b.X - a.X, dy = b.Y - a.Y, l2 = dx * dx + dy * dy;
+                double t = l2 < 1e-12 ? 0 : Math.Max(0, Math.Min(1, ((centro.X - a.X) * dx + (centro.Y - a.Y) * dy) / l2));
+                if (Math.Sqrt(Math.Pow(a.X + t * dx - centro.X, 2) + Math.Pow(a.Y + t * dy - centro.Y, 2)) <= alcance)
+                    yield return (a, b);
+            }
+        }
+
+        /// <summary>Las cajas en planta del hueco y del edificio se tocan.</summary>
+        private static bool Solapa((Solid s, double x0, double y0, double x1, double y1) h, double x0, double y0, double x1, double y1)
+            => h.x0 <= x1 && h.x1 >= x0 && h.y0 <= y1 && h.y1 >= y0;
 
         private static List<Solid> SubtractSolid(List<Solid> solidos, Solid herramienta, BooleanOperationsType operacion)
         {

@@ -47,6 +47,9 @@ namespace MelteLor.Ubicacion
             try { vista.SetCategoryHidden(new ElementId(BuiltInCategory.OST_Levels), true); } catch { }
         }
 
+        /// <summary>Lado de la via con vereda.</summary>
+        private enum SideOption { Ninguno, Izquierda, Derecha, Ambos }
+
         /// <summary>Tramo de via: eje, ancho y veredas.</summary>
         private sealed record SpaceRecord(long Id, string Tipo,
             List<(double X, double Y)> Eje, double? Ancho, SideOption Vereda, double? AnchoVereda, bool Area);
@@ -54,7 +57,7 @@ namespace MelteLor.Ubicacion
         /// <summary>Huella de una edificacion del entorno.</summary>
         private sealed partial record BuildingFootprint(long Id, List<(double X, double Y)> Contorno,
             double? Altura, double? Pisos, string Nombre, string Uso, bool Microsoft = false,
-            string FuenteIa = "Microsoft", double? AlturaSatelite = null);
+            string FuenteIa = "Microsoft", double? AlturaSat = null);
 
         /// <summary>
         /// Caja en planta de los elementos constructivos del modelo. Devuelve null si no

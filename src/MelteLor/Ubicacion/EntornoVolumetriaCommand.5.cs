@@ -332,6 +332,7 @@ namespace MelteLor.Ubicacion
             }
         }
 
+#if false // copia de la huella: el record de EntornoVolumetriaCommand.4.cs es el que se compila
         private sealed partial class BuildingFootprint : IEquatable<BuildingFootprint>
         {
             /// <summary>
@@ -480,6 +481,7 @@ namespace MelteLor.Ubicacion
                 AlturaSat = this.AlturaSat;
             }
         }
+#endif
 
         /// <summary>
         /// A numbered contour with a type label and a name, filtered by Tipo through

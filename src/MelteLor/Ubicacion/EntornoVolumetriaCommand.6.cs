@@ -174,7 +174,7 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
         internal bool TouchesSite(BuildingFootprint k)
         {
             List<(double Item1, double Item2)> item = this.GetFootprintRing(k);
-            if (EntornoVolumetriaCommand.IsPointInPolygon(item, this.centro.Este, this.centro.Norte)) return true;
+            if (EntornoVolumetriaCommand.EnPoligono(item, this.centro.Este, this.centro.Norte)) return true;
             // Each edge runs from vertex i to the next, wrapping to vertex 0, so the ring needs no
             // repeated closing point.
             for (int i = 0; i < item.Count; i++)
@@ -196,7 +196,7 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
         }
 
         /// <summary>El punto base del lote cae DENTRO del contorno.</summary>
-        internal bool ContainsSiteCenter(BuildingFootprint k) => EntornoVolumetriaCommand.IsPointInPolygon(this.GetFootprintRing(k), this.centro.Este, this.centro.Norte);
+        internal bool ContainsSiteCenter(BuildingFootprint k) => EntornoVolumetriaCommand.EnPoligono(this.GetFootprintRing(k), this.centro.Este, this.centro.Norte);
 
         /// <summary>
         /// Membership uses the equality of BuildingFootprint as List.Contains applies it.
@@ -387,6 +387,46 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
         internal void ReportarAlturas(string k)
         {
             this.avisar.Invoke(this.consulta.lAlturas, "alturas: " + k);
+        }
+    }
+
+    private sealed class DownloadContext
+    {
+        public ContextoVolumetria Model;
+        public CancellationToken Token;
+        public Action<int, string> avisar;
+
+        internal async Task DownloadOsmAsync()
+        {
+            avisar(0, global::Resources.Messages.bQr());
+            try { Model.json = await DescargaOsm.DescargarAsync(Model.consulta, TimeSpan.FromSeconds(45), Token).ConfigureAwait(false); }
+            catch (Exception ex) when (!Token.IsCancellationRequested) { Model.fallaOsm = ex.Message; }
+        }
+
+        internal async Task ReadFootprintsAsync()
+        {
+            try { Model.huellas = await HuellasMicrosoft.LeerAsync(Model.lat, Model.lon, Model.radio, m => avisar(1, m), Token).ConfigureAwait(false); }
+            catch (Exception ex) when (!Token.IsCancellationRequested) { Model.fallaMicrosoft = ex.Message; }
+        }
+    }
+
+    private sealed partial class TreeLoadContext
+    {
+        internal async Task CargarArbolesAsync()
+        {
+            try
+            {
+                consulta.contexto.jsonArboles = await DescargaOsm.DescargarAsync(consulta.consultaArboles, TimeSpan.FromSeconds(45), corteArboles.Token).ConfigureAwait(false);
+            }
+            catch (Exception ex) { consulta.contexto.fallaArboles = ex.Message; ReportarVegetacion(ex.Message); }
+        }
+
+        internal async Task CargarOvertureAsync()
+        {
+            var c = consulta.contexto;
+            if (c.probarSinOverture) return;
+            try { c.overture = await Overture.LeerAsync(c.lat, c.lon, c.radio, c.conPistas, c.conVerde, m => avisar(0, m), ct).ConfigureAwait(false); }
+            catch (Exception ex) when (!ct.IsCancellationRequested) { c.fallaOverture = ex.Message; }
         }
     }
 }

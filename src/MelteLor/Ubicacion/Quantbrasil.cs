@@ -235,11 +235,6 @@ namespace MelteLor.Ubicacion
         }
     }
 
-    /// <summary>
-    /// Base record for drawing primitives. Linea below is one such primitive, made of two endpoints
-    /// and a Grosor.
-    /// </summary>
-    public abstract record Primitiva;
-
+    // Linea below is one of the drawing primitives; their base record Primitiva is in Primitivas.cs.
     public sealed record Linea(double X1, double Y1, double X2, double Y2, Grosor Grosor) : Primitiva;
 }

@@ -62,5 +62,7 @@ namespace Autodesk.Revit.DB
 
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        /// <summary>Offsetting is kernel work the stand-in leaves out; callers fall back to their own offset.</summary>
+        public static CurveLoop CreateViaOffset(CurveLoop original, double offsetDist, XYZ normal) => throw new NotSupportedException("CurveLoop offsets are not modelled by the stand-in.");
     }
 }

@@ -53,5 +53,8 @@ namespace Autodesk.Revit.DB
             _elements.Clear();
             foreach (var kv in snapshot) _elements[kv.Key] = kv.Value;
         }
+        public SiteLocation SiteLocation { get; set; } = new SiteLocation();
+        public ProjectLocation ActiveProjectLocation { get; set; }
+        public Autodesk.Revit.ApplicationServices.Application Application { get; set; } = new Autodesk.Revit.ApplicationServices.Application();
     }
 }

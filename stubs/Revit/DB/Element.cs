@@ -37,5 +37,8 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() { }
         public override string ToString() => $"{GetType().Name} {Id} {Name}";
+        /// <summary>Stand-in only: the element's extent in model coordinates (null: no geometry).</summary>
+        public BoundingBoxXYZ Caja { get; set; }
+        public BoundingBoxXYZ get_BoundingBox(View view) => Caja;
     }
 }

@@ -1,0 +1,23 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class DirectShape : Element
+    {
+        public string ApplicationId { get; set; } = "";
+        public string ApplicationDataId { get; set; } = "";
+        /// <summary>Stand-in only: the geometry given to SetShape.</summary>
+        public List<GeometryObject> Shape { get; } = new();
+
+        public static DirectShape CreateElement(Document document, ElementId categoryId)
+        {
+            var ds = new DirectShape { Category = new Category((BuiltInCategory)categoryId.Value) };
+            document.Add(ds);
+            ds.AddParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, "");
+            return ds;
+        }
+
+        public static bool IsValidCategoryId(ElementId categoryId, Document document) => Enum.IsDefined(typeof(BuiltInCategory), (int)categoryId.Value);
+
+        public void SetShape(IList<GeometryObject> shape) { Shape.Clear(); Shape.AddRange(shape); }
+    }
+}

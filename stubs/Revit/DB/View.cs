@@ -1,0 +1,15 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class View : Element
+    {
+        private readonly HashSet<long> _ocultas = new();
+        public bool IsTemplate { get; set; }
+        public DisplayStyle DisplayStyle { get; set; }
+        public int Scale { get; set; } = 100;
+        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
+
+        public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) _ocultas.Add(categoryId.Value); else _ocultas.Remove(categoryId.Value); }
+        public bool GetCategoryHidden(ElementId categoryId) => _ocultas.Contains(categoryId.Value);
+    }
+}
