@@ -1,4 +1,9 @@
+using System.Net.Http;
+using System.Text;
 using MelteLor.Topografia;
+using MelteLor.Ubicacion;
+using Stubs.Archivos;
+using Stubs.Overpass;
 using Xunit;
 
 namespace MelteLor.Tests;
@@ -16,5 +21,94 @@ public class UbicacionTests
         var (lat, lon) = Utm.ALatLon(p.Este, p.Norte, p.Zona, p.Sur);
         Assert.Equal(-12.0464, lat, 6);
         Assert.Equal(-77.0428, lon, 6);
+    }
+
+    // The job reads the typed centre with LatLon.TryLeer: decimal pairs (comma or dot), degrees with
+    // hemispheres in either order, and it refuses what it cannot place.
+    [Fact]
+    public void LatLon_LeeDecimalesYGradosYRechazaLoInvalido()
+    {
+        Assert.True(LatLon.TryLeer("-12,0464; -77,0428", out var lat, out var lon, out _));
+        Assert.Equal((-12.0464, -77.0428), (lat, lon));
+        Assert.True(LatLon.TryLeer("77°2'34\" W 12°2'47\" S", out lat, out lon, out _));
+        Assert.Equal(-12.04639, lat, 4);
+        Assert.Equal(-77.04278, lon, 4);
+        Assert.False(LatLon.TryLeer("95, 10", out _, out _, out var error));
+        Assert.NotEmpty(error);
+        Assert.False(LatLon.TryLeer("12.5", out _, out _, out _));
+    }
+
+    // The query window, the Overpass query and the drawn road widths.
+    [Fact]
+    public void Osm_CajaConsultaYAnchoDeVia()
+    {
+        var (s, w, n, e) = Osm.Caja(-12.0, -77.0, 1113.2);
+        Assert.Equal(-12.01, s, 6);
+        Assert.Equal(-11.99, n, 6);
+        Assert.Equal(0.01 / Math.Cos(12.0 * Math.PI / 180), e + 77.0, 6);
+        Assert.Equal(-77.0 - (e + 77.0), w, 9);
+
+        string q = Osm.Consulta((-12.01, -77.01, -11.99, -76.99), (-12.001, -77.001, -11.999, -76.999));
+        Assert.StartsWith("[out:json]", q);
+        Assert.Contains("way[\"building\"](-12.001,-77.001,-11.999,-76.999);", q);
+        Assert.EndsWith("out geom;", q);
+
+        Assert.Equal(7.5, Osm.AnchoVia("residential", 7.5));
+        Assert.Equal(20, Osm.AnchoVia("primary_link", null));
+        Assert.Equal(8, Osm.AnchoVia("footway", null));
+    }
+
+    // Footprint tiles are looked up by Web-Mercator quadkey.
+    [Fact]
+    public void HuellasMicrosoft_QuadKeyDeNivel9()
+    {
+        Assert.Equal("300000000", HuellasMicrosoft.ToQuadKey(0, 0, 9));
+        Assert.Equal("0", HuellasMicrosoft.ToQuadKey(45, -90, 1));
+        Assert.Equal(9, HuellasMicrosoft.ToQuadKey(-12.05, -77.04, 9).Length);
+    }
+
+    // The map-data download goes to the Overpass server the setting names (here the stand-in on
+    // loopback, answering from a data file), and Osm.Leer keeps what the query's boxes hold.
+    [Fact]
+    public async Task DescargaOsm_ConsultaElServidorDelAjusteYLeeSusElementos()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        string datos = Path.Combine(dir, "osm.json");
+        File.WriteAllText(datos, """
+            {"elements":[
+             {"type":"way","id":1,"tags":{"building":"yes","name":"Casa"},"geometry":[{"lat":-12.0,"lon":-77.0},{"lat":-12.0,"lon":-76.9999},{"lat":-11.9999,"lon":-76.9999},{"lat":-12.0,"lon":-77.0}]},
+             {"type":"way","id":2,"tags":{"building":"yes"},"geometry":[{"lat":-12.5,"lon":-77.5},{"lat":-12.5,"lon":-77.4999},{"lat":-12.4999,"lon":-77.4999},{"lat":-12.5,"lon":-77.5}]},
+             {"type":"way","id":3,"tags":{"highway":"residential","width":"7,5"},"geometry":[{"lat":-12.005,"lon":-77.0},{"lat":-11.995,"lon":-77.0}]}
+            ]}
+            """);
+        using var overpass = new ServidorOverpass(datos);
+        Environment.SetEnvironmentVariable("MELTELOR_OVERPASS", overpass.Url);
+        try
+        {
+            string consulta = Osm.Consulta(Osm.Caja(-12.0, -77.0, 600), Osm.Caja(-12.0, -77.0, 100)) + "/*" + Guid.NewGuid() + "*/";
+            var elementos = Osm.Leer(await DescargaOsm.DescargarAsync(consulta, TimeSpan.FromSeconds(20), CancellationToken.None));
+            Assert.Single(overpass.Consultas);
+            Assert.Equal(new[] { "Casa", "" }, elementos.Select(x => x.Nombre).OrderByDescending(x => x));
+            Assert.Equal(7.5, elementos.Single(x => x.Tipo == "residential").Ancho);
+        }
+        finally { Environment.SetEnvironmentVariable("MELTELOR_OVERPASS", null); }
+    }
+
+    // Height blocks are read with HTTP ranges and kept in the cache file: a second read downloads nothing.
+    [Fact]
+    public async Task AlturasGoogle_LeeBloquesPorRangoYLosGuardaEnCache()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var contenido = Enumerable.Range(0, 1000).Select(i => (byte)(i % 251)).ToArray();
+        File.WriteAllBytes(Path.Combine(dir, "tesela.tif"), contenido);
+        using var archivos = new ServidorArchivos(dir);
+        long bajados = 0;
+        string cache = Path.Combine(dir, "bloque.bin");
+        var bloque = await AlturasGoogle.DescargarAsync(archivos.Url + "tesela.tif", cache, 100, 50, v => bajados += v, CancellationToken.None);
+        Assert.Equal(contenido.Skip(100).Take(50), bloque);
+        Assert.Equal(50, bajados);
+        Assert.Equal(new[] { "bytes=100-149" }, archivos.Rangos);
+        Assert.Equal(bloque, await AlturasGoogle.DescargarAsync(archivos.Url + "tesela.tif", cache, 100, 50, v => bajados += v, CancellationToken.None));
+        Assert.Single(archivos.Rangos);
     }
 }

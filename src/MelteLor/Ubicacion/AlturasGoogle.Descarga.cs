@@ -16,7 +16,7 @@ public static partial class AlturasGoogle
   /// <summary>Bytes <paramref name="inicio"/> .. inicio+cuenta-1 del archivo remoto (menos si el
   /// archivo acaba antes). Usa la caché si ya está; si no, la descarga, informa los bytes bajados a
   /// <paramref name="bajados"/> y la guarda.</summary>
-  private static async Task<byte[]> DescargarAsync(string url, string cache, long inicio, int cuenta,
+  internal static async Task<byte[]> DescargarAsync(string url, string cache, long inicio, int cuenta,
       Action<long> bajados, CancellationToken ct)
   {
     if (File.Exists(cache)) return await File.ReadAllBytesAsync(cache, ct).ConfigureAwait(false);

@@ -40,7 +40,9 @@ namespace MelteLor.Ubicacion
         /// sends the same user agent.
         /// </summary>
         private static readonly HttpClient Http = CrearCliente();
-        private static readonly string[] Servidores =
+        // Un servidor Overpass propio (ajuste MELTELOR_OVERPASS, p. ej. uno en esta máquina) reemplaza a los públicos.
+        private static string[] Servidores => Environment.GetEnvironmentVariable("MELTELOR_OVERPASS") is { Length: > 0 } propio ? new[] { propio } : Publicos;
+        private static readonly string[] Publicos =
         {
             "https://overpass-api.de/api/interpreter",
             "https://overpass.kumi.systems/api/interpreter",
