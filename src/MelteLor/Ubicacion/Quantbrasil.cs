@@ -40,7 +40,9 @@ namespace MelteLor.Ubicacion
         /// sends the same user agent.
         /// </summary>
         private static readonly HttpClient Http = CrearCliente();
-        private static readonly string[] Servidores =
+        // Un servidor Overpass propio (ajuste MELTELOR_OVERPASS, p. ej. uno en esta máquina) reemplaza a los públicos.
+        private static string[] Servidores => Environment.GetEnvironmentVariable("MELTELOR_OVERPASS") is { Length: > 0 } propio ? new[] { propio } : Publicos;
+        private static readonly string[] Publicos =
         {
             "https://overpass-api.de/api/interpreter",
             "https://overpass.kumi.systems/api/interpreter",
@@ -235,11 +237,6 @@ namespace MelteLor.Ubicacion
         }
     }
 
-    /// <summary>
-    /// Base record for drawing primitives. Linea below is one such primitive, made of two endpoints
-    /// and a Grosor.
-    /// </summary>
-    public abstract record Primitiva;
-
+    // Linea below is one of the drawing primitives; their base record Primitiva is in Primitivas.cs.
     public sealed record Linea(double X1, double Y1, double X2, double Y2, Grosor Grosor) : Primitiva;
 }

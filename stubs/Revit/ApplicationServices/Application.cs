@@ -17,5 +17,8 @@ namespace Autodesk.Revit.ApplicationServices
         }
         /// <summary>The stand-in cannot read .rvt files.</summary>
         public Autodesk.Revit.DB.Document OpenDocumentFile(string fileName) => throw new NotSupportedException("The stand-in cannot open " + fileName);
+        /// <summary>Stand-in only: the library assets the application offers.</summary>
+        public List<Autodesk.Revit.DB.Visual.Asset> Assets { get; } = new();
+        public IList<Autodesk.Revit.DB.Visual.Asset> GetAssets(Autodesk.Revit.DB.Visual.AssetType assetType) => Assets;
     }
 }

@@ -63,5 +63,7 @@ namespace Autodesk.Revit.DB
         public IList<FailureMessage> GetWarnings() => Warnings.ToList();
         /// <summary>Stand-in only: geometry joins, the cutting element first.</summary>
         internal List<(ElementId Cutting, ElementId Cut)> Joins { get; } = new();
+        public SiteLocation SiteLocation { get; set; } = new SiteLocation();
+        public ProjectLocation ActiveProjectLocation { get; set; }
     }
 }

@@ -71,5 +71,7 @@ namespace Autodesk.Revit.DB
         public Dictionary<ElementId, double> MaterialVolumes { get; } = new();
         public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => returnPaintMaterials ? new List<ElementId>() : MaterialVolumes.Keys.ToList();
         public double GetMaterialVolume(ElementId materialId) => MaterialVolumes.TryGetValue(materialId, out var v) ? v : 0.0;
+        /// <summary>Stand-in only: the element's extent in model coordinates (null: no geometry).</summary>
+        public BoundingBoxXYZ Caja { get; set; }
     }
 }

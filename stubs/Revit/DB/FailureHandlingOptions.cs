@@ -10,5 +10,6 @@ namespace Autodesk.Revit.DB
         public bool ForcedModalHandling { get; private set; } = true;
         public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) { ClearAfterRollback = clearAfterRollback; return this; }
         public FailureHandlingOptions SetForcedModalHandling(bool forcedModalHandling) { ForcedModalHandling = forcedModalHandling; return this; }
+        public IFailuresPreprocessor FailuresPreprocessor { get; private set; }
     }
 }

@@ -9,5 +9,6 @@ namespace Autodesk.Revit.DB
 
         public static ElementId Create(Document document, string name) => document.Add(new Material { Name = name }).Id;
         public ElementId StructuralAssetId { get; set; } = ElementId.InvalidElementId;
+        public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
     }
 }

@@ -7,5 +7,12 @@ namespace Autodesk.Revit.DB
         public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Coordination;
         public bool HasViewDiscipline() => true;
         public bool CanBePrinted { get; set; } = true;
+        private readonly HashSet<long> _ocultas = new();
+        public DisplayStyle DisplayStyle { get; set; }
+        public int Scale { get; set; } = 100;
+        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
+
+        public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) _ocultas.Add(categoryId.Value); else _ocultas.Remove(categoryId.Value); }
+        public bool GetCategoryHidden(ElementId categoryId) => _ocultas.Contains(categoryId.Value);
     }
 }

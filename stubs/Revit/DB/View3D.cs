@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class View3D : View
     {
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId) => document.Add(new View3D { TypeId = viewFamilyTypeId });
     }
 }
