@@ -1,0 +1,102 @@
+using Autodesk.Revit.DB;
+using MelteLor.Etabs;
+using Xunit;
+
+namespace MelteLor.Tests;
+
+public class EtabsTests
+{
+    private static readonly string Archivo = Path.Combine(AppContext.BaseDirectory, "Datos", "Edificio.e2k");
+    private const double Pies = 3.280839895013123;
+
+    [Fact]
+    public void Importar_CreaNivelesColumnasVigasMurosYLosasDondeLosPoneElArchivo()
+    {
+        var m = LectorE2k.Leer(Archivo);
+        var doc = new Document();
+        var r = ImportadorEtabs.Importar(doc, m, new ImportadorEtabs.Opciones());
+
+        var niveles = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).ToList();
+        Assert.Equal(new[] { 0, 3.5, 6.5 }, niveles.Select(l => Math.Round(l.Elevation / Pies, 3)));
+        Assert.Equal(3, r.NivelesNuevos);
+        Assert.Equal(4, r.Columnas);
+        Assert.Equal(2, r.Vigas);
+        Assert.Equal(1, r.Muros);
+        Assert.Equal(1, r.Losas);
+
+        var columnas = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralColumns)
+            .WhereElementIsNotElementType().Cast<FamilyInstance>().ToList();
+        Assert.Contains(columnas, c => c.Location is LocationPoint p && Math.Abs(p.Point.X - 6 * Pies) < 1e-6 && Math.Abs(p.Point.Y) < 1e-6);
+        var viga = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralFraming)
+            .WhereElementIsNotElementType().Cast<FamilyInstance>().Select(v => (Line)((LocationCurve)v.Location).Curve)
+            .Single(l => Math.Abs(l.GetEndPoint(0).X - 6 * Pies) < 1e-6);
+        Assert.Equal(5 * Pies, viga.GetEndPoint(1).Y, 6);
+        Assert.Equal(6.5 * Pies, viga.GetEndPoint(1).Z, 6);
+
+        var muro = new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>().Single();
+        var eje = ((LocationCurve)muro.Location).Curve;
+        Assert.Equal(0, eje.GetEndPoint(0).X, 6);
+        Assert.Equal(5 * Pies, Math.Abs(eje.GetEndPoint(1).Y - eje.GetEndPoint(0).Y), 6);
+        var losa = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>().Single();
+        var caja = losa.get_BoundingBox(null)!;
+        Assert.Equal(6 * Pies, caja.Max.X - caja.Min.X, 6);
+        Assert.Equal(5 * Pies, caja.Max.Y - caja.Min.Y, 6);
+    }
+
+    [Fact]
+    public void Leer_PasaLasLongitudesAMetrosYLosPisosDeAbajoArriba()
+    {
+        var m = LectorE2k.Leer(Archivo);
+        Assert.Equal("ETABS 21.0.0", m.Programa);
+        Assert.Equal(new[] { ("Base", 0.0), ("Story1", 3.5), ("Story2", 6.5) }, m.Pisos.Select(p => (p.Nombre, Math.Round(p.Cota, 6))));
+        var c1 = m.Columnas.First(c => c.Id == "C1" && c.Piso == "Story1");
+        Assert.Equal(("Base", 0.0, 3.5, 90.0), (c1.PisoBase, c1.ZBase, c1.ZTope, c1.Angulo));
+        Assert.Equal(0.4, c1.Seccion.D, 9);
+        var muro = Assert.Single(m.Muros);
+        Assert.Same(muro.Prop, muro.TipoPropiedad);
+        Assert.Equal((0.25, 0.0, 3.5), (muro.Prop.Espesor, muro.ZBase, muro.ZTope));
+        Assert.Equal(new[] { ("A", 0.0, -1.0, 0.0, 6.0), ("2", -1.0, 5.0, 7.0, 5.0) },
+            m.Ejes.Where(e => e.Nombre is "A" or "2").Select(e => (e.Nombre, e.X1, e.Y1, e.X2, e.Y2)));
+    }
+
+    [Fact]
+    public void Leer_ReconoceLaFormaDeCadaSeccionEnLasUnidadesDelArchivo()
+    {
+        string[] secciones =
+        {
+            "FRAMESECTION \"R\" MATERIAL \"C\" SHAPE \"Concrete Rectangular\" D 600 B 300",
+            "FRAMESECTION \"O\" MATERIAL \"C\" SHAPE \"Concrete Circle\" D 500",
+            "FRAMESECTION \"W\" MATERIAL \"A\" FILE \"AISC16.xml\" SHAPE \"W14X30\"",
+            "FRAMESECTION \"T\" MATERIAL \"A\" SHAPE \"Steel Tube\" D 200 B 100 TF 8 TW 6",
+            "FRAMESECTION \"P\" MATERIAL \"A\" SHAPE \"Steel Pipe\" D 150 T 5",
+            "FRAMESECTION \"SD\" MATERIAL \"C\" SHAPE \"SD Section\"",
+        };
+        var ruta = Path.GetTempFileName();
+        File.WriteAllLines(ruta, new[] { "UNITS \"KN\" \"MM\" \"C\"", "STORY \"S1\" HEIGHT 3000", "STORY \"Base\" ELEV 0",
+            "POINT \"1\" 0 0", "LINE \"C1\" COLUMN \"1\" \"1\" 1" }
+            .Concat(secciones).Concat(new[] { "R", "O", "W", "T", "P", "SD" }.Select(n => "LINEASSIGN \"C1\" \"S1\" SECTION \"" + n + "\"")));
+        var s = LectorE2k.Leer(ruta).Columnas.Select(c => c.Seccion).ToList();
+        File.Delete(ruta);
+
+        Assert.Equal(new[] { LectorE2k.Forma.Rectangular, LectorE2k.Forma.Circular, LectorE2k.Forma.AceroCatalogo,
+            LectorE2k.Forma.AceroTubo, LectorE2k.Forma.AceroTuboRedondo, LectorE2k.Forma.Contorno }, s.Select(x => x.Forma));
+        Assert.Equal((0.6, 0.3), (s[0].D, s[0].B));
+        Assert.True(s[1].Circular && s[4].Circular && !s[3].Circular);
+        Assert.Equal("W14X30", s[2].Catalogo);
+        Assert.Equal((0.2, 0.1, 0.008, 0.006), (s[3].D, s[3].B, s[3].TF, s[3].TW));
+        Assert.Equal(0.005, s[4].TW, 9);
+        Assert.True(LectorE2k.EsAcero(s[2].Forma) && !LectorE2k.EsAcero(s[1].Forma));
+        Assert.True(LectorE2k.EsPerfilEtiquetado("W14x30 acero", "W14X30"));
+        Assert.False(LectorE2k.EsPerfilEtiquetado("W14X300", "W14X30"));
+    }
+
+    [Fact]
+    public void Leer_CuentaLoOmitidoYAvisaDeLaLineaMalFormada()
+    {
+        var m = LectorE2k.Leer(Archivo);
+        Assert.Equal(1, m.Omitidos["LINE NULL"]);
+        var aviso = Assert.Single(m.Avisos);
+        Assert.Contains("POINT \"5\"", aviso);
+        Assert.Equal(4, m.Columnas.Count);
+    }
+}
