@@ -350,7 +350,7 @@ namespace MelteLor.Etabs
                 : f.Contains("I/WIDE FLANGE") || f == "STEEL I" ? Forma.AceroI
                 : f.Contains("CHANNEL") ? Forma.AceroCanal
                 : f.Contains("ANGLE") ? Forma.AceroAngulo
-                : f.Contains("TEE") ? Forma.AceroInvertido
+                : f.EndsWith(" TEE") ? Forma.AceroInvertido
                 : f.Contains("PIPE") ? Forma.AceroTuboRedondo
                 : f.Contains("TUBE") || f.Contains("BOX") ? Forma.AceroTubo
                 : Forma.Contorno;
