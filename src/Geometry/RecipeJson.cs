@@ -38,7 +38,7 @@ namespace Geometry
         /// written 'min ; max' and profile points are separated by '|'. NormalizeRecipe splits on
         /// the same ';' and '|' separators, so a change of separator here must be matched there.
         /// </summary>
-        private const string Reglas =
+        internal const string Reglas =
             "Reglas de la receta:\n" +
             "1. Unidades en milímetros. Ejes: X = largo (centrado en 0), Y = profundidad (centrado en 0), Z = altura desde 0 (piso). El frente del producto (puertas, cajones, asiento, controles, la cara con los agujeros de un tomacorriente o las teclas de un interruptor, la cara de la foto principal) mira hacia -Y; lo que va contra la pared queda hacia +Y.\n" +
             "2. Toda medida es un PARÁMETRO con nombre en español y valor_mm (Largo, Ancho, Altura, Espesor tablero, Pata ancho…). 'tipo': true salvo que sea una medida que cambie por ejemplar. Los valores son medidas positivas: las posiciones y retiros se escriben como expresiones de esas medidas (ej. '-Fondo / 2 + Retiro'), no como parámetros con valor 0 o negativo.\n" +
@@ -73,7 +73,7 @@ namespace Geometry
         /// limited to six shapes, and medidas_totales_mm uses 0 for a total the sheet does not
         /// give.
         /// </summary>
-        private const string EsquemaRecetaTexto = """
+        internal const string EsquemaRecetaTexto = """
         {
           "type": "object",
           "properties": {

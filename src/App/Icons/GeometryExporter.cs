@@ -76,8 +76,8 @@ namespace App.Icons
             }
 
             Directory.CreateDirectory(carpeta);
-            var archivoBin = Path.Combine(carpeta, "escena.bin");
-            var resultado = exportador.Export(archivoBin, Path.Combine(carpeta, "escena.glb"), ojo, dir,
+            var archivoGlb = Path.Combine(carpeta, "escena.glb");
+            var resultado = exportador.Export(archivoGlb, Path.Combine(carpeta, "escena.json"), ojo, dir,
                 Metadatos(aa), MarcasNumeradas(aa));
             // The elapsed time covers both the Revit export and the writing of the files.
             resultado.Segundos = sw.Elapsed.TotalSeconds;
