@@ -1,4 +1,6 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+using System.IO;
+
 namespace Autodesk.Revit.DB
 {
     /// <summary>
@@ -46,6 +48,47 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> Delete(ICollection<ElementId> ids) => ids.ToList().SelectMany(Delete).ToList();
 
         public void Regenerate() { }
+
+        private FamilyManager _familyManager;
+        private FamilyItemFactory _familyCreate;
+
+        public FamilyManager FamilyManager => IsFamilyDocument ? _familyManager ??= new FamilyManager(this) : null;
+        public FamilyItemFactory FamilyCreate => IsFamilyDocument ? _familyCreate ??= new FamilyItemFactory(this) : null;
+
+        /// <summary>Saves a family document as a small JSON file: its name, types and their values.</summary>
+        public void SaveAs(string filepath, SaveAsOptions options)
+        {
+            if (File.Exists(filepath) && options?.OverwriteExistingFile != true) throw new Exceptions.InvalidOperationException("The file already exists.");
+            var fm = FamilyManager;
+            var tipos = fm?.Types.Select(t => new System.Text.Json.Nodes.JsonObject
+            {
+                ["nombre"] = t.Name,
+                ["valores"] = new System.Text.Json.Nodes.JsonObject(t.Values.Select(kv => KeyValuePair.Create(kv.Key.Definition.Name, (System.Text.Json.Nodes.JsonNode)System.Text.Json.Nodes.JsonValue.Create(kv.Value?.ToString())))),
+            }).ToArray() ?? Array.Empty<System.Text.Json.Nodes.JsonObject>();
+            var raiz = new System.Text.Json.Nodes.JsonObject { ["titulo"] = Title, ["tipos"] = new System.Text.Json.Nodes.JsonArray(tipos), ["elementos"] = _elements.Count };
+            File.WriteAllText(filepath, raiz.ToJsonString());
+            PathName = filepath;
+            Title = Path.GetFileNameWithoutExtension(filepath);
+        }
+
+        public bool Close(bool saveModified) => true;
+
+        /// <summary>Loads a family saved by SaveAs: a Family and one FamilySymbol per type.</summary>
+        public bool LoadFamily(string filename, out Family family)
+        {
+            family = null;
+            if (!File.Exists(filename)) return false;
+            var raiz = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(filename));
+            string nombre = Path.GetFileNameWithoutExtension(filename);
+            if (Elements.OfType<Family>().Any(f => f.Name == nombre)) return false;
+            family = Add(new Family { Name = nombre });
+            foreach (var t in raiz?["tipos"]?.AsArray() ?? new System.Text.Json.Nodes.JsonArray())
+            {
+                var simbolo = Add(new FamilySymbol { Name = t?["nombre"]?.GetValue<string>() ?? nombre, Family = family });
+                family.SymbolIds.Add(simbolo.Id);
+            }
+            return true;
+        }
 
         internal Dictionary<long, Element> Snapshot() => new(_elements);
         internal void Restore(Dictionary<long, Element> snapshot)
