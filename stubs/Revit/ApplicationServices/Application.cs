@@ -1,4 +1,6 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+using System.IO;
+using Autodesk.Revit.DB;
 namespace Autodesk.Revit.ApplicationServices
 {
     public class Application
@@ -20,5 +22,11 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>Stand-in only: the library assets the application offers.</summary>
         public List<Autodesk.Revit.DB.Visual.Asset> Assets { get; } = new();
         public IList<Autodesk.Revit.DB.Visual.Asset> GetAssets(Autodesk.Revit.DB.Visual.AssetType assetType) => Assets;
+        /// <summary>A new family document from a template file (the template must exist).</summary>
+        public Document NewFamilyDocument(string templateFileName)
+        {
+            if (!File.Exists(templateFileName)) throw new Exceptions.FileNotFoundException("The template does not exist: " + templateFileName);
+            return new Document { IsFamilyDocument = true, Title = Path.GetFileNameWithoutExtension(templateFileName) };
+        }
     }
 }

@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB
             public DefinitionGroup(string name) { Name = name; }
         public string Name { get; }
         public Definitions Definitions { get; } = new Definitions();
+        internal DefinitionGroup(string name, DefinitionFile file) { Name = name; Definitions = new Definitions { File = file }; }
 }
 }

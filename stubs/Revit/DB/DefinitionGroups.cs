@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB
             private readonly List<DefinitionGroup> _items = new();
         public DefinitionGroup this[string name] => _items.FirstOrDefault(g => g.Name == name);
         public DefinitionGroup Create(string name) { var g = new DefinitionGroup(name); _items.Add(g); return g; }
+        internal DefinitionFile File { get; set; }
 }
 }

@@ -13,5 +13,6 @@ namespace Autodesk.Revit.DB
         return d;
         }
         public int Size => _items.Count;
+        internal DefinitionFile File { get; set; }
 }
 }

@@ -7,5 +7,8 @@ namespace Autodesk.Revit.DB
             public Guid GUID { get; set; }
         public string Description { get; set; } = "";
         public ForgeTypeId DataType { get; set; }
+        internal ExternalDefinition(string name, ForgeTypeId spec, Guid guid) : base(name) { Spec = spec; GUID = guid; }
+        public ForgeTypeId Spec { get; }
+        public bool Visible { get; internal set; } = true;
 }
 }

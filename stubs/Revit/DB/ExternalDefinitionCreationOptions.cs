@@ -8,5 +8,6 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId Type { get; }
         public Guid GUID { get; set; }
         public string Description { get; set; } = "";
+        public bool Visible { get; set; } = true;
 }
 }

@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class Extrusion : Element
     {
+        public CurveArrArray Profile { get; internal set; }
+        public double StartOffset => get_Parameter(BuiltInParameter.EXTRUSION_START_PARAM).AsDouble();
+        public double EndOffset => get_Parameter(BuiltInParameter.EXTRUSION_END_PARAM).AsDouble();
     }
 }

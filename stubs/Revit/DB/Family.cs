@@ -3,5 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public class Family : Element
     {
+        internal List<ElementId> SymbolIds { get; } = new();
+        public Category FamilyCategory { get; set; }
+        public bool IsEditable => true;
+        public bool IsInPlace { get; set; }
+        public ISet<ElementId> GetFamilySymbolIds() => new HashSet<ElementId>(SymbolIds);
     }
 }

@@ -3,5 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class FamilySymbol : ElementType
     {
+        public Family Family { get; set; }
+        public string FamilyName => Family?.Name ?? "";
+        public bool IsActive { get; private set; }
+        public void Activate() => IsActive = true;
     }
 }

@@ -12,5 +12,9 @@ namespace Autodesk.Revit.DB
         public override bool Equals(object obj) => obj is ForgeTypeId o && o.TypeId == TypeId;
         public override int GetHashCode() => TypeId.GetHashCode();
             public ForgeTypeId(string typeId) { TypeId = typeId; }
+        public bool Equals(ForgeTypeId other) => other is not null && other.TypeId == TypeId;
+        public static bool operator ==(ForgeTypeId a, ForgeTypeId b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(ForgeTypeId a, ForgeTypeId b) => !(a == b);
+        public override string ToString() => TypeId;
     }
 }
