@@ -601,18 +601,16 @@ namespace MelteLor
             BitmapSource largeImage;
             BitmapSource smallImage;
             // GetGlyphColors is called twice, once to test HasValue and once to unpack the pair.
-            // Both calls use the same id and isLight, so they are expected to agree.
-            if (!global::App.Icons.GlyphPalette.GetGlyphColors(id, isLight).HasValue)
+            // Both calls use the same id and theme, so they are expected to agree.
+            if (!global::App.Icons.GlyphPalette.GetGlyphColors(id, !isLight).HasValue)
             {
-                // Without a palette entry, the item's own icon strings are used. These strings are
-                // passed to the same decoder as palette strings, so the decoder receives either
-                // source without distinction.
-                largeText = icono32;
-                smallText = icono16;
+                // Without a palette entry, the item's own icon files, shipped beside the assembly,
+                // are loaded.
+                return (BitmapSourceFromFile(icono32), BitmapSourceFromFile(icono16));
             }
             else
             {
-                (largeText, smallText) = global::App.Icons.GlyphPalette.GetGlyphColors(id, isLight).GetValueOrDefault();
+                (largeText, smallText) = global::App.Icons.GlyphPalette.GetGlyphColors(id, !isLight).GetValueOrDefault();
             }
             // Decoding errors are not caught here. A failure propagates through BuildButtonData or
             // AddPanel up to the catch in OnStartup.
@@ -640,9 +638,9 @@ namespace MelteLor
                 var name = button.Name;
                 // Buttons whose id has no palette entry keep the images they already have, so
                 // their fallback icons never change with the theme.
-                if (global::App.Icons.GlyphPalette.GetGlyphColors(name, isLight).HasValue)
+                if (global::App.Icons.GlyphPalette.GetGlyphColors(name, !isLight).HasValue)
                 {
-                    var (largeText, smallText) = global::App.Icons.GlyphPalette.GetGlyphColors(name, isLight).GetValueOrDefault();
+                    var (largeText, smallText) = global::App.Icons.GlyphPalette.GetGlyphColors(name, !isLight).GetValueOrDefault();
                     // A decode failure here is swallowed so one bad icon cannot stop the loop.
                     // That button keeps its previous large image and may keep its old small image
                     // as well, if the failure came on the second decode.
@@ -774,6 +772,19 @@ namespace MelteLor
                     }
                 }
             }
+        }
+
+        /// <summary>Loads an icon file given relative to this assembly's folder.</summary>
+        private static BitmapSource BitmapSourceFromFile(string relativePath)
+        {
+            var path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)!, relativePath);
+            var bitmapImage = new BitmapImage();
+            bitmapImage.BeginInit();
+            bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+            bitmapImage.UriSource = new Uri(path);
+            bitmapImage.EndInit();
+            bitmapImage.Freeze();
+            return bitmapImage;
         }
 
         /// <summary>
