@@ -12,8 +12,8 @@ namespace Autodesk.Revit.DB
             var r = new Solid { MaterialId = solid0.MaterialId };
             if (booleanType == BooleanOperationsType.Intersect)
             {
-                foreach (var a in solid0.Piezas)
-                    foreach (var b in solid1.Piezas)
+                foreach (var a in solid0.Verticales)
+                    foreach (var b in solid1.Verticales)
                     {
                         double z0 = Math.Max(a.Z0, b.Z0), z1 = Math.Min(a.Z1, b.Z1);
                         var p = a.Planta;
@@ -22,10 +22,10 @@ namespace Autodesk.Revit.DB
                     }
                 return r;
             }
-            var piezas = solid0.Piezas.ToList();
-            foreach (var b in solid1.Piezas) piezas = piezas.SelectMany(a => Restar(a, b)).ToList();
+            var piezas = solid0.Verticales.ToList();
+            foreach (var b in solid1.Verticales) piezas = piezas.SelectMany(a => Restar(a, b)).ToList();
             r.Piezas.AddRange(piezas);
-            if (booleanType == BooleanOperationsType.Union) r.Piezas.AddRange(solid1.Piezas);
+            if (booleanType == BooleanOperationsType.Union) r.Piezas.AddRange(solid1.Verticales);
             return r;
         }
 

@@ -3,9 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class DefinitionGroup
     {
-            public DefinitionGroup(string name) { Name = name; }
-        public string Name { get; }
-        public Definitions Definitions { get; } = new Definitions();
         internal DefinitionGroup(string name, DefinitionFile file) { Name = name; Definitions = new Definitions { File = file }; }
-}
+        public string Name { get; }
+        public Definitions Definitions { get; }
+    }
 }

@@ -1,11 +1,17 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB
 {
-    public class DefinitionGroups
+    public class DefinitionGroups : List<DefinitionGroup>
     {
-            private readonly List<DefinitionGroup> _items = new();
-        public DefinitionGroup this[string name] => _items.FirstOrDefault(g => g.Name == name);
-        public DefinitionGroup Create(string name) { var g = new DefinitionGroup(name); _items.Add(g); return g; }
         internal DefinitionFile File { get; set; }
-}
+        public DefinitionGroup this[string name] => this.FirstOrDefault(g => g.Name == name);
+
+        public DefinitionGroup Create(string name)
+        {
+            var g = new DefinitionGroup(name, File);
+            Add(g);
+            File?.Save();
+            return g;
+        }
+    }
 }

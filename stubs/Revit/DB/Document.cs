@@ -100,7 +100,6 @@ namespace Autodesk.Revit.DB
         public ApplicationServices.Application Application { get; set; } = new ApplicationServices.Application();
         public View ActiveView { get; set; }
         public BindingMap ParameterBindings { get; } = new BindingMap();
-        public bool Close(bool saveModified) => true;
         /// <summary>Stand-in only: the warnings a test sets.</summary>
         public List<FailureMessage> Warnings { get; } = new();
         public IList<FailureMessage> GetWarnings() => Warnings.ToList();

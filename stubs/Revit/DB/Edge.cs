@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
         public XYZ Evaluate(double parameter) => _curve.Evaluate(parameter, true);
 
         public IList<XYZ> Tessellate() => _curve.Tessellate();
-            public Edge(XYZ start, XYZ end) { _start = start; _end = end; }
-        private readonly XYZ _start, _end;
+        public Edge(XYZ start, XYZ end) : this(Line.CreateBound(start, end)) { }
     }
 }

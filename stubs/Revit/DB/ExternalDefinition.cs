@@ -1,14 +1,12 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB
 {
+    /// <summary>A shared parameter's definition, from a shared-parameter file.</summary>
     public class ExternalDefinition : Definition
     {
-        public ExternalDefinition(string name) : base(name) { }
-            public Guid GUID { get; set; }
-        public string Description { get; set; } = "";
-        public ForgeTypeId DataType { get; set; }
         internal ExternalDefinition(string name, ForgeTypeId spec, Guid guid) : base(name) { Spec = spec; GUID = guid; }
         public ForgeTypeId Spec { get; }
+        public Guid GUID { get; }
         public bool Visible { get; internal set; } = true;
-}
+    }
 }

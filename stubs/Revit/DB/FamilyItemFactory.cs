@@ -30,7 +30,7 @@ namespace Autodesk.Revit.DB
 
         private T Form<T>(T form, bool isSolid, SketchPlane sketchPlane, BuiltInParameter start, double startValue, BuiltInParameter end, double endValue) where T : GenericForm
         {
-            if (form is Extrusion or Revolution && ((form as Extrusion)?.Profile ?? (form as Revolution).Profile).Count == 0)
+            if (form is Extrusion or Revolution && ((form as Extrusion)?.Profile ?? (form as Revolution).Profile).Size == 0)
                 throw new Exceptions.ArgumentException("The profile is empty.");
             form.IsSolid = isSolid;
             form.SketchPlane = sketchPlane;

@@ -53,18 +53,16 @@ namespace Autodesk.Revit.DB
                     inside = !inside;
             return inside;
         }
-        private readonly List<XYZ> _pts;
-
         public override IList<CurveLoop> GetEdgesAsCurveLoops()
         {
             var loop = new CurveLoop();
-            for (int i = 0; i < _pts.Count; i++) loop.Append(Line.CreateBound(_pts[i], _pts[(i + 1) % _pts.Count]));
+            for (int i = 0; i < _points.Count; i++) loop.Append(Line.CreateBound(_points[i], _points[(i + 1) % _points.Count]));
             return new List<CurveLoop> { loop };
         }
 
         public override BoundingBoxUV GetBoundingBox()
         {
-            var uv = _pts.Select(Project).ToList();
+            var uv = _points.Select(ToUV).ToList();
             return new BoundingBoxUV(uv.Min(p => p.U), uv.Min(p => p.V), uv.Max(p => p.U), uv.Max(p => p.V));
         }
 

@@ -3,8 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public static class SolidUtils
     {
-        public static Solid CreateTransformed(Solid solid, Transform transform) =>
-            new Solid(CurveLoop.CreateViaTransform(solid.Profile, transform), transform.OfVector(solid.Direction), solid.Distance);
+        public static Solid CreateTransformed(Solid solid, Transform transform) => solid.Transformed(transform);
 
         public static Solid Clone(Solid solid) => CreateTransformed(solid, Transform.Identity);
     }
