@@ -5,5 +5,6 @@ namespace Autodesk.Revit.ApplicationServices
     {
         public string VersionNumber { get; set; } = "2025";
         public double ShortCurveTolerance => 0.00256026455729167;
+        public string Language { get; set; } = System.Globalization.CultureInfo.CurrentUICulture.EnglishName;
     }
 }

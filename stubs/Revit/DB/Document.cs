@@ -53,5 +53,9 @@ namespace Autodesk.Revit.DB
             _elements.Clear();
             foreach (var kv in snapshot) _elements[kv.Key] = kv.Value;
         }
+
+        private Creation.Document _create;
+        public Creation.Document Create => _create ??= new Creation.Document(this);
+        public ProjectInfo ProjectInformation { get; set; }
     }
 }

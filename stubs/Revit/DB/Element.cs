@@ -37,5 +37,8 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() { }
         public override string ToString() => $"{GetType().Name} {Id} {Name}";
+
+        /// <summary>The element's extent as seen in a view; a plain element has none (null).</summary>
+        public virtual BoundingBoxXYZ get_BoundingBox(View view) => null;
     }
 }

@@ -51,5 +51,8 @@ namespace Autodesk.Revit.DB
             HasValue = true;
             return true;
         }
+
+        /// <summary>Stand-in only: a detached copy holding the same value.</summary>
+        internal Parameter Copy() => (Parameter)MemberwiseClone();
     }
 }

@@ -1,0 +1,14 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.Creation
+{
+    /// <summary>The creation methods of a document (Document.Create).</summary>
+    public class Document
+    {
+        private readonly DB.Document _doc;
+        public Document(DB.Document document) { _doc = document; }
+
+        public DetailCurve NewDetailCurve(View view, Curve geometryCurve) => _doc.Add(new DetailCurve { GeometryCurve = geometryCurve, OwnerViewId = view.Id });
+    }
+}
