@@ -3,8 +3,7 @@ namespace Autodesk.Revit.DB
 {
     /// <summary>
     /// The fields, sorting, filters and totals of a schedule. The schedulable fields are the count
-    /// and the built-in parameters that the category's elements carry (the stand-in offers every
-    /// parameter they hold).
+    /// and every built-in parameter.
     /// </summary>
     public class ScheduleDefinition
     {
