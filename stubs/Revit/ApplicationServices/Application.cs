@@ -28,5 +28,6 @@ namespace Autodesk.Revit.ApplicationServices
             if (!File.Exists(templateFileName)) throw new Exceptions.FileNotFoundException("The template does not exist: " + templateFileName);
             return new Document { IsFamilyDocument = true, Title = Path.GetFileNameWithoutExtension(templateFileName) };
         }
+        public string Language { get; set; } = System.Globalization.CultureInfo.CurrentUICulture.EnglishName;
     }
 }

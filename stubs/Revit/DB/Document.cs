@@ -107,5 +107,8 @@ namespace Autodesk.Revit.DB
         internal List<(ElementId Cutting, ElementId Cut)> Joins { get; } = new();
         public SiteLocation SiteLocation { get; set; } = new SiteLocation();
         public ProjectLocation ActiveProjectLocation { get; set; }
+        private Creation.Document _create;
+        public Creation.Document Create => _create ??= new Creation.Document(this);
+        public ProjectInfo ProjectInformation { get; set; }
     }
 }

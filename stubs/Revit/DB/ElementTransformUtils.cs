@@ -17,5 +17,9 @@ namespace Autodesk.Revit.DB
         if (ids.Count != elementsToCopy.Count) throw new NotSupportedException("The stand-in copies schedules only.");
         return ids;
         }
+        public static void MoveElement(Document document, ElementId elementId, XYZ translation)
+        {
+            if (document.GetElement(elementId) is ScheduleSheetInstance s) s.Point = s.Point + translation;
+        }
 }
 }

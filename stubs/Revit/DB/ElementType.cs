@@ -12,5 +12,6 @@ namespace Autodesk.Revit.DB
             copy.Category = Category;
             return Document.Add(copy);
         }
+        public string FamilyName { get; set; } = "";
     }
 }

@@ -6,5 +6,13 @@ namespace Autodesk.Revit.DB
             public SchedulableField(ScheduleFieldType fieldType, ElementId parameterId) { FieldType = fieldType; ParameterId = parameterId; }
         public ScheduleFieldType FieldType { get; }
         public ElementId ParameterId { get; }
+        private readonly string _name;
+        public SchedulableField(ScheduleFieldType fieldType, ElementId parameterId, string name)
+        {
+            FieldType = fieldType;
+            ParameterId = parameterId;
+            _name = name;
+        }
+        public string GetName(Document document) => _name;
 }
 }

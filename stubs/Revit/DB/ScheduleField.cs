@@ -47,5 +47,12 @@ namespace Autodesk.Revit.DB
         ElementId id => id.ToString(),
         _ => v.ToString(),
         };
+        public ScheduleField(ScheduleFieldId fieldId, SchedulableField schedulableField)
+        {
+            FieldId = fieldId;
+            SchedulableField = schedulableField;
+        }
+        public SchedulableField SchedulableField { get; }
+        public double SheetColumnWidth { get; set; }
 }
 }

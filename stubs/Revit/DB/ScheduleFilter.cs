@@ -14,5 +14,6 @@ namespace Autodesk.Revit.DB
         ScheduleFilterType.NotContains => (value?.ToString() ?? "").IndexOf(_value?.ToString() ?? "", StringComparison.OrdinalIgnoreCase) < 0,
         _ => !Equals(value, _value),
         };
+        public ElementId Value { get; }
 }
 }

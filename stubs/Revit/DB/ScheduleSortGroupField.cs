@@ -9,5 +9,11 @@ namespace Autodesk.Revit.DB
         public bool ShowFooter { get; set; }
         public bool ShowFooterTitle { get; set; }
         public bool ShowBlankLine { get; set; }
+        public ScheduleSortGroupField(ScheduleFieldId fieldId, ScheduleSortOrder sortOrder)
+        {
+            FieldId = fieldId;
+            SortOrder = sortOrder;
+        }
+        public ScheduleSortOrder SortOrder { get; }
 }
 }

@@ -5,5 +5,7 @@ namespace Autodesk.Revit.DB
     {
         Invalid,
         ThreeDimensional,
+        Drafting,
+
     }
 }
