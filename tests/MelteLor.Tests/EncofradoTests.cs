@@ -114,7 +114,7 @@ public class EncofradoTests
         var tableros = m.Suelos.Where(s => s.Id != losa.Id).Select(s => s.get_BoundingBox(null)).ToList();
         Assert.All(tableros, b => Assert.True(b.Max.X - b.Min.X <= M(2.40) + 1e-9 && b.Max.Y - b.Min.Y <= M(0.75) + 1e-9));
         Assert.All(tableros, b => Assert.Equal(M(2.8), b.Max.Z, 6));
-        Assert.Equal(M(15), tableros.Sum(b => (b.Max.X - b.Min.X) * (b.Max.Y - b.Min.Y)), 6);
+        Assert.Equal(M(5) * M(3), tableros.Sum(b => (b.Max.X - b.Min.X) * (b.Max.Y - b.Min.Y)), 6);
     }
 
     [Fact]
