@@ -145,14 +145,21 @@ public class EncofradoTests
         Assert.True(JoinGeometryUtils.AreElementsJoined(m.Doc, a, viga) && JoinGeometryUtils.IsCuttingElementInJoin(m.Doc, viga, b));
     }
 
-    [Theory]
-    [InlineData(5.00, 2.40, 2.40, new[] { 2.40, 2.40, 0.20 })]
-    [InlineData(5.00, 2.40, 1.20, new[] { 1.20, 2.40, 1.40 })]
-    [InlineData(3.00, 0.75, 0.75, new[] { 0.75, 0.75, 0.75, 0.75 })]
-    public void Tramos_CortaEnPiezasDeHastaElMaximo(double largo, double maximo, double primero, double[] piezas)
+    [Fact]
+    public void Reglas_TramosLibresYContornoDesfasado()
     {
-        var tramos = EncofradoMurosCommand.Tramos(largo, maximo, primero);
-        Assert.Equal(piezas, tramos.Select(t => Math.Round(t.T1 - t.T0, 6)));
-        Assert.Equal(largo, tramos[^1].T1, 9);
+        // libre donde a lo sumo la mitad de las líneas de muestreo está ocupada
+        var libres = Geometry.FormworkTools.FindFreeIntervals(new List<List<(double T0, double T1)>> { new() { (0.0, 0.5) }, new() { (0.0, 0.5), (0.8, 0.85) }, new() }, 1.0, 0.1);
+        var libre = Assert.Single(libres);
+        Assert.InRange(libre.T0, 0.5, 0.55);
+        Assert.Equal(1.0, libre.T1, 9);
+        // un hueco más corto que el mínimo no cuenta
+        Assert.Empty(Geometry.FormworkTools.FindFreeIntervals(new List<List<(double T0, double T1)>> { new() { (0.0, 0.5), (0.55, 1.0) } }, 1.0, 0.1));
+        // el contorno desfasado que se queda es el exterior
+        var cuadrado = new CurveLoop();
+        XYZ[] p = { new(0, 0, 0), new(1, 0, 0), new(1, 1, 0), new(0, 1, 0) };
+        for (int i = 0; i < 4; i++) cuadrado.Append(Line.CreateBound(p[i], p[(i + 1) % 4]));
+        Assert.Equal(1.0, Geometry.FormworkTools.ComputeLoopArea(cuadrado), 9);
+        Assert.Equal(1.44, Geometry.FormworkTools.ComputeLoopArea(Geometry.FormworkTools.GetLargestOffsetLoop(cuadrado, 0.1)!), 9);
     }
 }
