@@ -5,7 +5,7 @@ namespace Autodesk.Revit.ApplicationServices
     {
         public string VersionNumber { get; set; } = "2025";
         public double ShortCurveTolerance => 0.00256026455729167;
-            public Autodesk.Revit.Creation.Application Create { get; } = new Autodesk.Revit.Creation.Application();
+        public Autodesk.Revit.Creation.Application Create { get; } = new Autodesk.Revit.Creation.Application();
         public string SharedParametersFilename { get; set; } = "";
         private static readonly Dictionary<string, Autodesk.Revit.DB.DefinitionFile> _sharedFiles = new();
         /// <summary>Stand-in: the shared-parameter file named by SharedParametersFilename, kept in memory; null when it does not exist.</summary>
@@ -16,5 +16,5 @@ namespace Autodesk.Revit.ApplicationServices
         }
         /// <summary>The stand-in cannot read .rvt files.</summary>
         public Autodesk.Revit.DB.Document OpenDocumentFile(string fileName) => throw new NotSupportedException("The stand-in cannot open " + fileName);
-}
+    }
 }

@@ -5,7 +5,7 @@ namespace Autodesk.Revit.Creation
 
     public class Application
     {
-            public CategorySet NewCategorySet() => new CategorySet();
+        public CategorySet NewCategorySet() => new CategorySet();
         public InstanceBinding NewInstanceBinding(CategorySet categorySet) => new InstanceBinding(categorySet);
-}
+    }
 }

@@ -3,10 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public class BindingMap
     {
-            private readonly Dictionary<string, (Definition, Binding, ForgeTypeId)> _map = new();
+        private readonly Dictionary<string, (Definition, Binding, ForgeTypeId)> _map = new();
         public bool Insert(Definition key, Binding item, ForgeTypeId groupTypeId) { if (_map.ContainsKey(key.Name)) return false; _map[key.Name] = (key, item, groupTypeId); return true; }
         public bool ReInsert(Definition key, Binding item, ForgeTypeId groupTypeId) { _map[key.Name] = (key, item, groupTypeId); return true; }
         public bool Contains(Definition key) => _map.ContainsKey(key.Name);
         public int Size => _map.Count;
-}
+    }
 }

@@ -20,6 +20,6 @@ namespace Autodesk.Revit.DB
         {
             lock (Todas) return Todas.TryGetValue(categoryId, out var c) ? c : Todas[categoryId] = new Category(categoryId);
         }
-            public bool AllowsBoundParameters { get; set; } = true;
-}
+        public bool AllowsBoundParameters { get; set; } = true;
+    }
 }

@@ -3,9 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class CategorySet
     {
-            private readonly List<Category> _items = new();
+        private readonly List<Category> _items = new();
         public bool Insert(Category category) { if (_items.Contains(category)) return false; _items.Add(category); return true; }
         public bool Contains(Category category) => _items.Contains(category);
         public int Size => _items.Count;
-}
+    }
 }

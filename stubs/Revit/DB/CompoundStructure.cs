@@ -3,8 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class CompoundStructure
     {
-            public List<CompoundStructureLayer> Layers { get; } = new();
+        public List<CompoundStructureLayer> Layers { get; } = new();
         public IList<CompoundStructureLayer> GetLayers() => Layers.ToList();
         public int StructuralMaterialIndex { get; set; } = -1;
-}
+    }
 }

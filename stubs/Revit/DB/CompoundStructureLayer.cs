@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class CompoundStructureLayer
     {
-            public MaterialFunctionAssignment Function { get; set; }
+        public MaterialFunctionAssignment Function { get; set; }
         public ElementId MaterialId { get; set; } = ElementId.InvalidElementId;
-}
+    }
 }

@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class CopyPasteOptions
     {
-            public IDuplicateTypeNamesHandler DuplicateTypeNamesHandler { get; private set; }
+        public IDuplicateTypeNamesHandler DuplicateTypeNamesHandler { get; private set; }
         public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) => DuplicateTypeNamesHandler = handler;
-}
+    }
 }

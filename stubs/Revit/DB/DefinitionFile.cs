@@ -3,8 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class DefinitionFile
     {
-            public DefinitionFile(string filename) { Filename = filename; }
+        public DefinitionFile(string filename) { Filename = filename; }
         public string Filename { get; }
         public DefinitionGroups Groups { get; } = new DefinitionGroups();
-}
+    }
 }

@@ -3,8 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class DefinitionGroup
     {
-            public DefinitionGroup(string name) { Name = name; }
+        public DefinitionGroup(string name) { Name = name; }
         public string Name { get; }
         public Definitions Definitions { get; } = new Definitions();
-}
+    }
 }

@@ -3,8 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class DefinitionGroups
     {
-            private readonly List<DefinitionGroup> _items = new();
+        private readonly List<DefinitionGroup> _items = new();
         public DefinitionGroup this[string name] => _items.FirstOrDefault(g => g.Name == name);
         public DefinitionGroup Create(string name) { var g = new DefinitionGroup(name); _items.Add(g); return g; }
-}
+    }
 }

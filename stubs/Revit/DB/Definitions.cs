@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class Definitions
     {
-            private readonly List<Definition> _items = new();
+        private readonly List<Definition> _items = new();
         public Definition this[string name] => _items.FirstOrDefault(d => d.Name == name);
         public Definition Create(ExternalDefinitionCreationOptions options)
         {
@@ -13,5 +13,5 @@ namespace Autodesk.Revit.DB
         return d;
         }
         public int Size => _items.Count;
-}
+    }
 }

@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class DirectShape : Element
     {
-            public string ApplicationId { get; set; } = "";
+        public string ApplicationId { get; set; } = "";
         public string ApplicationDataId { get; set; } = "";
-}
+    }
 }

@@ -53,7 +53,7 @@ namespace Autodesk.Revit.DB
             _elements.Clear();
             foreach (var kv in snapshot) _elements[kv.Key] = kv.Value;
         }
-            public Autodesk.Revit.ApplicationServices.Application Application { get; set; } = new Autodesk.Revit.ApplicationServices.Application();
+        public Autodesk.Revit.ApplicationServices.Application Application { get; set; } = new Autodesk.Revit.ApplicationServices.Application();
         public BindingMap ParameterBindings { get; } = new BindingMap();
         public bool Close(bool saveModified) => true;
         /// <summary>Stand-in only: the warnings a test sets.</summary>
@@ -61,5 +61,5 @@ namespace Autodesk.Revit.DB
         public IList<FailureMessage> GetWarnings() => Warnings.ToList();
         /// <summary>Stand-in only: geometry joins, the cutting element first.</summary>
         internal List<(ElementId Cutting, ElementId Cut)> Joins { get; } = new();
-}
+    }
 }

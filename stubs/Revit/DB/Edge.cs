@@ -3,8 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class Edge : GeometryObject
     {
-            public Edge(XYZ start, XYZ end) { _start = start; _end = end; }
+        public Edge(XYZ start, XYZ end) { _start = start; _end = end; }
         private readonly XYZ _start, _end;
         public IList<XYZ> Tessellate() => new List<XYZ> { _start, _end };
-}
+    }
 }

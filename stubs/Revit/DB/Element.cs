@@ -37,7 +37,7 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() { }
         public override string ToString() => $"{GetType().Name} {Id} {Name}";
-            /// <summary>Stand-in only: what get_Geometry gives (solids the test or creation method set).</summary>
+        /// <summary>Stand-in only: what get_Geometry gives (solids the test or creation method set).</summary>
         public List<GeometryObject> GeometryObjects { get; } = new();
         public GeometryElement get_Geometry(Options options) => GeometryObjects.Count == 0 ? null : new GeometryElement(GeometryObjects);
         /// <summary>Stand-in only: the element's box; without one, the box of its solids.</summary>
@@ -48,5 +48,5 @@ namespace Autodesk.Revit.DB
         public Dictionary<ElementId, double> MaterialVolumes { get; } = new();
         public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => returnPaintMaterials ? new List<ElementId>() : MaterialVolumes.Keys.ToList();
         public double GetMaterialVolume(ElementId materialId) => MaterialVolumes.TryGetValue(materialId, out var v) ? v : 0.0;
-}
+    }
 }

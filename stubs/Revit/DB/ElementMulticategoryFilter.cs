@@ -3,8 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class ElementMulticategoryFilter : ElementFilter
     {
-            public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories) { _categories = categories.ToList(); }
+        public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories) { _categories = categories.ToList(); }
         private readonly List<BuiltInCategory> _categories;
         public override bool PassesFilter(Element element) => element.Category != null && _categories.Contains(element.Category.BuiltInCategory);
-}
+    }
 }

@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public static class ElementTransformUtils
     {
-            /// <summary>Stand-in: copies schedules (the only elements the job copies) between documents.</summary>
+        /// <summary>Stand-in: copies schedules (the only elements the job copies) between documents.</summary>
         public static ICollection<ElementId> CopyElements(Document sourceDocument, ICollection<ElementId> elementsToCopy, Document destinationDocument, Transform transform, CopyPasteOptions options)
         {
         var ids = new List<ElementId>();
@@ -17,5 +17,5 @@ namespace Autodesk.Revit.DB
         if (ids.Count != elementsToCopy.Count) throw new NotSupportedException("The stand-in copies schedules only.");
         return ids;
         }
-}
+    }
 }

@@ -4,8 +4,8 @@ namespace Autodesk.Revit.DB
     public class ExternalDefinition : Definition
     {
         public ExternalDefinition(string name) : base(name) { }
-            public Guid GUID { get; set; }
+        public Guid GUID { get; set; }
         public string Description { get; set; } = "";
         public ForgeTypeId DataType { get; set; }
-}
+    }
 }

@@ -3,10 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public class ExternalDefinitionCreationOptions
     {
-            public ExternalDefinitionCreationOptions(string name, ForgeTypeId dataType) { Name = name; Type = dataType; }
+        public ExternalDefinitionCreationOptions(string name, ForgeTypeId dataType) { Name = name; Type = dataType; }
         public string Name { get; }
         public ForgeTypeId Type { get; }
         public Guid GUID { get; set; }
         public string Description { get; set; } = "";
-}
+    }
 }

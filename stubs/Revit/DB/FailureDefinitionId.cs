@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class FailureDefinitionId
     {
-            public FailureDefinitionId(Guid guid) { Guid = guid; }
+        public FailureDefinitionId(Guid guid) { Guid = guid; }
         public Guid Guid { get; }
-}
+    }
 }

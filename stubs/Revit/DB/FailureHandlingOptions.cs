@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class FailureHandlingOptions
     {
-            public IFailuresPreprocessor Preprocessor { get; private set; }
+        public IFailuresPreprocessor Preprocessor { get; private set; }
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
-}
+    }
 }

@@ -3,11 +3,11 @@ namespace Autodesk.Revit.DB
 {
     public class FailureMessage
     {
-            public FailureMessage(FailureDefinitionId id) { _id = id; }
+        public FailureMessage(FailureDefinitionId id) { _id = id; }
         private readonly FailureDefinitionId _id;
         private readonly List<ElementId> _failing = new();
         public FailureDefinitionId GetFailureDefinitionId() => _id;
         public FailureMessage SetFailingElements(ICollection<ElementId> ids) { _failing.Clear(); _failing.AddRange(ids); return this; }
         public ICollection<ElementId> GetFailingElements() => _failing.ToList();
-}
+    }
 }

@@ -3,10 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public class FamilyInstance : Element
     {
-            public FamilySymbol Symbol { get; set; }
+        public FamilySymbol Symbol { get; set; }
         public Element SuperComponent { get; set; }
         /// <summary>Stand-in only: the instance's placement.</summary>
         public Transform Transform { get; set; } = Transform.Identity;
         public Transform GetTransform() => Transform;
-}
+    }
 }

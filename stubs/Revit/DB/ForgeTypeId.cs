@@ -3,9 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class ForgeTypeId
     {
-            public ForgeTypeId(string typeId) { TypeId = typeId; }
+        public ForgeTypeId(string typeId) { TypeId = typeId; }
         public string TypeId { get; }
         public override bool Equals(object obj) => obj is ForgeTypeId o && o.TypeId == TypeId;
         public override int GetHashCode() => TypeId?.GetHashCode() ?? 0;
-}
+    }
 }

@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class FormatOptions
     {
-            public FormatOptions() { }
+        public FormatOptions() { }
         public FormatOptions(ForgeTypeId unitTypeId) { UnitTypeId = unitTypeId; }
         public ForgeTypeId UnitTypeId { get; }
         public double Accuracy { get; set; } = 0.01;
@@ -12,5 +12,5 @@ namespace Autodesk.Revit.DB
         {
         "m" => v * 0.3048, "mm" => v * 304.8, "m2" => v * 0.09290304, "m3" => v * 0.028316846592, "kg/m" => v / 0.3048, _ => v,
         };
-}
+    }
 }

@@ -3,10 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
     {
-            public GeometryElement() { }
+        public GeometryElement() { }
         public GeometryElement(IEnumerable<GeometryObject> objects) { _objects.AddRange(objects); }
         private readonly List<GeometryObject> _objects = new();
         public IEnumerator<GeometryObject> GetEnumerator() => _objects.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-}
+    }
 }

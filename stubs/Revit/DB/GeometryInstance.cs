@@ -3,8 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class GeometryInstance : GeometryObject
     {
-            public GeometryInstance(GeometryElement geometry) { _geometry = geometry; }
+        public GeometryInstance(GeometryElement geometry) { _geometry = geometry; }
         private readonly GeometryElement _geometry;
         public GeometryElement GetInstanceGeometry() => _geometry;
-}
+    }
 }

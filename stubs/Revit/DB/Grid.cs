@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class Grid : Element
     {
-            public Curve Curve { get; set; }
+        public Curve Curve { get; set; }
         public bool IsCurved => Curve is not Line;
-}
+    }
 }

@@ -3,6 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public static class GroupTypeId
     {
-            public static ForgeTypeId Data { get; } = new ForgeTypeId("group:data");
-}
+        public static ForgeTypeId Data { get; } = new ForgeTypeId("group:data");
+    }
 }

@@ -3,6 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public interface IDuplicateTypeNamesHandler
     {
-            DuplicateTypeAction OnDuplicateTypeNamesFound(DuplicateTypeNamesHandlerArgs args);
-}
+        DuplicateTypeAction OnDuplicateTypeNamesFound(DuplicateTypeNamesHandlerArgs args);
+    }
 }

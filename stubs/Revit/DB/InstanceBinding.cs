@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class InstanceBinding : Binding
     {
-            public InstanceBinding(CategorySet categories) { Categories = categories; }
+        public InstanceBinding(CategorySet categories) { Categories = categories; }
         public CategorySet Categories { get; }
-}
+    }
 }

@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public static class JoinGeometryUtils
     {
-            public static bool AreElementsJoined(Document document, Element a, Element b) => document.Joins.Any(j => (j.Cutting == a.Id && j.Cut == b.Id) || (j.Cutting == b.Id && j.Cut == a.Id));
+        public static bool AreElementsJoined(Document document, Element a, Element b) => document.Joins.Any(j => (j.Cutting == a.Id && j.Cut == b.Id) || (j.Cutting == b.Id && j.Cut == a.Id));
         public static void JoinGeometry(Document document, Element a, Element b)
         {
         if (AreElementsJoined(document, a, b)) throw new Autodesk.Revit.Exceptions.ArgumentException("The elements are already joined.");
@@ -24,5 +24,5 @@ namespace Autodesk.Revit.DB
         UnjoinGeometry(document, a, b);
         document.Joins.Add(aCuts ? (b.Id, a.Id) : (a.Id, b.Id));
         }
-}
+    }
 }

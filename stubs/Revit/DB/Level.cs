@@ -3,6 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class Level : Element
     {
-            public double Elevation { get; set; }
-}
+        public double Elevation { get; set; }
+    }
 }

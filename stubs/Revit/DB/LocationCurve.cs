@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class LocationCurve : Location
     {
-            public LocationCurve(Curve curve) { Curve = curve; }
+        public LocationCurve(Curve curve) { Curve = curve; }
         public Curve Curve { get; set; }
-}
+    }
 }

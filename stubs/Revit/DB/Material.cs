@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class Material : Element
     {
-            public string MaterialClass { get; set; } = "";
+        public string MaterialClass { get; set; } = "";
         public ElementId StructuralAssetId { get; set; } = ElementId.InvalidElementId;
-}
+    }
 }

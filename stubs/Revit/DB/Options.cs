@@ -3,6 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class Options
     {
-            public ViewDetailLevel DetailLevel { get; set; }
-}
+        public ViewDetailLevel DetailLevel { get; set; }
+    }
 }

@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class PropertySetElement : Element
     {
-            public StructuralAsset StructuralAsset { get; set; }
+        public StructuralAsset StructuralAsset { get; set; }
         public StructuralAsset GetStructuralAsset() => StructuralAsset;
-}
+    }
 }

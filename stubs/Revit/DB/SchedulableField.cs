@@ -3,8 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class SchedulableField
     {
-            public SchedulableField(ScheduleFieldType fieldType, ElementId parameterId) { FieldType = fieldType; ParameterId = parameterId; }
+        public SchedulableField(ScheduleFieldType fieldType, ElementId parameterId) { FieldType = fieldType; ParameterId = parameterId; }
         public ScheduleFieldType FieldType { get; }
         public ElementId ParameterId { get; }
-}
+    }
 }

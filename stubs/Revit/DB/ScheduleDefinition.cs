@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class ScheduleDefinition
     {
-            internal ViewSchedule Schedule { get; set; }
+        internal ViewSchedule Schedule { get; set; }
         public ElementId CategoryId { get; set; } = ElementId.InvalidElementId;
         private List<ScheduleField> _fields = new();
         private List<ScheduleFilter> _filters = new();
@@ -68,5 +68,5 @@ namespace Autodesk.Revit.DB
         rows.Add(visibles.Select((f, i) => f.DisplayType == ScheduleFieldDisplayType.Totals ? f.Cell(elements) : i == 0 && ShowGrandTotalTitle ? GrandTotalTitle : "").ToArray());
         return rows;
         }
-}
+    }
 }

@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class ScheduleField
     {
-            internal ScheduleField(ScheduleFieldId id, ScheduleFieldType fieldType, ElementId parameterId, string calculatedName)
+        internal ScheduleField(ScheduleFieldId id, ScheduleFieldType fieldType, ElementId parameterId, string calculatedName)
         { FieldId = id; FieldType = fieldType; ParameterId = parameterId; _calculated = calculatedName; ColumnHeading = calculatedName ?? (fieldType == ScheduleFieldType.Count ? "Count" : parameterId.ToString()); }
         private readonly string _calculated;
         public ScheduleFieldId FieldId { get; }
@@ -47,5 +47,5 @@ namespace Autodesk.Revit.DB
         ElementId id => id.ToString(),
         _ => v.ToString(),
         };
-}
+    }
 }

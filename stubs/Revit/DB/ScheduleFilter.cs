@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class ScheduleFilter
     {
-            public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, string value) { FieldId = fieldId; FilterType = filterType; _value = value; }
+        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, string value) { FieldId = fieldId; FilterType = filterType; _value = value; }
         public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, ElementId value) { FieldId = fieldId; FilterType = filterType; _value = value; }
         private readonly object _value;
         public ScheduleFieldId FieldId { get; }
@@ -14,5 +14,5 @@ namespace Autodesk.Revit.DB
         ScheduleFilterType.NotContains => (value?.ToString() ?? "").IndexOf(_value?.ToString() ?? "", StringComparison.OrdinalIgnoreCase) < 0,
         _ => !Equals(value, _value),
         };
-}
+    }
 }

@@ -3,11 +3,11 @@ namespace Autodesk.Revit.DB
 {
     public class ScheduleSortGroupField
     {
-            public ScheduleSortGroupField(ScheduleFieldId fieldId) { FieldId = fieldId; }
+        public ScheduleSortGroupField(ScheduleFieldId fieldId) { FieldId = fieldId; }
         public ScheduleFieldId FieldId { get; }
         public bool ShowHeader { get; set; }
         public bool ShowFooter { get; set; }
         public bool ShowFooterTitle { get; set; }
         public bool ShowBlankLine { get; set; }
-}
+    }
 }

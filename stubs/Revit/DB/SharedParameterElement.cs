@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class SharedParameterElement : Element
     {
-            public Guid GuidValue { get; set; }
+        public Guid GuidValue { get; set; }
         public static SharedParameterElement Lookup(Document document, Guid guid) => document.Elements.OfType<SharedParameterElement>().FirstOrDefault(s => s.GuidValue == guid);
-}
+    }
 }

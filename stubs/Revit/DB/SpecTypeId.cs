@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public static class SpecTypeId
     {
-            public static ForgeTypeId Length { get; } = new ForgeTypeId("spec:length");
+        public static ForgeTypeId Length { get; } = new ForgeTypeId("spec:length");
         public static class String { public static ForgeTypeId Text { get; } = new ForgeTypeId("spec:text"); }
-}
+    }
 }

@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class TransactionGroup : IDisposable
     {
-            public TransactionGroup(Document document, string name) { Name = name; }
+        public TransactionGroup(Document document, string name) { Name = name; }
         public string Name { get; }
         private TransactionStatus _status = TransactionStatus.Uninitialized;
         public TransactionStatus Start() => _status = TransactionStatus.Started;
@@ -13,5 +13,5 @@ namespace Autodesk.Revit.DB
         public TransactionStatus RollBack() => _status = TransactionStatus.RolledBack;
         public bool HasStarted() => _status == TransactionStatus.Started;
         public void Dispose() { }
-}
+    }
 }

@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class View : Element
     {
-            public bool IsTemplate { get; set; }
+        public bool IsTemplate { get; set; }
         public bool CanBePrinted { get; set; } = true;
-}
+    }
 }

@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class ViewSchedule : View
     {
-            public ScheduleDefinition Definition { get; internal set; } = new ScheduleDefinition();
+        public ScheduleDefinition Definition { get; internal set; } = new ScheduleDefinition();
         public bool IsTitleblockRevisionSchedule { get; set; }
         public bool IsInternalKeynoteSchedule { get; set; }
         public static ViewSchedule CreateSchedule(Document document, ElementId categoryId)
@@ -22,5 +22,5 @@ namespace Autodesk.Revit.DB
         /// <summary>Body: row 0 the headings of the visible fields, one row per element (or per group when not itemized), then the grand total.</summary>
         public TableData GetTableData() => new TableData(this);
         public string GetCellText(SectionType sectionType, int row, int column) => GetTableData().GetSectionData(sectionType).Cells[row][column];
-}
+    }
 }

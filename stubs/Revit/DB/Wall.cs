@@ -3,6 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class Wall : Element
     {
-            public WallType WallType { get => Document?.GetElement(GetTypeId()) as WallType; }
-}
+        public WallType WallType { get => Document?.GetElement(GetTypeId()) as WallType; }
+    }
 }

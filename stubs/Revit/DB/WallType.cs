@@ -3,8 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class WallType : ElementType
     {
-            public WallKind Kind { get; set; } = WallKind.Basic;
+        public WallKind Kind { get; set; } = WallKind.Basic;
         public CompoundStructure CompoundStructure { get; set; }
         public CompoundStructure GetCompoundStructure() => CompoundStructure;
-}
+    }
 }

@@ -9,6 +9,6 @@ namespace Autodesk.Revit.UI
 
         public Document Document { get; }
         public Selection.Selection Selection { get; } = new Selection.Selection();
-            public View ActiveView { get; set; }
-}
+        public View ActiveView { get; set; }
+    }
 }

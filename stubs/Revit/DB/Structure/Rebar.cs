@@ -3,10 +3,10 @@ namespace Autodesk.Revit.DB.Structure
 {
     public class Rebar : Element
     {
-            /// <summary>Stand-in only: the host, the bars' summed length (ft) and the bar count.</summary>
+        /// <summary>Stand-in only: the host, the bars' summed length (ft) and the bar count.</summary>
         public ElementId HostId { get; set; } = ElementId.InvalidElementId;
         public ElementId GetHostId() => HostId;
         public double TotalLength { get; set; }
         public int Quantity { get; set; } = 1;
-}
+    }
 }

@@ -3,6 +3,6 @@ namespace Autodesk.Revit.DB.Structure
 {
     public class RebarBarType : ElementType
     {
-            public double BarModelDiameter { get; set; }
-}
+        public double BarModelDiameter { get; set; }
+    }
 }
