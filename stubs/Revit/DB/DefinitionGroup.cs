@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB
         internal DefinitionGroup(string name, DefinitionFile file) { Name = name; Definitions = new Definitions { File = file }; }
         public string Name { get; }
         public Definitions Definitions { get; }
+        public DefinitionGroup(string name) { Name = name; }
     }
 }

@@ -13,5 +13,6 @@ namespace Autodesk.Revit.DB
             File?.Save();
             return g;
         }
+        private readonly List<DefinitionGroup> _items = new();
     }
 }

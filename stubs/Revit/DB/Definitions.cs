@@ -14,5 +14,7 @@ namespace Autodesk.Revit.DB
             File?.Save();
             return d;
         }
+        private readonly List<Definition> _items = new();
+        public int Size => _items.Count;
     }
 }

@@ -8,5 +8,8 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId Spec { get; }
         public Guid GUID { get; }
         public bool Visible { get; internal set; } = true;
+        public ExternalDefinition(string name) : base(name) { }
+        public string Description { get; set; } = "";
+        public ForgeTypeId DataType { get; set; }
     }
 }
