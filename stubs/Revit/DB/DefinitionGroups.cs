@@ -13,6 +13,5 @@ namespace Autodesk.Revit.DB
             File?.Save();
             return g;
         }
-        private readonly List<DefinitionGroup> _items = new();
     }
 }

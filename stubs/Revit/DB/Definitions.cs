@@ -14,7 +14,6 @@ namespace Autodesk.Revit.DB
             File?.Save();
             return d;
         }
-        private readonly List<Definition> _items = new();
-        public int Size => _items.Count;
+        public int Size => Count;
     }
 }

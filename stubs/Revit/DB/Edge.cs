@@ -13,7 +13,5 @@ namespace Autodesk.Revit.DB
 
         public IList<XYZ> Tessellate() => _curve.Tessellate();
         public Edge(XYZ start, XYZ end) : this(Line.CreateBound(start, end)) { }
-        public Edge(XYZ start, XYZ end) { _start = start; _end = end; }
-        private readonly XYZ _start, _end;
     }
 }
