@@ -8,6 +8,5 @@ namespace Autodesk.Revit.DB
         public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories) { _categories = new HashSet<BuiltInCategory>(categories); }
 
         public override bool PassesFilter(Element element) => element.Category != null && _categories.Contains(element.Category.BuiltInCategory);
-        private readonly HashSet<BuiltInCategory> _categorias;
     }
 }

@@ -68,6 +68,5 @@ namespace Autodesk.Revit.DB
         rows.Add(visibles.Select((f, i) => f.DisplayType == ScheduleFieldDisplayType.Totals ? f.Cell(elements) : i == 0 && ShowGrandTotalTitle ? GrandTotalTitle : "").ToArray());
         return rows;
         }
-        private readonly List<ScheduleSortGroupField> _sorts = new();
 }
 }
