@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB
         private readonly Document _doc;
         private Dictionary<long, Element> _snapshot;
 
-        public TransactionGroup(Document document, string name = "") { _doc = document; }
+        public TransactionGroup(Document document, string name = "") { _doc = document; Name = name; }
 
         public TransactionStatus Start() { _snapshot = _doc.Snapshot(); return TransactionStatus.Started; }
         public TransactionStatus Assimilate() { _snapshot = null; return TransactionStatus.Committed; }
@@ -22,6 +22,5 @@ namespace Autodesk.Revit.DB
         public bool HasEnded() => _snapshot == null;
         public void Dispose() { if (_snapshot != null) RollBack(); }
         public string Name { get; }
-        private TransactionStatus _status = TransactionStatus.Uninitialized;
     }
 }
