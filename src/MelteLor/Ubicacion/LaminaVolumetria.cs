@@ -518,6 +518,36 @@ namespace MelteLor.Ubicacion
 			}
 		}
 
+		/// <summary>Vista 3D de la lámina con su nombre, mirando en <paramref name="direccion"/> (con
+		/// <paramref name="arriba"/> hacia arriba en la vista, o la vertical si es null), limitada a la caja
+		/// por su caja de sección; su caja de recorte sigue los ejes de la vista.</summary>
+		private static View3D A(Document doc, string nombre, XYZ direccion, BoundingBoxXYZ caja, XYZ? arriba)
+		{
+			var tipo = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
+				.First(t => t.ViewFamily == ViewFamily.ThreeDimensional);
+			View3D vista = View3D.CreateIsometric(doc, tipo.Id);
+			vista.Name = nombre;
+			XYZ adelante = direccion.Normalize();
+			XYZ vertical = arriba ?? XYZ.BasisZ;
+			// The up vector is the given one made perpendicular to the view direction.
+			XYZ up = (vertical - adelante * adelante.DotProduct(vertical)).Normalize();
+			XYZ centro = (caja.Min + caja.Max) / 2;
+			vista.SetOrientation(new ViewOrientation3D(centro - adelante * caja.Min.DistanceTo(caja.Max), up, adelante));
+			vista.SetSectionBox(caja);
+			var recorte = new BoundingBoxXYZ();
+			Transform ejes = Transform.Identity;
+			ejes.Origin = centro;
+			ejes.BasisX = up.CrossProduct(adelante.Negate()).Normalize();
+			ejes.BasisY = up;
+			ejes.BasisZ = adelante.Negate();
+			recorte.Transform = ejes;
+			double r = caja.Min.DistanceTo(caja.Max) / 2;
+			recorte.Min = new XYZ(-r, -r, -r);
+			recorte.Max = new XYZ(r, r, r);
+			vista.CropBox = recorte;
+			return vista;
+		}
+
 		/// <summary>Ajusta la caja de recorte a los puntos y elige la menor escala que cabe en el hueco.</summary>
 		private static int FitCropAndScale(View3D g, IReadOnlyList<XYZ> h, double anchoMm, double altoMm)
 		{

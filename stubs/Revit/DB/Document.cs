@@ -56,5 +56,9 @@ namespace Autodesk.Revit.DB
         public SiteLocation SiteLocation { get; set; } = new SiteLocation();
         public ProjectLocation ActiveProjectLocation { get; set; }
         public Autodesk.Revit.ApplicationServices.Application Application { get; set; } = new Autodesk.Revit.ApplicationServices.Application();
+        public Autodesk.Revit.Creation.Document Create => new Autodesk.Revit.Creation.Document(this);
+        /// <summary>Stand-in only: the default type id per group (tests set them).</summary>
+        public Dictionary<ElementTypeGroup, ElementId> TiposPorDefecto { get; } = new();
+        public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) => TiposPorDefecto.TryGetValue(defaultTypeId, out var id) ? id : ElementId.InvalidElementId;
     }
 }

@@ -4,5 +4,19 @@ namespace Autodesk.Revit.DB
     public class View3D : View
     {
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId) => document.Add(new View3D { TypeId = viewFamilyTypeId });
+        public bool CropBoxActive { get; set; }
+        public bool CropBoxVisible { get; set; } = true;
+        public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ();
+        public bool IsSectionBoxActive { get; set; }
+        private BoundingBoxXYZ _caja;
+        private ViewOrientation3D _orientacion;
+        /// <summary>Stand-in only: the overrides given per element.</summary>
+        public Dictionary<ElementId, OverrideGraphicSettings> Overrides { get; } = new();
+
+        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) => Overrides[elementId] = overrideGraphicSettings;
+        public void SetSectionBox(BoundingBoxXYZ boundingBox) { _caja = boundingBox; IsSectionBoxActive = true; }
+        public BoundingBoxXYZ GetSectionBox() => _caja;
+        public void SetOrientation(ViewOrientation3D newViewOrientation3D) => _orientacion = newViewOrientation3D;
+        public ViewOrientation3D GetOrientation() => _orientacion;
     }
 }

@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class ViewDrafting : View
     {
+        public static ViewDrafting Create(Document document, ElementId viewFamilyTypeId) => document.Add(new ViewDrafting { TypeId = viewFamilyTypeId });
     }
 }
