@@ -22,6 +22,8 @@ namespace MelteLor.Topografia
         NEZ,
         /// <summary>Este, Norte, Elevación.</summary>
         ENZ,
+        /// <summary>Código, Norte, Este, Elevación: el orden que se deduce del archivo.</summary>
+        Automatico,
     }
 
     /// <summary>

@@ -251,6 +251,6 @@ public static class CuadroAreas
         }
         double m = medido.Value;
         bool cumple = mayorOIgual ? m >= lim - 1e-9 : m <= lim + 1e-9;
-        return new Verificacion(nombre, txt, propuesto, cumple ? EstadoNorma.Cumple : EstadoNorma.NoCumple);
+        return new Verificacion(nombre, txt, propuesto, cumple ? EstadoNorma.Cumple : EstadoNorma.Revisar);
     }
 }

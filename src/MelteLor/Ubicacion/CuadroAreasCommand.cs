@@ -78,7 +78,7 @@ namespace MelteLor.Ubicacion
             // blank entry gives an empty array.
             string[] select = form.LeerCadena(Messages.Niveles()).Split(',')
                 .Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
-            var calculo = LaminaUbicacionCommand.CalcularAreas(doc, form.LeerSiNo(Messages.NivelesDesde()), select, new string[0], avisos);
+            var calculo = LaminaUbicacionCommand.CalcularEnvolvente(doc, form.LeerSiNo(Messages.NivelesDesde()), select, new string[0], avisos);
 
             var niveles = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>()
                 .OrderBy(l => l.ProjectElevation).ToList();
@@ -86,13 +86,13 @@ namespace MelteLor.Ubicacion
             double areaTerreno = form.LeerNumero(Messages.AreaTerreno());
             string areaTerrenoOrigen = Messages.AreaPersonalizada();
             // Zero or a negative entry means no plot area was given. The first property line from
-            // PredioSinNivelar is tried instead; if that fails, the area stays at or below zero
+            // ElegirTramo is tried instead; if that fails, the area stays at or below zero
             // and the plot rows are left out.
             if (areaTerreno <= 0)
             {
-                PropertyLine predio = LaminaUbicacionCommand.PredioSinNivelar(lineasPredio, avisos);
+                PropertyLine predio = LaminaUbicacionCommand.ElegirTramo(lineasPredio, avisos);
                 // Only the area output is used; the three lists are thrown away.
-                if (predio != null && LaminaUbicacionCommand.LeerPartes(predio, new List<XYZ>(), new List<double>(), new List<XYZ>(), out double areaPredio))
+                if (predio != null && LaminaUbicacionCommand.LeerTramo(predio, new List<XYZ>(), new List<double>(), new List<XYZ>(), out double areaPredio))
                 {
                     areaTerreno = areaPredio;
                     areaTerrenoOrigen = Messages.AreaPredioTeorica();
@@ -105,7 +105,7 @@ namespace MelteLor.Ubicacion
 
             // Nivel de referencia: el que lleva el nombre indicado o, si no hay, el principal del proyecto.
             Level nivel1 = niveles.Where(l => l.Name.IndexOf(Messages.NombreNivelBase(), StringComparison.OrdinalIgnoreCase) >= 0).FirstOrDefault()
-                ?? LaminaUbicacionCommand.NivelPrincipal(doc, niveles, avisos);
+                ?? LaminaUbicacionCommand.NivelAzotea(doc, niveles, avisos);
 
             // Reference height in meters, or null when no reference level was found.
             double? alturaReferencia = nivel1 != null ? nivel1.ProjectElevation * 0.3048 : (double?)null;

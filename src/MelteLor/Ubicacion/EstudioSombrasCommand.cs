@@ -124,9 +124,9 @@ public partial class EstudioSombrasCommand : ComandoSeguro
         // A sheet is only made when views are drawn, because it is built from those views.
         bool sheet = display && f.LeerSiNo(Resources.Messages.BZF());
 
-        // `Cielo` returns an optional (minX, minY, maxX, maxY) extent. When it has no value, no
+        // `LimitesDelModelo` returns an optional (minX, minY, maxX, maxY) extent. When it has no value, no
         // grid points are made and no shading percentages can be computed.
-        var up = EntornoVolumetriaCommand.Cielo(d, 1640.4199475065616, true);
+        var up = EntornoVolumetriaCommand.LimitesDelModelo(d, 1640.4199475065616, true);
         // Ray targets are the DirectShapes with a matching `ApplicationId`, minus those that
         // `EsLaminaEntorno` excludes by their application data id.
         var cielo = new FilteredElementCollector(d).OfClass(typeof(DirectShape)).Cast<DirectShape>()

@@ -393,7 +393,7 @@ namespace MelteLor.Ubicacion
                 var t = tramos[i];
                 // Each segment is registered in every cell its box spans, after Inflar(t.Medio).
                 // IsNearRoad therefore only reads the single cell that holds the point.
-                var c = Caja.De(t.Start, t.End).Inflar(t.Medio);
+                var c = Caja.De(new[] { t.Start, t.End }).Inflar(t.Medio);
                 for (int x = (int)System.Math.Floor(c.X0 / celda); x <= (int)System.Math.Floor(c.X1 / celda); x++)
                     for (int y = (int)System.Math.Floor(c.Y0 / celda); y <= (int)System.Math.Floor(c.Y1 / celda); y++)
                     {

@@ -749,7 +749,7 @@ namespace MelteLor.Ubicacion
                                     ZoomMaximo = 17,
                                     Lindero = loteParaMapa
                                 }
-                            }, esquema == 1 ? ProveedorMapa.Calles : ProveedorMapa.Satelite, TimeSpan.FromSeconds(40))[0];
+                            }, esquema == 1 ? ProveedorMapa.OpenStreetMap : ProveedorMapa.Satelital, TimeSpan.FromSeconds(40))[0];
                         }
                         catch (Exception ex)
                         {
@@ -778,8 +778,8 @@ namespace MelteLor.Ubicacion
                         Regiones = regiones,
                         Leyenda = leyenda,
                         Norte = new ProyeccionPlano(refUtm, rotPlanta).Norte,
-                        Elementos = elementosPlano,
-                        Esquema = esquema == 0 ? ModoEsquema.Diagrama : ModoEsquema.Imagen,
+                        Osm = elementosPlano,
+                        Esquema = esquema == 0 ? ModoEsquema.Lineas : ModoEsquema.Imagen,
                         Datos = new DatosPredio
                         {
                             Zonificacion = dlg.LeerCadena(Messages.bTD()),
@@ -1260,6 +1260,9 @@ namespace MelteLor.Ubicacion
         }
 
         /// <summary>Línea de propiedad del lote: la de mayor área entre las que tienen contorno.</summary>
+        /// <summary>Nivel de la losa o techo (null si no lo tiene).</summary>
+        private static Level A(Document doc, HostObject host) => doc.GetElement(host.LevelId) as Level;
+
         internal static PropertyLine ElegirTramo(List<PropertyLine> tramos, List<string> avisos)
         {
             if (tramos.Count == 0)

@@ -96,9 +96,9 @@ public static class RotulosCalles
                 {
                     foreach (var tramo in Geometria2D.Recortar(puntos[i], puntos[i + 1], interior))
                     {
-                        double d = Lindero.Dist(tramo.A, tramo.B);
+                        double d = Lindero.Dist(tramo.a, tramo.b);
                         if (d >= ancho)
-                            candidatos.Add((tramo.A, tramo.B, d));
+                            candidatos.Add((tramo.a, tramo.b, d));
                     }
                 }
             }
@@ -171,7 +171,7 @@ public static class RotulosCalles
         /// <summary>
         /// This is assigned before any collision test runs.
         /// </summary>
-        public CajaGirada caja = null!;
+        public CajaGirada caja;
 
         public bool CollidesWithRotated(CajaGirada otro) => Geometria2D.Chocan(otro, caja);
 

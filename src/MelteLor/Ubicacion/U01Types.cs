@@ -1,6 +1,6 @@
 /*
  * Holds the input for one drawing sheet and the computed boxes of its layout. In EntradaU01, lists
- * default to empty arrays and nested objects default to new instances, so only Elementos and
+ * default to empty arrays and nested objects default to new instances, so only Osm and
  * Coordenadas start as null. Distribucion is a set of public fields, one Caja per area, in paper
  * points.
  */
@@ -22,7 +22,7 @@ namespace MelteLor.Ubicacion
         public double Alto { get; set; }
 
         /// <summary>Papel restante: (x0, y0, ancho, alto). Null = hoja completa.</summary>
-        public (double, double, double, double)? Papel { get; set; }
+        public (double Izq, double Arr, double Der, double Aba)? Papel { get; set; }
 
         /// <summary>Portada (sin cajetín y con Esquema grande) o lámina numerada con cajetín.</summary>
         public bool CajetinPropio { get; set; } = true;
@@ -50,7 +50,7 @@ namespace MelteLor.Ubicacion
         public Point2D Norte { get; set; } = new Point2D(0, 1);
 
         /// <summary>Calles u otros elementos del mapa, en metros del mundo.</summary>
-        public IReadOnlyList<ElementoPlano>? Elementos { get; set; }
+        public IReadOnlyList<ElementoPlano>? Osm { get; set; }
 
         /// <summary>
         /// With no initializer, Esquema starts at the enum's zero value.

@@ -48,6 +48,8 @@ namespace MelteLor.Ubicacion
         Parque,
         /// <summary>Colegio; sigue siendo un recinto cerrado (building=school).</summary>
         Colegio,
+        /// <summary>Barrio o urbanizacion con nombre; se rotula como los edificios.</summary>
+        Barrio,
     }
 
     /// <summary>
