@@ -9,5 +9,8 @@ namespace Autodesk.Revit.Creation
 
         public Autodesk.Revit.DB.DetailCurve NewDetailCurve(Autodesk.Revit.DB.View view, Autodesk.Revit.DB.Curve geometryCurve)
             => _doc.Add(new Autodesk.Revit.DB.DetailCurve { OwnerViewId = view.Id, GeometryCurve = geometryCurve });
+
+        public Autodesk.Revit.DB.FamilyInstance NewFamilyInstance(Autodesk.Revit.DB.XYZ origin, Autodesk.Revit.DB.FamilySymbol symbol, Autodesk.Revit.DB.View specView)
+            => _doc.Add(new Autodesk.Revit.DB.FamilyInstance { TypeId = symbol.Id, OwnerViewId = specView.Id });
     }
 }

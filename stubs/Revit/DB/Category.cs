@@ -21,5 +21,9 @@ namespace Autodesk.Revit.DB
             lock (Todas) return Todas.TryGetValue(categoryId, out var c) ? c : Todas[categoryId] = new Category(categoryId);
         }
         public CategoryType CategoryType { get; set; } = CategoryType.Model;
+        /// <summary>The category's style (one per kind), made on first request.</summary>
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType)
+            => _estilos.TryGetValue(graphicsStyleType, out var g) ? g : _estilos[graphicsStyleType] = new GraphicsStyle { Name = Name, GraphicsStyleType = graphicsStyleType, GraphicsStyleCategory = this };
+        private readonly Dictionary<GraphicsStyleType, GraphicsStyle> _estilos = new();
     }
 }

@@ -60,5 +60,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: the default type id per group (tests set them).</summary>
         public Dictionary<ElementTypeGroup, ElementId> TiposPorDefecto { get; } = new();
         public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) => TiposPorDefecto.TryGetValue(defaultTypeId, out var id) ? id : ElementId.InvalidElementId;
+        public ProjectInfo ProjectInformation { get; set; } = new ProjectInfo();
     }
 }

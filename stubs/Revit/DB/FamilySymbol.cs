@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class FamilySymbol : ElementType
     {
+        public bool IsActive { get; private set; }
+        public void Activate() => IsActive = true;
     }
 }

@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class GraphicsStyle : Element
     {
+        public GraphicsStyleType GraphicsStyleType { get; set; }
+        public Category GraphicsStyleCategory { get; set; }
     }
 }

@@ -5,5 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public Reference(Element element) { ElementId = element.Id; }
         public ElementId ElementId { get; }
+        /// <summary>Stand-in only: which of the element's faces the reference names.</summary>
+        public int Indice { get; set; }
     }
 }

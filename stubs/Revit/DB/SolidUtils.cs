@@ -10,5 +10,6 @@ namespace Autodesk.Revit.DB
                 r.Piezas.Add((planta.Select(p => transform.OfPoint(p) - new XYZ(0, 0, transform.Origin.Z)).ToList(), z0 + transform.Origin.Z, z1 + transform.Origin.Z));
             return r;
         }
+        public static Solid Clone(Solid solid) => CreateTransformed(solid, Transform.Identity);
     }
 }

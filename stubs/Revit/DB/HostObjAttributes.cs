@@ -1,0 +1,11 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class HostObjAttributes : ElementType
+    {
+        private CompoundStructure _capas;
+        /// <summary>A copy: edits reach the type through SetCompoundStructure.</summary>
+        public CompoundStructure GetCompoundStructure() => _capas?.Copia();
+        public void SetCompoundStructure(CompoundStructure structure) => _capas = structure?.Copia();
+    }
+}
