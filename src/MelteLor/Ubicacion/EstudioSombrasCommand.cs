@@ -306,6 +306,27 @@ public partial class EstudioSombrasCommand : ComandoSeguro
     /// Uses the first 3D view family type. Six characters of a new GUID are appended to the name so
     /// repeated runs do not clash.
     /// </summary>
+    /// <summary>
+    /// Vista en planta (3D mirando hacia abajo) de una hora del estudio: nombre y título dados,
+    /// recortada a la extensión del modelo, o a un cuadrado de <paramref name="radioM"/> metros
+    /// alrededor del origen si no la hay, desde el nivel hacia arriba.
+    /// </summary>
+    static View3D Prisma(Document d, string nombre, string titulo, Level nivel,
+        (double Mnx, double Mny, double Mxx, double Mxy)? extension, double radioM)
+    {
+        ViewFamilyType vft = new FilteredElementCollector(d).OfClass(typeof(ViewFamilyType))
+            .Cast<ViewFamilyType>().First(t => t.ViewFamily == ViewFamily.ThreeDimensional);
+        var vista = View3D.CreateIsometric(d, vft.Id);
+        vista.Name = nombre;
+        vista.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION)?.Set(titulo);
+        double r = radioM * 3.280839895013123;
+        var (x0, y0, x1, y1) = extension ?? (-r, -r, r, r);
+        vista.SetOrientation(new ViewOrientation3D(new XYZ((x0 + x1) / 2, (y0 + y1) / 2, nivel.ProjectElevation + 2 * r), XYZ.BasisY, -XYZ.BasisZ));
+        vista.CropBoxActive = true;
+        vista.CropBox = new BoundingBoxXYZ { Min = new XYZ(x0, y0, nivel.ProjectElevation), Max = new XYZ(x1, y1, nivel.ProjectElevation + 2 * r) };
+        return vista;
+    }
+
     static View3D ConstruirVistaRayos(Document d)
     {
         ViewFamilyType vft = new FilteredElementCollector(d).OfClass(typeof(ViewFamilyType))
