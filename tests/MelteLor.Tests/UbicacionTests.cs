@@ -1,5 +1,4 @@
-using System.Net.Http;
-using System.Text;
+using Autodesk.Revit.DB;
 using MelteLor.Topografia;
 using MelteLor.Ubicacion;
 using Stubs.Archivos;
@@ -110,5 +109,28 @@ public class UbicacionTests
         Assert.Equal(new[] { "bytes=100-149" }, archivos.Rangos);
         Assert.Equal(bloque, await AlturasGoogle.DescargarAsync(archivos.Url + "tesela.tif", cache, 100, 50, v => bajados += v, CancellationToken.None));
         Assert.Single(archivos.Rangos);
+    }
+
+    // Model rules of the site massing: outlines are extruded from a level offset with heights in
+    // metres, and the own model's plan extent (walls and the like) is the zone kept clear, unless
+    // it is wider than the radius allows.
+    [Fact]
+    public void EntornoVolumetria_ExtruyeEnMetrosYAcotaLaZonaDelModelo()
+    {
+        var esquinas = EntornoVolumetriaCommand.EsquinasRectangulo(new XYZ(5, 5, 0), 10, 5);
+        var lazo = CurveLoop.Create(esquinas.Select((p, i) => (Curve)Line.CreateBound(p, esquinas[(i + 1) % 4])).ToList());
+        var masa = EntornoVolumetriaCommand.ExtruirDesdeCota(lazo, 3, 12, ElementId.InvalidElementId);
+        const double pies = 3.280839895013123;
+        Assert.Equal(3 * pies, masa.GetBoundingBox().Min.Z, 6);
+        Assert.Equal(15 * pies, masa.GetBoundingBox().Max.Z, 6);
+        Assert.Equal(20 * 10 * 12 * pies, masa.Volume, 6);
+        Assert.Equal((-5.0, 0.0, 15.0, 10.0), EntornoVolumetriaCommand.LimitesDelContorno(lazo));
+
+        var doc = new Document();
+        doc.Add(new Wall { Category = new Category(BuiltInCategory.OST_Walls), Caja = new BoundingBoxXYZ { Min = new XYZ(-20, -10, 0), Max = new XYZ(30, 15, 10) } });
+        doc.Add(new Floor { Category = new Category(BuiltInCategory.OST_Floors), Caja = new BoundingBoxXYZ { Min = new XYZ(-80, -10, 0), Max = new XYZ(30, 15, 1) } });
+        Assert.Equal((-20.0, -10.0, 30.0, 15.0), EntornoVolumetriaCommand.LimitesDelModelo(doc, 100, false));
+        Assert.Equal((-80.0, -10.0, 30.0, 15.0), EntornoVolumetriaCommand.LimitesDelModelo(doc, 100, true));
+        Assert.Null(EntornoVolumetriaCommand.LimitesDelModelo(doc, 20, false));
     }
 }
