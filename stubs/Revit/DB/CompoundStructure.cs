@@ -17,5 +17,16 @@ namespace Autodesk.Revit.DB
         public IList<CompoundStructureLayer> GetLayers() => _layers.ToList();
         public double GetWidth() => _layers.Sum(l => l.Width);
             public List<CompoundStructureLayer> Layers { get; } = new();
+        private readonly List<(double Ancho, ElementId Material)> _capas = new();
+
+        /// <summary>Stand-in only: builds a structure from its layers.</summary>
+        public CompoundStructure(params (double Ancho, ElementId Material)[] capas) { _capas.AddRange(capas); }
+        internal CompoundStructure Copia() => new CompoundStructure(_capas.ToArray());
+
+        public int LayerCount => _capas.Count;
+        public double GetLayerWidth(int layerIdx) => _capas[layerIdx].Ancho;
+        public void SetLayerWidth(int layerIdx, double width) => _capas[layerIdx] = (width, _capas[layerIdx].Material);
+        public ElementId GetMaterialId(int layerIdx) => _capas[layerIdx].Material;
+        public void SetMaterialId(int layerIdx, ElementId materialId) => _capas[layerIdx] = (_capas[layerIdx].Ancho, materialId);
     }
 }

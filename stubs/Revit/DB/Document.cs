@@ -110,5 +110,8 @@ namespace Autodesk.Revit.DB
         private Creation.Document _create;
         public Creation.Document Create => _create ??= new Creation.Document(this);
         public ProjectInfo ProjectInformation { get; set; }
+        /// <summary>Stand-in only: the default type id per group (tests set them).</summary>
+        public Dictionary<ElementTypeGroup, ElementId> TiposPorDefecto { get; } = new();
+        public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) => TiposPorDefecto.TryGetValue(defaultTypeId, out var id) ? id : ElementId.InvalidElementId;
     }
 }

@@ -9,5 +9,6 @@ namespace Autodesk.Revit.DB
         public List<GeometryObject> Objetos { get; } = new();
         public IEnumerator<GeometryObject> GetEnumerator() => Objetos.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        private readonly List<GeometryObject> _objetos;
     }
 }

@@ -3,5 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class HostObjAttributes : ElementType
     {
+        private CompoundStructure _capas;
+        /// <summary>A copy: edits reach the type through SetCompoundStructure.</summary>
+        public CompoundStructure GetCompoundStructure() => _capas?.Copia();
+        public void SetCompoundStructure(CompoundStructure structure) => _capas = structure?.Copia();
     }
 }

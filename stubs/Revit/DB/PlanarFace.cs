@@ -69,5 +69,7 @@ namespace Autodesk.Revit.DB
         public override XYZ Evaluate(UV p) => Origin + XVector * p.U + YVector * p.V;
 
         public override XYZ ComputeNormal(UV point) => FaceNormal;
+        private readonly List<XYZ> _contorno;
+        public PlanarFace(List<XYZ> contorno, XYZ normal) { _contorno = contorno; FaceNormal = normal; }
     }
 }

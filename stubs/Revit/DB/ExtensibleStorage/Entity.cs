@@ -14,5 +14,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public bool IsValid() => Schema != null;
         public void Set<T>(string fieldName, T value) => _values[fieldName] = value;
         public T Get<T>(string fieldName) => _values.TryGetValue(fieldName, out var v) ? (T)v : default;
+        private readonly Dictionary<string, object> _valores = new();
+        public void Set<T>(Field field, T value) => _valores[field.FieldName] = value;
+        public T Get<T>(Field field) => _valores.TryGetValue(field.FieldName, out var v) ? (T)v : default;
     }
 }
