@@ -10,10 +10,6 @@ namespace Autodesk.Revit.Creation
         public Document(DB.Document document) { _doc = document; }
 
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve) => _doc.Add(new DetailCurve { GeometryCurve = geometryCurve, OwnerViewId = view.Id });
-        public Document(Autodesk.Revit.DB.Document document) { _doc = document; }
-
-        public Autodesk.Revit.DB.DetailCurve NewDetailCurve(Autodesk.Revit.DB.View view, Autodesk.Revit.DB.Curve geometryCurve)
-            => _doc.Add(new Autodesk.Revit.DB.DetailCurve { OwnerViewId = view.Id, GeometryCurve = geometryCurve });
 
         public Autodesk.Revit.DB.FamilyInstance NewFamilyInstance(Autodesk.Revit.DB.XYZ origin, Autodesk.Revit.DB.FamilySymbol symbol, Autodesk.Revit.DB.View specView)
             => _doc.Add(new Autodesk.Revit.DB.FamilyInstance { TypeId = symbol.Id, OwnerViewId = specView.Id });

@@ -31,7 +31,5 @@ namespace Autodesk.Revit.DB
             s.Piezas.Add((planta, pts.Min(p => p.Z), pts.Max(p => p.Z)));
             return s;
         }
-        public static Solid CreateExtrusionGeometry(IList<CurveLoop> profileLoops, XYZ extrusionDir, double extrusionDist)
-            => CreateExtrusionGeometry(profileLoops, extrusionDir, extrusionDist, null);
     }
 }
