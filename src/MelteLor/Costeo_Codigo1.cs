@@ -48,5 +48,5 @@ namespace MelteLor
 
     public enum StackIssueSeverity { Warning, Error }
 
-    public enum Visor3DCapa { Barras, Estribos, Concreto, Apoyos }
+    public enum Visor3DCapa { Barras, Estribos, Concreto, Apoyos, Refuerzo, Reparticion }
 }

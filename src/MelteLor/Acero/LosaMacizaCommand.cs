@@ -118,7 +118,7 @@ namespace MelteLor.Acero
 
             // The count excludes the composite slabs still set aside.
             var f = new Formulario("Acero en losa maciza", $"{losas.Count - compuestas.Count} losa(s) maciza(s) seleccionada(s).");
-            f.BotonAceptar = "Cancelar";
+            f.BotonAceptar = "Colocar";
             f.Seccion("Sentido");
             // Each label is also the key for reading the field later. The same strings appear in
             // the preview callback and after Mostrar, so a renamed label must be changed in all
@@ -138,7 +138,7 @@ namespace MelteLor.Acero
                 "La diagonal de la losa (o la más próxima)",
                 "Forzar a 0°: sentido X del proyecto",
                 "Forzar a 90°: sentido Y del proyecto"
-            }, 0, vertical: true);
+            }, 0, true);
             // At least one slab remains here, because every path where all slabs are composite and
             // compuestas was not cleared has already returned. Indexing [0] therefore finds an
             // element.
@@ -152,9 +152,9 @@ namespace MelteLor.Acero
                 // With the checkbox off barCb is null, and both bottom-bar layers carry a null bar
                 // type.
                 var barCb = F.LeerSiNo("Colocar barra inferior (abajo)") ? F.LeerElemento<RebarBarType>("Inferior (abajo) en el sentido de la luz corta") : null;
-                // Layer order: two layers with the bottom bar type, then two with the main bar.
+                // Layer order: the two top layers with the main bar, then the two bottom ones.
                 // This order must match the Capas built after the form closes.
-                var capas = new MallaArea.Capas(new MallaArea.Capa(barCb, F.LeerCmEnPies("Inferior (abajo) en el sentido de la luz larga")), new MallaArea.Capa(barCb, F.LeerCmEnPies("Superior en el sentido de la luz larga")), new MallaArea.Capa(barC, F.LeerCmEnPies("Concentradores / superior en el sentido de la luz larga")), new MallaArea.Capa(barC, F.LeerCmEnPies("Principales / inferior (abajo) en el sentido de la luz corta")));
+                var capas = new MallaArea.Capas(new MallaArea.Capa(barC, F.LeerCmEnPies("Concentradores / superior en el sentido de la luz larga")), new MallaArea.Capa(barC, F.LeerCmEnPies("Principales / inferior (abajo) en el sentido de la luz corta")), new MallaArea.Capa(barCb, F.LeerCmEnPies("Inferior (abajo) en el sentido de la luz larga")), new MallaArea.Capa(barCb, F.LeerCmEnPies("Superior en el sentido de la luz larga")));
                 // A preview slab without a contour falls back to the X direction.
                 XYZ probe = F.LeerOpcion("Sentido") switch { 1 => XYZ.BasisX, 2 => XYZ.BasisY, _ => vista.Contorno != null ? MallaArea.LuzCorta(vista.Contorno) : XYZ.BasisX };
                 string nota = (losasMacizas.Count > 1
@@ -169,7 +169,7 @@ namespace MelteLor.Acero
             var barCb = f.LeerSiNo("Colocar barra inferior (abajo)") ? f.LeerElemento<RebarBarType>("Inferior (abajo) en el sentido de la luz corta") : null;
             // Only the main bar type is required; barCb may stay null.
             if (bar == null) { Aviso.Mostrar(Titulo, "Seleccione el tipo de barra para los bastones."); return Result.Cancelled; }
-            var capasSel = new MallaArea.Capas(new MallaArea.Capa(barCb, f.LeerCmEnPies("Inferior (abajo) en el sentido de la luz larga")), new MallaArea.Capa(barCb, f.LeerCmEnPies("Superior en el sentido de la luz larga")), new MallaArea.Capa(bar, f.LeerCmEnPies("Concentradores / superior en el sentido de la luz larga")), new MallaArea.Capa(bar, f.LeerCmEnPies("Principales / inferior (abajo) en el sentido de la luz corta")));
+            var capasSel = new MallaArea.Capas(new MallaArea.Capa(bar, f.LeerCmEnPies("Concentradores / superior en el sentido de la luz larga")), new MallaArea.Capa(bar, f.LeerCmEnPies("Principales / inferior (abajo) en el sentido de la luz corta")), new MallaArea.Capa(barCb, f.LeerCmEnPies("Inferior (abajo) en el sentido de la luz larga")), new MallaArea.Capa(barCb, f.LeerCmEnPies("Superior en el sentido de la luz larga")));
             int orientacion = f.LeerOpcion("Sentido");
             var sinAcero = new List<string>();
             int conAcero = 0;

@@ -47,6 +47,27 @@ public static class MallaArea
                "omitido con criterio estructural — para revisión.";
     }
 
+    /// <summary>
+    /// Crea la malla de área sobre el anfitrión con el contorno y la dirección principal dados, y
+    /// fija sus cuatro capas; el nombre queda como partición de la malla.
+    /// </summary>
+    public static AreaReinforcement Crear(Document doc, Element anfitrion, IList<Curve> contorno, XYZ direccion, Capas capas, string nombre)
+    {
+        // The system is created with the bar type of the first layer that has one; AsignarCapa
+        // then switches each layer on or off and sets its bar type and spacing.
+        RebarBarType barra = new[] { capas.SupPrincipal, capas.SupSecundaria, capas.InfPrincipal, capas.InfSecundaria }
+            .Select(c => c.Barra).FirstOrDefault(b => b != null)
+            ?? throw new InvalidOperationException("La malla no tiene ninguna capa con barra.");
+        ElementId tipo = new FilteredElementCollector(doc).OfClass(typeof(AreaReinforcementType)).FirstElementId();
+        AreaReinforcement ar = AreaReinforcement.Create(doc, anfitrion, contorno, direccion, tipo, barra.Id, ElementId.InvalidElementId);
+        AsignarCapa(ar, capas.SupPrincipal, BuiltInParameter.REBAR_SYSTEM_ACTIVE_TOP_DIR_1, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_1, BuiltInParameter.REBAR_SYSTEM_SPACING_TOP_DIR_1);
+        AsignarCapa(ar, capas.SupSecundaria, BuiltInParameter.REBAR_SYSTEM_ACTIVE_TOP_DIR_2, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_TOP_DIR_2, BuiltInParameter.REBAR_SYSTEM_SPACING_TOP_DIR_2);
+        AsignarCapa(ar, capas.InfPrincipal, BuiltInParameter.REBAR_SYSTEM_ACTIVE_BOTTOM_DIR_1, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_BOTTOM_DIR_1, BuiltInParameter.REBAR_SYSTEM_SPACING_BOTTOM_DIR_1);
+        AsignarCapa(ar, capas.InfSecundaria, BuiltInParameter.REBAR_SYSTEM_ACTIVE_BOTTOM_DIR_2, BuiltInParameter.REBAR_SYSTEM_BAR_TYPE_BOTTOM_DIR_2, BuiltInParameter.REBAR_SYSTEM_SPACING_BOTTOM_DIR_2);
+        ar.get_Parameter(BuiltInParameter.NUMBER_PARTITION_PARAM)?.Set(nombre);
+        return ar;
+    }
+
     private static void AsignarCapa(AreaReinforcement ar, Capa capa, BuiltInParameter activa, BuiltInParameter tipo, BuiltInParameter separacion)
     {
         // A layer is active only when it has a bar type. When it is switched off, its type and
@@ -64,7 +85,7 @@ public static class MallaArea
         {
             // The two flags allow an existing shape to be reused or a new one to be created. A
             // null result becomes an exception.
-            return RebarFactory.CreateFromCurves(doc, RebarStyle.Standard, barra, anfitrion, normal, curvas, d, true, true)
+            return RebarFactory.CreateRebar(doc, RebarStyle.Standard, barra, anfitrion, normal, curvas, d, true, true)
                 ?? throw new InvalidOperationException("No se pudo crear la barra de malla.");
         }
     }

@@ -275,7 +275,7 @@ public partial class SobrecimientoArmadoCommand : ComandoSeguro
                 Rebar nueva = null;
                 // Sin terminaciones: barra recta.
                 using (var blanco = new BarTerminationsData(doc))
-                    nueva = RebarFactory.CreateFromCurves(doc, RebarStyle.Standard, tipo,
+                    nueva = RebarFactory.CreateRebar(doc, RebarStyle.Standard, tipo,
                         sobrecimiento, f.AxisY, curvas, blanco, true, true);
                 // A failed bar is reported and skipped without counting; the remaining positions
                 // are still tried.
@@ -322,7 +322,7 @@ public partial class SobrecimientoArmadoCommand : ComandoSeguro
                         terminaciones.TerminationOrientationAtEnd = desde;
                         // The normal is AxisX because the stirrup's plane is perpendicular to the
                         // footing axis.
-                        estribos = RebarFactory.CreateFromCurves(doc, RebarStyle.StirrupTie, tipoEstribo,
+                        estribos = RebarFactory.CreateRebar(doc, RebarStyle.StirrupTie, tipoEstribo,
                             sobrecimiento, f.AxisX, curvas, terminaciones, true, true);
                     }
                     if (estribos == null) avisos.Add(quien + Recursos.T("Revit no ha podido colocar los estribos."));
@@ -368,17 +368,17 @@ public partial class SobrecimientoArmadoCommand : ComandoSeguro
     {
         // Example: MinY = −20 cm, MaxY = 20 cm, margen = 5.3 cm gives y0 = −14.7, y1 = 14.7 and ym
         // = 0.
-        double z0 = f.MinZ + margen, z1 = f.MaxZ - margen;
+        double z0 = f.MinZ + margen, z1 = f.MaxZ - margen, zm = (z0 + z1) / 2;
         double y0 = f.MinY + margen, y1 = f.MaxY - margen, ym = (y0 + y1) / 2;
         switch (opcion)
         {
-            // Index 0 places four corner bars, two at the bottom (z0) and two at the top (z1).
-            case 0: return new List<(double, double)> { (y0, z0), (y1, z0), (y0, z1), (y1, z1) };
-            // Index 1 adds a mid-width bar to each of those two levels, for six bars.
+            // Index 0 places three bars in one level, the bottom one (z0).
+            case 0: return new List<(double, double)> { (y0, z0), (ym, z0), (y1, z0) };
+            // Index 1 places three bars in each of two levels, bottom and top, for six bars.
             case 1: return new List<(double, double)> { (y0, z0), (ym, z0), (y1, z0), (y0, z1), (ym, z1), (y1, z1) };
-            // Index 2 places three bars in the bottom level only; any other index places just the
-            // two bottom corners.
-            case 2: return new List<(double, double)> { (y0, z0), (ym, z0), (y1, z0) };
+            // Index 2 adds a third level at mid-height, for nine bars; any other index places just
+            // the two bottom corners.
+            case 2: return new List<(double, double)> { (y0, z0), (ym, z0), (y1, z0), (y0, zm), (ym, zm), (y1, zm), (y0, z1), (ym, z1), (y1, z1) };
             default: return new List<(double, double)> { (y0, z0), (y1, z0) };
         }
     }

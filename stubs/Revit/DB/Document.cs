@@ -53,5 +53,6 @@ namespace Autodesk.Revit.DB
             _elements.Clear();
             foreach (var kv in snapshot) _elements[kv.Key] = kv.Value;
         }
+        public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
     }
 }

@@ -37,5 +37,19 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() { }
         public override string ToString() => $"{GetType().Name} {Id} {Name}";
+        public Location Location { get; set; }
+        /// <summary>Stand-in: the element's geometry (solids) as a test or creation method gives it.</summary>
+        public GeometryElement Geometry { get; set; }
+        public GeometryElement get_Geometry(Options options) => Geometry;
+        /// <summary>Stand-in: a box a test sets; otherwise the box of the element's solids (or of a bar's bars).</summary>
+        public BoundingBoxXYZ BoundingBox { get; set; }
+        public BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            if (BoundingBox != null) return BoundingBox;
+            if (this is Structure.Rebar r) return r.BarsBoundingBox();
+            var pts = (Geometry ?? new GeometryElement()).OfType<Solid>().SelectMany(s => s.Edges.SelectMany(e => e.Tessellate())).ToList();
+            if (pts.Count == 0) return null;
+            return new BoundingBoxXYZ { Min = new XYZ(pts.Min(p => p.X), pts.Min(p => p.Y), pts.Min(p => p.Z)), Max = new XYZ(pts.Max(p => p.X), pts.Max(p => p.Y), pts.Max(p => p.Z)) };
+        }
     }
 }

@@ -46,5 +46,8 @@ namespace Autodesk.Revit.DB
         {
             if (_status == TransactionStatus.Started) RollBack();
         }
+        private FailureHandlingOptions _failureHandling = new FailureHandlingOptions();
+        public FailureHandlingOptions GetFailureHandlingOptions() => _failureHandling;
+        public void SetFailureHandlingOptions(FailureHandlingOptions options) => _failureHandling = options;
     }
 }

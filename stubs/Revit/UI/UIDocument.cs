@@ -9,5 +9,6 @@ namespace Autodesk.Revit.UI
 
         public Document Document { get; }
         public Selection.Selection Selection { get; } = new Selection.Selection();
+        public Autodesk.Revit.DB.View ActiveView { get; set; }
     }
 }

@@ -1,0 +1,11 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public abstract class Face : GeometryObject
+    {
+        public abstract double Area { get; }
+        public abstract EdgeArrayArray EdgeLoops { get; }
+        public abstract IList<CurveLoop> GetEdgesAsCurveLoops();
+        public abstract Mesh Triangulate();
+    }
+}
