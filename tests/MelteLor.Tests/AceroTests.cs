@@ -129,7 +129,7 @@ public class AceroTests
         doc.Add(escalera);
 
         var comando = typeof(EscaleraArmadoCommand);
-        object ajustes = Activator.CreateInstance(comando.GetNestedType("RebarSettings", BindingFlags.NonPublic)!,
+        object ajustes = Activator.CreateInstance(comando.Assembly.GetType(comando.FullName + "+RebarSettings")!,
             barra, 20 / 30.48, estribo, 25 / 30.48, 30 / 30.48, barra, 20 / 30.48, -1.0, false, 0.0)!;
         object plan = comando.GetMethod("BuildPlan", Privado)!.Invoke(null, new[] { doc, new List<Stairs> { escalera }, ajustes })!;
         var juegos = (IList)plan.GetType().GetProperty("Juegos")!.GetValue(plan)!;

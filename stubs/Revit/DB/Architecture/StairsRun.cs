@@ -4,5 +4,10 @@ namespace Autodesk.Revit.DB.Architecture
     public class StairsRun : Element
     {
         public StairsRunStyle StairsRunStyle { get; set; } = StairsRunStyle.Straight;
+        /// <summary>Stand-in: the plan outline and walk path a test gives the run.</summary>
+        public CurveLoop Footprint { get; set; }
+        public CurveLoop Path { get; set; }
+        public CurveLoop GetFootprintBoundary() => Footprint ?? throw new Exceptions.InvalidOperationException("The run has no footprint.");
+        public CurveLoop GetStairsPath() => Path ?? throw new Exceptions.InvalidOperationException("The run has no path.");
     }
 }

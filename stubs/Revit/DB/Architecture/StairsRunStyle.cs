@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB.Architecture
         Straight = 0,
         Winder = 1,
         Spiral = 2,
+        Sketched = 3,
     }
 }

@@ -20,6 +20,7 @@ namespace Autodesk.Revit.DB.Structure
         };
 
         public static RebarHostData GetRebarHostData(Element host) => IsValidHost(host) ? new RebarHostData(host) : null;
+        public bool IsValidHost() => IsValidHost(_host);
 
         public IList<Rebar> GetRebarsInHost() => _host.Document.Elements.OfType<Rebar>().Where(r => r.HostId == _host.Id).ToList();
         public IList<AreaReinforcement> GetAreaReinforcementsInHost() => _host.Document.Elements.OfType<AreaReinforcement>().Where(a => a.HostId == _host.Id).ToList();
