@@ -5,5 +5,9 @@ namespace Autodesk.Revit.DB
     {
         public IFailuresPreprocessor Preprocessor { get; private set; }
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
+        public bool ClearAfterRollback { get; private set; }
+        public bool ForcedModalHandling { get; private set; } = true;
+        public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) { ClearAfterRollback = clearAfterRollback; return this; }
+        public FailureHandlingOptions SetForcedModalHandling(bool forcedModalHandling) { ForcedModalHandling = forcedModalHandling; return this; }
     }
 }

@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         public bool IncludeNonVisibleObjects { get; set; }
+        public bool ComputeReferences { get; set; }
     }
 }
