@@ -5,7 +5,7 @@ namespace Autodesk.Revit.DB
     public class Wall : Element
     {
         public double Width { get; set; }
-        /// <summary>Towards the exterior face: the location line's direction turned a quarter to the right in plan.</summary>
+        /// <summary>Towards the exterior face, as whoever builds the wall sets it.</summary>
         public XYZ Orientation { get; set; } = XYZ.BasisY;
         public WallType WallType => Document?.GetElement(GetTypeId()) as WallType;
         /// <summary>Stand-in: the ids of the doors and windows a test puts in the wall.</summary>
