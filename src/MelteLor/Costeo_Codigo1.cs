@@ -56,5 +56,9 @@ namespace MelteLor
 
     public enum StackIssueSeverity { Warning, Error }
 
+<<<<<<< HEAD
     public enum Visor3DCapa { Barras, Estribos, Concreto, Apoyos, Inferior, Superior }
+=======
+    public enum Visor3DCapa { Barras, Estribos, Concreto, Apoyos, Refuerzo, Reparticion }
+>>>>>>> acero
 }

@@ -12,5 +12,6 @@ namespace Autodesk.Revit.DB
 
         public IEnumerator<Curve> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        private readonly List<Curve> _curves = new();
     }
 }

@@ -113,5 +113,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: the default type id per group (tests set them).</summary>
         public Dictionary<ElementTypeGroup, ElementId> TiposPorDefecto { get; } = new();
         public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) => TiposPorDefecto.TryGetValue(defaultTypeId, out var id) ? id : ElementId.InvalidElementId;
+        public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
     }
 }

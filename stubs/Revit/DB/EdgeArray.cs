@@ -12,5 +12,6 @@ namespace Autodesk.Revit.DB
 
         public IEnumerator<Edge> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        private readonly List<Edge> _edges = new();
     }
 }

@@ -9,5 +9,6 @@ namespace Autodesk.Revit.DB
         private CompoundStructure _estructura;
         public CompoundStructure GetCompoundStructure() => _estructura;
         public void SetCompoundStructure(CompoundStructure structure) { _estructura = structure; Grosor = structure.GetWidth(); }
+        public bool IsFoundationSlab { get; set; }
     }
 }

@@ -10,5 +10,6 @@ namespace Autodesk.Revit.DB
         public IEnumerator<GeometryObject> GetEnumerator() => Objetos.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
         private readonly List<GeometryObject> _objetos;
+        private readonly List<GeometryObject> _objects = new();
     }
 }

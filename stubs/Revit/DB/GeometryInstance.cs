@@ -11,5 +11,6 @@ namespace Autodesk.Revit.DB
         private readonly GeometryElement _geometry;
         /// <summary>Stand-in only: an instance whose geometry is already placed in model coordinates.</summary>
         public GeometryInstance(GeometryElement geometry) { _geometry = geometry; }
+        public GeometryElement Geometry { get; }
     }
 }

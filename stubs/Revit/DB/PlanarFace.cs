@@ -71,5 +71,12 @@ namespace Autodesk.Revit.DB
         public override XYZ ComputeNormal(UV point) => FaceNormal;
         private readonly List<XYZ> _contorno;
         public PlanarFace(List<XYZ> contorno, XYZ normal) { _contorno = contorno; FaceNormal = normal; }
+        internal IReadOnlyList<XYZ> Points => _points;
+        private List<Curve> Sides() => _points.Select((p, i) => (Curve)Line.CreateBound(p, _points[(i + 1) % _points.Count])).ToList();
+        public override EdgeArrayArray EdgeLoops
+        {
+            get { var loop = new EdgeArray(); foreach (var c in Sides()) loop.Append(new Edge(c)); var all = new EdgeArrayArray(); all.Append(loop); return all; }
+        }
+        public override Mesh Triangulate() => new Mesh(_points, Enumerable.Range(1, Math.Max(0, _points.Count - 2)).Select(i => new MeshTriangle(0, (uint)i, (uint)i + 1)).ToList());
     }
 }

@@ -7,5 +7,6 @@ namespace Autodesk.Revit.DB.Structure
         public ElementId GetHostId() => HostId;
         public double TotalLength { get; set; }
         public int Quantity { get; set; } = 1;
+        public ElementId SystemId { get; set; } = ElementId.InvalidElementId;
     }
 }

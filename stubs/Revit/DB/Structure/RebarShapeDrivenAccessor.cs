@@ -29,5 +29,13 @@ namespace Autodesk.Revit.DB.Structure
         }
 
         public void Dispose() { }
+        /// <summary>As many bars as keep every gap within the spacing: ceil(length / spacing) + 1.</summary>
+        public void SetLayoutAsMaximumSpacing(double spacing, double arrayLength, bool barsOnNormalSide, bool includeFirstBar, bool includeLastBar)
+        {
+            if (spacing <= 0 || arrayLength < 0) throw new Exceptions.ArgumentException("The spacing must be positive.");
+            _rebar.Spacing = spacing;
+            _rebar.ArrayLength = arrayLength;
+            _rebar.Quantity = (int)Math.Ceiling(arrayLength / spacing - 1e-9) + 1 - (includeFirstBar ? 0 : 1) - (includeLastBar ? 0 : 1);
+        }
     }
 }
