@@ -346,7 +346,7 @@ internal static partial class GeometryHelpers
         {
             if (!(e.E is Wall muro)) continue;
             if (!(muro.Location is LocationCurve lc)) continue;
-            if (!(e.A(lc.Curve) is Line eje)) continue;
+            if (!(e.TransformCurve(lc.Curve) is Line eje)) continue;
             // Keeps walls whose axis is nearly perpendicular to the run's normal, meaning they run
             // alongside the face rather than across it.
             if (Math.Abs(eje.Direction.X * tramo.Normal.X + eje.Direction.Y * tramo.Normal.Y) > 0.1) continue;

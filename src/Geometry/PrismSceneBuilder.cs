@@ -12,6 +12,7 @@ using System.Windows;
 using System.Windows.Media;
 using Autodesk.Revit.DB;
 using MelteLor;
+using Color = System.Windows.Media.Color;
 
 namespace Geometry
 {

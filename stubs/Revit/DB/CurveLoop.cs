@@ -62,5 +62,7 @@ namespace Autodesk.Revit.DB
 
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        /// <summary>Plain offset: each curve moved by the distance to its left about the normal (straight runs, corners joined by the moved ends).</summary>
+        public static CurveLoop CreateViaOffset(CurveLoop loop, double offsetDistance, XYZ normal) => Create(loop.Select(c => c.CreateTransformed(Transform.CreateTranslation(normal.CrossProduct((c.GetEndPoint(1) - c.GetEndPoint(0)).Normalize()) * offsetDistance))).ToList());
     }
 }

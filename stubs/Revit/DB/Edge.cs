@@ -1,7 +1,25 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB
 {
+    /// <summary>A straight edge.</summary>
     public class Edge : GeometryObject
     {
+        private readonly Line _line;
+        public Edge(XYZ start, XYZ end) { _line = Line.CreateBound(start, end); }
+        public Curve AsCurve() => _line;
+        public IList<XYZ> Tessellate() => _line.Tessellate();
+
+        /// <summary>Stand-in only: the twelve edges of a box.</summary>
+        internal static IEnumerable<Edge> DeCaja(XYZ a, XYZ b)
+        {
+            var p = new[] { new XYZ(a.X, a.Y, a.Z), new XYZ(b.X, a.Y, a.Z), new XYZ(b.X, b.Y, a.Z), new XYZ(a.X, b.Y, a.Z) };
+            var q = p.Select(v => new XYZ(v.X, v.Y, b.Z)).ToArray();
+            for (int i = 0; i < 4; i++)
+            {
+                yield return new Edge(p[i], p[(i + 1) % 4]);
+                yield return new Edge(q[i], q[(i + 1) % 4]);
+                yield return new Edge(p[i], q[i]);
+            }
+        }
     }
 }

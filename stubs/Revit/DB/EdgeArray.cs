@@ -1,10 +1,8 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB
 {
-    public class EdgeArray : IEnumerable<Edge>
+    public class EdgeArray : List<Edge>
     {
-        private readonly List<Edge> _edges = new();
-        public IEnumerator<Edge> GetEnumerator() => _edges.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        public int Size => Count;
     }
 }

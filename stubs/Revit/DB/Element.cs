@@ -37,5 +37,18 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() { }
         public override string ToString() => $"{GetType().Name} {Id} {Name}";
+        public virtual Location Location { get; set; }
+        /// <summary>Stand-in only: the box and geometry an element answers with (set by creation methods or tests).</summary>
+        public BoundingBoxXYZ BoundingBox { get; set; }
+        public GeometryElement Geometry { get; set; }
+        public virtual BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
+        public virtual GeometryElement get_Geometry(Options options) => Geometry;
+        public IList<ElementId> GetDependentElements(ElementFilter filter) => Document == null ? new List<ElementId>() : Document.Elements.Where(e => e.HostId == Id).Select(e => e.Id).ToList();
+        /// <summary>Stand-in only: the element that hosts this one.</summary>
+        public ElementId HostId { get; set; } = ElementId.InvalidElementId;
+        private readonly Dictionary<Guid, ExtensibleStorage.Entity> _entities = new();
+        public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => schema != null && _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
+        public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
+        public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
     }
 }

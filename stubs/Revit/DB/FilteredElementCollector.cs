@@ -44,5 +44,6 @@ namespace Autodesk.Revit.DB
         public Element FirstElement() => this.FirstOrDefault();
         public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
         public int GetElementCount() => this.Count();
+        public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesFilter);
     }
 }

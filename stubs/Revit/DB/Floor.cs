@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class Floor : HostObject
     {
+        public FloorType FloorType => Document?.GetElement(GetTypeId()) as FloorType;
     }
 }

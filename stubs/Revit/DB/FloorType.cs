@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class FloorType : HostObjAttributes
     {
+        public bool IsFoundationSlab { get; set; }
     }
 }

@@ -3,5 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class HostObjAttributes : ElementType
     {
+        public CompoundStructure CompoundStructure { get; set; }
+        public CompoundStructure GetCompoundStructure() => CompoundStructure;
+        public void SetCompoundStructure(CompoundStructure structure) => CompoundStructure = structure;
+        public override ElementType Duplicate(string name) { var t = (HostObjAttributes)base.Duplicate(name); t.CompoundStructure = CompoundStructure; return t; }
     }
 }

@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class Level : Element
     {
+        public double Elevation { get; set; }
+        public double ProjectElevation => Elevation;
     }
 }

@@ -3,5 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class Options
     {
+        public bool ComputeReferences { get; set; }
+        public bool IncludeNonVisibleObjects { get; set; }
+        public ViewDetailLevel DetailLevel { get; set; }
+        public View View { get; set; }
     }
 }

@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class WallType : HostObjAttributes
     {
+        public double Width => CompoundStructure?.GetWidth() ?? 0;
+        public WallKind Kind { get; set; } = WallKind.Basic;
     }
 }
