@@ -7,5 +7,6 @@ namespace Autodesk.Revit.DB
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
+        public bool IsValid => true;
     }
 }

@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class FailureMessageAccessor
     {
+        public FailureMessageAccessor(FailureSeverity severity) { _severity = severity; }
+        private readonly FailureSeverity _severity;
+        public FailureSeverity GetSeverity() => _severity;
     }
 }

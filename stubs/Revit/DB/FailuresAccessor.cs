@@ -3,5 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class FailuresAccessor
     {
+        private readonly List<FailureMessageAccessor> _messages;
+        public FailuresAccessor(IEnumerable<FailureMessageAccessor> messages) { _messages = messages.ToList(); }
+        public IList<FailureMessageAccessor> GetFailureMessages() => _messages.ToList();
+        public void DeleteWarning(FailureMessageAccessor message) => _messages.Remove(message);
     }
 }

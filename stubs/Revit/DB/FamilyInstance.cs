@@ -3,5 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class FamilyInstance : Element
     {
+        public Element Host { get; set; }
+        public FamilySymbol Symbol => Document?.GetElement(GetTypeId()) as FamilySymbol;
+        public ElementId StructuralMaterialId { get; set; } = ElementId.InvalidElementId;
+        public Structure.StructuralMaterialType StructuralMaterialType { get; set; }
     }
 }

@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class FillPatternElement : Element
     {
+        public FillPattern Pattern { get; set; } = new FillPattern();
+        public FillPattern GetFillPattern() => Pattern;
     }
 }

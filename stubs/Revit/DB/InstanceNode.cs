@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class InstanceNode
     {
+        public InstanceNode(Transform transform) { _transform = transform; }
+        private readonly Transform _transform;
+        public Transform GetTransform() => _transform;
     }
 }

@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public double Elevation { get; set; }
         public double ProjectElevation => Elevation;
+        public Reference GetPlaneReference() => new Reference(this);
     }
 }

@@ -3,5 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public class LinkNode
     {
+        public LinkNode(Document document, Transform transform) { _document = document; _transform = transform; }
+        private readonly Document _document;
+        private readonly Transform _transform;
+        public Document GetDocument() => _document;
+        public Transform GetTransform() => _transform;
     }
 }

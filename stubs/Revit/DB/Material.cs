@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class Material : Element
     {
+        public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
+        public Color Color { get; set; }
+        public static ElementId Create(Document document, string name) => document.Add(new Material { Name = name, Category = new Category(BuiltInCategory.OST_Materials) }).Id;
     }
 }

@@ -3,5 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public class MaterialNode
     {
+        public Color Color { get; set; }
+        public ElementId MaterialId { get; set; } = ElementId.InvalidElementId;
+        public string NodeName { get; set; } = "";
+        public int Smoothness { get; set; }
+        public double Transparency { get; set; }
     }
 }

@@ -3,5 +3,15 @@ namespace Autodesk.Revit.DB
 {
     public class OverrideGraphicSettings
     {
+        public ElementId CutForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        public Color CutForegroundPatternColor { get; private set; }
+        public Color SurfaceForegroundPatternColor { get; private set; }
+        public Color ProjectionLineColor { get; private set; }
+        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) { CutForegroundPatternId = id; return this; }
+        public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { CutForegroundPatternColor = color; return this; }
+        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) { SurfaceForegroundPatternId = id; return this; }
+        public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color; return this; }
+        public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
     }
 }

@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class ViewNode
     {
+        public int LevelOfDetail { get; set; }
     }
 }

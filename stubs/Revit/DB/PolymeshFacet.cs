@@ -1,0 +1,11 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class PolymeshFacet
+    {
+        public PolymeshFacet(int v1, int v2, int v3) { V1 = v1; V2 = v2; V3 = v3; }
+        public int V1 { get; }
+        public int V2 { get; }
+        public int V3 { get; }
+    }
+}
