@@ -6,5 +6,7 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber { get; set; } = "2025";
         public double ShortCurveTolerance => 0.00256026455729167;
         public string FamilyTemplatePath { get; set; } = "";
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
+        public Autodesk.Revit.DB.Document NewFamilyDocument(string templateFileName) => new Autodesk.Revit.DB.Document { IsFamilyDocument = true, PathName = "" };
     }
 }

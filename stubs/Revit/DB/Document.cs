@@ -53,5 +53,10 @@ namespace Autodesk.Revit.DB
             _elements.Clear();
             foreach (var kv in snapshot) _elements[kv.Key] = kv.Value;
         }
+        public ProjectLocation ActiveProjectLocation { get; set; }
+        public SiteLocation SiteLocation { get; set; }
+        public ProjectInfo ProjectInformation { get; set; }
+        public View ActiveView { get; set; }
+        public Architecture.Room GetRoomAtPoint(XYZ point) => Elements.OfType<Architecture.Room>().FirstOrDefault(r => r.get_BoundingBox(null) is BoundingBoxXYZ b && point.X >= b.Min.X && point.X <= b.Max.X && point.Y >= b.Min.Y && point.Y <= b.Max.Y && point.Z >= b.Min.Z && point.Z <= b.Max.Z);
     }
 }

@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class View3D : View
     {
+        public bool IsPerspective { get; set; }
+        public ViewOrientation3D Orientation { get; set; } = new ViewOrientation3D(XYZ.Zero, XYZ.BasisY, XYZ.BasisZ.Negate());
+        public ViewOrientation3D GetOrientation() => Orientation;
     }
 }

@@ -3,5 +3,12 @@ namespace Autodesk.Revit.UI
 {
     public class ExternalEvent
     {
+        private readonly IExternalEventHandler _handler;
+        private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
+        public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
+        /// <summary>Stand-in only: the host would call the handler later; here a test runs it with Run.</summary>
+        public bool Pendiente { get; private set; }
+        public ExternalEventRequest Raise() { Pendiente = true; return ExternalEventRequest.Accepted; }
+        public void Run(UIApplication app) { Pendiente = false; _handler.Execute(app); }
     }
 }

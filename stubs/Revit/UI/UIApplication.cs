@@ -15,5 +15,6 @@ namespace Autodesk.Revit.UI
         public ApplicationServices.Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
         public IntPtr MainWindowHandle => IntPtr.Zero;
+        public event EventHandler<Events.IdlingEventArgs> Idling;
     }
 }

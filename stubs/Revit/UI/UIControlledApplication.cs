@@ -3,5 +3,7 @@ namespace Autodesk.Revit.UI
 {
     public class UIControlledApplication
     {
+        public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication { get; } = new Autodesk.Revit.ApplicationServices.ControlledApplication();
+        public event EventHandler<Events.IdlingEventArgs> Idling;
     }
 }

@@ -3,5 +3,10 @@ namespace Autodesk.Revit.DB.Architecture
 {
     public class StairsRun : Element
     {
+        public StairsRunStyle StairsRunStyle { get; set; }
+        public CurveLoop FootprintBoundary { get; set; }
+        public CurveLoop StairsPath { get; set; }
+        public CurveLoop GetFootprintBoundary() => FootprintBoundary;
+        public CurveLoop GetStairsPath() => StairsPath;
     }
 }

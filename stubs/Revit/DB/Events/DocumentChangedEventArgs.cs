@@ -3,5 +3,10 @@ namespace Autodesk.Revit.DB.Events
 {
     public class DocumentChangedEventArgs : EventArgs
     {
+        private readonly Document _document;
+        private readonly ICollection<ElementId> _added;
+        public DocumentChangedEventArgs(Document document, ICollection<ElementId> added) { _document = document; _added = added; }
+        public Document GetDocument() => _document;
+        public ICollection<ElementId> GetAddedElementIds() => _added.ToList();
     }
 }

@@ -1,0 +1,13 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB.Structure
+{
+    public class RebarInSystem : Element
+    {
+        public List<Curve> Centerline { get; set; } = new();
+        public List<Transform> Positions { get; set; } = new() { Transform.Identity };
+        public int NumberOfBarPositions => Positions.Count;
+        public bool DoesBarExistAtPosition(int barPosition) => barPosition >= 0 && barPosition < Positions.Count;
+        public Transform GetBarPositionTransform(int barPositionIndex) => Positions[barPositionIndex];
+        public IList<Curve> GetCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius) => Centerline.ToList();
+    }
+}

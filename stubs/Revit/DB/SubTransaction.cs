@@ -1,0 +1,13 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class SubTransaction : IDisposable
+    {
+        private readonly Document _doc;
+        public SubTransaction(Document document) { _doc = document; }
+        public TransactionStatus Start() => TransactionStatus.Started;
+        public TransactionStatus Commit() => TransactionStatus.Committed;
+        public TransactionStatus RollBack() => TransactionStatus.RolledBack;
+        public void Dispose() { }
+    }
+}
