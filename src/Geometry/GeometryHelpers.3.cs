@@ -410,7 +410,7 @@ internal static partial class GeometryHelpers
         if (tramo.Largo > cursor) huecos.Add((cursor, tramo.Largo));
         // Spans on the positive side, sampled the same way, are passed together with the
         // negative-side gaps and the blocks from walls along the run.
-        return ExtractFaceLoops(
+        return SubtractIntervals(
             GetIntervalsAlongLine(tramo.Start + tramo.Normal.Multiply(Tol),
                 tramo.End + tramo.Normal.Multiply(Tol), zMedio, ladoPositivo),
             huecos.Concat(GetBlockedIntervals(tramo, zMedio, transversales)).ToList());

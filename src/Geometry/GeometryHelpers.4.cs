@@ -255,7 +255,7 @@ internal static partial class GeometryHelpers {
         return cs != null && cs.GetLayers().Any(l =>
             wallType.Document.GetElement(l.MaterialId) is Material m &&
             m.Category != null &&
-            m.Category.Id.Value() == (int)BuiltInCategory.OST_Materials &&
+            m.Category.Id.Value == (int)BuiltInCategory.OST_Materials &&
             m.Name.ToLowerInvariant().Contains("estructural"));
     }
 

@@ -143,7 +143,7 @@ namespace Geometry
             int count = tangents.lados.Count;
             // With fewer than two sides there is no joint, and a copy of the input is returned.
             if (count < 2) return tangents.lados.ToList();
-            tangents.PointPairs = tangents.lados.Select(SelectorCache.SharedInstance.GetPairFirst).ToList();
+            tangents.PointPairs = tangents.lados.Select(SelectorCache.SharedInstance.TripleToPoints).ToList();
             int limit = cerrado ? count : count - 1;
             for (int i = 0; i < limit; i++)
             {

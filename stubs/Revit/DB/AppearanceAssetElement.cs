@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class AppearanceAssetElement : Element
     {
+        public AppearanceAssetElement Duplicate(string name) => Document.Add(new AppearanceAssetElement { Name = name });
     }
 }

@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class Dimension : Element
     {
+        public ReferenceArray References { get; set; } = new ReferenceArray();
     }
 }

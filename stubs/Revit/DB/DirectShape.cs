@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class DirectShape : Element
     {
+        public string ApplicationId { get; set; } = "";
     }
 }

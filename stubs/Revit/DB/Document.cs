@@ -58,5 +58,19 @@ namespace Autodesk.Revit.DB
         public ProjectInfo ProjectInformation { get; set; }
         public View ActiveView { get; set; }
         public Architecture.Room GetRoomAtPoint(XYZ point) => Elements.OfType<Architecture.Room>().FirstOrDefault(r => r.get_BoundingBox(null) is BoundingBoxXYZ b && point.X >= b.Min.X && point.X <= b.Max.X && point.Y >= b.Min.Y && point.Y <= b.Max.Y && point.Z >= b.Min.Z && point.Z <= b.Max.Z);
+        public Architecture.Room GetRoomAtPoint(XYZ point, Phase phase) => GetRoomAtPoint(point);
+        private FamilyItemFactory _familyCreate;
+        public FamilyItemFactory FamilyCreate => IsFamilyDocument ? _familyCreate ??= new FamilyItemFactory(this) : null;
+        private Family _ownerFamily;
+        public Family OwnerFamily => IsFamilyDocument ? _ownerFamily ??= Add(new Family()) : null;
+        private FamilyManager _familyManager;
+        public FamilyManager FamilyManager => IsFamilyDocument ? _familyManager ??= new FamilyManager() : null;
+        /// <summary>Stand-in only: writes the document title to the path, so the saved file exists.</summary>
+        public void SaveAs(string filepath, SaveAsOptions options)
+        {
+            if (System.IO.File.Exists(filepath) && options?.OverwriteExistingFile != true) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The file already exists.");
+            System.IO.File.WriteAllText(filepath, Title); PathName = filepath;
+        }
+        public bool Close(bool saveModified) => true;
     }
 }

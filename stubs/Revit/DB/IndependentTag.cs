@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class IndependentTag : Element
     {
+        public ICollection<ElementId> TaggedLocalElementIds { get; set; } = new List<ElementId>();
+        public ICollection<ElementId> GetTaggedLocalElementIds() => TaggedLocalElementIds.ToList();
     }
 }

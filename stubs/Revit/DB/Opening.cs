@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class Opening : Element
     {
+        public bool IsRectBoundary { get; set; }
+        public IList<XYZ> BoundaryRect { get; set; } = new List<XYZ>();
+        public CurveArray BoundaryCurves { get; set; } = new CurveArray();
     }
 }

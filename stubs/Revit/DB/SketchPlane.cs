@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class SketchPlane : Element
     {
+        public ElementId ReferenceId { get; private set; }
+        public static SketchPlane Create(Document document, ElementId elementId) => document.Add(new SketchPlane { ReferenceId = elementId });
     }
 }

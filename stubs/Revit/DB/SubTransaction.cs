@@ -5,9 +5,12 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document _doc;
         public SubTransaction(Document document) { _doc = document; }
-        public TransactionStatus Start() => TransactionStatus.Started;
-        public TransactionStatus Commit() => TransactionStatus.Committed;
-        public TransactionStatus RollBack() => TransactionStatus.RolledBack;
+        public TransactionStatus Start() => _status = TransactionStatus.Started;
+        public TransactionStatus Commit() => _status = TransactionStatus.Committed;
+        public TransactionStatus RollBack() => _status = TransactionStatus.RolledBack;
         public void Dispose() { }
+        private TransactionStatus _status = TransactionStatus.Uninitialized;
+        public bool HasStarted() => _status == TransactionStatus.Started;
+        public bool HasEnded() => _status is TransactionStatus.Committed or TransactionStatus.RolledBack;
     }
 }

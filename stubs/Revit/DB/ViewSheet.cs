@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB
     public class ViewSheet : View
     {
         public ElementId Duplicate(SheetDuplicateOption duplicateOption) => Duplicate(ViewDuplicateOption.Duplicate);
+        public string SheetNumber { get; set; } = "";
     }
 }

@@ -11,5 +11,6 @@ namespace Autodesk.Revit.DB.Structure
         public bool DoesBarExistAtPosition(int barPosition) => barPosition >= 0 && barPosition < Positions.Count;
         public ElementId GetShapeId() => ShapeId;
         public IList<Curve> GetTransformedCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius, MultiplanarOption multiplanarOption, int barPositionIndex) => Centerline.Select(c => c.CreateTransformed(Positions[barPositionIndex])).ToList();
+        public ElementId GetHostId() => HostId;
     }
 }
