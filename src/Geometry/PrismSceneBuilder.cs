@@ -76,13 +76,11 @@ namespace Geometry
             // perpendicular XY; grosor mínimo 0.01 m para muros con espesor 0
             XYZ perp = new XYZ(-delta.Y, delta.X, 0) * (Math.Max(espesor, 0.01 / Ft) / 2.0);
 
-            Visor3DPrisma p = new Visor3DPrisma();
             // The corners sit half the thickness to each side of the axis, in the order p1+, p2+,
             // p2-, p1-, which forms a non-crossing rectangle. For example, a 0.5 ft wall along X
             // gives y offsets of ±0.25 ft, which is ±0.0762 m.
-            p.Contorno = new[] { ToPlan(p1 + perp), ToPlan(p2 + perp), ToPlan(p2 - perp), ToPlan(p1 - perp) };
-            p.ZMin = ToHeight(zIni);
-            p.ZMax = ToHeight(zFin);
+            Visor3DPrisma p = new Visor3DPrisma { Contorno = new[] { ToPlan(p1 + perp), ToPlan(p2 + perp), ToPlan(p2 - perp), ToPlan(p1 - perp) },
+                ZMin = ToHeight(zIni), ZMax = ToHeight(zFin) };
             p.Color = color;
             p.Opacidad = opacidad;
             p.Capa = capa;
@@ -104,12 +102,9 @@ namespace Geometry
             if (pts.Count < 3)
                 return;
 
-            Visor3DPrisma p = new Visor3DPrisma();
-            p.Contorno = pts;
-            p.ZMin = ToHeight(zIni);
             // A loop with zFin <= zIni still gets a minimum 0.005 m slab instead of a flat or
             // inverted prism.
-            p.ZMax = ToHeight(Math.Max(zFin, zIni + 0.005 / Ft));
+            Visor3DPrisma p = new Visor3DPrisma { Contorno = pts, ZMin = ToHeight(zIni), ZMax = ToHeight(Math.Max(zFin, zIni + 0.005 / Ft)) };
             p.Color = color;
             p.Opacidad = opacidad;
             p.Capa = capa;

@@ -20,5 +20,6 @@ namespace Autodesk.Revit.DB
         {
             lock (Todas) return Todas.TryGetValue(categoryId, out var c) ? c : Todas[categoryId] = new Category(categoryId);
         }
+        public CategoryType CategoryType { get; set; } = CategoryType.Model;
     }
 }

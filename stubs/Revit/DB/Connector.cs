@@ -3,5 +3,12 @@ namespace Autodesk.Revit.DB
 {
     public class Connector
     {
+        public Element Owner { get; set; }
+        public ConnectorType ConnectorType { get; set; } = ConnectorType.End;
+        public Transform CoordinateSystem { get; set; } = Transform.Identity;
+        public ConnectorSet AllRefs { get; } = new ConnectorSet();
+        public bool IsConnected => AllRefs.Count > 0;
+        public bool IsConnectedTo(Connector other) => AllRefs.Contains(other);
+        public XYZ Origin { get; set; } = XYZ.Zero;
     }
 }

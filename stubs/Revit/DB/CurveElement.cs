@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class CurveElement : Element
     {
+        public Curve GeometryCurve { get; set; }
     }
 }

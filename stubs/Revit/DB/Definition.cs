@@ -5,5 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public Definition(string name) { Name = name; }
         public string Name { get; }
+        public ForgeTypeId DataType { get; set; } = new ForgeTypeId("");
+        public ForgeTypeId GetDataType() => DataType;
     }
 }

@@ -72,5 +72,12 @@ namespace Autodesk.Revit.DB
             System.IO.File.WriteAllText(filepath, Title); PathName = filepath;
         }
         public bool Close(bool saveModified) => true;
+        private Autodesk.Revit.Creation.Document _create;
+        public Autodesk.Revit.Creation.Document Create => _create ??= new Autodesk.Revit.Creation.Document(this);
+        public Autodesk.Revit.ApplicationServices.Application Application { get; set; } = new Autodesk.Revit.ApplicationServices.Application();
+        /// <summary>Stand-in only: the warnings the document holds (tests set them).</summary>
+        public List<FailureMessage> Warnings { get; } = new();
+        public IList<FailureMessage> GetWarnings() => Warnings.ToList();
+        public void ExportImage(ImageExportOptions options) => throw new NotSupportedException("Image export renders views in the host; the stand-in has no renderer.");
     }
 }

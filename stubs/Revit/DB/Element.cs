@@ -50,5 +50,6 @@ namespace Autodesk.Revit.DB
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => schema != null && _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
         public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
         public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
+        public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
     }
 }

@@ -23,5 +23,9 @@ namespace Autodesk.Revit.DB
             new List<CurveLoop> { CurveLoop.Create(Enumerable.Range(0, Vertices.Count).Select(i => (Curve)Line.CreateBound(Vertices[i], Vertices[(i + 1) % Vertices.Count])).ToList()) };
 
         public virtual bool IsInside(UV point) => false;
+        public virtual BoundingBoxUV GetBoundingBox() => new BoundingBoxUV(0, 0, 0, 0);
+        public virtual XYZ Evaluate(UV parameters) => Vertices.Count > 0 ? Vertices[0] : XYZ.Zero;
+        public virtual XYZ ComputeNormal(UV point) => XYZ.BasisZ;
+        public Mesh Triangulate() => new Mesh(Vertices.ToList(), Enumerable.Range(1, Math.Max(0, Vertices.Count - 2)).Select(i => new MeshTriangle(0, i, i + 1)).ToList());
     }
 }

@@ -6,5 +6,7 @@ namespace Autodesk.Revit.DB
         public FailureMessageAccessor(FailureSeverity severity) { _severity = severity; }
         private readonly FailureSeverity _severity;
         public FailureSeverity GetSeverity() => _severity;
+        public string DescriptionText { get; set; } = "";
+        public string GetDescriptionText() => DescriptionText;
     }
 }

@@ -7,5 +7,7 @@ namespace Autodesk.Revit.DB
         public FamilySymbol Symbol => Document?.GetElement(GetTypeId()) as FamilySymbol;
         public ElementId StructuralMaterialId { get; set; } = ElementId.InvalidElementId;
         public Structure.StructuralMaterialType StructuralMaterialType { get; set; }
+        public MEPModel MEPModel { get; set; }
+        public Structure.StructuralType StructuralType { get; set; }
     }
 }

@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class FamilySymbol : ElementType
     {
+        public Family Family { get; set; }
+        public bool IsActive { get; private set; }
+        public void Activate() => IsActive = true;
     }
 }

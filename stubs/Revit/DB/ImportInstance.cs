@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class ImportInstance : Element
     {
+        public bool IsLinked { get; set; }
     }
 }

@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB
         public double Elevation { get; set; }
         public double ProjectElevation => Elevation;
         public Reference GetPlaneReference() => new Reference(this);
+        public static Level Create(Document document, double elevation) => document.Add(new Level { Elevation = elevation, Category = new Category(BuiltInCategory.OST_Levels) });
     }
 }

@@ -6,5 +6,7 @@ namespace Autodesk.Revit.DB
         public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
         public Color Color { get; set; }
         public static ElementId Create(Document document, string name) => document.Add(new Material { Name = name, Category = new Category(BuiltInCategory.OST_Materials) }).Id;
+        public bool UseRenderAppearanceForShading { get; set; }
+        public string MaterialClass { get; set; } = "";
     }
 }

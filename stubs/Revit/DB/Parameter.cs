@@ -51,5 +51,7 @@ namespace Autodesk.Revit.DB
             HasValue = true;
             return true;
         }
+        public ForgeTypeId UnitTypeId { get; set; } = new ForgeTypeId("");
+        public ForgeTypeId GetUnitTypeId() => UnitTypeId;
     }
 }

@@ -32,5 +32,8 @@ namespace Autodesk.Revit.DB
             yield return new PlanarFace(a, XYZ.BasisZ, XYZ.BasisY, dz, dy);
             yield return new PlanarFace(new XYZ(b.X, a.Y, a.Z), XYZ.BasisY, XYZ.BasisZ, dy, dz);
         }
+        public override BoundingBoxUV GetBoundingBox() => new BoundingBoxUV(0, 0, _ancho, _alto);
+        public override XYZ Evaluate(UV parameters) => Origin + XVector * parameters.U + YVector * parameters.V;
+        public override XYZ ComputeNormal(UV point) => FaceNormal;
     }
 }

@@ -14,5 +14,10 @@ namespace Autodesk.Revit.DB
             copia.Name = Name + " (copia)"; copia.ViewType = ViewType; copia.Category = Category;
             return Document.Add(copia).Id;
         }
+        public DisplayStyle DisplayStyle { get; set; }
+        public ViewDetailLevel DetailLevel { get; set; }
+        public bool CanBePrinted { get; set; } = true;
+        public ViewDiscipline Discipline { get; set; }
+        public bool HasViewDiscipline() => true;
     }
 }

@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB
         public bool IsPerspective { get; set; }
         public ViewOrientation3D Orientation { get; set; } = new ViewOrientation3D(XYZ.Zero, XYZ.BasisY, XYZ.BasisZ.Negate());
         public ViewOrientation3D GetOrientation() => Orientation;
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId) => document.Add(new View3D { TypeId = viewFamilyTypeId, ViewType = ViewType.ThreeD });
     }
 }

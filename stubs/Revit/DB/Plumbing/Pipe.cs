@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB.Plumbing
 {
     public class Pipe : Element
     {
+        public ConnectorManager ConnectorManager { get; } = new ConnectorManager();
     }
 }

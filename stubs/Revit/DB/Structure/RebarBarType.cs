@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB.Structure
 {
     public class RebarBarType : ElementType
     {
+        public double BarModelDiameter { get; set; }
     }
 }

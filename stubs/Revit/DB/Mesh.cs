@@ -1,0 +1,12 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class Mesh : GeometryObject
+    {
+        private readonly List<MeshTriangle> _triangles;
+        public Mesh(IList<XYZ> vertices, List<MeshTriangle> triangles) { Vertices = vertices; _triangles = triangles; }
+        public IList<XYZ> Vertices { get; }
+        public int NumTriangles => _triangles.Count;
+        public MeshTriangle get_Triangle(int index) => _triangles[index];
+    }
+}

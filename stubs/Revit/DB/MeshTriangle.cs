@@ -1,0 +1,10 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class MeshTriangle
+    {
+        private readonly int[] _indices;
+        public MeshTriangle(int a, int b, int c) { _indices = new[] { a, b, c }; }
+        public uint get_Index(int index) => (uint)_indices[index];
+    }
+}
