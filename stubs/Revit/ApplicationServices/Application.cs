@@ -29,5 +29,6 @@ namespace Autodesk.Revit.ApplicationServices
             return new Document { IsFamilyDocument = true, Title = Path.GetFileNameWithoutExtension(templateFileName) };
         }
         public string Language { get; set; } = System.Globalization.CultureInfo.CurrentUICulture.EnglishName;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
     }
 }

@@ -5,5 +5,10 @@ namespace Autodesk.Revit.DB
     {
         Undefined,
         ShadingWithEdges,
+        Wireframe,
+        HLR,
+        Shading,
+        Realistic,
+
     }
 }

@@ -114,5 +114,10 @@ namespace Autodesk.Revit.DB
         public Dictionary<ElementTypeGroup, ElementId> TiposPorDefecto { get; } = new();
         public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) => TiposPorDefecto.TryGetValue(defaultTypeId, out var id) ? id : ElementId.InvalidElementId;
         public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
+        public Architecture.Room GetRoomAtPoint(XYZ point) => Elements.OfType<Architecture.Room>().FirstOrDefault(r => r.get_BoundingBox(null) is BoundingBoxXYZ b && point.X >= b.Min.X && point.X <= b.Max.X && point.Y >= b.Min.Y && point.Y <= b.Max.Y && point.Z >= b.Min.Z && point.Z <= b.Max.Z);
+        public Architecture.Room GetRoomAtPoint(XYZ point, Phase phase) => GetRoomAtPoint(point);
+        private Family _ownerFamily;
+        public Family OwnerFamily => IsFamilyDocument ? _ownerFamily ??= Add(new Family()) : null;
+        public void ExportImage(ImageExportOptions options) => throw new NotSupportedException("Image export renders views in the host; the stand-in has no renderer.");
     }
 }

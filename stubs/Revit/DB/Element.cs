@@ -73,5 +73,10 @@ namespace Autodesk.Revit.DB
         public double GetMaterialVolume(ElementId materialId) => MaterialVolumes.TryGetValue(materialId, out var v) ? v : 0.0;
         /// <summary>Stand-in only: the element's extent in model coordinates (null: no geometry).</summary>
         public BoundingBoxXYZ Caja { get; set; }
+        public IList<ElementId> GetDependentElements(ElementFilter filter) => Document == null ? new List<ElementId>() : Document.Elements.Where(e => e.HostId == Id).Select(e => e.Id).ToList();
+        /// <summary>Stand-in only: the element that hosts this one.</summary>
+        public ElementId HostId { get; set; } = ElementId.InvalidElementId;
+        public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
+        public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
     }
 }

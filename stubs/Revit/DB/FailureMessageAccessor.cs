@@ -13,5 +13,6 @@ namespace Autodesk.Revit.DB
         private readonly FailureSeverity _severity;
         /// <summary>Stand-in only: a failure message of the given severity.</summary>
         public FailureMessageAccessor(FailureSeverity severity) { _severity = severity; }
+        public string DescriptionText { get; set; } = "";
     }
 }

@@ -10,5 +10,10 @@ namespace Autodesk.Revit.DB
         public Transform GetTransform() => Transform;
         public GeometryElement GetOriginalGeometry(Options options) => OriginalGeometry ?? get_Geometry(options);
         public Element SuperComponent { get; set; }
+        public Element Host { get; set; }
+        public ElementId StructuralMaterialId { get; set; } = ElementId.InvalidElementId;
+        public Structure.StructuralMaterialType StructuralMaterialType { get; set; }
+        public MEPModel MEPModel { get; set; }
+        public Structure.StructuralType StructuralType { get; set; }
     }
 }

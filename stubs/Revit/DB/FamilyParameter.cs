@@ -23,5 +23,7 @@ namespace Autodesk.Revit.DB
         public BuiltInParameter BuiltIn { get; internal set; } = BuiltInParameter.INVALID;
         /// <summary>Element parameters driven by this one.</summary>
         public List<Parameter> AssociatedParameters { get; } = new();
+        public FamilyParameter(BuiltInParameter builtIn) { BuiltIn = builtIn; }
+        public List<Parameter> Associated { get; } = new();
     }
 }

@@ -12,5 +12,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: an instance whose geometry is already placed in model coordinates.</summary>
         public GeometryInstance(GeometryElement geometry) { _geometry = geometry; }
         public GeometryElement Geometry { get; }
+        public GeometryInstance(GeometryElement symbolGeometry, Transform transform) { SymbolGeometry = symbolGeometry; Transform = transform; }
     }
 }

@@ -7,5 +7,7 @@ namespace Autodesk.Revit.DB
         /// <summary>A copy: edits reach the type through SetCompoundStructure.</summary>
         public CompoundStructure GetCompoundStructure() => _capas?.Copia();
         public void SetCompoundStructure(CompoundStructure structure) => _capas = structure?.Copia();
+        public CompoundStructure CompoundStructure { get; set; }
+        public override ElementType Duplicate(string name) { var t = (HostObjAttributes)base.Duplicate(name); t.CompoundStructure = CompoundStructure; return t; }
     }
 }

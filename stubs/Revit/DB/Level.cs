@@ -5,5 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public double Elevation { get; set; }
         public double ProjectElevation { get; set; }
+        public Reference GetPlaneReference() => new Reference(this);
+        public static Level Create(Document document, double elevation) => document.Add(new Level { Elevation = elevation, Category = new Category(BuiltInCategory.OST_Levels) });
     }
 }

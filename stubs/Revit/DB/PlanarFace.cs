@@ -78,5 +78,26 @@ namespace Autodesk.Revit.DB
             get { var loop = new EdgeArray(); foreach (var c in Sides()) loop.Append(new Edge(c)); var all = new EdgeArrayArray(); all.Append(loop); return all; }
         }
         public override Mesh Triangulate() => new Mesh(_points, Enumerable.Range(1, Math.Max(0, _points.Count - 2)).Select(i => new MeshTriangle(0, (uint)i, (uint)i + 1)).ToList());
+        private readonly double _ancho, _alto;
+
+        public PlanarFace(XYZ origin, XYZ xVector, XYZ yVector, double width, double height)
+            : base(new[] { origin, origin + xVector * width, origin + xVector * width + yVector * height, origin + yVector * height })
+        {
+            Origin = origin; XVector = xVector; YVector = yVector; _ancho = width; _alto = height;
+            Area = width * height;
+        }
+        public Reference Reference { get; set; }
+
+        /// <summary>Stand-in only: the six outward faces of a box.</summary>
+        internal static IEnumerable<Face> DeCaja(XYZ a, XYZ b)
+        {
+            double dx = b.X - a.X, dy = b.Y - a.Y, dz = b.Z - a.Z;
+            yield return new PlanarFace(new XYZ(a.X, a.Y, b.Z), XYZ.BasisX, XYZ.BasisY, dx, dy);
+            yield return new PlanarFace(a, XYZ.BasisY, XYZ.BasisX, dy, dx);
+            yield return new PlanarFace(a, XYZ.BasisX, XYZ.BasisZ, dx, dz);
+            yield return new PlanarFace(new XYZ(a.X, b.Y, a.Z), XYZ.BasisZ, XYZ.BasisX, dz, dx);
+            yield return new PlanarFace(a, XYZ.BasisZ, XYZ.BasisY, dz, dy);
+            yield return new PlanarFace(new XYZ(b.X, a.Y, a.Z), XYZ.BasisY, XYZ.BasisZ, dy, dz);
+        }
     }
 }

@@ -18,5 +18,7 @@ namespace Autodesk.Revit.DB
         public BoundingBoxXYZ GetSectionBox() => _caja;
         public void SetOrientation(ViewOrientation3D newViewOrientation3D) => _orientacion = newViewOrientation3D;
         public ViewOrientation3D GetOrientation() => _orientacion;
+        public bool IsPerspective { get; set; }
+        public ViewOrientation3D Orientation { get; set; } = new ViewOrientation3D(XYZ.Zero, XYZ.BasisY, XYZ.BasisZ.Negate());
     }
 }

@@ -3,6 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewDuplicateOption
     {
-        Duplicate
+        Duplicate,
+        WithDetailing,
+        AsDependent,
+
     }
 }

@@ -6,6 +6,8 @@ namespace Autodesk.Revit.DB
         Invalid,
         ThreeDimensional,
         Drafting,
+        FloorPlan,
+        Section,
 
     }
 }

@@ -18,5 +18,6 @@ namespace Autodesk.Revit.DB
 
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entidad != null && _entidad.Schema == schema ? _entidad : new ExtensibleStorage.Entity();
         public void SetEntity(ExtensibleStorage.Entity entity) => _entidad = entity;
+        public ElementId Duplicate(SheetDuplicateOption duplicateOption) => Duplicate(ViewDuplicateOption.Duplicate);
     }
 }

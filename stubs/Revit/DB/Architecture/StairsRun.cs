@@ -9,5 +9,7 @@ namespace Autodesk.Revit.DB.Architecture
         public CurveLoop Path { get; set; }
         public CurveLoop GetFootprintBoundary() => Footprint ?? throw new Exceptions.InvalidOperationException("The run has no footprint.");
         public CurveLoop GetStairsPath() => Path ?? throw new Exceptions.InvalidOperationException("The run has no path.");
+        public CurveLoop FootprintBoundary { get; set; }
+        public CurveLoop StairsPath { get; set; }
     }
 }

@@ -6,5 +6,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal Field(string name, Type type) { FieldName = name; ValueType = type; }
         public string FieldName { get; }
         public Type ValueType { get; }
+        internal Field(Schema schema, string name) { Schema = schema; FieldName = name; }
+        public Schema Schema { get; }
     }
 }

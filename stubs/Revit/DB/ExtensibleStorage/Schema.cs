@@ -22,5 +22,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal Schema(Guid guid) { GUID = guid; }
         internal Dictionary<string, Field> Campos { get; } = new();
         public Field GetField(string fieldName) => Campos.TryGetValue(fieldName, out var f) ? f : null;
+        private static readonly Dictionary<Guid, Schema> Todos = new();
+        private readonly Dictionary<string, Field> _fields = new();
     }
 }

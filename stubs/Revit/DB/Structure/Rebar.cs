@@ -112,5 +112,9 @@ namespace Autodesk.Revit.DB.Structure
             foreach (var p in Parameters.Cast<Parameter>().Where(p => p.BuiltIn != BuiltInParameter.INVALID)) r.AddParameter(p.BuiltIn, p.StorageType == StorageType.String ? p.AsString() : p.StorageType == StorageType.Double ? p.AsDouble() : p.StorageType == StorageType.ElementId ? p.AsElementId() : (object)p.AsInteger());
             return r;
         }
+        /// <summary>Stand-in only: the centerline of the first bar and the transform of each bar position.</summary>
+        public List<Curve> Centerline { get; set; } = new();
+        public List<Transform> Positions { get; set; } = new() { Transform.Identity };
+        public bool DoesBarExistAtPosition(int barPosition) => barPosition >= 0 && barPosition < Positions.Count;
     }
 }

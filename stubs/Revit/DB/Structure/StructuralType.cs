@@ -3,6 +3,8 @@ namespace Autodesk.Revit.DB.Structure
 {
     public enum StructuralType
     {
-        NonStructural, Beam, Brace, Column
+        NonStructural, Beam, Brace, Column,
+        Footing,
+
     }
 }
