@@ -56,9 +56,5 @@ namespace MelteLor
 
     public enum StackIssueSeverity { Warning, Error }
 
-<<<<<<< HEAD
-    public enum Visor3DCapa { Barras, Estribos, Concreto, Apoyos, Inferior, Superior }
-=======
-    public enum Visor3DCapa { Barras, Estribos, Concreto, Apoyos, Refuerzo, Reparticion }
->>>>>>> acero
+    public enum Visor3DCapa { Barras, Estribos, Concreto, Apoyos, Inferior, Superior, Refuerzo, Reparticion }
 }
