@@ -19,6 +19,6 @@ namespace Autodesk.Revit.DB
         public static bool IsValidCategoryId(ElementId categoryId, Document document) => Enum.IsDefined(typeof(BuiltInCategory), (int)categoryId.Value);
 
         public void SetShape(IList<GeometryObject> shape) { Shape.Clear(); Shape.AddRange(shape); }
-        public GeometryElement get_Geometry(Options options) => new GeometryElement(Shape);
+        protected internal override IEnumerable<GeometryObject> BuildGeometry() => Shape;
 }
 }

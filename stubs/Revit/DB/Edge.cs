@@ -13,8 +13,6 @@ namespace Autodesk.Revit.DB
 
         public IList<XYZ> Tessellate() => _curve.Tessellate();
         public Edge(XYZ start, XYZ end) : this(Line.CreateBound(start, end)) { }
-        private readonly Line _line;
-        public Edge(XYZ start, XYZ end) { _line = Line.CreateBound(start, end); }
 
         /// <summary>Stand-in only: the twelve edges of a box.</summary>
         internal static IEnumerable<Edge> DeCaja(XYZ a, XYZ b)

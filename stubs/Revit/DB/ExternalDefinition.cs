@@ -4,12 +4,11 @@ namespace Autodesk.Revit.DB
     /// <summary>A shared parameter's definition, from a shared-parameter file.</summary>
     public class ExternalDefinition : Definition
     {
-        internal ExternalDefinition(string name, ForgeTypeId spec, Guid guid) : base(name) { Spec = spec; GUID = guid; }
-        public ForgeTypeId Spec { get; }
-        public Guid GUID { get; }
+        internal ExternalDefinition(string name, ForgeTypeId spec, Guid guid) : base(name) { DataType = spec; GUID = guid; }
+        public ForgeTypeId Spec => DataType;
+        public Guid GUID { get; set; }
         public bool Visible { get; internal set; } = true;
         public ExternalDefinition(string name) : base(name) { }
         public string Description { get; set; } = "";
-        public ForgeTypeId DataType { get; set; }
     }
 }

@@ -16,7 +16,5 @@ namespace Autodesk.Revit.DB
         public abstract XYZ Evaluate(UV params_);
         public abstract XYZ ComputeNormal(UV point);
         public abstract Mesh Triangulate();
-        protected readonly List<XYZ> Vertices = new();
-        protected Face(IEnumerable<XYZ> vertices) { Vertices.AddRange(vertices); }
     }
 }

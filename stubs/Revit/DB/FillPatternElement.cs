@@ -8,6 +8,6 @@ namespace Autodesk.Revit.DB
         public static FillPatternElement Create(Document document, FillPattern fillPattern) => document.Add(new FillPatternElement { Name = fillPattern.Name, _patron = fillPattern });
         public static FillPatternElement GetFillPatternElementByName(Document document, FillPatternTarget target, string name)
             => document.Elements.OfType<FillPatternElement>().FirstOrDefault(f => f.Name == name && f._patron?.Target == target);
-        public FillPattern Pattern { get; set; } = new FillPattern();
+        public FillPattern Pattern { get => _patron; set => _patron = value; }
     }
 }

@@ -6,9 +6,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: the thickness the type's floors are built with.</summary>
         public double Grosor { get; set; }
 
-        private CompoundStructure _estructura;
-        public CompoundStructure GetCompoundStructure() => _estructura;
-        public void SetCompoundStructure(CompoundStructure structure) { _estructura = structure; Grosor = structure.GetWidth(); }
+        public override void SetCompoundStructure(CompoundStructure structure) { base.SetCompoundStructure(structure); Grosor = structure.GetWidth(); }
         public bool IsFoundationSlab { get; set; }
     }
 }

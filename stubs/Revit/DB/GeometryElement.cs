@@ -9,7 +9,5 @@ namespace Autodesk.Revit.DB
         public List<GeometryObject> Objetos { get; } = new();
         public IEnumerator<GeometryObject> GetEnumerator() => Objetos.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-        private readonly List<GeometryObject> _objetos;
-        private readonly List<GeometryObject> _objects = new();
     }
 }

@@ -6,8 +6,8 @@ namespace Autodesk.Revit.DB
         private CompoundStructure _capas;
         /// <summary>A copy: edits reach the type through SetCompoundStructure.</summary>
         public CompoundStructure GetCompoundStructure() => _capas?.Copia();
-        public void SetCompoundStructure(CompoundStructure structure) => _capas = structure?.Copia();
-        public CompoundStructure CompoundStructure { get; set; }
+        public virtual void SetCompoundStructure(CompoundStructure structure) => _capas = structure?.Copia();
+        public CompoundStructure CompoundStructure { get => _capas; set => _capas = value; }
         public override ElementType Duplicate(string name) { var t = (HostObjAttributes)base.Duplicate(name); t.CompoundStructure = CompoundStructure; return t; }
     }
 }

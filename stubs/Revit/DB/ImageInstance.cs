@@ -4,7 +4,7 @@ namespace Autodesk.Revit.DB
     public class ImageInstance : Element
     {
         private double _ancho = 1, _alto = 1;
-        public XYZ Location { get; private set; } = XYZ.Zero;
+        public new XYZ Location { get; private set; } = XYZ.Zero;
         public BoxPlacement Placement { get; private set; }
         public bool LockProportions { get; set; }
         public DrawLayer DrawLayer { get; set; }

@@ -8,6 +8,5 @@ namespace Autodesk.Revit.DB
         public IList<XYZ> Vertices { get; }
         public int NumTriangles => _triangles.Count;
         public MeshTriangle get_Triangle(int index) => _triangles[index];
-        public Mesh(IList<XYZ> vertices, List<MeshTriangle> triangles) { Vertices = vertices; _triangles = triangles; }
     }
 }

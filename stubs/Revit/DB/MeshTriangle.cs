@@ -6,6 +6,6 @@ namespace Autodesk.Revit.DB
         private readonly uint[] _indices;
         public MeshTriangle(uint a, uint b, uint c) { _indices = new[] { a, b, c }; }
         public uint get_Index(int index) => _indices[index];
-        public MeshTriangle(int a, int b, int c) { _indices = new[] { a, b, c }; }
+        public MeshTriangle(int a, int b, int c) : this((uint)a, (uint)b, (uint)c) { }
     }
 }

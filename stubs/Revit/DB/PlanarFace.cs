@@ -69,24 +69,12 @@ namespace Autodesk.Revit.DB
         public override XYZ Evaluate(UV p) => Origin + XVector * p.U + YVector * p.V;
 
         public override XYZ ComputeNormal(UV point) => FaceNormal;
-        private readonly List<XYZ> _contorno;
-        public PlanarFace(List<XYZ> contorno, XYZ normal) { _contorno = contorno; FaceNormal = normal; }
         internal IReadOnlyList<XYZ> Points => _points;
-        private List<Curve> Sides() => _points.Select((p, i) => (Curve)Line.CreateBound(p, _points[(i + 1) % _points.Count])).ToList();
-        public override EdgeArrayArray EdgeLoops
-        {
-            get { var loop = new EdgeArray(); foreach (var c in Sides()) loop.Append(new Edge(c)); var all = new EdgeArrayArray(); all.Append(loop); return all; }
-        }
         public override Mesh Triangulate() => new Mesh(_points, Enumerable.Range(1, Math.Max(0, _points.Count - 2)).Select(i => new MeshTriangle(0, (uint)i, (uint)i + 1)).ToList());
-        private readonly double _ancho, _alto;
 
+        /// <summary>Stand-in only: the rectangle origin + u·xVector + v·yVector, 0..width by 0..height.</summary>
         public PlanarFace(XYZ origin, XYZ xVector, XYZ yVector, double width, double height)
-            : base(new[] { origin, origin + xVector * width, origin + xVector * width + yVector * height, origin + yVector * height })
-        {
-            Origin = origin; XVector = xVector; YVector = yVector; _ancho = width; _alto = height;
-            Area = width * height;
-        }
-        public Reference Reference { get; set; }
+            : this(new[] { origin, origin + xVector * width, origin + xVector * width + yVector * height, origin + yVector * height }, xVector.CrossProduct(yVector)) { }
 
         /// <summary>Stand-in only: the six outward faces of a box.</summary>
         internal static IEnumerable<Face> DeCaja(XYZ a, XYZ b)

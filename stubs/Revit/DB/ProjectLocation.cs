@@ -8,6 +8,6 @@ namespace Autodesk.Revit.DB
         public ProjectPosition Posicion { get; set; } = new ProjectPosition(0, 0, 0, 0);
 
         public ProjectPosition GetProjectPosition(XYZ point) => Posicion;
-        public ProjectPosition Position { get; set; } = new ProjectPosition();
+        public ProjectPosition Position { get => Posicion; set => Posicion = value; }
     }
 }

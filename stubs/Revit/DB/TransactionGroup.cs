@@ -22,6 +22,5 @@ namespace Autodesk.Revit.DB
         public bool HasEnded() => _snapshot == null;
         public void Dispose() { if (_snapshot != null) RollBack(); }
         public string Name { get; }
-        private TransactionStatus _status = TransactionStatus.Uninitialized;
     }
 }

@@ -18,7 +18,7 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<long, OverrideGraphicSettings> _overrides = new();
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) => _overrides[elementId.Value] = overrideGraphicSettings;
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) => _overrides.TryGetValue(elementId.Value, out var o) ? o : new OverrideGraphicSettings();
-        public ElementId Duplicate(ViewDuplicateOption duplicateOption)
+        public virtual ElementId Duplicate(ViewDuplicateOption duplicateOption)
         {
             var copia = (View)Activator.CreateInstance(GetType(), true);
             copia.Name = Name + " (copia)"; copia.ViewType = ViewType; copia.Category = Category;

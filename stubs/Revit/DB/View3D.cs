@@ -10,10 +10,6 @@ namespace Autodesk.Revit.DB
         public bool IsSectionBoxActive { get; set; }
         private BoundingBoxXYZ _caja;
         private ViewOrientation3D _orientacion;
-        /// <summary>Stand-in only: the overrides given per element.</summary>
-        public Dictionary<ElementId, OverrideGraphicSettings> Overrides { get; } = new();
-
-        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) => Overrides[elementId] = overrideGraphicSettings;
         public void SetSectionBox(BoundingBoxXYZ boundingBox) { _caja = boundingBox; IsSectionBoxActive = true; }
         public BoundingBoxXYZ GetSectionBox() => _caja;
         public void SetOrientation(ViewOrientation3D newViewOrientation3D) => _orientacion = newViewOrientation3D;

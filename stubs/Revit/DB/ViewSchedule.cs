@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
         s.Name = "Schedule " + s.Id;
         return s;
         }
-        public ElementId Duplicate(ViewDuplicateOption option)
+        public override ElementId Duplicate(ViewDuplicateOption option)
         {
         var s = Document.Add(new ViewSchedule { Name = Name + " copy" });
         s.Definition = Definition.Copy(s);

@@ -14,10 +14,7 @@ namespace Autodesk.Revit.DB
                 document.Add(new FamilyInstance { Symbol = document.GetElement(titleBlockTypeId) as FamilySymbol, TypeId = titleBlockTypeId, OwnerViewId = sheet.Id, Category = Category.GetCategory(document, BuiltInCategory.OST_TitleBlocks) });
             return sheet;
         }
-        private ExtensibleStorage.Entity _entidad;
 
-        public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entidad != null && _entidad.Schema == schema ? _entidad : new ExtensibleStorage.Entity();
-        public void SetEntity(ExtensibleStorage.Entity entity) => _entidad = entity;
         public ElementId Duplicate(SheetDuplicateOption duplicateOption) => Duplicate(ViewDuplicateOption.Duplicate);
     }
 }

@@ -5,9 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public WallKind Kind { get; set; } = WallKind.Basic;
         public double Width { get; set; }
-        private CompoundStructure _estructura;
-        public CompoundStructure GetCompoundStructure() => _estructura;
-        public void SetCompoundStructure(CompoundStructure structure) { _estructura = structure; Width = structure.GetWidth(); }
-        public CompoundStructure CompoundStructure { get; set; }
+        public override void SetCompoundStructure(CompoundStructure structure) { base.SetCompoundStructure(structure); Width = structure.GetWidth(); }
     }
 }

@@ -15,6 +15,5 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public SchemaBuilder SetDocumentation(string documentation) => this;
         public SchemaBuilder AddSimpleField(string fieldName, Type fieldType) { _fields.Add(fieldName); return this; }
         public Schema Finish() => new Schema(_guid, _name, _fields);
-        private readonly Schema _schema;
     }
 }

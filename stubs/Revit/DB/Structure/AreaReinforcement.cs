@@ -4,7 +4,6 @@ namespace Autodesk.Revit.DB.Structure
     /// <summary>An area reinforcement system: its boundary, major direction and layer parameters.</summary>
     public class AreaReinforcement : Element
     {
-        public ElementId HostId { get; set; } = ElementId.InvalidElementId;
         public IList<Curve> Boundary { get; set; } = new List<Curve>();
         public XYZ MajorDirection { get; set; } = XYZ.BasisX;
         public List<ElementId> RebarInSystemIds { get; } = new();

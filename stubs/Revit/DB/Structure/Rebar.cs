@@ -10,7 +10,6 @@ namespace Autodesk.Revit.DB.Structure
         private readonly RebarHookOrientation[] _orientations = new RebarHookOrientation[2];
 
         public RebarStyle Style { get; set; }
-        public ElementId HostId { get; set; } = ElementId.InvalidElementId;
         public ElementId ShapeId { get; set; } = ElementId.InvalidElementId;
         public ElementId[] HookTypeIds { get; } = { ElementId.InvalidElementId, ElementId.InvalidElementId };
         public XYZ Normal { get; set; } = XYZ.BasisZ;

@@ -3,7 +3,6 @@ namespace Autodesk.Revit.DB.Structure
 {
     public class RebarInSystem : Element
     {
-        public ElementId HostId { get; set; } = ElementId.InvalidElementId;
         public ElementId GetHostId() => HostId;
         public double TotalLength { get; set; }
         public int Quantity { get; set; } = 1;
