@@ -1,0 +1,12 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class Material : Element
+    {
+        public Color Color { get; set; }
+        public string MaterialClass { get; set; } = "";
+        public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
+
+        public static ElementId Create(Document document, string name) => document.Add(new Material { Name = name }).Id;
+    }
+}
