@@ -35,7 +35,7 @@ namespace MelteLor
 
     public enum SketchMemberKind { Unspecified, TiedColumn, Placa }
 
-    public enum SketchMode { Select, AddBar, AddRow, MirrorRow, AddFace, DrawTie, Erase }
+    public enum SketchMode { Select, AddBar, AddRow, MirrorRow, AddFace, DrawTie, Erase, Pan }
 
     public enum SketchTieKind { Closed, Open }
 

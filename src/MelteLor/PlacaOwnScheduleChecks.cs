@@ -59,7 +59,7 @@ public static class PlacaOwnScheduleChecks
 		{
 			sketch.AddBar(barPosition.X, barPosition.Y, boundaryElementDefinition.LongitudinalBarType, SketchBarRole.Boundary);
 		}
-		SketchTie sketchTie = SectionSketchFactory.AddPerimeterTie(sketch, boundaryElementDefinition.TieBarType);
+		SketchTie sketchTie = SectionSketchFactory.AddPerimeterTie(sketch, boundaryElementDefinition.TieBarType, boundaryElementDefinition.TieHookType);
 		if (sketchTie == null)
 		{
 			return "sketch 無法加入外圍箍筋。";
@@ -76,7 +76,7 @@ public static class PlacaOwnScheduleChecks
 			transaction.Start();
 			try
 			{
-				SectionFrame frame = new SectionFrame(geometry.PointAt(XYZ.Zero), geometry.LocalSystem.BasisX, geometry.LocalSystem.BasisY);
+				SectionFrame frame = new SectionFrame(geometry.PointAt(XYZ.Zero, geometry.BaseElevation), geometry.LocalSystem.BasisX, geometry.LocalSystem.BasisY);
 				// The first pass uses a uniform 15 cm distribution (A) and the second a variable
 				// one (B).
 				bool[] array = new bool[2] { false, true };

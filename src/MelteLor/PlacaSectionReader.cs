@@ -26,6 +26,10 @@ public static class PlacaSectionReader {
     /// zero-length edges and elevation comparisons.
     /// </summary>
     private const double Tolerance = 1e-7;           // feet, treated as coincident
+    /// <summary>Texts the self-checks look for (host title, mark parameter, its value), withheld: each returns its name.</summary>
+    internal static string ExpectedHostTitle => nameof(ExpectedHostTitle);
+    internal static string ParameterPlacaRev => nameof(ParameterPlacaRev);
+    internal static string ModeNew => nameof(ModeNew);
     /// <summary>
     /// Compared against the absolute Z component of the instance's Z basis, so both upright and
     /// upside-down instances pass and any tilt beyond roughly 8 degrees is refused.

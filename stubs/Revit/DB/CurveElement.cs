@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class CurveElement : Element
     {
+        public Curve GeometryCurve { get; set; }
+        public CurveElementType CurveElementType { get; set; } = CurveElementType.ModelCurve;
     }
 }

@@ -29,5 +29,9 @@ namespace Autodesk.Revit.DB.Structure
         }
 
         public void Dispose() { }
+
+        /// <summary>Moves the first bar onto bar number barPositionIndex.</summary>
+        public Transform GetBarPositionTransform(int barPositionIndex) =>
+            Transform.CreateTranslation(_rebar.Normal * (_rebar.Spacing * barPositionIndex * (_rebar.BarsOnNormalSide ? 1 : -1)));
     }
 }
