@@ -133,7 +133,7 @@ namespace MelteLor
         private static List<Pipe> SelectPipes(UIDocument uiDoc)
         {
             Document doc = uiDoc.Document;
-            var filter = new PipeNetworkSelectionFilter(doc, allowEmpty: true);
+            var filter = new PipeNetworkSelectionFilter(doc);
 
             // Preselected pipes win — no need to interrupt the user.
             List<Pipe> preselected = uiDoc.Selection.GetElementIds()

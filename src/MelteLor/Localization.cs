@@ -22,5 +22,8 @@ namespace MelteLor
     public static class C
     {
         public static string Slr(string zh, string en) => Localization.Text(zh, en);
+
+        /// <summary>A message given in one language only, with its values between the pieces.</summary>
+        public static string Sl2(params object[] parts) => string.Concat(parts);
     }
 }

@@ -699,7 +699,7 @@ public sealed class PipeGeneratorViewModel : ObservableObject, IDisposable
                 }
 
                 // dryRun false is the only call in the dialog that creates pipes from the lines.
-                var result = new MepManagedRoute(uiDoc.Document).Run(lines, BuildDefinition(), dryRun: false).Result;
+                var result = new MepManagedRoute(uiDoc.Document).Run(lines, BuildDefinition(), preview: false).Result;
                 Status = DescribeResult(result);
                 // Si quedan tubos sin unir, se seleccionan esos para revisarlos.
                 var selection = result.UnjoinedPipeIds.Count > 0 ? result.UnjoinedPipeIds : result.PipeIds;
@@ -726,7 +726,7 @@ public sealed class PipeGeneratorViewModel : ObservableObject, IDisposable
                 if (uiDoc is null) return;
                 // allowPipes lets existing pipes in the current selection count alongside lines;
                 // ids the filter rejects are dropped.
-                var filter = new RoutingLineSelectionFilter(uiDoc.Document, allowPipes: true);
+                var filter = new RoutingLineSelectionFilter(uiDoc.Document);
                 var ids = uiDoc.Selection.GetElementIds().Where(id => filter.AllowElement(uiDoc.Document.GetElement(id))).ToList();
                 // If the filter leaves nothing, the previous _lineIds are kept, but the preview is
                 // still refreshed.
@@ -1126,7 +1126,7 @@ public sealed class PipeGeneratorViewModel : ObservableObject, IDisposable
                 var lines = ReadLines(uiDoc.Document);
 
                 var service = new MepManagedRoute(uiDoc.Document);
-                var preview = service.Run(lines, BuildDefinition(), dryRun: true);
+                var preview = service.Run(lines, BuildDefinition(), preview: true);
 
                 PreviewLines.Clear();
                 PreviewRows.Clear();

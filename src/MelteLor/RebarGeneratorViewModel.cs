@@ -13,6 +13,7 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Media;
+using Color = System.Windows.Media.Color;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 

@@ -185,10 +185,10 @@ namespace MelteLor
             var task = new VentanaTareaIa(
                 titulo: global::Resources.Messages.AiSectionTitle(),
                 explicacion: global::Resources.Messages.AiSectionExplanation(),
-                costoPorMejora: 25,
-                requiereAdjunto: true,
+                costo: 25,
+                permitirPdf: true,
                 ejecutar: (adj, ct) => CorteIa.Ejecutar(vm, adj, ct),
-                nombreSalida: global::Resources.Messages.AiSectionOutputName());
+                textoBoton: global::Resources.Messages.AiSectionOutputName());
             task.CostoPorUso(10, 25);
             var owner = Window.GetWindow(this);
             if (owner != null) task.Mostrar(owner);

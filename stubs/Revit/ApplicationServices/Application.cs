@@ -5,5 +5,7 @@ namespace Autodesk.Revit.ApplicationServices
     {
         public string VersionNumber { get; set; } = "2025";
         public double ShortCurveTolerance => 0.00256026455729167;
+
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
     }
 }

@@ -3,6 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public enum CurveElementType
     {
-        Invalid = -1, ModelCurve, DetailCurve, SymbolicCurve, CurveByPoints, RoomSeparation, AreaSeparation, SpaceSeparation
+        ModelCurve, DetailCurve
     }
 }

@@ -20,5 +20,13 @@ namespace Autodesk.Revit.DB
         }
 
         public void SetTypeId(ElementId typeId) => TypeId = typeId;
+
+        public static DirectShape CreateElement(Document document, ElementId categoryId)
+        {
+            var shape = new DirectShape { Category = new Category((BuiltInCategory)categoryId.Value) };
+            return document.Add(shape);
+        }
+
+        public void SetShape(IList<GeometryObject> shape) => Geometry = new GeometryElement(shape);
     }
 }

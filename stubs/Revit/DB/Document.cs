@@ -53,5 +53,11 @@ namespace Autodesk.Revit.DB
             _elements.Clear();
             foreach (var kv in snapshot) _elements[kv.Key] = kv.Value;
         }
+
+        private ProjectInfo _projectInformation;
+        private Autodesk.Revit.Creation.Document _create;
+        public Autodesk.Revit.ApplicationServices.Application Application { get; set; } = new Autodesk.Revit.ApplicationServices.Application();
+        public Autodesk.Revit.Creation.Document Create => _create ??= new Autodesk.Revit.Creation.Document(this);
+        public ProjectInfo ProjectInformation => _projectInformation ??= Add(new ProjectInfo { Name = "Project Information" });
     }
 }

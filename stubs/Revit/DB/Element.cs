@@ -61,5 +61,11 @@ namespace Autodesk.Revit.DB
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) =>
             schema != null && _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
         public void SetEntity(ExtensibleStorage.Entity entity) => _entities[entity.Schema.GUID] = entity;
+
+        public bool Pinned { get; set; }
+
+        /// <summary>The elements that depend on this one: those it hosts (their HostId is its id) and passing the filter.</summary>
+        public IList<ElementId> GetDependentElements(ElementFilter filter) =>
+            Document?.Elements.Where(e => e is Structure.Rebar r && r.HostId == Id && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList() ?? new List<ElementId>();
     }
 }

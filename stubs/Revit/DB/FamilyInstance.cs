@@ -9,5 +9,7 @@ namespace Autodesk.Revit.DB
 
         public Transform GetTransform() => Transform;
         public GeometryElement GetOriginalGeometry(Options options) => OriginalGeometry ?? get_Geometry(options);
+
+        public MEPModel MEPModel { get; set; }
     }
 }

@@ -21,5 +21,7 @@ namespace Autodesk.Revit.DB
         public bool HasStarted() => _snapshot != null;
         public bool HasEnded() => _snapshot == null;
         public void Dispose() { if (_snapshot != null) RollBack(); }
+
+        public TransactionStatus GetStatus() => _snapshot != null ? TransactionStatus.Started : TransactionStatus.Committed;
     }
 }

@@ -1,0 +1,39 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.Creation
+{
+    /// <summary>Creation of model elements; fittings join the connectors they are given.</summary>
+    public class Document
+    {
+        private readonly DB.Document _doc;
+
+        public Document(DB.Document document) { _doc = document; }
+
+        public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane) =>
+            _doc.Add(new ModelCurve { GeometryCurve = geometryCurve, SketchPlane = sketchPlane, Category = new Category(BuiltInCategory.OST_Lines) });
+
+        public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) => Fitting(connector1, connector2);
+        public FamilyInstance NewTeeFitting(Connector main1, Connector main2, Connector branch) => Fitting(main1, main2, branch);
+        public FamilyInstance NewCrossFitting(Connector main1, Connector main2, Connector side1, Connector side2) => Fitting(main1, main2, side1, side2);
+        public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2) => Fitting(connector1, connector2);
+        public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2) => Fitting(connector1, connector2);
+
+        private FamilyInstance Fitting(params Connector[] ends)
+        {
+            if (ends.Any(c => c == null) || ends.Any(c => c.IsConnected))
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The connectors cannot take a fitting.");
+            var fitting = new FamilyInstance { Category = new Category(BuiltInCategory.OST_PipeFitting) };
+            _doc.Add(fitting);
+            var manager = new ConnectorManager(fitting);
+            foreach (var end in ends)
+            {
+                var own = new Connector(fitting, end.Origin, end.CoordinateSystem.BasisZ.Negate(), end.Radius);
+                manager.Connectors.Insert(own);
+                own.ConnectTo(end);
+            }
+            fitting.MEPModel = new MEPModel { ConnectorManager = manager };
+            return fitting;
+        }
+    }
+}
