@@ -8,5 +8,7 @@ namespace Autodesk.Revit.DB
         public double NominalDiameter { get; }
         public double InnerDiameter { get; }
         public double OuterDiameter { get; }
+
+        public bool UsedInSizeLists { get; set; } = true;
     }
 }
