@@ -147,6 +147,23 @@ namespace MelteLor
         internal static string FormatNumber(double v)=>v.ToString("R",System.Globalization.CultureInfo.InvariantCulture);
         internal static string FormatPoint(XYZ?p)=>p==null?"-":FormatNumber(p.X)+","+FormatNumber(p.Y)+","+FormatNumber(p.Z);
         internal static string FormatSlope(SlopeSettings? v)=>v==null?"-":FormatNumber(v.Percent)+FormatPoint(v.Outlet)+","+(v.OutletElevation.HasValue?FormatNumber(v.OutletElevation.Value):"-")+","+FormatNumber(v.VerticalTolerance);
+        /// <summary>
+        /// Clearance of a corrected network: two created pipes that are not joined to each other
+        /// must stay apart by their radii. Every pair that comes closer is an error of the run.
+        /// </summary>
+        public static void Execute(Document doc,PipeRunResult result)
+        {
+            var pipes=result.PipeIds.Select(doc.GetElement).OfType<MEPCurve>().Where(p=>p.Location is LocationCurve).ToList();
+            for(int i=0;i<pipes.Count;i++)
+                for(int j=i+1;j<pipes.Count;j++)
+                {
+                    if(SharesConnection(pipes[i],pipes[j]))continue;
+                    Curve a=((LocationCurve)pipes[i].Location).Curve,b=((LocationCurve)pipes[j].Location).Curve;
+                    double gap=Enumerable.Range(0,11).Select(k=>b.Distance(a.Evaluate(k/10.0,true))).Concat(Enumerable.Range(0,11).Select(k=>a.Distance(b.Evaluate(k/10.0,true)))).Min();
+                    if(gap<(pipes[i].Diameter+pipes[j].Diameter)/2)result.Errors.Add(Localization.Text("NetworkConflict",pipes[i].Id,pipes[j].Id));
+                }
+        }
+
         internal static bool SharesConnection(Element element,Element other)
         {
             var manager=GetConnectorManager(element);
