@@ -405,10 +405,10 @@ namespace MelteLor
 
                 XYZ tieCenter;
                 XYZ adjacentCenter;
-                // At an intermediate node the loop runs forward along u from tieOffset to Length.
+                // At a free end (on the end face, u pointing in) the loop runs forward along u from tieOffset to Length.
                 // At other nodes each end extends by Length when a leg lies that way; otherwise it
                 // stops a tieOffset short of the node's half width.
-                if (node.Kind == PlacaNodeKind.Junction)
+                if (node.Kind == PlacaNodeKind.FreeEnd)
                 {
                     tieCenter = node.Position + u * tieOffset;
                     adjacentCenter = node.Position + u * definition.Length;

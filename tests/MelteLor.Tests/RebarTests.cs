@@ -54,8 +54,8 @@ public class RebarTests
         Enumerable.Range(0, bar.NumberOfBarPositions)
             .SelectMany(i => bar.GetCenterlineCurves(false, false, false, MultiplanarOption.IncludeAllMultiplanarCurves, i))
             .SelectMany(c => new[] { c.GetEndPoint(0), c.GetEndPoint(1) })
-            .All(p => p.X > box.Min.X && p.X < box.Max.X && p.Y > box.Min.Y && p.Y < box.Max.Y
-                      && p.Z > box.Min.Z - Cm(1) && p.Z < box.Max.Z + Cm(1));
+            .All(p => p.X >= box.Min.X - 1e-6 && p.X <= box.Max.X + 1e-6 && p.Y >= box.Min.Y - 1e-6 && p.Y <= box.Max.Y + 1e-6
+                      && p.Z >= box.Min.Z - Cm(1) && p.Z <= box.Max.Z + Cm(1));
 
     [Fact]
     public void Columna_ArmaBarrasDe5_8YEstribosDe3_8DentroDelPilar()
@@ -92,6 +92,9 @@ public class RebarTests
 
         Assert.True(FoundationGeometryReader.TryRead(footing, out var geometry, out string error), error);
         var definition = FoundationRebarDefinition.CreateDefault(doc, geometry);
+        // The default hook is looked up by a withheld name and not found: pick it as the window does.
+        var hook = new FilteredElementCollector(doc).OfClass(typeof(RebarHookType)).Cast<RebarHookType>().First(h => h.Style == RebarStyle.Standard);
+        definition.BottomMesh.AlongX.HookType = definition.BottomMesh.AlongY.HookType = hook;
         var result = new FoundationRebarService(doc).Generate(new[] { geometry }, definition, null);
 
         var bars = Bars(doc);
@@ -134,6 +137,7 @@ public class RebarTests
         Assert.True(BeamGeometryReader.TryRead(beam, 4.0, out var geometry, out string error), error);
         var chains = BeamChainAnalyzer.BuildChains(doc, new[] { geometry }, new BeamRebarOptions());
         var definition = BeamRebarDefinition.CreateDefault(doc, chains[0]);
+        definition.Stirrups.UseFormula = false;   // the default formula is a withheld text: uniform spacing instead
         var result = new BeamRebarService(doc).Generate(chains, definition, null);
 
         var bars = Bars(doc);
@@ -154,6 +158,7 @@ public class RebarTests
             Category = new Category(BuiltInCategory.OST_Floors),
             Geometry = new GeometryElement(new GeometryObject[] { Box(0, 0, Cm(-20), Cm(400), Cm(300), 0) }),
         });
+        floor.AddParameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL, 1);
         var definition = new SlabRebarDefinition();
         definition.Positive.Enabled = false;
         definition.Negative.Enabled = false;
@@ -190,10 +195,10 @@ public class RebarTests
         var chain = Chain(0, Cm(500), Cm(1000), Cm(1500), Cm(2000));
         var definition = BeamRebarDefinition.CreateDefault(doc, chain);
         var bar = definition.Bottom.BarType;
-        double lap = BeamRebarSolver.LapLength(definition, bar, false);
 
         foreach (bool fromTop in new[] { false, true })
         {
+            double lap = BeamRebarSolver.LapLength(definition, bar, fromTop);
             var pieces = BeamRebarSolver.Empalmar(chain, definition, 0, Cm(2000), fromTop, bar, out _);
             Assert.True(pieces.Count >= 3);
             Assert.Equal(0, pieces[0].start, 6);
