@@ -15,5 +15,30 @@ namespace Autodesk.Revit.Creation
             => _doc.Add(new Autodesk.Revit.DB.FamilyInstance { TypeId = symbol.Id, OwnerViewId = specView.Id });
         public Autodesk.Revit.DB.FamilyInstance NewFamilyInstance(Autodesk.Revit.DB.XYZ location, Autodesk.Revit.DB.FamilySymbol symbol, Autodesk.Revit.DB.Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _doc.Add(new Autodesk.Revit.DB.FamilyInstance { Location = new Autodesk.Revit.DB.LocationPoint(location), TypeId = symbol.Id, LevelId = level?.Id ?? Autodesk.Revit.DB.ElementId.InvalidElementId, Category = symbol.Category, StructuralType = structuralType });
         public Autodesk.Revit.DB.FamilyInstance NewFamilyInstance(Autodesk.Revit.DB.Curve curve, Autodesk.Revit.DB.FamilySymbol symbol, Autodesk.Revit.DB.Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _doc.Add(new Autodesk.Revit.DB.FamilyInstance { Location = new Autodesk.Revit.DB.LocationCurve(curve), TypeId = symbol.Id, LevelId = level?.Id ?? Autodesk.Revit.DB.ElementId.InvalidElementId, Category = symbol.Category, StructuralType = structuralType });
+        public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane) =>
+            _doc.Add(new ModelCurve { GeometryCurve = geometryCurve, SketchPlane = sketchPlane, Category = new Category(BuiltInCategory.OST_Lines) });
+
+        public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) => Fitting(connector1, connector2);
+        public FamilyInstance NewTeeFitting(Connector main1, Connector main2, Connector branch) => Fitting(main1, main2, branch);
+        public FamilyInstance NewCrossFitting(Connector main1, Connector main2, Connector side1, Connector side2) => Fitting(main1, main2, side1, side2);
+        public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2) => Fitting(connector1, connector2);
+        public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2) => Fitting(connector1, connector2);
+
+        private FamilyInstance Fitting(params Connector[] ends)
+        {
+            if (ends.Any(c => c == null) || ends.Any(c => c.IsConnected))
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The connectors cannot take a fitting.");
+            var fitting = new FamilyInstance { Category = new Category(BuiltInCategory.OST_PipeFitting) };
+            _doc.Add(fitting);
+            var manager = new ConnectorManager(fitting);
+            foreach (var end in ends)
+            {
+                var own = new Connector(fitting, end.Origin, end.CoordinateSystem.BasisZ.Negate(), end.Radius);
+                manager.Connectors.Insert(own);
+                own.ConnectTo(end);
+            }
+            fitting.MEPModel = new MEPModel { ConnectorManager = manager };
+            return fitting;
+        }
     }
 }

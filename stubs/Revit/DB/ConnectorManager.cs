@@ -4,5 +4,8 @@ namespace Autodesk.Revit.DB
     public class ConnectorManager
     {
         public ConnectorSet Connectors { get; } = new ConnectorSet();
+        public ConnectorManager(Element owner) { Owner = owner; }
+
+        public Element Owner { get; }
     }
 }

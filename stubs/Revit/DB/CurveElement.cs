@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public Curve GeometryCurve { get; set; }
         public Element LineStyle { get; set; }
+        public CurveElementType CurveElementType { get; set; } = CurveElementType.ModelCurve;
     }
 }

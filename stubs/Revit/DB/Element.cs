@@ -78,5 +78,6 @@ namespace Autodesk.Revit.DB
         public ElementId HostId { get; set; } = ElementId.InvalidElementId;
         public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
+        public bool Pinned { get; set; }
     }
 }

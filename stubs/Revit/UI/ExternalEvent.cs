@@ -10,5 +10,8 @@ namespace Autodesk.Revit.UI
         public bool Pendiente { get; private set; }
         public ExternalEventRequest Raise() { Pendiente = true; return ExternalEventRequest.Accepted; }
         public void Run(UIApplication app) { Pendiente = false; _handler.Execute(app); }
+        public IExternalEventHandler Handler { get; }
+        public bool IsPending { get; private set; }
+        public void Dispose() { }
     }
 }

@@ -6,5 +6,7 @@ namespace Autodesk.Revit.UI
         Accepted,
         Pending,
         Denied,
+        TimedOut,
+
     }
 }

@@ -8,5 +8,13 @@ namespace Autodesk.Revit.DB.Events
         public DocumentChangedEventArgs(Document document, ICollection<ElementId> added) { _document = document; _added = added; }
         public Document GetDocument() => _document;
         public ICollection<ElementId> GetAddedElementIds() => _added.ToList();
+        private readonly ICollection<ElementId> _modified, _deleted;
+
+        public DocumentChangedEventArgs(Document document, ICollection<ElementId> modified, ICollection<ElementId> deleted)
+        {
+            _document = document; _modified = modified; _deleted = deleted;
+        }
+        public ICollection<ElementId> GetModifiedElementIds() => _modified;
+        public ICollection<ElementId> GetDeletedElementIds() => _deleted;
     }
 }

@@ -37,5 +37,8 @@ namespace Autodesk.Revit.DB.Structure
             _rebar.ArrayLength = arrayLength;
             _rebar.Quantity = (int)Math.Ceiling(arrayLength / spacing - 1e-9) + 1 - (includeFirstBar ? 0 : 1) - (includeLastBar ? 0 : 1);
         }
+        /// <summary>Moves the first bar onto bar number barPositionIndex.</summary>
+        public Transform GetBarPositionTransform(int barPositionIndex) =>
+            Transform.CreateTranslation(_rebar.Normal * (_rebar.Spacing * barPositionIndex * (_rebar.BarsOnNormalSide ? 1 : -1)));
     }
 }
