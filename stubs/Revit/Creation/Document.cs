@@ -3,18 +3,13 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.Creation
 {
-    /// <summary>The creation methods of a document (Document.Create).</summary>
+    /// <summary>Creation of model elements; fittings join the connectors they are given.</summary>
     public class Document
     {
         private readonly DB.Document _doc;
+
         public Document(DB.Document document) { _doc = document; }
 
-        public DetailCurve NewDetailCurve(View view, Curve geometryCurve) => _doc.Add(new DetailCurve { GeometryCurve = geometryCurve, OwnerViewId = view.Id });
-
-        public Autodesk.Revit.DB.FamilyInstance NewFamilyInstance(Autodesk.Revit.DB.XYZ origin, Autodesk.Revit.DB.FamilySymbol symbol, Autodesk.Revit.DB.View specView)
-            => _doc.Add(new Autodesk.Revit.DB.FamilyInstance { TypeId = symbol.Id, OwnerViewId = specView.Id });
-        public Autodesk.Revit.DB.FamilyInstance NewFamilyInstance(Autodesk.Revit.DB.XYZ location, Autodesk.Revit.DB.FamilySymbol symbol, Autodesk.Revit.DB.Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _doc.Add(new Autodesk.Revit.DB.FamilyInstance { Location = new Autodesk.Revit.DB.LocationPoint(location), TypeId = symbol.Id, LevelId = level?.Id ?? Autodesk.Revit.DB.ElementId.InvalidElementId, Category = symbol.Category, StructuralType = structuralType });
-        public Autodesk.Revit.DB.FamilyInstance NewFamilyInstance(Autodesk.Revit.DB.Curve curve, Autodesk.Revit.DB.FamilySymbol symbol, Autodesk.Revit.DB.Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _doc.Add(new Autodesk.Revit.DB.FamilyInstance { Location = new Autodesk.Revit.DB.LocationCurve(curve), TypeId = symbol.Id, LevelId = level?.Id ?? Autodesk.Revit.DB.ElementId.InvalidElementId, Category = symbol.Category, StructuralType = structuralType });
         public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane) =>
             _doc.Add(new ModelCurve { GeometryCurve = geometryCurve, SketchPlane = sketchPlane, Category = new Category(BuiltInCategory.OST_Lines) });
 
@@ -40,5 +35,11 @@ namespace Autodesk.Revit.Creation
             fitting.MEPModel = new MEPModel { ConnectorManager = manager };
             return fitting;
         }
+        public DetailCurve NewDetailCurve(View view, Curve geometryCurve) => _doc.Add(new DetailCurve { GeometryCurve = geometryCurve, OwnerViewId = view.Id });
+
+        public Autodesk.Revit.DB.FamilyInstance NewFamilyInstance(Autodesk.Revit.DB.XYZ origin, Autodesk.Revit.DB.FamilySymbol symbol, Autodesk.Revit.DB.View specView)
+            => _doc.Add(new Autodesk.Revit.DB.FamilyInstance { TypeId = symbol.Id, OwnerViewId = specView.Id });
+        public Autodesk.Revit.DB.FamilyInstance NewFamilyInstance(Autodesk.Revit.DB.XYZ location, Autodesk.Revit.DB.FamilySymbol symbol, Autodesk.Revit.DB.Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _doc.Add(new Autodesk.Revit.DB.FamilyInstance { Location = new Autodesk.Revit.DB.LocationPoint(location), TypeId = symbol.Id, LevelId = level?.Id ?? Autodesk.Revit.DB.ElementId.InvalidElementId, Category = symbol.Category, StructuralType = structuralType });
+        public Autodesk.Revit.DB.FamilyInstance NewFamilyInstance(Autodesk.Revit.DB.Curve curve, Autodesk.Revit.DB.FamilySymbol symbol, Autodesk.Revit.DB.Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _doc.Add(new Autodesk.Revit.DB.FamilyInstance { Location = new Autodesk.Revit.DB.LocationCurve(curve), TypeId = symbol.Id, LevelId = level?.Id ?? Autodesk.Revit.DB.ElementId.InvalidElementId, Category = symbol.Category, StructuralType = structuralType });
     }
 }

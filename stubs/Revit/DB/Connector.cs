@@ -1,15 +1,9 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB
 {
+    /// <summary>An end of a pipe or fitting: where it is, which way it faces, and what it is joined to.</summary>
     public class Connector
     {
-        public Element Owner { get; set; }
-        public ConnectorType ConnectorType { get; set; } = ConnectorType.End;
-        public Transform CoordinateSystem { get; set; } = Transform.Identity;
-        public ConnectorSet AllRefs { get; } = new ConnectorSet();
-        public bool IsConnected => AllRefs.Count > 0;
-        public bool IsConnectedTo(Connector other) => AllRefs.Contains(other);
-        public XYZ Origin { get; set; } = XYZ.Zero;
         private readonly List<Connector> _joined = new();
 
         public Connector(Element owner, XYZ origin, XYZ facing, double radius)
@@ -22,8 +16,17 @@ namespace Autodesk.Revit.DB
             CoordinateSystem.Origin = origin; CoordinateSystem.BasisX = x; CoordinateSystem.BasisY = z.CrossProduct(x); CoordinateSystem.BasisZ = z;
             Radius = radius;
         }
+
+        public Element Owner { get; }
+        public XYZ Origin { get; set; }
+        public Transform CoordinateSystem { get; }
         public double Radius { get; set; }
         public double Angle { get; set; }
+        public ConnectorType ConnectorType { get; set; } = ConnectorType.End;
+        public bool IsConnected => _joined.Count > 0;
+        public ConnectorSet AllRefs { get { var s = new ConnectorSet(); foreach (var c in _joined) s.Insert(c); return s; } }
+
+        public bool IsConnectedTo(Connector other) => _joined.Contains(other);
 
         public void ConnectTo(Connector other)
         {

@@ -3,9 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class ConnectorManager
     {
-        public ConnectorSet Connectors { get; } = new ConnectorSet();
         public ConnectorManager(Element owner) { Owner = owner; }
 
         public Element Owner { get; }
+        public ConnectorSet Connectors { get; } = new ConnectorSet();
     }
 }

@@ -119,6 +119,5 @@ namespace Autodesk.Revit.DB
         private Family _ownerFamily;
         public Family OwnerFamily => IsFamilyDocument ? _ownerFamily ??= Add(new Family()) : null;
         public void ExportImage(ImageExportOptions options) => throw new NotSupportedException("Image export renders views in the host; the stand-in has no renderer.");
-        private ProjectInfo _projectInformation;
     }
 }

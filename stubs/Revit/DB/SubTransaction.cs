@@ -5,9 +5,9 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document _doc;
         public SubTransaction(Document document) { _doc = document; }
-        public TransactionStatus Start() => _status = TransactionStatus.Started;
+        public TransactionStatus Start() { _snapshot = _doc.Snapshot(); return _status = TransactionStatus.Started; }
         public TransactionStatus Commit() => _status = TransactionStatus.Committed;
-        public TransactionStatus RollBack() => _status = TransactionStatus.RolledBack;
+        public TransactionStatus RollBack() { _doc.Restore(_snapshot); return _status = TransactionStatus.RolledBack; }
         public void Dispose() { }
         private TransactionStatus _status = TransactionStatus.Uninitialized;
         public bool HasStarted() => _status == TransactionStatus.Started;

@@ -1,9 +1,8 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB.Plumbing
 {
-    public class Pipe : Element
+    public class Pipe : MEPCurve
     {
-        public ConnectorManager ConnectorManager { get; } = new ConnectorManager();
         public PipeType PipeType => Document?.GetElement(TypeId) as PipeType;
         public ElementId SystemTypeId { get; set; } = ElementId.InvalidElementId;
 
