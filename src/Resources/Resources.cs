@@ -18,6 +18,9 @@ public static class Resources
 
     public static class Messages
     {
+        public static string @if(params object?[] a) => MelteLor.Texto.Con(nameof(@if), a);
+        public static string @in(params object?[] a) => MelteLor.Texto.Con(nameof(@in), a);
+        public static string @is(params object?[] a) => MelteLor.Texto.Con(nameof(@is), a);
         public static string _ => nameof(_);
         public static string __PDF => nameof(__PDF);
         public static string __y_ => nameof(__y_);
