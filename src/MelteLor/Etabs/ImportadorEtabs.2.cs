@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using App.Icons;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 

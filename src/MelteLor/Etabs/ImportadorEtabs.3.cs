@@ -368,7 +368,7 @@ public static partial class ImportadorEtabs
     private static Material GetOrCreateConcreteMaterial(Document doc)
     {
         List<Material> mats = [.. new FilteredElementCollector(doc).OfClass(typeof(Material)).Cast<Material>()];
-        Material? m = mats.FirstOrDefault(x => x.MaterialClass == "Steel")
+        Material? m = mats.FirstOrDefault(x => x.MaterialClass == "Concrete")
             ?? mats.FirstOrDefault(x => x.MaterialClass == Resources.Messages.aMb())
             ?? mats.FirstOrDefault(x => x.Shininess >= 50);
         if (m is not null) return m;

@@ -15,6 +15,7 @@ using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using static MelteLor.Etabs.LectorE2k;
+using MelteLor.UI;
 
 namespace MelteLor.Etabs;
 

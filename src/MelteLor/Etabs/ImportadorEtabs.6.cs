@@ -332,7 +332,7 @@ namespace MelteLor.Etabs
                 // between section depth and slab thickness.
                 return t.Piso.Equals(Beam.Piso, StringComparison.OrdinalIgnoreCase) &&
                 Beam.Seccion.D <= t.Prop.Espesor + 0.005 &&
-                IsInsideContour(t.Contorno, (Beam.X1 + Beam.X2) / 2.0, (Beam.Y1 + Beam.Y2) / 2.0);
+                IsPointInPolygon(t.Contorno, (Beam.X1 + Beam.X2) / 2.0, (Beam.Y1 + Beam.Y2) / 2.0);
             }
         }
 
@@ -546,8 +546,8 @@ namespace MelteLor.Etabs
                         if (p1 != null && p2 != null &&
                             p1.StorageType == StorageType.Double &&
                             p2.StorageType == StorageType.Double &&
-                            !(p1 as global::Autodesk.Revit.DB.APIObject).IsReadOnly &&
-                            !(p2 as global::Autodesk.Revit.DB.APIObject).IsReadOnly)
+                            !p1.IsReadOnly &&
+                            !p2.IsReadOnly)
                         {
                             // When the second name is empty, the returned info repeats the first
                             // name for both dimensions.
@@ -1117,7 +1117,7 @@ namespace MelteLor.Etabs
             internal bool IsOnSlab(Losa t)
             {
                 return t.Piso.Equals(Opening.Piso, StringComparison.OrdinalIgnoreCase) &&
-                ImportadorEtabs.IsInsideContour(t.Contorno, CenterX, CenterY);
+                ImportadorEtabs.IsPointInPolygon(t.Contorno, CenterX, CenterY);
             }
 
             /// <summary>

@@ -5,5 +5,7 @@ namespace Autodesk.Revit.ApplicationServices
     {
         public string VersionNumber { get; set; } = "2025";
         public double ShortCurveTolerance => 0.00256026455729167;
+        public IDictionary<string, string> LibraryPaths { get; set; } = new Dictionary<string, string>();
+        public IDictionary<string, string> GetLibraryPaths() => LibraryPaths;
     }
 }

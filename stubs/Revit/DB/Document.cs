@@ -53,5 +53,12 @@ namespace Autodesk.Revit.DB
             _elements.Clear();
             foreach (var kv in snapshot) _elements[kv.Key] = kv.Value;
         }
+
+        public Autodesk.Revit.Creation.Document Create => new Autodesk.Revit.Creation.Document(this);
+        public ApplicationServices.Application Application { get; set; } = new ApplicationServices.Application();
+
+        /// <summary>Family files can't be read off the host: nothing is loaded.</summary>
+        public bool LoadFamily(string filename, out Family family) { family = null; return false; }
+        public bool LoadFamilySymbol(string filename, string name, out FamilySymbol symbol) { symbol = null; return false; }
     }
 }

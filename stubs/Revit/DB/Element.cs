@@ -37,5 +37,16 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() { }
         public override string ToString() => $"{GetType().Name} {Id} {Name}";
+
+        public Location Location { get; set; }
+
+        /// <summary>The box of its location: a point, or the ends of its curve.</summary>
+        public virtual BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            if (Location is LocationPoint p) return new BoundingBoxXYZ { Min = p.Point, Max = p.Point };
+            if (Location is not LocationCurve { Curve: { } c }) return null;
+            XYZ a = c.GetEndPoint(0), b = c.GetEndPoint(1);
+            return new BoundingBoxXYZ { Min = new XYZ(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z)), Max = new XYZ(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z)) };
+        }
     }
 }

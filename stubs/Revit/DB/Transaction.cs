@@ -46,5 +46,9 @@ namespace Autodesk.Revit.DB
         {
             if (_status == TransactionStatus.Started) RollBack();
         }
+
+        private FailureHandlingOptions _failureOptions = new FailureHandlingOptions();
+        public FailureHandlingOptions GetFailureHandlingOptions() => _failureOptions;
+        public void SetFailureHandlingOptions(FailureHandlingOptions options) => _failureOptions = options;
     }
 }

@@ -1,0 +1,9 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class LocationPoint : Location
+    {
+        public XYZ Point { get; set; } = XYZ.Zero;
+        public double Rotation { get; set; }
+    }
+}
