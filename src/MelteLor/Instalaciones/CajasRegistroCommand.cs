@@ -129,13 +129,13 @@ public partial class CajasRegistroCommand : ComandoSeguro
             (familias.Count > 3 ? Resources.Messages.Hl() : Resources.Messages.bu()) + Resources.Messages.Bjn());
         dlg.BotonAceptar = Resources.Messages.BjO();
         dlg.Opcion(Resources.Messages.Bjo(), Resources.Messages.Bfw(),
-            new[] { Resources.Messages.BjP(), Resources.Messages.Bjp() }, 0, habilitado: true);
+            new[] { Resources.Messages.BjP(), Resources.Messages.Bjp() }, 0);
         dlg.Opcion(Resources.Messages.aKZ(), Resources.Messages.BjQ(),
-            new[] { Resources.Messages.Bjq(), Resources.Messages.BjR() }, 0, habilitado: true);
-        dlg.SiNo(Resources.Messages.Ke(), Resources.Messages.Bjr(), habilitado: true);
+            new[] { Resources.Messages.Bjq(), Resources.Messages.BjR() }, 0);
+        dlg.SiNo(Resources.Messages.Ke(), Resources.Messages.Bjr(), true);
         dlg.Opcion(Resources.Messages.BjS(), Resources.Messages.Bjs(),
-            new[] { Resources.Messages.Bjm(), Resources.Messages.adZ() }, elegido == Resources.Messages.Bjm() ? 0 : 1, habilitado: true);
-        dlg.Cadena(Resources.Messages.BjT(), Resources.Messages.Bjt(), Resources.Messages.BjU(), habilitado: true);
+            new[] { Resources.Messages.Bjm(), Resources.Messages.adZ() }, elegido == Resources.Messages.Bjm() ? 0 : 1);
+        dlg.Cadena(Resources.Messages.BjT(), Resources.Messages.Bjt(), Resources.Messages.BjU());
         // Tolerance is entered in centimetres, default 5.
         dlg.Numero(Resources.Messages.Bju(), Resources.Messages.BjV(), 5.0, Resources.Messages.hX());
         // The note lists the parameter names found for the three most common families.
@@ -493,6 +493,15 @@ public partial class CajasRegistroCommand : ComandoSeguro
         => numero.StartsWith(prefijo, StringComparison.OrdinalIgnoreCase)
            && numero.Length > prefijo.Length && char.IsDigit(numero[prefijo.Length])
            || System.Text.RegularExpressions.Regex.IsMatch(numero, Resources.Messages.BKR());
+
+    /// <summary>Las cajas de registro del modelo: ejemplares de accesorio de tubería, aparato
+    /// sanitario o modelo genérico cuya familia se llama caja o registro.</summary>
+    private static List<FamilyInstance> Cajas(Document doc)
+        => new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
+            .Where(c => c.Category?.BuiltInCategory is BuiltInCategory.OST_PipeAccessory or BuiltInCategory.OST_PlumbingFixtures or BuiltInCategory.OST_GenericModel
+                && c.Symbol?.Family != null
+                && (c.Symbol.FamilyName.Contains("caja", StringComparison.OrdinalIgnoreCase) || c.Symbol.FamilyName.Contains("registro", StringComparison.OrdinalIgnoreCase)))
+            .ToList();
 
     // ---- mediciones ----
 
