@@ -12,35 +12,43 @@ public class EtabsTests
     [Fact]
     public void Importar_CreaNivelesColumnasVigasMurosYLosasDondeLosPoneElArchivo()
     {
-        var m = LectorE2k.Leer(Archivo);
+        // A project as a template leaves it: a column and a beam family sized by two length
+        // parameters, a basic wall type and a floor type.
         var doc = new Document();
-        var r = ImportadorEtabs.Importar(doc, m, new ImportadorEtabs.Opciones());
+        void Familia(string nombre, BuiltInCategory categoria)
+        {
+            var f = doc.Add(new Family { Name = nombre });
+            var t = new FamilySymbol { Family = f, Name = nombre, Category = Category.GetCategory(doc, categoria) };
+            t.AddParameter(global::Resources.Messages.GL(), 1.0);
+            t.AddParameter(global::Resources.Messages.GN(), 1.0);
+            doc.Add(t);
+        }
+        Familia("Columna", BuiltInCategory.OST_StructuralColumns);
+        Familia(global::Resources.Messages.alC() + " Viga", BuiltInCategory.OST_StructuralFraming);
+        doc.Add(new WallType { Name = "Muro" });
+        doc.Add(new FloorType { Name = "Piso" }).SetCompoundStructure(
+            CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 0.5, ElementId.InvalidElementId));
+
+        var r = ImportadorEtabs.Importar(doc, LectorE2k.Leer(Archivo), new ImportadorEtabs.Opciones());
 
         var niveles = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).ToList();
-        Assert.Equal(new[] { 0, 3.5, 6.5 }, niveles.Select(l => Math.Round(l.Elevation / Pies, 3)));
-        Assert.Equal(3, r.NivelesNuevos);
-        Assert.Equal(4, r.Columnas);
-        Assert.Equal(2, r.Vigas);
-        Assert.Equal(1, r.Muros);
-        Assert.Equal(1, r.Losas);
+        Assert.Equal(new[] { ("Base", 0.0), ("Story1", 3.5), ("Story2", 6.5) }, niveles.Select(l => (l.Name, Math.Round(l.Elevation / Pies, 6))));
+        Assert.Equal((4, 1, 2, 1, 1), (r.Columnas, r.Placas, r.Vigas, r.Muros, r.Losas));
 
         var columnas = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralColumns)
             .WhereElementIsNotElementType().Cast<FamilyInstance>().ToList();
         Assert.Contains(columnas, c => c.Location is LocationPoint p && Math.Abs(p.Point.X - 6 * Pies) < 1e-6 && Math.Abs(p.Point.Y) < 1e-6);
         var viga = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralFraming)
-            .WhereElementIsNotElementType().Cast<FamilyInstance>().Select(v => (Line)((LocationCurve)v.Location).Curve)
+            .WhereElementIsNotElementType().Cast<FamilyInstance>().Select(v => ((LocationCurve)v.Location).Curve)
             .Single(l => Math.Abs(l.GetEndPoint(0).X - 6 * Pies) < 1e-6);
         Assert.Equal(5 * Pies, viga.GetEndPoint(1).Y, 6);
         Assert.Equal(6.5 * Pies, viga.GetEndPoint(1).Z, 6);
 
-        var muro = new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>().Single();
-        var eje = ((LocationCurve)muro.Location).Curve;
+        var eje = ((LocationCurve)new FilteredElementCollector(doc).OfClass(typeof(Wall)).Single().Location).Curve;
         Assert.Equal(0, eje.GetEndPoint(0).X, 6);
         Assert.Equal(5 * Pies, Math.Abs(eje.GetEndPoint(1).Y - eje.GetEndPoint(0).Y), 6);
-        var losa = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>().Single();
-        var caja = losa.get_BoundingBox(null)!;
-        Assert.Equal(6 * Pies, caja.Max.X - caja.Min.X, 6);
-        Assert.Equal(5 * Pies, caja.Max.Y - caja.Min.Y, 6);
+        var caja = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Single().get_BoundingBox(null)!;
+        Assert.Equal((6.0, 5.0, 6.5), (Math.Round((caja.Max.X - caja.Min.X) / Pies, 6), Math.Round((caja.Max.Y - caja.Min.Y) / Pies, 6), Math.Round(caja.Max.Z / Pies, 6)));
     }
 
     [Fact]
@@ -52,6 +60,7 @@ public class EtabsTests
         var c1 = m.Columnas.First(c => c.Id == "C1" && c.Piso == "Story1");
         Assert.Equal(("Base", 0.0, 3.5, 90.0), (c1.PisoBase, c1.ZBase, c1.ZTope, c1.Angulo));
         Assert.Equal(0.4, c1.Seccion.D, 9);
+        Assert.Equal("P1", Assert.Single(m.Placas).Pier);
         var muro = Assert.Single(m.Muros);
         Assert.Same(muro.Prop, muro.TipoPropiedad);
         Assert.Equal((0.25, 0.0, 3.5), (muro.Prop.Espesor, muro.ZBase, muro.ZTope));

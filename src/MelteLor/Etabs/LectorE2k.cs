@@ -113,6 +113,8 @@ namespace MelteLor.Etabs
             var ejes = new List<(string nombre, bool enX, double coord)>();
             var secciones = new Dictionary<string, SeccionPortico>(StringComparer.OrdinalIgnoreCase);
             var props = new Dictionary<string, PropArea>(StringComparer.OrdinalIgnoreCase);
+            var materiales = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var albanileria = new HashSet<PropArea>();
             var lineas = new Dictionary<string, (string tipo, string i, string j, int n)>(StringComparer.OrdinalIgnoreCase);
             var areas = new Dictionary<string, (string tipo, List<string> pts, List<int> n)>(StringComparer.OrdinalIgnoreCase);
             var asignLineas = new List<(string id, string piso, Dictionary<string, string> v)>();
@@ -148,11 +150,16 @@ namespace MelteLor.Etabs
                         case "FRAMESECTION":
                             secciones[k[1]] = LeerSeccion(k, u);
                             break;
+                        case "MATERIAL":
+                            materiales[k[1]] = Valor(k, "TYPE", "")!;
+                            break;
                         case "SHELLPROP":
                         case "WALLPROP":
                         case "SLABPROP":
                         case "DECKPROP":
                             props[k[1]] = LeerPropArea(k, u);
+                            if (materiales.TryGetValue(Valor(k, "MATERIAL", "")!, out string? tipoMat) && tipoMat.Equals("Masonry", StringComparison.OrdinalIgnoreCase))
+                                albanileria.Add(props[k[1]]);
                             break;
                         case "LINE":
                             lineas[k[1]] = (k[2].ToUpperInvariant(), k[3], k[4], k.Count > 5 ? int.Parse(k[5], CultureInfo.InvariantCulture) : 0);
@@ -272,8 +279,8 @@ namespace MelteLor.Etabs
                     Id = id, Piso = piso, PisoBase = baja.piso, Prop = prop, X1 = planta[0].x, Y1 = planta[0].y, X2 = planta[1].x, Y2 = planta[1].y,
                     ZBase = baja.z, ZTope = ps.Max(p => p.z), Pier = v.TryGetValue("PIER", out string? pier) ? pier : ""
                 };
-                // Panels labelled with a pier are the plates (shear walls); the rest are walls.
-                (placa.Pier.Length > 0 ? m.Placas : m.Muros).Add(placa);
+                // Masonry panels are the walls; the others are the concrete plates (shear walls).
+                (albanileria.Contains(prop) ? m.Muros : m.Placas).Add(placa);
             }
             return m;
         }
