@@ -49,6 +49,11 @@ public class EtabsTests
         Assert.Equal(5 * Pies, Math.Abs(eje.GetEndPoint(1).Y - eje.GetEndPoint(0).Y), 6);
         var caja = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Single().get_BoundingBox(null)!;
         Assert.Equal((6.0, 5.0, 6.5), (Math.Round((caja.Max.X - caja.Min.X) / Pies, 6), Math.Round((caja.Max.Y - caja.Min.Y) / Pies, 6), Math.Round(caja.Max.Z / Pies, 6)));
+
+        // Importing the same file again finds every element by its comment and adds nothing.
+        int antes = doc.Elements.Count();
+        Assert.Equal(9, ImportadorEtabs.Importar(doc, LectorE2k.Leer(Archivo), new ImportadorEtabs.Opciones()).Repetidos);
+        Assert.Equal(antes, doc.Elements.Count());
     }
 
     [Fact]

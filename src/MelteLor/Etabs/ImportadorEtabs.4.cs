@@ -251,8 +251,8 @@ namespace MelteLor.Etabs
             col.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM)?.Set(topLvl.Id);
             col.get_Parameter(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM)?.Set(ctx.ToFeetWithOffset(f.ZBase) - baseLvl.ProjectElevation);
             col.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM)?.Set(ctx.ToFeetWithOffset(f.ZTope) - topLvl.ProjectElevation);
-            // The mark stores the key built from the id and story.
-            col.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.Set(ctx.MakeKey(f.Id, f.Piso));
+            // The comment stores the key built from the id and story, as the scan before each import reads it.
+            col.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set(ctx.MakeKey(f.Id, f.Piso));
             return true;
         }
 
@@ -265,7 +265,7 @@ namespace MelteLor.Etabs
             // Segments shorter than 0.05 m, expressed in feet, are skipped.
             if (p1.DistanceTo(p2) < 0.16404199475065617) return false;
             var vig = doc.Create.NewFamilyInstance(Line.CreateBound(p1, p2), tipo, lvl, tipoModelo);
-            vig.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.Set(ctx.MakeKey(b.Id, b.Piso));
+            vig.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set(ctx.MakeKey(b.Id, b.Piso));
             if (b.Cardinal != 8)
             {
                 // Cardinal 8 keeps the default justification. Rows 1-3, 7-9 and 4-6 give Z values
@@ -298,7 +298,7 @@ namespace MelteLor.Etabs
                 muro.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE)?.Set(nVecino.Id);
                 muro.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET)?.Set(0d);
             }
-            muro.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.Set(ctx.MakeKey(p.Id, p.Piso));
+            muro.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set(ctx.MakeKey(p.Id, p.Piso));
             return true;
         }
     }

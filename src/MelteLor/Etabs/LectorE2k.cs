@@ -182,7 +182,7 @@ namespace MelteLor.Etabs
                             break;
                     }
                 }
-                catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is OverflowException || ex is NullReferenceException)
+                catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is OverflowException)
                 {
                     m.Avisos.Add(string.Format("Línea {0} sin leer: {1}", nLinea, t));
                 }
