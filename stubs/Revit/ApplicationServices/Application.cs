@@ -30,5 +30,7 @@ namespace Autodesk.Revit.ApplicationServices
         }
         public string Language { get; set; } = System.Globalization.CultureInfo.CurrentUICulture.EnglishName;
         public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
+        public IDictionary<string, string> LibraryPaths { get; set; } = new Dictionary<string, string>();
+        public IDictionary<string, string> GetLibraryPaths() => LibraryPaths;
     }
 }

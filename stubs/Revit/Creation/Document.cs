@@ -41,5 +41,28 @@ namespace Autodesk.Revit.Creation
             => _doc.Add(new Autodesk.Revit.DB.FamilyInstance { TypeId = symbol.Id, OwnerViewId = specView.Id });
         public Autodesk.Revit.DB.FamilyInstance NewFamilyInstance(Autodesk.Revit.DB.XYZ location, Autodesk.Revit.DB.FamilySymbol symbol, Autodesk.Revit.DB.Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _doc.Add(new Autodesk.Revit.DB.FamilyInstance { Location = new Autodesk.Revit.DB.LocationPoint(location), TypeId = symbol.Id, LevelId = level?.Id ?? Autodesk.Revit.DB.ElementId.InvalidElementId, Category = symbol.Category, StructuralType = structuralType });
         public Autodesk.Revit.DB.FamilyInstance NewFamilyInstance(Autodesk.Revit.DB.Curve curve, Autodesk.Revit.DB.FamilySymbol symbol, Autodesk.Revit.DB.Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType) => _doc.Add(new Autodesk.Revit.DB.FamilyInstance { Location = new Autodesk.Revit.DB.LocationCurve(curve), TypeId = symbol.Id, LevelId = level?.Id ?? Autodesk.Revit.DB.ElementId.InvalidElementId, Category = symbol.Category, StructuralType = structuralType });
+        private FamilyInstance Instancia(Location lugar, FamilySymbol symbol, Level level, StructuralType tipo)
+        {
+            var fi = new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, LevelId = level?.Id ?? ElementId.InvalidElementId, Location = lugar,
+                StructuralType = tipo, Category = symbol.Category };
+            fi.AddParameter(new Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, null, StorageType.String));
+            fi.AddParameter(new Parameter(BuiltInParameter.ALL_MODEL_MARK, null, StorageType.String));
+            if (tipo == StructuralType.Column)
+            {
+                fi.AddParameter(new Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM, ElementId.InvalidElementId));
+                fi.AddParameter(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM, 0d);
+                fi.AddParameter(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM, 0d);
+            }
+            else
+            {
+                fi.AddParameter(BuiltInParameter.Z_JUSTIFICATION, 0);
+                fi.AddParameter(BuiltInParameter.Y_JUSTIFICATION, 1);
+                fi.AddParameter(BuiltInParameter.STRUCTURAL_BEND_DIR_ANGLE, 0d);
+            }
+            return _doc.Add(fi);
+        }
+
+        public Opening NewOpening(Element hostElement, CurveArray profile, bool usePerpendicular)
+            => _doc.Add(new Opening { Host = hostElement, BoundaryCurves = profile });
     }
 }

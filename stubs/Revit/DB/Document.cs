@@ -119,5 +119,6 @@ namespace Autodesk.Revit.DB
         private Family _ownerFamily;
         public Family OwnerFamily => IsFamilyDocument ? _ownerFamily ??= Add(new Family()) : null;
         public void ExportImage(ImageExportOptions options) => throw new NotSupportedException("Image export renders views in the host; the stand-in has no renderer.");
+        public bool LoadFamilySymbol(string filename, string name, out FamilySymbol symbol) { symbol = null; return false; }
     }
 }

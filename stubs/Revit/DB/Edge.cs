@@ -26,5 +26,8 @@ namespace Autodesk.Revit.DB
                 yield return new Edge(p[i], q[i]);
             }
         }
+        public Curve Curve { get; }
+
+        public Curve AsCurveFollowingFace(Face faceForDirection) => Curve;
     }
 }

@@ -21,5 +21,13 @@ namespace Autodesk.Revit.DB
         {
             if (document.GetElement(elementId) is ScheduleSheetInstance s) s.Point = s.Point + translation;
         }
+        /// <summary>Turns the element's location about a vertical axis through the axis line's start.</summary>
+        public static void RotateElement(Document document, ElementId elementId, Line axis, double angle)
+        {
+            var e = document.GetElement(elementId);
+            var giro = Transform.CreateRotationAtPoint(XYZ.BasisZ, angle, axis.GetEndPoint(0));
+            if (e?.Location is LocationPoint p) { p.Point = giro.OfPoint(p.Point); p.Rotation += angle; }
+            else if (e?.Location is LocationCurve c) c.Curve = c.Curve.CreateTransformed(giro);
+        }
 }
 }

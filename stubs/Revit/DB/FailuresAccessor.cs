@@ -9,5 +9,6 @@ namespace Autodesk.Revit.DB
         public void DeleteWarning(FailureMessageAccessor failure) => Messages.Remove(failure);
         private readonly List<FailureMessageAccessor> _messages = new();
         public FailuresAccessor(IEnumerable<FailureMessageAccessor> messages) { _messages = messages.ToList(); }
+        public void ResolveFailure(FailureMessageAccessor failure) => _messages.Remove(failure);
     }
 }

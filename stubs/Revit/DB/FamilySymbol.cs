@@ -7,5 +7,6 @@ namespace Autodesk.Revit.DB
         public new string FamilyName => Family?.Name ?? base.FamilyName;
         public bool IsActive { get; private set; }
         public void Activate() => IsActive = true;
+        protected override void CopyTypeData(ElementType copy) => ((FamilySymbol)copy).Family = Family;
     }
 }

@@ -8,5 +8,6 @@ namespace Autodesk.Revit.DB
 
         public override void SetCompoundStructure(CompoundStructure structure) { base.SetCompoundStructure(structure); Grosor = structure.GetWidth(); }
         public bool IsFoundationSlab { get; set; }
+        protected override void CopyTypeData(ElementType copy) { base.CopyTypeData(copy); ((FloorType)copy).IsFoundationSlab = IsFoundationSlab; }
     }
 }

@@ -9,5 +9,8 @@ namespace Autodesk.Revit.DB
         public virtual void SetCompoundStructure(CompoundStructure structure) => _capas = structure?.Copia();
         public CompoundStructure CompoundStructure { get => _capas; set => _capas = value; }
         public override ElementType Duplicate(string name) { var t = (HostObjAttributes)base.Duplicate(name); t.CompoundStructure = CompoundStructure; return t; }
+        private CompoundStructure _estructura;
+
+        protected override void CopyTypeData(ElementType copy) => ((HostObjAttributes)copy)._estructura = _estructura;
     }
 }

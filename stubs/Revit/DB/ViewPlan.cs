@@ -3,5 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class ViewPlan : View
     {
+        public ElementId GenLevelId { get; private set; } = ElementId.InvalidElementId;
+
+        public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
+            => document.Add(new ViewPlan { TypeId = viewFamilyTypeId, GenLevelId = levelId });
     }
 }

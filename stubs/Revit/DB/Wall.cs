@@ -53,5 +53,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: the ids of the doors and windows a test puts in the wall.</summary>
         public List<ElementId> Inserts { get; } = new();
         public IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeEmbeddedWalls, bool includeSharedEmbeddedInserts) => Inserts.ToList();
+        public bool Flipped { get; private set; }
     }
 }

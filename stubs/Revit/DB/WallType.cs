@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB
         public WallKind Kind { get; set; } = WallKind.Basic;
         public double Width { get; set; }
         public override void SetCompoundStructure(CompoundStructure structure) { base.SetCompoundStructure(structure); Width = structure.GetWidth(); }
+        protected override void CopyTypeData(ElementType copy) { base.CopyTypeData(copy); ((WallType)copy).Kind = Kind; }
     }
 }

@@ -20,5 +20,6 @@ namespace Autodesk.Revit.DB.Plumbing
             pipe.AddParameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, pipe.Diameter);
             return document.Add(pipe);
         }
+        public double Diameter { get; set; }
     }
 }

@@ -7,5 +7,10 @@ namespace Autodesk.Revit.DB.Structure
         Concrete,
         Steel,
         Wood,
+        Other,
+        PrecastConcrete,
+        Aluminum,
+        Generic,
+
     }
 }

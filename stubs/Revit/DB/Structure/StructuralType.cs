@@ -5,6 +5,7 @@ namespace Autodesk.Revit.DB.Structure
     {
         NonStructural, Beam, Brace, Column,
         Footing,
+        UnknownFraming,
 
     }
 }
