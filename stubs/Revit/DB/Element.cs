@@ -43,7 +43,7 @@ namespace Autodesk.Revit.DB
         public GeometryElement Geometry { get; set; }
 
         /// <summary>The box the element was given, else the box of its solids.</summary>
-        public BoundingBoxXYZ get_BoundingBox(View view)
+        public virtual BoundingBoxXYZ get_BoundingBox(View view)
         {
             if (BoundingBox != null || Caja != null) return BoundingBox ?? Caja;
             var boxes = get_Geometry(null).OfType<Solid>().Where(s => s.Volume > 0).Select(s => s.GetBoundingBox()).ToList();

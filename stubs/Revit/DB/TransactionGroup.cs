@@ -23,6 +23,5 @@ namespace Autodesk.Revit.DB
         public void Dispose() { if (_snapshot != null) RollBack(); }
         public string Name { get; }
         public TransactionStatus GetStatus() => _snapshot != null ? TransactionStatus.Started : TransactionStatus.Committed;
-        private TransactionStatus _status = TransactionStatus.Uninitialized;
     }
 }

@@ -20,6 +20,5 @@ namespace Autodesk.Revit.DB.Plumbing
             pipe.AddParameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, pipe.Diameter);
             return document.Add(pipe);
         }
-        public double Diameter { get; set; }
     }
 }

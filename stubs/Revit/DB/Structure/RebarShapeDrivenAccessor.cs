@@ -1,7 +1,7 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB.Structure
 {
-    public class RebarShapeDrivenAccessor
+    public class RebarShapeDrivenAccessor : IDisposable
     {
         private readonly Rebar _rebar;
 

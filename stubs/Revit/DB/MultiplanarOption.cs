@@ -1,9 +1,0 @@
-// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
-namespace Autodesk.Revit.DB
-{
-    public enum MultiplanarOption
-    {
-        IncludeOnlyPlanarCurves,
-        IncludeAllMultiplanarCurves,
-    }
-}
