@@ -812,9 +812,9 @@ namespace MelteLor.Ubicacion
                     {
                         tx.Start();
                         ConfigurarAvisos(tx);
-                        // ViewPruner.A is called with the view and the warning list before the
+                        // ViewPruner.BackupIfChanged is called with the view and the warning list before the
                         // view is cleared.
-                        ViewPruner.A(doc, vista, avisos);
+                        ViewPruner.BackupIfChanged(doc, vista, avisos);
                         // Elements from an earlier run are removed first, so running the command
                         // again does not stack drawings.
                         LimpiarVista(doc, vista);

@@ -1,7 +1,7 @@
 /*
  * Regenerates one stamped drawing sheet that shows three 3D views of a site's surroundings, a
  * legend, a north arrow and a title block. Crear first hands earlier views carrying the shared
- * name prefix to ViewPruner.A. It then picks a reusable sheet, either through the
+ * name prefix to ViewPruner.PruneCopies. It then picks a reusable sheet, either through the
  * ExtensibleStorage stamp or, for unstamped sheets, by name when they hold only drawn lines, text
  * and fills; otherwise it creates one. The sheet is restamped and its previous drawing is deleted
  * before anything new is added. Crop geometry comes from the radius and the building bounding
@@ -141,13 +141,13 @@ namespace MelteLor.Ubicacion
 		public static ViewSheet Crear(Document doc, Datos d, List<string> avisos)
 		{
 			// Views whose names start with the prefix CreateDraftingView also gives the legend are
-			// collected here, so the views from a previous run reach ViewPruner.A before new ones
+			// collected here, so the views from a previous run reach ViewPruner.PruneCopies before new ones
 			// are made.
 			List<ElementId> previas = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>()
 				.Where(v => !v.IsTemplate && v.Name.StartsWith(Resources.Messages.aRe(), StringComparison.Ordinal))
 				.Select(v => v.Id)
 				.ToList();
-			global::Geometry.ViewPruner.A(doc, previas, avisos);
+			global::Geometry.ViewPruner.PruneCopies(doc, previas, avisos);
 
 			// Candidates must pass IsMatchingSheet with clean content required. A candidate
 			// already carrying the preferred number sorts first and wins over other matches.
@@ -616,7 +616,7 @@ namespace MelteLor.Ubicacion
 		/// <summary>Quita de la hoja los dibujos y las vistas colocadas antes de regenerarla.</summary>
 		internal static void ClearSheetContents(Document g, ViewSheet h)
 		{
-			global::Geometry.ViewPruner.A(g, h, null);
+			global::Geometry.ViewPruner.BackupIfChanged(g, h, null);
 			// Only lines, texts, filled regions and viewports owned by the sheet are removed.
 			// Viewports for which IsSpecificationViewport returns true are kept, as are families
 			// and other content.

@@ -28,6 +28,6 @@ namespace Autodesk.Revit.DB
         public void SetLayerWidth(int layerIdx, double width) => _capas[layerIdx] = (width, _capas[layerIdx].Material);
         public ElementId GetMaterialId(int layerIdx) => _capas[layerIdx].Material;
         public void SetMaterialId(int layerIdx, ElementId materialId) => _capas[layerIdx] = (_capas[layerIdx].Ancho, materialId);
-        public bool EndCap { get; set; }
+        public EndCapCondition EndCap { get; set; }
     }
 }
