@@ -9,13 +9,14 @@ namespace MelteLor.Isometrico
 {
     public enum ClaseSistema
     {
-        AguaFria, AguaCaliente, Desague, Ventilacion, Pluvial, Otro
+        Agua, AguaCaliente, Desague, Ventilacion, Pluvial, Otro
     }
 
     public enum TipoAparato
     {
         Desconocido,
         Inodoro, Lavatorio, Ducha, Lavadero, Urinario, Sumidero, Terma, Tanque, Cisterna, Tina, Bidet,
+        Grifo, Valvula, Contador,
     }
 
     public enum TipoLinea { Tubo, Union, Flecha, Guia, Glifo, Simbolo, Nivel, Marco }
@@ -38,5 +39,5 @@ namespace MelteLor.Isometrico
         Medidor, UnionUniversal, Reduccion, Flotador, Tee, Tapon, Desconocido,
     }
 
-    public enum UnidadDiametro { Pulgadas, Milimetros }
+    public enum UnidadDiametro { Pulgadas, Milimetros, Centimetros }
 }

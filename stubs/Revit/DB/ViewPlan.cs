@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class ViewPlan : View
     {
+        public Level GenLevel { get; set; }
+        public PlanViewRange ViewRange { get; set; } = new PlanViewRange();
+        public PlanViewRange GetViewRange() => ViewRange;
     }
 }
