@@ -19,5 +19,19 @@ namespace Autodesk.Revit.DB
         public static bool IsValidCategoryId(ElementId categoryId, Document document) => Enum.IsDefined(typeof(BuiltInCategory), (int)categoryId.Value);
 
         public void SetShape(IList<GeometryObject> shape) { Shape.Clear(); Shape.AddRange(shape); }
+        public Transform Transform { get; set; } = Transform.Identity;
+
+        public static DirectShape CreateElementInstance(Document document, ElementId typeId, ElementId categoryId, string definitionId, Transform transform)
+        {
+            var shape = new DirectShape { TypeId = typeId, Transform = transform };
+            shape.Category = new Category((BuiltInCategory)categoryId.Value);
+            document.Add(shape);
+            shape.AddParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, "");
+            if (document.GetElement(typeId) is DirectShapeType type)
+                shape.Geometry = new GeometryElement(type.Shape.Select(o => o is Solid s ? (GeometryObject)SolidUtils.CreateTransformed(s, transform) : o));
+            return shape;
+        }
+
+        public void SetTypeId(ElementId typeId) => TypeId = typeId;
 }
 }

@@ -45,8 +45,8 @@ namespace Autodesk.Revit.DB
         /// <summary>The box the element was given, else the box of its solids.</summary>
         public BoundingBoxXYZ get_BoundingBox(View view)
         {
-            if (BoundingBox != null || Caja != null) return BoundingBox ?? Caja;
-            var boxes = get_Geometry(null).OfType<Solid>().Where(s => s.Volume > 0).Select(s => s.GetBoundingBox()).ToList();
+            if (BoundingBox != null || Geometry == null) return BoundingBox;
+            var boxes = Geometry.OfType<Solid>().Select(s => s.GetBoundingBox()).ToList();
             if (boxes.Count == 0) return null;
             return new BoundingBoxXYZ
             {
@@ -55,7 +55,7 @@ namespace Autodesk.Revit.DB
             };
         }
 
-        public GeometryElement get_Geometry(Options options) => Geometry ?? new GeometryElement(BuildGeometry());
+        public GeometryElement get_Geometry(Options options) => Geometry;
 
         private readonly Dictionary<Guid, ExtensibleStorage.Entity> _entities = new();
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) =>
@@ -65,13 +65,16 @@ namespace Autodesk.Revit.DB
         public List<GeometryObject> Geometria { get; } = new();
         /// <summary>Stand-in only: the geometry get_Geometry hands out (creation methods build theirs).</summary>
         protected internal virtual IEnumerable<GeometryObject> BuildGeometry() => Geometria;
-        /// <summary>Stand-in only: the same list as Geometria.</summary>
-        public List<GeometryObject> GeometryObjects => Geometria;
+            /// <summary>Stand-in only: what get_Geometry gives (solids the test or creation method set).</summary>
+        public List<GeometryObject> GeometryObjects { get; } = new();
         /// <summary>Stand-in only: volume (ft³) of each material the element is made of.</summary>
         public Dictionary<ElementId, double> MaterialVolumes { get; } = new();
         public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => returnPaintMaterials ? new List<ElementId>() : MaterialVolumes.Keys.ToList();
         public double GetMaterialVolume(ElementId materialId) => MaterialVolumes.TryGetValue(materialId, out var v) ? v : 0.0;
         /// <summary>Stand-in only: the element's extent in model coordinates (null: no geometry).</summary>
         public BoundingBoxXYZ Caja { get; set; }
+        public bool CanBeHidden(View view) => view != null && Category != null && !(this is View);
+        public bool IsHidden(View view) => view != null && view.IsElementHidden(Id);
+        public bool Pinned { get; set; }
     }
 }
