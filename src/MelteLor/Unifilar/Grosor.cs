@@ -4,5 +4,5 @@ using Autodesk.Revit.DB.Plumbing;
 namespace MelteLor.Unifilar
 {
     /// <summary>Grosor de línea.</summary>
-    public enum Grosor { Fino, Grueso }
+    public enum Grosor { Fino, Grueso, Mini }
 }

@@ -24,6 +24,11 @@ namespace MelteLor.Valorizacion
         public const string Acero = "ACERO";
         public const string Curado = "CURADO";
 
+        // Medidas que ordenan las líneas de una clase: cantidad, longitud y área.
+        public const string Cantidad = "und";
+        public const string Longitud = "m";
+        public const string Area = "m²";
+
         /// <summary>
         /// Id is what ends up in a clave and Nombre is only for display; each entry of Claves is
         /// tested as a substring of already normalized text, and one hit is enough.

@@ -47,7 +47,7 @@ public class ExportarValorizacionCommand : ComandoSeguro
         // marked.
         ui.Numero("UU", "N.° de unidad de valorización (UU)", Math.Max(1, med.MaxN), "");
         ui.SiNo("Regenerar", Resources.Messages.RegenerarColores(),
-            regenerar: true);
+            porDefecto: true);
         ui.SiNo("Abrir", Resources.Messages.AbrirTrasExportar(), true);
         if (med.MaxN == 0)
             ui.Nota(Resources.Messages.SinAvance());

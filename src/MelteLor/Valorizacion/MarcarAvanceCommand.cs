@@ -1,5 +1,5 @@
 /*
- * Writes a progress number into the Calculo.ParNumero parameter of tracked elements, or resets it
+ * Writes a progress number into the Calculo.Parametro parameter of tracked elements, or resets it
  * to 0 when unmarking. Tracked elements are instances, not types, whose category is in
  * Calculo.Categorias; the current selection is filtered by that rule, and if nothing remains the
  * user clicks elements in the view after the form. All writes, and the optional regeneration,
@@ -49,7 +49,7 @@ public class MarcarAvanceCommand : ComandoSeguro
         ui.Opcion("Accion", "Acción", ["Marcar el avance indicado",
             "Desmarcar (quitar el avance)"], 0, true);
         ui.SiNo("Regenerar", "Actualizar la vista con los colores de avance",
-            regenerar: true);
+            porDefecto: true);
         // The note reflects the selection filtered before the form opens.
         ui.Nota(dest.Count > 0
             ? $"Con {dest.Count} elementos seleccionados en el modelo."
@@ -94,7 +94,7 @@ public class MarcarAvanceCommand : ComandoSeguro
             Calculo.AsegurarParametro(doc);
             foreach (Element e in dest)
             {
-                Parameter? p = e.LookupParameter(Calculo.ParNumero);
+                Parameter? p = e.LookupParameter(Calculo.Parametro);
                 // Elements lacking the parameter or holding it read-only are counted as blocked
                 // and skipped.
                 if (p == null || p.IsReadOnly) { bloqueados++; continue; }
@@ -121,7 +121,7 @@ public class MarcarAvanceCommand : ComandoSeguro
 
         List<string> notas = [];
         if (cambiados > 0) notas.Add($"{cambiados} elementos estaban en otro avance y se reasignaron a \"{n}\".");
-        if (bloqueados > 0) notas.Add($"{bloqueados} elementos no aceptan el parámetro {Calculo.ParNumero} (familia del sistema, solo lectura).");
+        if (bloqueados > 0) notas.Add($"{bloqueados} elementos no aceptan el parámetro {Calculo.Parametro} (familia del sistema, solo lectura).");
         Informe.Mostrar(Titulo,
             desmarcar ? $"Avance retirado a {marcados} elementos."
                 : $"Avance N° {n} marcado en {marcados} elementos." +

@@ -8,5 +8,6 @@ namespace Autodesk.Revit.DB
         public bool ReInsert(Definition key, Binding item, ForgeTypeId groupTypeId) { _map[key.Name] = (key, item, groupTypeId); return true; }
         public bool Contains(Definition key) => _map.ContainsKey(key.Name);
         public int Size => _map.Count;
+        public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(_map.Values.Select(v => (v.Item1, v.Item2)).ToList());
     }
 }

@@ -3,5 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public class BoundarySegment
     {
+        public BoundarySegment(Curve curve, ElementId elementId, ElementId linkElementId) { _curve = curve; ElementId = elementId; LinkElementId = linkElementId; }
+        private readonly Curve _curve;
+        public ElementId ElementId { get; }
+        public ElementId LinkElementId { get; }
+        public Curve GetCurve() => _curve;
     }
 }

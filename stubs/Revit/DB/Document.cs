@@ -112,5 +112,6 @@ namespace Autodesk.Revit.DB
         public ProjectInfo ProjectInformation { get; set; }
         private Settings _settings;
         public Settings Settings => _settings ??= new Settings();
+        public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
     }
 }
