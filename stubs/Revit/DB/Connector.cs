@@ -35,5 +35,10 @@ namespace Autodesk.Revit.DB
         }
 
         public void DisconnectFrom(Connector other) { _joined.Remove(other); other._joined.Remove(this); }
+        public int Id { get; set; }
+        public Domain Domain { get; set; } = Domain.DomainPiping;
+        public Plumbing.PipeSystemType PipeSystemType { get; set; } = Plumbing.PipeSystemType.UndefinedSystemType;
+        public Electrical.ElectricalSystemType ElectricalSystemType { get; set; } = Electrical.ElectricalSystemType.UndefinedSystemType;
+        public MEPSystem MEPSystem { get; set; }
     }
 }

@@ -3,6 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public enum ConnectorType
     {
-        End, Curve, Physical
+        End, Curve, Physical, Logical
     }
 }

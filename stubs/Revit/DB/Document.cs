@@ -113,5 +113,8 @@ namespace Autodesk.Revit.DB
         private Settings _settings;
         public Settings Settings => _settings ??= new Settings();
         public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
+        public IList<Phase> Phases => Elements.OfType<Phase>().ToList();
+        public Architecture.Room GetRoomAtPoint(XYZ point) => Elements.OfType<Architecture.Room>().FirstOrDefault(r => r.IsPointInRoom(point));
+        public Architecture.Room GetRoomAtPoint(XYZ point, Phase phase) => GetRoomAtPoint(point);
     }
 }

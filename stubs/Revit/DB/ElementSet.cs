@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB
     public class ElementSet : List<Element>
     {
         public void Insert(Element element) => Add(element);
+        public int Size => Count;
     }
 }

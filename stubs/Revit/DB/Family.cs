@@ -8,5 +8,6 @@ namespace Autodesk.Revit.DB
         public bool IsEditable => true;
         public bool IsInPlace { get; set; }
         public ISet<ElementId> GetFamilySymbolIds() => new HashSet<ElementId>(SymbolIds);
+        public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
     }
 }

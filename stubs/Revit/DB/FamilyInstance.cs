@@ -11,5 +11,13 @@ namespace Autodesk.Revit.DB
         public GeometryElement GetOriginalGeometry(Options options) => OriginalGeometry ?? get_Geometry(options);
         public Element SuperComponent { get; set; }
         public MEPModel MEPModel { get; set; }
+        public bool CanFlipFacing { get; set; } = true;
+        public bool FacingFlipped { get; private set; }
+        public XYZ FacingOrientation => FacingFlipped ? Transform.BasisY.Negate() : Transform.BasisY;
+        public XYZ HandOrientation => Transform.BasisX;
+        public bool flipFacing() { FacingFlipped = !FacingFlipped; return true; }
+        public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
+        public Architecture.Room Room => Location is LocationPoint lp ? Document?.GetRoomAtPoint(lp.Point) : null;
+        public Architecture.Room get_Room(Phase phase) => Location is LocationPoint lp ? Document?.GetRoomAtPoint(lp.Point, phase) : null;
     }
 }
