@@ -17,5 +17,6 @@ namespace Autodesk.Revit.DB
         public IList<CompoundStructureLayer> GetLayers() => _layers.ToList();
         public double GetWidth() => _layers.Sum(l => l.Width);
             public List<CompoundStructureLayer> Layers { get; } = new();
+        public int LayerCount => _layers.Count;
     }
 }

@@ -5,5 +5,8 @@ namespace Autodesk.Revit.DB
     {
         Undefined,
         ShadingWithEdges,
+        HLR,
+        Realistic,
+        Shading,
     }
 }

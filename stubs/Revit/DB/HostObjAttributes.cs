@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class HostObjAttributes : ElementType
     {
+        public CompoundStructure CompoundStructure { get; set; }
+        public CompoundStructure GetCompoundStructure() => CompoundStructure;
     }
 }

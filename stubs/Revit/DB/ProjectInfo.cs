@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class ProjectInfo : Element
     {
+        public string Address { get; set; } = "";
+        public string ClientName { get; set; } = "";
     }
 }

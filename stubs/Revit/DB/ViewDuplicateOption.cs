@@ -4,5 +4,7 @@ namespace Autodesk.Revit.DB
     public enum ViewDuplicateOption
     {
         Duplicate
+        ,
+        WithDetailing
     }
 }

@@ -6,6 +6,9 @@ namespace Autodesk.Revit.DB
         Invalid,
         ThreeDimensional,
         Drafting,
-
+        FloorPlan,
+        StructuralPlan,
+        Elevation,
+        Section,
     }
 }

@@ -14,5 +14,7 @@ namespace Autodesk.Revit.DB
                 document.Add(new FamilyInstance { Symbol = document.GetElement(titleBlockTypeId) as FamilySymbol, TypeId = titleBlockTypeId, OwnerViewId = sheet.Id, Category = Category.GetCategory(document, BuiltInCategory.OST_TitleBlocks) });
             return sheet;
         }
+        public ICollection<ElementId> GetAllViewports() => Document.Elements.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.Id).ToList();
+        public BoundingBoxUV Outline { get; set; } = new BoundingBoxUV(0, 0, 2.76, 1.95);
     }
 }

@@ -1,0 +1,23 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public enum ViewType
+    {
+        Undefined,
+        FloorPlan,
+        EngineeringPlan,
+        AreaPlan,
+        CeilingPlan,
+        Elevation,
+        Section,
+        Detail,
+        ThreeD,
+        DraftingView,
+        Legend,
+        DrawingSheet,
+        Schedule,
+        Internal,
+        ProjectBrowser,
+        SystemBrowser,
+    }
+}
