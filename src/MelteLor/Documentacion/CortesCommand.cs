@@ -57,7 +57,7 @@ namespace MelteLor.Documentacion
             var vistas = new FilteredElementCollector(doc).OfClass(typeof(ViewSection)).Cast<ViewSection>()
                 .Where(s => !s.IsTemplate && s.Name.StartsWith(Messages.Byo(), StringComparison.Ordinal));
             var cajas = vistas.Select(s => s.Id).ToList();
-            ViewPruner.A(doc, cajas, null);
+            ViewPruner.PruneCopies(doc, cajas, null);
         }
 
         static ViewSection CreateSection(Document doc, ViewFamilyType tipo, XYZ punto, double zBase, double zTope, XYZ normal, double semiAncho, double profundidad)

@@ -282,7 +282,7 @@ namespace MelteLor.Documentacion
                 .Where(m => Enumerable.Range(0, 4).Select(m.GetViewId).Where(id => id != ElementId.InvalidElementId).All(viejas.Contains)
                     && Enumerable.Range(0, 4).Any(i => m.GetViewId(i) != ElementId.InvalidElementId))
                 .Select(m => m.Id).ToList();
-            global::Geometry.ViewPruner.DeleteViews(doc, viejas, null);
+            global::Geometry.ViewPruner.PruneCopies(doc, viejas, null);
             foreach (var id in marcadores)
             {
                 var m = doc.GetElement(id) as ElevationMarker;

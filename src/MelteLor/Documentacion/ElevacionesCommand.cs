@@ -570,7 +570,7 @@ namespace MelteLor.Documentacion
                 .Select(m => m.Id)
                 .ToList();
 
-            global::Geometry.ViewPruner.A(doc, viejas, null);
+            global::Geometry.ViewPruner.PruneCopies(doc, viejas, null);
 
             foreach (ElementId id in marcas)
             {

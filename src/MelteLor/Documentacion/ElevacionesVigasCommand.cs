@@ -285,11 +285,11 @@ public partial class ElevacionesVigasCommand : ComandoSeguro
             // A sheet holding one of those views is deleted only if its name also starts with CeZ.
             // Other sheets are kept and only lose the viewports of the deleted views.
             ocupadas = ocupadas.Where(id => doc.GetElement(id) is ViewSheet s && s.Name.StartsWith(Messages.CeZ(), StringComparison.Ordinal)).ToList();
-            ViewPruner.Papelera(doc, ocupadas.Concat(viejas), avisos);
+            ViewPruner.PruneCopies(doc, ocupadas.Concat(viejas), avisos);
             // Earlier stirrup schedule drafting views are matched by a pattern built around the
             // escaped ByL text, the same text ColocarCuadro puts into schedule names.
             List<ElementId> planIds = new FilteredElementCollector(doc).OfClass(typeof(ViewDrafting)).Cast<ViewDrafting>().Where(v => !v.IsTemplate && System.Text.RegularExpressions.Regex.IsMatch(v.Name, Messages.s() + Regex.Escape(Messages.ByL()) + Messages.Cex())).Select(v => v.Id).ToList();
-            ViewPruner.Papelera(doc, planIds, avisos);
+            ViewPruner.PruneCopies(doc, planIds, avisos);
 
             foreach (BeamGroup despiece in despieces)
             {

@@ -147,7 +147,7 @@ namespace MelteLor.Documentacion
                                                where h.GetAllViewports().Count > 0 && h.GetAllViewports().All(delegate (ElementId id)
                                                { return doc.GetElement(id) is Viewport v && isos.Contains(v.ViewId); })
                                                select h.Id).ToList<ElementId>();
-                    ViewPruner.Prune(doc, plantas.Concat(isos), errores);
+                    ViewPruner.PruneCopies(doc, plantas.Concat(isos), errores);
                     trans.Commit();
                 }
 

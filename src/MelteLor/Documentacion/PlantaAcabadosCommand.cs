@@ -1275,13 +1275,13 @@ namespace MelteLor.Documentacion
         private static void DeleteOldViews(Document doc)
         {
             // Matches plans by the name prefix (ordinal) and the table view by exact name,
-            // skipping templates, then hands every id to ViewPruner.DeleteViews.
+            // skipping templates, then hands every id to ViewPruner.PruneCopies.
             List<ElementId> ids = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                 .Where(v => !v.IsTemplate && v.Name.StartsWith(Prefijo, StringComparison.Ordinal)).Select(v => v.Id)
                 .Concat(new FilteredElementCollector(doc).OfClass(typeof(ViewDrafting)).Cast<ViewDrafting>()
                     .Where(v => !v.IsTemplate && v.Name == VistaCuadro).Select(v => v.Id))
                 .ToList();
-            global::Geometry.ViewPruner.DeleteViews(doc, ids, null);
+            global::Geometry.ViewPruner.PruneCopies(doc, ids, null);
         }
 
         /// <summary>

@@ -65,7 +65,7 @@ namespace MelteLor.Documentacion
                 .Where(v => !v.IsTemplate)
                 .Select(v => v.Id)
                 .ToList();
-            ViewPruner.PruneViews(doc, vistas, null);
+            ViewPruner.PruneCopies(doc, vistas, null);
         }
 
         /// <summary>Configura el rango de vista de la planta de acero: corte 5 cm por encima de lo más alto de las losas del nivel,

@@ -245,7 +245,7 @@ namespace MelteLor.Documentacion
                 // warning.
                 List<ElementId> planasAnt = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                                              .Where(DelegateCache.Instance.IsPlanMatch).Select(v => v.Id).ToList();
-                ViewPruner.DeleteViews(doc, planasAnt, avisos);
+                ViewPruner.PruneCopies(doc, planasAnt, avisos);
                 foreach (ElementId sid in new FilteredElementCollector(doc).OfClass(typeof(ViewSection)).Cast<ViewSection>()
                                            .Where(DelegateCache.Instance.IsSectionMatch).Select(s => s.Id).ToList())
                     try { doc.Delete(sid); } catch (Exception) { avisos.Add(Messages.blc() + doc.GetElement(sid)?.Name + Messages.blD()); }

@@ -549,7 +549,7 @@ namespace MelteLor.Documentacion
                 .OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                 .Where(v => !v.IsTemplate && v.Name.StartsWith(Messages.ByO(), StringComparison.Ordinal))
                 .Select(v => v.Id).ToList();
-            ViewPruner.A(doc, viejas, null);
+            ViewPruner.PruneCopies(doc, viejas, null);
         }
 
         private static void SetViewRange(ViewPlan vp, Level nivel, double corte)

@@ -328,11 +328,11 @@ namespace MelteLor.Documentacion
         private static void ProcessPlanViews(Document s)
         {
             // Every non-template floor plan in the document is passed to
-            // ViewPruner.DeleteElements.
+            // ViewPruner.PruneCopies.
             System.Collections.Generic.List<ElementId> list = (from v in new FilteredElementCollector(s).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                                                                where v.ViewType == ViewType.FloorPlan && !v.IsTemplate
                                                                select v.Id).ToList<ElementId>();
-            global::Geometry.ViewPruner.DeleteElements(s, list, null);
+            global::Geometry.ViewPruner.PruneCopies(s, list, null);
         }
         private static void SetPlanViewRange(ViewPlan s, Level t)
         {

@@ -160,13 +160,13 @@ namespace MelteLor.Documentacion
                 tr.Start();
                 foreach (var esp in especialidades)
                 {
-                    // This is read from the current viewports before ViewPruner.A handles the
+                    // This is read from the current viewports before ViewPruner.PruneCopies handles the
                     // earlier views with this prefix, so it still shows which sheets held them.
                     _propias = new FilteredElementCollector(doc).OfClass(typeof(Viewport)).Cast<Viewport>().Where(v => doc.GetElement(v.ViewId) is View w && w.Name.StartsWith(esp.Prefijo, StringComparison.Ordinal))
                         .Select(v => v.SheetId).ToHashSet();
                     var idsPrevias = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                         .Where(v => !v.IsTemplate && v.Name.StartsWith(esp.Prefijo, StringComparison.Ordinal)).Select(v => v.Id).ToList();
-                    ViewPruner.A(doc, idsPrevias, resultados);
+                    ViewPruner.PruneCopies(doc, idsPrevias, resultados);
                     var generadas = new List<(PlantasArquitecturaCommand.LevelPlan piso, ViewPlan vista)>();
                     foreach (var p in caja)
                     {

@@ -164,7 +164,7 @@ public partial class SeccionesColumnasCommand : Comun.ComandoSeguro
             var enHojas = new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Viewport)).Cast<Autodesk.Revit.DB.Viewport>()
                 .Where(vp => viejas.Contains(vp.ViewId)).Select(vp => vp.SheetId).Distinct().ToList();
             enHojas = enHojas.Where(id => doc.GetElement(id) is Autodesk.Revit.DB.ViewSheet hs && hs.Name.StartsWith(Messages.SecPrefijoHoja(), StringComparison.Ordinal)).ToList();
-            global::Geometry.ViewPruner.BorrarHojas(doc, enHojas.Concat(viejas), null);
+            global::Geometry.ViewPruner.PruneCopies(doc, enHojas.Concat(viejas), null);
 
             // The label text type is found or created once per run and then reused for every note.
             var txType = AseguraEtiqueta(doc);

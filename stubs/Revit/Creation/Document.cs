@@ -10,5 +10,12 @@ namespace Autodesk.Revit.Creation
         public Document(DB.Document document) { _doc = document; }
 
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve) => _doc.Add(new DetailCurve { GeometryCurve = geometryCurve, OwnerViewId = view.Id });
+        public Dimension NewDimension(View view, Line line, ReferenceArray references) => NewDimension(view, line, references, null);
+        public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType)
+        {
+            var d = _doc.Add(new Dimension { Line = line, References = references, OwnerViewId = view.Id });
+            if (dimensionType != null) d.TypeId = dimensionType.Id;
+            return d;
+        }
     }
 }

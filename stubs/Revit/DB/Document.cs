@@ -110,5 +110,7 @@ namespace Autodesk.Revit.DB
         private Creation.Document _create;
         public Creation.Document Create => _create ??= new Creation.Document(this);
         public ProjectInfo ProjectInformation { get; set; }
+        private Settings _settings;
+        public Settings Settings => _settings ??= new Settings();
     }
 }

@@ -73,5 +73,7 @@ namespace Autodesk.Revit.DB
         public double GetMaterialVolume(ElementId materialId) => MaterialVolumes.TryGetValue(materialId, out var v) ? v : 0.0;
         /// <summary>Stand-in only: the element's extent in model coordinates (null: no geometry).</summary>
         public BoundingBoxXYZ Caja { get; set; }
+        public bool CanBeHidden(View view) => view != null && Category != null && !(this is View);
+        public bool IsHidden(View view) => view != null && view.IsElementHidden(Id);
     }
 }

@@ -21,5 +21,19 @@ namespace Autodesk.Revit.DB
         {
             if (document.GetElement(elementId) is ScheduleSheetInstance s) s.Point = s.Point + translation;
         }
-}
+        public static void RotateElement(Document document, ElementId elementId, Line axis, double angle)
+        {
+            if (document.GetElement(elementId) is ElevationMarker m)
+            {
+                m.Giro += angle;
+                foreach (var v in Enumerable.Range(0, 4).Select(m.GetViewId).Select(document.GetElement).OfType<View>())
+                {
+                    var r = Transform.CreateRotation(XYZ.BasisZ, angle);
+                    v.ViewDirection = r.OfVector(v.ViewDirection); v.RightDirection = r.OfVector(v.RightDirection);
+                v.CropBox.Transform.BasisX = v.RightDirection; v.CropBox.Transform.BasisZ = v.ViewDirection;
+                }
+            }
+            else if (document.GetElement(elementId)?.Location is LocationPoint p) p.Rotation += angle;
+        }
+    }
 }

@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class GraphicsStyle : Element
     {
+        public Category GraphicsStyleCategory { get; set; }
     }
 }

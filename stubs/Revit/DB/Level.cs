@@ -5,5 +5,13 @@ namespace Autodesk.Revit.DB
     {
         public double Elevation { get; set; }
         public double ProjectElevation { get; set; }
+        private readonly HashSet<(long, DatumEnds)> _burbujas = new();
+        public bool Extendido3D { get; private set; }
+        public bool CanBeVisibleInView(View view) => view != null;
+        public void Maximize3DExtents() => Extendido3D = true;
+        public bool IsBubbleVisibleInView(DatumEnds datumEnd, View view) => _burbujas.Contains((view.Id.Value, datumEnd));
+        public void ShowBubbleInView(DatumEnds datumEnd, View view) => _burbujas.Add((view.Id.Value, datumEnd));
+        public void HideBubbleInView(DatumEnds datumEnd, View view) => _burbujas.Remove((view.Id.Value, datumEnd));
+        public Reference GetPlaneReference() => new Reference(this);
     }
 }

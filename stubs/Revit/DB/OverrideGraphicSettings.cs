@@ -3,5 +3,17 @@ namespace Autodesk.Revit.DB
 {
     public class OverrideGraphicSettings
     {
+        public bool Halftone { get; private set; }
+        public ElementId CutForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        public Color CutForegroundPatternColor { get; private set; }
+        public bool IsCutForegroundPatternVisible { get; private set; } = true;
+        public Color CutLineColor { get; private set; }
+        public Color ProjectionLineColor { get; private set; }
+        public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
+        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId fillPatternId) { CutForegroundPatternId = fillPatternId; return this; }
+        public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { CutForegroundPatternColor = color; return this; }
+        public OverrideGraphicSettings SetCutForegroundPatternVisible(bool fillPatternVisible) { IsCutForegroundPatternVisible = fillPatternVisible; return this; }
+        public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
+        public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
     }
 }
