@@ -21,6 +21,9 @@ namespace Autodesk.Revit.DB
             lock (Todas) return Todas.TryGetValue(categoryId, out var c) ? c : Todas[categoryId] = new Category(categoryId);
         }
         public bool AllowsBoundParameters { get; set; } = true;
+        public List<Category> SubCategories { get; } = new();
+        private GraphicsStyle _projection;
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType) => _projection ??= new GraphicsStyle { Name = Name };
         private static long _siguienteSub = -9000000;
         internal Category(Category parent, string name)
         {
@@ -28,8 +31,6 @@ namespace Autodesk.Revit.DB
             Id = new ElementId(System.Threading.Interlocked.Decrement(ref _siguienteSub));
         }
         public Category Parent { get; }
-        internal List<Category> Subcategorias { get; } = new();
-        public IEnumerable<Category> SubCategories => Subcategorias;
         public CategoryType CategoryType { get; set; } = CategoryType.Model;
         public Color LineColor { get; set; } = new Color(0, 0, 0);
         private readonly Dictionary<GraphicsStyleType, int> _grosores = new();
@@ -37,12 +38,5 @@ namespace Autodesk.Revit.DB
         public int? GetLineWeight(GraphicsStyleType graphicsStyleType) => _grosores.TryGetValue(graphicsStyleType, out var g) ? g : null;
         private readonly Dictionary<GraphicsStyleType, ElementId> _patrones = new();
         public void SetLinePatternId(ElementId linePatternId, GraphicsStyleType graphicsStyleType) => _patrones[graphicsStyleType] = linePatternId;
-        private readonly Dictionary<GraphicsStyleType, GraphicsStyle> _estilos = new();
-        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType)
-        {
-            if (!_estilos.TryGetValue(graphicsStyleType, out var e))
-                _estilos[graphicsStyleType] = e = new GraphicsStyle { Id = new ElementId(Id.Value * 10 - (int)graphicsStyleType - 1), Name = Name, GraphicsStyleCategory = this };
-            return e;
-        }
     }
 }

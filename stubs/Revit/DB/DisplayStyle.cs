@@ -5,8 +5,8 @@ namespace Autodesk.Revit.DB
     {
         Undefined,
         ShadingWithEdges,
+        Shading,
         HLR,
         Realistic,
-        Shading,
     }
 }

@@ -3,14 +3,11 @@ namespace Autodesk.Revit.DB
 {
     public class FilledRegion : Element
     {
+        /// <summary>Stand-in only: the boundary loops of the region.</summary>
+        public IList<CurveLoop> Boundaries { get; private set; } = new List<CurveLoop>();
+        public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
+            => document.Add(new FilledRegion { TypeId = typeId, OwnerViewId = viewId, Boundaries = boundaries });
         public ElementId LineStyleId { get; private set; } = ElementId.InvalidElementId;
         public void SetLineStyleId(ElementId lineStyleId) => LineStyleId = lineStyleId;
-        public IList<CurveLoop> Contornos { get; } = new List<CurveLoop>();
-        public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
-        {
-            var r = document.Add(new FilledRegion { TypeId = typeId, OwnerViewId = viewId });
-            foreach (var b in boundaries) r.Contornos.Add(b);
-            return r;
-        }
     }
 }

@@ -3,7 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class HostObjAttributes : ElementType
     {
-        public CompoundStructure CompoundStructure { get; set; }
-        public CompoundStructure GetCompoundStructure() => CompoundStructure;
+        public CompoundStructure GetCompoundStructure() => (this as WallType)?.GetCompoundStructure() ?? (this as FloorType)?.GetCompoundStructure();
     }
 }

@@ -1,13 +1,13 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB
 {
+    /// <summary>The planes of a plan view: each one a level and an offset (ft) above it.</summary>
     public class PlanViewRange
     {
-        private readonly Dictionary<PlanViewPlane, ElementId> _niveles = new();
-        private readonly Dictionary<PlanViewPlane, double> _desfases = new();
-        public ElementId GetLevelId(PlanViewPlane planViewPlane) => _niveles.TryGetValue(planViewPlane, out var id) ? id : ElementId.InvalidElementId;
-        public void SetLevelId(PlanViewPlane planViewPlane, ElementId levelId) => _niveles[planViewPlane] = levelId;
-        public double GetOffset(PlanViewPlane planViewPlane) => _desfases.TryGetValue(planViewPlane, out var d) ? d : 0.0;
-        public void SetOffset(PlanViewPlane planViewPlane, double offset) => _desfases[planViewPlane] = offset;
+        private readonly Dictionary<PlanViewPlane, (ElementId Level, double Offset)> _planos = new();
+        public double GetOffset(PlanViewPlane plane) => _planos.TryGetValue(plane, out var p) ? p.Offset : 0.0;
+        public void SetOffset(PlanViewPlane plane, double offset) => _planos[plane] = (GetLevelId(plane), offset);
+        public ElementId GetLevelId(PlanViewPlane plane) => _planos.TryGetValue(plane, out var p) ? p.Level : ElementId.InvalidElementId;
+        public void SetLevelId(PlanViewPlane plane, ElementId levelId) => _planos[plane] = (levelId, GetOffset(plane));
     }
 }

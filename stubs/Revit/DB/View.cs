@@ -14,8 +14,11 @@ namespace Autodesk.Revit.DB
 
         public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) _ocultas.Add(categoryId.Value); else _ocultas.Remove(categoryId.Value); }
         public bool GetCategoryHidden(ElementId categoryId) => _ocultas.Contains(categoryId.Value);
-        public ViewType ViewType { get; set; } = ViewType.Undefined;
+        public ViewType ViewType { get; set; }
+        public Level GenLevel { get; set; }
         public ViewDetailLevel DetailLevel { get; set; }
+        private readonly HashSet<long> _ocultos = new();
+        public void HideElements(ICollection<ElementId> elementIdSet) { foreach (var id in elementIdSet) _ocultos.Add(id.Value); }
         public XYZ Origin { get; set; } = XYZ.Zero;
         public XYZ ViewDirection { get; set; } = XYZ.BasisZ;
         public XYZ RightDirection { get; set; } = XYZ.BasisX;
@@ -24,8 +27,6 @@ namespace Autodesk.Revit.DB
         public bool CropBoxActive { get; set; }
         public bool CropBoxVisible { get; set; } = true;
         public ElementId AssociatedAssemblyInstanceId { get; set; } = ElementId.InvalidElementId;
-        private readonly HashSet<long> _ocultos = new();
-        public void HideElements(ICollection<ElementId> elementIds) { foreach (var id in elementIds) _ocultos.Add(id.Value); }
         /// <summary>Stand-in only: whether HideElements hid the element here.</summary>
         public bool IsElementHidden(ElementId id) => _ocultos.Contains(id.Value);
         public bool CanCategoryBeHidden(ElementId categoryId) => true;
@@ -33,9 +34,9 @@ namespace Autodesk.Revit.DB
         public Dictionary<long, OverrideGraphicSettings> CategoryOverrides { get; } = new();
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) => ElementOverrides[elementId.Value] = overrideGraphicSettings;
         public void SetCategoryOverrides(ElementId categoryId, OverrideGraphicSettings overrideGraphicSettings) => CategoryOverrides[categoryId.Value] = overrideGraphicSettings;
-        private ViewDisplayModel _displayModel = new ViewDisplayModel();
-        public ViewDisplayModel GetViewDisplayModel() => _displayModel;
-        public void SetViewDisplayModel(ViewDisplayModel model) => _displayModel = model;
+        private ViewDisplayModel _modelo = new ViewDisplayModel();
+        public ViewDisplayModel GetViewDisplayModel() => _modelo;
+        public void SetViewDisplayModel(ViewDisplayModel model) => _modelo = model;
         private ViewDisplaySketchyLines _sketchy = new ViewDisplaySketchyLines();
         public ViewDisplaySketchyLines GetSketchyLines() => _sketchy;
         public void SetSketchyLines(ViewDisplaySketchyLines sketchyLines) => _sketchy = sketchyLines;

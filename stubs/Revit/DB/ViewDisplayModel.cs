@@ -3,6 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class ViewDisplayModel
     {
+        public int Transparency { get; set; }
         public bool EnableSilhouettes { get; set; }
         public ElementId SilhouetteEdgesGStyleId { get; set; } = ElementId.InvalidElementId;
     }

@@ -11,13 +11,11 @@ namespace Autodesk.Revit.DB
         Elevation,
         Section,
         Detail,
-        ThreeD,
         DraftingView,
         Legend,
         DrawingSheet,
-        Schedule,
-        Internal,
         ProjectBrowser,
         SystemBrowser,
+        Internal,
     }
 }
