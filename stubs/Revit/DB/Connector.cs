@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class Connector
     {
+        public Domain Domain { get; set; }
     }
 }

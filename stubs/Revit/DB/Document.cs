@@ -123,5 +123,13 @@ namespace Autodesk.Revit.DB
         public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) => DefaultTypes.TryGetValue(defaultTypeId, out var id) ? id : ElementId.InvalidElementId;
         private Settings _settings;
         public Settings Settings => _settings ??= new Settings(this);
+        /// <summary>The stand-in has no printer or DWG writer.</summary>
+        public bool Export(string folder, IList<ElementId> viewIds, PDFExportOptions options) => throw new NotSupportedException("The stand-in exports no PDF.");
+        public bool Export(string folder, string name, ICollection<ElementId> views, DWGExportOptions options) => throw new NotSupportedException("The stand-in exports no DWG.");
+        public List<Phase> Fases { get; } = new();
+        public PhaseArray Phases { get { var a = new PhaseArray(); a.AddRange(Fases); return a; } }
+        public Architecture.Room GetRoomAtPoint(XYZ point, Phase phase)
+            => Elements.OfType<Architecture.Room>().FirstOrDefault(r => r.get_BoundingBox(null) is BoundingBoxXYZ b
+                && point.X >= b.Min.X && point.X <= b.Max.X && point.Y >= b.Min.Y && point.Y <= b.Max.Y && point.Z >= b.Min.Z && point.Z <= b.Max.Z);
     }
 }

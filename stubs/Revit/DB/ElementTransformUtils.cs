@@ -44,5 +44,15 @@ namespace Autodesk.Revit.DB
                 default: throw new NotSupportedException("The stand-in rotates family forms only.");
             }
         }
+        public static void MoveElements(Document document, ICollection<ElementId> elementsToMove, XYZ translation)
+        {
+            foreach (var id in elementsToMove)
+            {
+                var e = document.GetElement(id);
+                if (e is TextElement t) t.Coord = t.Coord + translation;
+                else if (e?.Location is LocationPoint p) p.Point = p.Point + translation;
+                else MoveElement(document, id, translation);
+            }
+        }
     }
 }

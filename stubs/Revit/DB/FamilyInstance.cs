@@ -11,5 +11,8 @@ namespace Autodesk.Revit.DB
         public GeometryElement GetOriginalGeometry(Options options) => OriginalGeometry ?? get_Geometry(options);
         public Element SuperComponent { get; set; }
         public Element Host { get; set; }
+        public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
+        public XYZ HandOrientation { get; set; } = XYZ.BasisX;
+        public MEPModel MEPModel { get; set; }
     }
 }

@@ -10,5 +10,9 @@ namespace Autodesk.Revit.DB
         public static ElementId Create(Document document, string name) => document.Add(new Material { Name = name }).Id;
         public ElementId StructuralAssetId { get; set; } = ElementId.InvalidElementId;
         public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
+        public ElementId CutForegroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color CutForegroundPatternColor { get; set; } = new Color(0, 0, 0);
+        public ElementId CutBackgroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color CutBackgroundPatternColor { get; set; } = new Color(255, 255, 255);
     }
 }

@@ -5,5 +5,8 @@ namespace Autodesk.Revit.DB
     {
         public Reference(Element element) { ElementId = element.Id; }
         public ElementId ElementId { get; }
+        /// <summary>Stand-in only: the face or edge the reference points at.</summary>
+        public GeometryObject Objeto { get; set; }
+        public XYZ GlobalPoint { get; set; }
     }
 }

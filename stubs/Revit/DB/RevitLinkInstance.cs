@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class RevitLinkInstance : Element
     {
+        public Document DocumentoVinculado { get; set; }
+        public Document GetLinkDocument() => DocumentoVinculado;
     }
 }

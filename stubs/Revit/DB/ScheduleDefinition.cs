@@ -69,5 +69,6 @@ namespace Autodesk.Revit.DB
         return rows;
         }
         private readonly List<ScheduleSortGroupField> _sorts = new();
-}
+        public void ClearFields() => _fields.Clear();
+    }
 }

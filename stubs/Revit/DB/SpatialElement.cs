@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class SpatialElement : Element
     {
+        public double Area { get; set; }
+        public string Number { get; set; } = "";
     }
 }

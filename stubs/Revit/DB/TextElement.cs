@@ -5,5 +5,9 @@ namespace Autodesk.Revit.DB
     {
         public string Text { get; set; } = "";
         public XYZ Coord { get; set; } = XYZ.Zero;
+        public XYZ BaseDirection { get; set; } = XYZ.BasisX;
+        public XYZ UpDirection { get; set; } = XYZ.BasisY;
+        public HorizontalTextAlignment HorizontalAlignment { get; set; }
+        public VerticalTextAlignment VerticalAlignment { get; set; }
     }
 }

@@ -7,5 +7,6 @@ namespace Autodesk.Revit.DB
             => document.Add(new TextNote { OwnerViewId = viewId, Coord = position, Text = text, TypeId = options.TypeId });
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId)
             => document.Add(new TextNote { OwnerViewId = viewId, Coord = position, Text = text, TypeId = typeId });
+        public TextNoteType TextNoteType => Document?.GetElement(TypeId) as TextNoteType;
     }
 }

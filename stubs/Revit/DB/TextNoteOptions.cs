@@ -7,5 +7,6 @@ namespace Autodesk.Revit.DB
         public ElementId TypeId { get; set; }
         public HorizontalTextAlignment HorizontalAlignment { get; set; }
         public VerticalTextAlignment VerticalAlignment { get; set; }
+        public double Rotation { get; set; }
     }
 }

@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB
     public class ViewFamilyType : ElementType
     {
         public ViewFamily ViewFamily { get; set; }
+        public ElementId DefaultTemplateId { get; set; } = ElementId.InvalidElementId;
     }
 }

@@ -3,6 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class WallFoundation : Element
     {
-
+        public ElementId WallId { get; set; } = ElementId.InvalidElementId;
     }
 }

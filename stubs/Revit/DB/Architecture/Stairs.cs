@@ -6,5 +6,8 @@ namespace Autodesk.Revit.DB.Architecture
         /// <summary>Stand-in only: the ids of the stair's runs.</summary>
         public List<ElementId> Tramos { get; } = new();
         public ICollection<ElementId> GetStairsRuns() => Tramos;
+        public double ActualTreadDepth { get; set; }
+        public List<ElementId> Descansos { get; } = new();
+        public ICollection<ElementId> GetStairsLandings() => Descansos;
     }
 }

@@ -72,5 +72,9 @@ namespace Autodesk.Revit.DB.Structure
             GetCenterlineCurves(adjustForSelfIntersection, suppressHooks, suppressBendRadius, multiplanarOption, barPositionIndex);
         public double TotalLength { get; set; }
         public int Quantity { get; set; } = 1;
+        public ElementId GetHookTypeId(int end) => HookTypeIds[end];
+        public bool DoesBarExistAtPosition(int barPosition) => barPosition >= 0 && barPosition < NumberOfBarPositions;
+        public RebarLayoutRule LayoutRule { get; set; } = RebarLayoutRule.Single;
+        public double MaxSpacing { get; set; }
     }
 }

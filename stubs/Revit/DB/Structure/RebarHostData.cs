@@ -16,5 +16,6 @@ namespace Autodesk.Revit.DB.Structure
             _host.Document?.GetElement(_host.get_Parameter(BuiltInParameter.CLEAR_COVER_OTHER)?.AsElementId() ?? ElementId.InvalidElementId) as RebarCoverType;
 
         public RebarCoverType GetCoverType(Reference face) => GetCommonCoverType();
+        public IList<Rebar> GetRebarsInHost() => _host.Document.Elements.OfType<Rebar>().Where(r => r.HostId == _host.Id).ToList();
     }
 }

@@ -7,5 +7,7 @@ namespace Autodesk.Revit.DB.Structure
         public ElementId GetHostId() => HostId;
         public double TotalLength { get; set; }
         public int Quantity { get; set; } = 1;
+        public Dictionary<ElementId, bool> UnobscuredIn { get; } = new();
+        public void SetUnobscuredInView(View view, bool unobscured) => UnobscuredIn[view.Id] = unobscured;
     }
 }

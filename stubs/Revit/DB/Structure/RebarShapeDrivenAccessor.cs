@@ -29,5 +29,6 @@ namespace Autodesk.Revit.DB.Structure
         }
 
         public void Dispose() { }
+        public double ArrayLength => _rebar.NumberOfBarPositions > 1 ? _rebar.Spacing * (_rebar.NumberOfBarPositions - 1) : 0.0;
     }
 }
