@@ -3,10 +3,12 @@ namespace Autodesk.Revit.DB
 {
     public class BoundarySegment
     {
-        public BoundarySegment(Curve curve, ElementId elementId, ElementId linkElementId) { _curve = curve; ElementId = elementId; LinkElementId = linkElementId; }
-        private readonly Curve _curve;
-        public ElementId ElementId { get; }
-        public ElementId LinkElementId { get; }
-        public Curve GetCurve() => _curve;
+        public BoundarySegment() { }
+        public BoundarySegment(Curve curve, ElementId elementId, ElementId linkElementId) { Curve = curve; ElementId = elementId; LinkElementId = linkElementId; }
+        /// <summary>Stand-in only: the curve of the segment.</summary>
+        public Curve Curve { get; set; }
+        public Curve GetCurve() => Curve;
+        public ElementId ElementId { get; set; } = ElementId.InvalidElementId;
+        public ElementId LinkElementId { get; set; } = ElementId.InvalidElementId;
     }
 }

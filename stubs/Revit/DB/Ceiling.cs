@@ -1,7 +1,8 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB
 {
-    public class Ceiling : Element
+    public class Ceiling : HostObject
     {
+
     }
 }

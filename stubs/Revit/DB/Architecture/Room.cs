@@ -3,14 +3,19 @@ namespace Autodesk.Revit.DB.Architecture
 {
     public class Room : SpatialElement
     {
+        public double Area { get; set; }
+        public double BaseOffset { get; set; }
         public double UnboundedHeight { get; set; }
-
+        public Level Level => Document?.GetElement(LevelId) as Level;
+        /// <summary>Stand-in only: the boundary loops of the room.</summary>
+        public List<IList<BoundarySegment>> Boundary { get; } = new();
+        public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options) => Boundary;
         /// <summary>Inside the first boundary loop (plan, by ray casting) and between the level and its height.</summary>
         public bool IsPointInRoom(XYZ point)
         {
-            double z0 = Level?.Elevation ?? 0.0;
-            if (Contorno.Count == 0 || point.Z < z0 - 1e-9 || (UnboundedHeight > 0 && point.Z > z0 + UnboundedHeight + 1e-9)) return false;
-            var pts = Contorno[0].Select(s => s.GetCurve().GetEndPoint(0)).ToList();
+            double z0 = (Level?.Elevation ?? 0.0) + BaseOffset;
+            if (Boundary.Count == 0 || point.Z < z0 - 1e-9 || (UnboundedHeight > 0 && point.Z > z0 + UnboundedHeight + 1e-9)) return false;
+            var pts = Boundary[0].Select(s => s.GetCurve().GetEndPoint(0)).ToList();
             bool dentro = false;
             for (int i = 0, j = pts.Count - 1; i < pts.Count; j = i++)
                 if ((pts[i].Y > point.Y) != (pts[j].Y > point.Y) &&
