@@ -231,6 +231,22 @@ namespace MelteLor.Instalaciones
         }
 
         /// <summary>
+        /// Level label of a row: empty unless rows go by level; otherwise the element's own level
+        /// or, lacking one, the highest level at or below its base, marked with the link prefix.
+        /// </summary>
+        private static string NivelDe(Document doc, List<Level> niveles, bool porNivel, string prefijo, Element e)
+        {
+            if (!porNivel) return "";
+            Level nivel = doc.GetElement(e.LevelId) as Level;
+            if (nivel == null)
+            {
+                double? z = e.get_BoundingBox(null)?.Min.Z ?? (e.Location as LocationPoint)?.Point.Z;
+                if (z != null) nivel = niveles.LastOrDefault(l => l.Elevation <= z.Value + 1e-6) ?? niveles.FirstOrDefault();
+            }
+            return nivel == null ? "" : prefijo + nivel.Name;
+        }
+
+        /// <summary>
         /// Appends the rows for one document. prefijo marks rows coming from a link, and solo, when
         /// not null, keeps only elements whose Id it contains. Each enabled specialty runs its own
         /// category collectors, so an element is measured once for each category queried.

@@ -297,6 +297,23 @@ namespace MelteLor.Instalaciones
             return ids;
         }
 
+        /// <summary>
+        /// Fontanería: pipe types under the prefix, new piping system types, and the pipe fitting,
+        /// accessory and fixture symbols of families the target does not already have.
+        /// </summary>
+        private static List<ElementId> TiposDeFamilia(Document d, Document e)
+        {
+            List<ElementId> ids = TodosLosTipos<PipeType>(d, e);
+            ids.AddRange(NuevosTipos<PipingSystemType>(d, e));
+            ids.AddRange(TodosLosTipos(d, e, BuiltInCategory.OST_PipeFitting, BuiltInCategory.OST_PipeAccessory, BuiltInCategory.OST_PlumbingFixtures));
+            return ids;
+        }
+
+        /// <summary>
+        /// Every other type whose name the target does not have yet.
+        /// </summary>
+        private static List<ElementId> TiposVarios(Document d, Document e) => NuevosTipos<ElementType>(d, e);
+
         private sealed class DuplicateTypeHandler : IDuplicateTypeNamesHandler
         {
             /// <summary>

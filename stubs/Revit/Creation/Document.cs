@@ -24,5 +24,16 @@ namespace Autodesk.Revit.Creation
             if (dimensionType != null) d.TypeId = dimensionType.Id;
             return d;
         }
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, DB.Structure.StructuralType structuralType)
+            => NewFamilyInstance(location, symbol, null, level, structuralType);
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, XYZ referenceDirection, Element host, DB.Structure.StructuralType structuralType)
+        {
+            var fi = NewFamilyInstance(location, symbol, host, null, structuralType);
+            fi.HandOrientation = referenceDirection.Normalize();
+            fi.FacingOrientation = XYZ.BasisZ.CrossProduct(fi.HandOrientation);
+            return fi;
+        }
+        public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol)
+            => NewFamilyInstance(location, symbol, referenceDirection, _doc.GetElement(reference.ElementId), DB.Structure.StructuralType.NonStructural);
     }
 }

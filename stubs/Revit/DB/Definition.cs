@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public Definition(string name) { Name = name; }
         public string Name { get; }
+        public ForgeTypeId GetDataType() => this is ExternalDefinition e ? e.DataType ?? e.Spec : null;
     }
 }

@@ -133,5 +133,9 @@ namespace Autodesk.Revit.DB
                 && point.X >= b.Min.X && point.X <= b.Max.X && point.Y >= b.Min.Y && point.Y <= b.Max.Y && point.Z >= b.Min.Z && point.Z <= b.Max.Z);
         public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
         public Architecture.Room GetRoomAtPoint(XYZ point) => GetRoomAtPoint(point, null);
+        /// <summary>Stand-in only: the family document each family opens to, as a test gives it.</summary>
+        public Dictionary<ElementId, Document> FamilyDocuments { get; } = new();
+        public Document EditFamily(Family loadedFamily) =>
+            FamilyDocuments.TryGetValue(loadedFamily.Id, out var d) ? d : FamilyDocuments[loadedFamily.Id] = new Document { IsFamilyDocument = true };
     }
 }

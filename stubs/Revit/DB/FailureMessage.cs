@@ -9,5 +9,10 @@ namespace Autodesk.Revit.DB
         public FailureDefinitionId GetFailureDefinitionId() => _id;
         public FailureMessage SetFailingElements(ICollection<ElementId> ids) { _failing.Clear(); _failing.AddRange(ids); return this; }
         public ICollection<ElementId> GetFailingElements() => _failing.ToList();
+        /// <summary>Stand-in only: the text of the warning, as a test sets it.</summary>
+        public string DescriptionText { get; set; } = "";
+        public string GetDescriptionText() => DescriptionText;
+        public FailureSeverity Severity { get; set; } = FailureSeverity.Warning;
+        public FailureSeverity GetSeverity() => Severity;
     }
 }

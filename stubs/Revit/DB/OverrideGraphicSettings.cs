@@ -15,5 +15,7 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetCutForegroundPatternVisible(bool fillPatternVisible) { IsCutForegroundPatternVisible = fillPatternVisible; return this; }
         public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
+        public int ProjectionLineWeight { get; private set; } = -1;
+        public OverrideGraphicSettings SetProjectionLineWeight(int lineWeight) { ProjectionLineWeight = lineWeight; return this; }
     }
 }

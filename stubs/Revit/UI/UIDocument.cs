@@ -11,5 +11,7 @@ namespace Autodesk.Revit.UI
         public Selection.Selection Selection { get; } = new Selection.Selection();
 
         public View ActiveView { get; set; }
+        /// <summary>Off the host nobody places the instance: the prompt ends as cancelled.</summary>
+        public void PromptForFamilyInstancePlacement(FamilySymbol familySymbol) => throw new Autodesk.Revit.Exceptions.OperationCanceledException("No interactive placement off the host.");
     }
 }

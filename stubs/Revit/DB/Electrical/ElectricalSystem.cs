@@ -46,5 +46,6 @@ namespace Autodesk.Revit.DB.Electrical
             fi.MEPModel ??= new MEPModel();
             fi.MEPModel.Sistemas.Add(this);
         }
+        public string LoadName { get; set; } = "";
     }
 }
