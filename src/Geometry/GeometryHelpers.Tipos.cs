@@ -52,6 +52,13 @@ namespace Geometry
         public XYZ TransformPoint(XYZ p) => Transform == null ? p : Transform.OfPoint(p);
         public XYZ TransformVector(XYZ v) => Transform == null ? v : Transform.OfVector(v);
         public Curve TransformCurve(Curve c) => Transform == null ? c : c.CreateTransformed(Transform);
+
+        /// <summary>Whether the two boxes come within <paramref name="tolerancia"/> of each other.</summary>
+        public bool IsNear(BoxElement otro, double tolerancia) =>
+            Caja != null && otro.Caja != null
+            && Caja.Min.X - tolerancia <= otro.Caja.Max.X && otro.Caja.Min.X <= Caja.Max.X + tolerancia
+            && Caja.Min.Y - tolerancia <= otro.Caja.Max.Y && otro.Caja.Min.Y <= Caja.Max.Y + tolerancia
+            && Caja.Min.Z - tolerancia <= otro.Caja.Max.Z && otro.Caja.Min.Z <= Caja.Max.Z + tolerancia;
     }
 
     /// <summary>A boundary curve, the element it runs along (Anf) and whether it is a separation line (Sep).</summary>

@@ -561,7 +561,7 @@ namespace MelteLor.Acabados
                 }
                 // The loop below reads the panel ends from offsets[index][0] and [1] after this
                 // call. The cut flags and CanJoin are indexed the same way as segments.
-                GeometryHelpers.JoinOffsetSegments(offsets, segments.Select(item => (item.CorteA, item.CorteB)).ToList(), arcMids, CanJoin);
+                GeometryHelpers.JoinNearbyEnds(offsets, segments.Select(item => (item.CorteA, item.CorteB)).ToList(), arcMids, CanJoin);
                 for (int index = 0; index < offsets.Count; index++)
                 {
                     FinishSegment segment = segments[index];

@@ -1021,7 +1021,7 @@ namespace MelteLor.Acabados
             return (piso, area);
         }
 
-        private static List<Curve> TrazarZocalos(Document doc, Room room, List<List<BoundaryPiece>> tramos, bool desdeCaras, double baseZ, double height, double ancho,
+        private static List<Curve> TrazarZocalos(Document doc, Room room, List<List<BoundaryCurve>> tramos, bool desdeCaras, double baseZ, double height, double ancho,
             List<Wall> muros, List<BoxElement> estructuraVinculada, List<string> avisos)
         {
             var curvas = new List<Curve>();
