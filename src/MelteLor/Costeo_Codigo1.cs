@@ -56,5 +56,5 @@ namespace MelteLor
 
     public enum StackIssueSeverity { Warning, Error }
 
-    public enum Visor3DCapa { Barras, Estribos, Concreto, Apoyos, Inferior, Superior }
+    public enum Visor3DCapa { Barras, Estribos, Concreto, Apoyos, Inferior, Superior, Tarrajeo, Pintura }
 }

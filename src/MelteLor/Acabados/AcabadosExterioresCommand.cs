@@ -47,6 +47,13 @@ namespace MelteLor.Acabados
         /// </summary>
         private static readonly double[] Saltos = { 0.05, 0.15, 0.3 };
 
+        protected override Autodesk.Revit.UI.Result Ejecutar(Autodesk.Revit.UI.ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            if (!global::App.Icons.LicenseGate.IsCommandAllowed(commandData.Application, GetType(), true)) return Autodesk.Revit.UI.Result.Cancelled;
+            // Sin cuerpo en el primer commit.
+            return Autodesk.Revit.UI.Result.Cancelled;
+        }
+
         /// <summary>
         /// Layer 0 maps to the plaster name and every other index to the paint name. IsOwnElement
         /// builds its lookup keys from these labels.
@@ -630,7 +637,7 @@ namespace MelteLor.Acabados
                             // within 2 mm of the segment top, so lower bands under an opening are
                             // not attached.
                             bool reachesTop = segment.Pegar != null && band.Base + band.Alto > segment.Desde + segment.Height - 0.006561679790026247;
-                            panels[layer].Add(new FinishPanel(b0, b1, band.Alto, band.Base, segment.Host.Id, segment.Nivel, bandArc, reachesTop ? segment.Pegar : null, segment.Host));
+                            panels[layer].Add(new FinishPanel(b0, b1, band.Alto, band.Base, segment.Host.UniqueId, segment.Nivel, bandArc, reachesTop ? segment.Pegar : null, segment.Host));
                         }
                     }
                     catch (Exception ex)
@@ -1047,6 +1054,12 @@ namespace MelteLor.Acabados
         /// Holds the inputs for a preview run. Every field must be set before BuildPreview or
         /// IsOwnElement is called.
         /// </summary>
+        /// <summary>Key of an element's finish layer: its UniqueId and the layer label.</summary>
+        private static class FinishKey
+        {
+            public static string Compose(string uniqueId, string capa) => uniqueId + "|" + capa;
+        }
+
         private sealed class FinishContext
         {
             public Document doc = null!;

@@ -78,17 +78,17 @@ namespace MelteLor.Acabados
                 string rExt = Resources.Messages.BLv();
                 Formulario f = new Formulario(Resources.Messages.FA(), Resources.Messages.Cbr());
                 f.BotonAceptar = Resources.Messages.FA();
-                f.SiNo(rTodos, Resources.Messages.BJA());
+                f.SiNo(rTodos, Resources.Messages.BJA(), false);
                 f.Nivel(rPiso, Resources.Messages.yx(), doc);
                 f.MostrarSi(rPiso, rTodos, 0);
                 f.SiNo(rBorrar, Resources.Messages.Cbs(), false);
-                f.SiNo(rArea, Resources.Messages.Cbt());
+                f.SiNo(rArea, Resources.Messages.Cbt(), false);
                 // The link question is only added when link types are in use, so its answer is
                 // read further down only under the same condition.
                 List<RevitLinkType> extTipos = GeometryHelpers.GetLinkTypesInUse(doc);
                 if (extTipos.Count > 0)
                 {
-                    f.SiNo(rExt, Resources.Messages.CbU() + string.Join(Resources.Messages.gX(), extTipos.Select(tp => tp.Name)) + Resources.Messages.ge());
+                    f.SiNo(rExt, Resources.Messages.CbU() + string.Join(Resources.Messages.gX(), extTipos.Select(tp => tp.Name)) + Resources.Messages.ge(), false);
                 }
 
                 if (!f.Mostrar(app))

@@ -128,7 +128,7 @@ public class CuadroAcabadosCommand : MelteLor.Comun.ComandoSeguro
             ViewSchedule tabla = Tablas.Crear(doc, BuiltInCategory.OST_Rooms, Resources.Messages.Nombre(), campos, true);
             if(dialogo.LeerSiNo(Resources.Messages.CrearLamina()))
             {
-                ViewSheet lamina = Tablas.EnLamina(doc, Resources.Messages.Lamina(), Resources.Messages.NombreLamina(), tabla);
+                ViewSheet lamina = Tablas.EnLamina(doc, Resources.Messages.Lamina(), Resources.Messages.NombreLamina(), new List<ViewSchedule> { tabla });
                 informe.Add(Resources.Messages.InformeLamina() + lamina.SheetNumber + Resources.Messages.SeparadorLamina() + lamina.Name + Resources.Messages.InformeLaminaFin());
             }
 

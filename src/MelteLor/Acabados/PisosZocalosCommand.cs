@@ -1021,6 +1021,12 @@ namespace MelteLor.Acabados
             return (piso, area);
         }
 
+        /// <summary>Structure that can cut a skirting: walls and columns (structural or not), no types.</summary>
+        private static IEnumerable<Element> FiltrarEstructura(FilteredElementCollector c) =>
+            c.WherePasses(new ElementMulticategoryFilter(new List<BuiltInCategory>
+                { BuiltInCategory.OST_Walls, BuiltInCategory.OST_StructuralColumns, BuiltInCategory.OST_Columns }))
+             .WhereElementIsNotElementType();
+
         private static List<Curve> TrazarZocalos(Document doc, Room room, List<List<BoundaryCurve>> tramos, bool desdeCaras, double baseZ, double height, double ancho,
             List<Wall> muros, List<BoxElement> estructuraVinculada, List<string> avisos)
         {
@@ -1064,7 +1070,7 @@ namespace MelteLor.Acabados
                     // warning.
                     if (curva is Arc arco && elemento is Wall muroArco)
                     {
-                        curvas.AddRange(ZocalosEnArco(room, arco, muroArco, anfitrion.T, baseZ, height, ancho, zPrueba, muros, eps));
+                        curvas.AddRange(ZocalosEnArco(room, arco, muroArco, anfitrion.Transform, baseZ, height, ancho, zPrueba, muros, eps));
                         continue;
                     }
                     if (!(curva is Line))

@@ -35,5 +35,8 @@ namespace Autodesk.Revit.Creation
         }
         public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol)
             => NewFamilyInstance(location, symbol, referenceDirection, _doc.GetElement(reference.ElementId), DB.Structure.StructuralType.NonStructural);
+        /// <summary>The stand-in traces no wall loops, so it finds no enclosed region to fill: no room is made.</summary>
+        public ICollection<ElementId> NewRooms2(Level level) => new List<ElementId>();
+        public ICollection<ElementId> NewRooms2(Level level, Phase phase) => NewRooms2(level);
     }
 }

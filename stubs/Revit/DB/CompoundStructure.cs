@@ -18,5 +18,10 @@ namespace Autodesk.Revit.DB
         public double GetWidth() => _layers.Sum(l => l.Width);
             public List<CompoundStructureLayer> Layers { get; } = new();
         public int LayerCount => _layers.Count;
+        public bool IsVerticallyCompound { get; set; }
+        public int VariableLayerIndex { get; set; } = -1;
+        /// <summary>The core: the structure layers (all layers when none is marked structure).</summary>
+        public int GetFirstCoreLayerIndex() { int i = _layers.FindIndex(l => l.Function == MaterialFunctionAssignment.Structure); return i < 0 ? 0 : i; }
+        public int GetLastCoreLayerIndex() { int i = _layers.FindLastIndex(l => l.Function == MaterialFunctionAssignment.Structure); return i < 0 ? _layers.Count - 1 : i; }
     }
 }

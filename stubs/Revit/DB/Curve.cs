@@ -44,5 +44,12 @@ namespace Autodesk.Revit.DB
         }
 
         public double Distance(XYZ point) => Project(point).Distance;
+        public Transform ComputeDerivatives(double parameter, bool normalized)
+        {
+            double raw = normalized ? P0 + (P1 - P0) * parameter : parameter, h = Math.Max(1e-6, Math.Abs(P1 - P0) * 1e-6);
+            var t = Transform.CreateTranslation(At(raw)); t.BasisX = (At(raw + h) - At(raw - h)) / (2 * h); return t;
+        }
+        public double ComputeNormalizedParameter(double rawParameter) => (rawParameter - P0) / (P1 - P0);
+        public void MakeBound(double startParameter, double endParameter) { P0 = startParameter; P1 = endParameter; }
     }
 }

@@ -83,5 +83,13 @@ namespace Autodesk.Revit.DB
             }
             return Create(corners.Select((c, i) => (Curve)Line.CreateBound(c, corners[(i + 1) % corners.Count])).ToList());
         }
+        /// <summary>The closed band of the given width centred on a straight curve, in the plane of the normal.</summary>
+        public static CurveLoop CreateViaThicken(Curve pCurve, double thickness, XYZ normal)
+        {
+            if (pCurve is not Line) throw new NotSupportedException("The stand-in thickens straight curves only.");
+            XYZ a = pCurve.GetEndPoint(0), b = pCurve.GetEndPoint(1);
+            XYZ n = normal.CrossProduct((b - a).Normalize()).Normalize() * (thickness / 2);
+            return Create(new List<Curve> { Line.CreateBound(a + n, b + n), Line.CreateBound(b + n, b - n), Line.CreateBound(b - n, a - n), Line.CreateBound(a - n, a + n) });
+        }
     }
 }

@@ -10,5 +10,9 @@ namespace Autodesk.Revit.DB
         public int SegmentCount => _segments.Count;
         public Curve GetCurveSegment(int index) => _segments[index];
         internal SolidCurveIntersection(List<Curve> segments) { _segments = segments; }
+        /// <summary>Stand-in only: the curve that was intersected (segment extents are in its parameters).</summary>
+        internal Curve Curva { get; set; }
+        public CurveExtents GetCurveSegmentExtents(int index) =>
+            new CurveExtents(Curva.Project(_segments[index].GetEndPoint(0)).Parameter, Curva.Project(_segments[index].GetEndPoint(1)).Parameter);
     }
 }

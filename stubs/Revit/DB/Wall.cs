@@ -48,5 +48,10 @@ namespace Autodesk.Revit.DB
             XYZ P(XYZ p, XYZ s) => new XYZ(p.X + s.X, p.Y + s.Y, z);
             return new GeometryObject[] { new Solid(new[] { P(a, n), P(b, n), P(b, -n), P(a, -n) }, get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble()) };
         }
+        /// <summary>Towards the exterior face, as whoever builds the wall sets it.</summary>
+        public XYZ Orientation { get; set; } = XYZ.BasisY;
+        /// <summary>Stand-in: the ids of the doors and windows a test puts in the wall.</summary>
+        public List<ElementId> Inserts { get; } = new();
+        public IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeEmbeddedWalls, bool includeSharedEmbeddedInserts) => Inserts.ToList();
     }
 }

@@ -1,0 +1,10 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class CurveExtents
+    {
+        public CurveExtents(double startParameter, double endParameter) { StartParameter = startParameter; EndParameter = endParameter; }
+        public double StartParameter { get; }
+        public double EndParameter { get; }
+    }
+}
