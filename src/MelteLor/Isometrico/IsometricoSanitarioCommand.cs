@@ -812,6 +812,15 @@ namespace MelteLor.Isometrico
                 PisoZ = PisoDelAparato(fi, cajaMin, niveles) };
         }
 
+        /// <summary>Cota del piso del aparato: la de su nivel o, sin nivel, la del nivel más alto
+        /// que no queda por encima de la base de su caja (null si no hay ninguno).</summary>
+        private static double? PisoDelAparato(FamilyInstance fi, Punto3? cajaMin, List<Level> niveles)
+        {
+            if (fi.Document?.GetElement(fi.LevelId) is Level propio) return propio.ProjectElevation;
+            if (cajaMin == null) return null;
+            return niveles.LastOrDefault(n => n.ProjectElevation <= cajaMin.Value.Z + 1e-6)?.ProjectElevation;
+        }
+
         /// <summary>Conectores del modelo MEP de una pieza (ninguno si no tiene).</summary>
         private static System.Collections.Generic.IEnumerable<Connector> Conectores(FamilyInstance fi)
         {

@@ -38,5 +38,6 @@ namespace Autodesk.Revit.DB
         public int? GetLineWeight(GraphicsStyleType graphicsStyleType) => _grosores.TryGetValue(graphicsStyleType, out var g) ? g : null;
         private readonly Dictionary<GraphicsStyleType, ElementId> _patrones = new();
         public void SetLinePatternId(ElementId linePatternId, GraphicsStyleType graphicsStyleType) => _patrones[graphicsStyleType] = linePatternId;
+        public ElementId GetLinePatternId(GraphicsStyleType graphicsStyleType) => _patrones.TryGetValue(graphicsStyleType, out var id) ? id : ElementId.InvalidElementId;
     }
 }
