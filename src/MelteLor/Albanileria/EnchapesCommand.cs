@@ -457,7 +457,7 @@ public partial class EnchapesCommand : ComandoSeguro
             var puntos = new List<XYZ>();
             foreach (var tramo in lazo)
             {
-                var q = PuntosCurva(tramo.Curva);
+                var q = PuntosCurva(tramo.C);
                 // The last point of each curve is dropped because it repeats the next curve's
                 // start. Loops left with fewer than three points are discarded.
                 for (int i = 0; i < q.Count - 1; i++) puntos.Add(q[i]);
@@ -527,14 +527,14 @@ public partial class EnchapesCommand : ComandoSeguro
         {
             foreach (var tramo in lazo)
             {
-                var caja = tramo.Elemento;
+                var caja = tramo.Anf;
                 // Only boundary segments backed by a wall that IsWallSkipped does not exclude are
                 // tiled. When caja.T is not null, it maps that wall's geometry into this model's
                 // coordinates.
                 if (!(caja?.E is Wall muro) || GeometryHelpers.IsWallSkipped(muro)) continue;
-                var tf = caja.T;
+                var tf = caja.Transform;
                 // Arc segments go to TileParedCurva. Only a non-null result counts as a wall.
-                if (tramo.Curva is Arc arco)
+                if (tramo.C is Arc arco)
                 {
                     var curva = TileParedCurva(amb, muro, tf, arco, op, etq, cota, desde, hasta);
                     if (curva != null) { res.Add(curva); n++; }
@@ -542,7 +542,7 @@ public partial class EnchapesCommand : ComandoSeguro
                 }
                 // Segments that are neither arcs nor lines are logged with the wall id and
                 // skipped.
-                if (!(tramo.Curva is Line linea))
+                if (!(tramo.C is Line linea))
                 {
                     log.Add(string.Format(Messages.SegmentoNoSoportado(), etq, muro.Id.Value));
                     continue;
@@ -673,6 +673,49 @@ public partial class EnchapesCommand : ComandoSeguro
             region.Huecos.Add(hueco);
         }
         return region;
+    }
+
+    // Pared curva: la banda desde..hasta desarrollada a lo largo del arco, con la caja de cada
+    // inserto llevada a su longitud sobre el arco como hueco; null si no cabe ninguna pieza.
+    private static SurfaceLayout TileParedCurva(Room amb, Wall muro, Transform tf, Arc arco, TileOptions op, string etq, double cota, double desde, double hasta)
+    {
+        // Centre in plan; Sentido is the winding of the arc as the boundary runs it (+1
+        // counter-clockwise), the same test the brick walls use.
+        var c = new XYZ(arco.Center.X, arco.Center.Y, 0);
+        var inicio = arco.GetEndPoint(0);
+        var medio = arco.Evaluate(0.5, true);
+        var radio0 = new XYZ(inicio.X - c.X, inicio.Y - c.Y, 0);
+        double theta0 = Math.Atan2(radio0.Y, radio0.X);
+        double sentido = radio0.CrossProduct(new XYZ(medio.X - c.X, medio.Y - c.Y, 0)).Z >= 0 ? 1 : -1;
+        double largo = arco.Length;
+        // Longitud sobre el arco de un punto, por su ángulo desde el arranque en el sentido del arco.
+        double Largo(XYZ p)
+        {
+            double o = sentido * (Math.Atan2(p.Y - c.Y, p.X - c.X) - theta0);
+            while (o < -1e-6) o += 2 * Math.PI;
+            while (o >= 2 * Math.PI - 1e-6) o -= 2 * Math.PI;
+            return Math.Max(0, o) * arco.Radius;
+        }
+        var region = new RegionMuro();
+        region.Contorno.AddRange(new[] { new Point2D(0, desde), new Point2D(largo, desde), new Point2D(largo, hasta), new Point2D(0, hasta) });
+        foreach (var id in muro.FindInserts(true, false, true, true))
+        {
+            var inserto = muro.Document.GetElement(id);
+            var caja = inserto == null ? null : new BoxElement(inserto, tf).Caja;
+            if (caja == null) continue;
+            var esquinas = EsquinasCaja(caja).ToList();
+            double minS = esquinas.Min(Largo), maxS = esquinas.Max(Largo);
+            double minZ = esquinas.Min(p => p.Z) - cota, maxZ = esquinas.Max(p => p.Z) - cota;
+            if (maxS <= 0 || minS >= largo || maxZ <= desde || minZ >= hasta || maxS - minS > largo) continue;
+            region.Huecos.Add(new List<Point2D> { new Point2D(minS, minZ), new Point2D(maxS, minZ), new Point2D(maxS, maxZ), new Point2D(minS, maxZ) });
+        }
+        var reparto = AparejoSolver.Resolver(new[] { region }, OpcionesReparto(op, 0, largo, desde, hasta, false));
+        if (reparto.Piezas.Count == 0) return null;
+        return new SurfaceLayout
+        {
+            Ambiente = etq, Dueño = amb.UniqueId + Messages.SufijoPared(), EsPiso = false, Cota = cota, Reparto = reparto,
+            Centro = c, Radio = arco.Radius, Theta0 = theta0, Sentido = sentido
+        };
     }
 
     // Sin cara utilizable: el rectángulo de la pared, con la caja de cada inserto como hueco.

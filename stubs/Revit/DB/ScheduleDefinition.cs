@@ -70,5 +70,6 @@ namespace Autodesk.Revit.DB
         }
         private readonly List<ScheduleSortGroupField> _sorts = new();
         public void ClearFields() => _fields.Clear();
+        public ScheduleField AddField(ScheduleFieldType fieldType) => AddField(new SchedulableField(fieldType, ElementId.InvalidElementId));
     }
 }

@@ -13,5 +13,6 @@ namespace Autodesk.Revit.UI
         public View ActiveView { get; set; }
         /// <summary>Off the host nobody places the instance: the prompt ends as cancelled.</summary>
         public void PromptForFamilyInstancePlacement(FamilySymbol familySymbol) => throw new Autodesk.Revit.Exceptions.OperationCanceledException("No interactive placement off the host.");
+        public IList<UIView> GetOpenUIViews() => Document.ActiveView == null ? new List<UIView>() : new List<UIView> { new UIView(Document.ActiveView.Id) };
     }
 }
