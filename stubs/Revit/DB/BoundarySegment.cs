@@ -8,5 +8,8 @@ namespace Autodesk.Revit.DB
         public ElementId ElementId { get; }
         public ElementId LinkElementId { get; }
         public Curve GetCurve() => _curve;
+        public BoundarySegment() { }
+        /// <summary>Stand-in only: the curve of the segment.</summary>
+        public Curve Curve { get; set; }
     }
 }

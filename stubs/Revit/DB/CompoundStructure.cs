@@ -29,5 +29,10 @@ namespace Autodesk.Revit.DB
         public ElementId GetMaterialId(int layerIdx) => _capas[layerIdx].Material;
         public void SetMaterialId(int layerIdx, ElementId materialId) => _capas[layerIdx] = (_capas[layerIdx].Ancho, materialId);
         public EndCapCondition EndCap { get; set; }
+        public bool IsVerticallyCompound { get; set; }
+        public int VariableLayerIndex { get; set; } = -1;
+        /// <summary>The core: the structure layers (all layers when none is marked structure).</summary>
+        public int GetFirstCoreLayerIndex() { int i = _layers.FindIndex(l => l.Function == MaterialFunctionAssignment.Structure); return i < 0 ? 0 : i; }
+        public int GetLastCoreLayerIndex() { int i = _layers.FindLastIndex(l => l.Function == MaterialFunctionAssignment.Structure); return i < 0 ? _layers.Count - 1 : i; }
     }
 }

@@ -6,5 +6,7 @@ namespace Autodesk.Revit.DB
         End,
         Curve,
         Physical,
+        Logical,
+
     }
 }

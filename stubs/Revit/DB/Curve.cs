@@ -50,5 +50,6 @@ namespace Autodesk.Revit.DB
             var t = Transform.CreateTranslation(At(raw)); t.BasisX = (At(raw + h) - At(raw - h)) / (2 * h); return t;
         }
         public double ComputeNormalizedParameter(double rawParameter) => (rawParameter - P0) / (P1 - P0);
+        public void MakeBound(double startParameter, double endParameter) { P0 = startParameter; P1 = endParameter; }
     }
 }

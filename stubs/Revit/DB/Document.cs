@@ -120,5 +120,24 @@ namespace Autodesk.Revit.DB
         public Family OwnerFamily => IsFamilyDocument ? _ownerFamily ??= Add(new Family()) : null;
         public void ExportImage(ImageExportOptions options) => throw new NotSupportedException("Image export renders views in the host; the stand-in has no renderer.");
         public bool LoadFamilySymbol(string filename, string name, out FamilySymbol symbol) { symbol = null; return false; }
+        /// <summary>Joins the forms of a family: every form after the first cuts the first (stand-in).</summary>
+        public void CombineElements(CombinableElementArray members)
+        {
+            if (members == null || members.Count < 2) throw new Exceptions.ArgumentException("Two or more elements are needed.");
+            foreach (var m in members.Skip(1)) Joins.Add((m.Id, members[0].Id));
+        }
+        /// <summary>Stand-in only: the default type of each group, as a test sets it.</summary>
+        public Dictionary<ElementTypeGroup, ElementId> DefaultTypes { get; } = new();
+        private Settings _settings;
+        public Settings Settings => _settings ??= new Settings(this);
+        /// <summary>The stand-in has no printer or DWG writer.</summary>
+        public bool Export(string folder, IList<ElementId> viewIds, PDFExportOptions options) => throw new NotSupportedException("The stand-in exports no PDF.");
+        public bool Export(string folder, string name, ICollection<ElementId> views, DWGExportOptions options) => throw new NotSupportedException("The stand-in exports no DWG.");
+        public List<Phase> Fases { get; } = new();
+        public PhaseArray Phases { get { var a = new PhaseArray(); a.AddRange(Fases); return a; } }
+        /// <summary>Stand-in only: the family document each family opens to, as a test gives it.</summary>
+        public Dictionary<ElementId, Document> FamilyDocuments { get; } = new();
+        public Document EditFamily(Family loadedFamily) =>
+            FamilyDocuments.TryGetValue(loadedFamily.Id, out var d) ? d : FamilyDocuments[loadedFamily.Id] = new Document { IsFamilyDocument = true };
     }
 }

@@ -79,5 +79,9 @@ namespace Autodesk.Revit.DB
         public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
         public bool Pinned { get; set; }
+        public bool CanBeHidden(View view) => view != null && Category != null && !(this is View);
+        public bool IsHidden(View view) => view != null && view.IsElementHidden(Id);
+        public GeometryObject GetGeometryObjectFromReference(Reference reference) => reference?.Objeto;
+        public ElementId AssemblyInstanceId { get; set; } = ElementId.InvalidElementId;
     }
 }

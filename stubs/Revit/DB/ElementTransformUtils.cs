@@ -29,5 +29,15 @@ namespace Autodesk.Revit.DB
             if (e?.Location is LocationPoint p) { p.Point = giro.OfPoint(p.Point); p.Rotation += angle; }
             else if (e?.Location is LocationCurve c) c.Curve = c.Curve.CreateTransformed(giro);
         }
+        public static void MoveElements(Document document, ICollection<ElementId> elementsToMove, XYZ translation)
+        {
+            foreach (var id in elementsToMove)
+            {
+                var e = document.GetElement(id);
+                if (e is TextElement t) t.Coord = t.Coord + translation;
+                else if (e?.Location is LocationPoint p) p.Point = p.Point + translation;
+                else MoveElement(document, id, translation);
+            }
+        }
 }
 }

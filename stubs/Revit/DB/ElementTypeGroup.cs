@@ -4,5 +4,7 @@ namespace Autodesk.Revit.DB
     public enum ElementTypeGroup
     {
         TextNoteType,
+        LinearDimensionType,
+
     }
 }

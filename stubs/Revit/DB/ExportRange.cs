@@ -5,5 +5,7 @@ namespace Autodesk.Revit.DB
     {
         SetOfViews,
         VisibleRegionOfCurrentView,
+        CurrentView,
+
     }
 }

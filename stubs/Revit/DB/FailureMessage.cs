@@ -12,5 +12,9 @@ namespace Autodesk.Revit.DB
         private readonly string _text;
         public FailureMessage(string text, IEnumerable<ElementId> failingElements) { _text = text; _failing = failingElements.ToList(); }
         public string GetDescriptionText() => _text;
+        /// <summary>Stand-in only: the text of the warning, as a test sets it.</summary>
+        public string DescriptionText { get; set; } = "";
+        public FailureSeverity Severity { get; set; } = FailureSeverity.Warning;
+        public FailureSeverity GetSeverity() => Severity;
     }
 }

@@ -9,5 +9,6 @@ namespace Autodesk.Revit.DB
         public bool IsInPlace { get; set; }
         public ISet<ElementId> GetFamilySymbolIds() => new HashSet<ElementId>(SymbolIds);
         public Structure.StructuralMaterialType StructuralMaterialType { get; set; }
+        public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
     }
 }

@@ -15,5 +15,12 @@ namespace Autodesk.Revit.DB
         public Structure.StructuralMaterialType StructuralMaterialType { get; set; }
         public MEPModel MEPModel { get; set; }
         public Structure.StructuralType StructuralType { get; set; }
+        public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
+        public XYZ HandOrientation { get; set; } = XYZ.BasisX;
+        public bool CanFlipFacing { get; set; } = true;
+        public bool flipFacing() { FacingOrientation = FacingOrientation.Negate(); return true; }
+        public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
+        public Architecture.Room Room => Location is LocationPoint lp ? Document?.GetRoomAtPoint(lp.Point) : null;
+        public Architecture.Room get_Room(Phase phase) => Location is LocationPoint lp ? Document?.GetRoomAtPoint(lp.Point, phase) : null;
     }
 }

@@ -9,5 +9,6 @@ namespace Autodesk.Revit.DB
         public static FillPatternElement GetFillPatternElementByName(Document document, FillPatternTarget target, string name)
             => document.Elements.OfType<FillPatternElement>().FirstOrDefault(f => f.Name == name && f._patron?.Target == target);
         public FillPattern Pattern { get => _patron; set => _patron = value; }
+        public FillPattern Patron { get; set; }
     }
 }

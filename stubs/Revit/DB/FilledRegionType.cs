@@ -7,5 +7,6 @@ namespace Autodesk.Revit.DB
         public Color ForegroundPatternColor { get; set; }
         public ElementId BackgroundPatternId { get; set; } = ElementId.InvalidElementId;
         public bool IsMasking { get; set; }
+        public Color BackgroundPatternColor { get; set; } = new Color(255, 255, 255);
     }
 }

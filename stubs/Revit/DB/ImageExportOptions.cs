@@ -13,5 +13,7 @@ namespace Autodesk.Revit.DB
         public ImageFileType ShadowViewsFileType { get; set; }
         public IList<ElementId> ViewsAndSheets { get; private set; } = new List<ElementId>();
         public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) => ViewsAndSheets = viewsAndSheets;
+        private readonly List<ElementId> _views = new();
+        public IList<ElementId> GetViewsAndSheets() => _views;
     }
 }

@@ -12,5 +12,9 @@ namespace Autodesk.Revit.DB
         public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
         public string MaterialCategory { get; set; } = "";
         public int Shininess { get; set; }
+        public ElementId CutForegroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color CutForegroundPatternColor { get; set; } = new Color(0, 0, 0);
+        public ElementId CutBackgroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color CutBackgroundPatternColor { get; set; } = new Color(255, 255, 255);
     }
 }

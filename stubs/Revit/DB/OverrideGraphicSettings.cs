@@ -16,5 +16,11 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
         public int ProjectionLineWeight { get; private set; } = -1;
         public OverrideGraphicSettings SetProjectionLineWeight(int weight) { ProjectionLineWeight = weight; return this; }
+        public bool Halftone { get; private set; }
+        public bool IsCutForegroundPatternVisible { get; private set; } = true;
+        public Color CutLineColor { get; private set; }
+        public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
+        public OverrideGraphicSettings SetCutForegroundPatternVisible(bool fillPatternVisible) { IsCutForegroundPatternVisible = fillPatternVisible; return this; }
+        public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
     }
 }

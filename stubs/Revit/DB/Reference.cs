@@ -7,5 +7,8 @@ namespace Autodesk.Revit.DB
         public ElementId ElementId { get; }
         /// <summary>Stand-in only: which of the element's faces the reference names.</summary>
         public int Indice { get; set; }
+        /// <summary>Stand-in only: the face or edge the reference points at.</summary>
+        public GeometryObject Objeto { get; set; }
+        public XYZ GlobalPoint { get; set; }
     }
 }

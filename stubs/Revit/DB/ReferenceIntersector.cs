@@ -43,5 +43,7 @@ namespace Autodesk.Revit.DB
             }
             return t0 <= t1 ? t0 : null;
         }
+        public ReferenceIntersector(ElementFilter filter, FindReferenceTarget targetType, View3D view3d)
+            : this(new FilteredElementCollector(view3d.Document).WherePasses(filter).ToElementIds(), targetType, view3d) { }
     }
 }

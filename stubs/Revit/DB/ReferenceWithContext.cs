@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB
         public ReferenceWithContext(Reference reference, double proximity) { Reference = reference; Proximity = proximity; }
         public Reference Reference { get; }
         public double Proximity { get; }
+        public Reference GetReference() => Reference;
     }
 }

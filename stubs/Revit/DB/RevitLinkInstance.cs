@@ -8,5 +8,6 @@ namespace Autodesk.Revit.DB
         public Transform TotalTransform { get; set; } = Transform.Identity;
         public Document GetLinkDocument() => LinkDocument;
         public Transform GetTotalTransform() => TotalTransform;
+        public Document DocumentoVinculado { get; set; }
     }
 }

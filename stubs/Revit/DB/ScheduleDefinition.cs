@@ -68,5 +68,8 @@ namespace Autodesk.Revit.DB
         rows.Add(visibles.Select((f, i) => f.DisplayType == ScheduleFieldDisplayType.Totals ? f.Cell(elements) : i == 0 && ShowGrandTotalTitle ? GrandTotalTitle : "").ToArray());
         return rows;
         }
-}
+        private readonly List<ScheduleSortGroupField> _sorts = new();
+        public void ClearFields() => _fields.Clear();
+        public ScheduleField AddField(ScheduleFieldType fieldType) => AddField(new SchedulableField(fieldType, ElementId.InvalidElementId));
+    }
 }

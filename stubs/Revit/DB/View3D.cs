@@ -16,5 +16,10 @@ namespace Autodesk.Revit.DB
         public ViewOrientation3D GetOrientation() => _orientacion;
         public bool IsPerspective { get; set; }
         public ViewOrientation3D Orientation { get; set; } = new ViewOrientation3D(XYZ.Zero, XYZ.BasisY, XYZ.BasisZ.Negate());
+        private ViewOrientation3D _orientation = new ViewOrientation3D(new XYZ(-1, -1, 1), new XYZ(1, 1, 2).Normalize(), new XYZ(1, 1, -1).Normalize());
+        private ViewDisplayModel _displayModel = new ViewDisplayModel();
+        private BoundingBoxXYZ _sectionBox;
+        public ViewDisplayModel GetViewDisplayModel() => new ViewDisplayModel { Transparency = _displayModel.Transparency };
+        public void SetViewDisplayModel(ViewDisplayModel displayModel) => _displayModel = displayModel;
     }
 }

@@ -8,6 +8,8 @@ namespace Autodesk.Revit.DB
         Drafting,
         FloorPlan,
         Section,
+        StructuralPlan,
+        Elevation,
 
     }
 }

@@ -16,5 +16,7 @@ namespace Autodesk.Revit.DB
         }
 
         public ElementId Duplicate(SheetDuplicateOption duplicateOption) => Duplicate(ViewDuplicateOption.Duplicate);
+        public ICollection<ElementId> GetAllViewports() => Document.Elements.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.Id).ToList();
+        public BoundingBoxUV Outline { get; set; } = new BoundingBoxUV(0, 0, 2.76, 1.95);
     }
 }

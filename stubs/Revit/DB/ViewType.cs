@@ -13,5 +13,11 @@ namespace Autodesk.Revit.DB
         ProjectBrowser,
         SystemBrowser,
         Internal,
+        EngineeringPlan,
+        AreaPlan,
+        Detail,
+        DraftingView,
+        Legend,
+
     }
 }

@@ -19,5 +19,9 @@ namespace Autodesk.Revit.DB
         /// <summary>The box is its centre (the stand-in keeps no view extents).</summary>
         public Outline GetBoxOutline() => new Outline(_centro, _centro);
         public ICollection<ElementId> GetValidTypes() => Document.Elements.OfType<ElementType>().Where(t => t.GetType() == typeof(ElementType)).Select(t => t.Id).ToList();
+        /// <summary>Stand-in only: the size of the box on the sheet.</summary>
+        public double AnchoCaja { get; set; } = 0.5;
+        public double AltoCaja { get; set; } = 0.5;
+        public Outline GetLabelOutline() { var o = GetBoxOutline(); return new Outline(o.MinimumPoint - new XYZ(0, 0.05, 0), new XYZ(o.MaximumPoint.X, o.MinimumPoint.Y, 0)); }
     }
 }

@@ -7,5 +7,6 @@ namespace Autodesk.Revit.UI
         public Autodesk.Revit.DB.ElementId ViewId { get; }
         public (Autodesk.Revit.DB.XYZ, Autodesk.Revit.DB.XYZ) Zoom { get; private set; }
         public void ZoomAndCenterRectangle(Autodesk.Revit.DB.XYZ viewCorner1, Autodesk.Revit.DB.XYZ viewCorner2) => Zoom = (viewCorner1, viewCorner2);
+        public void ZoomToFit() => Zoom = (null, null);
     }
 }

@@ -9,5 +9,7 @@ namespace Autodesk.Revit.DB.Architecture
         public List<ElementId> Runs { get; } = new();
         public List<ElementId> Landings { get; } = new();
         public ICollection<ElementId> GetStairsLandings() => Landings.ToList();
+        public double ActualTreadDepth { get; set; }
+        public List<ElementId> Descansos { get; } = new();
     }
 }

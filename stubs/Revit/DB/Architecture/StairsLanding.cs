@@ -6,5 +6,7 @@ namespace Autodesk.Revit.DB.Architecture
         /// <summary>Stand-in: the plan outline a test gives the landing.</summary>
         public CurveLoop Footprint { get; set; }
         public CurveLoop GetFootprintBoundary() => Footprint ?? throw new Exceptions.InvalidOperationException("The landing has no footprint.");
+        public ElementId StairsId { get; set; } = ElementId.InvalidElementId;
+        public Stairs GetStairs() => Document?.GetElement(StairsId) as Stairs;
     }
 }

@@ -11,5 +11,13 @@ namespace Autodesk.Revit.DB.Architecture
         public CurveLoop GetStairsPath() => Path ?? throw new Exceptions.InvalidOperationException("The run has no path.");
         public CurveLoop FootprintBoundary { get; set; }
         public CurveLoop StairsPath { get; set; }
+        public int ActualRisersNumber { get; set; }
+        public double Height { get; set; }
+        public bool BeginsWithRiser { get; set; }
+        public bool EndsWithRiser { get; set; }
+        public ElementId StairsId { get; set; } = ElementId.InvalidElementId;
+        public Stairs GetStairs() => Document?.GetElement(StairsId) as Stairs;
+        /// <summary>Stand-in only: the run's walk line.</summary>
+        public CurveLoop Recorrido { get; set; } = new CurveLoop();
     }
 }

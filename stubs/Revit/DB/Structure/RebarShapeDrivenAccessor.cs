@@ -40,5 +40,6 @@ namespace Autodesk.Revit.DB.Structure
         /// <summary>Moves the first bar onto bar number barPositionIndex.</summary>
         public Transform GetBarPositionTransform(int barPositionIndex) =>
             Transform.CreateTranslation(_rebar.Normal * (_rebar.Spacing * barPositionIndex * (_rebar.BarsOnNormalSide ? 1 : -1)));
+        public double ArrayLength => _rebar.NumberOfBarPositions > 1 ? _rebar.Spacing * (_rebar.NumberOfBarPositions - 1) : 0.0;
     }
 }
