@@ -10,5 +10,12 @@ namespace Autodesk.Revit.Creation
         public Document(DB.Document document) { _doc = document; }
 
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve) => _doc.Add(new DetailCurve { GeometryCurve = geometryCurve, OwnerViewId = view.Id });
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, DB.Structure.StructuralType structuralType)
+            => NewFamilyInstance(location, symbol, null, null, structuralType);
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, DB.Structure.StructuralType structuralType)
+        {
+            if (!symbol.IsActive) throw new Exceptions.InvalidOperationException("The symbol is not active.");
+            return _doc.Add(new FamilyInstance { Symbol = symbol, TypeId = symbol.Id, Name = symbol.Name, Category = symbol.Family?.FamilyCategory ?? symbol.Category, Location = new LocationPoint(location), LevelId = level?.Id ?? ElementId.InvalidElementId, Host = host });
+        }
     }
 }

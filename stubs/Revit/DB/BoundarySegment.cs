@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public class BoundarySegment
     {
+        /// <summary>Stand-in only: the curve of the segment.</summary>
+        public Curve Curve { get; set; }
+        public Curve GetCurve() => Curve;
     }
 }

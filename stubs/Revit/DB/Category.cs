@@ -21,5 +21,8 @@ namespace Autodesk.Revit.DB
             lock (Todas) return Todas.TryGetValue(categoryId, out var c) ? c : Todas[categoryId] = new Category(categoryId);
         }
         public bool AllowsBoundParameters { get; set; } = true;
+        public List<Category> SubCategories { get; } = new();
+        private GraphicsStyle _projection;
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType) => _projection ??= new GraphicsStyle { Name = Name };
     }
 }

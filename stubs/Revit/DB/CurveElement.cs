@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB
     public class CurveElement : Element
     {
         public Curve GeometryCurve { get; set; }
+        public Element LineStyle { get; set; }
     }
 }

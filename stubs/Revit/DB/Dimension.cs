@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB
         public ReferenceArray References { get; internal set; }
         public Line Line { get; internal set; }
         public FamilyParameter FamilyLabel { get; set; }
+        public bool IsLocked { get; set; }
     }
 }

@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         Undefined,
         ShadingWithEdges,
+        Shading,
     }
 }

@@ -110,5 +110,18 @@ namespace Autodesk.Revit.DB
         private Creation.Document _create;
         public Creation.Document Create => _create ??= new Creation.Document(this);
         public ProjectInfo ProjectInformation { get; set; }
+        /// <summary>Joins the forms of a family: every form after the first cuts the first (stand-in).</summary>
+        public void CombineElements(CombinableElementArray members)
+        {
+            if (members == null || members.Count < 2) throw new Exceptions.ArgumentException("Two or more elements are needed.");
+            foreach (var m in members.Skip(1)) Joins.Add((m.Id, members[0].Id));
+        }
+        /// <summary>The stand-in has no renderer.</summary>
+        public void ExportImage(ImageExportOptions options) => throw new NotSupportedException("The stand-in renders no images.");
+        /// <summary>Stand-in only: the default type of each group, as a test sets it.</summary>
+        public Dictionary<ElementTypeGroup, ElementId> DefaultTypes { get; } = new();
+        public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) => DefaultTypes.TryGetValue(defaultTypeId, out var id) ? id : ElementId.InvalidElementId;
+        private Settings _settings;
+        public Settings Settings => _settings ??= new Settings(this);
     }
 }

@@ -10,5 +10,6 @@ namespace Autodesk.Revit.DB
         public Transform GetTransform() => Transform;
         public GeometryElement GetOriginalGeometry(Options options) => OriginalGeometry ?? get_Geometry(options);
         public Element SuperComponent { get; set; }
+        public Element Host { get; set; }
     }
 }

@@ -3,5 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class FilledRegion : Element
     {
+        /// <summary>Stand-in only: the boundary loops of the region.</summary>
+        public IList<CurveLoop> Boundaries { get; private set; } = new List<CurveLoop>();
+        public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
+            => document.Add(new FilledRegion { TypeId = typeId, OwnerViewId = viewId, Boundaries = boundaries });
     }
 }

@@ -31,5 +31,17 @@ namespace Autodesk.Revit.DB
             s.Piezas.Add((planta, pts.Min(p => p.Z), pts.Max(p => p.Z)));
             return s;
         }
+        public static Solid CreateRevolvedGeometry(Frame coordinateFrame, IList<CurveLoop> profileLoops, double startAngle, double endAngle)
+            => CreateRevolvedGeometry(coordinateFrame, profileLoops, startAngle, endAngle, null);
+
+        /// <summary>Stand-in: the upright prism over the bottom profile's plan, up to the top profile's height.</summary>
+        public static Solid CreateBlendGeometry(CurveLoop firstLoop, CurveLoop secondLoop, ICollection<VertexPair> vertexPairs)
+        {
+            var planta = firstLoop.SelectMany(c => c.Tessellate()).ToList();
+            double z0 = planta[0].Z, z1 = secondLoop.First().GetEndPoint(0).Z;
+            var s = new Solid();
+            s.Piezas.Add((planta.Select(p => new XYZ(p.X, p.Y, 0)).ToList(), Math.Min(z0, z1), Math.Max(z0, z1)));
+            return s;
+        }
     }
 }

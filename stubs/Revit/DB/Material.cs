@@ -10,5 +10,8 @@ namespace Autodesk.Revit.DB
         public static ElementId Create(Document document, string name) => document.Add(new Material { Name = name }).Id;
         public ElementId StructuralAssetId { get; set; } = ElementId.InvalidElementId;
         public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
+        public int Transparency { get; set; }
+        public int Shininess { get; set; }
+        public int Smoothness { get; set; }
     }
 }

@@ -5,5 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, TextNoteOptions options)
             => document.Add(new TextNote { OwnerViewId = viewId, Coord = position, Text = text, TypeId = options.TypeId });
+        public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId)
+            => document.Add(new TextNote { OwnerViewId = viewId, Coord = position, Text = text, TypeId = typeId });
     }
 }

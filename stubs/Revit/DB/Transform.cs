@@ -55,5 +55,6 @@ namespace Autodesk.Revit.DB
                 return inv;
             }
         }
+        public Transform ScaleBasis(double scale) => new Transform { Origin = Origin, BasisX = BasisX * scale, BasisY = BasisY * scale, BasisZ = BasisZ * scale };
     }
 }

@@ -14,5 +14,10 @@ namespace Autodesk.Revit.DB
 
         public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) _ocultas.Add(categoryId.Value); else _ocultas.Remove(categoryId.Value); }
         public bool GetCategoryHidden(ElementId categoryId) => _ocultas.Contains(categoryId.Value);
+        public ViewType ViewType { get; set; }
+        public Level GenLevel { get; set; }
+        public ViewDetailLevel DetailLevel { get; set; }
+        private readonly HashSet<long> _ocultos = new();
+        public void HideElements(ICollection<ElementId> elementIdSet) { foreach (var id in elementIdSet) _ocultos.Add(id.Value); }
     }
 }

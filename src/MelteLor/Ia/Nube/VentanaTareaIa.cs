@@ -303,7 +303,7 @@ public sealed class VentanaTareaIa : Window
 
     /// <summary>
     /// Queries the available credits and adds one of two connection texts, depending on whether the
-    /// configured mode is Nube. Any failure is written to the balance line instead of being thrown,
+    /// configured mode is Servidor. Any failure is written to the balance line instead of being thrown,
     /// so the async void handlers AlCargar and EjecutarClick never receive it.
     /// </summary>
     private async Task ActualizarSaldo()
@@ -311,7 +311,7 @@ public sealed class VentanaTareaIa : Window
         try
         {
             var saldo = await ClienteIa.CreditosDisponibles();
-            var conexion = ConfigIa.Cargar().Modo == ModoIa.Nube ? Messages.BQH() : Messages.bu();
+            var conexion = ConfigIa.Cargar().Modo == ModoIa.Servidor ? Messages.BQH() : Messages.bu();
             _saldo.Text = string.Format(Messages.BQh(), saldo, saldo == 1 ? Messages.bu() : Messages.aAY(), conexion);
         }
         catch (Exception ex)

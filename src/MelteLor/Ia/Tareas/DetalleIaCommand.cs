@@ -82,8 +82,8 @@ public class DetalleIaCommand : ComandoSeguro
         JsonObject? leido = null;
         var ven = new VentanaTareaIa(Resources.Messages.BOP(),
             Resources.Messages.BOq() + Rotulo(sel) + Resources.Messages.ge(),
-            adjuntosMax: 2, necesitaImagen: true,
-            accion: async (arch, ct) =>
+            2, false,
+            async (arch, ct) =>
             {
                 var r = await ClienteIa.LeerConClaude(Resources.Messages.Chh(), 2, Sistema,
                     Envolver(contexto),

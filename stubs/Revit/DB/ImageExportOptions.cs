@@ -1,0 +1,18 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class ImageExportOptions
+    {
+        private readonly List<ElementId> _views = new();
+        public ExportRange ExportRange { get; set; }
+        public ZoomFitType ZoomType { get; set; }
+        public int PixelSize { get; set; }
+        public ImageResolution ImageResolution { get; set; }
+        public FitDirectionType FitDirection { get; set; }
+        public ImageFileType HLRandWFViewsFileType { get; set; }
+        public ImageFileType ShadowViewsFileType { get; set; }
+        public string FilePath { get; set; } = "";
+        public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) { _views.Clear(); _views.AddRange(viewsAndSheets); }
+        public IList<ElementId> GetViewsAndSheets() => _views;
+    }
+}

@@ -1,0 +1,21 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public enum ViewType
+    {
+        Undefined,
+        FloorPlan,
+        EngineeringPlan,
+        AreaPlan,
+        CeilingPlan,
+        Elevation,
+        Section,
+        Detail,
+        DraftingView,
+        Legend,
+        DrawingSheet,
+        ProjectBrowser,
+        SystemBrowser,
+        Internal,
+    }
+}
