@@ -1,5 +1,5 @@
 /*
- * Exports a Revit 3D view to a binary file and a .glb scene in a local folder, together with room
+ * Exports a Revit 3D view to a .glb scene and a JSON summary in a local folder, together with room
  * markers and site metadata. Export runs a CustomExporter with a SceneExporter as its context and
  * rejects views that yield no triangles. It takes the camera from perspective views, then hands
  * the output paths, the metadata and the markers to the SceneExporter to write. The two helpers
