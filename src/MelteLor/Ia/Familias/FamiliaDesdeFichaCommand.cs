@@ -55,8 +55,8 @@ public class FamiliaDesdeFichaCommand : ComandoSeguro
             if (hecho.Vista != null) dialogo.SetFamiliaPreview(hecho.Vista);
             dialogo.ShowSummary(Path.GetFileNameWithoutExtension(hecho.Ruta), hecho.Avisos);
         };
-        dialogo.ShowModal();
-        if (hecho == null) return Result.Cancelled;
+        // Only the dialog's last button (after the summary) accepts; closing it leaves the family unplaced.
+        if (!dialogo.ShowModal() || hecho == null) return Result.Cancelled;
 
         FamilyInstance? ejemplar = Colocar(uiDoc.Document, hecho.Ruta, XYZ.Zero);
         if (ejemplar == null) { message = hecho.Ruta; return Result.Failed; }
