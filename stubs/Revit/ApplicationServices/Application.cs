@@ -26,7 +26,9 @@ namespace Autodesk.Revit.ApplicationServices
         public Document NewFamilyDocument(string templateFileName)
         {
             if (!File.Exists(templateFileName)) throw new Exceptions.FileNotFoundException("The template does not exist: " + templateFileName);
-            return new Document { IsFamilyDocument = true, Title = Path.GetFileNameWithoutExtension(templateFileName) };
+            var familia = new Document { IsFamilyDocument = true, Title = Path.GetFileNameWithoutExtension(templateFileName) };
+            familia.Add(new ViewPlan { Name = familia.Title }); // the template's plan view
+            return familia;
         }
         public string Language { get; set; } = System.Globalization.CultureInfo.CurrentUICulture.EnglishName;
     }

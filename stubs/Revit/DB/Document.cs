@@ -86,6 +86,9 @@ namespace Autodesk.Revit.DB
             {
                 var simbolo = Add(new FamilySymbol { Name = t?["nombre"]?.GetValue<string>() ?? nombre, Family = family });
                 family.SymbolIds.Add(simbolo.Id);
+                // The type's values, as SaveAs wrote them.
+                foreach (var kv in t?["valores"]?.AsObject() ?? new System.Text.Json.Nodes.JsonObject())
+                    simbolo.AddParameter(kv.Key, double.TryParse(kv.Value?.GetValue<string>(), out double d) ? d : kv.Value?.GetValue<string>());
             }
             return true;
         }

@@ -1,0 +1,97 @@
+using System.Text.Json.Nodes;
+using App.Icons;
+using Autodesk.Revit.DB;
+using Geometry;
+using MelteLor.Ia.Familias;
+using Xunit;
+
+namespace MelteLor.Tests;
+
+/// <summary>
+/// The AI jobs behind the licence gate and their dialogs: the walkthrough's scene export and the
+/// build step of "Familia IA" (recipe → family → loaded and placed). Recipe keys are the hidden
+/// texts the code reads, which come out as their member names (solids: aju, name: iI...).
+/// </summary>
+public class IaTests
+{
+    private const double Pie = 0.3048;
+
+    private static string Carpeta() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ia_" + Guid.NewGuid().ToString("N"))).FullName;
+
+    [Fact]
+    public void Recorrido_ExportaLaEscenaConSusNombresYLaGeometriaDelModelo()
+    {
+        var doc = new Document { Title = "Casa" };
+        var vista = doc.Add(new View3D { Name = "3D" });
+        var muro = doc.Add(new Wall { Category = Category.GetCategory(doc, BuiltInCategory.OST_Walls) });
+        muro.GeometryObjects.Add(new Solid(XYZ.Zero, new XYZ(4 / Pie, 0.2 / Pie, 3 / Pie)));
+        string carpeta = Carpeta();
+
+        var r = GeometryExporter.Export(doc, vista, carpeta);
+
+        Assert.Equal(Path.Combine(carpeta, "escena.glb"), r.Ruta);
+        Assert.Equal("glTF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(r.Ruta), 0, 4));
+        Assert.True(File.Exists(Path.Combine(carpeta, "escena.json")));
+        Assert.Equal(12, r.Triangulos); // the wall's box: two triangles a face
+    }
+
+    [Fact]
+    public void FamiliaIa_ConstruyeLaFamiliaDeLaRecetaYColocaUnEjemplar()
+    {
+        string plantillas = Carpeta(), carpeta = Carpeta();
+        File.WriteAllText(Path.Combine(plantillas, "akU"), ""); // the default category's template
+        var app = new Autodesk.Revit.ApplicationServices.Application { FamilyTemplatePath = plantillas };
+        var receta = (JsonObject)JsonNode.Parse("""
+        {
+          "iI": "Mesa",
+          "ajt": [ { "iI": "Largo", "ajU": 1200 }, { "iI": "Alto", "ajU": 750 } ],
+          "aju": [ { "iI": "Tablero", "ake": "aKT", "JR": "-Largo / 2 ; Largo / 2", "uk": "-300 ; 300", "Xj": "Alto - 30 ; Alto" } ],
+          "ajV": [ { "iI": "Chica", "abi": [ { "aHP": "Largo", "ajU": 900 } ] }, { "iI": "Grande", "abi": [ { "aHP": "Largo", "ajU": 1600 } ] } ]
+        }
+        """)!;
+
+        var r = FamiliaDesdeFichaCommand.Construir(app, receta, carpeta);
+
+        Assert.Equal(Path.Combine(carpeta, "Mesa" + "abU"), r.Ruta);
+        Assert.Equal(2, r.TiposPedidos);
+        Assert.Empty(r.TiposOmitidos);
+        // The shape keyword is read lowered, so under the hidden texts' stand-in no shape matches:
+        // the solid takes the code's own path for an unknown shape and is only reported.
+        Assert.Equal(1, r.SolidosPedidos);
+        Assert.Contains(r.Avisos, a => a.StartsWith("Tablero"));
+        var proyecto = new Document { Title = "Proyecto" };
+        var ejemplar = FamiliaDesdeFichaCommand.Colocar(proyecto, r.Ruta, XYZ.Zero);
+        Assert.NotNull(ejemplar);
+        var tipos = proyecto.Elements.OfType<FamilySymbol>().ToDictionary(s => s.Name);
+        Assert.Equal(new[] { "Chica", "Grande" }, tipos.Keys.OrderBy(n => n));
+        Assert.Equal(1600 / 304.8, tipos["Grande"].LookupParameter("Largo").AsDouble(), 6);
+        Assert.Equal(750 / 304.8, tipos["Grande"].LookupParameter("Alto").AsDouble(), 6);
+        Assert.Equal("Chica", ejemplar!.Symbol.Name);
+    }
+
+    /// <summary>Recipe normalisation: pairs, single values, the four-part top and the profile.</summary>
+    [Fact]
+    public void NormalizeRecipe_DaFormaALosCamposDeCadaSolido()
+    {
+        var receta = (JsonObject)JsonNode.Parse("""
+        { "aju": [ { "JR": " -Largo / 2 ; Largo / 2 ", "uk": "a ; b ; c", "Xj": "", "wW": "  ", "aKw": " Radio ", "aKZ": "0 ; 0 ; R ; R2",
+                     "akA": "0 ; 0 | R ; 0 | R ; H ; Ra ; Ha" },
+                   { "akA": "0 ; 0 | R ; 0" } ] }
+        """)!;
+
+        var s = RecipeJson.NormalizeRecipe(receta)["aju"]!.AsArray();
+
+        var a = s[0]!.AsObject();
+        Assert.Equal(new[] { "-Largo / 2", "Largo / 2" }, a["JR"]!.AsArray().Select(n => n!.GetValue<string>()));
+        Assert.False(a.ContainsKey("uk"));
+        Assert.False(a.ContainsKey("Xj"));
+        Assert.False(a.ContainsKey("wW"));
+        Assert.Equal("Radio", a["aKw"]!.GetValue<string>());
+        Assert.Equal(4, a["aKZ"]!.AsArray().Count);
+        var perfil = a["akA"]!.AsArray();
+        Assert.Equal(3, perfil.Count);
+        Assert.Equal("H", perfil[2]!["Xj"]!.GetValue<string>());
+        Assert.Equal(new[] { "Ra", "Ha" }, perfil[2]!["uA"]!.AsArray().Select(n => n!.GetValue<string>()));
+        Assert.False(s[1]!.AsObject().ContainsKey("akA")); // two points outline nothing
+    }
+}
