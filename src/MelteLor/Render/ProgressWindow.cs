@@ -4,6 +4,7 @@
  */
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
@@ -20,7 +21,7 @@ internal static class ProgressWindow
         var barra = new ProgressBar { IsIndeterminate = true, Height = 4 };
         var ventana = new Window
         {
-            Title = PresentacionRealistaCommand.Titulo, Width = 380, SizeToContent = SizeToContent.Height,
+            Title = Path.GetFileName(carpeta), Width = 380, SizeToContent = SizeToContent.Height,
             Content = new StackPanel { Margin = new Thickness(16), Children = { estado, barra } }
         };
         new WindowInteropHelper(ventana).Owner = propietario;
