@@ -31,5 +31,6 @@ namespace Autodesk.Revit.ApplicationServices
             return familia;
         }
         public string Language { get; set; } = System.Globalization.CultureInfo.CurrentUICulture.EnglishName;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
     }
 }

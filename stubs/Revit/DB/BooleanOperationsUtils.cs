@@ -59,5 +59,27 @@ namespace Autodesk.Revit.DB
             }
             return r;
         }
+        private static List<(XYZ Min, XYZ Max)> Restar(List<(XYZ Min, XYZ Max)> de, List<(XYZ Min, XYZ Max)> quitar)
+        {
+            var actual = de.ToList();
+            foreach (var q in quitar)
+            {
+                var sig = new List<(XYZ Min, XYZ Max)>();
+                foreach (var c in actual)
+                {
+                    double x0 = Math.Max(c.Min.X, q.Min.X), x1 = Math.Min(c.Max.X, q.Max.X), y0 = Math.Max(c.Min.Y, q.Min.Y), y1 = Math.Min(c.Max.Y, q.Max.Y), z0 = Math.Max(c.Min.Z, q.Min.Z), z1 = Math.Min(c.Max.Z, q.Max.Z);
+                    if (x1 <= x0 || y1 <= y0 || z1 <= z0) { sig.Add(c); continue; }
+                    void Add(XYZ a, XYZ b) { if (b.X - a.X > 1e-9 && b.Y - a.Y > 1e-9 && b.Z - a.Z > 1e-9) sig.Add((a, b)); }
+                    Add(c.Min, new XYZ(x0, c.Max.Y, c.Max.Z));
+                    Add(new XYZ(x1, c.Min.Y, c.Min.Z), c.Max);
+                    Add(new XYZ(x0, c.Min.Y, c.Min.Z), new XYZ(x1, y0, c.Max.Z));
+                    Add(new XYZ(x0, y1, c.Min.Z), new XYZ(x1, c.Max.Y, c.Max.Z));
+                    Add(new XYZ(x0, y0, c.Min.Z), new XYZ(x1, y1, z0));
+                    Add(new XYZ(x0, y0, z1), new XYZ(x1, y1, c.Max.Z));
+                }
+                actual = sig;
+            }
+            return actual;
+        }
     }
 }

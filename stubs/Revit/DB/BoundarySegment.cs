@@ -3,8 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public class BoundarySegment
     {
-        /// <summary>Stand-in only: the curve of the segment.</summary>
-        public Curve Curve { get; set; }
-        public Curve GetCurve() => Curve;
+        public BoundarySegment(Curve curve, ElementId elementId, ElementId linkElementId) { _curve = curve; ElementId = elementId; LinkElementId = linkElementId; }
+        private readonly Curve _curve;
+        public ElementId ElementId { get; }
+        public ElementId LinkElementId { get; }
+        public Curve GetCurve() => _curve;
     }
 }

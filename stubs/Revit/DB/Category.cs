@@ -21,8 +21,11 @@ namespace Autodesk.Revit.DB
             lock (Todas) return Todas.TryGetValue(categoryId, out var c) ? c : Todas[categoryId] = new Category(categoryId);
         }
         public bool AllowsBoundParameters { get; set; } = true;
+        public CategoryType CategoryType { get; set; } = CategoryType.Model;
+        /// <summary>The category's style (one per kind), made on first request.</summary>
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType)
+            => _estilos.TryGetValue(graphicsStyleType, out var g) ? g : _estilos[graphicsStyleType] = new GraphicsStyle { Name = Name, GraphicsStyleType = graphicsStyleType, GraphicsStyleCategory = this };
+        private readonly Dictionary<GraphicsStyleType, GraphicsStyle> _estilos = new();
         public List<Category> SubCategories { get; } = new();
-        private GraphicsStyle _projection;
-        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType) => _projection ??= new GraphicsStyle { Name = Name };
     }
 }

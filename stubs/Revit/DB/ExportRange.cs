@@ -3,7 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public enum ExportRange
     {
-        CurrentView,
         SetOfViews,
+        VisibleRegionOfCurrentView,
+        CurrentView,
     }
 }

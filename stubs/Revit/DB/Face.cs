@@ -15,5 +15,6 @@ namespace Autodesk.Revit.DB
         public abstract BoundingBoxUV GetBoundingBox();
         public abstract XYZ Evaluate(UV params_);
         public abstract XYZ ComputeNormal(UV point);
+        public abstract Mesh Triangulate();
     }
 }

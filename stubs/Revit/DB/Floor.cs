@@ -35,5 +35,7 @@ namespace Autodesk.Revit.DB
                 + get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).AsDouble();
             return new GeometryObject[] { new Solid(_outline.Select(p => new XYZ(p.X, p.Y, top - grosor)).ToList(), grosor) };
         }
+        /// <summary>Stand-in only: the outline the floor was created with.</summary>
+        public List<CurveLoop> Contorno { get; set; } = new();
     }
 }

@@ -11,5 +11,7 @@ namespace Autodesk.Revit.DB
         private readonly GeometryElement _geometry;
         /// <summary>Stand-in only: an instance whose geometry is already placed in model coordinates.</summary>
         public GeometryInstance(GeometryElement geometry) { _geometry = geometry; }
+        public GeometryElement Geometry { get; }
+        public GeometryInstance(GeometryElement symbolGeometry, Transform transform) { SymbolGeometry = symbolGeometry; Transform = transform; }
     }
 }

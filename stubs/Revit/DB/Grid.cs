@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public Curve Curve { get; set; }
         public bool IsCurved => Curve is not Line;
+        public static Grid Create(Document document, Line line) => document.Add(new Grid { Curve = line, Category = new Category(BuiltInCategory.OST_Grids) });
     }
 }

@@ -3,6 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public enum ImageResolution
     {
+        DPI_72,
         DPI_150,
+        DPI_300,
+        DPI_600,
     }
 }

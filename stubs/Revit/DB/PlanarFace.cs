@@ -69,5 +69,23 @@ namespace Autodesk.Revit.DB
         public override XYZ Evaluate(UV p) => Origin + XVector * p.U + YVector * p.V;
 
         public override XYZ ComputeNormal(UV point) => FaceNormal;
+        internal IReadOnlyList<XYZ> Points => _points;
+        public override Mesh Triangulate() => new Mesh(_points, Enumerable.Range(1, Math.Max(0, _points.Count - 2)).Select(i => new MeshTriangle(0, (uint)i, (uint)i + 1)).ToList());
+
+        /// <summary>Stand-in only: the rectangle origin + u·xVector + v·yVector, 0..width by 0..height.</summary>
+        public PlanarFace(XYZ origin, XYZ xVector, XYZ yVector, double width, double height)
+            : this(new[] { origin, origin + xVector * width, origin + xVector * width + yVector * height, origin + yVector * height }, xVector.CrossProduct(yVector)) { }
+
+        /// <summary>Stand-in only: the six outward faces of a box.</summary>
+        internal static IEnumerable<Face> DeCaja(XYZ a, XYZ b)
+        {
+            double dx = b.X - a.X, dy = b.Y - a.Y, dz = b.Z - a.Z;
+            yield return new PlanarFace(new XYZ(a.X, a.Y, b.Z), XYZ.BasisX, XYZ.BasisY, dx, dy);
+            yield return new PlanarFace(a, XYZ.BasisY, XYZ.BasisX, dy, dx);
+            yield return new PlanarFace(a, XYZ.BasisX, XYZ.BasisZ, dx, dz);
+            yield return new PlanarFace(new XYZ(a.X, b.Y, a.Z), XYZ.BasisZ, XYZ.BasisX, dz, dx);
+            yield return new PlanarFace(a, XYZ.BasisZ, XYZ.BasisY, dz, dy);
+            yield return new PlanarFace(new XYZ(b.X, a.Y, a.Z), XYZ.BasisY, XYZ.BasisZ, dy, dz);
+        }
     }
 }

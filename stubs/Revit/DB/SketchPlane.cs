@@ -7,5 +7,7 @@ namespace Autodesk.Revit.DB
         public Plane GetPlane() => Plane;
 
         public static SketchPlane Create(Document document, Plane plane) => document.Add(new SketchPlane { Plane = plane });
+        public ElementId ReferenceId { get; private set; }
+        public static SketchPlane Create(Document document, ElementId elementId) => document.Add(new SketchPlane { ReferenceId = elementId });
     }
 }

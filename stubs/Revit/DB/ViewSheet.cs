@@ -14,5 +14,7 @@ namespace Autodesk.Revit.DB
                 document.Add(new FamilyInstance { Symbol = document.GetElement(titleBlockTypeId) as FamilySymbol, TypeId = titleBlockTypeId, OwnerViewId = sheet.Id, Category = Category.GetCategory(document, BuiltInCategory.OST_TitleBlocks) });
             return sheet;
         }
+
+        public ElementId Duplicate(SheetDuplicateOption duplicateOption) => Duplicate(ViewDuplicateOption.Duplicate);
     }
 }

@@ -18,5 +18,11 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public IList<string> FieldNames { get; }
 
         public static Schema Lookup(Guid guid) => Registered.TryGetValue(guid, out var s) ? s : null;
+        internal static readonly Dictionary<Guid, Schema> Registradas = new();
+        internal Schema(Guid guid) { GUID = guid; }
+        internal Dictionary<string, Field> Campos { get; } = new();
+        public Field GetField(string fieldName) => Campos.TryGetValue(fieldName, out var f) ? f : null;
+        private static readonly Dictionary<Guid, Schema> Todos = new();
+        private readonly Dictionary<string, Field> _fields = new();
     }
 }

@@ -7,5 +7,6 @@ namespace Autodesk.Revit.DB.Structure
         public double BarNominalDiameter { get; set; }
         public double StandardHookBendDiameter { get; set; }
         public double StirrupTieBendDiameter { get; set; }
+        public double StandardBendDiameter { get; set; }
     }
 }
