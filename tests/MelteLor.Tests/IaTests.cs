@@ -9,7 +9,7 @@ namespace MelteLor.Tests;
 
 /// <summary>
 /// The AI jobs behind the licence gate and their dialogs: the walkthrough's scene export and the
-/// build step of "Familia IA" (recipe → family → loaded and placed). Recipe keys are the hidden
+/// build step of "Familia IA" (recipe → saved family → loaded). Recipe keys are the hidden
 /// texts the code reads, which come out as their member names (solids: aju, name: iI...).
 /// </summary>
 public class IaTests
@@ -36,7 +36,7 @@ public class IaTests
     }
 
     [Fact]
-    public void FamiliaIa_ConstruyeLaFamiliaDeLaRecetaYColocaUnEjemplar()
+    public void FamiliaIa_ConstruyeDeLaRecetaLaFamiliaConSusParametrosYTipos()
     {
         string plantillas = Carpeta(), carpeta = Carpeta();
         File.WriteAllText(Path.Combine(plantillas, "akU"), ""); // the default category's template
@@ -50,7 +50,7 @@ public class IaTests
         }
         """)!;
 
-        var r = FamiliaDesdeFichaCommand.Construir(app, receta, carpeta);
+        var r = ConstructorFamilia.Construir(app, RecipeJson.NormalizeRecipe(receta), carpeta);
 
         Assert.Equal(Path.Combine(carpeta, "Mesa" + "abU"), r.Ruta);
         Assert.Equal(2, r.TiposPedidos);
@@ -60,13 +60,12 @@ public class IaTests
         Assert.Equal(1, r.SolidosPedidos);
         Assert.Contains(r.Avisos, a => a.StartsWith("Tablero"));
         var proyecto = new Document { Title = "Proyecto" };
-        var ejemplar = FamiliaDesdeFichaCommand.Colocar(proyecto, r.Ruta, XYZ.Zero);
-        Assert.NotNull(ejemplar);
-        var tipos = proyecto.Elements.OfType<FamilySymbol>().ToDictionary(s => s.Name);
+        Assert.True(proyecto.LoadFamily(r.Ruta, out Family familia));
+        var tipos = familia.GetFamilySymbolIds().Select(proyecto.GetElement).OfType<FamilySymbol>().ToDictionary(s => s.Name);
         Assert.Equal(new[] { "Chica", "Grande" }, tipos.Keys.OrderBy(n => n));
+        Assert.Equal(900 / 304.8, tipos["Chica"].LookupParameter("Largo").AsDouble(), 6);
         Assert.Equal(1600 / 304.8, tipos["Grande"].LookupParameter("Largo").AsDouble(), 6);
         Assert.Equal(750 / 304.8, tipos["Grande"].LookupParameter("Alto").AsDouble(), 6);
-        Assert.Equal("Chica", ejemplar!.Symbol.Name);
     }
 
     /// <summary>Recipe normalisation: pairs, single values, the four-part top and the profile.</summary>
