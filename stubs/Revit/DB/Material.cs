@@ -16,5 +16,7 @@ namespace Autodesk.Revit.DB
         public Color CutForegroundPatternColor { get; set; } = new Color(0, 0, 0);
         public ElementId CutBackgroundPatternId { get; set; } = ElementId.InvalidElementId;
         public Color CutBackgroundPatternColor { get; set; } = new Color(255, 255, 255);
+        public int Transparency { get; set; }
+        public int Smoothness { get; set; }
     }
 }
