@@ -27,7 +27,6 @@ namespace Autodesk.Revit.DB
             => _estilos.TryGetValue(graphicsStyleType, out var g) ? g : _estilos[graphicsStyleType] = new GraphicsStyle { Name = Name, GraphicsStyleType = graphicsStyleType, GraphicsStyleCategory = this };
         private readonly Dictionary<GraphicsStyleType, GraphicsStyle> _estilos = new();
         public List<Category> SubCategories { get; } = new();
-        private GraphicsStyle _projection;
         private static long _siguienteSub = -9000000;
         internal Category(Category parent, string name)
         {

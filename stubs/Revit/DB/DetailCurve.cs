@@ -3,6 +3,5 @@ namespace Autodesk.Revit.DB
 {
     public class DetailCurve : CurveElement
     {
-        public GraphicsStyle LineStyle { get; set; }
     }
 }

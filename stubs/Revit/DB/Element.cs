@@ -81,7 +81,7 @@ namespace Autodesk.Revit.DB
         public bool Pinned { get; set; }
         public bool CanBeHidden(View view) => view != null && Category != null && !(this is View);
         public bool IsHidden(View view) => view != null && view.IsElementHidden(Id);
-        public GeometryObject GetGeometryObjectFromReference(Reference reference) => reference?.Objeto;
+        public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) => reference?.Objeto;
         public ElementId AssemblyInstanceId { get; set; } = ElementId.InvalidElementId;
     }
 }

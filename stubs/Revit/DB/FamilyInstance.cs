@@ -19,7 +19,6 @@ namespace Autodesk.Revit.DB
         public XYZ HandOrientation { get; set; } = XYZ.BasisX;
         public bool CanFlipFacing { get; set; } = true;
         public bool flipFacing() { FacingOrientation = FacingOrientation.Negate(); return true; }
-        public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
         public Architecture.Room Room => Location is LocationPoint lp ? Document?.GetRoomAtPoint(lp.Point) : null;
         public Architecture.Room get_Room(Phase phase) => Location is LocationPoint lp ? Document?.GetRoomAtPoint(lp.Point, phase) : null;
     }

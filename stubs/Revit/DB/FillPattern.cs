@@ -16,9 +16,7 @@ namespace Autodesk.Revit.DB
         public double Angulo { get; }
         public double[] Espacios { get; } = Array.Empty<double>();
         public void Dispose() { }
-        public FillPattern(string name, FillPatternTarget target, FillPatternHostOrientation hostOrientation, double angle, double spacing)
-        { Name = name; Target = target; HostOrientation = hostOrientation; Angle = angle; Spacing = spacing; }
-        public double Angle { get; set; }
-        public double Spacing { get; set; }
+        public double Angle => Angulo;
+        public double Spacing => Espacios.FirstOrDefault();
     }
 }

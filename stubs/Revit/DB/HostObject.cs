@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: the host's geometry.</summary>
         public Solid Solido { get; set; }
 
-        public GeometryObject GetGeometryObjectFromReference(Reference reference)
-            => Solido?.Faces.OfType<PlanarFace>().Where(f => f.FaceNormal.Z > 0.99).ElementAtOrDefault(reference.Indice);
+        public override GeometryObject GetGeometryObjectFromReference(Reference reference)
+            => reference?.Objeto ?? Solido?.Faces.OfType<PlanarFace>().Where(f => f.FaceNormal.Z > 0.99).ElementAtOrDefault(reference.Indice);
     }
 }

@@ -4,9 +4,6 @@ namespace Autodesk.Revit.DB
     public class View3D : View
     {
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId) => document.Add(new View3D { TypeId = viewFamilyTypeId });
-        public bool CropBoxActive { get; set; }
-        public bool CropBoxVisible { get; set; } = true;
-        public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ();
         public bool IsSectionBoxActive { get; set; }
         private BoundingBoxXYZ _caja;
         private ViewOrientation3D _orientacion;
@@ -17,9 +14,5 @@ namespace Autodesk.Revit.DB
         public bool IsPerspective { get; set; }
         public ViewOrientation3D Orientation { get; set; } = new ViewOrientation3D(XYZ.Zero, XYZ.BasisY, XYZ.BasisZ.Negate());
         private ViewOrientation3D _orientation = new ViewOrientation3D(new XYZ(-1, -1, 1), new XYZ(1, 1, 2).Normalize(), new XYZ(1, 1, -1).Normalize());
-        private ViewDisplayModel _displayModel = new ViewDisplayModel();
-        private BoundingBoxXYZ _sectionBox;
-        public ViewDisplayModel GetViewDisplayModel() => new ViewDisplayModel { Transparency = _displayModel.Transparency };
-        public void SetViewDisplayModel(ViewDisplayModel displayModel) => _displayModel = displayModel;
     }
 }

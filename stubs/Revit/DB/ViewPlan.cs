@@ -7,7 +7,6 @@ namespace Autodesk.Revit.DB
 
         public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
             => document.Add(new ViewPlan { TypeId = viewFamilyTypeId, GenLevelId = levelId });
-        public Level GenLevel { get; set; }
         public PlanViewRange ViewRange { get; set; } = new PlanViewRange();
         public PlanViewRange GetViewRange() => ViewRange;
         public void SetViewRange(PlanViewRange newViewRange) => ViewRange = newViewRange;

@@ -3,13 +3,10 @@ namespace Autodesk.Revit.DB.Architecture
 {
     public class Room : SpatialElement
     {
-        public double Area { get; set; }
         public double BaseOffset { get; set; }
         public double UnboundedHeight { get; set; }
-        public Level Level => Document?.GetElement(LevelId) as Level;
-        /// <summary>Stand-in only: the boundary loops of the room.</summary>
-        public List<IList<BoundarySegment>> Boundary { get; } = new();
-        public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options) => Boundary;
+        /// <summary>Stand-in only: the boundary loops of the room (the same list as Contorno).</summary>
+        public IList<IList<BoundarySegment>> Boundary => Contorno;
         /// <summary>Inside the first boundary loop (plan, by ray casting) and between the level and its height.</summary>
         public bool IsPointInRoom(XYZ point)
         {

@@ -115,7 +115,6 @@ namespace Autodesk.Revit.DB.Structure
         public List<Curve> Centerline { get; set; } = new();
         public List<Transform> Positions { get; set; } = new() { Transform.Identity };
         public bool DoesBarExistAtPosition(int barPosition) => barPosition >= 0 && barPosition < Positions.Count;
-        public ElementId HostId { get; set; } = ElementId.InvalidElementId;
         public ElementId GetHookTypeId(int end) => HookTypeIds[end];
         public RebarLayoutRule LayoutRule { get; set; } = RebarLayoutRule.Single;
         public double MaxSpacing { get; set; }

@@ -13,7 +13,6 @@ namespace Autodesk.Revit.DB.Structure
         public bool DoesBarExistAtPosition(int barPosition) => barPosition >= 0 && barPosition < Positions.Count;
         public Transform GetBarPositionTransform(int barPositionIndex) => Positions[barPositionIndex];
         public IList<Curve> GetCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius) => Centerline.ToList();
-        public ElementId HostId { get; set; } = ElementId.InvalidElementId;
         public Dictionary<ElementId, bool> UnobscuredIn { get; } = new();
         public void SetUnobscuredInView(View view, bool unobscured) => UnobscuredIn[view.Id] = unobscured;
     }
