@@ -87,7 +87,8 @@ namespace MelteLor.Unifilar
                 _tipoTexto ??= new FilteredElementCollector(_doc).OfClass(typeof(TextNoteType)).Cast<TextNoteType>()
                     .OrderBy(tt => Math.Abs((tt.get_Parameter(BuiltInParameter.TEXT_SIZE)?.AsDouble() ?? 0.0) * 304.8 - _altoTextoMm))
                     .Select(tt => tt.Id).FirstOrDefault();
-                if (_tipoTexto == null) { _avisos.Add(vista.Name + ": " + dib.Textos.Count + " / TextNoteType"); return; }
+                // Sin ningún tipo de texto en el documento los textos no se pueden escribir.
+                if (_tipoTexto == null) { _avisos.Add(vista.Name + ": " + nameof(TextNoteType)); return; }
                 var opciones = new TextNoteOptions(_tipoTexto) { HorizontalAlignment = HorizontalTextAlignment.Left, VerticalAlignment = VerticalTextAlignment.Middle };
                 foreach (Texto t in dib.Textos)
                 {
