@@ -3792,6 +3792,7 @@ public static class Resources
         public static string Cbx(params object?[] a) => MelteLor.Texto.Con(nameof(Cbx), a);
         public static string CbY(params object?[] a) => MelteLor.Texto.Con(nameof(CbY), a);
         public static string Cby(params object?[] a) => MelteLor.Texto.Con(nameof(Cby), a);
+        public static string CbZ(params object?[] a) => MelteLor.Texto.Con(nameof(CbZ), a);
         public static string Cbz(params object?[] a) => MelteLor.Texto.Con(nameof(Cbz), a);
         public static string CCA(params object?[] a) => MelteLor.Texto.Con(nameof(CCA), a);
         public static string CCa(params object?[] a) => MelteLor.Texto.Con(nameof(CCa), a);
