@@ -801,7 +801,7 @@ public partial class ElevacionesVigasCommand : ComandoSeguro
             string descripcion = FormaEstribo(doc, bar);
             // Each position of the set contributes one stirrup, located at the midpoint of its
             // longest centerline projected on the run axis.
-            foreach (BarPosition posicion in RebarPositionTools.EnumerateBarPositions(bar))
+            foreach (RebarPositionTools.BarPosition posicion in RebarPositionTools.EnumerateBarPositions(bar))
             {
                 Line linea = RebarPositionTools.GetLongestCenterline(posicion);
                 // Positions whose longest line runs within about 46° of the run in plan (|cos| >

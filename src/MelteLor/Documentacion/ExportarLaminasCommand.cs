@@ -87,12 +87,12 @@ namespace MelteLor.Documentacion
             // The chosen index drives the export: 0 gives one PDF per sheet, 1 gives a single
             // combined PDF, 2 gives DWG per sheet, and 3 gives both PDF and DWG per sheet.
             form.Opcion(Resources.Messages.que_exportar, Resources.Messages.que_exportar_d,
-                new[] { Resources.Messages.Opcion_r, Resources.Messages.Opcion_l, Resources.Messages.Opcion_r_2, Resources.Messages.Opcion_l_2 }, 0, vertical: true);
+                new[] { Resources.Messages.Opcion_r, Resources.Messages.Opcion_l, Resources.Messages.Opcion_r_2, Resources.Messages.Opcion_l_2 }, 0);
             form.Cadena(Resources.Messages.carpeta_destino, Resources.Messages.carpeta_destino_d, System.IO.Path.Combine(carpetaSugerida, string.Format(Resources.Messages.YDhm, DateTime.Now)));
             // Index 1 of this option sets soloNumero, so files are named by sheet number only
             // instead of number plus name.
             form.Opcion(Resources.Messages.formato, Resources.Messages.formato_d,
-                new[] { Resources.Messages.Opcion_r_3, Resources.Messages.Opcion_l_3 }, 0, vertical: true);
+                new[] { Resources.Messages.Opcion_r_3, Resources.Messages.Opcion_l_3 }, 0);
             // Defaults to yes; yes exports PDF in colour and no exports it in grayscale.
             form.SiNo(Resources.Messages.Opcion_l_4, Resources.Messages.Solo_aplica_a_PDF__Blanco_y_negro_reduce_el_peso_del_archivo, true);
 

@@ -102,12 +102,12 @@ namespace MelteLor.Documentacion
                 .OfClass(typeof(PropertyLine)).Cast<PropertyLine>().ToList();
             double areaTerreno = 0; List<double> longitudes = new List<double>();
             // Solo la línea marcada como Propiedad (no toda la medición del lote)
-            PropertyLine terreno = LaminaUbicacionCommand.SeleccionarTerreno(lineas, alertas);
+            PropertyLine terreno = LaminaUbicacionCommand.ElegirTramo(lineas, alertas);
             double area;
-            // Resumir fills longitudes with the boundary segment lengths and returns the area
+            // LeerTramo fills longitudes with the boundary segment lengths and returns the area
             // through out; the two fresh lists are passed and then dropped.
             if (terreno != null
-                && LaminaUbicacionCommand.Resumir(terreno,
+                && LaminaUbicacionCommand.LeerTramo(terreno,
                     new List<XYZ>(), longitudes, new List<XYZ>(), out area))
             {
                 areaTerreno = area;
@@ -128,7 +128,7 @@ namespace MelteLor.Documentacion
             // ---- Pisos y techo (CuadroAreas) ------------------------------
             string[] partidas = dlg.LeerCadena("Partidas de terreno").Split(',')
                 .Select(X => X.Trim()).Where(X => X.Length > 0).ToArray();
-            LaminaUbicacionCommand.LayoutData infoIndep = LaminaUbicacionCommand.LeerUbicacionIndependiente(
+            LaminaUbicacionCommand.LayoutData infoIndep = LaminaUbicacionCommand.CalcularEnvolvente(
                 doc, true, partidas, new string[0], alertas);
 
             // Levels without area are left out, and the rest are sorted bottom to top.
@@ -164,7 +164,7 @@ namespace MelteLor.Documentacion
                 .OrderBy(L => L.ProjectElevation).ToList();
             // Cota ±0.00 del proyecto: se usa para referenciar las cotas en metros.
             Level referencia = todosNiveles.FirstOrDefault(L => L.Name.IndexOf(Titulo, StringComparison.OrdinalIgnoreCase) >= 0)
-                ?? LaminaUbicacionCommand.NivelReferencia(doc, todosNiveles, alertas);
+                ?? LaminaUbicacionCommand.NivelAzotea(doc, todosNiveles, alertas);
             // Elevation goes from feet to meters and area from ft² to m² before the calculation.
             List<NivelArea> input = niveles.Select(N => new NivelArea(N.Nivel.Name, N.Nivel.ProjectElevation * Ft, N.Area * Ft * Ft)).ToList();
             // areaTerreno is 0 when no lot was found.

@@ -39,7 +39,7 @@ public class MemoriaEstructurasCommand : ComandoSeguro
     /// <summary>
     /// Culture used for dates and for most counts and lengths in the tables.
     /// </summary>
-    private static readonly CultureInfo Es = CultureInfo.GetCultureInfo(Sesion.CulturaNumeros);
+    private static readonly CultureInfo Es = CultureInfo.GetCultureInfo("es-ES");
 
     /// <summary>
     /// Pies → metros. Los inventarios se calculan en pies (la unidad interna de Revit) y se reportan en m.
@@ -231,7 +231,7 @@ public class MemoriaEstructurasCommand : ComandoSeguro
         // ft give "30 × 50" with the smaller side first.
         if (pts.Count > 0 && ((Element)inst).Location is not LocationCurve)
         {
-            var inv = ((Instance)inst).GetTransform().Inverse;
+            var inv = inst.GetTransform().Inverse;
             var local = pts.Select(p => inv.OfPoint(p)).ToList();
             var lx = Math.Round((local.Max(p => p.X) - local.Min(p => p.X)) * Ft * 100);
             var ly = Math.Round((local.Max(p => p.Y) - local.Min(p => p.Y)) * Ft * 100);
@@ -252,7 +252,7 @@ public class MemoriaEstructurasCommand : ComandoSeguro
         }
         // Last resort: only the two bounding-box corners are transformed, and the absolute
         // differences are taken in local X and Y.
-        var inv2 = ((Instance)inst).GetTransform().Inverse;
+        var inv2 = inst.GetTransform().Inverse;
         var local2 = new[] { bb.Min, bb.Max }.Select(p => inv2.OfPoint(p)).ToList();
         var lx2 = Math.Round(Math.Abs(local2[1].X - local2[0].X) * Ft * 100);
         var ly2 = Math.Round(Math.Abs(local2[1].Y - local2[0].Y) * Ft * 100);

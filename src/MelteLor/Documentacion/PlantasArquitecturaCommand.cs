@@ -483,7 +483,7 @@ namespace MelteLor.Documentacion
             // Techos: nivel de azotea por nombre; si no sirve, el primero sobre
             // el último piso con más de 4 m² de losas.
             Level azotea = cotas.FirstOrDefault(l => l.Name.IndexOf(Messages.bTV(), StringComparison.OrdinalIgnoreCase) >= 0)
-                ?? LaminaUbicacionCommand.A(doc, cotas, new List<string>());
+                ?? LaminaUbicacionCommand.NivelAzotea(doc, cotas, new List<string>());
             // Floors whose type name carries the exclusion prefix are ignored in roof detection.
             List<Floor> todasLosas = new FilteredElementCollector(doc)
                 .OfClass(typeof(Floor)).Cast<Floor>()

@@ -139,9 +139,9 @@ namespace MelteLor.Documentacion
             var avisos    = new List<string>();
             var resultados = new List<string>();
             // The list from BuildLinkList adds one warning up front and is later passed to
-            // LaminasISCommand.A for each new view.
+            // LaminasISCommand.ApplyLinkVisibility for each new view.
             var errores   = LaminasISCommand.BuildLinkList(doc);
-            if (errores.Count > 0) avisos.Add(LaminasISCommand.A(errores));
+            if (errores.Count > 0) avisos.Add(LaminasISCommand.BuildLinkSummary(errores));
             // Only pipe curves are gathered here. They feed the hydraulic view depth, filtered per
             // level by reference level.
             var mep = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_PipeCurves)
@@ -203,7 +203,7 @@ namespace MelteLor.Documentacion
                         vista.DetailLevel = ViewDetailLevel.Fine;
                         vista.DisplayStyle = DisplayStyle.HLR;
                         OcultarExcluidos(doc, vista, esp);
-                        LaminasISCommand.A(doc, vista, errores);
+                        LaminasISCommand.ApplyLinkVisibility(doc, vista, errores);
                         modelo.Vista = vista; generadas.Add((modelo, vista));
                     }
                     // The document is regenerated between creating, cropping and scaling, so each

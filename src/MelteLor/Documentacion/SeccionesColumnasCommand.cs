@@ -105,7 +105,7 @@ public partial class SeccionesColumnasCommand : Comun.ComandoSeguro
         string lectura = string.Format(Messages.SeccionesLectura(), columnas.Count, dist);
         lectura += param == null ? Messages.SeccionesLecturaTipoNombre()
             : Messages.SeccionesLecturaTipoMarca() + param + Messages.SeccionesLecturaTipoMarcaFin();
-        var form = new Formulario(Messages.SeccionesTitulo(), lectura, string.Format(Messages.SeccionesDetectadas(), tarjetas.Count))
+        var form = new Formulario(Messages.SeccionesTitulo(), lectura + "\n" + string.Format(Messages.SeccionesDetectadas(), tarjetas.Count))
             { BotonAceptar = Messages.PlanoPlantilla() };
         // The order of these labels must stay aligned with the margenes array read after the
         // dialog, so that choice 3 gives 25 mm and choice 0 gives no margin.
