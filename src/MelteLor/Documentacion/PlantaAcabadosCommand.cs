@@ -619,7 +619,7 @@ namespace MelteLor.Documentacion
             Dictionary<long, (string Uid, string Tipo)> muroGrupos = new Dictionary<long, (string Uid, string Tipo)>();
             // Group keys are split at the last '|' into a room UniqueId and a tag; keys without
             // '|' are ignored.
-            foreach (KeyValuePair<string, List<Wall>> kv in global::Geometry.WallGroups.ByRoom(doc))
+            foreach (KeyValuePair<string, List<Wall>> kv in global::Geometry.GeneratedWallRegistry.GroupGeneratedWalls(doc))
             {
                 int sep = kv.Key.LastIndexOf('|');
                 if (sep < 0)

@@ -350,7 +350,7 @@ namespace MelteLor.Documentacion
                             {
                                 // The offset is 12 mm on paper at the current scale. At 1:100 that
                                 // is 1.2 m in the model.
-                                nCotas += CotasEjesCommand.CreateAxisDimensions(doc, vp, ejes, true, false, 12.0 * Mm * escala, tipoCota, new List<string>());
+                                nCotas += MelteLor.General.CotasEjesCommand.CreateAxisDimensions(doc, vp, ejes, true, false, 12.0 * Mm * escala, tipoCota, new List<string>());
                             }
                             catch (Exception ex)
                             {

@@ -44,5 +44,14 @@ namespace Autodesk.Revit.DB
         }
 
         public double Distance(XYZ point) => Project(point).Distance;
+        /// <summary>Origin at the point, BasisX the first derivative (numeric), per unit of the normalized or raw parameter.</summary>
+        public Transform ComputeDerivatives(double parameter, bool normalized)
+        {
+            double h = 1e-4;
+            double p0 = Math.Max(0, parameter - h), p1 = normalized ? Math.Min(1, parameter + h) : parameter + h;
+            var t = Transform.CreateTranslation(Evaluate(parameter, normalized));
+            t.BasisX = (Evaluate(p1, normalized) - Evaluate(p0, normalized)) / (p1 - p0);
+            return t;
+        }
     }
 }

@@ -15,5 +15,16 @@ namespace Autodesk.Revit.DB
         public abstract BoundingBoxUV GetBoundingBox();
         public abstract XYZ Evaluate(UV params_);
         public abstract XYZ ComputeNormal(UV point);
+        /// <summary>Stand-in: a bound line against a planar face (crossing inside the face gives Overlap).</summary>
+        public SetComparisonResult Intersect(Curve curve)
+        {
+            if (this is not PlanarFace f || curve is not Line) return SetComparisonResult.Disjoint;
+            XYZ a = curve.GetEndPoint(0), b = curve.GetEndPoint(1);
+            double da = (a - f.Origin).DotProduct(f.FaceNormal), db = (b - f.Origin).DotProduct(f.FaceNormal);
+            if (da * db > 0 || Math.Abs(da - db) < 1e-12) return SetComparisonResult.Disjoint;
+            XYZ p = a + (b - a) * (da / (da - db));
+            XYZ d = p - f.Origin;
+            return f.IsInside(new UV(d.DotProduct(f.XVector), d.DotProduct(f.YVector))) ? SetComparisonResult.Overlap : SetComparisonResult.Disjoint;
+        }
     }
 }

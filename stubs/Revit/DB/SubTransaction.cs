@@ -8,5 +8,7 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Commit() => TransactionStatus.Committed;
         public TransactionStatus RollBack() => TransactionStatus.RolledBack;
         public void Dispose() { }
+        private TransactionStatus _estado = TransactionStatus.Uninitialized;
+        public TransactionStatus GetStatus() => _estado;
     }
 }

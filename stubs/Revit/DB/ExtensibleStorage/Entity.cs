@@ -14,5 +14,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public bool IsValid() => Schema != null;
         public void Set<T>(string fieldName, T value) => _values[fieldName] = value;
         public T Get<T>(string fieldName) => _values.TryGetValue(fieldName, out var v) ? (T)v : default;
+        public void Set<T>(Field field, T value) => Set(field.FieldName, value);
+        public T Get<T>(Field field) => Get<T>(field.FieldName);
     }
 }

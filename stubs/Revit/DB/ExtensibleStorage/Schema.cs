@@ -18,5 +18,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public IList<string> FieldNames { get; }
 
         public static Schema Lookup(Guid guid) => Registered.TryGetValue(guid, out var s) ? s : null;
+        public Field GetField(string fieldName) => FieldNames.Contains(fieldName) ? new Field(this, fieldName) : null;
     }
 }

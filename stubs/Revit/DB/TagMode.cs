@@ -1,0 +1,10 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public enum TagMode
+    {
+        TM_ADDBY_CATEGORY,
+        TM_ADDBY_MULTICATEGORY,
+        TM_ADDBY_MATERIAL,
+    }
+}
