@@ -50,6 +50,74 @@ namespace MelteLor.Documentacion
         protected override Result Ejecutar(ExternalCommandData cmd, ref string message, ElementSet els) =>
             Ejecutar(cmd.Application, ref message);
 
+        /// <summary>
+        /// Two sections through the middle of the building, one along the dominant wall direction
+        /// and one across it, from 1.25 m below ground to above the top level, then a shared scale
+        /// and, reused or new, the sheet that presents them. Returns Cancelled when the gate
+        /// refuses or a prerequisite is missing, Failed outside a project or when no section could
+        /// be made, and Succeeded after commit.
+        /// </summary>
+        public Result Ejecutar(UIApplication app, ref string message)
+        {
+            if (!global::App.Icons.LicenseGate.IsCommandAllowed(app, GetType(), true)) return Result.Cancelled;
+            Document doc = ModoPrueba.Documento(app);
+            if (doc == null || doc.IsFamilyDocument) { message = Messages.ZU(); return Result.Failed; }
+
+            var niveles = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.ProjectElevation).ToList();
+            var tipo = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
+                .FirstOrDefault(t => t.ViewFamily == ViewFamily.Section);
+            if (niveles.Count == 0 || tipo == null) { Aviso.Mostrar(Titulo, Messages.aL()); return Result.Cancelled; }
+            // The ground is the level nearest zero, as in ElevacionesCommand.
+            double zSuelo = niveles.OrderBy(l => Math.Abs(l.Elevation)).First().ProjectElevation;
+            var cajas = ElevacionesCommand.CajasDelEdificio(doc, zSuelo);
+            if (cajas.Count == 0) { Aviso.Mostrar(Titulo, Messages.bAB()); return Result.Cancelled; }
+
+            // Extents of the box corners in the frame of the dominant wall direction.
+            double angulo = ElevacionesCommand.DominantWallAngle(doc);
+            XYZ uX = new XYZ(Math.Cos(angulo), Math.Sin(angulo), 0), vY = new XYZ(-Math.Sin(angulo), Math.Cos(angulo), 0);
+            var vertices = cajas.SelectMany(ElevacionesCommand.BoxCorners).ToList();
+            double minU = vertices.Min(p => p.DotProduct(uX)), maxU = vertices.Max(p => p.DotProduct(uX));
+            double minV = vertices.Min(p => p.DotProduct(vY)), maxV = vertices.Max(p => p.DotProduct(vY));
+            double zTope = Math.Max(vertices.Max(p => p.Z), niveles.Last().ProjectElevation);
+            XYZ centro = uX * ((minU + maxU) / 2) + vY * ((minV + maxV) / 2);
+
+            var avisos = new List<string>();
+            var vistas = new List<(ViewSection s, string d)>();
+            ViewSheet hoja = null;
+            using (var t = new Transaction(doc, Titulo))
+            {
+                var fho = t.GetFailureHandlingOptions();
+                fho.SetFailuresPreprocessor(new SinAvisos());
+                t.SetFailureHandlingOptions(fho);
+                t.Start();
+                PruneSectionViews(doc);
+                // The section along uX looks along vY and spans the U extent; the other crosses it.
+                foreach (var (normal, semi, fondo, letra) in new[]
+                {
+                    (vY, (maxU - minU) / 2 + Fi, (maxV - minV) / 2 + Fi, "A"),
+                    (uX, (maxV - minV) / 2 + Fi, (maxU - minU) / 2 + Fi, "B"),
+                })
+                {
+                    var s = CreateSection(doc, tipo, centro, zSuelo - 1.25 * Fi, zTope, normal, semi, fondo);
+                    if (s == null) { avisos.Add(Messages.Bzs()); continue; }
+                    s.Name = ElevacionesCommand.UniqueViewName(doc, Messages.Byo() + letra);
+                    vistas.Add((s, "CORTE " + letra + "-" + letra));
+                }
+                if (vistas.Count == 0) { t.RollBack(); Aviso.Mostrar(Titulo, Messages.Bzs()); return Result.Failed; }
+                int escala = ChooseScale(vistas.Select(v => v.s).ToList(), 0);
+                foreach (var (s, _) in vistas) s.Scale = escala;
+                doc.Regenerate();
+                hoja = BuildSheet(doc, vistas, 1, avisos, out _);
+                t.Commit();
+            }
+            if (!ModoPrueba.Activo)
+            {
+                try { app.ActiveUIDocument.ActiveView = hoja; } catch (Exception) { }
+                if (avisos.Count > 0) Informe.Mostrar(Titulo, hoja?.SheetNumber ?? "", avisos);
+            }
+            return Result.Succeeded;
+        }
+
         static void PruneSectionViews(Document doc)
         {
             // Templates are excluded, and the name prefix is matched ordinally, so case and

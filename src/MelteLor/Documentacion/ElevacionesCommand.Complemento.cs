@@ -24,7 +24,7 @@ namespace MelteLor.Documentacion
         /// Bounding boxes of the walls, floors, roofs and columns that rise more than 2 cm above
         /// ground (the same bound HideLowElements uses).
         /// </summary>
-        private static List<BoundingBoxXYZ> CajasDelEdificio(Document doc, double zSuelo)
+        internal static List<BoundingBoxXYZ> CajasDelEdificio(Document doc, double zSuelo)
         {
             return new FilteredElementCollector(doc).WhereElementIsNotElementType()
                 .Where(e => e.Category != null && CategoriasEdificio.Contains(e.Category.BuiltInCategory))

@@ -36,6 +36,17 @@ namespace MelteLor.Documentacion
             new SystemDefinition(SistemasIS.AguasResiduales, "PB IS 32 AGUA PLUVIAL POR PLANTA", "PB IS 32 - FONTANERÍA - AGUA PLUVIAL - %0 PLANTA", 4, new[] { "PLANTA - GREEN", "PLANTA - LEYENDA" }),
         };
 
+        /// <summary>
+        /// The first commit holds the steps of this job (filters, view ranges, sheet numbers, link
+        /// visibility) but not the body that joins them: past the licence gate, as its siblings
+        /// have it, the command changes nothing and returns Cancelled.
+        /// </summary>
+        protected override Autodesk.Revit.UI.Result Ejecutar(Autodesk.Revit.UI.ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            if (!global::App.Icons.LicenseGate.IsCommandAllowed(commandData.Application, GetType(), true)) return Autodesk.Revit.UI.Result.Cancelled;
+            return Autodesk.Revit.UI.Result.Cancelled;
+        }
+
         #region Generación de las láminas
 
         internal static (string, string, string, string) IsDefaultRoomName(string h)
