@@ -170,7 +170,7 @@ namespace MelteLor.Documentacion
             }
             return todos.Count > 0
                 ? todos.OrderBy(t => t.score).Select(t => (t.pos, t.h, t.v, t.caja)).ToList()
-                : new List<(XYZ, HorizontalTextAlignment, VerticalTextAlignment, BoundingBox)>();
+                : new List<(XYZ pos, HorizontalTextAlignment h, VerticalTextAlignment v, BoundingBox caja)>();
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace MelteLor.Documentacion
                 var puntosLocales = GetColumnOutline(col);
                 // Fewer than three points cannot form an outline, so bounding-box corners are used
                 // instead.
-                var candidatos = puntosLocales.Count >= 3 ? GetCandidatePlacements(puntosLocales, nombre, escala) : new List<(XYZ, HorizontalTextAlignment, VerticalTextAlignment, BoundingBox)>();
+                var candidatos = puntosLocales.Count >= 3 ? GetCandidatePlacements(puntosLocales, nombre, escala) : new List<(XYZ pos, HorizontalTextAlignment h, VerticalTextAlignment v, BoundingBox caja)>();
                 if (candidatos.Count == 0)
                     candidatos = Enumerable.Range(0, 4).Select(i => ComputeLabelPlacement(bb, nombre, escala, i)).ToList();
 

@@ -395,10 +395,10 @@ namespace MelteLor.Documentacion
             ScaleOptions opciones;
             opciones.vistas = vistas;
             opciones.escalas = new[] { 50, 75, 100, 125, 150, 200, 250 };
-            // Each layout is rated by ParaTodasEscalas. The lower result is preferred, and side by
+            // Each layout is rated by SelectScaleAndLayout. The lower result is preferred, and side by
             // side wins ties.
-            int maxLS = ParaTodasEscalas(LadoALado, ref opciones);
-            int maxHS = ParaTodasEscalas(UnaSobreOtra, ref opciones);
+            int maxLS = SelectScaleAndLayout(LadoALado, ref opciones);
+            int maxHS = SelectScaleAndLayout(UnaSobreOtra, ref opciones);
             var alzados = maxHS < maxLS ? UnaSobreOtra : LadoALado;
 
             int mejor = Math.Min(maxLS, maxHS);
@@ -406,16 +406,16 @@ namespace MelteLor.Documentacion
             // standalone layout is tried. It is used if it rates lower, capped at 250.
             if (forzada <= 0 && mejor > 100 && opciones.vistas.Count > 0)
             {
-                int maxS = ParaTodasEscalas(Sola, ref opciones);
+                int maxS = SelectScaleAndLayout(Sola, ref opciones);
                 if (maxS < mejor)
                     return (Math.Min(maxS, opciones.escalas[opciones.escalas.Length - 1]), Sola);
             }
             // With a forced scale, the standalone layout is chosen only when its rating is at or
             // under that scale while both table layouts rate above it.
             if (forzada > 0 && opciones.vistas.Count > 0
-                && ParaTodasEscalas(Sola, ref opciones) <= forzada
-                && ParaTodasEscalas(LadoALado, ref opciones) > forzada
-                && ParaTodasEscalas(UnaSobreOtra, ref opciones) > forzada)
+                && SelectScaleAndLayout(Sola, ref opciones) <= forzada
+                && SelectScaleAndLayout(LadoALado, ref opciones) > forzada
+                && SelectScaleAndLayout(UnaSobreOtra, ref opciones) > forzada)
                 return (forzada, Sola);
             // Otherwise the forced scale is used, or else the best rating capped at 250, with the
             // layout picked above.

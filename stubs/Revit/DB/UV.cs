@@ -18,5 +18,6 @@ namespace Autodesk.Revit.DB
         public static UV operator +(UV a, UV b) => a.Add(b);
         public static UV operator -(UV a, UV b) => a.Subtract(b);
         public static UV operator *(UV a, double f) => a.Multiply(f);
+        public static UV operator /(UV a, double f) => a.Multiply(1.0 / f);
     }
 }
