@@ -203,18 +203,18 @@ namespace MelteLor.Documentacion
             bool spcot = ofp.LeerSiNo(Messages.IX()) && zapatas.Count > 0;        // sólo si hay zapatas
 
             // --- Numeración por zapata, misma para cota y malla ---
-            ctx.CodesZ = AssignCodes(zapatas, DelegateCache.Instance.GetCuboidDimensions, Messages.aCg(), c => c.Host);
+            ctx.CodesZ = AssignTypeMarks(zapatas, DelegateCache.Instance.GetCuboidDimensions, Messages.aCg(), c => c.Host);
             // Numeración por zanca
-            var codC = AssignCodes(zancas, DelegateCache.Instance.GetBoxDimensions, Messages.aCL(), b => b.Foundation);
+            var codC = AssignTypeMarks(zancas, DelegateCache.Instance.GetBoxDimensions, Messages.aCL(), b => b.Foundation);
             // Dimensiones y numeración de las vigas
             ctx.DimensionsById = vigas.ToDictionary(fi => fi.Id, DelegateCache.Instance.GetFamilyInstanceSize);
             // Beam dimensions are stored before coding because they are read again for every beam
             // label. Each collected beam therefore has an entry.
-            var codVigas = AssignCodes(vigas, ctx.DimensionsOf, Messages.blb(), fi => fi);
+            var codVigas = AssignTypeMarks(vigas, ctx.DimensionsOf, Messages.blb(), fi => fi);
             // Losas: si todas tienen el mismo espesor se rotulan con su nombre; si no, se numeran
             ctx.CodesP = slabs.Select(x => Math.Round(x.Espesor, 3)).Distinct().Count() <= 1
                    ? slabs.ToDictionary(x => x.Floor.Id, DelegateCache.Instance.GetSlabLabel)
-                   : AssignCodes(slabs, DelegateCache.Instance.GetSlabDimensions, Messages.YI(), s => s.Floor);
+                   : AssignTypeMarks(slabs, DelegateCache.Instance.GetSlabDimensions, Messages.YI(), s => s.Floor);
 
             // Armaduras agrupadas por anfitrión
             ctx.porHost = (mallas || spcot) ? RebarPositionTools.GroupRebarsByHost(doc) : new Dictionary<ElementId, List<Element>>();

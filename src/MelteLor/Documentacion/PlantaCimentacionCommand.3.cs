@@ -21,8 +21,6 @@ namespace MelteLor.Documentacion
 {
     public partial class PlantaCimentacionCommand : ComandoSeguro
     {
-        private const double TituloCorte = 14.0;
-
         /// <summary>
         /// Invariant culture with up to two decimals: 1.5 gives "1.5", 2.0 gives "2", 0.125 gives
         /// "0.13".
@@ -476,7 +474,7 @@ namespace MelteLor.Documentacion
             for (int i = 0; i < 2; i++)
             {
                 List<string> list = (from c in q
-                                     where c.Eje == i
+                                     where c.Axis == i
                                      orderby !c.Superior
                                      select ComposeText(c, dosCapas)).ToList();
                 if (list.Count == 0)
@@ -531,8 +529,8 @@ namespace MelteLor.Documentacion
             {
                 bool sup = array[i];
                 string arg = (sup ? "SUPERIOR" : "INFERIOR");
-                string text = string.Join(" · ", ml.Where((GridLabel c) => c.Eje == n && c.Superior == sup).Select((GridLabel c) => c.Texto));
-                string text2 = string.Join(" · ", ml.Where((GridLabel c) => c.Eje != n && c.Superior == sup).Select((GridLabel c) => c.Texto));
+                string text = string.Join(" · ", ml.Where((GridLabel c) => c.Axis == n && c.Superior == sup).Select((GridLabel c) => c.Texto));
+                string text2 = string.Join(" · ", ml.Where((GridLabel c) => c.Axis != n && c.Superior == sup).Select((GridLabel c) => c.Texto));
                 if (text.Length == 0 && text2.Length == 0)
                 {
                     continue;

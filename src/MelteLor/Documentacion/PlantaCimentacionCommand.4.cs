@@ -19,11 +19,6 @@ namespace MelteLor.Documentacion
 {
     public partial class PlantaCimentacionCommand : ComandoSeguro
     {
-        // Escala de las secciones de detalle.
-        private const int EscalaCorte = 25;
-        // Un milímetro en pies decimales de Revit.
-        private const double FeetPerMillimetre = 0.0032808398950131233;
-
         /// <summary>Crea la sección de detalle del elemento descrito, con sus rótulos y cotas.</summary>
         private static FootingRecord CreateSectionView(Document doc, ViewFamilyType tipoPlanta,
             ColumnRecord corte, string etiqueta, List<ColumnRecord> todos, List<Level> niveles,

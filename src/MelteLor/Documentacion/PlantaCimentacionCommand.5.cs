@@ -21,35 +21,11 @@ namespace MelteLor.Documentacion
     public partial class PlantaCimentacionCommand : ComandoSeguro
     {
         /// <summary>
-        /// Printed after the scale label under every section view; it has no part in the layout.
-        /// </summary>
-        private const int EscalaCorte = 25;
-        /// <summary>
-        /// Added to each view's height in FitViews so that the number, title and scale label drawn
-        /// below a viewport get room.
-        /// </summary>
-        private const double TituloCorte = 14; // mm de cota de cabecera
-        /// <summary>
         /// Used for counts and level numbers shown to the user, while dimensions and depths are
         /// formatted with Inv.
         /// </summary>
         private static readonly CultureInfo LocalCulture = CultureInfo.GetCultureInfo(Resources.Messages.Cultura());
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-        /// <summary>
-        /// There are 304.8 mm in a foot, so every millimetre layout value is multiplied by this
-        /// before it reaches the API, and outlines are divided by it on the way back.
-        /// </summary>
-        private const double FeetPerMillimetre = 1.0 / 304.8;
-
-        /// <summary>
-        /// Gap serves both as the outer frame offset and as the horizontal space between section
-        /// views; InfoColumnX is the x of the vertical line that separates the drawing area from
-        /// the tables column.
-        /// </summary>
-        private const double Gap = 10, InfoColumnX = 620;
-
-        private sealed partial record FoundationFrame(XYZ Centro, XYZ AxisX, XYZ AxisY, double SizeX, double SizeY, double Zmin, double TopZ);
-
         /// <summary>
         /// A level counts as foundation when its lowercased name contains any one of the four
         /// resource strings.

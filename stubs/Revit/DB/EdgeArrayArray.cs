@@ -12,5 +12,7 @@ namespace Autodesk.Revit.DB
 
         public IEnumerator<EdgeArray> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        [System.Runtime.CompilerServices.IndexerName("Elemento")]
+        public EdgeArray this[int index] => _items[index];
     }
 }
