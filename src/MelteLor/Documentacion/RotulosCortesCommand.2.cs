@@ -109,7 +109,7 @@ namespace MelteLor.Documentacion
         }
 
         /// <summary>
-        /// Creates a room tag for box.Face.R, then moves it within the view plane so its head lands
+        /// Creates a room tag for box.Face.Room, then moves it within the view plane so its head lands
         /// at (u, w). On any failure it returns null after deleting any partial tag.
         /// </summary>
         private static RoomTag CreateRoomTag(CutSession session, ViewContext view,
@@ -124,7 +124,7 @@ namespace MelteLor.Documentacion
             {
                 XYZ point = view.PointAtCutDepth(u, w);
                 tag = view.Doc.Create.NewRoomTag(
-                    new LinkElementId(box.Face.R.Id),
+                    new LinkElementId(box.Face.Room.Id),
                     new UV(point.X, point.Y),
                     view.View.Id);
                 // A null result is turned into an exception so it goes through the same cleanup

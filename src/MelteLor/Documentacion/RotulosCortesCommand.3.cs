@@ -37,17 +37,17 @@ namespace MelteLor.Documentacion
             {
                 List<SpotDimensionType> spd = new FilteredElementCollector(d)
                     .OfClass(typeof(SpotDimensionType)).Cast<SpotDimensionType>()
-                    .Where(z => z.FamilyName == PendienteNombreFamilia).ToList();
+                    .Where(z => z.StyleType == DimensionStyleType.SpotElevation).ToList();
                 if (spd.Count == 0)
                     return (null, false);
-                SpotDimensionType t = spd.FirstOrDefault(z => z.Name == PendienteNombreTipo);
+                SpotDimensionType t = spd.FirstOrDefault(z => z.Name == NombreCota);
                 if (t == null)
                 {
                     // Duplicates the first type the collector yields. Like all edits here, it
                     // needs an open transaction.
-                    t = (SpotDimensionType)spd[0].Duplicate(PendienteNombreTipo);
+                    t = (SpotDimensionType)spd[0].Duplicate(NombreCota);
                     SetParameterValue(t, BuiltInParameter.TEXT_SIZE, 0.008202099737532808);
-                    SetParameterValue(t, BuiltInParameter.TEXT_FONT, PendienteTipoTexto);
+                    SetParameterValue(t, BuiltInParameter.TEXT_FONT, Resources.Messages.aqp());
                 }
                 // Unidades +0.00%:
                 bool ok = false;

@@ -268,6 +268,12 @@ namespace MelteLor.Documentacion
                 init { maxY = value; }
             }
 
+            // The corners under the names most call sites read them by.
+            public double X0 => MinX;
+            public double Y0 => MinY;
+            public double X1 => MaxX;
+            public double Y1 => MaxY;
+
             public LabelRect(double s, double t, double u, double v)
             {
                 minX = s;

@@ -24,5 +24,13 @@ namespace Autodesk.Revit.Creation
             if (dimensionType != null) d.TypeId = dimensionType.Id;
             return d;
         }
+        public SpotDimension NewSpotElevation(View view, Reference reference, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader)
+        {
+            var s = _doc.Add(new SpotDimension { OwnerViewId = view.Id, Referencia = reference, Punto = refPt, Line = Line.CreateBound(origin, end), TextPosition = end });
+            s.AddParameter(BuiltInParameter.SPOT_ELEV_SINGLE_OR_UPPER_VALUE, refPt.Z);
+            return s;
+        }
+        public DB.Architecture.RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId)
+            => _doc.Add(new DB.Architecture.RoomTag { OwnerViewId = viewId, RoomId = roomId.HostElementId, TagHeadPosition = new XYZ(point.U, point.V, 0) });
     }
 }

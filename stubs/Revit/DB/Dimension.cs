@@ -7,5 +7,13 @@ namespace Autodesk.Revit.DB
         public Line Line { get; internal set; }
         public FamilyParameter FamilyLabel { get; set; }
         public bool IsLocked { get; set; }
+        public Curve Curve => Line;
+        public List<DimensionSegment> Segmentos { get; } = new();
+        public int NumberOfSegments => Math.Max(1, Segmentos.Count);
+        public DimensionSegmentArray Segments { get { var a = new DimensionSegmentArray(); a.AddRange(Segmentos); return a; } }
+        /// <summary>Stand-in: the middle of the dimension line.</summary>
+        public XYZ Origin => Line == null ? null : Line.Evaluate(0.5, true);
+        public double? Value => Line?.Length;
+        public XYZ TextPosition { get; set; }
     }
 }

@@ -131,5 +131,8 @@ namespace Autodesk.Revit.DB
         public Architecture.Room GetRoomAtPoint(XYZ point, Phase phase)
             => Elements.OfType<Architecture.Room>().FirstOrDefault(r => r.get_BoundingBox(null) is BoundingBoxXYZ b
                 && point.X >= b.Min.X && point.X <= b.Max.X && point.Y >= b.Min.Y && point.Y <= b.Max.Y && point.Z >= b.Min.Z && point.Z <= b.Max.Z);
+        /// <summary>Stand-in only: the default family type of each category, as a test sets it.</summary>
+        public Dictionary<long, ElementId> DefaultFamilyTypes { get; } = new();
+        public ElementId GetDefaultFamilyTypeId(ElementId familyCategoryId) => DefaultFamilyTypes.TryGetValue(familyCategoryId.Value, out var id) ? id : ElementId.InvalidElementId;
     }
 }

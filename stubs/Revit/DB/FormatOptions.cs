@@ -12,5 +12,8 @@ namespace Autodesk.Revit.DB
         {
         "m" => v * 0.3048, "mm" => v * 304.8, "m2" => v * 0.09290304, "m3" => v * 0.028316846592, "kg/m" => v / 0.3048, _ => v,
         };
+        public bool UsePlusPrefix { get; set; }
+        public bool SuppressTrailingZeros { get; set; }
+        public bool CanUsePlusPrefix() => true;
     }
 }

@@ -7,5 +7,6 @@ namespace Autodesk.Revit.DB
         public Reference Referencia { get; set; }
         public static IndependentTag Create(Document document, ElementId ownerDBViewId, Reference referenceToTag, bool addLeader, TagMode tagMode, TagOrientation tagOrientation, XYZ pnt)
             => document.Add(new IndependentTag { OwnerViewId = ownerDBViewId, Referencia = referenceToTag, TagHeadPosition = pnt });
+        public string TagText { get; set; }
     }
 }

@@ -1,0 +1,12 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public enum FindReferenceTarget
+    {
+        Element,
+        Face,
+        Edge,
+        Mesh,
+        All,
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public class ReferenceWithContext
+    {
+        public ReferenceWithContext(Reference reference, double proximity) { _reference = reference; Proximity = proximity; }
+        private readonly Reference _reference;
+        public double Proximity { get; }
+        public Reference GetReference() => _reference;
+    }
+}
