@@ -370,7 +370,7 @@ namespace MelteLor.Documentacion
                         r.Avisos.Add(Messages.bOn());
                     sesion.TNormal = GetOrCreateNoteType(doc, false);
                     sesion.TNegrita = GetOrCreateNoteType(doc, true);
-                    sesion.Edificio = ElevacionesCommand.A(doc, sesion.BaseElevation);
+                    sesion.Edificio = ElevacionesCommand.CajasDelEdificio(doc, sesion.BaseElevation);
                     foreach (View v in vistas)
                     {
                         // Invalid or non-section entries are skipped. The per-view catch keeps one
@@ -428,7 +428,7 @@ namespace MelteLor.Documentacion
             contexto.CollectElements();
 
             bool rotulado = false;
-            // Elevations skip cut boxes and both A calls and go straight to PlaceSpanLabels.
+            // Elevations skip cut boxes and both plateau calls and go straight to PlaceSpanLabels.
             if (vista.ViewType != ViewType.Elevation)
             {
                 // Cut boxes are built only when a room model exists and either room or finish
@@ -444,15 +444,15 @@ namespace MelteLor.Documentacion
                         ModoPrueba.Registrar(string.Format(Messages.bOR(), vista.Name, contexto.NMuebles));
                     BuildLabelPlacements(sesion, contexto, cajas);
                 }
-                // When this A call returns true the view counts as labelled; the second A call
+                // When FindTopPlateau returns true the view counts as labelled; PlaceTopLevelMark
                 // runs only when Ntt is enabled, reusing zSuelo and cercos.
-                if (A(sesion, contexto, out double zSuelo, out List<(double zD, Reference pared, XYZ cara)> cercos))
+                if (FindTopPlateau(sesion, contexto, out double zSuelo, out List<(double zD, Reference pared, XYZ cara)> cercos))
                 {
                     rotulado = true;
-                    if (sesion.Options.Ntt) A(sesion, contexto, zSuelo, cercos);
+                    if (sesion.Options.Ntt) PlaceTopLevelMark(sesion, contexto, zSuelo, cercos);
                 }
             }
-            // PlaceSpanLabels runs only when neither the cut boxes nor the A call labelled the
+            // PlaceSpanLabels runs only when neither the cut boxes nor FindTopPlateau labelled the
             // view.
             if (!rotulado) PlaceSpanLabels(sesion, contexto);
             // Storing what was created is what lets DeleteStoredElements clear it on the next run.

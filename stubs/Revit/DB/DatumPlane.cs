@@ -3,6 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class DatumPlane : Element
     {
-
+        public IList<Curve> GetCurvesInView(DatumExtentType extentMode, View view)
+            => this is Grid g ? g.GetCurvesInView(extentMode, view) : new List<Curve>();
+        public bool IsBubbleVisibleInView(DatumEnds datumEnd, View view)
+            => this is Grid g ? g.IsBubbleVisibleInView(datumEnd, view) : this is Level l && l.IsBubbleVisibleInView(datumEnd, view);
     }
 }

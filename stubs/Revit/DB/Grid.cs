@@ -1,7 +1,7 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB
 {
-    public class Grid : Element
+    public class Grid : DatumPlane
     {
         public Curve Curve { get; set; }
         public bool IsCurved => Curve is not Line;

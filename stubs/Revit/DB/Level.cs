@@ -1,7 +1,7 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB
 {
-    public class Level : Element
+    public class Level : DatumPlane
     {
         public double Elevation { get; set; }
         public double ProjectElevation { get; set; }
