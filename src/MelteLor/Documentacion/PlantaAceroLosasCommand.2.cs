@@ -121,15 +121,15 @@ namespace MelteLor.Documentacion
                 var first = lines[0];
                 // The whole layer takes its role from its first bar. For example, a direction
                 // (0.95, 0.31, 0) against U = (1, 0, 0) gives alongU = 0.95. That passes 0.9,
-                // which is about 26 degrees, so the boolean from A picks Inferior when true and
-                // Superior when false.
+                // which is about 26 degrees, so the boolean from A picks Positivo (bottom) when true and
+                // Baston (top) when false.
                 var alongU = Math.Abs(first.Direction.DotProduct(classifier.frameHolder.frameGeometry.U));
                 var alongV = Math.Abs(first.Direction.DotProduct(classifier.frameHolder.frameGeometry.V));
                 var bottom = classifier.frameHolder.A(first);
                 RebarRole role;
                 // Bars along V are kept only when A returns false, as Temperatura. Bars along V
                 // with A true, and bars at a skew to both axes, only raise Otras.
-                if (alongU >= 0.9) role = bottom ? RebarRole.Inferior : RebarRole.Superior;
+                if (alongU >= 0.9) role = bottom ? RebarRole.Positivo : RebarRole.Baston;
                 else if (alongV >= 0.9 && !bottom) role = RebarRole.Temperatura;
                 else { data.Otras++; continue; }
                 classifier.segunU = role != RebarRole.Temperatura;

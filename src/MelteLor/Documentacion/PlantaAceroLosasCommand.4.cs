@@ -18,8 +18,6 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using MelteLor;
 using MelteLor.Comun;
-using MelteLor.Modelado;
-using MelteLor.Revit.Calculo;
 
 namespace MelteLor.Documentacion
 {
@@ -498,28 +496,6 @@ namespace MelteLor.Documentacion
             public Dictionary<string, List<double>> Bastones = new Dictionary<string, List<double>>(StringComparer.Ordinal);
             public SortedSet<string> Temperaturas = new SortedSet<string>(StringComparer.Ordinal);
             public SortedSet<string> MallasTxt = new SortedSet<string>(StringComparer.Ordinal);
-        }
-
-        private readonly partial struct Rect4 : IEquatable<Rect4>
-        {
-            /// <summary>
-            /// Four immutable doubles compared by value through IEquatable.
-            /// </summary>
-            private readonly double centre;
-            private readonly double secondValue;
-            private readonly double startSpacing;
-            private readonly double endSpacing;
-
-            /// <summary>
-            /// Stores the four values unchanged.
-            /// </summary>
-            public Rect4(double centre, double secondValue, double startSpacing, double endSpacing)
-            {
-                this.centre = centre;
-                this.secondValue = secondValue;
-                this.startSpacing = startSpacing;
-                this.endSpacing = endSpacing;
-            }
         }
     }
 }
