@@ -46,7 +46,7 @@ namespace MelteLor.Documentacion
                     // MeasureSegment is used for that cell.
                     var medidor = new SegmentDistanceEvaluator();
                     medidor.Origin = new XYZ(xMin + (xMax - xMin) * (ix + 0.5) / n, yMin + (yMax - yMin) * (iy + 0.5) / n, 0);
-                    if (!PenetraConPolilinea(bordes, medidor.Origin)) continue;             // descartar puntos fuera del polígono
+                    if (!IsInsidePolygon(bordes, medidor.Origin)) continue;             // descartar puntos fuera del polígono
                     double margen = bordes.Min(medidor.MeasureSegment);
                     // The best margin starts at -1, so the first interior sample whose
                     // nearest-edge distance is above -1 replaces the empty result. Ties keep the

@@ -394,10 +394,10 @@ namespace MelteLor.Documentacion
                     List<Grid> grids = (from Grid grid in new FilteredElementCollector(document, vista.Id).OfClass(typeof(Grid))
                         where grid is Grid
                         select grid).ToList();
-                    // Grids are dimensioned only when there are at least two and FindInteriorPoint
+                    // Grids are dimensioned only when there are at least two and HasAtMostTwoGridDirections
                     // returns true. With two or more grids that fail the test, a note is added.
                     // With fewer than two grids, nothing is reported.
-                    if (grids.Count >= 2 && FindInteriorPoint(grids))
+                    if (grids.Count >= 2 && HasAtMostTwoGridDirections(grids))
                     {
                         try
                         {
