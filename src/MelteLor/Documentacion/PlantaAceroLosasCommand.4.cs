@@ -439,6 +439,8 @@ namespace MelteLor.Documentacion
             public double Sep;
             public string Diam = Resources.Messages.bu();
             public List<double> Pos = new List<double>();
+            /// <summary>The span (between supports) the series was drawn in, from 1; 0 while no support places it.</summary>
+            public int Numero;
         }
 
         /// <summary>
@@ -460,6 +462,8 @@ namespace MelteLor.Documentacion
             public bool DeMelteLor;
             public List<(XYZ, XYZ)> Bordes = new List<(XYZ, XYZ)>();
             public XYZ Mayor = XYZ.BasisX;
+            /// <summary>A mesh drawn by MelteLor itself (DeMelteLor) keeps to the slab's layout.</summary>
+            public bool EnArmonia => DeMelteLor;
         }
 
         /// <summary>
@@ -496,6 +500,13 @@ namespace MelteLor.Documentacion
             public Dictionary<string, List<double>> Bastones = new Dictionary<string, List<double>>(StringComparer.Ordinal);
             public SortedSet<string> Temperaturas = new SortedSet<string>(StringComparer.Ordinal);
             public SortedSet<string> MallasTxt = new SortedSet<string>(StringComparer.Ordinal);
+            /// <summary>Tops of the level's slabs (with and without steel), in feet.</summary>
+            private IEnumerable<double> Topes => Losas.Select(l => (Element)l.Losa).Concat(SinAcero)
+                .Select(e => e.get_BoundingBox(null)).Where(b => b != null).Select(b => b.Max.Z).DefaultIfEmpty(Nivel.ProjectElevation);
+            /// <summary>Level elevation minus the highest slab top (negative when the slab is above the level).</summary>
+            public double Delta => Nivel.ProjectElevation - Topes.Max();
+            /// <summary>How far the highest slab top rises over the lowest one.</summary>
+            public double SobreLosa => Topes.Max() - Topes.Min();
         }
     }
 }

@@ -223,8 +223,8 @@ namespace MelteLor.Documentacion
             /// </summary>
             internal bool ContainsPositionInSeparations(RebarSeries v)
             {
-                return v.Pos[0] - v.Spacing / 2d - Tolerance <= Position
-                    && Position <= v.Pos[v.Pos.Count - 1] + v.Spacing / 2d + Tolerance;
+                return v.Pos[0] - v.Sep / 2d - Tolerance <= Position
+                    && Position <= v.Pos[v.Pos.Count - 1] + v.Sep / 2d + Tolerance;
             }
         }
 
@@ -240,8 +240,8 @@ namespace MelteLor.Documentacion
             internal bool ContainsCenterAndPosition(RebarSeries v, double position)
             {
                 return v.LengthStart - Tolerance <= SpanCenter && SpanCenter <= v.LengthEnd + Tolerance
-                    && v.Pos[0] - v.Spacing / 2d - Tolerance <= position
-                    && position <= v.Pos[v.Pos.Count - 1] + v.Spacing / 2d + Tolerance;
+                    && v.Pos[0] - v.Sep / 2d - Tolerance <= position
+                    && position <= v.Pos[v.Pos.Count - 1] + v.Sep / 2d + Tolerance;
             }
 
             internal bool ContainsSpanPosition(RebarSeries v)

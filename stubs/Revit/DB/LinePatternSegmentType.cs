@@ -1,0 +1,5 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB
+{
+    public enum LinePatternSegmentType { Dash, Space, Dot }
+}

@@ -1,0 +1,8 @@
+// Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
+namespace Autodesk.Revit.DB.Structure
+{
+    public class AreaReinforcementCurve : CurveElement
+    {
+        public Curve Curve => GeometryCurve;
+    }
+}
