@@ -71,6 +71,22 @@ namespace MelteLor.Documentacion
         }
 
         /// <summary>
+        /// Hides in the view the direct shapes MelteLor itself made (ApplicationId bAO, the same
+        /// shapes Ejecutar offers to halftone or hide).
+        /// </summary>
+        internal static void a(Document doc, View vista)
+        {
+            List<ElementId> formas = new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Cast<DirectShape>()
+                .Where(d => d.ApplicationId == Resources.Messages.bAO() && d.CanBeHidden(vista))
+                .Select(d => d.Id).ToList();
+            if (formas.Count > 0)
+            {
+                try { vista.HideElements(formas); }
+                catch (Exception) { }
+            }
+        }
+
+        /// <summary>
         /// Last touch for a finished view: the crop box stays active and hidden, and the view is
         /// regenerated so the sheet reads its final extent.
         /// </summary>

@@ -215,7 +215,7 @@ namespace MelteLor.Documentacion
                     AxisZ = XYZ.BasisZ,
                     Mira = sec.ViewDirection.Negate().Normalize(),
                     Prof = prof,
-                    ScaleMm = Mm * escala
+                    ScaleMm = MillimetersToFeet * escala
                 };
                 // Each entry of issQ is an annotation rectangle in view coordinates. The first
                 // entry is the framed stair itself, with heights taken relative to the origin's Z.

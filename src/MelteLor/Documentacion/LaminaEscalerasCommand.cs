@@ -387,7 +387,7 @@ namespace MelteLor.Documentacion
 
             // The number of distinct stairs is taken from the created views, so a stair whose
             // flights all failed is not counted.
-            int distintas = laminas.Select(c => c.Stairs2).Distinct().Count();
+            int distintas = laminas.Select(c => c.Info).Distinct().Count();
             List<string> resumen = new List<string>();
             resumen.Add(string.Format(Messages.LaminaAEscalaCreada(), distintas, conteo.Cortes, escala)
                 + (conteo.Tipicos > 0 ? string.Format(Messages.TipicosCreados(), conteo.Tipicos)
@@ -535,7 +535,8 @@ namespace MelteLor.Documentacion
                     opcionesGeometria = new Options();
                     opcionesGeometria.DetailLevel = ViewDetailLevel.Fine;
                 }
-                CollectSolids(elemento.get_Geometry(opcionesGeometria), solidos);
+                SolidCollector colector = new SolidCollector { res = solidos };
+                CollectSolids(elemento.get_Geometry(opcionesGeometria), ref colector);
             }
             catch (Exception)
             {

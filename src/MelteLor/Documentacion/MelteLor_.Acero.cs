@@ -217,6 +217,9 @@ public partial class LaminaEscalerasCommand : ComandoSeguro
         public string Hoja = Resources.Messages.bu();
 
         public bool Desarrollado;
+
+        /// <summary>The stair's plan (the walkable plan with its visibility trace), as opposed to its sections.</summary>
+        public bool Visibilidad => View is ViewPlan;
     }
 
     private sealed class DimensionOutcome
