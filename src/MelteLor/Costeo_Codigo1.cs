@@ -35,7 +35,7 @@ namespace MelteLor
 
     public enum SketchMemberKind { Unspecified, TiedColumn, Placa }
 
-    public enum SketchMode { Select, AddBar, AddRow, MirrorRow, AddFace, DrawTie, Erase }
+    public enum SketchMode { Select, AddBar, AddRow, MirrorRow, AddFace, DrawTie, Erase, Pan }
 
     public enum SketchTieKind { Closed, Open }
 
@@ -56,5 +56,5 @@ namespace MelteLor
 
     public enum StackIssueSeverity { Warning, Error }
 
-    public enum Visor3DCapa { Barras, Estribos, Concreto, Apoyos, Inferior, Superior }
+    public enum Visor3DCapa { Barras, Estribos, Concreto, Apoyos, Inferior, Superior, Refuerzo, Reparticion, Tarrajeo, Pintura }
 }

@@ -21,7 +21,7 @@ namespace MelteLor.Documentacion
 
         /// <summary>
         /// Ray casts against the temporary 3D view: tops (roofs and floors), floors, ceilings
-        /// (ceilings and floors), walls, and anything in front of an opening.
+        /// (ceilings and floors), walls, and the walls, floors, openings and generic models in front of an opening.
         /// </summary>
         private sealed class DimensionState
         {
@@ -34,7 +34,7 @@ namespace MelteLor.Documentacion
                 Piso = Por(BuiltInCategory.OST_Floors);
                 Techo = Por(BuiltInCategory.OST_Ceilings, BuiltInCategory.OST_Floors);
                 Muro = Por(BuiltInCategory.OST_Walls);
-                Frente = new ReferenceIntersector(null, FindReferenceTarget.Face, vista);
+                Frente = Por(BuiltInCategory.OST_Walls, BuiltInCategory.OST_Floors, BuiltInCategory.OST_Doors, BuiltInCategory.OST_Windows, BuiltInCategory.OST_GenericModel);
             }
 
             /// <summary>The nearest hit along the ray, or null when there is none or the cast fails.</summary>

@@ -17,6 +17,22 @@ namespace Autodesk.Revit.DB
         public IList<CompoundStructureLayer> GetLayers() => _layers.ToList();
         public double GetWidth() => _layers.Sum(l => l.Width);
             public List<CompoundStructureLayer> Layers { get; } = new();
-        public int LayerCount => _layers.Count;
+        private readonly List<(double Ancho, ElementId Material)> _capas = new();
+
+        /// <summary>Stand-in only: builds a structure from its layers.</summary>
+        public CompoundStructure(params (double Ancho, ElementId Material)[] capas) { _capas.AddRange(capas); }
+        internal CompoundStructure Copia() => new CompoundStructure(_capas.ToArray());
+
+        public int LayerCount => _capas.Count;
+        public double GetLayerWidth(int layerIdx) => _capas[layerIdx].Ancho;
+        public void SetLayerWidth(int layerIdx, double width) => _capas[layerIdx] = (width, _capas[layerIdx].Material);
+        public ElementId GetMaterialId(int layerIdx) => _capas[layerIdx].Material;
+        public void SetMaterialId(int layerIdx, ElementId materialId) => _capas[layerIdx] = (_capas[layerIdx].Ancho, materialId);
+        public EndCapCondition EndCap { get; set; }
+        public bool IsVerticallyCompound { get; set; }
+        public int VariableLayerIndex { get; set; } = -1;
+        /// <summary>The core: the structure layers (all layers when none is marked structure).</summary>
+        public int GetFirstCoreLayerIndex() { int i = _layers.FindIndex(l => l.Function == MaterialFunctionAssignment.Structure); return i < 0 ? 0 : i; }
+        public int GetLastCoreLayerIndex() { int i = _layers.FindLastIndex(l => l.Function == MaterialFunctionAssignment.Structure); return i < 0 ? _layers.Count - 1 : i; }
     }
 }

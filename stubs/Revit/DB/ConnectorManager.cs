@@ -3,6 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class ConnectorManager
     {
+        public ConnectorManager(Element owner) { Owner = owner; }
+
+        public Element Owner { get; }
         public ConnectorSet Connectors { get; } = new ConnectorSet();
     }
 }

@@ -44,14 +44,12 @@ namespace Autodesk.Revit.DB
         }
 
         public double Distance(XYZ point) => Project(point).Distance;
-        /// <summary>Origin at the point, BasisX the first derivative (numeric), per unit of the normalized or raw parameter.</summary>
         public Transform ComputeDerivatives(double parameter, bool normalized)
         {
-            double h = 1e-4;
-            double p0 = Math.Max(0, parameter - h), p1 = normalized ? Math.Min(1, parameter + h) : parameter + h;
-            var t = Transform.CreateTranslation(Evaluate(parameter, normalized));
-            t.BasisX = (Evaluate(p1, normalized) - Evaluate(p0, normalized)) / (p1 - p0);
-            return t;
+            double raw = normalized ? P0 + (P1 - P0) * parameter : parameter, h = Math.Max(1e-6, Math.Abs(P1 - P0) * 1e-6);
+            var t = Transform.CreateTranslation(At(raw)); t.BasisX = (At(raw + h) - At(raw - h)) / (2 * h); return t;
         }
+        public double ComputeNormalizedParameter(double rawParameter) => (rawParameter - P0) / (P1 - P0);
+        public void MakeBound(double startParameter, double endParameter) { P0 = startParameter; P1 = endParameter; }
     }
 }

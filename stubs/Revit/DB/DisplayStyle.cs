@@ -5,8 +5,10 @@ namespace Autodesk.Revit.DB
     {
         Undefined,
         ShadingWithEdges,
-        Shading,
+        Wireframe,
         HLR,
+        Shading,
         Realistic,
+
     }
 }

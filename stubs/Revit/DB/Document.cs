@@ -110,17 +110,24 @@ namespace Autodesk.Revit.DB
         private Creation.Document _create;
         public Creation.Document Create => _create ??= new Creation.Document(this);
         public ProjectInfo ProjectInformation { get; set; }
+        /// <summary>Stand-in only: the default type id per group (tests set them).</summary>
+        public Dictionary<ElementTypeGroup, ElementId> TiposPorDefecto { get; } = new();
+        public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) => TiposPorDefecto.TryGetValue(defaultTypeId, out var id) ? id : ElementId.InvalidElementId;
+        public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
+        public Architecture.Room GetRoomAtPoint(XYZ point) => Elements.OfType<Architecture.Room>().FirstOrDefault(r => r.get_BoundingBox(null) is BoundingBoxXYZ b && point.X >= b.Min.X && point.X <= b.Max.X && point.Y >= b.Min.Y && point.Y <= b.Max.Y && point.Z >= b.Min.Z && point.Z <= b.Max.Z);
+        public Architecture.Room GetRoomAtPoint(XYZ point, Phase phase) => GetRoomAtPoint(point);
+        private Family _ownerFamily;
+        public Family OwnerFamily => IsFamilyDocument ? _ownerFamily ??= Add(new Family()) : null;
+        public void ExportImage(ImageExportOptions options) => throw new NotSupportedException("Image export renders views in the host; the stand-in has no renderer.");
+        public bool LoadFamilySymbol(string filename, string name, out FamilySymbol symbol) { symbol = null; return false; }
         /// <summary>Joins the forms of a family: every form after the first cuts the first (stand-in).</summary>
         public void CombineElements(CombinableElementArray members)
         {
             if (members == null || members.Count < 2) throw new Exceptions.ArgumentException("Two or more elements are needed.");
             foreach (var m in members.Skip(1)) Joins.Add((m.Id, members[0].Id));
         }
-        /// <summary>The stand-in has no renderer.</summary>
-        public void ExportImage(ImageExportOptions options) => throw new NotSupportedException("The stand-in renders no images.");
         /// <summary>Stand-in only: the default type of each group, as a test sets it.</summary>
         public Dictionary<ElementTypeGroup, ElementId> DefaultTypes { get; } = new();
-        public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) => DefaultTypes.TryGetValue(defaultTypeId, out var id) ? id : ElementId.InvalidElementId;
         private Settings _settings;
         public Settings Settings => _settings ??= new Settings(this);
         /// <summary>The stand-in has no printer or DWG writer.</summary>
@@ -128,11 +135,12 @@ namespace Autodesk.Revit.DB
         public bool Export(string folder, string name, ICollection<ElementId> views, DWGExportOptions options) => throw new NotSupportedException("The stand-in exports no DWG.");
         public List<Phase> Fases { get; } = new();
         public PhaseArray Phases { get { var a = new PhaseArray(); a.AddRange(Fases); return a; } }
-        public Architecture.Room GetRoomAtPoint(XYZ point, Phase phase)
-            => Elements.OfType<Architecture.Room>().FirstOrDefault(r => r.get_BoundingBox(null) is BoundingBoxXYZ b
-                && point.X >= b.Min.X && point.X <= b.Max.X && point.Y >= b.Min.Y && point.Y <= b.Max.Y && point.Z >= b.Min.Z && point.Z <= b.Max.Z);
         /// <summary>Stand-in only: the default family type of each category, as a test sets it.</summary>
         public Dictionary<long, ElementId> DefaultFamilyTypes { get; } = new();
         public ElementId GetDefaultFamilyTypeId(ElementId familyCategoryId) => DefaultFamilyTypes.TryGetValue(familyCategoryId.Value, out var id) ? id : ElementId.InvalidElementId;
+        /// <summary>Stand-in only: the family document each family opens to, as a test gives it.</summary>
+        public Dictionary<ElementId, Document> FamilyDocuments { get; } = new();
+        public Document EditFamily(Family loadedFamily) =>
+            FamilyDocuments.TryGetValue(loadedFamily.Id, out var d) ? d : FamilyDocuments[loadedFamily.Id] = new Document { IsFamilyDocument = true };
     }
 }

@@ -13,5 +13,21 @@ namespace Autodesk.Revit.DB
 
         public IList<XYZ> Tessellate() => _curve.Tessellate();
         public Edge(XYZ start, XYZ end) : this(Line.CreateBound(start, end)) { }
+
+        /// <summary>Stand-in only: the twelve edges of a box.</summary>
+        internal static IEnumerable<Edge> DeCaja(XYZ a, XYZ b)
+        {
+            var p = new[] { new XYZ(a.X, a.Y, a.Z), new XYZ(b.X, a.Y, a.Z), new XYZ(b.X, b.Y, a.Z), new XYZ(a.X, b.Y, a.Z) };
+            var q = p.Select(v => new XYZ(v.X, v.Y, b.Z)).ToArray();
+            for (int i = 0; i < 4; i++)
+            {
+                yield return new Edge(p[i], p[(i + 1) % 4]);
+                yield return new Edge(q[i], q[(i + 1) % 4]);
+                yield return new Edge(p[i], q[i]);
+            }
+        }
+        public Curve Curve { get; }
+
+        public Curve AsCurveFollowingFace(Face faceForDirection) => Curve;
     }
 }

@@ -14,5 +14,6 @@ namespace Autodesk.Revit.DB
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
         [System.Runtime.CompilerServices.IndexerName("Elemento")]
         public EdgeArray this[int index] => _items[index];
+        private readonly List<EdgeArray> _loops = new();
     }
 }

@@ -13,5 +13,7 @@ namespace Autodesk.Revit.DB
             return Document.Add(copy);
         }
         public string FamilyName { get; set; } = "";
+        /// <summary>Copies what a kind of type holds besides its parameters.</summary>
+        protected virtual void CopyTypeData(ElementType copy) { }
     }
 }

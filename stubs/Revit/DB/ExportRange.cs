@@ -3,7 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public enum ExportRange
     {
-        CurrentView,
         SetOfViews,
+        VisibleRegionOfCurrentView,
+        CurrentView,
+
     }
 }

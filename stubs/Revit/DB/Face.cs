@@ -26,5 +26,6 @@ namespace Autodesk.Revit.DB
             XYZ d = p - f.Origin;
             return f.IsInside(new UV(d.DotProduct(f.XVector), d.DotProduct(f.YVector))) ? SetComparisonResult.Overlap : SetComparisonResult.Disjoint;
         }
+        public abstract Mesh Triangulate();
     }
 }

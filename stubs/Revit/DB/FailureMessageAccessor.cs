@@ -13,5 +13,12 @@ namespace Autodesk.Revit.DB
         private readonly FailureSeverity _severity;
         /// <summary>Stand-in only: a failure message of the given severity.</summary>
         public FailureMessageAccessor(FailureSeverity severity) { _severity = severity; }
+        public string DescriptionText { get; set; } = "";
+        public FailureMessageAccessor(FailureSeverity severity, string description, params FailureResolutionType[] resolutions)
+        { Severity = severity; Description = description; Resolutions = resolutions; }
+        public FailureResolutionType[] Resolutions { get; }
+        public FailureResolutionType CurrentResolutionType { get; private set; }
+        public bool HasResolutionOfType(FailureResolutionType type) => Resolutions.Contains(type);
+        public void SetCurrentResolutionType(FailureResolutionType type) => CurrentResolutionType = type;
     }
 }

@@ -8,5 +8,7 @@ namespace Autodesk.Revit.DB
         public IList<FailureMessageAccessor> GetFailureMessages() => Messages.ToList();
         public void DeleteWarning(FailureMessageAccessor failure) => Messages.Remove(failure);
         private readonly List<FailureMessageAccessor> _messages = new();
+        public FailuresAccessor(IEnumerable<FailureMessageAccessor> messages) { _messages = messages.ToList(); }
+        public void ResolveFailure(FailureMessageAccessor failure) => _messages.Remove(failure);
     }
 }

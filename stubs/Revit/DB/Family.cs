@@ -8,5 +8,7 @@ namespace Autodesk.Revit.DB
         public bool IsEditable => true;
         public bool IsInPlace { get; set; }
         public ISet<ElementId> GetFamilySymbolIds() => new HashSet<ElementId>(SymbolIds);
+        public Structure.StructuralMaterialType StructuralMaterialType { get; set; }
+        public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
     }
 }

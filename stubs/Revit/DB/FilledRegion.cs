@@ -3,10 +3,11 @@ namespace Autodesk.Revit.DB
 {
     public class FilledRegion : Element
     {
+        public IList<CurveLoop> Contornos { get; private set; }
+        public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> profileLoops)
+            => document.Add(new FilledRegion { TypeId = typeId, OwnerViewId = viewId, Contornos = profileLoops });
         /// <summary>Stand-in only: the boundary loops of the region.</summary>
         public IList<CurveLoop> Boundaries { get; private set; } = new List<CurveLoop>();
-        public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
-            => document.Add(new FilledRegion { TypeId = typeId, OwnerViewId = viewId, Boundaries = boundaries });
         public ElementId LineStyleId { get; private set; } = ElementId.InvalidElementId;
         public void SetLineStyleId(ElementId lineStyleId) => LineStyleId = lineStyleId;
     }

@@ -4,9 +4,9 @@ namespace Autodesk.Revit.DB
     public class FilledRegionType : ElementType
     {
         public ElementId ForegroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color ForegroundPatternColor { get; set; } = new Color(0, 0, 0);
+        public Color ForegroundPatternColor { get; set; }
         public ElementId BackgroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color BackgroundPatternColor { get; set; } = new Color(255, 255, 255);
         public bool IsMasking { get; set; }
+        public Color BackgroundPatternColor { get; set; } = new Color(255, 255, 255);
     }
 }

@@ -46,5 +46,6 @@ namespace Autodesk.Revit.DB
         public int GetElementCount() => this.Count();
 
         public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesFilter);
+        public FilteredElementCollector WhereElementIsViewIndependent() => Where(e => e.OwnerViewId == ElementId.InvalidElementId);
     }
 }

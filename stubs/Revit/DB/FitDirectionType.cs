@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB
     public enum FitDirectionType
     {
         Horizontal,
+        Vertical,
     }
 }

@@ -5,6 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public Curve Curve { get; set; }
         public bool IsCurved => Curve is not Line;
+        public static Grid Create(Document document, Line line) => document.Add(new Grid { Curve = line, Category = new Category(BuiltInCategory.OST_Grids) });
         private readonly Dictionary<long, Curve> _enVista = new();
         private readonly HashSet<(long, DatumEnds)> _burbujas = new();
         public void SetDatumExtentType(DatumEnds datumEnd, View view, DatumExtentType extentMode) { if (!_enVista.ContainsKey(view.Id.Value)) _enVista[view.Id.Value] = Curve; }

@@ -3,16 +3,17 @@ namespace Autodesk.Revit.DB
 {
     public class ImageExportOptions
     {
-        private readonly List<ElementId> _views = new();
         public ExportRange ExportRange { get; set; }
+        public string FilePath { get; set; } = "";
         public ZoomFitType ZoomType { get; set; }
+        public FitDirectionType FitDirection { get; set; }
         public int PixelSize { get; set; }
         public ImageResolution ImageResolution { get; set; }
-        public FitDirectionType FitDirection { get; set; }
         public ImageFileType HLRandWFViewsFileType { get; set; }
         public ImageFileType ShadowViewsFileType { get; set; }
-        public string FilePath { get; set; } = "";
-        public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) { _views.Clear(); _views.AddRange(viewsAndSheets); }
+        public IList<ElementId> ViewsAndSheets { get; private set; } = new List<ElementId>();
+        public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) => ViewsAndSheets = viewsAndSheets;
+        private readonly List<ElementId> _views = new();
         public IList<ElementId> GetViewsAndSheets() => _views;
     }
 }

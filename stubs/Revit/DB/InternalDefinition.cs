@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public InternalDefinition(BuiltInParameter builtInParameter) : base(builtInParameter.ToString()) { BuiltInParameter = builtInParameter; }
         public BuiltInParameter BuiltInParameter { get; }
+        public InternalDefinition(string name) : base(name) { }
     }
 }

@@ -5,6 +5,8 @@ namespace Autodesk.Revit.DB
     {
         public double Elevation { get; set; }
         public double ProjectElevation { get; set; }
+        public Reference GetPlaneReference() => new Reference(this);
+        public static Level Create(Document document, double elevation) => document.Add(new Level { Elevation = elevation, Category = new Category(BuiltInCategory.OST_Levels) });
         private readonly HashSet<(long, DatumEnds)> _burbujas = new();
         public bool Extendido3D { get; private set; }
         public bool CanBeVisibleInView(View view) => view != null;
@@ -12,6 +14,5 @@ namespace Autodesk.Revit.DB
         public bool IsBubbleVisibleInView(DatumEnds datumEnd, View view) => _burbujas.Contains((view.Id.Value, datumEnd));
         public void ShowBubbleInView(DatumEnds datumEnd, View view) => _burbujas.Add((view.Id.Value, datumEnd));
         public void HideBubbleInView(DatumEnds datumEnd, View view) => _burbujas.Remove((view.Id.Value, datumEnd));
-        public Reference GetPlaneReference() => new Reference(this);
     }
 }

@@ -54,5 +54,7 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Stand-in only: a detached copy holding the same value.</summary>
         internal Parameter Copy() => (Parameter)MemberwiseClone();
+        public ForgeTypeId UnitTypeId { get; set; } = new ForgeTypeId("");
+        public ForgeTypeId GetUnitTypeId() => UnitTypeId;
     }
 }

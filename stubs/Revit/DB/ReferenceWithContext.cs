@@ -3,9 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class ReferenceWithContext
     {
-        public ReferenceWithContext(Reference reference, double proximity) { _reference = reference; Proximity = proximity; }
-        private readonly Reference _reference;
+        public ReferenceWithContext(Reference reference, double proximity) { Reference = reference; Proximity = proximity; }
+        public Reference Reference { get; }
         public double Proximity { get; }
-        public Reference GetReference() => _reference;
+        public Reference GetReference() => Reference;
     }
 }

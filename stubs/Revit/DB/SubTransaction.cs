@@ -3,12 +3,16 @@ namespace Autodesk.Revit.DB
 {
     public class SubTransaction : IDisposable
     {
-        public SubTransaction(Document document) { }
-        public TransactionStatus Start() => TransactionStatus.Started;
-        public TransactionStatus Commit() => TransactionStatus.Committed;
-        public TransactionStatus RollBack() => TransactionStatus.RolledBack;
+        private readonly Document _doc;
+        public SubTransaction(Document document) { _doc = document; }
+        public TransactionStatus Start() { _snapshot = _doc.Snapshot(); return _status = TransactionStatus.Started; }
+        public TransactionStatus Commit() => _status = TransactionStatus.Committed;
+        public TransactionStatus RollBack() { _doc.Restore(_snapshot); return _status = TransactionStatus.RolledBack; }
         public void Dispose() { }
-        private TransactionStatus _estado = TransactionStatus.Uninitialized;
-        public TransactionStatus GetStatus() => _estado;
+        private TransactionStatus _status = TransactionStatus.Uninitialized;
+        public bool HasStarted() => _status == TransactionStatus.Started;
+        public bool HasEnded() => _status is TransactionStatus.Committed or TransactionStatus.RolledBack;
+        private Dictionary<long, Element> _snapshot;
+        public TransactionStatus GetStatus() => _status;
     }
 }

@@ -15,8 +15,17 @@ namespace Autodesk.Revit.DB
         public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) _ocultas.Add(categoryId.Value); else _ocultas.Remove(categoryId.Value); }
         public bool GetCategoryHidden(ElementId categoryId) => _ocultas.Contains(categoryId.Value);
         public ViewType ViewType { get; set; }
-        public Level GenLevel { get; set; }
+        private readonly Dictionary<long, OverrideGraphicSettings> _overrides = new();
+        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) => _overrides[elementId.Value] = overrideGraphicSettings;
+        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) => _overrides.TryGetValue(elementId.Value, out var o) ? o : new OverrideGraphicSettings();
+        public virtual ElementId Duplicate(ViewDuplicateOption duplicateOption)
+        {
+            var copia = (View)Activator.CreateInstance(GetType(), true);
+            copia.Name = Name + " (copia)"; copia.ViewType = ViewType; copia.Category = Category;
+            return Document.Add(copia).Id;
+        }
         public ViewDetailLevel DetailLevel { get; set; }
+        public Level GenLevel { get; set; }
         private readonly HashSet<long> _ocultos = new();
         public void HideElements(ICollection<ElementId> elementIdSet) { foreach (var id in elementIdSet) _ocultos.Add(id.Value); }
         public XYZ Origin { get; set; } = XYZ.Zero;
@@ -32,7 +41,6 @@ namespace Autodesk.Revit.DB
         public bool CanCategoryBeHidden(ElementId categoryId) => true;
         public Dictionary<long, OverrideGraphicSettings> ElementOverrides { get; } = new();
         public Dictionary<long, OverrideGraphicSettings> CategoryOverrides { get; } = new();
-        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) => ElementOverrides[elementId.Value] = overrideGraphicSettings;
         public void SetCategoryOverrides(ElementId categoryId, OverrideGraphicSettings overrideGraphicSettings) => CategoryOverrides[categoryId.Value] = overrideGraphicSettings;
         private ViewDisplayModel _modelo = new ViewDisplayModel();
         public ViewDisplayModel GetViewDisplayModel() => _modelo;
@@ -41,12 +49,6 @@ namespace Autodesk.Revit.DB
         public ViewDisplaySketchyLines GetSketchyLines() => _sketchy;
         public void SetSketchyLines(ViewDisplaySketchyLines sketchyLines) => _sketchy = sketchyLines;
         public bool CanViewBeDuplicated(ViewDuplicateOption option) => !IsTemplate && ViewType != ViewType.DrawingSheet;
-        public ElementId Duplicate(ViewDuplicateOption option)
-        {
-            var copy = (View)Activator.CreateInstance(GetType())!;
-            copy.Name = Name + " Copy 1"; copy.ViewType = ViewType; copy.Scale = Scale; copy.TypeId = TypeId;
-            return Document.Add(copy).Id;
-        }
         private readonly List<ElementId> _filtros = new();
         private readonly Dictionary<long, bool> _filtroVisible = new();
         private readonly Dictionary<long, OverrideGraphicSettings> _filtroAjustes = new();

@@ -3,8 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewDuplicateOption
     {
-        Duplicate
-        ,
-        WithDetailing
+        Duplicate,
+        WithDetailing,
+        AsDependent,
+
     }
 }

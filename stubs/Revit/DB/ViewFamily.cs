@@ -7,8 +7,9 @@ namespace Autodesk.Revit.DB
         ThreeDimensional,
         Drafting,
         FloorPlan,
+        Section,
         StructuralPlan,
         Elevation,
-        Section,
+
     }
 }

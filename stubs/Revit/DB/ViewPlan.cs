@@ -3,11 +3,12 @@ namespace Autodesk.Revit.DB
 {
     public class ViewPlan : View
     {
-        public Level GenLevel { get; set; }
+        public ElementId GenLevelId { get; private set; } = ElementId.InvalidElementId;
+
+        public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
+            => document.Add(new ViewPlan { TypeId = viewFamilyTypeId, GenLevelId = levelId });
         public PlanViewRange ViewRange { get; set; } = new PlanViewRange();
         public PlanViewRange GetViewRange() => ViewRange;
         public void SetViewRange(PlanViewRange newViewRange) => ViewRange = newViewRange;
-        public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
-            => document.Add(new ViewPlan { TypeId = viewFamilyTypeId, GenLevel = document.GetElement(levelId) as Level, LevelId = levelId, ViewType = ViewType.FloorPlan });
     }
 }

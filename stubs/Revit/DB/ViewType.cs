@@ -5,17 +5,19 @@ namespace Autodesk.Revit.DB
     {
         Undefined,
         FloorPlan,
-        EngineeringPlan,
-        AreaPlan,
         CeilingPlan,
         Elevation,
+        ThreeD,
         Section,
-        Detail,
-        DraftingView,
-        Legend,
         DrawingSheet,
         ProjectBrowser,
         SystemBrowser,
         Internal,
+        EngineeringPlan,
+        AreaPlan,
+        Detail,
+        DraftingView,
+        Legend,
+
     }
 }

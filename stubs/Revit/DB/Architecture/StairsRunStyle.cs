@@ -3,8 +3,9 @@ namespace Autodesk.Revit.DB.Architecture
 {
     public enum StairsRunStyle
     {
-        Straight,
-        Winder,
-        Spiral,
+        Straight = 0,
+        Winder = 1,
+        Spiral = 2,
+        Sketched = 3,
     }
 }

@@ -3,8 +3,10 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 {
     public class Field
     {
-        public Field(Schema schema, string fieldName) { Schema = schema; FieldName = fieldName; }
-        public Schema Schema { get; }
+        internal Field(string name, Type type) { FieldName = name; ValueType = type; }
         public string FieldName { get; }
+        public Type ValueType { get; }
+        internal Field(Schema schema, string name) { Schema = schema; FieldName = name; }
+        public Schema Schema { get; }
     }
 }

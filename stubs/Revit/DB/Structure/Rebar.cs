@@ -10,7 +10,6 @@ namespace Autodesk.Revit.DB.Structure
         private readonly RebarHookOrientation[] _orientations = new RebarHookOrientation[2];
 
         public RebarStyle Style { get; set; }
-        public ElementId HostId { get; set; } = ElementId.InvalidElementId;
         public ElementId ShapeId { get; set; } = ElementId.InvalidElementId;
         public ElementId[] HookTypeIds { get; } = { ElementId.InvalidElementId, ElementId.InvalidElementId };
         public XYZ Normal { get; set; } = XYZ.BasisZ;
@@ -72,8 +71,51 @@ namespace Autodesk.Revit.DB.Structure
             GetCenterlineCurves(adjustForSelfIntersection, suppressHooks, suppressBendRadius, multiplanarOption, barPositionIndex);
         public double TotalLength { get; set; }
         public int Quantity { get; set; } = 1;
+        /// <summary>Free-form bars: each bar's own curves; empty for shape-driven bars.</summary>
+        public IList<IList<Curve>> FreeFormBars { get; set; } = new List<IList<Curve>>();
+        public double ArrayLength { get; internal set; }
+
+        /// <summary>One free-form bar per list of curves; each list must run on without gaps.</summary>
+        public static Rebar CreateFreeForm(Document doc, RebarBarType barType, Element host, IList<IList<Curve>> curves, out RebarFreeFormValidationResult error)
+        {
+            error = curves.All(l => l.Count > 0 && l.Zip(l.Skip(1), (a, b) => a.GetEndPoint(1).IsAlmostEqualTo(b.GetEndPoint(0))).All(x => x))
+                ? RebarFreeFormValidationResult.Success : RebarFreeFormValidationResult.CurvesDoNotFormAContinuousLoop;
+            if (error != RebarFreeFormValidationResult.Success) return null;
+            var r = new Rebar { TypeId = barType.Id, HostId = host.Id, Curves = curves[0].ToList(), FreeFormBars = curves.ToList(), Quantity = curves.Count };
+            doc.Add(r);
+            r.AddParameter(BuiltInParameter.NUMBER_PARTITION_PARAM, "");
+            return r;
+        }
+        public void SetHostId(Document doc, ElementId hostId) => HostId = hostId;
+
+        /// <summary>The box of every bar of the set: the first bar's points moved along the normal over the array length.</summary>
+        public BoundingBoxXYZ BarsBoundingBox()
+        {
+            var pts = (FreeFormBars.Count > 0 ? FreeFormBars.SelectMany(l => l) : Curves).SelectMany(c => new[] { c.GetEndPoint(0), c.GetEndPoint(1) }).ToList();
+            pts.AddRange(pts.Select(p => p + Normal * ArrayLength).ToList());
+            if (pts.Count == 0) return null;
+            return new BoundingBoxXYZ { Min = new XYZ(pts.Min(p => p.X), pts.Min(p => p.Y), pts.Min(p => p.Z)), Max = new XYZ(pts.Max(p => p.X), pts.Max(p => p.Y), pts.Max(p => p.Z)) };
+        }
+
+        /// <summary>Stand-in: a copy of the bar moved by the transform (ElementTransformUtils.CopyElements).</summary>
+        internal Rebar CopyTransformed(Transform t)
+        {
+            var r = new Rebar
+            {
+                Style = Style, TypeId = TypeId, HostId = HostId, Normal = t.OfVector(Normal), Curves = Curves.Select(c => c.CreateTransformed(t)).ToList(),
+                FreeFormBars = FreeFormBars.Select(l => (IList<Curve>)l.Select(c => c.CreateTransformed(t)).ToList()).ToList(),
+                Quantity = Quantity, Spacing = Spacing, ArrayLength = ArrayLength, Name = Name, Category = Category,
+            };
+            HookTypeIds.CopyTo(r.HookTypeIds, 0);
+            _orientations.CopyTo(r._orientations, 0);
+            foreach (var p in Parameters.Cast<Parameter>().Where(p => p.BuiltIn != BuiltInParameter.INVALID)) r.AddParameter(p.BuiltIn, p.StorageType == StorageType.String ? p.AsString() : p.StorageType == StorageType.Double ? p.AsDouble() : p.StorageType == StorageType.ElementId ? p.AsElementId() : (object)p.AsInteger());
+            return r;
+        }
+        /// <summary>Stand-in only: the centerline of the first bar and the transform of each bar position.</summary>
+        public List<Curve> Centerline { get; set; } = new();
+        public List<Transform> Positions { get; set; } = new() { Transform.Identity };
+        public bool DoesBarExistAtPosition(int barPosition) => barPosition >= 0 && barPosition < Positions.Count;
         public ElementId GetHookTypeId(int end) => HookTypeIds[end];
-        public bool DoesBarExistAtPosition(int barPosition) => barPosition >= 0 && barPosition < NumberOfBarPositions;
         public RebarLayoutRule LayoutRule { get; set; } = RebarLayoutRule.Single;
         public double MaxSpacing { get; set; }
     }

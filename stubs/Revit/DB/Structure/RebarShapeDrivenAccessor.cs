@@ -1,7 +1,7 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB.Structure
 {
-    public class RebarShapeDrivenAccessor
+    public class RebarShapeDrivenAccessor : IDisposable
     {
         private readonly Rebar _rebar;
 
@@ -29,6 +29,17 @@ namespace Autodesk.Revit.DB.Structure
         }
 
         public void Dispose() { }
+        /// <summary>As many bars as keep every gap within the spacing: ceil(length / spacing) + 1.</summary>
+        public void SetLayoutAsMaximumSpacing(double spacing, double arrayLength, bool barsOnNormalSide, bool includeFirstBar, bool includeLastBar)
+        {
+            if (spacing <= 0 || arrayLength < 0) throw new Exceptions.ArgumentException("The spacing must be positive.");
+            _rebar.Spacing = spacing;
+            _rebar.ArrayLength = arrayLength;
+            _rebar.Quantity = (int)Math.Ceiling(arrayLength / spacing - 1e-9) + 1 - (includeFirstBar ? 0 : 1) - (includeLastBar ? 0 : 1);
+        }
+        /// <summary>Moves the first bar onto bar number barPositionIndex.</summary>
+        public Transform GetBarPositionTransform(int barPositionIndex) =>
+            Transform.CreateTranslation(_rebar.Normal * (_rebar.Spacing * barPositionIndex * (_rebar.BarsOnNormalSide ? 1 : -1)));
         public double ArrayLength => _rebar.NumberOfBarPositions > 1 ? _rebar.Spacing * (_rebar.NumberOfBarPositions - 1) : 0.0;
     }
 }
