@@ -24,7 +24,7 @@ namespace MelteLor.Documentacion
         /// Bounding boxes of the walls, floors, roofs and columns that rise more than 2 cm above
         /// ground (the same bound HideLowElements uses).
         /// </summary>
-        private static List<BoundingBoxXYZ> CajasDelEdificio(Document doc, double zSuelo)
+        internal static List<BoundingBoxXYZ> CajasDelEdificio(Document doc, double zSuelo)
         {
             return new FilteredElementCollector(doc).WhereElementIsNotElementType()
                 .Where(e => e.Category != null && CategoriasEdificio.Contains(e.Category.BuiltInCategory))
@@ -68,6 +68,22 @@ namespace MelteLor.Documentacion
                 catch (Exception) { }
             }
             return hechas;
+        }
+
+        /// <summary>
+        /// Hides in the view the direct shapes MelteLor itself made (ApplicationId bAO, the same
+        /// shapes Ejecutar offers to halftone or hide).
+        /// </summary>
+        internal static void a(Document doc, View vista)
+        {
+            List<ElementId> formas = new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Cast<DirectShape>()
+                .Where(d => d.ApplicationId == Resources.Messages.bAO() && d.CanBeHidden(vista))
+                .Select(d => d.Id).ToList();
+            if (formas.Count > 0)
+            {
+                try { vista.HideElements(formas); }
+                catch (Exception) { }
+            }
         }
 
         /// <summary>

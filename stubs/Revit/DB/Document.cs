@@ -135,6 +135,9 @@ namespace Autodesk.Revit.DB
         public bool Export(string folder, string name, ICollection<ElementId> views, DWGExportOptions options) => throw new NotSupportedException("The stand-in exports no DWG.");
         public List<Phase> Fases { get; } = new();
         public PhaseArray Phases { get { var a = new PhaseArray(); a.AddRange(Fases); return a; } }
+        /// <summary>Stand-in only: the default family type of each category, as a test sets it.</summary>
+        public Dictionary<long, ElementId> DefaultFamilyTypes { get; } = new();
+        public ElementId GetDefaultFamilyTypeId(ElementId familyCategoryId) => DefaultFamilyTypes.TryGetValue(familyCategoryId.Value, out var id) ? id : ElementId.InvalidElementId;
         /// <summary>Stand-in only: the family document each family opens to, as a test gives it.</summary>
         public Dictionary<ElementId, Document> FamilyDocuments { get; } = new();
         public Document EditFamily(Family loadedFamily) =>

@@ -12,6 +12,8 @@ namespace Autodesk.Revit.DB
 
         public IEnumerator<EdgeArray> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        [System.Runtime.CompilerServices.IndexerName("Elemento")]
+        public EdgeArray this[int index] => _items[index];
         private readonly List<EdgeArray> _loops = new();
     }
 }

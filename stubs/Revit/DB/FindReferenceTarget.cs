@@ -5,5 +5,8 @@ namespace Autodesk.Revit.DB
     {
         Element,
         Face,
+        Edge,
+        Mesh,
+        All,
     }
 }

@@ -17,5 +17,12 @@ namespace Autodesk.Revit.DB
             tag.TagText = document.GetElement(referenceToTag.ElementId)?.Name ?? "";
             return document.Add(tag);
         }
+        public static IndependentTag Create(Document document, ElementId ownerDBViewId, Reference referenceToTag, bool addLeader, TagMode tagMode, TagOrientation tagOrientation, XYZ pnt)
+        {
+            var tag = new IndependentTag { OwnerViewId = ownerDBViewId, TagOrientation = tagOrientation, TagHeadPosition = pnt };
+            tag.TaggedLocalElementIds.Add(referenceToTag.ElementId);
+            tag.TagText = document.GetElement(referenceToTag.ElementId)?.Name ?? "";
+            return document.Add(tag);
+        }
     }
 }

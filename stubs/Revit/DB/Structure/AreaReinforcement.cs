@@ -36,5 +36,8 @@ namespace Autodesk.Revit.DB.Structure
 
         public ElementId GetHostId() => HostId;
         public IList<ElementId> GetRebarInSystemIds() => RebarInSystemIds.ToList();
+        public XYZ Direction { get => MajorDirection; set => MajorDirection = value; }
+        public List<ElementId> CurveIds { get; } = new();
+        public IList<ElementId> GetBoundaryCurveIds() => CurveIds.ToList();
     }
 }
