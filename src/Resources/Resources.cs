@@ -1284,6 +1284,8 @@ public static class Resources
         public static string bAr(params object?[] a) => MelteLor.Texto.Con(nameof(bAr), a);
         public static string baR(params object?[] a) => MelteLor.Texto.Con(nameof(baR), a);
         public static string bar(params object?[] a) => MelteLor.Texto.Con(nameof(bar), a);
+        public static string BareValuePattern(params object?[] a) => MelteLor.Texto.Con(nameof(BareValuePattern), a);
+        public static string BareValueSuffix(params object?[] a) => MelteLor.Texto.Con(nameof(BareValueSuffix), a);
         public static string bAS(params object?[] a) => MelteLor.Texto.Con(nameof(bAS), a);
         public static string bAs(params object?[] a) => MelteLor.Texto.Con(nameof(bAs), a);
         public static string baS(params object?[] a) => MelteLor.Texto.Con(nameof(baS), a);
@@ -2421,11 +2423,15 @@ public static class Resources
         public static string BmY(params object?[] a) => MelteLor.Texto.Con(nameof(BmY), a);
         public static string bMY(params object?[] a) => MelteLor.Texto.Con(nameof(bMY), a);
         public static string bMy(params object?[] a) => MelteLor.Texto.Con(nameof(bMy), a);
+        public static string bmy(params object?[] a) => MelteLor.Texto.Con(nameof(bmy), a);
         public static string bMZ(params object?[] a) => MelteLor.Texto.Con(nameof(bMZ), a);
         public static string bMz(params object?[] a) => MelteLor.Texto.Con(nameof(bMz), a);
+        public static string bmZ(params object?[] a) => MelteLor.Texto.Con(nameof(bmZ), a);
+        public static string bmz(params object?[] a) => MelteLor.Texto.Con(nameof(bmz), a);
         public static string Bn(params object?[] a) => MelteLor.Texto.Con(nameof(Bn), a);
         public static string bn(params object?[] a) => MelteLor.Texto.Con(nameof(bn), a);
         public static string BNA(params object?[] a) => MelteLor.Texto.Con(nameof(BNA), a);
+        public static string bNA(params object?[] a) => MelteLor.Texto.Con(nameof(bNA), a);
         public static string BNB(params object?[] a) => MelteLor.Texto.Con(nameof(BNB), a);
         public static string bNb(params object?[] a) => MelteLor.Texto.Con(nameof(bNb), a);
         public static string bNC(params object?[] a) => MelteLor.Texto.Con(nameof(bNC), a);
@@ -4353,6 +4359,8 @@ public static class Resources
         public static string eV(params object?[] a) => MelteLor.Texto.Con(nameof(eV), a);
         public static string Ew(params object?[] a) => MelteLor.Texto.Con(nameof(Ew), a);
         public static string eX(params object?[] a) => MelteLor.Texto.Con(nameof(eX), a);
+        public static string ExistingSheetsIntro(params object?[] a) => MelteLor.Texto.Con(nameof(ExistingSheetsIntro), a);
+        public static string ExistingSheetsOutro(params object?[] a) => MelteLor.Texto.Con(nameof(ExistingSheetsOutro), a);
         public static string Exportacion_combinada__ => nameof(Exportacion_combinada__);
         public static string Exportada_una_unica_lamina_PDF_combinada__0_ => nameof(Exportada_una_unica_lamina_PDF_combinada__0_);
         public static string Exportadas_ => nameof(Exportadas_);
@@ -5077,11 +5085,14 @@ public static class Resources
         public static string lA(params object?[] a) => MelteLor.Texto.Con(nameof(lA), a);
         public static string la(params object?[] a) => MelteLor.Texto.Con(nameof(la), a);
         public static string LabelClose(params object?[] a) => MelteLor.Texto.Con(nameof(LabelClose), a);
+        public static string LabelFont(params object?[] a) => MelteLor.Texto.Con(nameof(LabelFont), a);
+        public static string LabelTextTypeName(params object?[] a) => MelteLor.Texto.Con(nameof(LabelTextTypeName), a);
         public static string Lamina(params object?[] a) => MelteLor.Texto.Con(nameof(Lamina), a);
         public static string LaminaAEscalaCreada(params object?[] a) => MelteLor.Texto.Con(nameof(LaminaAEscalaCreada), a);
         public static string LaminaPorDefecto(params object?[] a) => MelteLor.Texto.Con(nameof(LaminaPorDefecto), a);
         public static string LaminasEnPlanos(params object?[] a) => MelteLor.Texto.Con(nameof(LaminasEnPlanos), a);
         public static string LargoCm(params object?[] a) => MelteLor.Texto.Con(nameof(LargoCm), a);
+        public static string LastListSeparator(params object?[] a) => MelteLor.Texto.Con(nameof(LastListSeparator), a);
         public static string Laterales(params object?[] a) => MelteLor.Texto.Con(nameof(Laterales), a);
         public static string LatKey(params object?[] a) => MelteLor.Texto.Con(nameof(LatKey), a);
         public static string LayerSeparator(params object?[] a) => MelteLor.Texto.Con(nameof(LayerSeparator), a);
@@ -5420,6 +5431,8 @@ public static class Resources
         public static string NombreVista(params object?[] a) => MelteLor.Texto.Con(nameof(NombreVista), a);
         public static string NoResults(params object?[] a) => MelteLor.Texto.Con(nameof(NoResults), a);
         public static string NoRightSpan(params object?[] a) => MelteLor.Texto.Con(nameof(NoRightSpan), a);
+        public static string NormalizePattern(params object?[] a) => MelteLor.Texto.Con(nameof(NormalizePattern), a);
+        public static string NormalizeReplacement(params object?[] a) => MelteLor.Texto.Con(nameof(NormalizeReplacement), a);
         public static string NoSePudoLiberar(params object?[] a) => MelteLor.Texto.Con(nameof(NoSePudoLiberar), a);
         public static string NoSePuedeColocar(params object?[] a) => MelteLor.Texto.Con(nameof(NoSePuedeColocar), a);
         public static string NoSharedCoordinatesNote(params object?[] a) => MelteLor.Texto.Con(nameof(NoSharedCoordinatesNote), a);
@@ -5482,6 +5495,8 @@ public static class Resources
         public static string Ord2(params object?[] a) => MelteLor.Texto.Con(nameof(Ord2), a);
         public static string Ord3(params object?[] a) => MelteLor.Texto.Con(nameof(Ord3), a);
         public static string Ord4(params object?[] a) => MelteLor.Texto.Con(nameof(Ord4), a);
+        public static string OrdinalSuffix(params object?[] a) => MelteLor.Texto.Con(nameof(OrdinalSuffix), a);
+        public static string OrdinalSuffixShort(params object?[] a) => MelteLor.Texto.Con(nameof(OrdinalSuffixShort), a);
         public static string OutletElevation => nameof(OutletElevation);
         public static string OutletMissing => nameof(OutletMissing);
         public static string OutletMultiple => nameof(OutletMultiple);
@@ -5542,6 +5557,7 @@ public static class Resources
         public static string PlacaStackEditor_SeleccioneTieInfo => nameof(PlacaStackEditor_SeleccioneTieInfo);
         public static string PlacaStackEditor_Vista_longitudinal => nameof(PlacaStackEditor_Vista_longitudinal);
         public static string PlacaStackEditor_WarningBrush => nameof(PlacaStackEditor_WarningBrush);
+        public static string PlainFormat(params object?[] a) => MelteLor.Texto.Con(nameof(PlainFormat), a);
         public static string PlanCopiado(params object?[] a) => MelteLor.Texto.Con(nameof(PlanCopiado), a);
         public static string PlanoAlRotulo(params object?[] a) => MelteLor.Texto.Con(nameof(PlanoAlRotulo), a);
         public static string PlanoCajetin(params object?[] a) => MelteLor.Texto.Con(nameof(PlanoCajetin), a);
@@ -5623,6 +5639,10 @@ public static class Resources
         public static string PreviewSummaryFormat(params object?[] a) => MelteLor.Texto.Con(nameof(PreviewSummaryFormat), a);
         public static string PreviousPrefix(params object?[] a) => MelteLor.Texto.Con(nameof(PreviousPrefix), a);
         public static string PrimaryThicknessParameter(params object?[] a) => MelteLor.Texto.Con(nameof(PrimaryThicknessParameter), a);
+        public static string ProjectParameterDefault(params object?[] a) => MelteLor.Texto.Con(nameof(ProjectParameterDefault), a);
+        public static string ProjectParameterKeyword1(params object?[] a) => MelteLor.Texto.Con(nameof(ProjectParameterKeyword1), a);
+        public static string ProjectParameterKeyword2(params object?[] a) => MelteLor.Texto.Con(nameof(ProjectParameterKeyword2), a);
+        public static string ProjectParameterQualifier(params object?[] a) => MelteLor.Texto.Con(nameof(ProjectParameterQualifier), a);
         public static string PrPto(params object?[] a) => MelteLor.Texto.Con(nameof(PrPto), a);
         public static string PrU(params object?[] a) => MelteLor.Texto.Con(nameof(PrU), a);
         public static string pT(params object?[] a) => MelteLor.Texto.Con(nameof(pT), a);
@@ -5698,6 +5718,7 @@ public static class Resources
         public static string RootRelsPath(params object?[] a) => MelteLor.Texto.Con(nameof(RootRelsPath), a);
         public static string RootRelsXml(params object?[] a) => MelteLor.Texto.Con(nameof(RootRelsXml), a);
         public static string RotuloSinDiametro(params object?[] a) => MelteLor.Texto.Con(nameof(RotuloSinDiametro), a);
+        public static string RoundedFormat(params object?[] a) => MelteLor.Texto.Con(nameof(RoundedFormat), a);
         public static string RowSegment => nameof(RowSegment);
         public static string RowStack => nameof(RowStack);
         public static string RutaArchivo(params object?[] a) => MelteLor.Texto.Con(nameof(RutaArchivo), a);
@@ -5777,6 +5798,13 @@ public static class Resources
         public static string SheetLabelPrefix(params object?[] a) => MelteLor.Texto.Con(nameof(SheetLabelPrefix), a);
         public static string SheetListPrefix(params object?[] a) => MelteLor.Texto.Con(nameof(SheetListPrefix), a);
         public static string SheetNameSeparator(params object?[] a) => MelteLor.Texto.Con(nameof(SheetNameSeparator), a);
+        public static string SheetNumberChangedIntro(params object?[] a) => MelteLor.Texto.Con(nameof(SheetNumberChangedIntro), a);
+        public static string SheetNumberChangedMiddle(params object?[] a) => MelteLor.Texto.Con(nameof(SheetNumberChangedMiddle), a);
+        public static string SheetNumberChangedOutro(params object?[] a) => MelteLor.Texto.Con(nameof(SheetNumberChangedOutro), a);
+        public static string SheetNumberFormat(params object?[] a) => MelteLor.Texto.Con(nameof(SheetNumberFormat), a);
+        public static string SheetNumberTakenIntro(params object?[] a) => MelteLor.Texto.Con(nameof(SheetNumberTakenIntro), a);
+        public static string SheetNumberTakenMiddle(params object?[] a) => MelteLor.Texto.Con(nameof(SheetNumberTakenMiddle), a);
+        public static string SheetNumberTakenOutro(params object?[] a) => MelteLor.Texto.Con(nameof(SheetNumberTakenOutro), a);
         public static string SheetPathFormat(params object?[] a) => MelteLor.Texto.Con(nameof(SheetPathFormat), a);
         public static string SheetSep(params object?[] a) => MelteLor.Texto.Con(nameof(SheetSep), a);
         public static string sI(params object?[] a) => MelteLor.Texto.Con(nameof(sI), a);
@@ -6382,6 +6410,7 @@ public static class Resources
         public static string ZE(params object?[] a) => MelteLor.Texto.Con(nameof(ZE), a);
         public static string Ze(params object?[] a) => MelteLor.Texto.Con(nameof(Ze), a);
         public static string zE(params object?[] a) => MelteLor.Texto.Con(nameof(zE), a);
+        public static string ZeroLengthText(params object?[] a) => MelteLor.Texto.Con(nameof(ZeroLengthText), a);
         public static string ZF(params object?[] a) => MelteLor.Texto.Con(nameof(ZF), a);
         public static string Zf(params object?[] a) => MelteLor.Texto.Con(nameof(Zf), a);
         public static string zf(params object?[] a) => MelteLor.Texto.Con(nameof(zf), a);
