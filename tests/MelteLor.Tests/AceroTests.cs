@@ -28,10 +28,10 @@ public class AceroTests
     /// <summary>A straight structural wall along X from x = 0 to x = largo, centred on y = 0.</summary>
     private static Wall Muro(Document doc, double largo, double ancho, double alto)
     {
-        var tipo = doc.Add(new WallType { Name = "Sobrecimiento", Kind = WallKind.Basic });
+        var tipo = doc.Add(new WallType { Name = "Sobrecimiento", Kind = WallKind.Basic, Width = ancho });
         var muro = doc.Add(new Wall
         {
-            TypeId = tipo.Id, Width = ancho, Orientation = -XYZ.BasisY, Category = new Category(BuiltInCategory.OST_Walls),
+            TypeId = tipo.Id, Orientation = -XYZ.BasisY, Category = new Category(BuiltInCategory.OST_Walls),
             Location = new LocationCurve(Line.CreateBound(XYZ.Zero, new XYZ(largo, 0, 0))),
             Geometry = new GeometryElement(new[] { Solid.Box(new XYZ(0, -ancho / 2, 0), new XYZ(largo, ancho / 2, alto)) }),
         });
