@@ -29,13 +29,20 @@ Shown();
 
 if (args.Length > 0)
 {
-    var type = assembly.GetTypes().FirstOrDefault(t => t.FullName == args[0] || t.Name == args[0])
+    Type[] types;
+    try { types = assembly.GetTypes(); }
+    catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray()!; }
+    var type = types.FirstOrDefault(t => t.FullName == args[0] || t.Name == args[0])
         ?? throw new ArgumentException("No command named " + args[0]);
-    var command = (IExternalCommand)Activator.CreateInstance(type)!;
     var data = new ExternalCommandData(new UIApplication(new Document()));
     string message = "";
-    Result result = command.Execute(data, ref message, new ElementSet());
-    Console.WriteLine($"{type.FullName}: {result} {message}");
+    try
+    {
+        var command = (IExternalCommand)Activator.CreateInstance(type)!;
+        Result result = command.Execute(data, ref message, new ElementSet());
+        Console.WriteLine($"{type.FullName}: {result} {message}");
+    }
+    catch (Exception e) { Console.WriteLine($"{type.FullName}: {e.GetType().Name}: {e.Message.Split('\n')[0]}"); }
     Shown();
 }
 
