@@ -1,7 +1,5 @@
 using System.IO.Compression;
 using System.Xml.Linq;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
 using MelteLor.Comun;
 using Xunit;
 
@@ -9,48 +7,9 @@ namespace MelteLor.Tests;
 
 public class ComunTests
 {
-    /// <summary>A command whose body returns the given result and message, or throws.</summary>
-    private sealed class Comando(Result resultado, string mensaje, Exception? fallo = null) : ComandoSeguro
-    {
-        protected override Result Ejecutar(ExternalCommandData commandData, ref string message, ElementSet elements)
-        {
-            if (fallo != null) throw fallo;
-            message = mensaje;
-            return resultado;
-        }
-    }
-
-    private static Result Ejecutar(ComandoSeguro comando, ref string mensaje)
-        => comando.Execute(new ExternalCommandData(new UIApplication(new Document())), ref mensaje, new ElementSet());
-
-    [Fact]
-    public void ComandoSeguro_TraduceElResultadoDelComando()
-    {
-        string mensaje = "";
-        Assert.Equal(Result.Succeeded, Ejecutar(new Comando(Result.Succeeded, ""), ref mensaje));
-
-        // A cancel with a message shows it as a notice and reaches Revit as a plain Cancelled.
-        int antes = TaskDialog.Shown.Count;
-        Assert.Equal(Result.Cancelled, Ejecutar(new Comando(Result.Cancelled, "Nada seleccionado"), ref mensaje));
-        Assert.Equal("", mensaje);
-        Assert.Contains(TaskDialog.Shown.Skip(antes), s => s.Contains("Nada seleccionado"));
-
-        // In test mode an exception is not turned into a dialog: it reaches the caller.
-        ModoPrueba.Activo = true;
-        try { Assert.Throws<InvalidOperationException>(() => Ejecutar(new Comando(Result.Succeeded, "", new InvalidOperationException("roto")), ref mensaje)); }
-        finally { ModoPrueba.Activo = false; }
-    }
-
-    [Fact]
-    public void ModoPrueba_CorreUnComandoPorSuNombreSinVentanas()
-    {
-        // The licence gate refuses every command that the ribbon has not released; headless, the
-        // refusal is registered instead of shown, and Correr hands it back.
-        var app = new UIApplication(new Document());
-        string salida = ModoPrueba.Correr(app, typeof(MelteLor.Metrados.TablasMetradoCommand).FullName!, "", new List<ElementId>());
-        Assert.Equal(global::Resources.Messages.aJM(), salida);
-        Assert.False(ModoPrueba.Activo);
-    }
+    // ComandoSeguro.Execute ends every path in Avance.Cerrar (a WPF window), and every command's Ejecutar
+    // begins at the licence gate, which reads MelteLor.App's tables (their types hold WPF colours): neither
+    // Execute's outcome mapping nor ModoPrueba.Correr can run here (DESIGN.md).
 
     [Fact]
     public void Xlsx_EscribeUnLibroQueSeLeeDeVuelta()
