@@ -85,7 +85,9 @@ namespace Autodesk.Revit.DB
             foreach (var t in raiz?["tipos"]?.AsArray() ?? new System.Text.Json.Nodes.JsonArray())
             {
                 var simbolo = Add(new FamilySymbol { Name = t?["nombre"]?.GetValue<string>() ?? nombre, Family = family });
-                family.SymbolIds.Add(simbolo.Id);
+                // The type's values, as SaveAs wrote them.
+                foreach (var kv in t?["valores"]?.AsObject() ?? new System.Text.Json.Nodes.JsonObject())
+                    simbolo.AddParameter(kv.Key, double.TryParse(kv.Value?.GetValue<string>(), out double d) ? d : kv.Value?.GetValue<string>());
             }
             return true;
         }

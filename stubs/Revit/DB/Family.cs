@@ -3,11 +3,12 @@ namespace Autodesk.Revit.DB
 {
     public class Family : Element
     {
-        internal List<ElementId> SymbolIds { get; } = new();
         public Category FamilyCategory { get; set; }
         public bool IsEditable => true;
         public bool IsInPlace { get; set; }
-        public ISet<ElementId> GetFamilySymbolIds() => new HashSet<ElementId>(SymbolIds);
+        /// <summary>The types of this family that its document holds.</summary>
+        public ISet<ElementId> GetFamilySymbolIds()
+            => new SortedSet<ElementId>(Document?.Elements.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id) ?? Enumerable.Empty<ElementId>());
         public Structure.StructuralMaterialType StructuralMaterialType { get; set; }
         public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
     }
