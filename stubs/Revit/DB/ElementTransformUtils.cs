@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public static class ElementTransformUtils
     {
-            /// <summary>Stand-in: copies schedules (the only elements the job copies) between documents.</summary>
+            /// <summary>Stand-in: copies schedules between documents, and bars moved by the transform.</summary>
         public static ICollection<ElementId> CopyElements(Document sourceDocument, ICollection<ElementId> elementsToCopy, Document destinationDocument, Transform transform, CopyPasteOptions options)
         {
         var ids = new List<ElementId>();
@@ -14,7 +14,9 @@ namespace Autodesk.Revit.DB
         copy.Definition = s.Definition.Copy(copy);
         ids.Add(copy.Id);
         }
-        if (ids.Count != elementsToCopy.Count) throw new NotSupportedException("The stand-in copies schedules only.");
+        foreach (var r in elementsToCopy.Select(sourceDocument.GetElement).OfType<Structure.Rebar>())
+        ids.Add(destinationDocument.Add(r.CopyTransformed(transform)).Id);
+        if (ids.Count != elementsToCopy.Count) throw new NotSupportedException("The stand-in copies schedules and bars only.");
         return ids;
         }
         public static void MoveElement(Document document, ElementId elementId, XYZ translation)
