@@ -4,12 +4,10 @@ namespace Autodesk.Revit.DB.Architecture
     public class Stairs : Element
     {
         /// <summary>Stand-in only: the ids of the stair's runs.</summary>
-        public List<ElementId> Tramos { get; } = new();
-        public ICollection<ElementId> GetStairsRuns() => Tramos;
         public List<ElementId> Runs { get; } = new();
+        public ICollection<ElementId> GetStairsRuns() => Runs;
         public List<ElementId> Landings { get; } = new();
         public ICollection<ElementId> GetStairsLandings() => Landings.ToList();
         public double ActualTreadDepth { get; set; }
-        public List<ElementId> Descansos { get; } = new();
     }
 }
