@@ -70,7 +70,8 @@ namespace Autodesk.Revit.DB.Structure
             MultiplanarOption multiplanarOption, int barPositionIndex) =>
             GetCenterlineCurves(adjustForSelfIntersection, suppressHooks, suppressBendRadius, multiplanarOption, barPositionIndex);
         public double TotalLength { get; set; }
-        public int Quantity { get; set; } = 1;
+        /// <summary>The count of bars in the set: the same number as NumberOfBarPositions.</summary>
+        public int Quantity { get => NumberOfBarPositions; set => NumberOfBarPositions = value; }
         /// <summary>Free-form bars: each bar's own curves; empty for shape-driven bars.</summary>
         public IList<IList<Curve>> FreeFormBars { get; set; } = new List<IList<Curve>>();
         public double ArrayLength { get; internal set; }
