@@ -6,7 +6,7 @@ namespace Autodesk.Revit.DB
             public string ApplicationId { get; set; } = "";
         public string ApplicationDataId { get; set; } = "";
         /// <summary>Stand-in only: the geometry given to SetShape.</summary>
-        public List<GeometryObject> Shape { get; } = new();
+        public List<GeometryObject> Shape => Geometria;
 
         public static DirectShape CreateElement(Document document, ElementId categoryId)
         {

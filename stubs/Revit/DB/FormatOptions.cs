@@ -8,10 +8,7 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId UnitTypeId { get; }
         public double Accuracy { get; set; } = 0.01;
         /// <summary>Stand-in only: internal units (ft, ft², ft³) to the display unit.</summary>
-        internal double Convert(double v) => UnitTypeId?.TypeId switch
-        {
-        "m" => v * 0.3048, "mm" => v * 304.8, "m2" => v * 0.09290304, "m3" => v * 0.028316846592, "kg/m" => v / 0.3048, _ => v,
-        };
+        internal double Convert(double v) => UnitTypeId == null ? v : UnitUtils.ConvertFromInternalUnits(v, UnitTypeId);
         public bool UsePlusPrefix { get; set; }
         public bool SuppressTrailingZeros { get; set; }
         public bool CanUsePlusPrefix() => true;

@@ -1,27 +1,37 @@
 // Stand-in for the host's API (Revit): a plain replacement so that MelteLor compiles and runs off the host.
 namespace Autodesk.Revit.DB
 {
-    /// <summary>The stand-in keeps no geometry joins: no element is joined to another.</summary>
+    /// <summary>Joins are kept as ordered pairs (cutting element first) in the document's Joins.</summary>
     public static class JoinGeometryUtils
     {
-        public static ICollection<ElementId> GetJoinedElements(Document document, Element element) => new List<ElementId>();
-        public static bool AreElementsJoined(Document document, Element first, Element second) => false;
-        public static bool IsCuttingElementInJoin(Document document, Element first, Element second) => false;
-        public static void SwitchJoinOrder(Document document, Element first, Element second) { }
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Document, List<(ElementId Corta, ElementId Cortado)>> Uniones = new();
-        private static List<(ElementId Corta, ElementId Cortado)> De(Document d) => Uniones.GetOrCreateValue(d);
-        private static int Indice(Document d, Element a, Element b) => De(d).FindIndex(u => (u.Corta == a.Id && u.Cortado == b.Id) || (u.Corta == b.Id && u.Cortado == a.Id));
+        private static int Indice(Document d, Element a, Element b) => d.Joins.FindIndex(u => (u.Cutting == a.Id && u.Cut == b.Id) || (u.Cutting == b.Id && u.Cut == a.Id));
+
+        public static ICollection<ElementId> GetJoinedElements(Document document, Element element)
+            => document.Joins.Where(u => u.Cutting == element.Id || u.Cut == element.Id).Select(u => u.Cutting == element.Id ? u.Cut : u.Cutting).ToList();
+        public static bool AreElementsJoined(Document document, Element first, Element second) => Indice(document, first, second) >= 0;
+
+        public static bool IsCuttingElementInJoin(Document document, Element first, Element second)
+        {
+            int i = Indice(document, first, second);
+            if (i < 0) throw new Exceptions.ArgumentException("The elements are not joined.");
+            return document.Joins[i].Cutting == first.Id;
+        }
+
+        public static void SwitchJoinOrder(Document document, Element first, Element second)
+        {
+            int i = Indice(document, first, second);
+            if (i < 0) throw new Exceptions.ArgumentException("The elements are not joined.");
+            document.Joins[i] = (document.Joins[i].Cut, document.Joins[i].Cutting);
+        }
 
         public static void JoinGeometry(Document document, Element firstElement, Element secondElement)
         {
             if (AreElementsJoined(document, firstElement, secondElement)) throw new Exceptions.ArgumentException("The elements are already joined.");
-            De(document).Add((firstElement.Id, secondElement.Id));
+            document.Joins.Add((firstElement.Id, secondElement.Id));
         }
         public static void UnjoinGeometry(Document document, Element a, Element b)
         {
         if (document.Joins.RemoveAll(j => (j.Cutting == a.Id && j.Cut == b.Id) || (j.Cutting == b.Id && j.Cut == a.Id)) == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("The elements are not joined.");
         }
-        private static int Buscar(Document d, Element a, Element b) => De(d).FindIndex(u => (u.Corta == a.Id && u.Cortado == b.Id) || (u.Corta == b.Id && u.Cortado == a.Id));
-        private static (long, long) Par(Element a, Element b) => a.Id.Value < b.Id.Value ? (a.Id.Value, b.Id.Value) : (b.Id.Value, a.Id.Value);
     }
 }
