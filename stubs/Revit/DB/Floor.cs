@@ -41,14 +41,5 @@ namespace Autodesk.Revit.DB
         public Line SlopeArrow { get; private set; }
         public double Slope { get; private set; }
 
-        /// <summary>The box of its outline, at the level's height plus its offset.</summary>
-        public override BoundingBoxXYZ get_BoundingBox(View view)
-        {
-            var pts = Profile.SelectMany(l => l).Select(c => c.GetEndPoint(0)).ToList();
-            if (pts.Count == 0) return null;
-            double z = (Document?.GetElement(LevelId) as Level)?.Elevation ?? 0;
-            z += get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM)?.AsDouble() ?? 0;
-            return new BoundingBoxXYZ { Min = new XYZ(pts.Min(p => p.X), pts.Min(p => p.Y), z), Max = new XYZ(pts.Max(p => p.X), pts.Max(p => p.Y), z) };
-        }
     }
 }

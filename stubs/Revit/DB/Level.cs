@@ -4,7 +4,7 @@ namespace Autodesk.Revit.DB
     public class Level : DatumPlane
     {
         public double Elevation { get; set; }
-        public double ProjectElevation { get; set; }
+        public double ProjectElevation => Elevation;
         public Reference GetPlaneReference() => new Reference(this);
         public static Level Create(Document document, double elevation) => document.Add(new Level { Elevation = elevation, Category = new Category(BuiltInCategory.OST_Levels) });
         private readonly HashSet<(long, DatumEnds)> _burbujas = new();
