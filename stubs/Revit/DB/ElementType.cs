@@ -10,9 +10,11 @@ namespace Autodesk.Revit.DB
             var copy = (ElementType)Activator.CreateInstance(GetType())!;
             copy.Name = name;
             copy.Category = Category;
+            foreach (Parameter p in Parameters) copy.AddParameter(p.Copy());
+            CopyTypeData(copy);
             return Document.Add(copy);
         }
-        public string FamilyName { get; set; } = "";
+        public virtual string FamilyName { get; set; } = "";
         /// <summary>Copies what a kind of type holds besides its parameters.</summary>
         protected virtual void CopyTypeData(ElementType copy) { }
     }

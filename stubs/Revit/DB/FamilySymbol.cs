@@ -4,7 +4,7 @@ namespace Autodesk.Revit.DB
     public class FamilySymbol : ElementType
     {
         public Family Family { get; set; }
-        public new string FamilyName => Family?.Name ?? base.FamilyName;
+        public override string FamilyName => Family?.Name ?? base.FamilyName;
         public bool IsActive { get; private set; }
         public void Activate() => IsActive = true;
         protected override void CopyTypeData(ElementType copy) => ((FamilySymbol)copy).Family = Family;

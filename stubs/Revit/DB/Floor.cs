@@ -17,6 +17,7 @@ namespace Autodesk.Revit.DB
             floor.AddParameter(BuiltInParameter.LEVEL_PARAM, levelId);
             floor.AddParameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM, 0.0);
             floor.AddParameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL, 0);
+            floor.AddParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, "");
             return floor;
         }
 

@@ -19,6 +19,7 @@ namespace Autodesk.Revit.DB
             wall.AddParameter(BuiltInParameter.WALL_BASE_OFFSET, offset);
             wall.AddParameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM, height);
             wall.AddParameter(BuiltInParameter.WALL_SINGLE_SLANT_ANGLE_FROM_VERTICAL, 0.0);
+            wall.AddParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, "");
             return wall;
         }
 
