@@ -1,9 +1,13 @@
+using System.Collections;
+using System.Reflection;
+using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 using MelteLor.Topografia;
 using MelteLor.Ubicacion;
 using Stubs.Archivos;
 using Stubs.Overpass;
 using Xunit;
+using M = global::Resources.Messages;
 
 namespace MelteLor.Tests;
 
@@ -132,5 +136,51 @@ public class UbicacionTests
         Assert.Equal((-20.0, -10.0, 30.0, 15.0), EntornoVolumetriaCommand.LimitesDelModelo(doc, 100, false));
         Assert.Equal((-80.0, -10.0, 30.0, 15.0), EntornoVolumetriaCommand.LimitesDelModelo(doc, 100, true));
         Assert.Null(EntornoVolumetriaCommand.LimitesDelModelo(doc, 20, false));
+    }
+
+    // The job's model step stands inline in Ejecutar, after the gate, the form and the progress window
+    // (WPF), so the steps it runs are called here on a stand-in document: the parsed building within the
+    // radius becomes a DirectShape at its height above the level; a road without a sidewalk tag gets
+    // sidewalks on both sides. The answer's keys are the ones the code names.
+    [Fact]
+    public void EntornoVolumetria_EdificioASuAlturaYViaConVeredaAAmbosLados()
+    {
+        var t = typeof(EntornoVolumetriaCommand);
+        const BindingFlags oculto = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+        object Paso(string n, params object[] a) => t.GetMethod(n, oculto)!.Invoke(null, a)!;
+        object De(object o, string n) => o.GetType().GetProperty(n)!.GetValue(o)!;
+        JsonArray Eje(params (double, double)[] p) => new(p.Select(q => (JsonNode)new JsonObject { [M.wA()] = q.Item1, [M.wa()] = q.Item2 }).ToArray());
+        JsonObject Elemento(long id, string clave, string altoOAncho, JsonArray eje) =>
+            new() { [M.atg()] = id, [M.arD()] = new JsonObject { [clave] = "x", [clave == M.arl() ? M.aqL() : M.ard()] = altoOAncho }, [M.Tq()] = eje };
+        const double lat = -12.0, lon = -75.0, d = 0.0001, pies = 3.280839895013123;
+        string json = new JsonObject { [M.arc()] = new JsonArray(
+            Elemento(1, M.arl(), "12", Eje((lat + d, lon + d), (lat + d, lon + 2 * d), (lat + 2 * d, lon + 2 * d), (lat + 2 * d, lon + d))),
+            Elemento(2, M.arl(), "30", Eje((lat + 0.01, lon), (lat + 0.01, lon + d), (lat + 0.0101, lon))),
+            Elemento(3, M.ark(), "8", Eje((lat - 0.0005, lon - 3 * d), (lat + 0.0005, lon - 3 * d)))) }.ToJsonString();
+
+        var doc = new Document();
+        var cxT = t.GetNestedType("ContextoVolumetria", BindingFlags.NonPublic)!;
+        var cx = Activator.CreateInstance(cxT)!;
+        foreach (var (campo, valor) in new (string, object)[] { ("doc", doc), ("nivel", Level.Create(doc, 10)), ("radio", 40.0), ("centro", Utm.DesdeLatLon(lat, lon)) })
+            cxT.GetField(campo)!.SetValue(cx, valor);
+        object Cx(string n, params object[] a) => cxT.GetMethod(n, oculto)!.Invoke(cx, a)!;
+
+        var cerca = ((IList)Paso("ParseFootprints", json)).Cast<object>().Where(e => (bool)Cx("TouchesSite", e)).ToList();
+        var edificio = Assert.Single(cerca);
+        var lazo = (CurveLoop)Paso("BuildCurveLoop", Cx("ToInternalPoints", De(edificio, "Contorno")));
+        Cx("CreateDirectShape", Paso("BuildSplitSolids", lazo, (double)De(edificio, "Altura"), 1, ElementId.InvalidElementId, ElementId.InvalidElementId), "e", "", "1");
+        var masa = ((Solid)new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Cast<DirectShape>().Single().Shape.Single()).GetBoundingBox();
+        Assert.Equal(10.0, masa.Min.Z, 6);
+        Assert.Equal(10 + 12 * pies, masa.Max.Z, 6);
+        Assert.InRange(masa.Max.X - masa.Min.X, 10.8 * pies, 11.0 * pies);
+
+        var via = Assert.Single((IList)Paso("LeerVias", json));
+        Assert.Equal("Ambos", De(via, "Vereda").ToString());
+        var ruta = (List<XYZ>)Cx("ToInternalPoints", De(via, "Eje"));
+        double w = Osm.AnchoVia((string)De(via, "Tipo"), (double?)De(via, "Ancho")) * pies / 2, s = 1.5 * pies;
+        var (a, b) = ((IEnumerable<(XYZ, XYZ)>)Paso("EnumerateSegmentPairs", ruta, new XYZ(0, 0, 10), 40 * pies + w + s)).Single();
+        var vereda = ((Solid)Paso("ExtrudePolygon", Paso("ComputeWallCorners", a, b, w + s, w + s, w), 10 - 0.35 * pies, 0.5 * pies, ElementId.InvalidElementId)).GetBoundingBox();
+        Assert.Equal(11 * pies, vereda.Max.X - vereda.Min.X, 2);
+        Assert.Equal((a.X + b.X) / 2, (vereda.Min.X + vereda.Max.X) / 2, 6);
     }
 }
