@@ -1,8 +1,10 @@
-// Stand-in for the account service (sign-in, account, licence, credits, usage log): a plain local
+// Stand-in for the account service (sign-in, account, licence, credits, usage log, AI relay): a plain local
 // replacement on loopback that tests start, so that MelteLor's account client runs off the network.
 // It answers every path alike (the client's paths are hidden texts): a GET gets the account answer,
 // which never holds a permit (the licence always refuses) and is unpaid unless the test sets it;
-// a POST gets an empty answer and the stand-in keeps the usage-log lines it carried.
+// a POST is answered as the AI relay answers: the request's own object, under the key the client
+// reads the result from (taken from the same hidden-text table), and the stand-in keeps the
+// usage-log lines it carried. A body that is no JSON object gets an empty answer.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -52,9 +54,13 @@ public sealed class CuentaServidor : IDisposable
                 try
                 {
                     if (JsonNode.Parse(cuerpo) is JsonObject o)
+                    {
                         foreach (var par in o)
                             if (par.Value is JsonArray lineas)
                                 foreach (var l in lineas) LineasUso.Enqueue(l?.ToJsonString() ?? "null");
+                        // The AI relay's answer: the request itself, under the key ClienteIa reads the result from.
+                        respuesta = new JsonObject { [global::Resources.Messages.ate()] = o.DeepClone() }.ToJsonString();
+                    }
                 }
                 catch { }
             }

@@ -3,6 +3,7 @@ using App.Icons;
 using Autodesk.Revit.DB;
 using Geometry;
 using MelteLor.Ia.Familias;
+using MelteLor.Ia.Nube;
 using Xunit;
 
 namespace MelteLor.Tests;
@@ -92,5 +93,64 @@ public class IaTests
         Assert.Equal("H", perfil[2]!["Xj"]!.GetValue<string>());
         Assert.Equal(new[] { "Ra", "Ha" }, perfil[2]!["uA"]!.AsArray().Select(n => n!.GetValue<string>()));
         Assert.False(s[1]!.AsObject().ContainsKey("akA")); // two points outline nothing
+    }
+}
+
+/// <summary>
+/// The account client (SesionMeltelor, ClienteIa) against the account stand-in on loopback. The
+/// session is kept with DPAPI, absent here: reading it falls to DpapiProtector.Unprotect's own
+/// fallback, a hidden text that is not empty, so the client always holds a session token to send
+/// (signed in) and never meets its own no-session answer; any write of the session (sign-in
+/// completed, sign-out) stops in DpapiProtector.Protect, and the sign-in's requests carry a hidden
+/// text as their media type, which HttpClient refuses before sending.
+/// </summary>
+[Collection("CuentaServidor")]
+public class CuentaIaTests : IDisposable
+{
+    private readonly Stubs.CuentaServidor.CuentaServidor _servidor = new();
+
+    public CuentaIaTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
+        new ConfigIa { Servidor = _servidor.Direccion }.Guardar();
+    }
+
+    public void Dispose() => _servidor.Dispose();
+
+    private static JsonObject Pagada(int creditos) => new()
+    {
+        [Resources.Messages.aJe()] = new JsonObject { [Resources.Messages.aJf()] = "pro", [Resources.Messages.aJG()] = Resources.Messages.EstadoActivo() },
+        [Resources.Messages.aIH()] = new JsonObject { [Resources.Messages.aiK()] = creditos },
+    };
+
+    [Fact]
+    public async Task ConSesion_LeeLaCuentaQueDaElServidor()
+    {
+        _servidor.Cuenta = Pagada(40);
+        var cuenta = await SesionMeltelor.Cuenta();
+        Assert.NotNull(cuenta);
+        Assert.Equal(("pro", Resources.Messages.EstadoActivo(), 40), (cuenta!.Plan, cuenta.Estado, cuenta.Disponibles));
+        Assert.Single(_servidor.Pedidos, p => p.StartsWith("GET"));
+    }
+
+    /// <summary>Credit rules: unpaid gives 0 and refuses any cost before the call; a balance equal to the cost passes.</summary>
+    [Fact]
+    public async Task Creditos_SinPagoSeRechazanAntesDeLlamar()
+    {
+        Assert.Equal(0, await ClienteIa.CreditosDisponibles());
+        var e = await Assert.ThrowsAsync<ErrorIa>(() => ClienteIa.LeerConClaude("t", 1, "s", "i", [], "h", "d", new JsonObject()));
+        Assert.Equal("Se necesitan 1 créditos para esta tarea; quedan 0", e.Message);
+        Assert.DoesNotContain(_servidor.Pedidos, p => p.StartsWith("POST"));
+        _servidor.Cuenta = Pagada(5);
+        await ClienteIa.ExigirCreditos(5);
+    }
+
+    [Fact]
+    public async Task Relevo_LeeLaRespuestaDelServidorArmadaDelPedido()
+    {
+        _servidor.Cuenta = Pagada(5);
+        var r = await ClienteIa.LeerConClaude("familia-receta", 1, RecipeJson.SistemaReceta, "Receta", [], "receta", "Receta de la familia", (JsonObject)JsonNode.Parse(RecipeJson.EsquemaRecetaTexto)!);
+        Assert.Equal(("familia-receta", 1), (r["tarea"]!.GetValue<string>(), r["creditos"]!.GetValue<int>()));
+        Assert.Equal(RecipeJson.SistemaReceta, r[Resources.Messages.azb()]!["system"]!.GetValue<string>());
     }
 }

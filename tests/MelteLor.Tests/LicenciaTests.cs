@@ -8,6 +8,7 @@ using Xunit;
 namespace MelteLor.Tests;
 
 // The licence gate's branches, behind no dialog (mostrarAviso: false), against the account stand-in.
+[Collection("CuentaServidor")]
 public class LicenciaTests : IDisposable
 {
     private readonly CuentaServidor _servidor = new();
