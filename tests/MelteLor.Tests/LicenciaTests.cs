@@ -25,7 +25,7 @@ public class LicenciaTests : IDisposable
     // Every other command first meets MelteLor.App.ComandosDisponibles, whose type initializer loads the
     // command types of the ribbon tables; two of them (Albanileria) hold WPF colours, so that branch
     // cannot run here (DESIGN.md). Nor can the refresh: the session is kept with DPAPI (crypt32), which this
-    // machine lacks, so no session is ever read. The branch that stays off both, and the permit check, are tested.
+    // machine lacks, so any write of it stops there. The branch that stays off both, and the permit check, are tested.
     [Fact]
     public void Gate_DejaPasarLaCuentaSinConsultarAlServidor()
     {
