@@ -1,13 +1,16 @@
 using System.Text;
 using App.Icons;
+using Autodesk.Revit.UI;
 using Geometry;
 using MelteLor.Ia.Nube;
+using Stubs.Archivos;
 using Stubs.CuentaServidor;
 using Xunit;
 
 namespace MelteLor.Tests;
 
-// The licence gate's branches, behind no dialog (mostrarAviso: false), against the account stand-in.
+// The licence gate's branches, behind no dialog (mostrarAviso: false), against the account stand-in;
+// and the update check that starts beside it, with its notice on the first Idling.
 [Collection("CuentaServidor")]
 public class LicenciaTests : IDisposable
 {
@@ -41,5 +44,31 @@ public class LicenciaTests : IDisposable
         var permiso = B64(Encoding.UTF8.GetBytes(datos)) + "." + B64(new byte[64]);
         // The gate reads the stored permit through License.FromToken (LoadValidPermit).
         Assert.Null(License.FromToken(permiso));
+    }
+
+    // actualizacion.cfg points the check at a manifest on loopback; the build is 1.0.0 (src/MelteLor.csproj).
+    [Fact]
+    public void Actualizacion_AvisaUnaVezLaVersionNuevaYNoLaIgual()
+    {
+        Updater.CarpetaDatos = Directory.CreateTempSubdirectory().FullName;
+        using var archivos = new ServidorArchivos(Updater.CarpetaDatos);
+        File.WriteAllText(Path.Combine(Updater.CarpetaDatos, "actualizacion.cfg"), archivos.Url + "version.json");
+        void Publicar(string version) => File.WriteAllText(Path.Combine(Updater.CarpetaDatos, "version.json"), $"{{\"version\":\"{version}\",\"notas\":\"notas {version}\"}}");
+        int Avisos(string version) => TaskDialog.Shown.Count(s => s.Contains("notas " + version));
+        var app = new UIControlledApplication(new Autodesk.Revit.ApplicationServices.Application());
+
+        Publicar("1.1.0");
+        UpdateChecker.Register(app);
+        for (int i = 0; i < 200 && Avisos("1.1.0") == 0; i++) { app.RaiseIdling(); Thread.Sleep(50); }
+        app.RaiseIdling();
+        Assert.Equal(1, Avisos("1.1.0"));
+
+        // The next start, once its check has read the manifest.
+        Publicar("1.0.0");
+        UpdateChecker.Register(app);
+        for (int i = 0; i < 200 && Updater.UpdaterState.Load().Ultima != "1.0.0"; i++) Thread.Sleep(50);
+        Thread.Sleep(500);
+        app.RaiseIdling();
+        Assert.Equal(0, Avisos("1.0.0"));
     }
 }

@@ -1148,5 +1148,23 @@ namespace App.Icons
             [Messages.ahL()] = BuiltInCategory.OST_Grids,
             [Messages.Ju()] = BuiltInCategory.OST_Rebar,
         };
+
+        /// <summary>
+        /// Runs when a transaction from RunInTransaction commits. It deletes every warning-level
+        /// failure and returns Continue, so warnings raised by a handler's changes are dropped.
+        /// Errors are left in place for Revit's normal failure handling.
+        /// </summary>
+        private sealed class FailureWarningRemover : IFailuresPreprocessor
+        {
+            public FailureProcessingResult PreprocessFailures(FailuresAccessor fa)
+            {
+                foreach (FailureMessageAccessor mensaje in fa.GetFailureMessages())
+                {
+                    if (mensaje.GetSeverity() == FailureSeverity.Warning)
+                        fa.DeleteWarning(mensaje);
+                }
+                return FailureProcessingResult.Continue;
+            }
+        }
     }
 }

@@ -16,5 +16,6 @@ namespace Autodesk.Revit.UI
         public UIDocument ActiveUIDocument { get; set; }
         public IntPtr MainWindowHandle => IntPtr.Zero;
         public event EventHandler<Events.IdlingEventArgs> Idling;
+        internal void RaiseIdling() => Idling?.Invoke(this, new Events.IdlingEventArgs());
     }
 }

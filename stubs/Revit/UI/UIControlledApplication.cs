@@ -4,14 +4,16 @@ namespace Autodesk.Revit.UI
 {
     public class UIControlledApplication
     {
-        public UIControlledApplication(ApplicationServices.Application application) { ControlledApplication = application; }
+        public UIControlledApplication(ApplicationServices.Application application) { ControlledApplication = application; _ui = new UIApplication(application, null); }
+        private readonly UIApplication _ui;
 
         public ApplicationServices.Application ControlledApplication { get; }
         public List<string> Tabs { get; } = new();
         public List<RibbonPanel> Panels { get; } = new();
 
         public event EventHandler<ThemeChangedEventArgs> ThemeChanged;
-        public event EventHandler<IdlingEventArgs> Idling;
+        /// <summary>The host's one Idling event: a handler added here is removed through the UIApplication it is raised with.</summary>
+        public event EventHandler<IdlingEventArgs> Idling { add => _ui.Idling += value; remove => _ui.Idling -= value; }
 
         public void CreateRibbonTab(string tabName)
         {
@@ -30,7 +32,7 @@ namespace Autodesk.Revit.UI
 
         /// <summary>Stand-in only: raises ThemeChanged as the host does when the user switches theme.</summary>
         public void RaiseThemeChanged(ThemeChangedEventArgs args) => ThemeChanged?.Invoke(this, args);
-        /// <summary>Stand-in only: raises Idling as the host does when it is idle.</summary>
-        public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
+        /// <summary>Stand-in only: raises Idling as the host does when it is idle, with a UIApplication as the sender.</summary>
+        public void RaiseIdling() => _ui.RaiseIdling();
     }
 }

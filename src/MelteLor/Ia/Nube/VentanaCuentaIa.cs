@@ -58,10 +58,10 @@ public sealed class VentanaCuentaIa : Window
     /// <summary>Guarda el servidor escrito y vuelve a leer la cuenta de la sesión guardada.</summary>
     private async System.Threading.Tasks.Task Actualizar()
     {
-        GuardarServidor();
         _sesion.Content = SesionMeltelor.Conectado ? "Cerrar sesión" : "Iniciar sesión";
         try
         {
+            GuardarServidor();
             var cuenta = await SesionMeltelor.Cuenta();
             _estado.Text = cuenta is null
                 ? (SesionMeltelor.SesionCerradaAfuera ? "La sesión se cerró desde la administración." : "Sin sesión: inicie sesión para ver su saldo.")
