@@ -1352,10 +1352,10 @@ namespace MelteLor
             {
                 foreach ((double, double) interval in free)
                 {
-                    // The remainder starts one spacing above each gap's low end and stops at or
-                    // below its high end. Example: gap 55 to 245 cm at 20 cm gives floor(9.5) = 9
-                    // ties, from 75 to 235 cm.
-                    int count = (int)Math.Floor((interval.Item2 - interval.Item1) / remainder.Spacing + Tolerance);
+                    // The remainder starts one spacing above each gap's low end and stops strictly
+                    // below its high end, which may hold the first tie of the zone above. Example:
+                    // gap 55 to 245 cm at 20 cm gives ceil(9.5) - 1 = 9 ties, from 75 to 235 cm.
+                    int count = (int)Math.Ceiling((interval.Item2 - interval.Item1) / remainder.Spacing - Tolerance) - 1;
                     if (count > 0)
                     {
                         runs.Add(new StirrupRun

@@ -18,8 +18,8 @@ namespace MelteLor
     public sealed class BoundaryElementViewModel : ObservableObject
     {
         /// <summary>
-        /// The dialog edits only the fields below. The constructor reads just Enabled and Length
-        /// from the seed and leaves the rest at these defaults or at the lookups it makes.
+        /// The dialog edits only the fields below. The constructor reads Enabled, Length and
+        /// BarsPerFace from the seed and leaves the rest at these defaults or at the lookups it makes.
         /// </summary>
         private bool _enabled;
         /// <summary>
@@ -79,6 +79,7 @@ namespace MelteLor
             // Feet to centimetres, rounded to one decimal. For example, a seed length of 1.5 ft is
             // 45.72 cm and is shown as 45.7.
             _lengthCm = Math.Round(Units.FeetToCm(seed.Length), 1);
+            _barsPerFace = seed.BarsPerFace;
             // Picks the listed bar types closest to 1.59 cm and 0.95 cm. Both sizes are converted
             // to feet before the lookup.
             _longitudinalBarType = BarTypeInfo.ClosestTo(barTypes, Units.CmToFeet(1.59));

@@ -62,13 +62,14 @@ public class RebarTests
     {
         var doc = DocWithBars();
         var baseLevel = doc.Add(new Level { Name = "N0", Elevation = 0 });
-        var topLevel = doc.Add(new Level { Name = "N1", Elevation = Cm(300) });
-        var column = Instance(doc, BuiltInCategory.OST_StructuralColumns, Box(Cm(-15), Cm(-20), 0, Cm(15), Cm(20), Cm(300)), Cm(30), Cm(40));
+        var topLevel = doc.Add(new Level { Name = "N1", Elevation = Cm(280) });
+        var column = Instance(doc, BuiltInCategory.OST_StructuralColumns, Box(Cm(-17.5), Cm(-25), 0, Cm(17.5), Cm(25), Cm(280)), Cm(35), Cm(50));
         column.AddParameter(BuiltInParameter.FAMILY_BASE_LEVEL_PARAM, baseLevel.Id);
         column.AddParameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM, topLevel.Id);
 
         Assert.True(ColumnGeometryReader.TryRead(column, 4.0, out var geometry, out string error), error);
         var definition = RebarDefinition.CreateDefault(doc);
+        definition.Stirrups.StartOffset = Cm(5);   // zones 1@5 + 8@10 from each end leave a 100 cm gap for the 20 cm remainder
         var result = new RebarGenerationService(doc).Generate(new[] { geometry }, definition, null);
 
         var bars = Bars(doc);
@@ -80,6 +81,9 @@ public class RebarTests
         Assert.NotEmpty(stirrups);
         Assert.All(stirrups, b => Assert.Equal("3/8\"", b.BarType.Name));
         Assert.Equal(result.StirrupPieces, stirrups.Sum(b => b.NumberOfBarPositions));
+        var heights = stirrups.SelectMany(b => Enumerable.Range(0, b.NumberOfBarPositions)
+            .Select(i => Math.Round(b.GetCenterlineCurves(false, false, false, MultiplanarOption.IncludeAllMultiplanarCurves, i)[0].GetEndPoint(0).Z, 6))).ToList();
+        Assert.Equal(heights.Count, heights.Distinct().Count());   // no two ties at one height
         Assert.All(bars, b => Assert.Equal(column.Id, b.GetHostId()));
         Assert.All(bars, b => Assert.True(Inside(b, column.get_BoundingBox(null))));
     }

@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB.Structure
 
         public static RebarHostData GetRebarHostData(Element host) => host == null ? null : new RebarHostData(host);
 
-        public bool IsValidHost() => _host is FamilyInstance || _host is Wall || _host is Floor;
+        public bool IsValidHost() => IsValidHost(_host);
 
         public RebarCoverType GetCommonCoverType() =>
             _host.Document?.GetElement(_host.get_Parameter(BuiltInParameter.CLEAR_COVER_OTHER)?.AsElementId() ?? ElementId.InvalidElementId) as RebarCoverType;

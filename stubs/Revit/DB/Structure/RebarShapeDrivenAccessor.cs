@@ -21,10 +21,13 @@ namespace Autodesk.Revit.DB.Structure
             _rebar.BarsOnNormalSide = barsOnNormalSide;
         }
 
-        /// <summary>Fits the bar's loop to the box from origin along xVec and yVec.</summary>
+        /// <summary>Fits the bar's loop, outer face included, to the box from origin along xVec and yVec:
+        /// the centreline runs half a bar diameter inside the box.</summary>
         public void ScaleToBox(XYZ origin, XYZ xVec, XYZ yVec)
         {
-            XYZ p0 = origin, p1 = origin + xVec, p2 = origin + xVec + yVec, p3 = origin + yVec;
+            double r = (_rebar.BarType?.BarModelDiameter ?? 0) / 2;
+            XYZ u = xVec.Normalize() * r, v = yVec.Normalize() * r;
+            XYZ p0 = origin + u + v, p1 = origin + xVec - u + v, p2 = origin + xVec + yVec - u - v, p3 = origin + yVec + u - v;
             _rebar.Curves = new List<Curve> { Line.CreateBound(p0, p1), Line.CreateBound(p1, p2), Line.CreateBound(p2, p3), Line.CreateBound(p3, p0) };
         }
 
