@@ -78,22 +78,30 @@ public class EtabsTests
     {
         string[] secciones =
         {
+            "MATERIAL \"C\" TYPE \"Concrete\"",
+            "MATERIAL \"A\" TYPE \"Steel\"",
             "FRAMESECTION \"R\" MATERIAL \"C\" SHAPE \"Concrete Rectangular\" D 600 B 300",
             "FRAMESECTION \"O\" MATERIAL \"C\" SHAPE \"Concrete Circle\" D 500",
             "FRAMESECTION \"W\" MATERIAL \"A\" FILE \"AISC16.xml\" SHAPE \"W14X30\"",
             "FRAMESECTION \"T\" MATERIAL \"A\" SHAPE \"Steel Tube\" D 200 B 100 TF 8 TW 6",
             "FRAMESECTION \"P\" MATERIAL \"A\" SHAPE \"Steel Pipe\" D 150 T 5",
             "FRAMESECTION \"SD\" MATERIAL \"C\" SHAPE \"SD Section\"",
+            "FRAMESECTION \"CT\" MATERIAL \"C\" SHAPE \"Concrete Tee\" D 600 B 900 TF 150 TW 300",
+            "SDSECTION \"SD\" SHAPE 1 MATERIAL \"C\" SHAPETYPE \"POLYGON\" NUMCORNERPTS 3",
+            "SDSECTION \"SD\" SHAPE 1 POLYCORNER 1 X 0 Y 0",
+            "SDSECTION \"SD\" SHAPE 1 POLYCORNER 2 X 600 Y 0",
+            "SDSECTION \"SD\" SHAPE 1 POLYCORNER 3 X 0 Y 300",
         };
         var ruta = Path.GetTempFileName();
         File.WriteAllLines(ruta, new[] { "UNITS \"KN\" \"MM\" \"C\"", "STORY \"S1\" HEIGHT 3000", "STORY \"Base\" ELEV 0",
             "POINT \"1\" 0 0", "LINE \"C1\" COLUMN \"1\" \"1\" 1" }
-            .Concat(secciones).Concat(new[] { "R", "O", "W", "T", "P", "SD" }.Select(n => "LINEASSIGN \"C1\" \"S1\" SECTION \"" + n + "\"")));
+            .Concat(secciones).Concat(new[] { "R", "O", "W", "T", "P", "SD", "CT" }.Select(n => "LINEASSIGN \"C1\" \"S1\" SECTION \"" + n + "\"")));
         var s = LectorE2k.Leer(ruta).Columnas.Select(c => c.Seccion).ToList();
         File.Delete(ruta);
 
         Assert.Equal(new[] { LectorE2k.Forma.Rectangular, LectorE2k.Forma.Circular, LectorE2k.Forma.AceroCatalogo,
-            LectorE2k.Forma.AceroTubo, LectorE2k.Forma.AceroTuboRedondo, LectorE2k.Forma.Contorno }, s.Select(x => x.Forma));
+            LectorE2k.Forma.AceroTubo, LectorE2k.Forma.AceroTuboRedondo, LectorE2k.Forma.Contorno, LectorE2k.Forma.Contorno }, s.Select(x => x.Forma));
+        Assert.Equal(new[] { (0.0, 0.0), (0.6, 0.0), (0.0, 0.3) }, Assert.Single(s[5].Contornos!));
         Assert.Equal((0.6, 0.3), (s[0].D, s[0].B));
         Assert.True(s[1].Circular && s[4].Circular && !s[3].Circular);
         Assert.Equal("W14X30", s[2].Catalogo);

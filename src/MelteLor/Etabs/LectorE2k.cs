@@ -148,7 +148,13 @@ namespace MelteLor.Etabs
                             puntos[k[1]] = (D(k[2]) * u, D(k[3]) * u, k.Count > 4 ? D(k[4]) * u : 0);
                             break;
                         case "FRAMESECTION":
-                            secciones[k[1]] = LeerSeccion(k, u);
+                            secciones[k[1]] = LeerSeccion(k, u, materiales.TryGetValue(Valor(k, "MATERIAL", "")!, out string? tipoSec) && tipoSec.Equals("Steel", StringComparison.OrdinalIgnoreCase));
+                            break;
+                        case "SDSECTION":
+                            // A drawn section's POLYGON shapes give one corner a line; corner 1 starts another outline.
+                            if (Valor(k, "POLYCORNER", null) is not string esquina || !secciones.TryGetValue(k[1], out var dibujada)) break;
+                            if (esquina == "1" || dibujada.Contornos == null) (dibujada.Contornos ??= new()).Add(new());
+                            dibujada.Contornos[^1].Add((D(Valor(k, "X", null)!) * u, D(Valor(k, "Y", null)!) * u));
                             break;
                         case "MATERIAL":
                             materiales[k[1]] = Valor(k, "TYPE", "")!;
@@ -339,7 +345,7 @@ namespace MelteLor.Etabs
             _ => throw new FormatException()
         };
 
-        private static SeccionPortico LeerSeccion(List<string> k, double u)
+        private static SeccionPortico LeerSeccion(List<string> k, double u, bool acero)
         {
             string shape = Valor(k, "SHAPE", "")!;
             var s = new SeccionPortico
@@ -349,10 +355,11 @@ namespace MelteLor.Etabs
                 TF = Num(k, "TF", u) ?? 0, TW = Num(k, "TW", u) ?? Num(k, "T", u) ?? 0
             };
             string f = shape.ToUpperInvariant();
-            // A section taken from a catalog file names its profile in SHAPE.
+            // A section taken from a catalog file names its profile in SHAPE; only a steel material gives a steel form.
             s.Forma = Valor(k, "FILE", null) != null ? Forma.AceroCatalogo
                 : f.Contains("RECTANGULAR") ? Forma.Rectangular
                 : f.Contains("CIRCLE") || f.Contains("CIRCULAR") ? Forma.Circular
+                : !acero ? Forma.Contorno
                 : f.Contains("DOUBLE ANGLE") ? Forma.AceroCruzado
                 : f.Contains("I/WIDE FLANGE") || f == "STEEL I" ? Forma.AceroI
                 : f.Contains("CHANNEL") ? Forma.AceroCanal
