@@ -60,8 +60,11 @@ public class IaTests
         // the solid takes the code's own path for an unknown shape and is only reported.
         Assert.Equal(1, r.SolidosPedidos);
         Assert.Contains(r.Avisos, a => a.StartsWith("Tablero"));
+        // Placed twice, as a second run for the same product does: the second finds the family loaded.
         var proyecto = new Document { Title = "Proyecto" };
-        Assert.True(proyecto.LoadFamily(r.Ruta, out Family familia));
+        var primero = FamiliaDesdeFichaCommand.Colocar(proyecto, r.Ruta, XYZ.Zero)!;
+        Assert.Same(primero.Symbol, FamiliaDesdeFichaCommand.Colocar(proyecto, r.Ruta, XYZ.Zero)!.Symbol);
+        var familia = primero.Symbol.Family;
         var tipos = familia.GetFamilySymbolIds().Select(proyecto.GetElement).OfType<FamilySymbol>().ToDictionary(s => s.Name);
         Assert.Equal(new[] { "Chica", "Grande" }, tipos.Keys.OrderBy(n => n));
         Assert.Equal(900 / 304.8, tipos["Chica"].LookupParameter("Largo").AsDouble(), 6);
@@ -143,6 +146,18 @@ public class CuentaIaTests : IDisposable
         Assert.DoesNotContain(_servidor.Pedidos, p => p.StartsWith("POST"));
         _servidor.Cuenta = Pagada(5);
         await ClienteIa.ExigirCreditos(5);
+    }
+
+    /// <summary>
+    /// Family from a datasheet: a classification with no estimate (EstimadoUnidad left at 0) still asks the
+    /// family minimum for the recipe, so an unpaid account is refused. Cotizar itself parses its schema from a
+    /// hidden text and cannot run here.
+    /// </summary>
+    [Fact]
+    public async Task FamiliaDesdeFicha_SinEstimadoLaRecetaExigeElMinimo()
+    {
+        var e = await Assert.ThrowsAsync<ErrorIa>(() => FamiliaDesdeFichaCommand.LeerReceta([], new RecipeResult(), "", "", default));
+        Assert.Equal("Se necesitan 5 créditos para esta tarea; quedan 0", e.Message);
     }
 
     [Fact]

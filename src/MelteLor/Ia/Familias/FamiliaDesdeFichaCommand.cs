@@ -105,9 +105,9 @@ public class FamiliaDesdeFichaCommand : ComandoSeguro
     }
 
     /// <summary>Pide la receta bajo las reglas y el esquema de RecipeJson, con el nombre y la categoría elegidos.</summary>
-    private static async Task<JsonObject> LeerReceta(IReadOnlyList<Adjunto> adjuntos, RecipeResult cot, string nombre, string categoria, CancellationToken ct)
+    internal static async Task<JsonObject> LeerReceta(IReadOnlyList<Adjunto> adjuntos, RecipeResult cot, string nombre, string categoria, CancellationToken ct)
     {
-        JsonObject receta = await ClienteIa.LeerConClaude("familia-receta", cot.EstimadoUnidad * Math.Max(1, cot.Unidades.Count),
+        JsonObject receta = await ClienteIa.LeerConClaude("familia-receta", Math.Max(Costos.FamiliaMinimo, cot.EstimadoUnidad * Math.Max(1, cot.Unidades.Count)),
             RecipeJson.SistemaReceta, RecipeJson.BuildUserPrompt(RecipeJson.Reglas, cot.Producto, categoria),
             cot.AdjuntosUtiles ?? adjuntos.ToList(), "receta", "Receta de la familia",
             (JsonObject)JsonNode.Parse(RecipeJson.EsquemaRecetaTexto)!, ct);
@@ -125,12 +125,14 @@ public class FamiliaDesdeFichaCommand : ComandoSeguro
         string.IsNullOrEmpty(doc.PathName) ? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) : Path.GetDirectoryName(doc.PathName)!,
         "Familias");
 
-    /// <summary>Carga la familia guardada y coloca un ejemplar de su primer tipo en el punto dado.</summary>
+    /// <summary>Carga la familia guardada (o toma la ya cargada con su nombre) y coloca un ejemplar de su primer tipo en el punto dado.</summary>
     internal static FamilyInstance? Colocar(Document doc, string ruta, XYZ punto)
     {
         using var t = new Transaction(doc, "Familia desde ficha");
         t.Start();
-        if (!doc.LoadFamily(ruta, out Family familia) || familia == null) { t.RollBack(); return null; }
+        if (!doc.LoadFamily(ruta, out Family familia) || familia == null)
+            familia = new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>().FirstOrDefault(f => f.Name == Path.GetFileNameWithoutExtension(ruta))!;
+        if (familia == null) { t.RollBack(); return null; }
         var tipo = familia.GetFamilySymbolIds().Select(doc.GetElement).OfType<FamilySymbol>().FirstOrDefault();
         if (tipo == null) { t.RollBack(); return null; }
         if (!tipo.IsActive) tipo.Activate();
