@@ -182,5 +182,10 @@ public class UbicacionTests
         var vereda = ((Solid)Paso("ExtrudePolygon", Paso("ComputeWallCorners", a, b, w + s, w + s, w), 10 - 0.35 * pies, 0.5 * pies, ElementId.InvalidElementId)).GetBoundingBox();
         Assert.Equal(11 * pies, vereda.Max.X - vereda.Min.X, 2);
         Assert.Equal((a.X + b.X) / 2, (vereda.Min.X + vereda.Max.X) / 2, 6);
+        // The road slab is clipped to the site's disc: the part inside it stays.
+        var calzada = (Solid)Paso("ExtrudePolygon", Paso("ComputeWallCorners", a, b, w, w, w), 10 - 0.24 * pies, 0.1 * pies, ElementId.InvalidElementId);
+        var disco = Paso("CreateCylinder", new XYZ(0, 0, 10), 40 * pies, 10 - 0.29 * pies, 0.2 * pies, ElementId.InvalidElementId);
+        var tramo = Assert.Single((List<Solid>)Paso("SubtractSolid", new List<Solid> { calzada }, disco, BooleanOperationsType.Intersect)).GetBoundingBox();
+        Assert.InRange(tramo.Max.Y - tramo.Min.Y, 40 * pies, 80 * pies);
     }
 }
