@@ -684,8 +684,8 @@ namespace Geometry
         /// </summary>
         public static void ApplyFormworkTypes(Document doc)
         {
-            (string Nombre, Color Tono)[] fondosMuro = { ("Encofrado - Muros", new Color(232, 170, 40)), ("Encofrado - Zapatas", new Color(80, 180, 90)), ("Encofrado - Columnas", new Color(60, 150, 220)), ("Encofrado - Vigas (lados)", new Color(225, 75, 60)), ("Encofrado - Vigas (fondo)", new Color(200, 120, 60)), ("Encofrado - Vigas de cimentación", new Color(40, 170, 160)), ("Encofrado - Escaleras", new Color(90, 135, 200)) };
-            (string Nombre, Color Tono)[] fondosSuelo = { ("Encofrado - Escaleras (fondo)", new Color(150, 90, 200)), ("Encofrado - Losas (borde)", new Color(170, 110, 200)), ("Encofrado - Losas (fondo)", new Color(110, 160, 210)) };
+            (string Nombre, Color Tono)[] fondosMuro = { (TipoMuros, new Color(232, 170, 40)), (TipoZapatas, new Color(80, 180, 90)), (TipoColumnas, new Color(60, 150, 220)), (TipoVigasLados, new Color(225, 75, 60)), (TipoVigasCim, new Color(40, 170, 160)), (TipoEscaleras, new Color(90, 135, 200)) };
+            (string Nombre, Color Tono)[] fondosSuelo = { (TipoVigasFondo, new Color(200, 120, 60)), (TipoEscalerasFondo, new Color(150, 90, 200)), (TipoLosasBorde, new Color(170, 110, 200)), (TipoLosasFondo, new Color(110, 160, 210)) };
 
             List<WallType> murosHay = new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>().ToList();
             List<FloorType> suelosHay = new FilteredElementCollector(doc).OfClass(typeof(FloorType)).Cast<FloorType>().ToList();

@@ -98,6 +98,8 @@ public class EncofradoTests
         Assert.Equal(M(2.4), fondo.Max.Z, 6);
         Assert.Equal(2, m.Muros.Count(w => Math.Abs(Largo(w) - M(6)) < 1e-6));
         Assert.Equal(4, m.Muros.Count);
+        // laterales y tapas llegan hasta la cara superior de la viga
+        Assert.All(m.Muros, w => Assert.Equal(M(3), w.get_BoundingBox(null).Max.Z, 6));
     }
 
     [Fact]
@@ -105,16 +107,17 @@ public class EncofradoTests
     {
         var m = new Modelo();
         var concreto = m.Doc.Add(new FloorType { Name = "Losa 20", Grosor = M(0.2) });
+        // losa en L de 8.25 m² dentro de una caja de 4 x 3 m
         var borde = new CurveLoop();
-        XYZ[] p = { new(0, 0, 0), new(M(5), 0, 0), new(M(5), M(3), 0), new(0, M(3), 0) };
-        for (int i = 0; i < 4; i++) borde.Append(Line.CreateBound(p[i], p[(i + 1) % 4]));
+        XYZ[] p = { new(0, 0, 0), new(M(4), 0, 0), new(M(4), M(1.5), 0), new(M(1.5), M(1.5), 0), new(M(1.5), M(3), 0), new(0, M(3), 0) };
+        for (int i = 0; i < 6; i++) borde.Append(Line.CreateBound(p[i], p[(i + 1) % 6]));
         var losa = Floor.Create(m.Doc, new List<CurveLoop> { borde }, concreto.Id, m.Nivel.Id);
         losa.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(M(3));
-        Assert.Equal(12, EncofradoLosasCommand.Generar(m.Doc, new List<Element> { losa }, m.Nivel, m.Suelo, new List<string>()));
+        Assert.Equal(8, EncofradoLosasCommand.Generar(m.Doc, new List<Element> { losa }, m.Nivel, m.Suelo, new List<string>()));
         var tableros = m.Suelos.Where(s => s.Id != losa.Id).Select(s => s.get_BoundingBox(null)).ToList();
         Assert.All(tableros, b => Assert.True(b.Max.X - b.Min.X <= M(2.40) + 1e-9 && b.Max.Y - b.Min.Y <= M(0.75) + 1e-9));
         Assert.All(tableros, b => Assert.Equal(M(2.8), b.Max.Z, 6));
-        Assert.Equal(M(5) * M(3), tableros.Sum(b => (b.Max.X - b.Min.X) * (b.Max.Y - b.Min.Y)), 6);
+        Assert.Equal(M(4) * M(1.5) + M(1.5) * M(1.5), tableros.Sum(b => (b.Max.X - b.Min.X) * (b.Max.Y - b.Min.Y)), 6);
     }
 
     [Fact]

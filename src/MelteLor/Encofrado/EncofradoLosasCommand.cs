@@ -1,7 +1,8 @@
 /*
  * Asks for floors, a level and a formwork floor type, then lays the bottom formwork of each slab in
- * one transaction as floor panels of 0.75 m x 2.40 m under the slab's plan box, in rows of 0.75 m
- * whose joints are staggered by half a panel from one row to the next.
+ * one transaction as floor panels of 0.75 m x 2.40 m under the slab's plan box, each cut to the slab
+ * (its outline, openings out), in rows of 0.75 m whose joints are staggered by half a panel from one
+ * row to the next.
  */
 using System;
 using System.Collections.Generic;
@@ -90,6 +91,7 @@ namespace MelteLor.Encofrado
                     {
                         continue;
                     }
+                    List<Solid> solidos = FormworkTools.GetSolids(losa, FormworkTools.CreateGeometryOptions());
                     int fila = 0;
                     foreach ((double y0, double y1) in EncofradoMurosCommand.Tramos(caja.Max.Y - caja.Min.Y, Ancho, Ancho))
                     {
@@ -100,20 +102,25 @@ namespace MelteLor.Encofrado
                             {
                                 XYZ[] esquinas = new XYZ[]
                                 {
-                                    new XYZ(caja.Min.X + x0, caja.Min.Y + y0, cotaNivel),
-                                    new XYZ(caja.Min.X + x1, caja.Min.Y + y0, cotaNivel),
-                                    new XYZ(caja.Min.X + x1, caja.Min.Y + y1, cotaNivel),
-                                    new XYZ(caja.Min.X + x0, caja.Min.Y + y1, cotaNivel)
+                                    new XYZ(caja.Min.X + x0, caja.Min.Y + y0, caja.Min.Z),
+                                    new XYZ(caja.Min.X + x1, caja.Min.Y + y0, caja.Min.Z),
+                                    new XYZ(caja.Min.X + x1, caja.Min.Y + y1, caja.Min.Z),
+                                    new XYZ(caja.Min.X + x0, caja.Min.Y + y1, caja.Min.Z)
                                 };
                                 CurveLoop bucle = new CurveLoop();
                                 for (int i = 0; i < 4; i++)
                                 {
                                     bucle.Append(Line.CreateBound(esquinas[i], esquinas[(i + 1) % 4]));
                                 }
-                                Floor tablero = Floor.Create(doc, new List<CurveLoop> { bucle }, floorType.Id, level.Id);
-                                // la cara superior del tablero queda bajo la losa
-                                tablero.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM)?.Set(caja.Min.Z - cotaNivel);
-                                creados++;
+                                // el tablero se queda con lo que tiene la losa encima: su contorno, sin sus huecos
+                                Solid prisma = GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { bucle }, XYZ.BasisZ, caja.Max.Z - caja.Min.Z);
+                                foreach (List<CurveLoop> contorno in solidos.SelectMany(s => GeometryHelpers.GetHorizontalFaceLoops(BooleanOperationsUtils.ExecuteBooleanOperation(s, prisma, BooleanOperationsType.Intersect), cotaNivel)))
+                                {
+                                    Floor tablero = Floor.Create(doc, contorno, floorType.Id, level.Id);
+                                    // la cara superior del tablero queda bajo la losa
+                                    tablero.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM)?.Set(caja.Min.Z - cotaNivel);
+                                    creados++;
+                                }
                             }
                             catch (Exception ex)
                             {

@@ -57,7 +57,7 @@ namespace MelteLor.Encofrado
             formulario.BotonAceptar = Resources.Messages.CreateButton();
             formulario.Nivel(Resources.Messages.LevelField(), Resources.Messages.LevelLabel(), document, false, null);
             formulario.Tipo<WallType>(Resources.Messages.WallTypeField(), Resources.Messages.WallTypeLabel(), document, FormworkTools.MakeWallTypeExistsPredicate(document), FormworkTools.TipoVigasLados);
-            formulario.Tipo<FloorType>(FormworkTools.TipoVigasFondo, "Tipo del fondo", document, FormworkTools.MakeFloorTypeExistsPredicate(document), null);
+            formulario.Tipo<FloorType>(FormworkTools.TipoVigasFondo, "Tipo del fondo", document, FormworkTools.MakeFloorTypeExistsPredicate(document), FormworkTools.TipoVigasFondo);
             if (!formulario.Mostrar(commandData.Application))
             {
                 return Result.Cancelled;
@@ -329,9 +329,9 @@ namespace MelteLor.Encofrado
             // The line direction reverses with the sign of the normal's Z, and this sets which way
             // Revit orients the created wall.
             Line geometryCurve = ((faceNormal.Z < 0.0) ? Line.CreateBound(PointOnWallLine(wallStart), PointOnWallLine(wallEnd)) : Line.CreateBound(PointOnWallLine(wallEnd), PointOnWallLine(wallStart)));
-            // The height spans the face's full vertical extent, and the base offset is measured
+            // The height runs from the base up to the face's top, and the base offset is measured
             // from the level.
-            Wall wall = Wall.Create(doc, geometryCurve, wallType.Id, level.Id, z - zMin, baseZ - zNivel, false, false);
+            Wall wall = Wall.Create(doc, geometryCurve, wallType.Id, level.Id, z - baseZ, baseZ - zNivel, false, false);
             try
             {
                 // A failure to disallow joins is swallowed and the wall is still returned.

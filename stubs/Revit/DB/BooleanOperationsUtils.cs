@@ -18,6 +18,9 @@ namespace Autodesk.Revit.DB
                         double z0 = Math.Max(a.Z0, b.Z0), z1 = Math.Min(a.Z1, b.Z1);
                         var p = a.Planta;
                         for (int i = 0; i < b.Planta.Count && p.Count > 0; i++) p = Recortar(p, b.Planta[i], b.Planta[(i + 1) % b.Planta.Count], true);
+                        // a concave polygon cut this way keeps repeated corners and spikes along the cut: they go
+                        for (int i = 0; i < p.Count; i++)
+                            if (Math.Abs((p[i] - p[(i + p.Count - 1) % p.Count]).CrossProduct(p[(i + 1) % p.Count] - p[i]).Z) < 1e-9) { p.RemoveAt(i); i = -1; }
                         if (z1 > z0 && p.Count >= 3 && Math.Abs(Solid.Area(p)) > 1e-9) r.Piezas.Add((p, z0, z1));
                     }
                 return r;

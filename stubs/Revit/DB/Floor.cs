@@ -12,7 +12,7 @@ namespace Autodesk.Revit.DB
 
         public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId)
         {
-            var floor = new Floor { TypeId = floorTypeId, LevelId = levelId, _outline = profile[0].Select(c => c.GetEndPoint(0)).ToList() };
+            var floor = new Floor { TypeId = floorTypeId, LevelId = levelId, _outline = profile[0].Select(c => c.GetEndPoint(0)).ToList(), Category = Category.GetCategory(document, BuiltInCategory.OST_Floors) };
             document.Add(floor);
             floor.AddParameter(BuiltInParameter.LEVEL_PARAM, levelId);
             floor.AddParameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM, 0.0);

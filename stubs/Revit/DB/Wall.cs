@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
 
         public static Wall Create(Document document, Curve curve, ElementId wallTypeId, ElementId levelId, double height, double offset, bool flip, bool structural)
         {
-            var wall = new Wall { TypeId = wallTypeId, LevelId = levelId, Location = new LocationCurve(curve) };
+            var wall = new Wall { TypeId = wallTypeId, LevelId = levelId, Location = new LocationCurve(curve), Category = Category.GetCategory(document, BuiltInCategory.OST_Walls) };
             document.Add(wall);
             wall.AddParameter(BuiltInParameter.WALL_BASE_CONSTRAINT, levelId);
             wall.AddParameter(BuiltInParameter.WALL_BASE_OFFSET, offset);
