@@ -67,9 +67,9 @@ public class MetradosTests
     public void TablasMetrado_CuentaYCreaLasTablasEnElDocumento()
     {
         var doc = Modelo();
-        var (barras, concreto, _) = TablasDeMetrado.Contar(doc);
-        Assert.Equal(4, barras);
-        Assert.Equal(2, concreto);
+        var ladrillo = doc.Add(new WallType { Name = "Muro de ladrillo" });
+        doc.Add(new Wall { Category = Category.GetCategory(doc, BuiltInCategory.OST_Walls), TypeId = ladrillo.Id });
+        Assert.Equal((4, 2, 1), TablasDeMetrado.Contar(doc));
 
         using var t = new Transaction(doc, "Tablas");
         t.Start();
@@ -80,7 +80,8 @@ public class MetradosTests
         Assert.All(res.Tablas, n => Assert.Contains(n, nombres));
         Assert.Contains(nombres, n => n.StartsWith(TablasDeMetrado.PrefijoAcero));
         Assert.Contains(nombres, n => n.StartsWith(TablasDeMetrado.PrefijoConcreto));
-        Assert.Contains(res.Totales, s => s.Contains("Volumen: 0.54"));
+        Assert.Contains(res.Totales, s => s.StartsWith("Concreto columnas: ") && s.Contains("Volumen: 0.54"));
+        Assert.Equal(0.54, res.ConcretoTotal!.Value, 2);
     }
 
     [Fact]
@@ -112,6 +113,12 @@ public class MetradosTests
         var lejos = doc.Add(new FamilyInstance { Category = Category.GetCategory(doc, BuiltInCategory.OST_StructuralFraming) });
         lejos.GeometryObjects.Add(new Solid(new XYZ(20, 20, 0), new XYZ(21, 21, 1)));
         JoinGeometryUtils.JoinGeometry(doc, viga, columnas[1]);
+        // A wall whose structural layer is concrete keeps its place in the cut order.
+        var tipoPlaca = doc.Add(new WallType { Name = "Placa 25" });
+        tipoPlaca.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 0.25 / Pie, doc.Add(new Material { Name = "Concreto" }).Id));
+        var placa = doc.Add(new Wall { Category = Category.GetCategory(doc, BuiltInCategory.OST_Walls), TypeId = tipoPlaca.Id });
+        var esConcreto = typeof(UnirGeometriaCommand).GetMethod("IsConcreteWall", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Assert.True((bool)esConcreto.Invoke(null, new object[] { doc, placa })!);
 
         var unir = typeof(UnirGeometriaCommand).GetMethod("JoinNearbyElements", BindingFlags.NonPublic | BindingFlags.Static)!;
         var cortan = columnas.Select(c => (c, c.get_BoundingBox(null))).ToList();
@@ -129,13 +136,13 @@ public class MetradosTests
     public void ReglasDeCantidad()
     {
         var doc = new Document();
-        // kg/m = 7850·π·d²/4: 1/2" (12.7 mm) → 0.994; 3/8" → 0.559; the name wins over the model diameter.
+        // kg/m = 7850·π·d²/4: 1/2" (12.7 mm) → 0.994; 3/8" → 0.559; the name wins over the diameters, the nominal over the model one.
         var cache = new Dictionary<ElementId, (string, double, double)>();
         var avisos = new List<string>();
         var media = doc.Add(new RebarBarType { Name = "1/2", BarModelDiameter = 0.01 });
         Assert.Equal(0.994, MetradoServicio.GetBarWeight(media, cache, avisos).Item3, 3);
         Assert.Equal(12.7, MetradoServicio.GetBarWeight(media, cache, avisos).Item2, 6);
-        var tres = doc.Add(new RebarBarType { Name = "Barra", BarModelDiameter = 9.525 / 304.8 });
+        var tres = doc.Add(new RebarBarType { Name = "Barra", BarNominalDiameter = 9.525 / 304.8, BarModelDiameter = 11.1 / 304.8 });
         Assert.Equal(0.559, MetradoServicio.GetBarWeight(tres, cache, avisos).Item3, 3);
         Assert.Empty(avisos);
         Assert.Equal(15.875, MetradoServicio.DiametroDelNombre("5/8")!.Value, 6);

@@ -202,12 +202,12 @@ namespace MelteLor.Metrados
 
         /// <summary>
         /// Diámetro (etiqueta y mm) y kg/m del tipo de barra, guardados por tipo. El diámetro sale del
-        /// nombre si lo dice; si no, del diámetro del modelo. kg/m = 7850 kg/m³ · π d²/4.
+        /// nombre si lo dice; si no, del nominal, o del modelo si no hay nominal. kg/m = 7850 kg/m³ · π d²/4.
         /// </summary>
         public static (string, double, double) GetBarWeight(RebarBarType tipo, Dictionary<ElementId, (string, double, double)> cache, List<string> avisos)
         {
             if (cache.TryGetValue(tipo.Id, out var guardado)) return guardado;
-            double mm = DiametroDelNombre(tipo.Name) ?? tipo.BarModelDiameter * 304.8;
+            double mm = DiametroDelNombre(tipo.Name) ?? (tipo.BarNominalDiameter > 0 ? tipo.BarNominalDiameter : tipo.BarModelDiameter) * 304.8;
             if (mm <= 0) avisos.Add("Tipo de barra sin diámetro: " + tipo.Name);
             double kgm = 7850.0 * Math.PI * Math.Pow(mm / 1000.0, 2) / 4.0;
             string etiqueta = string.IsNullOrWhiteSpace(tipo.Name) ? mm.ToString("0.#", CultureInfo.InvariantCulture) + " mm" : tipo.Name.Trim();

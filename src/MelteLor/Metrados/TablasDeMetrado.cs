@@ -216,7 +216,8 @@ namespace MelteLor.Metrados
             }
             int concreto = 0;
             int ladrillo = 0;
-            List<BuiltInCategory> categorias = TablasConcreto.Select(t => t.cat).ToList();
+            // Walls have no concrete table but are collected for the third count.
+            List<BuiltInCategory> categorias = TablasConcreto.Select(t => t.cat).Append(BuiltInCategory.OST_Walls).ToList();
             foreach (Element elemento in new FilteredElementCollector(doc).WherePasses(new ElementMulticategoryFilter(categorias)).WhereElementIsNotElementType())
             {
                 // Any element whose type name has 'ladrillo' is skipped from the concrete count.
@@ -229,11 +230,11 @@ namespace MelteLor.Metrados
                     }
                     continue;
                 }
-                // Walls and floors that need no formwork are left out of the concrete count, which
-                // matches what the concrete schedules filter out.
+                // Walls, and floors that need no formwork, are left out of the concrete count, which
+                // matches what the concrete schedules hold.
                 if (elemento is Wall || elemento is Floor)
                 {
-                    if (!NeedsFormwork(doc, elemento))
+                    if (elemento is Wall || !NeedsFormwork(doc, elemento))
                     {
                         continue;
                     }
@@ -376,7 +377,7 @@ namespace MelteLor.Metrados
                     string titulo = tabla.GetCellText(SectionType.Body, 0, i).Trim();
                     list.Add((titulo.Length > 0) ? (titulo + ": " + text) : text);
                     // Se toma solo la primera columna de volumen.
-                    if (volumen != null && !leido && (titulo.StartsWith("Total m", StringComparison.Ordinal) || titulo.StartsWith("Parcial m", StringComparison.Ordinal)))
+                    if (volumen != null && !leido && titulo == "Volumen")
                     {
                         leido = true;
                         double? valor = ParseNumber(text);
@@ -777,11 +778,11 @@ namespace MelteLor.Metrados
                         int filtrados = sinEncofrado.Count - sinFiltro.Count;
                         if (filtrados > 0)
                         {
-                            resultado.Avisos.Add(string.Format("{0}s con material estructural sin mapeo al encogimiento concreto del contrato: {1} filas sin filtro de material en la tabla de concreto", nombre.Substring(3).ToLowerInvariant(), filtrados));
+                            resultado.Avisos.Add(string.Format("{0}s con material estructural sin mapeo al encogimiento concreto del contrato: {1} filas sin filtro de material en la tabla de concreto", nombre.ToLowerInvariant(), filtrados));
                         }
                         if (sinFiltro.Count > 0)
                         {
-                            resultado.Avisos.Add(string.Format(" de {0}s sin concreto: {1} elementos ya estaban cubiertos por la tabla del motor y no se repiten aquí", nombre.Substring(3).ToLowerInvariant(), sinFiltro.Count) + ": " + string.Join(", ", sinFiltro.Select(e => "«" + TypeName(doc, e) + "»").Distinct().Take(4)) + ".");
+                            resultado.Avisos.Add(string.Format(" de {0}s sin concreto: {1} elementos ya estaban cubiertos por la tabla del motor y no se repiten aquí", nombre.ToLowerInvariant(), sinFiltro.Count) + ": " + string.Join(", ", sinFiltro.Select(e => "«" + TypeName(doc, e) + "»").Distinct().Take(4)) + ".");
                         }
                     }
                     // Header, footer and blank-line settings follow ConcretoDetalle. The level
@@ -793,7 +794,7 @@ namespace MelteLor.Metrados
                     resultado.Avisos.AddRange(c.Faltan.Select(f => "Concreto " + nombre + ": falta el campo «" + f + "»"));
                     resultado.Tablas.Add(vs.Name);
                     // Passing resultado adds this schedule's volume to ConcretoTotal.
-                    resultado.Totales.Add("Concreto " + nombre.Substring(3).ToLowerInvariant() + ": " + TotalText(vs, resultado));
+                    resultado.Totales.Add("Concreto " + nombre.ToLowerInvariant() + ": " + TotalText(vs, resultado));
                     if (resultado.Abrir == null)
                     {
                         resultado.Abrir = vs;
@@ -898,7 +899,7 @@ namespace MelteLor.Metrados
                     List<string> otras = nombres.Where(s => s.IndexOf("ladrillo", StringComparison.OrdinalIgnoreCase) >= 0 && !s.Contains(formas[0])).GroupBy(s => s).Select(
                         g => string.Format("viga «{0}» ({1})", g.Key, g.Count()))
                         .ToList();
-                    resultado.Avisos.Add("Encofrado de " + nombre.Substring(3).ToLowerInvariant() + ": escrituras distintas " + string.Join(", ", formas.Select(f => "«" + f + "»")) + "; se filtra por «" + formas[0] + "» y quedan fuera " + string.Join(", ", otras.Take(4)) + ((otras.Count > 4) ? string.Format(" y {0} más", otras.Count - 4) : "") + "; unificar a «" + formas[0] + "»");
+                    resultado.Avisos.Add("Encofrado de " + nombre.ToLowerInvariant() + ": escrituras distintas " + string.Join(", ", formas.Select(f => "«" + f + "»")) + "; se filtra por «" + formas[0] + "» y quedan fuera " + string.Join(", ", otras.Take(4)) + ((otras.Count > 4) ? string.Format(" y {0} más", otras.Count - 4) : "") + "; unificar a «" + formas[0] + "»");
                 }
                 // The former name equals the current one here, so only a schedule with that same
                 // name is reused.
@@ -920,7 +921,7 @@ namespace MelteLor.Metrados
                 SetTitle(vs, marca);
                 resultado.Avisos.AddRange(c.Faltan.Select(f => "Encofrado " + nombre + ": falta el campo «" + f + "»"));
                 resultado.Tablas.Add(vs.Name);
-                resultado.Totales.Add("Encofrado " + nombre.Substring(3).ToLowerInvariant() + ": " + ReadTotalRow(vs, null));
+                resultado.Totales.Add("Encofrado " + nombre.ToLowerInvariant() + ": " + ReadTotalRow(vs, null));
                 if (resultado.Abrir == null)
                 {
                     resultado.Abrir = vs;

@@ -21,7 +21,11 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Stand-in only: builds a structure from its layers.</summary>
         public CompoundStructure(params (double Ancho, ElementId Material)[] capas) { _capas.AddRange(capas); }
-        internal CompoundStructure Copia() => new CompoundStructure(_capas.ToArray());
+        internal CompoundStructure Copia() => new CompoundStructure(_capas.ToArray())
+        {
+            _layers = _layers.Select(l => new CompoundStructureLayer(l.Width, l.Function, l.MaterialId)).ToList(),
+            StructuralMaterialIndex = StructuralMaterialIndex,
+        };
 
         public int LayerCount => _capas.Count;
         public double GetLayerWidth(int layerIdx) => _capas[layerIdx].Ancho;

@@ -92,11 +92,15 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        internal Dictionary<long, Element> Snapshot() => new(_elements);
-        internal void Restore(Dictionary<long, Element> snapshot)
+        /// <summary>What a roll back restores: the elements and the joins.</summary>
+        internal sealed record Estado(Dictionary<long, Element> Elementos, List<(ElementId Cutting, ElementId Cut)> Uniones);
+        internal Estado Snapshot() => new(new(_elements), Joins.ToList());
+        internal void Restore(Estado snapshot)
         {
             _elements.Clear();
-            foreach (var kv in snapshot) _elements[kv.Key] = kv.Value;
+            foreach (var kv in snapshot.Elementos) _elements[kv.Key] = kv.Value;
+            Joins.Clear();
+            Joins.AddRange(snapshot.Uniones);
         }
 
         public ApplicationServices.Application Application { get; set; } = new ApplicationServices.Application();

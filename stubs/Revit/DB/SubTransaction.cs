@@ -12,7 +12,7 @@ namespace Autodesk.Revit.DB
         private TransactionStatus _status = TransactionStatus.Uninitialized;
         public bool HasStarted() => _status == TransactionStatus.Started;
         public bool HasEnded() => _status is TransactionStatus.Committed or TransactionStatus.RolledBack;
-        private Dictionary<long, Element> _snapshot;
+        private Document.Estado _snapshot;
         public TransactionStatus GetStatus() => _status;
     }
 }

@@ -5,7 +5,7 @@ namespace Autodesk.Revit.DB
     public class Transaction : IDisposable
     {
         private readonly Document _doc;
-        private Dictionary<long, Element> _snapshot;
+        private Document.Estado _snapshot;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
 
         public Transaction(Document document) : this(document, "") { }

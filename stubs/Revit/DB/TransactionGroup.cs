@@ -5,7 +5,7 @@ namespace Autodesk.Revit.DB
     public class TransactionGroup : IDisposable
     {
         private readonly Document _doc;
-        private Dictionary<long, Element> _snapshot;
+        private Document.Estado _snapshot;
 
         public TransactionGroup(Document document, string name = "") { _doc = document; Name = name; }
 
