@@ -216,7 +216,7 @@ namespace MelteLor.Metrados
             }
             int concreto = 0;
             int ladrillo = 0;
-            // Walls have no concrete table but are collected for the third count.
+            // Walls are collected too, for the third count.
             List<BuiltInCategory> categorias = TablasConcreto.Select(t => t.cat).Append(BuiltInCategory.OST_Walls).ToList();
             foreach (Element elemento in new FilteredElementCollector(doc).WherePasses(new ElementMulticategoryFilter(categorias)).WhereElementIsNotElementType())
             {
@@ -230,11 +230,11 @@ namespace MelteLor.Metrados
                     }
                     continue;
                 }
-                // Walls, and floors that need no formwork, are left out of the concrete count, which
-                // matches what the concrete schedules hold.
+                // Walls and floors that need no formwork are left out of the concrete count, which
+                // matches what the concrete schedules filter out.
                 if (elemento is Wall || elemento is Floor)
                 {
-                    if (elemento is Wall || !NeedsFormwork(doc, elemento))
+                    if (!NeedsFormwork(doc, elemento))
                     {
                         continue;
                     }
