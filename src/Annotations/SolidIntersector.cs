@@ -118,7 +118,16 @@ namespace Annotations
             {
                 try
                 {
-                    Line line = Line.CreateBound(from, to);
+                    Line line;
+                    try
+                    {
+                        line = Line.CreateBound(from, to);
+                    }
+                    catch (Autodesk.Revit.Exceptions.ArgumentsInconsistentException)
+                    {
+                        // Too short for a Revit line: only this segment uses the plan outline.
+                        return OutlineSpans(from, to);
+                    }
                     SolidCurveIntersectionOptions opts = new()
                     {
                         ResultType = SolidCurveIntersectionMode.CurveSegmentsInside,
