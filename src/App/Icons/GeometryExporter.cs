@@ -159,7 +159,7 @@ namespace App.Icons
                     ["latitud"] = Math.Round(latitud, 5),
                     ["longitud"] = Math.Round(longitud, 5),
                     ["zonaHoraria"] = Math.Round(sitio.TimeZone, 2),
-                    ["anguloNorteGrados"] = Math.Round(angulo, 6),
+                    ["anguloNorteGrados"] = Math.Round(angulo * 180.0 / Math.PI, 6),
                     ["lugar"] = sitio.PlaceName ?? string.Empty,
                     ["anclado"] = IsDefaultLocation(latitud, longitud),
                 };
