@@ -936,7 +936,9 @@ namespace App.Icons
                 try
                 {
                     T resultado = accion();
-                    trans.Commit();
+                    TransactionStatus estado = trans.Commit();
+                    if (estado != TransactionStatus.Committed)
+                        throw new InvalidOperationException(Messages.ahc() + nombre + " " + estado);
                     return resultado;
                 }
                 catch
