@@ -141,7 +141,7 @@ internal static partial class GeometryHelpers
         Curve lineaCentro = MoveCurveToElevation(curve, espesor);
 
         // Crear el muro con la altura base del perfil
-        Wall wall = Wall.Create(doc, lineaCentro, wallType.Id, baseLevel.Id, baseOffset, 0, false, false);
+        Wall wall = Wall.Create(doc, lineaCentro, wallType.Id, baseLevel.Id, maxHeight, baseOffset, false, false);
         // When reactivo is set, joins are disallowed at both ends (0 and 1), so the new wall keeps
         // its curve ends instead of joining neighbouring walls.
         if (reactivo)
