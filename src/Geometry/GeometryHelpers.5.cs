@@ -227,11 +227,14 @@ internal static partial class GeometryHelpers
         foreach (GeometryObject o in g)
         {
             Solid? s;
-            // && binds tighter than ||, so a geometry instance gives only the first of its solids
-            // with volume, and a direct Solid counts only with volume above 1E-9.
-            if (o is GeometryInstance gi && // Para poder acceder a los sólidos internos de sólidos en colecciones (GeometryInstance)
-                (s = gi.GetInstanceGeometry().OfType<Solid>().FirstOrDefault(r => r.Volume > 1E-9)) != null
-                || (s = o as Solid) != null && s.Volume > 1E-9)
+            // A geometry instance gives every one of its solids with volume, and a direct Solid
+            // counts only with volume above 1E-9.
+            if (o is GeometryInstance gi) // Para poder acceder a los sólidos internos de sólidos en colecciones (GeometryInstance)
+            {
+                foreach (Solid r in gi.GetInstanceGeometry().OfType<Solid>().Where(r => r.Volume > 1E-9))
+                    yield return r;
+            }
+            else if ((s = o as Solid) != null && s.Volume > 1E-9)
             {
                 yield return s;
             }
