@@ -297,7 +297,7 @@ namespace Geometry
                     double? width = GetParameterValue(type, BuiltInParameter.FAMILY_WIDTH_PARAM) ?? GetParameterValue(type, BuiltInParameter.DOOR_WIDTH) ?? GetParameterValue(type, BuiltInParameter.WINDOW_WIDTH) ?? GetParameterValueByName(type, new[] { Resources.Messages.aVU(), Resources.Messages.Gl(), Resources.Messages.GM() });
                     double? height = GetParameterValue(type, BuiltInParameter.FAMILY_HEIGHT_PARAM) ?? GetParameterValue(type, BuiltInParameter.DOOR_HEIGHT) ?? GetParameterValue(type, BuiltInParameter.WINDOW_HEIGHT) ?? GetParameterValueByName(type, new[] { Resources.Messages.aom(), Resources.Messages.Gn(), Resources.Messages.GO() });
                     double offset = 0;
-                    Parameter offsetParam = insert.get_Parameter(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM);
+                    Parameter offsetParam = insert.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM) ?? insert.get_Parameter(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM);
                     if (offsetParam is not null && offsetParam.StorageType == StorageType.Double)
                         offset = offsetParam.AsDouble();                          // offset del host
                     if (!width.HasValue || !height.HasValue)
