@@ -33,7 +33,7 @@ namespace Geometry
         internal const string Pagina = "https://meltelor.example/empezar/";
         /// <summary>
         /// Launches of one version allowed before CheckForUpdateAsync marks it Fallida; each launch
-        /// adds one to Intentos, and only a successful install resets it to zero.
+        /// adds one to Intentos, and a successful install or marking a version Fallida resets it to zero.
         /// </summary>
         internal const int MaxIntentos = 3;
         /// <summary>
@@ -147,7 +147,7 @@ namespace Geometry
                     // After MaxIntentos launches the running version is still older: mark that
                     // version failed so it is no longer installed automatically, and clear Avisada
                     // if it matches so the manual notice can reappear.
-                    estado.Fallida = estado.Instalando;
+                    estado.Fallida = estado.Instalando; estado.Intentos = 0;
                     if (estado.Avisada == estado.Fallida) estado.Avisada = "";
                     DiscardPendingPackage(estado);
                 }

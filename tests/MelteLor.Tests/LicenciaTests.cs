@@ -71,4 +71,26 @@ public class LicenciaTests : IDisposable
         app.RaiseIdling();
         Assert.Equal(0, Avisos("1.0.0"));
     }
+
+    // Each start judges the installer launched at the last shutdown (what InstallPendingPackage records);
+    // after MaxIntentos launches a version is marked failed, and the next version gets its own launches.
+    [Fact]
+    public async Task Actualizacion_LaVersionSiguienteAUnaFallidaTieneSusIntentos()
+    {
+        Updater.CarpetaDatos = Directory.CreateTempSubdirectory().FullName;
+        using var archivos = new ServidorArchivos(Updater.CarpetaDatos);
+        File.WriteAllText(Path.Combine(Updater.CarpetaDatos, "version.json"), "{\"version\":\"1.2.0\",\"notas\":\"notas 1.2.0\"}");
+        async Task Lanzado(string version)
+        {
+            var estado = Updater.UpdaterState.Load();
+            estado.Instalando = version; estado.Intentos++; estado.Save();
+            await Updater.CheckForUpdateAsync(archivos.Url + "version.json", true, "2025", new Version(1, 0, 0), CancellationToken.None);
+        }
+
+        for (int i = 0; i < Updater.MaxIntentos; i++) await Lanzado("1.1.0");
+        Assert.Equal("1.1.0", Updater.UpdaterState.Load().Fallida);
+
+        await Lanzado("1.2.0");
+        Assert.Equal("1.1.0", Updater.UpdaterState.Load().Fallida);
+    }
 }
