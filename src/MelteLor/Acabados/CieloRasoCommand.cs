@@ -174,8 +174,19 @@ namespace MelteLor.Acabados
             foreach (var room in rooms.Take(MaxVista))
                 b.AddFloorFromRoom(room, (doc.GetElement(room.LevelId) as Level)?.ProjectElevation ?? 0);
             foreach (var e in ejecuciones)
-                foreach (var piezas in e.Piezas)
-                    b.AddLoopPrism(piezas[0], e.ZInferior, e.ZInferior + e.Espesor, PrismSceneBuilder.Cielo, Visor3DCapa.Barras, 1);
+                for (int i = 0; i < e.Piezas.Count; i++)
+                {
+                    var piezas = e.Piezas[i];
+                    double z = e.ZInferior;
+                    if (e.Planos != null)
+                    {
+                        var plano = new PlaneDef { Origin = e.Planos[i].Origen, Normal = e.Planos[i].Normal };
+                        var pts = piezas[0].Select(c => c.GetEndPoint(0)).ToList();
+                        var centro = new XYZ(pts.Average(q => q.X), pts.Average(q => q.Y), 0);
+                        z = PlaneZAt(centro, ref plano) - e.Espesor / Math.Abs(plano.Normal.Z);
+                    }
+                    b.AddLoopPrism(piezas[0], z, z + e.Espesor, PrismSceneBuilder.Cielo, Visor3DCapa.Barras, 1);
+                }
             string linea = $"Se crearían {ejecuciones.Count} paño(s) con {ejecuciones.Sum(q => q.M2):0.##} m², "
                 + (rooms.Count > MaxVista ? $"(se muestran {MaxVista} de {rooms.Count} ambientes) " : "")
                 + (avisos.Count > 0 ? $"· aviso: {avisos[0]}" : "");
