@@ -282,18 +282,20 @@ public class CuadroAcabadosCommand : MelteLor.Comun.ComandoSeguro
                 Limpiar(doc.GetElement(revestimientos[0].GetTypeId())?.Name), nn / F));
         }
 
-        // El primer cielorraso cuya cara inferior queda entre el piso y seis
+        // El cielorraso más bajo cuya cara inferior queda entre el piso y seis
         // metros por encima, sobre el punto del ambiente.
         Element cielorraso = new FilteredElementCollector(doc)
             .OfCategory(BuiltInCategory.OST_Ceilings)
             .WhereElementIsNotElementType()
-            .FirstOrDefault(s =>
+            .Where(s =>
             {
                 BoundingBoxXYZ ebb = s.get_BoundingBox(null);
                 return ebb != null
                     && ebb.Min.X <= c.X && ebb.Max.X >= c.X && ebb.Min.Y <= c.Y && ebb.Max.Y >= c.Y
                     && ebb.Min.Z > z0 && ebb.Min.Z < z0 + 6.0 * F;
-            });
+            })
+            .OrderBy(s => s.get_BoundingBox(null).Min.Z)
+            .FirstOrDefault();
 
         // Empty lists become null through JoinDistinct, which Escribir treats as no value found.
         return new FinishRow(piso, JoinDistinct(contrazocalos), JoinDistinct(muros), cielorraso != null ? De(doc, cielorraso) : null);
