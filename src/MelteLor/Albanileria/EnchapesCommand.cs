@@ -838,7 +838,7 @@ public partial class EnchapesCommand : ComandoSeguro
         // Returns true at once when a schedule with this name already exists.
         if (new FilteredElementCollector(doc).OfClass(typeof(ViewSchedule)).Cast<ViewSchedule>().Any(x => x.Name == Messages.EnchapesTablaNombre())) return true;
         // Builds a non-itemized Generic Models schedule grouped by family and type, with a count,
-        // a hidden comments field used as an ends-with filter, and grand totals. Returns false
+        // a hidden comments field used as a begins-with filter, and grand totals. Returns false
         // when either field cannot be scheduled.
         var vs = ViewSchedule.CreateSchedule(doc, new ElementId(BuiltInCategory.OST_GenericModel));
         vs.Name = Messages.EnchapesTablaNombre();
@@ -850,7 +850,7 @@ public partial class EnchapesCommand : ComandoSeguro
         def.AddField(ScheduleFieldType.Count);
         var campoMarca = def.AddField(ancho);
         campoMarca.IsHidden = true;
-        def.AddFilter(new ScheduleFilter(campoMarca.FieldId, ScheduleFilterType.EndsWith, Messages.NombreEnchape()));
+        def.AddFilter(new ScheduleFilter(campoMarca.FieldId, ScheduleFilterType.BeginsWith, Messages.PrefijoMarca()));
         def.AddSortGroupField(new ScheduleSortGroupField(campoAmbiente.FieldId));
         def.IsItemized = false;
         def.ShowGrandTotal = true;
