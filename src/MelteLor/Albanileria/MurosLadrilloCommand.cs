@@ -151,8 +151,8 @@ namespace MelteLor.Albanileria
             form.Opcion("Ladrillo visto", "La traba, por defecto", new[] { "Automático – tizón o cabeza", "Siempre a tizón – ladrillo por la cara larga", "Siempre cabeza – ladrillo por la cara corta" }, 0, true);
             form.Numero("Junta entre hiladas", "cm", 1.5, "As de diario son ≈1,2 cm");
             form.Numero("Junta entre piezas", "cm", 1.5, "As de diario son ≈1,2 cm");
-            // Read back in Leer(Formulario): index 1 becomes a Traba of 1/3, index 2 becomes 0.25,
-            // and anything else becomes 0.5 before it reaches the solver.
+            // Read back in Leer(Formulario): index 1 becomes a Traba of 1/3, and anything else
+            // (index 0 and index 2, Medio) becomes 0.5 before it reaches the solver.
             form.Opcion("Medio ladrillo", "Así se ajusta a lo que mide el muro", new[] { "Lo que pida el hueco – a platina no se entra", "Un tercio", "Medio" }, 0, true);
             form.Nota("Colocar el ladrillo elige solo el tipo de muro y ordena sus capas de fábrica: ladrillo a un lado y mortero y tabicón detrás. Un engrosamiento por debajo de lo que mide el ladrillo se avisa en el informe.");
             form.Seccion("Revisión");
@@ -335,7 +335,7 @@ namespace MelteLor.Albanileria
                 JuntaV = Unidades.Cm(juntaV),
                 JuntaHCm = juntaH,
                 JuntaVCm = juntaV,
-                Traba = form.LeerOpcion("Medio ladrillo") switch { 1 => 1.0 / 3, 2 => 0.25, _ => 0.5 },
+                Traba = form.LeerOpcion("Medio ladrillo") switch { 1 => 1.0 / 3, _ => 0.5 },
             };
         }
 
