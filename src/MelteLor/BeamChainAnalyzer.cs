@@ -1004,8 +1004,17 @@ public static class BeamChainAnalyzer
 
         for (int i = 0; i < chain.Beams.Count - 1; i++)
         {
-            // Gaps follow the stored beam order, from each beam's End to the next beam's Start.
-            var gap = chain.Beams[i].End.DistanceTo(chain.Beams[i + 1].Start);
+            // Gaps follow the stored beam order, taking the nearest pair of endpoints of each beam
+            // and the next one.
+            var current = chain.Beams[i];
+            var next = chain.Beams[i + 1];
+            var gap = new[]
+            {
+                current.End.DistanceTo(next.Start),
+                current.Start.DistanceTo(next.End),
+                current.Start.DistanceTo(next.Start),
+                current.End.DistanceTo(next.End)
+            }.Min();
             if (gap > Units.CmToFeet(1))
             {
                 issues.Add(new ChainIssue
