@@ -275,7 +275,7 @@ namespace MelteLor
             Stirrups.Add(new PreviewLine
             {
                 Left = X(_station),
-                Top = 22,
+                Top = top - 22,
                 DeltaX = 0,
                 DeltaY = depth + 30,
                 Stroke = PreviewBrushes.Level,
