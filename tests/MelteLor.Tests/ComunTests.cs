@@ -32,4 +32,13 @@ public class ComunTests
         }
         finally { File.Delete(ruta); }
     }
+
+    [Fact]
+    public void Xlsx_DosHojasDelMismoNombreQuedanConNombresDistintos()
+    {
+        var libro = new Xlsx();
+        var primera = libro.Hoja("Resumen");
+        var segunda = libro.Hoja("Resumen");
+        Assert.NotEqual(primera.Nombre, segunda.Nombre, StringComparer.OrdinalIgnoreCase);   // Excel rejects a workbook with repeated sheet names
+    }
 }

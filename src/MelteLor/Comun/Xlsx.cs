@@ -43,6 +43,13 @@ namespace MelteLor.Comun
                 encaja = encaja.Substring(0, 31);
             }
 
+            string raiz = encaja;
+            for (int n = 2; _hojas.Any(x => string.Equals(x.Nombre, encaja, StringComparison.OrdinalIgnoreCase)); n++)
+            {
+                string sufijo = " (" + n + ")";
+                encaja = raiz.Substring(0, Math.Min(raiz.Length, 31 - sufijo.Length)) + sufijo;
+            }
+
             Hoja hoja = new Hoja(encaja);
             _hojas.Add(hoja);
             return hoja;
