@@ -132,10 +132,10 @@ namespace MelteLor.Documentacion
 
         /// <summary>
         /// Finds a number of two to four digits, with optional decimals. The number must follow
-        /// 'cf' plus an apostrophe-like mark or 'c', with an optional '=' or ':' in between. Group
-        /// 1 is the number.
+        /// 'f', an optional apostrophe-like mark and 'c', with an optional '=' or ':' in between.
+        /// Group 1 is the number.
         /// </summary>
-        private static readonly Regex FcNombre = new Regex(@"cf['’′c]\s*[=:]?\s*(\d{2,4}(?:[.,]\d+)?)",
+        private static readonly Regex FcNombre = new Regex(@"f['’′]?c\s*[=:]?\s*(\d{2,4}(?:[.,]\d+)?)",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         /// <summary>
