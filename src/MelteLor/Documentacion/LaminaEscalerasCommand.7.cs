@@ -192,7 +192,8 @@ namespace MelteLor.Documentacion
                 count++;
             }
             if (references.Count > 0)
-                cajasTextos.Add((references.Min(t => t.Item1), references.Min(t => t.Item2), references.Max(t => t.Item3), references.Max(t => t.Item4)));
+                cajasTextos.Add((references.Min(t => Math.Min(t.Item1, t.Item3)), references.Min(t => Math.Min(t.Item2, t.Item4)),
+                    references.Max(t => Math.Max(t.Item1, t.Item3)), references.Max(t => Math.Max(t.Item2, t.Item4))));
             return count;
         }
 
@@ -221,13 +222,13 @@ namespace MelteLor.Documentacion
                 vista.Name = ElevacionesCommand.UniqueViewName(doc, NormalizeText($"{Resources.Messages.bEN()}{escalera.Corto}{Resources.Messages.beJ()}"));
                 try { vista.get_Parameter(BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP)?.Set(ElementId.InvalidElementId); }
                 catch (Exception) { }
-                // elev is measured from the level to slightly above the stair top. The top clip
-                // sits there and the cut plane above it, so the whole stair lies below the cut.
+                // elev is measured from the level to slightly above the stair top. The cut plane
+                // sits there and the top clip above it, so the whole stair lies below the cut.
                 // Bottom and depth go below the level.
                 double elev = bb.Max.Z - nivel.ProjectElevation + 0.16404199475065617;
                 var rango = vista.GetViewRange();
                 foreach (var (plano, valor) in new[] {
-                    (PlanViewPlane.CutPlane, elev + 1.6404199475065615), (PlanViewPlane.TopClipPlane, elev),
+                    (PlanViewPlane.CutPlane, elev), (PlanViewPlane.TopClipPlane, elev + 1.6404199475065615),
                     (PlanViewPlane.BottomClipPlane, -0.9842519685039368), (PlanViewPlane.ViewDepthPlane, -0.9842519685039368) })
                 {
                     rango.SetLevelId(plano, nivel.Id);
