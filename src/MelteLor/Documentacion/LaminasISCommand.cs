@@ -32,8 +32,8 @@ namespace MelteLor.Documentacion
         {
             new SystemDefinition(SistemasIS.Pvc, "PB IS 18 PVC POR PLANTA", "PB IS 18 - FONTANERÍA - PVC - %0 PLANTA", 1, new[] { "PLANTA - YELOW", "PLANTA - BLUE", "SECCIÓN - YELOW" }),
             new SystemDefinition(SistemasIS.AguaPotable, "PB IS 13 TQPA POR PLANTA", "PB IS 13 - FONTANERÍA - TQPA - %0 PLANTA", 2, new[] { "PLANTA - YELOW" }),
-            new SystemDefinition(SistemasIS.AguasPluviales, "PB IS 38 AGUA RESIDUAL POR PLANTA", "PB IS 38 - FONTANERÍA - AGUA RESIDUAL - %0 PLANTA", 3, new[] { "PLANTA - GREEN", "PLANTA - ROJO" }),
-            new SystemDefinition(SistemasIS.AguasResiduales, "PB IS 32 AGUA PLUVIAL POR PLANTA", "PB IS 32 - FONTANERÍA - AGUA PLUVIAL - %0 PLANTA", 4, new[] { "PLANTA - GREEN", "PLANTA - LEYENDA" }),
+            new SystemDefinition(SistemasIS.AguasResiduales, "PB IS 38 AGUA RESIDUAL POR PLANTA", "PB IS 38 - FONTANERÍA - AGUA RESIDUAL - %0 PLANTA", 3, new[] { "PLANTA - GREEN", "PLANTA - ROJO" }),
+            new SystemDefinition(SistemasIS.AguasPluviales, "PB IS 32 AGUA PLUVIAL POR PLANTA", "PB IS 32 - FONTANERÍA - AGUA PLUVIAL - %0 PLANTA", 4, new[] { "PLANTA - GREEN", "PLANTA - LEYENDA" }),
         };
 
         /// <summary>
