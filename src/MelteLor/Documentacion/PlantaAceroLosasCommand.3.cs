@@ -69,7 +69,7 @@ namespace MelteLor.Documentacion
         }
 
         /// <summary>Configura el rango de vista de la planta de acero: corte 5 cm por encima de lo más alto de las losas del nivel,
-        /// superior a -0.10 m, inferior y profundidad a -1.20 m, todo referido al nivel.</summary>
+        /// superior a la altura del corte, inferior y profundidad a -1.20 m, todo referido al nivel.</summary>
         private static void SetPlanViewRange(ViewPlan vista, LevelGroup grupo)
         {
             var tope = new TopElevationOffset();
@@ -90,7 +90,7 @@ namespace MelteLor.Documentacion
             foreach (var (plano, offsetM) in new[]
             {
                 (PlanViewPlane.CutPlane, altCorteM),
-                (PlanViewPlane.TopClipPlane, -0.1),
+                (PlanViewPlane.TopClipPlane, altCorteM),
                 (PlanViewPlane.BottomClipPlane, -1.2),
                 (PlanViewPlane.ViewDepthPlane, -1.2)
             })
