@@ -455,7 +455,7 @@ namespace MelteLor.Documentacion
             List<string> summary = new List<string>
             {
                 string.Format(Resources.Messages.bkt(), groups.Count, scale) + string.Join(Resources.Messages.gX(), from a in groups
-                    select $"{a.Nivel.Name} {FeetToMetersText(a.Nivel.ProjectElevation).Replace(Resources.Messages.gM(), Resources.Messages.gX())}, sup. losa +{-a.Delta:N2} m")
+                    select $"{a.Nivel.Name} {FeetToMetersText(a.Nivel.ProjectElevation).Replace(Resources.Messages.gM(), Resources.Messages.gX())}, sup. losa +{-a.Delta / FeetPerMeter:N2} m")
             };
             // Adds one detail line per level with elevation, Delta and SobreLosa converted to
             // metres.
