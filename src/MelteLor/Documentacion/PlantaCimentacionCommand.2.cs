@@ -260,11 +260,12 @@ namespace MelteLor.Documentacion
                 if (ctx.ViewPlan.ViewTemplateId != ElementId.InvalidElementId) ctx.ViewPlan.ViewTemplateId = ElementId.InvalidElementId;  // planta limpia
                 ctx.ViewPlan.Name = ElevacionesCommand.UniqueViewName(doc, Messages.ByJ());
                 try { ctx.ViewPlan.get_Parameter(BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP)?.Set(ElementId.InvalidElementId); } catch (Exception) { }
-                // Zc is the deepest bottom of footings, strips and slabs in metres. An empty group
+                // Zc is the deepest bottom of footings, elongated footings, strips and slabs in metres. An empty group
                 // contributes 0 to the minimum.
-                double Zc = Math.Min(Math.Min(zapatas.Select(DelegateCache.Instance.GetCuboidFondo).DefaultIfEmpty(0).Min(),
+                double Zc = Math.Min(Math.Min(Math.Min(zapatas.Select(DelegateCache.Instance.GetCuboidFondo).DefaultIfEmpty(0).Min(),
                                               zancas.Select(DelegateCache.Instance.GetBoxFondo).DefaultIfEmpty(0).Min()),
-                                     slabs.Select(DelegateCache.Instance.GetSlabFondo).DefaultIfEmpty(0).Min());
+                                     slabs.Select(DelegateCache.Instance.GetSlabFondo).DefaultIfEmpty(0).Min()),
+                                     zapColumna.Select(v => (v.col.get_BoundingBox(null).Min.Z - Z_obra_sobre_z0) / 3.280839895013123).DefaultIfEmpty(0).Min());
                 // The elevation argument is that depth less the level elevation in metres, less a
                 // further 0.3 m. For footings bottoming at -1.2 m on a level at 0, it is -1.5 m.
                 SetPlanViewRange(ctx.ViewPlan, nivelRef, Zc - nivelRef.Elevation / 3.280839895013123 - 0.3);      // plano de corte a cota calculada
