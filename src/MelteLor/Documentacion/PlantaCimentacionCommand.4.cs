@@ -250,12 +250,12 @@ namespace MelteLor.Documentacion
         private static void SetPlanViewRange(ViewPlan vista, Level lv, double z)
         {
             PlanViewRange pvr = vista.GetViewRange();
-            // All four planes are tied to lv. Cut and top clip sit 1.5 m and 0.3 m above it.
+            // All four planes are tied to lv. Cut and top clip sit 0.3 m and 1.5 m above it.
             // Bottom and depth sit at least 0.5 m below it: z = -1.2 gives -1.2 m, while z = 0
             // gives -0.5 m.
             foreach ((PlanViewPlane plano, double desp) in new[]
             {
-                (PlanViewPlane.CutPlane, 1.5), (PlanViewPlane.TopClipPlane, 0.3),
+                (PlanViewPlane.CutPlane, 0.3), (PlanViewPlane.TopClipPlane, 1.5),
                 (PlanViewPlane.BottomClipPlane, Math.Min(-0.5, z)), (PlanViewPlane.ViewDepthPlane, Math.Min(-0.5, z))
             })
             {
