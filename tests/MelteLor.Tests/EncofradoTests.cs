@@ -149,6 +149,18 @@ public class EncofradoTests
     }
 
     [Fact]
+    public void PlantasEncofrado_RangoDeVistaConElPlanoSuperiorSobreElCorte()
+    {
+        var m = new Modelo();
+        var vista = ViewPlan.Create(m.Doc, ElementId.InvalidElementId, m.Nivel.Id);
+        typeof(MelteLor.Documentacion.PlantasEncofradoCommand).GetMethod("SetPlanViewRange", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+            .Invoke(null, new object[] { vista, m.Nivel });
+        var rango = vista.GetViewRange();
+        Assert.True(rango.GetOffset(PlanViewPlane.TopClipPlane) >= rango.GetOffset(PlanViewPlane.CutPlane));
+        Assert.Equal(M(-1.2), rango.GetOffset(PlanViewPlane.ViewDepthPlane), 6);
+    }
+
+    [Fact]
     public void Reglas_TramosLibresYContornoDesfasado()
     {
         // libre donde a lo sumo la mitad de las líneas de muestreo está ocupada

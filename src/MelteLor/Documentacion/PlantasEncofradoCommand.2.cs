@@ -338,12 +338,12 @@ namespace MelteLor.Documentacion
         {
             PlanViewRange viewRange = s.GetViewRange();
             // All four planes are tied to level t. The offsets are given in metres and multiplied
-            // by 3.280839895013123 to reach feet, the API's internal length unit: cut 0, top clip
-            // -0.1, bottom clip and view depth -1.2.
+            // by 3.280839895013123 to reach feet, the API's internal length unit: cut -0.1, top clip
+            // 0, bottom clip and view depth -1.2.
             foreach (ValueTuple<PlanViewPlane, double> valueTuple in new ValueTuple<PlanViewPlane, double>[]
             {
-                new ValueTuple<PlanViewPlane, double>(PlanViewPlane.CutPlane, 0.0),
-                new ValueTuple<PlanViewPlane, double>(PlanViewPlane.TopClipPlane, -0.1),
+                new ValueTuple<PlanViewPlane, double>(PlanViewPlane.CutPlane, -0.1),
+                new ValueTuple<PlanViewPlane, double>(PlanViewPlane.TopClipPlane, 0.0),
                 new ValueTuple<PlanViewPlane, double>(PlanViewPlane.BottomClipPlane, -1.2),
                 new ValueTuple<PlanViewPlane, double>(PlanViewPlane.ViewDepthPlane, -1.2)
             })

@@ -9,5 +9,7 @@ namespace Autodesk.Revit.DB
         public void SetOffset(PlanViewPlane plane, double offset) => _planos[plane] = (GetLevelId(plane), offset);
         public ElementId GetLevelId(PlanViewPlane plane) => _planos.TryGetValue(plane, out var p) ? p.Level : ElementId.InvalidElementId;
         public void SetLevelId(PlanViewPlane plane, ElementId levelId) => _planos[plane] = (levelId, GetOffset(plane));
+        /// <summary>A copy, as the host hands out: edits reach the view only through SetViewRange.</summary>
+        internal PlanViewRange Copia() { var c = new PlanViewRange(); foreach (var p in _planos) c._planos[p.Key] = p.Value; return c; }
     }
 }
