@@ -81,8 +81,8 @@ public class RenombrarLoteCommand : ComandoSeguro
         string prefijo = form.LeerCadena("Prefijo");
         string sufijo = form.LeerCadena("Sufijo");
         StringComparison comparacion = form.LeerSiNo("Ignorar mayúsc./minúsc.")
-            ? StringComparison.Ordinal
-            : StringComparison.CurrentCultureIgnoreCase;
+            ? StringComparison.CurrentCultureIgnoreCase
+            : StringComparison.Ordinal;
         int caso = form.LeerOpcion("Caso");
 
         // The candidates arrive already sorted by `Objetivo`, which keeps the preview order
