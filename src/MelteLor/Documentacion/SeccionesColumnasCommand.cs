@@ -561,9 +561,10 @@ public partial class SeccionesColumnasCommand : Comun.ComandoSeguro
             // already at the row start, dropping below the tallest view in the row plus a gap.
             if (x + dim.Item1 > x0 + W * 0.84 && x > x0 + 0.06561679790026247 + 1e-6) { x = x0 + 0.06561679790026247; y -= altoFila + 0.03937007874015748; altoFila = 0; }
             // When the bottom would fall under 16% of the height, the viewport moves to a new
-            // sheet; the test is false at a row start with no row height yet, so the first view of
-            // a sheet always stays.
-            if (y - dim.Item2 < y0 + H * 0.16 && altoFila > 0 || y - dim.Item2 < y0 + H * 0.16 && x > x0 + 0.06561679790026247 + 1e-6)
+            // sheet; the test is false at the first row's start with no row height yet, so the
+            // first view of a sheet always stays.
+            if (y - dim.Item2 < y0 + H * 0.16 && altoFila > 0 || y - dim.Item2 < y0 + H * 0.16 && x > x0 + 0.06561679790026247 + 1e-6
+                || y - dim.Item2 < y0 + H * 0.16 && y < y0 + H - 0.06561679790026247 - 1e-6)
             { doc.Delete(vp.Id); Nueva(); vp = Autodesk.Revit.DB.Viewport.Create(doc, hoja.Id, v.Id, new Autodesk.Revit.DB.XYZ(x, y, 0)); dim = Dim(vp); }
             // The centre offsets from Dim put the outline's top-left corner, label included,
             // exactly at the cursor.
