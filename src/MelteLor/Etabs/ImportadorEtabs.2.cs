@@ -402,7 +402,13 @@ public static partial class ImportadorEtabs
             {
                 // Each root is searched together with all its matching subfolders; a root that
                 // cannot be listed is skipped.
-                enumerable = global::System.Linq.Enumerable.Prepend(Directory.EnumerateDirectories(raiz, Resources.Messages.alQ(), SearchOption.AllDirectories), raiz);
+                enumerable = global::System.Linq.Enumerable.Prepend(Directory.EnumerateDirectories(raiz, Resources.Messages.alQ(), new EnumerationOptions
+                {
+                    RecurseSubdirectories = true,
+                    IgnoreInaccessible = true,
+                    AttributesToSkip = 0,
+                    MatchType = MatchType.Win32
+                }), raiz);
             }
             catch
             {
