@@ -56,7 +56,7 @@ namespace MelteLor.Etabs
             // The file name ends at the first "] ". If no such text is found, the comment is
             // returned whole.
             int c = t.IndexOf("] ", StringComparison.Ordinal);
-            return c >= 0 ? Marca + t.Substring(c + 3) : t;
+            return c >= 0 ? Marca + t.Substring(c + 2) : t;
         }
 
         /// <summary>El comentario sin la marca, si la lleva; en caso contrario, tal cual.</summary>
