@@ -304,7 +304,7 @@ namespace MelteLor.General
             resumen.Fila("Fecha", DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
             resumen.Fila("Índice de salud del modelo", indice + "/100");
             resumen.Vacia();
-            resumen.Encabezado("Revisión", "Gravedad", "Detalle", "Elementos");
+            resumen.Encabezado("Gravedad", "Revisión", "Detalle", "Elementos");
             // The summary sheet lists one row per finding in severity order. The detail sheet
             // keeps the findings in collection order.
             foreach (var hall in hallazgos.OrderBy(h => OrdenGravedad(h.Gravedad)))
@@ -312,7 +312,7 @@ namespace MelteLor.General
             resumen.Ancho(0, 10).Ancho(1, 22).Ancho(2, 90).Ancho(3, 10);
 
             var det = libro.Hoja("Detalle");
-            det.Encabezado("Revisión", "Gravedad", "Detalle", "Id", "Categoría", "Nombre", "Nivel");
+            det.Encabezado("Gravedad", "Revisión", "Detalle", "Id", "Categoría", "Nombre", "Nivel");
             foreach (var hall in hallazgos)
                 foreach (var id in hall.Ids.Take(2000))
                 {
