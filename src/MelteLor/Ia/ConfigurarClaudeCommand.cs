@@ -82,10 +82,10 @@ namespace MelteLor.Ia
                         servidores = new JsonObject();
                         root["mcpServers"] = servidores;
                     }
-                    // The entry stores the executable path under url, with an empty args array.
+                    // The entry stores the executable path under command, with an empty args array.
                     servidores[NombreServidor] = new JsonObject
                     {
-                        ["url"] = node,
+                        ["command"] = node,
                         ["args"] = new JsonArray()
                     };
 
