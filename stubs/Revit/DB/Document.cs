@@ -12,13 +12,14 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<long, Element> _elements = new();
         private long _next = 1000;
         internal int OpenTransactions;
+        private bool _cerrado;
 
         public string Title { get; set; } = "Proyecto";
         public string PathName { get; set; } = "";
         public bool IsFamilyDocument { get; set; }
         public bool IsWorkshared { get; set; }
         public bool IsModifiable => OpenTransactions > 0;
-        public bool IsValidObject => true;
+        public bool IsValidObject => !_cerrado;
 
         /// <summary>Every element the document holds, in the order they were added.</summary>
         public IEnumerable<Element> Elements => _elements.Values;
@@ -71,7 +72,12 @@ namespace Autodesk.Revit.DB
             Title = Path.GetFileNameWithoutExtension(filepath);
         }
 
-        public bool Close(bool saveModified) => true;
+        public bool Close(bool saveModified)
+        {
+            if (_cerrado) throw new Exceptions.InvalidOperationException("The document is already closed.");
+            _cerrado = true;
+            return true;
+        }
 
         /// <summary>Loads a family saved by SaveAs: a Family and one FamilySymbol per type.</summary>
         public bool LoadFamily(string filename, out Family family)

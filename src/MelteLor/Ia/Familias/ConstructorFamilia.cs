@@ -224,7 +224,8 @@ namespace MelteLor.Ia.Familias
             FormulaEvaluator evaluator = new FormulaEvaluator(defaults);
 
             // The family document is opened from the template file. It is closed without saving
-            // either at the end, after SaveAs, or when the main transaction fails to commit.
+            // at the end, after SaveAs, when the main transaction fails to commit, or in the
+            // finally block when anything else throws.
             Document fdoc = app.NewFamilyDocument(plantilla);
             FamilyManager familyManager = fdoc.FamilyManager;
             // ocultos may redirect the application's shared parameter file to a temporary one. The
@@ -1232,7 +1233,11 @@ namespace MelteLor.Ia.Familias
             fdoc.Close(false);
             return res;
             }
-            finally { if (ocultos != null) ocultos.Dispose(); }
+            finally
+            {
+                if (ocultos != null) ocultos.Dispose();
+                if (fdoc.IsValidObject) fdoc.Close(false);
+            }
         }
 
         /// <summary>
