@@ -132,7 +132,7 @@ namespace MelteLor.Isometrico
             {
                 switch (pt)
                 {
-                    case "Tee": case "WYE": return TipoSimbolo.Tee;
+                    case "Tee": case "Wye": case "WYE": return TipoSimbolo.Tee;
                     case "Cross": return TipoSimbolo.Tee;
                     case "Cap": return TipoSimbolo.Tapon;
                     case "Transition": return TipoSimbolo.Reduccion;
