@@ -194,8 +194,8 @@ namespace MelteLor
                     _syncing = true;
                     try
                     {
-                        Back.Count = Front.Count; Back.IsEnabled = Front.IsEnabled;
-                        Right.Count = Left.Count; Right.IsEnabled = Left.IsEnabled;
+                        Back.Count = Front.Count; Back.IsEnabled = Front.IsEnabled; Back.BarType = Front.BarType;
+                        Right.Count = Left.Count; Right.IsEnabled = Left.IsEnabled; Right.BarType = Left.BarType;
                     }
                     finally { _syncing = false; }
                 }
