@@ -19,7 +19,7 @@ public sealed class NumberBoxConverter : IValueConverter
 
     public object? Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        string format = "F" + new string('#', Math.Max(0, Decimals));
+        string format = "F" + Math.Max(0, Decimals).ToString(CultureInfo.InvariantCulture);
         // Any value other than double or int, null included, shows as empty text.
         return value switch
         {
