@@ -1006,9 +1006,6 @@ public sealed class PipeGeneratorViewModel : ObservableObject, IDisposable
                 foreach (var reason in branch.Settings().Validate())
                     Issues.Add($"{branch.Name}: " + reason);
 
-        if (_deleteSourceLines)
-            Issues.Add("No se eliminarán las líneas: confirmar antes de eliminarlas.");
-
         if (!_createFittings)
             Issues.Add("Está elegido no generar los racores; el resultado puede no ser una installation válida.");
 
