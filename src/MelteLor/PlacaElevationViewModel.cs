@@ -228,7 +228,7 @@ public sealed class PlacaElevationViewModel : ObservableObject
         {
             Left = 6, Top = 8,
             Text = "h = " + (Units.FeetToCm(height) / 100).ToString("0.00") + " m"
-                + "  |  cobrimento = " +
+                + "  |  comprimento das barras = " +
                    (Units.FeetToCm(_layout.BarTop - _layout.BarBottom) / 100).ToString("0.00") + " m",
             Fill = PreviewBrushes.Dimension, ZIndex = 10
         });
