@@ -313,7 +313,7 @@ public static class PlacaSectionReader {
         foreach (EdgeArray loop in baseFace.EdgeLoops) {
             var points = new List<XYZ>();
             foreach (Edge edge in loop) {
-                var curve = edge.AsCurve();
+                var curve = edge.AsCurveFollowingFace(baseFace);
                 // Only each edge's start point is kept. This relies on the loop's edges coming in
                 // order, and it turns any arc into a single chord.
                 var p = curve.GetEndPoint(0) - origin;
@@ -558,10 +558,10 @@ public static class PlacaSectionReader {
         new FilteredElementCollector(document)
             .OfClass(typeof(Level))
             .Cast<Level>()
-            .Where(level => level.Elevation > baseElevation - 0.001
-                          && level.Elevation < topElevation + 0.001)
+            .Where(level => level.ProjectElevation > baseElevation - 0.001
+                          && level.ProjectElevation < topElevation + 0.001)
             .OrderBy(level => level.Elevation)
-            .Select(level => new LevelMark(level.Name, level.Elevation))
+            .Select(level => new LevelMark(level.Name, level.ProjectElevation))
             .ToList();
 
     private static XYZ? orthogonal(XYZ direction) {

@@ -28,6 +28,7 @@ namespace Autodesk.Revit.DB
         }
         public Curve Curve { get; }
 
-        public Curve AsCurveFollowingFace(Face faceForDirection) => Curve;
+        /// <summary>A face's own edges already run along its loop, so the curve is returned as is.</summary>
+        public Curve AsCurveFollowingFace(Face faceForDirection) => _curve;
     }
 }
