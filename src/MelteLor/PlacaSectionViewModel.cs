@@ -245,7 +245,7 @@ public sealed class PlacaSectionViewModel : ObservableObject
         {
             Left = 12.0,
             Top = _viewportHeight - 24.0,
-            Text = $"水平封箍 {_layout.DistributedVerticalCount} 道；加強邊緣元件箍筋 {_layout.BoundaryBarCount} 組",
+            Text = $"水平封箍 {_layout.HorizontalElevations.Count} 道；加強邊緣元件箍筋 {_layout.BoundaryElements.Sum((BoundaryElementLayout element) => element.TieLoops.Count())} 組",
             Fill = PreviewBrushes.Dimension,
             ZIndex = 10
         });
