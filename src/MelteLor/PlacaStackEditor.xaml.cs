@@ -231,7 +231,9 @@ namespace MelteLor {
             if (_model == null) return;
             // Marks every placa in the stack that holds the selected placa; the HashSet ignores
             // ids already marked.
-            foreach (PlacaGeometry placa in _model.Stacks.First(IncludesSelected).Placas) _marked.Add(placa.ElementId);
+            PlacaStack stack = _model.Stacks.FirstOrDefault(IncludesSelected);
+            if (stack == null) return;
+            foreach (PlacaGeometry placa in stack.Placas) _marked.Add(placa.ElementId);
             DrawElevation();
         }
 
@@ -371,7 +373,7 @@ namespace MelteLor {
                                 double yy = Y(run.StartElevation + row * run.Spacing);
                                 var line = new Line { X1 = railX + 4 + i * tickWidth, X2 = railX + 4 + (i + 1) * tickWidth - 1, Y1 = yy, Y2 = yy,
                                     Stroke = selectedTie ? Brushes.Gold : accent, StrokeThickness = selectedTie ? 3 : 2,
-                                    ToolTip = Messages.StirrupRowTooltip + tie.Id + Messages.StirrupRowTooltip2 + ((run.StartElevation + row * run.Spacing) * 0.3048).ToString(Messages.Revit_nivel_cmRevit_nivel_cm) + Messages.Revit_nivel_cm_cm };
+                                    ToolTip = Messages.StirrupRowTooltip + tie.Id + Messages.StirrupRowTooltip2 + Units.FeetToCm(run.StartElevation + row * run.Spacing).ToString(Messages.Revit_nivel_cmRevit_nivel_cm) + Messages.Revit_nivel_cm_cm };
                                 line.MouseLeftButtonDown += (_, e) => {
                                     // The placa is selected before the tie, and _model.Sketch is
                                     // read after that assignment.
