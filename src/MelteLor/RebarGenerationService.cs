@@ -1840,6 +1840,7 @@ namespace MelteLor
             double axisRadius,
             System.Collections.Generic.List<string> failures)
         {
+            Rebar rebar = null;
             try
             {
                 // The box reaches the outer edge of the tie. Example: axis radius 20.5 cm and a 1
@@ -1849,7 +1850,7 @@ namespace MelteLor
 
                 // La caja se centra en el eje local del pilar.
                 XYZ origin = center - xAxis * (fullWidth * 0.5) - yAxis * (fullWidth * 0.5);
-                Rebar rebar = Rebar.CreateFromRebarShape(
+                rebar = Rebar.CreateFromRebarShape(
                     _doc, shape, barType, host, origin, xAxis, yAxis);
                 if (rebar == null)
                 {
@@ -1876,6 +1877,7 @@ namespace MelteLor
             }
             catch (ApplicationException ex)
             {
+                if (rebar != null && rebar.IsValidObject) _doc.Delete(rebar.Id);
                 failures.Add($"\"{shape.Name}\" no se pudo dibujar: {ex.Message}");
             }
 
