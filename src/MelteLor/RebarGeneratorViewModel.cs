@@ -787,7 +787,7 @@ namespace MelteLor
             // The total adds up all runs; the example above gives "Total: 15 estribos en 2
             // tramo(s)".
             return string.Format("{0} (zonas consecutivas){1}Total: {2} estribos en {3} tramo(s)",
-                perZone, Environment.NewLine, runs.Count, runs.Sum(delegate (StirrupRun run) { return run.Count; }));
+                perZone, Environment.NewLine, runs.Sum(delegate (StirrupRun run) { return run.Count; }), runs.Count);
         }
 
         /// <summary>Short quantity/utilization line shown above the section.</summary>
