@@ -114,6 +114,11 @@ namespace MelteLor
         /// that bar.
         /// </summary>
         private bool _dragging;
+        /// <summary>
+        /// Clone taken on a select-mode press on a bar; it goes onto the undo stack only when the
+        /// bar actually moves.
+        /// </summary>
+        private SectionSketch _dragSnapshot;
         private SketchBarRole _role = SketchBarRole.Face;
         private BarTypeInfo _barType;
         private BarTypeInfo _tieBarType;
@@ -679,9 +684,9 @@ namespace MelteLor
                     _selectedBar = HitBar(p)?.Id;
                     _selectedTie = _selectedBar.HasValue ? null : HitTie(p)?.Id;
                     _dragging = _selectedBar.HasValue;
-                    // The snapshot is taken on press, so the whole drag becomes one undo step,
-                    // which PointerUp commits.
-                    if (_dragging) PushUndo();
+                    // The snapshot is taken on press and stored on the first real move, so the
+                    // whole drag becomes one undo step, which PointerUp commits.
+                    _dragSnapshot = _dragging ? _sketch.Clone() : null;
                     SyncSelection();
                     _tieSelectionChanged?.Invoke();
                     Rebuild();
@@ -736,9 +741,15 @@ namespace MelteLor
                 SketchBar bar = _sketch.FindBar(_selectedBar.Value);
                 if (bar != null)
                 {
-                    // The dragged bar snaps using its own diameter and is moved in place without a
-                    // new undo entry, since PointerDown already took the snapshot.
+                    // The dragged bar snaps using its own diameter and is moved in place; the
+                    // snapshot taken by PointerDown becomes the undo entry on the first real move.
                     SectionPoint snapped = Snap(ToSection(p), bar.Diameter);
+                    if (_dragSnapshot != null && (snapped.U != bar.HorizontalPosition || snapped.V != bar.VerticalPosition))
+                    {
+                        _undo.Push(_dragSnapshot);
+                        _redo.Clear();
+                        _dragSnapshot = null;
+                    }
                     bar.HorizontalPosition = snapped.U;
                     bar.VerticalPosition = snapped.V;
                     Rebuild();
@@ -766,6 +777,11 @@ namespace MelteLor
         {
             if (!_dragging) return;
             _dragging = false;
+            if (_dragSnapshot != null)
+            {
+                _dragSnapshot = null;
+                return;
+            }
             Commit(null);
         }
 
