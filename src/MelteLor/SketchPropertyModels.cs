@@ -164,13 +164,13 @@ namespace MelteLor
             if (source.Length == 0) { error = "prázdný zápis"; return false; }
             if (Regex.IsMatch(source, @"zakotv\w*\s+sk", RegexOptions.IgnoreCase)) { reading = new Reading { None = true }; return true; }
 
-            // Normalises variant diameter signs and dashes to Ø and '-', drops spaces, turns a
+            // Normalises variant diameter signs and dashes to Ø and '-', drops a space before m, turns a
             // comma between digits into '-', and turns "-i" after a digit into "+i".
             string s = source;
             foreach (char diameter in new[] { 'ø', '∅', '⌀', 'Φ', 'φ', 'ϕ' }) s = s.Replace(diameter, 'Ø');
             s = s.Replace("–", "-").Replace("−", "-");
             s = Regex.Replace(s, @"\s*-\s*", "-");
-            s = s.Replace(" m", string.Empty).Replace(" M", string.Empty).Replace(" ", string.Empty);
+            s = s.Replace(" m", string.Empty).Replace(" M", string.Empty);
             s = Regex.Replace(s, @"(?<=\d),(?=\d)", "-");
             s = Regex.Replace(s, @"\s*\+\s*", "+");
             s = Regex.Replace(s, @"(?<=\d\.\d)m", "-");
@@ -202,10 +202,10 @@ namespace MelteLor
             }
 
             var positions = new List<double>();
-            // Lengths are split on '/', with comma decimals and a trailing m accepted. Values
+            // Lengths are split on '/' or '-', with comma decimals and a trailing m accepted. Values
             // above 10 are read as centimetres, so 150 becomes 1.5.
             foreach (string segment in parts.Skip(positionStart))
-                foreach (string item in segment.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (string item in segment.Split(new[] { '/', '-' }, StringSplitOptions.RemoveEmptyEntries))
                     if (!double.TryParse(item.Replace(',', '.').TrimEnd('m', 'M'), NumberStyles.Float, CultureInfo.InvariantCulture, out double value) || value < 0)
                     { error = $"neplatný metr prutu: {item}"; return false; }
                     else positions.Add(value > 10 ? value / 100 : value);
@@ -220,13 +220,13 @@ namespace MelteLor
         }
 
         /// <summary>
-        /// Groups are written as count-name joined by '+'. Lengths that are disallowed on one side,
+        /// Groups are written as countØname joined by '+'. Lengths that are disallowed on one side,
         /// or closer than 0.005 m, are written once, otherwise as left-right, for example
         /// "1.2-1.5".
         /// </summary>
         public static string Write(IEnumerable<(BarTypeInfo Bar, int Count)> groups, double leftM, double rightM, bool leftAllowed, bool rightAllowed)
         {
-            string bars = string.Join("+", groups.Select(g => g.Count.ToString() + "-" + ShortName(g.Bar)));
+            string bars = string.Join("+", groups.Select(g => g.Count.ToString() + "Ø" + ShortName(g.Bar)));
             string positions = !leftAllowed ? AsT(rightM)
                 : !rightAllowed ? AsT(leftM)
                 : Math.Abs(leftM - rightM) < 0.005 ? AsT(leftM)

@@ -155,13 +155,13 @@ public sealed class SlabSupportNegativeRow : ObservableObject
         // While SyncControls is loading the controls, the setters call this method; the guard
         // keeps that load from rewriting the text the user typed.
         if (_syncing || _diameter == null) return;
-        // Example: Count 2, short name X, no second group, length "1.50" gives "2CX-1.50". A
-        // diameter with no bar writes "sin cambio", and an empty length leaves a trailing "-".
+        // Example: Count 2, short name X, no second group, length "1.50" gives "2ØX 1.50". A
+        // diameter with no bar writes "sin cambio", and an empty length leaves only the bars.
         var text = _diameter.Bar == null
             ? "sin cambio"
-            : Count + "C" + SlabBastonNotation.ShortName(_diameter.Bar) +
-              (_hasSecond && _diameter2?.Bar != null ? "+" + Count2 + "C" + SlabBastonNotation.ShortName(_diameter2.Bar) : string.Empty) +
-              "-" + _length;
+            : Count + "Ø" + SlabBastonNotation.ShortName(_diameter.Bar) +
+              (_hasSecond && _diameter2?.Bar != null ? "+" + Count2 + "Ø" + SlabBastonNotation.ShortName(_diameter2.Bar) : string.Empty) +
+              " " + _length;
         // Going through the Text setter re-parses the text, marks the row edited and raises
         // Changed.
         Text = text.Trim();

@@ -179,6 +179,17 @@ public class RebarTests
         Assert.All(bars, b => Assert.True(Inside(b, floor.get_BoundingBox(null))));
     }
 
+    // The slab window writes each support's negative bars (bastones) as notation and reads it back.
+    [Fact]
+    public void Bastones_LaNotacionEscritaSeLeeDeVuelta()
+    {
+        var types = BarTypeInfo.LoadAll(DocWithBars());
+        string text = SlabBastonNotation.Write(new[] { (types[1], 2) }, 1.2, 1.5, true, true);
+        Assert.True(SlabBastonNotation.TryRead(text, types, out var reading, out string error), error);
+        Assert.Equal((types[1], 2), reading.Groups.Single());
+        Assert.Equal((1.2, 1.5), (reading.Left, reading.Right));
+    }
+
     // ---------------------------------------------------------------- solver rules
 
     private static BeamChain Chain(params double[] supportStations)
