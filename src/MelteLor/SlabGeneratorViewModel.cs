@@ -508,6 +508,7 @@ namespace MelteLor
                 // The flag is reset in finally so an exception cannot leave later changes ignored.
                 // GenerateLabel is refreshed on every exit.
                 _suspended = false;
+                OnPropertyChanged(nameof(HasIssues));
                 OnPropertyChanged(nameof(GenerateLabel));
             }
         }
