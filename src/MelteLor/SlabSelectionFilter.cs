@@ -110,6 +110,7 @@ namespace MelteLor
             reason = string.Empty;
             if (slab is null) { reason = "Null slab"; return false; }
 
+            if (!slab.IsValidObject) { reason = "Slab no longer in model"; return false; }
             Document doc = slab.Document;
             // The element is looked up again by its Id, and a null result is treated as a slab
             // that has been deleted since it was picked.
@@ -154,6 +155,7 @@ namespace MelteLor
             reason = string.Empty;
             if (slab is null) { reason = "Null slab"; return false; }
 
+            if (!slab.IsValidObject) { reason = "Slab no longer in model"; return false; }
             Document doc = slab.Document;
             if (doc.GetElement(slab.Id) is null) { reason = "Slab no longer in model"; return false; }
 
