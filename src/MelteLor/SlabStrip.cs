@@ -330,7 +330,7 @@ namespace MelteLor
         }
 
         internal static double FloorThickness(Floor floor) =>
-            floor.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED)?.AsDouble() ?? 0.0;
+            floor.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? 0.0;
 
         /// <summary>板的代表點：BoundingBox 中心，沒有時取原點。</summary>
         private static XYZ OriginOf(Floor floor)
