@@ -86,7 +86,7 @@ namespace MelteLor.Topografia
                 TaskDialog dlg = new TaskDialog(Titulo);
                 dlg.MainInstruction = "Terreno creado";
                 dlg.MainContent = string.Format(CultureInfo.CurrentCulture,
-                    @"Malla de {0} × {1} m ({2} × {3} celdas).
+                    @"Malla de {2} × {3} ({0} puntos, paso {1} m).
 Cotas: {4:F2} a {5:F2} m (cara: {6}).
 Referencia UTM: zona {7}, E {8:F2} · N {9:F2}.",
                     puntos.Count, malla.PasoMetros,
