@@ -242,13 +242,13 @@ public static partial class AlturasGoogle
         // contain no source centre keep their previous value.
         double sy = t.Y0 - (j * th + v + 0.5) * t.Px;
         int fila = (int)Math.Floor((y0 - sy) / px);
-        if (fila < 0 || fila >= alto) continue;
+        if (fila < 0 || fila >= alto || j * th + v >= tifB.Alto) continue;
         for (int h = 0; h < tw; h++)
         {
           int col = k * tw + h;
           double sx = t.X0 + (col + 0.5) * t.Px;
           int i = (int)Math.Floor((sx - x0) / px);
-          if (i >= 0 && i < ancho) donde[fila * ancho + i] = px32[v * tw + h];
+          if (i >= 0 && i < ancho && col < tifB.Ancho) donde[fila * ancho + i] = px32[v * tw + h];
         }
       }
     })).ConfigureAwait(false);
