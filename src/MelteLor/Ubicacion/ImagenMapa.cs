@@ -148,7 +148,7 @@ namespace MelteLor.Ubicacion
                 }
                 try
                 {
-                    var clave = "no renderizar-" + pedidos[i].Nombre + "-" + sello + ".png";
+                    var clave = "no renderizar-" + pedidos[i].Nombre + "-" + sello + "-" + i.ToString(CultureInfo.InvariantCulture) + ".png";
                     var salida = Path.Combine(Carpeta, clave);
                     // Exceptions from drawing or writing the file become the error of this request
                     // only, and the loop moves on to the next request.
@@ -337,9 +337,9 @@ namespace MelteLor.Ubicacion
                 // Four segments, each a quarter of the bar, start with black at the left end.
                 dc.DrawRectangle(k % 2 == 0 ? Brushes.Black : Brushes.White, borde, new Rect(x0 + pxEscala * k / 4, yBase - alto, pxEscala / 4, alto));
             }
-            // This label is centred on the bar's left end, and the distance label on its right
-            // end, both just above the bar.
-            dc.DrawText(textoVo, new Point(x0 - textoVo.Width / 2, yBase - alto - textoEscala.Height - 0.5 * geo));
+            // This label starts at the bar's left end, and the distance label is centred on its
+            // right end, both just above the bar.
+            dc.DrawText(textoVo, new Point(x0, yBase - alto - textoEscala.Height - 0.5 * geo));
             dc.DrawText(textoEscala, new Point(x0 + pxEscala - textoEscala.Width / 2, yBase - alto - textoEscala.Height - 0.5 * geo));
         }
 
