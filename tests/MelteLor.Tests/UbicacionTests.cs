@@ -27,13 +27,16 @@ public class UbicacionTests
     }
 
     // The job reads the typed centre with LatLon.TryLeer: decimal pairs (comma or dot), degrees with
-    // hemispheres in either order, and it refuses what it cannot place.
+    // hemispheres in either order or a leading minus, and it refuses what it cannot place.
     [Fact]
     public void LatLon_LeeDecimalesYGradosYRechazaLoInvalido()
     {
         Assert.True(LatLon.TryLeer("-12,0464; -77,0428", out var lat, out var lon, out _));
         Assert.Equal((-12.0464, -77.0428), (lat, lon));
         Assert.True(LatLon.TryLeer("77°2'34\" W 12°2'47\" S", out lat, out lon, out _));
+        Assert.Equal(-12.04639, lat, 4);
+        Assert.Equal(-77.04278, lon, 4);
+        Assert.True(LatLon.TryLeer("-12°2'47\"; -77°2'34\"", out lat, out lon, out _));
         Assert.Equal(-12.04639, lat, 4);
         Assert.Equal(-77.04278, lon, 4);
         Assert.False(LatLon.TryLeer("95, 10", out _, out _, out var error));

@@ -49,11 +49,11 @@ public static class LatLon
                 double se = g.Groups["s"].Success ? A(g.Groups["s"].Value) : 0;
                 // Minutes and seconds are optional and default to zero; for example, 12°30'36"
                 // gives 12 + 0.5 + 0.01 = 12.51.
-                double v = gr + mi / 60 + se / 3600;
+                double v = Math.Abs(gr) + mi / 60 + se / 3600;
                 string h = g.Groups["h"].Success ? g.Groups["h"].Value.ToUpperInvariant() : "";
                 if (h is "S" or "O" or "W") v = -v;
-                // A hyphen immediately before the match forces a negative value.
-                if (t.Substring(Math.Max(0, g.Index - 1), 1) == "-") v = -Math.Abs(v);
+                // A hyphen leading the degrees forces a negative value.
+                if (g.Groups["d"].Value.StartsWith('-')) v = -Math.Abs(v);
                 valores[i] = v;
                 // N or S marks a latitude, and with no letter only the first value counts as
                 // latitude. So 12°30'S 77°W gives -12.5 and -77, while two N/S values are rejected
