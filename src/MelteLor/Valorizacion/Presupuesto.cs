@@ -1,6 +1,6 @@
 /*
  * Reads every sheet of a spreadsheet workbook and finds the one whose first 80 rows hold a header
- * with an item marker followed by metrado and precio columns. The rows below that header become a
+ * with a unit column followed by metrado and precio columns. The rows below that header become a
  * flat list of Partida entries, each with a Padres list pointing back to its enclosing title rows.
  * Sheets are ranked by leaf count plus large bonuses from their normalized names, and the winning
  * sheet is classified and given a default key-to-index assignment. The whole object round-trips as
@@ -124,10 +124,10 @@ namespace MelteLor.Valorizacion
                 foreach (var kv in f.OrderBy(k => k.Key))
                 {
                     int c = kv.Key; string v = Norm(kv.Value);
-                    // und takes the first cell that normalizes to an item marker, and metrado,
+                    // und takes the first cell that normalizes to a unit heading, and metrado,
                     // precio and parcial only count when found to its right. Norm strips
-                    // punctuation, so a marker such as "Nro." normalizes to NRO.
-                    if (und == 0 && (v == "ITEM" || v == "N" || v == "NO" || v == "NRO" || v == "NÂ°")) { und = c; continue; }
+                    // punctuation, so a heading such as "Und." normalizes to UND.
+                    if (und == 0 && (v == "UND" || v == "UNIDAD")) { und = c; continue; }
                     if (und > 0 && met == 0 && v.StartsWith("METRADO") && c > und) met = c;
                     else if (und > 0 && pre == 0 && v.StartsWith("PRECIO") && c > und) pre = c;
                     else if (und > 0 && par == 0 && v.StartsWith("PARCIAL") && c > und) par = c;
@@ -187,8 +187,8 @@ namespace MelteLor.Valorizacion
                 {
                     // Only uncoded rows that come after at least one stored row can end the scan,
                     // and the prefixes are tested against the normalized description.
-                    if (descNorm.StartsWith("SUB TOTAL") || descNorm.StartsWith("SUBTOTAL") || descNorm.StartsWith("COSTO DIRECTO")) break;
-                    if (descNorm.StartsWith("DATOS DEL")) break;
+                    if (descNorm.StartsWith("SUBTOTAL") || descNorm.StartsWith("COSTODIRECTO")) break;
+                    if (descNorm.StartsWith("DATOSDEL")) break;
                 }
                 double? metrado = hoja.Numero(r, cMet);
                 double? precio = hoja.Numero(r, cPre);
