@@ -546,7 +546,7 @@ namespace Quoting
                 if (archivos.Length > 1)
                 {
                     var foto = Leer(archivos[1]);
-                    if (foto != null && !foto.EsPdf) PonerFoto(foto);
+                    if (foto != null && !foto.EsPdf) Foto = foto;
                 }
                 // Not awaited; EstimarCosto catches its own failures and shows them in the footer.
                 _ = AdjuntarFicha(ficha);
