@@ -332,7 +332,7 @@ namespace MelteLor.Ubicacion
             }
         }
 
-#if false // copia de la huella: el record de EntornoVolumetriaCommand.4.cs es el que se compila
+#if false // copia de la huella: el record de EntornoVolumetriaCommand.Modelo.cs es el que se compila
         private sealed partial class BuildingFootprint : IEquatable<BuildingFootprint>
         {
             /// <summary>
