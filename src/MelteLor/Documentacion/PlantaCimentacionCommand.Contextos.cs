@@ -31,9 +31,9 @@ namespace MelteLor.Documentacion
             public Dictionary<ElementId, List<GridLabel>> mallas = new Dictionary<ElementId, List<GridLabel>>();
 
             /// <summary>Within 1 m (3.28 ft) of the reference level, as the foundations themselves.</summary>
-            private bool EnBanda(BoundingBoxXYZ b) => b != null && b.Max.Z <= BaseZ + 3.280839895013123 && b.Max.Z >= BaseZ - 3.280839895013123;
+            private bool EnBanda(BoundingBoxXYZ b) => b != null && b.Max.Z <= BaseZ + FeetPerMetre && b.Max.Z >= BaseZ - FeetPerMetre;
             /// <summary>Column boxes that cross the band of 1 m around the reference level.</summary>
-            public bool IsInBand(BoundingBoxXYZ b) => b != null && b.Min.Z <= BaseZ + 3.280839895013123 && b.Max.Z >= BaseZ - 3.280839895013123;
+            public bool IsInBand(BoundingBoxXYZ b) => b != null && b.Min.Z <= BaseZ + FeetPerMetre && b.Max.Z >= BaseZ - FeetPerMetre;
             public bool IsFootingInRange(FamilyInstance fi) => EnBanda(fi.get_BoundingBox(null));
             public bool IsFloorInRange(Floor f) => EnBanda(f.get_BoundingBox(null));
             public (double, double, double) DimensionsOf(FamilyInstance fi) { var (a, l) = DimensionsById[fi.Id]; return (a, l, 0); }
@@ -159,7 +159,7 @@ namespace MelteLor.Documentacion
                 XYZ n = new XYZ(-d.Y, d.X, 0);
                 var esquinas = new[] { bb.Min, bb.Max, new XYZ(bb.Min.X, bb.Max.Y, 0), new XYZ(bb.Max.X, bb.Min.Y, 0) };
                 double ancho = esquinas.Max(p => p.DotProduct(n)) - esquinas.Min(p => p.DotProduct(n));
-                return (Math.Round(ancho / 3.280839895013123 * 100), Math.Round((bb.Max.Z - bb.Min.Z) / 3.280839895013123 * 100));
+                return (Math.Round(ancho / FeetPerMetre * 100), Math.Round((bb.Max.Z - bb.Min.Z) / FeetPerMetre * 100));
             }
             public string GetSlabLabel(FloorPlacement s) => s.Floor.Document?.GetElement(s.Floor.GetTypeId())?.Name ?? s.Floor.Name;
             public bool IsFamilyTypeA(ViewFamilyType t) => t.ViewFamily == ViewFamily.Section;

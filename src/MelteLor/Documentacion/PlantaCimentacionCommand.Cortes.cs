@@ -25,7 +25,7 @@ namespace MelteLor.Documentacion
             Dictionary<ElementId, List<Element>> filtrosVisibilidad, List<GridLabel> malla,
             ElementId tTit, ElementId tCotas, ElementId tNiv, List<string> avisos)
         {
-            // Every metric length below is written in metres and multiplied by 3.280839895013123
+            // Every metric length below is written in metres and multiplied by FeetPerMetre
             // to get Revit feet.
             LineGenerator gen = new LineGenerator();
             gen.doc = doc;
@@ -38,15 +38,15 @@ namespace MelteLor.Documentacion
             double longitudT = (hz ? gen.Frame.SizeX : gen.Frame.SizeY) / 2;
             // Half the short side plus 5 cm becomes the box depth measured from the centre plane
             // along uh.
-            double espesorT = (hz ? gen.Frame.SizeY : gen.Frame.SizeX) / 2 + 0.05 * 3.280839895013123;
+            double espesorT = (hz ? gen.Frame.SizeY : gen.Frame.SizeX) / 2 + 0.05 * FeetPerMetre;
             XYZ uh = h.CrossProduct(XYZ.BasisZ).Normalize();
             // One paper millimetre at 1:25 equals 0.025 m of model, so offsets in paper
             // millimetres are multiplied by this.
-            gen.MillimeterScale = 0.025 * 3.280839895013123;
+            gen.MillimeterScale = 0.025 * FeetPerMetre;
             Level nivDes = FindTopLevel(niveles, gen.Frame.TopZ);
             // A reference level more than 3.5 m away from the footing top is reported as a warning
             // and then ignored.
-            if (nivDes != null && Math.Abs(nivDes.ProjectElevation - gen.Frame.TopZ) > 3.5 * 3.280839895013123)
+            if (nivDes != null && Math.Abs(nivDes.ProjectElevation - gen.Frame.TopZ) > 3.5 * FeetPerMetre)
             {
                 avisos.Add(Resources.Messages.TituloVistaErrada() + etiqueta + Resources.Messages.VistaHuerfana() + nivDes.Name + Resources.Messages.Reenganche());
                 nivDes = null;
@@ -61,7 +61,7 @@ namespace MelteLor.Documentacion
             double zHasta = Math.Max(gen.Frame.TopZ, nivDes?.ProjectElevation ?? gen.Frame.TopZ) + 1.312335958005249;
             // Room below the footing grows with the note lines: with 2 lines, (12 + 7.2) × 0.025 m
             // = 0.48 m, which beats the 0.3 m minimum; with none, both give 0.3 m.
-            double zAbajo = gen.Frame.Zmin - Math.Max(0.3 * 3.280839895013123, (12 + 3.6 * variantesH.Count) * gen.MillimeterScale);
+            double zAbajo = gen.Frame.Zmin - Math.Max(0.3 * FeetPerMetre, (12 + 3.6 * variantesH.Count) * gen.MillimeterScale);
             Transform tFrame = Transform.Identity;
             // The section frame sits at the footing centre and base: X runs along the cut, Y
             // points up and Z is uh, so box Y values are heights above Zmin.
@@ -72,8 +72,8 @@ namespace MelteLor.Documentacion
             BoundingBoxXYZ boxV = new BoundingBoxXYZ
             {
                 Transform = tFrame,
-                Min = new XYZ(-longitudT - 0.45 * 3.280839895013123, zAbajo - gen.Frame.Zmin, 0),
-                Max = new XYZ(longitudT + 0.45 * 3.280839895013123, zHasta - gen.Frame.Zmin, espesorT)
+                Min = new XYZ(-longitudT - 0.45 * FeetPerMetre, zAbajo - gen.Frame.Zmin, 0),
+                Max = new XYZ(longitudT + 0.45 * FeetPerMetre, zHasta - gen.Frame.Zmin, espesorT)
             };
             ViewSection vista = ViewSection.CreateSection(doc, tipoPlanta.Id, boxV);
             gen.Section = vista;
@@ -138,13 +138,13 @@ namespace MelteLor.Documentacion
                 double uMin = us.Min();
                 double uMax = us.Max();
                 // Labels start 0.12 m beyond the outer edge on the label side.
-                placer.StartX = (placer.lado > 0 ? uMax : uMin) + placer.lado * 0.12 * 3.280839895013123;
+                placer.StartX = (placer.lado > 0 ? uMax : uMin) + placer.lado * 0.12 * FeetPerMetre;
                 // tope is set when the level lies within 0.15 m of the footing top.
-                bool tope = nivDes != null && Math.Abs(nivDes.ProjectElevation - gen.Frame.TopZ) < 0.15 * 3.280839895013123;
+                bool tope = nivDes != null && Math.Abs(nivDes.ProjectElevation - gen.Frame.TopZ) < 0.15 * FeetPerMetre;
                 // The level label is drawn only if the level's elevation falls inside the
                 // section's vertical range.
                 if (nivDes != null && nivDes.ProjectElevation >= zAbajo && nivDes.ProjectElevation <= zHasta)
-                    placer.DrawLabel(string.Concat(Resources.Messages.PrefijoNivel(), FormatDimension(nivDes.Elevation / 3.280839895013123)), nivDes.ProjectElevation, false);
+                    placer.DrawLabel(string.Concat(Resources.Messages.PrefijoNivel(), FormatDimension(nivDes.Elevation / FeetPerMetre)), nivDes.ProjectElevation, false);
                 placer.DrawLabel(string.Concat(Resources.Messages.CoronaCara(), FormatDimension(corte.Tope)), gen.Frame.TopZ, tope || HasNearbyColumns(doc, gen.Frame, h, uh, longitudT, espesorT));
                 placer.DrawLabel(string.Concat(Resources.Messages.ColaCara(), FormatDimension(corte.Fondo)), gen.Frame.Zmin, false);
                 double uMed = (uMin + uMax) / 2;
@@ -181,9 +181,9 @@ namespace MelteLor.Documentacion
                 {
                     foreach (double t in new[] { -1.0, 1.0 })
                     {
-                        foreach (double hasta in new[] { marco.TopZ + 0.03 * 3.280839895013123, marco.TopZ + 0.25 * 3.280839895013123 })
+                        foreach (double hasta in new[] { marco.TopZ + 0.03 * FeetPerMetre, marco.TopZ + 0.25 * FeetPerMetre })
                         {
-                            XYZ p = marco.Centro + e * (s * (L + 0.7 * 3.280839895013123)) + u * (t * espesorT);
+                            XYZ p = marco.Centro + e * (s * (L + 0.7 * FeetPerMetre)) + u * (t * espesorT);
                             esquinas.Add(new XYZ(p.X, p.Y, hasta));
                         }
                     }
@@ -224,8 +224,8 @@ namespace MelteLor.Documentacion
             if (box == null) return new List<ElementId>();
             // The search slab covers the element's plan footprint, from 5 cm below its top to 30
             // cm above it.
-            Outline area = new Outline(new XYZ(box.Min.X, box.Min.Y, box.Max.Z - 0.05 * 3.280839895013123),
-                new XYZ(box.Max.X, box.Max.Y, box.Max.Z + 0.3 * 3.280839895013123));
+            Outline area = new Outline(new XYZ(box.Min.X, box.Min.Y, box.Max.Z - 0.05 * FeetPerMetre),
+                new XYZ(box.Max.X, box.Max.Y, box.Max.Z + 0.3 * FeetPerMetre));
             return new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralColumns)
                 .WhereElementIsNotElementType().WherePasses(new BoundingBoxIntersectsFilter(area)).ToElementIds().ToList();
         }
@@ -260,7 +260,7 @@ namespace MelteLor.Documentacion
             })
             {
                 pvr.SetLevelId(plano, lv.Id);
-                pvr.SetOffset(plano, desp * 3.280839895013123);
+                pvr.SetOffset(plano, desp * FeetPerMetre);
             }
             // If SetViewRange throws, the view keeps its previous range.
             try { vista.SetViewRange(pvr); }
@@ -302,7 +302,7 @@ namespace MelteLor.Documentacion
             // Grid ends are clamped into a square centred on the elements, sized to the larger
             // extent plus 15 m. A 4 × 2 m spread gives 19 m, so grids can widen the crop by at
             // most 9.5 m from the centre.
-            double lu = Math.Max(maxU - minU, maxZ - minZ) + 15 * 3.280839895013123;
+            double lu = Math.Max(maxU - minU, maxZ - minZ) + 15 * FeetPerMetre;
             foreach (Grid rj in new FilteredElementCollector(doc, vista.Id).OfClass(typeof(Grid)).Cast<Grid>())
             {
                 // Only straight grids are considered; arcs and other curves are skipped.
@@ -313,7 +313,7 @@ namespace MelteLor.Documentacion
                     minU = Math.Min(minU, u); maxU = Math.Max(maxU, u); minZ = Math.Min(minZ, v); maxZ = Math.Max(maxZ, v);
                 }
             }
-            double mrg = 1.5 * 3.280839895013123;   // metro y medio de margen
+            double mrg = 1.5 * FeetPerMetre;   // metro y medio de margen
             BoundingBoxXYZ cb = vista.CropBox;
             Transform inv = cb.Transform.Inverse;
             // The four margin corners are mapped into crop-box coordinates, so the box stays

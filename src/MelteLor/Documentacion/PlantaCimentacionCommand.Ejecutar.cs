@@ -65,11 +65,11 @@ namespace MelteLor.Documentacion
                 BoundingBoxXYZ bb = el.get_BoundingBox(null);
                 // Elements with no box, or whose top lies more than 1 m (3.28 ft) above the
                 // reference level, are ignored.
-                if (bb == null || bb.Max.Z > ctx.BaseZ + 3.280839895013123) continue;
+                if (bb == null || bb.Max.Z > ctx.BaseZ + FeetPerMetre) continue;
                 if (el is Floor junta)
                 {
                     // Thickness in metres is the box height divided by feet per metre.
-                    double espJ = (bb.Max.Z - bb.Min.Z) / 3.280839895013123;
+                    double espJ = (bb.Max.Z - bb.Min.Z) / FeetPerMetre;
                     // Floors thinner than 0.15 m are counted and skipped, so they appear only as a
                     // count in the summary.
                     if (espJ < 0.15) { nCotaFuera++; continue; }     // limpieza, no cota de cimentación
@@ -97,11 +97,11 @@ namespace MelteLor.Documentacion
                         // for a rotated footing these overstate its size.
                         if (pl.Count == 0) pl = GetBoxCorners(bb).Select(marco.Inverse.OfPoint).ToList();
                         double xlo = pl.Min(p => p.X), xhi = pl.Max(p => p.X), ylo = pl.Min(p => p.Y), yhi = pl.Max(p => p.Y);
-                        double wZ = (xhi - xlo) / 3.280839895013123, lZ = (yhi - ylo) / 3.280839895013123;
+                        double wZ = (xhi - xlo) / FeetPerMetre, lZ = (yhi - ylo) / FeetPerMetre;
                         // Width is always the smaller side and length the larger, rounded to
                         // centimetres. A 1.20 × 0.80 m footing stores width 0.80 and length 1.20.
                         zapatas.Add(new ColumnRecord(junta, Math.Round(Math.Min(wZ, lZ), 2), Math.Round(Math.Max(wZ, lZ), 2), Math.Round(espJ, 2),
-                            (bb.Min.Z - Z_obra_sobre_z0) / 3.280839895013123, (bb.Max.Z - Z_obra_sobre_z0) / 3.280839895013123,
+                            (bb.Min.Z - Z_obra_sobre_z0) / FeetPerMetre, (bb.Max.Z - Z_obra_sobre_z0) / FeetPerMetre,
                             CreateSlabFrame(marco, xlo, xhi, ylo, yhi, bb)));
                     }
                     else
@@ -109,7 +109,7 @@ namespace MelteLor.Documentacion
                         // Area in m² comes from the top face, or from the plan area of the box
                         // when there is no face. Square feet are divided by 10.764.
                         double areaJ = (caraSup?.Area ?? (bb.Max.X - bb.Min.X) * (bb.Max.Y - bb.Min.Y)) / 10.76391041670972;
-                        slabs.Add(new FloorPlacement(junta, Math.Round(espJ, 2), areaJ, (bb.Min.Z - Z_obra_sobre_z0) / 3.280839895013123,
+                        slabs.Add(new FloorPlacement(junta, Math.Round(espJ, 2), areaJ, (bb.Min.Z - Z_obra_sobre_z0) / FeetPerMetre,
                             FindLabelPoint(caraSup, bb, ctx.BaseZ, grids, cajasPilares)));
                     }
                 }
@@ -121,7 +121,7 @@ namespace MelteLor.Documentacion
                     List<XYZ> pl = GetGeometryPoints(fc).Select(p => Ti.OfPoint(p)).ToList();           // plan local
                     if (pl.Count == 0) pl = GetBoxCorners(bb).Select(p => Ti.OfPoint(p)).ToList();
                     double xlo = pl.Min(p => p.X), xhi = pl.Max(p => p.X), ylo = pl.Min(p => p.Y), yhi = pl.Max(p => p.Y);
-                    double wL = (xhi - xlo) / 3.280839895013123, lL = (yhi - ylo) / 3.280839895013123;
+                    double wL = (xhi - xlo) / FeetPerMetre, lL = (yhi - ylo) / FeetPerMetre;
                     string nomS = fc.Symbol.FamilyName + Messages.bv() + fc.Symbol.Name;
                     // Alargada si un lado triplica al otro o si el nombre lo indica
                     bool alargada = Math.Max(wL, lL) >= 3 * Math.Max(Math.Min(wL, lL), 0.01)
@@ -136,11 +136,11 @@ namespace MelteLor.Documentacion
                         XYZ ejeY = wL >= lL ? T.BasisX : T.BasisY;
                         // The point is moved to the reference elevation and the axis flattened to
                         // plan and normalized, so labels later sit in the plan's plane.
-                        zapColumna.Add((fc, Math.Round(Math.Min(wL, lL), 2), Math.Round((bb.Max.Z - bb.Min.Z) / 3.280839895013123, 2), new XYZ(ptCx.X, ptCx.Y, ctx.BaseZ), new XYZ(ejeY.X, ejeY.Y, 0).Normalize()));
+                        zapColumna.Add((fc, Math.Round(Math.Min(wL, lL), 2), Math.Round((bb.Max.Z - bb.Min.Z) / FeetPerMetre, 2), new XYZ(ptCx.X, ptCx.Y, ctx.BaseZ), new XYZ(ejeY.X, ejeY.Y, 0).Normalize()));
                     }
                     else
-                        zapatas.Add(new ColumnRecord(fc, Math.Round(Math.Min(wL, lL), 2), Math.Round(Math.Max(wL, lL), 2), Math.Round((bb.Max.Z - bb.Min.Z) / 3.280839895013123, 2),
-                            (bb.Min.Z - Z_obra_sobre_z0) / 3.280839895013123, (bb.Max.Z - Z_obra_sobre_z0) / 3.280839895013123,
+                        zapatas.Add(new ColumnRecord(fc, Math.Round(Math.Min(wL, lL), 2), Math.Round(Math.Max(wL, lL), 2), Math.Round((bb.Max.Z - bb.Min.Z) / FeetPerMetre, 2),
+                            (bb.Min.Z - Z_obra_sobre_z0) / FeetPerMetre, (bb.Max.Z - Z_obra_sobre_z0) / FeetPerMetre,
                             CreateSlabFrame(T, xlo, xhi, ylo, yhi, bb)));
                 }
                 else if (el is WallFoundation wf && doc.GetElement(wf.WallId) is Wall muroRef && muroRef.Location is LocationCurve lc)
@@ -153,12 +153,12 @@ namespace MelteLor.Documentacion
                     // Strip width is the spread of the footing's vertices projected onto that
                     // normal, in metres. Without vertices, the smaller plan side of the box is
                     // used.
-                    double anchoW = vs.Count > 0 ? (vs.Max(p => p.X * g.nrm.X + p.Y * g.nrm.Y) - vs.Min(p => p.X * g.nrm.X + p.Y * g.nrm.Y)) / 3.280839895013123
-                                                 : Math.Min(bb.Max.X - bb.Min.X, bb.Max.Y - bb.Min.Y) / 3.280839895013123;
+                    double anchoW = vs.Count > 0 ? (vs.Max(p => p.X * g.nrm.X + p.Y * g.nrm.Y) - vs.Min(p => p.X * g.nrm.X + p.Y * g.nrm.Y)) / FeetPerMetre
+                                                 : Math.Min(bb.Max.X - bb.Min.X, bb.Max.Y - bb.Min.Y) / FeetPerMetre;
                     // Strip length comes from the wall's location curve, not from the footing
                     // geometry.
-                    zancas.Add(new BeamItem(wf, Math.Round(anchoW, 2), Math.Round((bb.Max.Z - bb.Min.Z) / 3.280839895013123, 2),
-                        lc.Curve.Length / 3.280839895013123, (bb.Min.Z - Z_obra_sobre_z0) / 3.280839895013123));
+                    zancas.Add(new BeamItem(wf, Math.Round(anchoW, 2), Math.Round((bb.Max.Z - bb.Min.Z) / FeetPerMetre, 2),
+                        lc.Curve.Length / FeetPerMetre, (bb.Min.Z - Z_obra_sobre_z0) / FeetPerMetre));
                 }
             }
             // Vigas estructurales próximas al plano de cimentación
@@ -265,10 +265,10 @@ namespace MelteLor.Documentacion
                 double Zc = Math.Min(Math.Min(Math.Min(zapatas.Select(DelegateCache.Instance.GetCuboidFondo).DefaultIfEmpty(0).Min(),
                                               zancas.Select(DelegateCache.Instance.GetBoxFondo).DefaultIfEmpty(0).Min()),
                                      slabs.Select(DelegateCache.Instance.GetSlabFondo).DefaultIfEmpty(0).Min()),
-                                     zapColumna.Select(v => (v.col.get_BoundingBox(null).Min.Z - Z_obra_sobre_z0) / 3.280839895013123).DefaultIfEmpty(0).Min());
+                                     zapColumna.Select(v => (v.col.get_BoundingBox(null).Min.Z - Z_obra_sobre_z0) / FeetPerMetre).DefaultIfEmpty(0).Min());
                 // The elevation argument is that depth less the level elevation in metres, less a
                 // further 0.3 m. For footings bottoming at -1.2 m on a level at 0, it is -1.5 m.
-                SetPlanViewRange(ctx.ViewPlan, nivelRef, Zc - nivelRef.Elevation / 3.280839895013123 - 0.3);      // plano de corte a cota calculada
+                SetPlanViewRange(ctx.ViewPlan, nivelRef, Zc - nivelRef.Elevation / FeetPerMetre - 0.3);      // plano de corte a cota calculada
                 ctx.ViewPlan.DetailLevel = ViewDetailLevel.Medium; ctx.ViewPlan.DisplayStyle = DisplayStyle.HLR;   // sin sombras
                 HideWalls(doc, ctx.ViewPlan);
                 // The regenerations make the crop fitting see the updated range and lets the scale
@@ -314,7 +314,7 @@ namespace MelteLor.Documentacion
                     XYZ arr = new XYZ(-dir.Y, dir.X, 0);                                   // hacia arriba (perpendicular)
                     // The label is pushed off the axis by half the strip width plus a scaled paper
                     // gap, so it sits beyond the strip's edge.
-                    CreateTextNote(doc, ctx.ViewPlan, new XYZ(mid.X, mid.Y, ctx.BaseZ) + arr * (c.Ancho * 3.280839895013123 / 2 + FeetPerMillimetre * escN),
+                    CreateTextNote(doc, ctx.ViewPlan, new XYZ(mid.X, mid.Y, ctx.BaseZ) + arr * (c.Ancho * FeetPerMetre / 2 + FeetPerMillimetre * escN),
                       codC[c.Foundation.Id], tidS, VerticalTextAlignment.Middle,
                       Math.Atan2(dir.Y, dir.X), HorizontalTextAlignment.Center);
                 }
@@ -334,7 +334,7 @@ namespace MelteLor.Documentacion
                     string msgPil = !rotuloPortico ? string.Format(Messages.ble(), codA, ancho, largo)
                                  : MatchesPattern(codA) ? codA
                                  : codA + Messages.IJ() + FormatNumber(ancho / 100.0) + Messages.JR() + FormatNumber(largo / 100.0) + Messages.Sc();
-                    CreateTextNote(doc, ctx.ViewPlan, new XYZ(mmid.X, mmid.Y, ctx.BaseZ) + marr * (ancho / 100.0 * 3.280839895013123 / 2 + 0.0026246719160104987 * escN),
+                    CreateTextNote(doc, ctx.ViewPlan, new XYZ(mmid.X, mmid.Y, ctx.BaseZ) + marr * (ancho / 100.0 * FeetPerMetre / 2 + 0.0026246719160104987 * escN),
                       msgPil,
                       tidS, VerticalTextAlignment.Middle,
                       Math.Atan2(mdir.Y, mdir.X), HorizontalTextAlignment.Center);
@@ -350,7 +350,7 @@ namespace MelteLor.Documentacion
                     // A failed label is skipped so the remaining footings are still labelled.
                     try
                     {
-                        CreateTextNote(doc, ctx.ViewPlan, zc.pt + perp * (zc.av * 3.280839895013123 / 2 + 0.0026246719160104987 * escN),
+                        CreateTextNote(doc, ctx.ViewPlan, zc.pt + perp * (zc.av * FeetPerMetre / 2 + 0.0026246719160104987 * escN),
                           nomTipo, tidS, VerticalTextAlignment.Middle, Math.Atan2(ejeZ.Y, ejeZ.X), HorizontalTextAlignment.Center);
                     }
                     catch (Exception) { }

@@ -163,7 +163,7 @@ namespace MelteLor.Documentacion
                 double z = DistanceToNearestEdge(item, ref context);
                 // Clearance is rounded to whole centimetres in metres, so 0.4512 m and 0.4498 m
                 // both become 0.45 and tie; the tie is then won by the point nearer the centre.
-                double num5 = Math.Round(z / 3.280839895013123, 2);
+                double num5 = Math.Round(z / FeetPerMetre, 2);
                 double num6 = item.DistanceTo(new XYZ(xYZ.X, xYZ.Y, 0.0));
                 if (num5 > num3 + 1E-06 || (Math.Abs(num5 - num3) <= 1E-06 && num6 < num4))
                 {
@@ -245,7 +245,7 @@ namespace MelteLor.Documentacion
         {
             BoundingBoxXYZ boundingBoxXYZ = n.get_BoundingBox(null);
             // The second value is the box height in centimetres, returned as AnchoCm.
-            double item = Math.Round((boundingBoxXYZ.Max.Z - boundingBoxXYZ.Min.Z) / 3.280839895013123 * 100.0);
+            double item = Math.Round((boundingBoxXYZ.Max.Z - boundingBoxXYZ.Min.Z) / FeetPerMetre * 100.0);
             if (n.Location is LocationCurve locationCurve && locationCurve.Curve is Line line)
             {
                 // Horizontal normal to the location line; the width across the line is the spread
@@ -261,15 +261,15 @@ namespace MelteLor.Documentacion
                 // both exist.
                 Autodesk.Revit.DB.Parameter parameter = n.Symbol.LookupParameter("PSC_DIAM") ?? n.Symbol.LookupParameter("PSC_PBD_DIAM");
                 double diaPies = (parameter == null) ? 0.0 : parameter.AsDouble();
-                double num2 = diaPies / 3.280839895013123 * 100.0;
+                double num2 = diaPies / FeetPerMetre * 100.0;
                 // Without a positive diameter, the cross-line extent in cm is used, capped at 200;
                 // e.g. 2.5 ft gives 76.2, rounded to 76.
-                return (num2 > 0.0) ? (Math.Round(num2), item) : (Math.Round(Math.Min(num1 / 3.280839895013123 * 100.0, 200.0)), item);
+                return (num2 > 0.0) ? (Math.Round(num2), item) : (Math.Round(Math.Min(num1 / FeetPerMetre * 100.0, 200.0)), item);
             }
 
             // Elements not located by a line use the smaller plan side of their box, in
             // centimetres.
-            return (Math.Round(Math.Min(boundingBoxXYZ.Max.X - boundingBoxXYZ.Min.X, boundingBoxXYZ.Max.Y - boundingBoxXYZ.Min.Y) / 3.280839895013123 * 100.0), item);
+            return (Math.Round(Math.Min(boundingBoxXYZ.Max.X - boundingBoxXYZ.Min.X, boundingBoxXYZ.Max.Y - boundingBoxXYZ.Min.Y) / FeetPerMetre * 100.0), item);
         }
 
         /// <summary>
@@ -449,7 +449,7 @@ namespace MelteLor.Documentacion
 
                     // No usable gaps gives "MR" + diameter; otherwise the median gap in metres,
                     // e.g. offsets 0, 0.656, 1.312 ft give gaps of 0.656 ft and "@0.2".
-                    string text = ((list3.Count == 0) ? ("MR " + item4.Key.Item3) : ("E" + item4.Key.Item3 + "@" + FormatNumber(ElevacionesCommand.Median(list3) / 3.280839895013123)));
+                    string text = ((list3.Count == 0) ? ("MR " + item4.Key.Item3) : ("E" + item4.Key.Item3 + "@" + FormatNumber(ElevacionesCommand.Median(list3) / FeetPerMetre)));
                     list.Add(new GridLabel(item4.Key.Item1, item4.Key.Item2, text));
                 }
 
