@@ -46,8 +46,8 @@ namespace MelteLor.Documentacion
                 double depthFt = localPts.Max(p => p.Y) - localPts.Min(p => p.Y);
                 // Feet divided by 3.2808… gives metres, and times 100 and rounded gives whole
                 // centimetres, e.g. 1.3123 ft becomes 40.
-                double widthM = Math.Round(widthFt / 3.280839895013123 * 100);
-                double depthM = Math.Round(depthFt / 3.280839895013123 * 100);
+                double widthM = Math.Round(widthFt / MetersToFeet * 100);
+                double depthM = Math.Round(depthFt / MetersToFeet * 100);
                 // Storing the smaller side first puts a 60 by 40 column and a 40 by 60 column in
                 // one group.
                 colConDiag.Add((col, Math.Min(widthM, depthM), Math.Max(widthM, depthM), IsColumnFamily(col)));

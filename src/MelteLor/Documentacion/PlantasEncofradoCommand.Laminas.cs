@@ -132,7 +132,7 @@ namespace MelteLor.Documentacion
                     PB_CLARA.Drawing.DrawText(num7 + 13.0, num8 + 5.5, Resources.Messages.bNc() + item.Nivel.Name.ToUpper(CultureInfo.GetCultureInfo(Resources.Messages.aiR())), 4.5, true);
                     PB_CLARA.Drawing.DrawLine(num7 + 13.0, num8 - 1.0, num7 + 140.0, num8 - 1.0);
                     // Elevation is in feet, and dividing by 3.28084 gives metres for the caption.
-                    string cota = (item.Nivel.Elevation / 3.280839895013123).ToString(Resources.Messages.BKp(), CultureInfo.InvariantCulture);
+                    string cota = (item.Nivel.Elevation / MetersToFeet).ToString(Resources.Messages.BKp(), CultureInfo.InvariantCulture);
                     PB_CLARA.Drawing.DrawText(num7 + 13.0, num8 - 2.5, Resources.Messages.bLk() + cota + Resources.Messages.bLL() + cdesde, 2.6, false);
                 }
                 // The legend column starts at x = 628, y = 570 and moves down the sheet as each

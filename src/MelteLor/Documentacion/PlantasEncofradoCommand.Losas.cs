@@ -105,7 +105,7 @@ namespace MelteLor.Documentacion
                         double luzA = cotasA[i + 1] - cotasA[i];
                         double luzB = cotasB[j + 1] - cotasB[j];
                         // recuadros de menos de 1 m no se anotan
-                        if (luzA < 3.280839895013123 || luzB < 3.280839895013123) continue;
+                        if (luzA < MetersToFeet || luzB < MetersToFeet) continue;
                         double ca = (cotasA[i] + cotasA[i + 1]) / 2;
                         double cb = (cotasB[j] + cotasB[j + 1]) / 2;
                         // The point is placed at the level elevation so it can be matched against
@@ -308,7 +308,7 @@ namespace MelteLor.Documentacion
             // Thickness is converted from feet to metres and formatted with the invariant culture,
             // so the decimal separator does not depend on the machine.
             string texto = (conViguetas ? Resources.Messages.EtiquetaViguetas() : Resources.Messages.EtiquetaLosa())
-                + (GetFloorThickness(losa) / 3.280839895013123).ToString(Resources.Messages.FormatoCanto(), CultureInfo.InvariantCulture)
+                + (GetFloorThickness(losa) / MetersToFeet).ToString(Resources.Messages.FormatoCanto(), CultureInfo.InvariantCulture)
                 + (sugerido ? Resources.Messages.SufijoSugerido() : Resources.Messages.SufijoNormal());
             // sentido de lectura: el texto nunca queda boca abajo
             XYZ lectura = dir.X < -1e-6 || Math.Abs(dir.X) <= 1e-6 && dir.Y < 0 ? dir.Negate() : dir;

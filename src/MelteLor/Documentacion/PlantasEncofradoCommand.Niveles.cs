@@ -338,7 +338,7 @@ namespace MelteLor.Documentacion
         {
             PlanViewRange viewRange = s.GetViewRange();
             // All four planes are tied to level t. The offsets are given in metres and multiplied
-            // by 3.280839895013123 to reach feet, the API's internal length unit: cut -0.1, top clip
+            // by MetersToFeet to reach feet, the API's internal length unit: cut -0.1, top clip
             // 0, bottom clip and view depth -1.2.
             foreach (ValueTuple<PlanViewPlane, double> valueTuple in new ValueTuple<PlanViewPlane, double>[]
             {
@@ -351,7 +351,7 @@ namespace MelteLor.Documentacion
                 PlanViewPlane planeId = valueTuple.Item1;
                 double num = valueTuple.Item2;
                 viewRange.SetLevelId(planeId, t.Id);
-                viewRange.SetOffset(planeId, num * 3.280839895013123);
+                viewRange.SetOffset(planeId, num * MetersToFeet);
             }
             // The edited range takes effect only once it is written back to the view.
             s.SetViewRange(viewRange);

@@ -268,8 +268,8 @@ public partial class PlantasEncofradoCommand : ComandoSeguro
             if (pts.Count == 0) continue;
             // Width is the outline spread along n, depth the spread along w, both converted and
             // rounded; e.g. a spread of 0.9843 along n gives 30.
-            double dup = System.Math.Round((pts.Max(p => p.DotProduct(n)) - pts.Min(p => p.DotProduct(n))) / 3.280839895013123 * 100);
-            double dpar = System.Math.Round((pts.Max(p => p.DotProduct(w)) - pts.Min(p => p.DotProduct(w))) / 3.280839895013123 * 100);
+            double dup = System.Math.Round((pts.Max(p => p.DotProduct(n)) - pts.Min(p => p.DotProduct(n))) / MetersToFeet * 100);
+            double dpar = System.Math.Round((pts.Max(p => p.DotProduct(w)) - pts.Min(p => p.DotProduct(w))) / MetersToFeet * 100);
             vigasInfo.Add((fi, ln, dup, dpar, pts));
         }
 
@@ -337,7 +337,7 @@ public partial class PlantasEncofradoCommand : ComandoSeguro
             geo.Origin = new XYZ(geo.medio.X, geo.medio.Y, lbase);
             // Spacing is half the beam width plus a gap that grows with the view scale, so the
             // text clears the beam face.
-            geo.Spacing = dup / 100 * 3.280839895013123 / 2 + 0.0026246719160104987 * estado.escala;   // cara + separación mínima
+            geo.Spacing = dup / 100 * MetersToFeet / 2 + 0.0026246719160104987 * estado.escala;   // cara + separación mínima
             var marca = GetElementMark(fi);
             // A beam's own mark wins; otherwise the name generated in normV is used, with bmz()
             // when no entry exists.
