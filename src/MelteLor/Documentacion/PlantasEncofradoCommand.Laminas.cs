@@ -105,8 +105,8 @@ namespace MelteLor.Documentacion
                 // and the horizontal line at y = 120 that closes off the title block cell.
                 PB_CLARA.Drawing.DrawRectangle(Margin, Margin, 831.0, 584.0);
                 PB_CLARA.Drawing.DrawRectangle(12.0, 12.0, 829.0, 582.0);
-                PB_CLARA.Drawing.DrawLine(620.0, 12.0, 620.0, 582.0);
-                PB_CLARA.Drawing.DrawLine(620.0, 120.0, 829.0, 120.0);
+                PB_CLARA.Drawing.DrawLine(SplitX, 12.0, SplitX, 582.0);
+                PB_CLARA.Drawing.DrawLine(SplitX, 120.0, 829.0, 120.0);
                 // The second condition stops the last sheet early when it has fewer levels than
                 // frames.
                 for (int j = 0; j < num && num * i + j < t.Count; j++)
@@ -201,7 +201,7 @@ namespace MelteLor.Documentacion
                 PB_CLARA.Drawing.DrawText(num9 + 18.0, num10 + 0.5, Resources.Messages.bNI(), 2.5, false);
                 // The title block fills the cell bounded by x 620 to 829 and y 12 to 120, which
                 // was framed at the start of this sheet.
-                LaminaVolumetria.DrawTitleBlock(PB_CLARA.Drawing, 620.0, 829.0, 12.0, 120.0, doc, Resources.Messages.bNb(), text, Resources.Messages.BZT() + u.ToString(CultureInfo.InvariantCulture), viewSheet.SheetNumber);
+                LaminaVolumetria.DrawTitleBlock(PB_CLARA.Drawing, SplitX, 829.0, 12.0, 120.0, doc, Resources.Messages.bNb(), text, Resources.Messages.BZT() + u.ToString(CultureInfo.InvariantCulture), viewSheet.SheetNumber);
                 list2.Add(viewSheet);
             }
             return list2;
