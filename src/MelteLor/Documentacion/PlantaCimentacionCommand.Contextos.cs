@@ -162,8 +162,8 @@ namespace MelteLor.Documentacion
                 return (Math.Round(ancho / FeetPerMetre * 100), Math.Round((bb.Max.Z - bb.Min.Z) / FeetPerMetre * 100));
             }
             public string GetSlabLabel(FloorPlacement s) => s.Floor.Document?.GetElement(s.Floor.GetTypeId())?.Name ?? s.Floor.Name;
-            public bool IsFamilyTypeA(ViewFamilyType t) => t.ViewFamily == ViewFamily.Section;
-            public bool IsFamilyTypeB(ViewFamilyType t) => t.ViewFamily == ViewFamily.StructuralPlan || t.ViewFamily == ViewFamily.FloorPlan;
+            public bool IsSectionFamily(ViewFamilyType t) => t.ViewFamily == ViewFamily.Section;
+            public bool IsPlanFamily(ViewFamilyType t) => t.ViewFamily == ViewFamily.StructuralPlan || t.ViewFamily == ViewFamily.FloorPlan;
             public int GetFamilyTypeOrder(ViewFamilyType t) => t.ViewFamily == ViewFamily.StructuralPlan ? 0 : 1;
             public bool IsPlanMatch(ViewPlan v) => !v.IsTemplate && v.Name.StartsWith(Resources.Messages.ByJ(), StringComparison.Ordinal);
             public bool IsSectionMatch(ViewSection v) => !v.IsTemplate && v.Name.StartsWith(Resources.Messages.VistaDetalle(), StringComparison.Ordinal);
@@ -175,13 +175,13 @@ namespace MelteLor.Documentacion
             public long GetCuboidId(ColumnRecord c) => c.Host.Id.Value;
             public string GetPlacementLabel((FamilyInstance col, double av, double esp, XYZ pt, XYZ ejeY) z) => z.col.Symbol?.Name ?? z.col.Name;
             public string GetSlabGroupKey(IGrouping<string, FloorPlacement> g) => string.Format("{0} ({1})", g.Key, g.Count());
-            public string GetCuboidKeyB(IGrouping<string, ColumnRecord> g)
+            public string GetCuboidKey(IGrouping<string, ColumnRecord> g)
                 => string.Format("{0}: {1} × {2} × {3} ({4})", g.Key, FormatNumber(g.First().Width), FormatNumber(g.First().Length), FormatNumber(g.First().Height), g.Count());
             public bool IsFloor(ColumnRecord c) => c.Host is Floor;
             public string GetSectionCodigo(FootingRecord r) => r.Codigo;
             public bool IsBelowProject(Level l) => l.ProjectElevation <= 0;
-            public bool IsWallMatch(Wall w) => w.StructuralUsage == StructuralWallUsage.NonBearing;
-            public BoundingBoxXYZ GetBoundingBoxB(Element e) => e.get_BoundingBox(null);
+            public bool IsNonBearingWall(Wall w) => w.StructuralUsage == StructuralWallUsage.NonBearing;
+            public BoundingBoxXYZ GetBoundingBox(Element e) => e.get_BoundingBox(null);
             public double PieceArea(FloorPlacement s) => s.Area;
             public double PieceDepth(FloorPlacement s) => s.Fondo;
             public double BeamLength(BeamItem b) => b.Largo;

@@ -275,10 +275,10 @@ namespace MelteLor.Documentacion
         {
             WallHideChecker checker = new WallHideChecker();
             checker.View = vista;
-            // Only walls that pass both IsWallMatch and the checker's CanHide for this view are
+            // Only walls that pass both IsNonBearingWall and the checker's CanHide for this view are
             // hidden, all in one call.
             List<ElementId> muros = new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>()
-                .Where(DelegateCache.Instance.IsWallMatch).Where(checker.CanHide).Select(w => w.Id).ToList();
+                .Where(DelegateCache.Instance.IsNonBearingWall).Where(checker.CanHide).Select(w => w.Id).ToList();
             if (muros.Count > 0)
             {
                 try { checker.View.HideElements(muros); }
@@ -294,7 +294,7 @@ namespace MelteLor.Documentacion
         {
             // Only bounding-box X and Y are used as plan coordinates. With no boxes, the crop box
             // is left unchanged.
-            List<BoundingBoxXYZ> cajas = barras.Select(DelegateCache.Instance.GetBoundingBoxB).Where(b => b != null).ToList();
+            List<BoundingBoxXYZ> cajas = barras.Select(DelegateCache.Instance.GetBoundingBox).Where(b => b != null).ToList();
             if (cajas.Count == 0) return;
             double minU = cajas.Min(b => b.Min.X), minZ = cajas.Min(b => b.Min.Y);
             double maxU = cajas.Max(b => b.Max.X), maxZ = cajas.Max(b => b.Max.Y);

@@ -224,7 +224,7 @@ namespace MelteLor.Documentacion
 
             // --- 4. Vista, corte y geometría ---
             var vft = spcot ? new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
-                                    .FirstOrDefault(DelegateCache.Instance.IsFamilyTypeA) : null;
+                                    .FirstOrDefault(DelegateCache.Instance.IsSectionFamily) : null;
             ViewSheet lamina = null; bool reutLS = false;
             int nCot = 0, nMallasRot = 0; var acs = new List<FootingRecord>();
             var pliegos = new List<ViewSheet>();
@@ -253,7 +253,7 @@ namespace MelteLor.Documentacion
                 // First requires at least one matching plan type; otherwise the exception leaves
                 // the transaction uncommitted.
                 var vftPlan = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
-                               .Where(DelegateCache.Instance.IsFamilyTypeB).OrderBy(DelegateCache.Instance.GetFamilyTypeOrder).First();
+                               .Where(DelegateCache.Instance.IsPlanFamily).OrderBy(DelegateCache.Instance.GetFamilyTypeOrder).First();
                 ctx.ViewPlan = ViewPlan.Create(doc, vftPlan.Id, nivelRef.Id);
                 // The template is detached so that the view range, detail level and style set
                 // below take effect.
@@ -414,7 +414,7 @@ namespace MelteLor.Documentacion
             int nEnMalla = zapatas.Count(DelegateCache.Instance.IsFloor);
             if (nEnMalla > 0) info.Add(string.Format(Messages.blj(), nEnMalla));
             if (nCotaFuera > 0) info.Add(string.Format(Messages.blK(), nCotaFuera));
-            info.AddRange(zapatas.GroupBy(ctx.ItemCode).OrderBy(g => g.Key, StringComparer.Ordinal).Select(DelegateCache.Instance.GetCuboidKeyB));
+            info.AddRange(zapatas.GroupBy(ctx.ItemCode).OrderBy(g => g.Key, StringComparer.Ordinal).Select(DelegateCache.Instance.GetCuboidKey));
             if (mallas && zapatas.Count > 0) info.Add(string.Format(Messages.blk(), nMallasRot, zapatas.Count) + (nMallasRot < zapatas.Count ? Messages.blL() : Messages.ge()));
             // The sheet text names the main sheet when sections are allowed on it. Otherwise it
             // lists the extra sheets, or uses a default text when there are none.
