@@ -194,9 +194,9 @@ namespace MelteLor.Documentacion
             public bool HasInclined(ColumnContext c) => c.Inclinados > 0;
             public double GetPairValue((double, XYZ) par) => par.Item1;
             /// <summary>Width of a frame (x0, y0, x1, y1).</summary>
-            public double GetPairValue((double, double, double, double) r) => r.Item3 - r.Item1;
+            public double GetFrameWidth((double, double, double, double) r) => r.Item3 - r.Item1;
             /// <summary>Height of a frame (x0, y0, x1, y1).</summary>
-            public double GetFaceOfPair((double, double, double, double) r) => r.Item4 - r.Item2;
+            public double GetFrameHeight((double, double, double, double) r) => r.Item4 - r.Item2;
             public double GetLineLength(Line l) => l.Length;
             public bool IsNotPlaceholder(ViewSheet s) => !s.IsPlaceholder;
             public bool HasTargetName(ViewSheet s) => s.Name == Resources.Messages.bNb();

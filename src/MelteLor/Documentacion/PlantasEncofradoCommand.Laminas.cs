@@ -433,8 +433,8 @@ namespace MelteLor.Documentacion
         private static int SelectScaleAndLayout((double, double, double, double)[] rs, ref ScaleOptions s)
         {
             SheetSizeLimits t = new SheetSizeLimits();
-            t.anchoMm = rs.Min(DelegateCache.Instance.GetPairValue);
-            t.altoMm = rs.Min(DelegateCache.Instance.GetFaceOfPair);
+            t.anchoMm = rs.Min(DelegateCache.Instance.GetFrameWidth);
+            t.altoMm = rs.Min(DelegateCache.Instance.GetFrameHeight);
             int[] array = s.escalas;
             for (int i = 0; i < array.Length; i++)
             {
