@@ -30,7 +30,7 @@ namespace MelteLor.Documentacion
         /// A level counts as foundation when its lowercased name contains any one of the four
         /// resource strings.
         /// </summary>
-        internal static bool IsFoundationLevel(Level a) { var s = a.Name.ToLowerInvariant(); return s.Contains(Resources.Messages.NivelCimentacion()) || s.Contains(Resources.Messages.NivelSotano()) || s.Contains(Resources.Messages.NivelBasement()) || s.Contains(Resources.Messages.NivelParking()); }
+        internal static bool IsFoundationLevel(Level nivel) { var s = nivel.Name.ToLowerInvariant(); return s.Contains(Resources.Messages.NivelCimentacion()) || s.Contains(Resources.Messages.NivelSotano()) || s.Contains(Resources.Messages.NivelBasement()) || s.Contains(Resources.Messages.NivelParking()); }
 
         /// <summary>
         /// Output values: errorInit comes from sheet creation, otras holds the continuation sheets
@@ -214,7 +214,7 @@ namespace MelteLor.Documentacion
             return col - inicio;
         }
 
-        private static void PlaceViewports(Document a, ViewSheet sheet, LaminaVolumetria.SheetDrawer b, List<FootingRecord> vistas, int inicio, List<(double x, double y)> pos, int pagina0)
+        private static void PlaceViewports(Document doc, ViewSheet sheet, LaminaVolumetria.SheetDrawer dibujo, List<FootingRecord> vistas, int inicio, List<(double x, double y)> pos, int pagina0)
         {
             // pos may be shorter than the rest of vistas; only the views that have a position are
             // placed.
@@ -224,7 +224,7 @@ namespace MelteLor.Documentacion
                 var (x0, y0) = pos[k];
                 // pos holds top-left corners, so the viewport centre is shifted by half the view's
                 // width right and half its height down.
-                var vp = LaminaVolumetria.PlaceViewport(a, sheet, c.Section, new XYZ((x0 + c.AnchoMm / 2) * FeetPerMillimetre, (y0 - c.AltoMm / 2) * FeetPerMillimetre, 0));
+                var vp = LaminaVolumetria.PlaceViewport(doc, sheet, c.Section, new XYZ((x0 + c.AnchoMm / 2) * FeetPerMillimetre, (y0 - c.AltoMm / 2) * FeetPerMillimetre, 0));
                 double tx = x0, ty = y0 - c.AltoMm - 8;
                 {
                 var o = vp?.GetBoxOutline();
@@ -232,15 +232,15 @@ namespace MelteLor.Documentacion
                 // its bottom edge; otherwise it is estimated from the requested size.
                 if (o != null) { tx = o.MinimumPoint.X / FeetPerMillimetre; ty = o.MinimumPoint.Y / FeetPerMillimetre - 8; }
                 }
-                b.DrawCircle(tx + 4, ty, 4);
+                dibujo.DrawCircle(tx + 4, ty, 4);
                 // The section number is pagina0 + k, so numbering restarts on every sheet that
                 // calls this.
-                b.DrawText(tx + 2.6, ty + 2, (pagina0 + k).ToString(Inv), 3.2, true);
-                b.DrawText(tx + 11, ty + 4.5, Resources.Messages.CortesSecctio() + c.Codigo, 3.5, true);
+                dibujo.DrawText(tx + 2.6, ty + 2, (pagina0 + k).ToString(Inv), 3.2, true);
+                dibujo.DrawText(tx + 11, ty + 4.5, Resources.Messages.CortesSecctio() + c.Codigo, 3.5, true);
                 // The title underline is at least 50 mm long and otherwise runs to 2 mm short of
                 // the view's width.
-                b.DrawLine(tx + 11, ty - 0.5, tx + Math.Max(50, c.AnchoMm - 2), ty - 0.5);
-                b.DrawText(tx + 11, ty - 1.8, Resources.Messages.CortesEscalaLbl() + EscalaCorte.ToString(Inv), 2.4, false);
+                dibujo.DrawLine(tx + 11, ty - 0.5, tx + Math.Max(50, c.AnchoMm - 2), ty - 0.5);
+                dibujo.DrawText(tx + 11, ty - 1.8, Resources.Messages.CortesEscalaLbl() + EscalaCorte.ToString(Inv), 2.4, false);
             }
         }
 
@@ -257,7 +257,7 @@ namespace MelteLor.Documentacion
         /// Increments the trailing digits of a sheet number, e.g. "A-103" gives 104. A number with
         /// no trailing digits ("A"), or digits too large for an int, gives 2.
         /// </summary>
-        private static int NextSheetNumber(string a) { var i = a.Length; while (i > 0 && char.IsDigit(a[i - 1])) i--; return i >= a.Length || !int.TryParse(a.Substring(i), System.Globalization.NumberStyles.Integer, Inv, out var n) ? 2 : n + 1; }
+        private static int NextSheetNumber(string numero) { var i = numero.Length; while (i > 0 && char.IsDigit(numero[i - 1])) i--; return i >= numero.Length || !int.TryParse(numero.Substring(i), System.Globalization.NumberStyles.Integer, Inv, out var n) ? 2 : n + 1; }
 
         /// <summary>
         /// Each pass builds one sheet, fits as many remaining views as the single drawing zone
@@ -317,29 +317,29 @@ namespace MelteLor.Documentacion
                 try { doc.Delete(id); } catch (Exception) { }
         }
 
-        private static bool IsPointOnFace(XYZ p, ref EdgeContext a)
+        private static bool IsPointOnFace(XYZ p, ref EdgeContext contexto)
         {
             try
             {
                 // The point is lifted to the context's Z before projecting, and it counts as on
                 // the face only when it lies within 0.001 ft. Any exception counts as not on the
                 // face.
-                var r = a.cara.Project(new XYZ(p.X, p.Y, a.ZCoord));
+                var r = contexto.cara.Project(new XYZ(p.X, p.Y, contexto.ZCoord));
                 return r != null && r.Distance < 0.001;
             }
             catch (Exception) { return false; }
         }
 
-        private static double DistanceToNearestEdge(XYZ p, ref EdgeContext a)
+        private static double DistanceToNearestEdge(XYZ p, ref EdgeContext contexto)
         {
             // The result is capped at 800 mm, so a point far from every edge, axis and column
             // returns that value.
             double m = 800 * FeetPerMillimetre;
             // Curves are measured at their own start-point height, so the distance is effectively
             // horizontal.
-            foreach (var cu in a.bordes) m = Math.Min(m, cu.Distance(new XYZ(p.X, p.Y, cu.GetEndPoint(0).Z)));
-            foreach (var cu in a.ejes) m = Math.Min(m, cu.Distance(new XYZ(p.X, p.Y, cu.GetEndPoint(0).Z)));
-            foreach (var b in a.columnas)
+            foreach (var cu in contexto.bordes) m = Math.Min(m, cu.Distance(new XYZ(p.X, p.Y, cu.GetEndPoint(0).Z)));
+            foreach (var cu in contexto.ejes) m = Math.Min(m, cu.Distance(new XYZ(p.X, p.Y, cu.GetEndPoint(0).Z)));
+            foreach (var b in contexto.columnas)
             {
                 // Distance to an axis-aligned column box is zero inside it, e.g. p = (5, 0)
                 // against a box spanning x 0–2 and y -1–1 gives dx = 3, dy = 0, distance 3.
@@ -350,21 +350,21 @@ namespace MelteLor.Documentacion
             return m;
         }
 
-        private static void CollectSolidPoints(GeometryElement a, ref PointCollector b)
+        private static void CollectSolidPoints(GeometryElement geometria, ref PointCollector colector)
         {
-            if (a == null) return;
+            if (geometria == null) return;
             // Tessellated edge points of solids with more than negligible volume are collected,
             // and the loop recurses into instance geometry; other geometry objects are skipped.
-            foreach (var o in a)
-                if (o is Solid s && s.Volume > 1e-9) foreach (Edge e in s.Edges) b.Points.AddRange(e.Tessellate());
-                else if (o is GeometryInstance gi) CollectSolidPoints(gi.GetInstanceGeometry(), ref b);
+            foreach (var o in geometria)
+                if (o is Solid s && s.Volume > 1e-9) foreach (Edge e in s.Edges) colector.Points.AddRange(e.Tessellate());
+                else if (o is GeometryInstance gi) CollectSolidPoints(gi.GetInstanceGeometry(), ref colector);
         }
 
-        private static void ApplyCategoryOverride(BuiltInCategory a, OverrideGraphicSettings b, ref DocumentContext c)
+        private static void ApplyCategoryOverride(BuiltInCategory categoria, OverrideGraphicSettings ajustes, ref DocumentContext contexto)
         {
             // A category missing from the document is skipped, and any failure to apply the
             // override is ignored so the remaining categories can still be set.
-            try { var cat = c.doc.Settings.Categories[a]; if (cat != null) c.ViewPlan.SetCategoryOverrides(cat.Id, b); }
+            try { var cat = contexto.doc.Settings.Categories[categoria]; if (cat != null) contexto.ViewPlan.SetCategoryOverrides(cat.Id, ajustes); }
             catch (Exception) { }
         }
     }

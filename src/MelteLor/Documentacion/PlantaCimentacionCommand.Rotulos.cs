@@ -25,29 +25,29 @@ namespace MelteLor.Documentacion
         /// Invariant culture with up to two decimals: 1.5 gives "1.5", 2.0 gives "2", 0.125 gives
         /// "0.13".
         /// </summary>
-        private static string FormatNumber(double n) => n.ToString("0.##", CultureInfo.InvariantCulture);
+        private static string FormatNumber(double valor) => valor.ToString("0.##", CultureInfo.InvariantCulture);
         /// <summary>
         /// Magnitudes under 0.005 print as a plain "0", so rounding noise never reaches the
         /// drawing.
         /// </summary>
-        private static string FormatDimension(double n) => Math.Abs(n) < 0.005 ? "0" : n.ToString("0.##", Inv);
+        private static string FormatDimension(double valor) => Math.Abs(valor) < 0.005 ? "0" : valor.ToString("0.##", Inv);
         /// <summary>
         /// True when a P followed by a digit 1–9 appears anywhere, e.g. "2P3" or "P1".
         /// </summary>
-        private static bool MatchesPattern(string n) => Regex.IsMatch(n, @"P[1-9]");
+        private static bool MatchesPattern(string texto) => Regex.IsMatch(texto, @"P[1-9]");
         /// <summary>
         /// Rewrites digit-P-digit at a word end as digit+digit: "2P3" becomes "2+3", while a "P3"
         /// with no digit before it is kept.
         /// </summary>
-        private static string ReplacePattern(string n) => Regex.Replace(n, @"(\d)P([1-9]\b)", "$1+$2");
+        private static string ReplacePattern(string texto) => Regex.Replace(texto, @"(\d)P([1-9]\b)", "$1+$2");
 
-        private static PlanarFace GetLargestTopFace(Floor n)
+        private static PlanarFace GetLargestTopFace(Floor losa)
         {
             try
             {
                 // Top faces are resolved to geometry, non-planar ones dropped and the largest area
                 // taken; null when none exist or any call throws.
-                return HostObjectUtils.GetTopFaces(n).Select(n.GetGeometryObjectFromReference).OfType<PlanarFace>().OrderByDescending((PlanarFace o) => o.Area).FirstOrDefault();
+                return HostObjectUtils.GetTopFaces(losa).Select(losa.GetGeometryObjectFromReference).OfType<PlanarFace>().OrderByDescending((PlanarFace o) => o.Area).FirstOrDefault();
             }
             catch (Exception)
             {
@@ -62,15 +62,15 @@ namespace MelteLor.Documentacion
         /// length, LB the adjacent edge's, and Longitudinal is the first edge's horizontal
         /// direction.
         /// </summary>
-        private static (double LA, double LB, XYZ Longitudinal)? GetRectangularFaceInfo(PlanarFace n)
+        private static (double LA, double LB, XYZ Longitudinal)? GetRectangularFaceInfo(PlanarFace cara)
         {
-            if (n.EdgeLoops.Size != 1)
+            if (cara.EdgeLoops.Size != 1)
             {
                 return null;
             }
 
             List<Line> o = new List<Line>();
-            foreach (object item in n.EdgeLoops[0])
+            foreach (object item in cara.EdgeLoops[0])
             {
                 Line line = ((Edge)item).AsCurve() as Line;
                 if (line == null)
@@ -108,25 +108,25 @@ namespace MelteLor.Documentacion
 
         /// <summary>
         /// Chooses the point on the face with the most clearance from its edges, sampled on a grid
-        /// over box o, and returns it at elevation p; with no face, the box centre is returned. The
-        /// face, edge curves, q and r travel together in the context used by the on-face and
+        /// over box caja, and returns it at elevation cota; with no face, the box centre is returned. The
+        /// face, edge curves, ejes and columnas travel together in the context used by the on-face and
         /// edge-distance helpers.
         /// </summary>
-        private static XYZ FindLabelPoint(PlanarFace n, BoundingBoxXYZ o, double p, List<Curve> q, List<BoundingBoxXYZ> r)
+        private static XYZ FindLabelPoint(PlanarFace cara, BoundingBoxXYZ caja, double cota, List<Curve> ejes, List<BoundingBoxXYZ> columnas)
         {
             EdgeContext context = default;
-            context.cara = n;
-            context.ejes = q;
-            context.columnas = r;
-            XYZ xYZ = (o.Min + o.Max) / 2.0;
-            if (n == null)
+            context.cara = cara;
+            context.ejes = ejes;
+            context.columnas = columnas;
+            XYZ xYZ = (caja.Min + caja.Max) / 2.0;
+            if (cara == null)
             {
-                return new XYZ(xYZ.X, xYZ.Y, p);
+                return new XYZ(xYZ.X, xYZ.Y, cota);
             }
 
-            context.ZCoord = n.Origin.Z;
+            context.ZCoord = cara.Origin.Z;
             context.bordes = new List<Curve>();
-            foreach (object current in n.EdgeLoops)
+            foreach (object current in cara.EdgeLoops)
             {
                 EdgeArray edgeArray = (EdgeArray)current;
                 foreach (object current2 in edgeArray)
@@ -140,13 +140,13 @@ namespace MelteLor.Documentacion
             List<XYZ> list = new List<XYZ> { new XYZ(xYZ.X, xYZ.Y, 0.0) };
             // Each side is split into 14 steps and i, j run 1..13, giving 169 interior points; the
             // box boundary itself is never sampled.
-            double num = (o.Max.X - o.Min.X) / 14.0;
-            double num2 = (o.Max.Y - o.Min.Y) / 14.0;
+            double num = (caja.Max.X - caja.Min.X) / 14.0;
+            double num2 = (caja.Max.Y - caja.Min.Y) / 14.0;
             for (int i = 1; i < 14; i++)
             {
                 for (int j = 1; j < 14; j++)
                 {
-                    list.Add(new XYZ(o.Min.X + ((double)i * num), o.Min.Y + ((double)j * num2), 0.0));
+                    list.Add(new XYZ(caja.Min.X + ((double)i * num), caja.Min.Y + ((double)j * num2), 0.0));
                 }
             }
 
@@ -175,15 +175,15 @@ namespace MelteLor.Documentacion
 
             // When no grid point lies on the face, the box centre is used.
             XYZ xYZ3 = xYZ2 ?? xYZ;
-            return new XYZ(xYZ3.X, xYZ3.Y, p);
+            return new XYZ(xYZ3.X, xYZ3.Y, cota);
         }
 
-        private static List<XYZ> GetGeometryPoints(Element n)
+        private static List<XYZ> GetGeometryPoints(Element elemento)
         {
             PointCollector collector = default;
             // The list is created here and filled through the struct passed by reference.
             collector.Points = new List<XYZ>();
-            CollectSolidPoints(n.get_Geometry(new Options
+            CollectSolidPoints(elemento.get_Geometry(new Options
             {
                 DetailLevel = ViewDetailLevel.Fine
             }), ref collector);
@@ -194,10 +194,10 @@ namespace MelteLor.Documentacion
         /// Only four corners are returned: min, max, and the two XY-mixed corners at min Z, not all
         /// eight of the box.
         /// </summary>
-        private static IEnumerable<XYZ> GetBoxCorners(BoundingBoxXYZ n)
+        private static IEnumerable<XYZ> GetBoxCorners(BoundingBoxXYZ caja)
         {
-            XYZ min = n.Min;
-            XYZ max = n.Max;
+            XYZ min = caja.Min;
+            XYZ max = caja.Max;
             return new XYZ[4]
             {
                 min,
@@ -211,42 +211,42 @@ namespace MelteLor.Documentacion
         /// Uses the location point when there is one; elements located by a curve fall back to the
         /// centre of their model bounding box.
         /// </summary>
-        private static XYZ GetElementCenter(Element n)
+        private static XYZ GetElementCenter(Element elemento)
         {
-            if (n.Location is LocationPoint locationPoint)
+            if (elemento.Location is LocationPoint locationPoint)
             {
                 return locationPoint.Point;
             }
 
-            BoundingBoxXYZ boundingBoxXYZ = n.get_BoundingBox(null);
+            BoundingBoxXYZ boundingBoxXYZ = elemento.get_BoundingBox(null);
             return (boundingBoxXYZ.Min + boundingBoxXYZ.Max) / 2.0;
         }
 
         /// <summary>
-        /// Builds a plan frame from local extents o..p in X and q..r in Y of transform n, with the
+        /// Builds a plan frame from local extents xlo..xhi in X and ylo..yhi in Y of transform marco, with the
         /// centre mapped to world and flattened. AxisX is the transform's horizontal X, flipped to
         /// point toward +X (or +Y when along Y), so (-0.6, 0.8) becomes (0.6, -0.8); AxisY is Z ×
-        /// AxisX. Heights come from box s.
+        /// AxisX. Heights come from box caja.
         /// </summary>
-        private static FoundationFrame CreateSlabFrame(Transform n, double o, double p, double q, double r, BoundingBoxXYZ s)
+        private static FoundationFrame CreateSlabFrame(Transform marco, double xlo, double xhi, double ylo, double yhi, BoundingBoxXYZ caja)
         {
-            XYZ xYZ = n.OfPoint(new XYZ((o + p) / 2.0, (q + r) / 2.0, 0.0));
-            XYZ xYZ2 = new XYZ(n.BasisX.X, n.BasisX.Y, 0.0);
+            XYZ xYZ = marco.OfPoint(new XYZ((xlo + xhi) / 2.0, (ylo + yhi) / 2.0, 0.0));
+            XYZ xYZ2 = new XYZ(marco.BasisX.X, marco.BasisX.Y, 0.0);
             xYZ2 = ((xYZ2.GetLength() < 1E-09) ? XYZ.BasisX : xYZ2.Normalize());
             if (xYZ2.X < -1E-06 || (Math.Abs(xYZ2.X) <= 1E-06 && xYZ2.Y < 0.0))
             {
                 xYZ2 = xYZ2.Negate();
             }
 
-            return new FoundationFrame(new XYZ(xYZ.X, xYZ.Y, 0.0), xYZ2, XYZ.BasisZ.CrossProduct(xYZ2), p - o, r - q, s.Min.Z, s.Max.Z);
+            return new FoundationFrame(new XYZ(xYZ.X, xYZ.Y, 0.0), xYZ2, XYZ.BasisZ.CrossProduct(xYZ2), xhi - xlo, yhi - ylo, caja.Min.Z, caja.Max.Z);
         }
 
-        private static (double DiamCm, double AnchoCm) GetFootingDimensions(FamilyInstance n)
+        private static (double DiamCm, double AnchoCm) GetFootingDimensions(FamilyInstance instancia)
         {
-            BoundingBoxXYZ boundingBoxXYZ = n.get_BoundingBox(null);
+            BoundingBoxXYZ boundingBoxXYZ = instancia.get_BoundingBox(null);
             // The second value is the box height in centimetres, returned as AnchoCm.
             double item = Math.Round((boundingBoxXYZ.Max.Z - boundingBoxXYZ.Min.Z) / FeetPerMetre * 100.0);
-            if (n.Location is LocationCurve locationCurve && locationCurve.Curve is Line line)
+            if (instancia.Location is LocationCurve locationCurve && locationCurve.Curve is Line line)
             {
                 // Horizontal normal to the location line; the width across the line is the spread
                 // of box corners projected onto it.
@@ -259,7 +259,7 @@ namespace MelteLor.Documentacion
                 }).Select(o => o.DotProduct(n2)).DefaultIfEmpty(0.0).Max() - GetBoxCorners(boundingBoxXYZ).Select(o => o.DotProduct(n2)).Min();
                 // A diameter on the type takes precedence, the first parameter name winning when
                 // both exist.
-                Autodesk.Revit.DB.Parameter parameter = n.Symbol.LookupParameter("PSC_DIAM") ?? n.Symbol.LookupParameter("PSC_PBD_DIAM");
+                Autodesk.Revit.DB.Parameter parameter = instancia.Symbol.LookupParameter("PSC_DIAM") ?? instancia.Symbol.LookupParameter("PSC_PBD_DIAM");
                 double diaPies = (parameter == null) ? 0.0 : parameter.AsDouble();
                 double num2 = diaPies / FeetPerMetre * 100.0;
                 // Without a positive diameter, the cross-line extent in cm is used, capped at 200;
@@ -274,20 +274,20 @@ namespace MelteLor.Documentacion
 
         /// <summary>
         /// Existing non-empty Mark values are kept; unmarked items are grouped by clave, biggest
-        /// groups first and then by the key's third value descending, and each group gets o + "A" +
-        /// the next unused number, compared case-insensitively. With o = "Z" and marks "ZA1" and
+        /// groups first and then by the key's third value descending, and each group gets prefijo + "A" +
+        /// the next unused number, compared case-insensitively. With prefijo = "Z" and marks "ZA1" and
         /// "za3", three groups receive ZA2, ZA4 and ZA5.
         /// </summary>
-        private static Dictionary<ElementId, string> AssignTypeMarks<T>(List<T> n, Func<T, (double, double, double)> clave, string o, Func<T, Element> p)
+        private static Dictionary<ElementId, string> AssignTypeMarks<T>(List<T> elementos, Func<T, (double, double, double)> clave, string prefijo, Func<T, Element> elementoDe)
         {
             Dictionary<ElementId, string> dictionary = new Dictionary<ElementId, string>();
             List<T> list = new List<T>();
-            foreach (T item in n)
+            foreach (T item in elementos)
             {
-                string text = p(item).get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString()?.Trim() ?? "";
+                string text = elementoDe(item).get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString()?.Trim() ?? "";
                 if (text.Length > 0)
                 {
-                    dictionary[p(item).Id] = text;
+                    dictionary[elementoDe(item).Id] = text;
                 }
                 else
                 {
@@ -303,14 +303,14 @@ namespace MelteLor.Documentacion
                                                                      orderby grupo.Count() descending, grupo.Key.Item3 descending
                                                                      select grupo)
             {
-                while (hashSet.Contains(string.Format(CultureInfo.InvariantCulture, "{0}A{1}", o, num)))
+                while (hashSet.Contains(string.Format(CultureInfo.InvariantCulture, "{0}A{1}", prefijo, num)))
                 {
                     num++;
                 }
 
                 foreach (T item3 in item2)
                 {
-                    dictionary[p(item3).Id] = string.Format(CultureInfo.InvariantCulture, "{0}A{1}", o, num);
+                    dictionary[elementoDe(item3).Id] = string.Format(CultureInfo.InvariantCulture, "{0}A{1}", prefijo, num);
                 }
 
                 num++;
@@ -319,35 +319,35 @@ namespace MelteLor.Documentacion
             return dictionary;
         }
 
-        private static void CreateTextNote(Autodesk.Revit.DB.Document n, View o, XYZ p, string q, ElementId r, VerticalTextAlignment s, double t = 0.0, HorizontalTextAlignment u = HorizontalTextAlignment.Center)
+        private static void CreateTextNote(Autodesk.Revit.DB.Document doc, View vista, XYZ punto, string texto, ElementId tipoTexto, VerticalTextAlignment vertical, double rotacion = 0.0, HorizontalTextAlignment horizontal = HorizontalTextAlignment.Center)
         {
             try
             {
-                // Rotation t is in radians; if creation throws, the note is simply missing.
-                TextNoteOptions options = new TextNoteOptions(r)
+                // rotacion is in radians; if creation throws, the note is simply missing.
+                TextNoteOptions options = new TextNoteOptions(tipoTexto)
                 {
-                    HorizontalAlignment = u,
-                    VerticalAlignment = s,
-                    Rotation = t
+                    HorizontalAlignment = horizontal,
+                    VerticalAlignment = vertical,
+                    Rotation = rotacion
                 };
-                TextNote.Create(n, o.Id, p, q, options);
+                TextNote.Create(doc, vista.Id, punto, texto, options);
             }
             catch (Exception)
             {
             }
         }
 
-        private static void CreateDetailLine(Autodesk.Revit.DB.Document n, View o, XYZ p, XYZ q)
+        private static void CreateDetailLine(Autodesk.Revit.DB.Document doc, View vista, XYZ inicio, XYZ fin)
         {
             // Endpoints closer than 0.001 ft produce no line.
-            if (p.DistanceTo(q) < 0.001)
+            if (inicio.DistanceTo(fin) < 0.001)
             {
                 return;
             }
 
             try
             {
-                n.Create.NewDetailCurve(o, Line.CreateBound(p, q));
+                doc.Create.NewDetailCurve(vista, Line.CreateBound(inicio, fin));
             }
             catch (Exception)
             {
@@ -359,9 +359,9 @@ namespace MelteLor.Documentacion
         /// direction (-1, 0) gives π, which becomes 0. The limits sit 1e-6 past ±π/2 to absorb
         /// rounding.
         /// </summary>
-        private static double NormalizeAngle(XYZ n)
+        private static double NormalizeAngle(XYZ direccion)
         {
-            double num = Math.Atan2(n.Y, n.X);
+            double num = Math.Atan2(direccion.Y, direccion.X);
             if (num > 1.5707973267948965)
             {
                 num -= Math.PI;
@@ -380,12 +380,12 @@ namespace MelteLor.Documentacion
         /// footing mid-height, and formatted diameter. Each key collects the bars' offsets across
         /// their direction; hosts with no qualifying bars get no entry.
         /// </summary>
-        private static Dictionary<ElementId, List<GridLabel>> BuildRebarLayers(List<ColumnRecord> n, Dictionary<ElementId, List<Element>> o)
+        private static Dictionary<ElementId, List<GridLabel>> BuildRebarLayers(List<ColumnRecord> zapatas, Dictionary<ElementId, List<Element>> porHost)
         {
             Dictionary<ElementId, List<GridLabel>> dictionary = new Dictionary<ElementId, List<GridLabel>>();
-            foreach (ColumnRecord item in n)
+            foreach (ColumnRecord item in zapatas)
             {
-                if (!o.TryGetValue(item.Host.Id, out List<Element> value))
+                if (!porHost.TryGetValue(item.Host.Id, out List<Element> value))
                 {
                     continue;
                 }
@@ -466,14 +466,14 @@ namespace MelteLor.Documentacion
         /// Writes one multi-line note per direction, rotated along that direction and shifted from
         /// the centre toward -perpendicular, near the edge but no closer than halfway.
         /// </summary>
-        private static void PlaceRebarLabels(Autodesk.Revit.DB.Document n, ViewPlan o, ColumnRecord p, List<GridLabel> q, ElementId r, int s, double t)
+        private static void PlaceRebarLabels(Autodesk.Revit.DB.Document doc, ViewPlan vista, ColumnRecord zapata, List<GridLabel> malla, ElementId tipoTexto, int escala, double cota)
         {
-            bool dosCapas = q.Any((GridLabel c) => !c.Superior) && q.Any((GridLabel c) => c.Superior);
-            // Line height is 2 mm on paper scaled by view scale s, in feet.
-            double num = 0.006561679790026247 * s;
+            bool dosCapas = malla.Any((GridLabel c) => !c.Superior) && malla.Any((GridLabel c) => c.Superior);
+            // Line height is 2 mm on paper scaled by view scale escala, in feet.
+            double num = 0.006561679790026247 * escala;
             for (int i = 0; i < 2; i++)
             {
-                List<string> list = (from c in q
+                List<string> list = (from c in malla
                                      where c.Axis == i
                                      orderby !c.Superior
                                      select ComposeText(c, dosCapas)).ToList();
@@ -482,9 +482,9 @@ namespace MelteLor.Documentacion
                     continue;
                 }
 
-                XYZ p2 = ((i == 0) ? p.Frame.AxisX : p.Frame.AxisY);
-                XYZ xYZ = ((i == 0) ? p.Frame.AxisY : p.Frame.AxisX);
-                double num2 = ((i == 0) ? p.Frame.SizeY : p.Frame.SizeX) / 2.0;
+                XYZ p2 = ((i == 0) ? zapata.Frame.AxisX : zapata.Frame.AxisY);
+                XYZ xYZ = ((i == 0) ? zapata.Frame.AxisY : zapata.Frame.AxisX);
+                double num2 = ((i == 0) ? zapata.Frame.SizeY : zapata.Frame.SizeX) / 2.0;
                 // With half size 1.0 ft, two lines and scale 50, num is 0.328 and 1.0 - 2.3 ×
                 // 0.328 = 0.245, clamped up to 0.5.
                 double num3 = num2 - (0.85 * (double)list.Count + 0.6) * num;
@@ -493,16 +493,16 @@ namespace MelteLor.Documentacion
                     num3 = num2 / 2.0;
                 }
 
-                XYZ xYZ2 = p.Frame.Centro - xYZ * num3;
-                CreateTextNote(n, o, new XYZ(xYZ2.X, xYZ2.Y, t), string.Join("\n", list), r, VerticalTextAlignment.Middle, NormalizeAngle(p2));
+                XYZ xYZ2 = zapata.Frame.Centro - xYZ * num3;
+                CreateTextNote(doc, vista, new XYZ(xYZ2.X, xYZ2.Y, cota), string.Join("\n", list), tipoTexto, VerticalTextAlignment.Middle, NormalizeAngle(p2));
             }
         }
 
-        private static string ComposeText(GridLabel n, bool dosCapas)
+        private static string ComposeText(GridLabel etiqueta, bool dosCapas)
         {
             // "(S1)" is appended only to top lines when both layers exist.
-            string text = (n.Superior ? "Sup" : "Inf") + " " + n.Texto;
-            if (dosCapas && n.Superior)
+            string text = (etiqueta.Superior ? "Sup" : "Inf") + " " + etiqueta.Texto;
+            if (dosCapas && etiqueta.Superior)
             {
                 text += " (S1)";
             }
@@ -512,10 +512,10 @@ namespace MelteLor.Documentacion
 
         /// <summary>
         /// Without labels, a fixed single note is returned. Otherwise, for bottom then top, texts
-        /// along axis n and across it are compared; equal texts merge into one note for both
+        /// along axis eje and across it are compared; equal texts merge into one note for both
         /// directions, else each non-empty side gets its own note.
         /// </summary>
-        private static List<string> BuildReinforcementNotes(List<GridLabel> ml, int n)
+        private static List<string> BuildReinforcementNotes(List<GridLabel> ml, int eje)
         {
             List<string> list = new List<string>();
             if (ml == null || ml.Count == 0)
@@ -529,8 +529,8 @@ namespace MelteLor.Documentacion
             {
                 bool sup = array[i];
                 string arg = (sup ? "SUPERIOR" : "INFERIOR");
-                string text = string.Join(" · ", ml.Where((GridLabel c) => c.Axis == n && c.Superior == sup).Select((GridLabel c) => c.Texto));
-                string text2 = string.Join(" · ", ml.Where((GridLabel c) => c.Axis != n && c.Superior == sup).Select((GridLabel c) => c.Texto));
+                string text = string.Join(" · ", ml.Where((GridLabel c) => c.Axis == eje && c.Superior == sup).Select((GridLabel c) => c.Texto));
+                string text2 = string.Join(" · ", ml.Where((GridLabel c) => c.Axis != eje && c.Superior == sup).Select((GridLabel c) => c.Texto));
                 if (text.Length == 0 && text2.Length == 0)
                 {
                     continue;
