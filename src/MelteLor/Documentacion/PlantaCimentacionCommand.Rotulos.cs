@@ -69,19 +69,19 @@ namespace MelteLor.Documentacion
                 return null;
             }
 
-            List<Line> o = new List<Line>();
-            foreach (object item in cara.EdgeLoops[0])
+            List<Line> lados = new List<Line>();
+            foreach (object borde in cara.EdgeLoops[0])
             {
-                Line line = ((Edge)item).AsCurve() as Line;
+                Line line = ((Edge)borde).AsCurve() as Line;
                 if (line == null)
                 {
                     return null;
                 }
 
-                o.Add(line);
+                lados.Add(line);
             }
 
-            if (o.Count != 4)
+            if (lados.Count != 4)
             {
                 return null;
             }
@@ -90,20 +90,20 @@ namespace MelteLor.Documentacion
             {
                 // A dot product above 0.02 between consecutive edge directions means that corner
                 // is more than about 1.1° away from square.
-                if (Math.Abs(o[i].Direction.DotProduct(o[(i + 1) % 4].Direction)) > 0.02)
+                if (Math.Abs(lados[i].Direction.DotProduct(lados[(i + 1) % 4].Direction)) > 0.02)
                 {
                     return null;
                 }
             }
 
-            XYZ xYZ = new XYZ(o[0].Direction.X, o[0].Direction.Y, 0.0);
+            XYZ horizontal = new XYZ(lados[0].Direction.X, lados[0].Direction.Y, 0.0);
             // A vertical first edge has no horizontal direction to report.
-            if (xYZ.GetLength() < 1E-09)
+            if (horizontal.GetLength() < 1E-09)
             {
                 return null;
             }
 
-            return (LA: o[0].Length, LB: o[1].Length, Longitudinal: xYZ.Normalize());
+            return (LA: lados[0].Length, LB: lados[1].Length, Longitudinal: horizontal.Normalize());
         }
 
         /// <summary>
@@ -118,10 +118,10 @@ namespace MelteLor.Documentacion
             context.cara = cara;
             context.ejes = ejes;
             context.columnas = columnas;
-            XYZ xYZ = (caja.Min + caja.Max) / 2.0;
+            XYZ centro = (caja.Min + caja.Max) / 2.0;
             if (cara == null)
             {
-                return new XYZ(xYZ.X, xYZ.Y, cota);
+                return new XYZ(centro.X, centro.Y, cota);
             }
 
             context.ZCoord = cara.Origin.Z;
@@ -137,45 +137,45 @@ namespace MelteLor.Documentacion
             }
 
             // Candidates are flattened to Z = 0, with the box centre tried first.
-            List<XYZ> list = new List<XYZ> { new XYZ(xYZ.X, xYZ.Y, 0.0) };
+            List<XYZ> candidatos = new List<XYZ> { new XYZ(centro.X, centro.Y, 0.0) };
             // Each side is split into 14 steps and i, j run 1..13, giving 169 interior points; the
             // box boundary itself is never sampled.
-            double num = (caja.Max.X - caja.Min.X) / 14.0;
-            double num2 = (caja.Max.Y - caja.Min.Y) / 14.0;
+            double pasoX = (caja.Max.X - caja.Min.X) / 14.0;
+            double pasoY = (caja.Max.Y - caja.Min.Y) / 14.0;
             for (int i = 1; i < 14; i++)
             {
                 for (int j = 1; j < 14; j++)
                 {
-                    list.Add(new XYZ(caja.Min.X + ((double)i * num), caja.Min.Y + ((double)j * num2), 0.0));
+                    candidatos.Add(new XYZ(caja.Min.X + ((double)i * pasoX), caja.Min.Y + ((double)j * pasoY), 0.0));
                 }
             }
 
-            XYZ xYZ2 = null;
-            double num3 = -1.0;
-            double num4 = double.MaxValue;
-            foreach (XYZ item in list)
+            XYZ mejor = null;
+            double mejorHolgura = -1.0;
+            double mejorDistancia = double.MaxValue;
+            foreach (XYZ punto in candidatos)
             {
-                if (!IsPointOnFace(item, ref context))
+                if (!IsPointOnFace(punto, ref context))
                 {
                     continue;
                 }
 
-                double z = DistanceToNearestEdge(item, ref context);
+                double distancia = DistanceToNearestEdge(punto, ref context);
                 // Clearance is rounded to whole centimetres in metres, so 0.4512 m and 0.4498 m
                 // both become 0.45 and tie; the tie is then won by the point nearer the centre.
-                double num5 = Math.Round(z / FeetPerMetre, 2);
-                double num6 = item.DistanceTo(new XYZ(xYZ.X, xYZ.Y, 0.0));
-                if (num5 > num3 + 1E-06 || (Math.Abs(num5 - num3) <= 1E-06 && num6 < num4))
+                double holgura = Math.Round(distancia / FeetPerMetre, 2);
+                double distanciaCentro = punto.DistanceTo(new XYZ(centro.X, centro.Y, 0.0));
+                if (holgura > mejorHolgura + 1E-06 || (Math.Abs(holgura - mejorHolgura) <= 1E-06 && distanciaCentro < mejorDistancia))
                 {
-                    num3 = num5;
-                    num4 = num6;
-                    xYZ2 = item;
+                    mejorHolgura = holgura;
+                    mejorDistancia = distanciaCentro;
+                    mejor = punto;
                 }
             }
 
             // When no grid point lies on the face, the box centre is used.
-            XYZ xYZ3 = xYZ2 ?? xYZ;
-            return new XYZ(xYZ3.X, xYZ3.Y, cota);
+            XYZ elegido = mejor ?? centro;
+            return new XYZ(elegido.X, elegido.Y, cota);
         }
 
         private static List<XYZ> GetGeometryPoints(Element elemento)
@@ -230,46 +230,46 @@ namespace MelteLor.Documentacion
         /// </summary>
         private static FoundationFrame CreateSlabFrame(Transform marco, double xlo, double xhi, double ylo, double yhi, BoundingBoxXYZ caja)
         {
-            XYZ xYZ = marco.OfPoint(new XYZ((xlo + xhi) / 2.0, (ylo + yhi) / 2.0, 0.0));
-            XYZ xYZ2 = new XYZ(marco.BasisX.X, marco.BasisX.Y, 0.0);
-            xYZ2 = ((xYZ2.GetLength() < 1E-09) ? XYZ.BasisX : xYZ2.Normalize());
-            if (xYZ2.X < -1E-06 || (Math.Abs(xYZ2.X) <= 1E-06 && xYZ2.Y < 0.0))
+            XYZ centro = marco.OfPoint(new XYZ((xlo + xhi) / 2.0, (ylo + yhi) / 2.0, 0.0));
+            XYZ ejeX = new XYZ(marco.BasisX.X, marco.BasisX.Y, 0.0);
+            ejeX = ((ejeX.GetLength() < 1E-09) ? XYZ.BasisX : ejeX.Normalize());
+            if (ejeX.X < -1E-06 || (Math.Abs(ejeX.X) <= 1E-06 && ejeX.Y < 0.0))
             {
-                xYZ2 = xYZ2.Negate();
+                ejeX = ejeX.Negate();
             }
 
-            return new FoundationFrame(new XYZ(xYZ.X, xYZ.Y, 0.0), xYZ2, XYZ.BasisZ.CrossProduct(xYZ2), xhi - xlo, yhi - ylo, caja.Min.Z, caja.Max.Z);
+            return new FoundationFrame(new XYZ(centro.X, centro.Y, 0.0), ejeX, XYZ.BasisZ.CrossProduct(ejeX), xhi - xlo, yhi - ylo, caja.Min.Z, caja.Max.Z);
         }
 
         private static (double DiamCm, double AnchoCm) GetFootingDimensions(FamilyInstance instancia)
         {
             BoundingBoxXYZ boundingBoxXYZ = instancia.get_BoundingBox(null);
             // The second value is the box height in centimetres, returned as AnchoCm.
-            double item = Math.Round((boundingBoxXYZ.Max.Z - boundingBoxXYZ.Min.Z) / FeetPerMetre * 100.0);
+            double altoCm = Math.Round((boundingBoxXYZ.Max.Z - boundingBoxXYZ.Min.Z) / FeetPerMetre * 100.0);
             if (instancia.Location is LocationCurve locationCurve && locationCurve.Curve is Line line)
             {
                 // Horizontal normal to the location line; the width across the line is the spread
                 // of box corners projected onto it.
-                XYZ n2 = new XYZ(0.0 - line.Direction.Y, line.Direction.X, 0.0).Normalize();
+                XYZ normal = new XYZ(0.0 - line.Direction.Y, line.Direction.X, 0.0).Normalize();
                 // The maximum is taken over six corners but the minimum over four.
-                double num1 = GetBoxCorners(boundingBoxXYZ).Concat(new XYZ[2]
+                double anchoPies = GetBoxCorners(boundingBoxXYZ).Concat(new XYZ[2]
                 {
                     new XYZ(boundingBoxXYZ.Max.X, boundingBoxXYZ.Max.Y, boundingBoxXYZ.Min.Z),
                     new XYZ(boundingBoxXYZ.Min.X, boundingBoxXYZ.Min.Y, boundingBoxXYZ.Max.Z)
-                }).Select(o => o.DotProduct(n2)).DefaultIfEmpty(0.0).Max() - GetBoxCorners(boundingBoxXYZ).Select(o => o.DotProduct(n2)).Min();
+                }).Select(o => o.DotProduct(normal)).DefaultIfEmpty(0.0).Max() - GetBoxCorners(boundingBoxXYZ).Select(o => o.DotProduct(normal)).Min();
                 // A diameter on the type takes precedence, the first parameter name winning when
                 // both exist.
                 Autodesk.Revit.DB.Parameter parameter = instancia.Symbol.LookupParameter("PSC_DIAM") ?? instancia.Symbol.LookupParameter("PSC_PBD_DIAM");
                 double diaPies = (parameter == null) ? 0.0 : parameter.AsDouble();
-                double num2 = diaPies / FeetPerMetre * 100.0;
+                double diamCm = diaPies / FeetPerMetre * 100.0;
                 // Without a positive diameter, the cross-line extent in cm is used, capped at 200;
                 // e.g. 2.5 ft gives 76.2, rounded to 76.
-                return (num2 > 0.0) ? (Math.Round(num2), item) : (Math.Round(Math.Min(num1 / FeetPerMetre * 100.0, 200.0)), item);
+                return (diamCm > 0.0) ? (Math.Round(diamCm), altoCm) : (Math.Round(Math.Min(anchoPies / FeetPerMetre * 100.0, 200.0)), altoCm);
             }
 
             // Elements not located by a line use the smaller plan side of their box, in
             // centimetres.
-            return (Math.Round(Math.Min(boundingBoxXYZ.Max.X - boundingBoxXYZ.Min.X, boundingBoxXYZ.Max.Y - boundingBoxXYZ.Min.Y) / FeetPerMetre * 100.0), item);
+            return (Math.Round(Math.Min(boundingBoxXYZ.Max.X - boundingBoxXYZ.Min.X, boundingBoxXYZ.Max.Y - boundingBoxXYZ.Min.Y) / FeetPerMetre * 100.0), altoCm);
         }
 
         /// <summary>
@@ -280,43 +280,43 @@ namespace MelteLor.Documentacion
         /// </summary>
         private static Dictionary<ElementId, string> AssignTypeMarks<T>(List<T> elementos, Func<T, (double, double, double)> clave, string prefijo, Func<T, Element> elementoDe)
         {
-            Dictionary<ElementId, string> dictionary = new Dictionary<ElementId, string>();
-            List<T> list = new List<T>();
-            foreach (T item in elementos)
+            Dictionary<ElementId, string> marcas = new Dictionary<ElementId, string>();
+            List<T> sinMarca = new List<T>();
+            foreach (T registro in elementos)
             {
-                string text = elementoDe(item).get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString()?.Trim() ?? "";
-                if (text.Length > 0)
+                string marca = elementoDe(registro).get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString()?.Trim() ?? "";
+                if (marca.Length > 0)
                 {
-                    dictionary[elementoDe(item).Id] = text;
+                    marcas[elementoDe(registro).Id] = marca;
                 }
                 else
                 {
-                    list.Add(item);
+                    sinMarca.Add(registro);
                 }
             }
 
             // Built once from the kept marks; generated marks cannot collide with each other
-            // because num only grows.
-            HashSet<string> hashSet = dictionary.Values.ToHashSet(StringComparer.OrdinalIgnoreCase);
-            int num = 1;
-            foreach (IGrouping<(double, double, double), T> item2 in from grupo in list.GroupBy(clave)
+            // because numero only grows.
+            HashSet<string> usadas = marcas.Values.ToHashSet(StringComparer.OrdinalIgnoreCase);
+            int numero = 1;
+            foreach (IGrouping<(double, double, double), T> conjunto in from grupo in sinMarca.GroupBy(clave)
                                                                      orderby grupo.Count() descending, grupo.Key.Item3 descending
                                                                      select grupo)
             {
-                while (hashSet.Contains(string.Format(CultureInfo.InvariantCulture, "{0}A{1}", prefijo, num)))
+                while (usadas.Contains(string.Format(CultureInfo.InvariantCulture, "{0}A{1}", prefijo, numero)))
                 {
-                    num++;
+                    numero++;
                 }
 
-                foreach (T item3 in item2)
+                foreach (T miembro in conjunto)
                 {
-                    dictionary[elementoDe(item3).Id] = string.Format(CultureInfo.InvariantCulture, "{0}A{1}", prefijo, num);
+                    marcas[elementoDe(miembro).Id] = string.Format(CultureInfo.InvariantCulture, "{0}A{1}", prefijo, numero);
                 }
 
-                num++;
+                numero++;
             }
 
-            return dictionary;
+            return marcas;
         }
 
         private static void CreateTextNote(Autodesk.Revit.DB.Document doc, View vista, XYZ punto, string texto, ElementId tipoTexto, VerticalTextAlignment vertical, double rotacion = 0.0, HorizontalTextAlignment horizontal = HorizontalTextAlignment.Center)
@@ -361,17 +361,17 @@ namespace MelteLor.Documentacion
         /// </summary>
         private static double NormalizeAngle(XYZ direccion)
         {
-            double num = Math.Atan2(direccion.Y, direccion.X);
-            if (num > 1.5707973267948965)
+            double angulo = Math.Atan2(direccion.Y, direccion.X);
+            if (angulo > 1.5707973267948965)
             {
-                num -= Math.PI;
+                angulo -= Math.PI;
             }
-            else if (num <= -1.5707953267948966)
+            else if (angulo <= -1.5707953267948966)
             {
-                num += Math.PI;
+                angulo += Math.PI;
             }
 
-            return num;
+            return angulo;
         }
 
         /// <summary>
@@ -382,26 +382,26 @@ namespace MelteLor.Documentacion
         /// </summary>
         private static Dictionary<ElementId, List<GridLabel>> BuildRebarLayers(List<ColumnRecord> zapatas, Dictionary<ElementId, List<Element>> porHost)
         {
-            Dictionary<ElementId, List<GridLabel>> dictionary = new Dictionary<ElementId, List<GridLabel>>();
-            foreach (ColumnRecord item in zapatas)
+            Dictionary<ElementId, List<GridLabel>> capas = new Dictionary<ElementId, List<GridLabel>>();
+            foreach (ColumnRecord zapata in zapatas)
             {
-                if (!porHost.TryGetValue(item.Host.Id, out List<Element> value))
+                if (!porHost.TryGetValue(zapata.Host.Id, out List<Element> barras))
                 {
                     continue;
                 }
 
-                double num = (item.Frame.Zmin + item.Frame.TopZ) / 2.0;
-                Dictionary<(int, bool, string), List<double>> dictionary2 = new Dictionary<(int, bool, string), List<double>>();
-                foreach (Element item2 in value)
+                double zMedia = (zapata.Frame.Zmin + zapata.Frame.TopZ) / 2.0;
+                Dictionary<(int, bool, string), List<double>> desplazamientos = new Dictionary<(int, bool, string), List<double>>();
+                foreach (Element barra in barras)
                 {
-                    foreach (global::Geometry.RebarPositionTools.BarPosition item3 in global::Geometry.RebarPositionTools.EnumerateBarPositions(item2))
+                    foreach (global::Geometry.RebarPositionTools.BarPosition posicion in global::Geometry.RebarPositionTools.EnumerateBarPositions(barra))
                     {
-                        if (item3.Estribo)
+                        if (posicion.Estribo)
                         {
                             continue;
                         }
 
-                        Line line = global::Geometry.RebarPositionTools.GetLongestCenterline(item3);
+                        Line line = global::Geometry.RebarPositionTools.GetLongestCenterline(posicion);
                         // A vertical direction component above 0.3 means a slope steeper than
                         // about 17°.
                         if (line == null || Math.Abs(line.Direction.Z) > 0.3)
@@ -409,57 +409,57 @@ namespace MelteLor.Documentacion
                             continue;
                         }
 
-                        XYZ xYZ = new XYZ(line.Direction.X, line.Direction.Y, 0.0);
-                        if (!(xYZ.GetLength() < 1E-09))
+                        XYZ dir = new XYZ(line.Direction.X, line.Direction.Y, 0.0);
+                        if (!(dir.GetLength() < 1E-09))
                         {
-                            xYZ = xYZ.Normalize();
-                            int num2 = (Math.Abs(xYZ.DotProduct(item.Frame.AxisX)) >= Math.Abs(xYZ.DotProduct(item.Frame.AxisY))) ? 0 : 1;
+                            dir = dir.Normalize();
+                            int eje = (Math.Abs(dir.DotProduct(zapata.Frame.AxisX)) >= Math.Abs(dir.DotProduct(zapata.Frame.AxisY))) ? 0 : 1;
                             XYZ p = line.Evaluate(0.5, normalized: true);
                             // Nominal diameter is preferred, model diameter otherwise.
-                            double num3 = ((item3.Tipo.BarNominalDiameter > 0.0) ? item3.Tipo.BarNominalDiameter : item3.Tipo.BarModelDiameter);
-                            (int, bool, string) key = (num2, p.Z > num, MelteLor.Instalaciones.RotulosRedCommand.FormatDiameter(num3));
-                            if (!dictionary2.TryGetValue(key, out var value2))
+                            double diametro = ((posicion.Tipo.BarNominalDiameter > 0.0) ? posicion.Tipo.BarNominalDiameter : posicion.Tipo.BarModelDiameter);
+                            (int, bool, string) clave = (eje, p.Z > zMedia, MelteLor.Instalaciones.RotulosRedCommand.FormatDiameter(diametro));
+                            if (!desplazamientos.TryGetValue(clave, out var lista))
                             {
-                                value2 = (dictionary2[key] = new List<double>());
+                                lista = (desplazamientos[clave] = new List<double>());
                             }
 
                             // Offset is measured along the other axis, so the gaps between
                             // parallel bars of one layer give their spacing.
-                            value2.Add((p - item.Frame.Centro).DotProduct((num2 == 0) ? item.Frame.AxisY : item.Frame.AxisX));
+                            lista.Add((p - zapata.Frame.Centro).DotProduct((eje == 0) ? zapata.Frame.AxisY : zapata.Frame.AxisX));
                         }
                     }
                 }
 
-                List<GridLabel> list = new List<GridLabel>();
+                List<GridLabel> rotulos = new List<GridLabel>();
                 // Sorted by direction, then bottom layer before top since false sorts first.
-                foreach (var item4 in from kv in dictionary2
+                foreach (var capa in from kv in desplazamientos
                                       orderby kv.Key.Item1, kv.Key.Item2
                                       select kv)
                 {
-                    List<double> list2 = item4.Value.OrderBy((double v) => v).ToList();
-                    List<double> list3 = new List<double>();
-                    for (int i = 1; i < list2.Count; i++)
+                    List<double> ordenados = capa.Value.OrderBy((double v) => v).ToList();
+                    List<double> huecos = new List<double>();
+                    for (int i = 1; i < ordenados.Count; i++)
                     {
                         // Gaps of 5 mm or less count as the same bar position and are ignored.
-                        if (list2[i] - list2[i - 1] > 0.016404199475065617)
+                        if (ordenados[i] - ordenados[i - 1] > 0.016404199475065617)
                         {
-                            list3.Add(list2[i] - list2[i - 1]);
+                            huecos.Add(ordenados[i] - ordenados[i - 1]);
                         }
                     }
 
                     // No usable gaps gives "MR" + diameter; otherwise the median gap in metres,
                     // e.g. offsets 0, 0.656, 1.312 ft give gaps of 0.656 ft and "@0.2".
-                    string text = ((list3.Count == 0) ? ("MR " + item4.Key.Item3) : ("E" + item4.Key.Item3 + "@" + FormatNumber(ElevacionesCommand.Median(list3) / FeetPerMetre)));
-                    list.Add(new GridLabel(item4.Key.Item1, item4.Key.Item2, text));
+                    string texto = ((huecos.Count == 0) ? ("MR " + capa.Key.Item3) : ("E" + capa.Key.Item3 + "@" + FormatNumber(ElevacionesCommand.Median(huecos) / FeetPerMetre)));
+                    rotulos.Add(new GridLabel(capa.Key.Item1, capa.Key.Item2, texto));
                 }
 
-                if (list.Count > 0)
+                if (rotulos.Count > 0)
                 {
-                    dictionary[item.Host.Id] = list;
+                    capas[zapata.Host.Id] = rotulos;
                 }
             }
 
-            return dictionary;
+            return capas;
         }
 
         /// <summary>
@@ -470,44 +470,44 @@ namespace MelteLor.Documentacion
         {
             bool dosCapas = malla.Any((GridLabel c) => !c.Superior) && malla.Any((GridLabel c) => c.Superior);
             // Line height is 2 mm on paper scaled by view scale escala, in feet.
-            double num = 0.006561679790026247 * escala;
+            double altoLinea = 0.006561679790026247 * escala;
             for (int i = 0; i < 2; i++)
             {
-                List<string> list = (from c in malla
+                List<string> lineas = (from c in malla
                                      where c.Axis == i
                                      orderby !c.Superior
                                      select ComposeText(c, dosCapas)).ToList();
-                if (list.Count == 0)
+                if (lineas.Count == 0)
                 {
                     continue;
                 }
 
-                XYZ p2 = ((i == 0) ? zapata.Frame.AxisX : zapata.Frame.AxisY);
-                XYZ xYZ = ((i == 0) ? zapata.Frame.AxisY : zapata.Frame.AxisX);
-                double num2 = ((i == 0) ? zapata.Frame.SizeY : zapata.Frame.SizeX) / 2.0;
-                // With half size 1.0 ft, two lines and scale 50, num is 0.328 and 1.0 - 2.3 ×
+                XYZ direccion = ((i == 0) ? zapata.Frame.AxisX : zapata.Frame.AxisY);
+                XYZ transversal = ((i == 0) ? zapata.Frame.AxisY : zapata.Frame.AxisX);
+                double semiAncho = ((i == 0) ? zapata.Frame.SizeY : zapata.Frame.SizeX) / 2.0;
+                // With half size 1.0 ft, two lines and scale 50, altoLinea is 0.328 and 1.0 - 2.3 ×
                 // 0.328 = 0.245, clamped up to 0.5.
-                double num3 = num2 - (0.85 * (double)list.Count + 0.6) * num;
-                if (num3 < num2 / 2.0)
+                double desp = semiAncho - (0.85 * (double)lineas.Count + 0.6) * altoLinea;
+                if (desp < semiAncho / 2.0)
                 {
-                    num3 = num2 / 2.0;
+                    desp = semiAncho / 2.0;
                 }
 
-                XYZ xYZ2 = zapata.Frame.Centro - xYZ * num3;
-                CreateTextNote(doc, vista, new XYZ(xYZ2.X, xYZ2.Y, cota), string.Join("\n", list), tipoTexto, VerticalTextAlignment.Middle, NormalizeAngle(p2));
+                XYZ punto = zapata.Frame.Centro - transversal * desp;
+                CreateTextNote(doc, vista, new XYZ(punto.X, punto.Y, cota), string.Join("\n", lineas), tipoTexto, VerticalTextAlignment.Middle, NormalizeAngle(direccion));
             }
         }
 
         private static string ComposeText(GridLabel etiqueta, bool dosCapas)
         {
             // "(S1)" is appended only to top lines when both layers exist.
-            string text = (etiqueta.Superior ? "Sup" : "Inf") + " " + etiqueta.Texto;
+            string texto = (etiqueta.Superior ? "Sup" : "Inf") + " " + etiqueta.Texto;
             if (dosCapas && etiqueta.Superior)
             {
-                text += " (S1)";
+                texto += " (S1)";
             }
 
-            return text;
+            return texto;
         }
 
         /// <summary>
@@ -517,43 +517,43 @@ namespace MelteLor.Documentacion
         /// </summary>
         private static List<string> BuildReinforcementNotes(List<GridLabel> ml, int eje)
         {
-            List<string> list = new List<string>();
+            List<string> notas = new List<string>();
             if (ml == null || ml.Count == 0)
             {
-                list.Add("CIMENT. NERVADA POR FUNDIR");
-                return list;
+                notas.Add("CIMENT. NERVADA POR FUNDIR");
+                return notas;
             }
 
-            bool[] array = new bool[] { false, true };
-            for (int i = 0; i < array.Length; i++)
+            bool[] capas = new bool[] { false, true };
+            for (int i = 0; i < capas.Length; i++)
             {
-                bool sup = array[i];
+                bool sup = capas[i];
                 string arg = (sup ? "SUPERIOR" : "INFERIOR");
-                string text = string.Join(" · ", ml.Where((GridLabel c) => c.Axis == eje && c.Superior == sup).Select((GridLabel c) => c.Texto));
-                string text2 = string.Join(" · ", ml.Where((GridLabel c) => c.Axis != eje && c.Superior == sup).Select((GridLabel c) => c.Texto));
-                if (text.Length == 0 && text2.Length == 0)
+                string paralelas = string.Join(" · ", ml.Where((GridLabel c) => c.Axis == eje && c.Superior == sup).Select((GridLabel c) => c.Texto));
+                string perpendiculares = string.Join(" · ", ml.Where((GridLabel c) => c.Axis != eje && c.Superior == sup).Select((GridLabel c) => c.Texto));
+                if (paralelas.Length == 0 && perpendiculares.Length == 0)
                 {
                     continue;
                 }
 
-                if (text == text2)
+                if (paralelas == perpendiculares)
                 {
-                    list.Add($"ARMADURA {arg}: {text} (ambas direcciones)");
+                    notas.Add($"ARMADURA {arg}: {paralelas} (ambas direcciones)");
                     continue;
                 }
 
-                if (text.Length > 0)
+                if (paralelas.Length > 0)
                 {
-                    list.Add($"ARMADURA {arg}: {text} (paralela a la línea)");
+                    notas.Add($"ARMADURA {arg}: {paralelas} (paralela a la línea)");
                 }
 
-                if (text2.Length > 0)
+                if (perpendiculares.Length > 0)
                 {
-                    list.Add($"ARMADURA {arg}: {text2} (perpendicular a la línea)");
+                    notas.Add($"ARMADURA {arg}: {perpendiculares} (perpendicular a la línea)");
                 }
             }
 
-            return list;
+            return notas;
         }
     }
 }
