@@ -57,42 +57,42 @@ namespace MelteLor.Documentacion
         {
             // Existing matching sheets are sorted by sheet number with ordinal comparison, so the
             // same sheets are reused in a stable order on each run.
-            List<ViewSheet> list = new FilteredElementCollector(s).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
+            List<ViewSheet> existentes = new FilteredElementCollector(s).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
                 .Where(DelegateCache.Instance.IsNotPlaceholder).ToList()
                 .Where(DelegateCache.Instance.HasTargetName)
                 .OrderBy(DelegateCache.Instance.SheetNumberOf, StringComparer.Ordinal)
                 .ToList();
-            int num = recuadros.Length;
-            int num2 = (t.Count + num - 1) / num;
+            int porLamina = recuadros.Length;
+            int nLaminas = (t.Count + porLamina - 1) / porLamina;
             // Surplus sheets from an earlier run with more levels are deleted, so no stale plans
             // are left behind.
-            if (list.Count > num2)
+            if (existentes.Count > nLaminas)
             {
-                s.Delete(list.Skip(num2).Select(DelegateCache.Instance.SheetId).ToList());
+                s.Delete(existentes.Skip(nLaminas).Select(DelegateCache.Instance.SheetId).ToList());
             }
             // The u value appears both in every level caption here and in the title block field
             // further down.
             string cdesde = Resources.Messages.aqW() + u.ToString(Resources.Messages.Xx(), CultureInfo.GetCultureInfo(Resources.Messages.aiR()));
-            string doc = ElevacionesCommand.IsDefaultRoomName(s.ProjectInformation?.Name);
-            string text = ElevacionesCommand.IsDefaultRoomName(s.ProjectInformation?.Address);
-            List<ViewSheet> list2 = new List<ViewSheet>();
+            string proyecto = ElevacionesCommand.IsDefaultRoomName(s.ProjectInformation?.Name);
+            string direccion = ElevacionesCommand.IsDefaultRoomName(s.ProjectInformation?.Address);
+            List<ViewSheet> laminas = new List<ViewSheet>();
 
-            for (int i = 0; i < num2; i++)
+            for (int i = 0; i < nLaminas; i++)
             {
-                DrawingHolder PB_CLARA;
+                DrawingHolder dibujo;
                 ViewSheet viewSheet;
-                if (i < list.Count)
+                if (i < existentes.Count)
                 {
-                    viewSheet = list[i];
+                    viewSheet = existentes[i];
                 }
                 else
                 {
-                    string text2 = MelteLor.Comun.Tablas.NumeroLibre(s, Resources.Messages.blY(), 2);
-                    viewSheet = LaminaVolumetria.CreateSheet(s, text2);
+                    string numero = MelteLor.Comun.Tablas.NumeroLibre(s, Resources.Messages.blY(), 2);
+                    viewSheet = LaminaVolumetria.CreateSheet(s, numero);
                     viewSheet.Name = Resources.Messages.bNb();
                     // When the created sheet does not get the number asked for, the user is told
                     // which number it actually received.
-                    if (viewSheet.SheetNumber != text2)
+                    if (viewSheet.SheetNumber != numero)
                     {
                         MelteLor.Comun.Aviso.Mostrar(Resources.Messages.bmp(), Resources.Messages.bNC() + viewSheet.SheetNumber + Resources.Messages.bAY());
                     }
@@ -100,48 +100,48 @@ namespace MelteLor.Documentacion
                 // Reused sheets are cleared first, so redrawing does not stack a second set of
                 // lines and viewports.
                 LaminaVolumetria.ClearSheetContents(s, viewSheet);
-                PB_CLARA.Drawing = new LaminaVolumetria.SheetDrawer(s, viewSheet);
+                dibujo.Drawing = new LaminaVolumetria.SheetDrawer(s, viewSheet);
                 // Draws the outer border and the inner frame, then the vertical divider at x = 620
                 // and the horizontal line at y = 120 that closes off the title block cell.
-                PB_CLARA.Drawing.DrawRectangle(Margin, Margin, 831.0, 584.0);
-                PB_CLARA.Drawing.DrawRectangle(12.0, 12.0, 829.0, 582.0);
-                PB_CLARA.Drawing.DrawLine(SplitX, 12.0, SplitX, 582.0);
-                PB_CLARA.Drawing.DrawLine(SplitX, 120.0, 829.0, 120.0);
+                dibujo.Drawing.DrawRectangle(Margin, Margin, 831.0, 584.0);
+                dibujo.Drawing.DrawRectangle(12.0, 12.0, 829.0, 582.0);
+                dibujo.Drawing.DrawLine(SplitX, 12.0, SplitX, 582.0);
+                dibujo.Drawing.DrawLine(SplitX, 120.0, 829.0, 120.0);
                 // The second condition stops the last sheet early when it has fewer levels than
                 // frames.
-                for (int j = 0; j < num && num * i + j < t.Count; j++)
+                for (int j = 0; j < porLamina && porLamina * i + j < t.Count; j++)
                 {
-                    ColumnContext item = t[num * i + j];
-                    var tuple = recuadros[j];
-                    double num3 = tuple.Item1;
-                    double num4 = tuple.Item2;
-                    double num5 = tuple.Item3;
-                    double num6 = tuple.Item4;
+                    ColumnContext planta = t[porLamina * i + j];
+                    var recuadro = recuadros[j];
+                    double x0 = recuadro.Item1;
+                    double y0 = recuadro.Item2;
+                    double x1 = recuadro.Item3;
+                    double y1 = recuadro.Item4;
                     // The viewport is centred in its frame, with millimetres converted to feet.
                     // The first side-by-side frame centres at ((18 + 314) / 2, (44 + 566) / 2) =
                     // (166, 305) mm.
-                    LaminaVolumetria.PlaceViewport(s, viewSheet, item.Vista, new XYZ((num3 + num5) / 2.0 * FeetPerMillimeter, (num4 + num6) / 2.0 * FeetPerMillimeter, 0.0));
+                    LaminaVolumetria.PlaceViewport(s, viewSheet, planta.Vista, new XYZ((x0 + x1) / 2.0 * FeetPerMillimeter, (y0 + y1) / 2.0 * FeetPerMillimeter, 0.0));
                     // The caption sits Margin below the bottom edge of the frame, 4 mm in from its
                     // left edge.
-                    double num7 = num3 + 4.0;
-                    double num8 = num4 - Margin;
-                    PB_CLARA.Drawing.DrawCircle(num7 + 5.0, num8, 5.0);
+                    double xRotulo = x0 + 4.0;
+                    double yRotulo = y0 - Margin;
+                    dibujo.Drawing.DrawCircle(xRotulo + 5.0, yRotulo, 5.0);
                     // The number in the circle counts across all sheets, so the second frame of
                     // the second sheet with two frames shows 2 * 1 + 1 + 1 = 4.
-                    PB_CLARA.Drawing.DrawText(num7 + 3.2, num8 + 2.4, (num * i + j + 1).ToString(CultureInfo.InvariantCulture), 4.0, true);
-                    PB_CLARA.Drawing.DrawText(num7 + 13.0, num8 + 5.5, Resources.Messages.bNc() + item.Nivel.Name.ToUpper(CultureInfo.GetCultureInfo(Resources.Messages.aiR())), 4.5, true);
-                    PB_CLARA.Drawing.DrawLine(num7 + 13.0, num8 - 1.0, num7 + 140.0, num8 - 1.0);
+                    dibujo.Drawing.DrawText(xRotulo + 3.2, yRotulo + 2.4, (porLamina * i + j + 1).ToString(CultureInfo.InvariantCulture), 4.0, true);
+                    dibujo.Drawing.DrawText(xRotulo + 13.0, yRotulo + 5.5, Resources.Messages.bNc() + planta.Nivel.Name.ToUpper(CultureInfo.GetCultureInfo(Resources.Messages.aiR())), 4.5, true);
+                    dibujo.Drawing.DrawLine(xRotulo + 13.0, yRotulo - 1.0, xRotulo + 140.0, yRotulo - 1.0);
                     // Elevation is in feet, and dividing by 3.28084 gives metres for the caption.
-                    string cota = (item.Nivel.Elevation / MetersToFeet).ToString(Resources.Messages.BKp(), CultureInfo.InvariantCulture);
-                    PB_CLARA.Drawing.DrawText(num7 + 13.0, num8 - 2.5, Resources.Messages.bLk() + cota + Resources.Messages.bLL() + cdesde, 2.6, false);
+                    string cota = (planta.Nivel.Elevation / MetersToFeet).ToString(Resources.Messages.BKp(), CultureInfo.InvariantCulture);
+                    dibujo.Drawing.DrawText(xRotulo + 13.0, yRotulo - 2.5, Resources.Messages.bLk() + cota + Resources.Messages.bLL() + cdesde, 2.6, false);
                 }
                 // The legend column starts at x = 628, y = 570 and moves down the sheet as each
                 // entry is drawn.
-                double num9 = 628.0;
-                double num10 = 570.0;
-                PB_CLARA.Drawing.DrawText(num9, num10, Resources.Messages.BZP(), 3.5, true);
-                num10 -= 9.0;
-                List<string> list3 = new List<string>
+                double xLeyenda = 628.0;
+                double yLeyenda = 570.0;
+                dibujo.Drawing.DrawText(xLeyenda, yLeyenda, Resources.Messages.BZP(), 3.5, true);
+                yLeyenda -= 9.0;
+                List<string> leyenda = new List<string>
                 {
                     Resources.Messages.bmM(),
                     Resources.Messages.bND(),
@@ -149,62 +149,62 @@ namespace MelteLor.Documentacion
                 };
                 // Only the levels on this sheet are checked, so the extra legend lines appear only
                 // on sheets whose levels pass the HasSuggested or HasInclined test.
-                List<ColumnContext> list4 = t.Skip(num * i).Take(num).ToList();
-                if (list4.Any(DelegateCache.Instance.HasSuggested))
+                List<ColumnContext> plantasLamina = t.Skip(porLamina * i).Take(porLamina).ToList();
+                if (plantasLamina.Any(DelegateCache.Instance.HasSuggested))
                 {
-                    list3.AddRange(new string[2]
+                    leyenda.AddRange(new string[2]
                     {
                         Resources.Messages.bNE(),
                         Resources.Messages.bNe()
                     });
                 }
-                if (list4.Any(DelegateCache.Instance.HasInclined))
+                if (plantasLamina.Any(DelegateCache.Instance.HasInclined))
                 {
-                    list3.AddRange(new string[2]
+                    leyenda.AddRange(new string[2]
                     {
                         Resources.Messages.bNF(),
                         Resources.Messages.bNf()
                     });
                 }
-                list3.AddRange(new string[2]
+                leyenda.AddRange(new string[2]
                 {
                     Resources.Messages.bLp(),
                     Resources.Messages.bLQ()
                 });
-                foreach (string item in list3)
+                foreach (string linea in leyenda)
                 {
-                    PB_CLARA.Drawing.DrawText(num9, num10, item, 2.5, false);
-                    num10 -= 5.0;
+                    dibujo.Drawing.DrawText(xLeyenda, yLeyenda, linea, 2.5, false);
+                    yLeyenda -= 5.0;
                 }
-                num10 -= 6.0;
-                PB_CLARA.Drawing.DrawText(num9, num10, Resources.Messages.agn(), 3.5, true);
-                num10 -= 16.0;
+                yLeyenda -= 6.0;
+                dibujo.Drawing.DrawText(xLeyenda, yLeyenda, Resources.Messages.agn(), 3.5, true);
+                yLeyenda -= 16.0;
                 // Fills the legend swatch with horizontal lines every 0.3 mm over its 6 mm height,
                 // then outlines it on the next step.
-                for (double num11 = num10; num11 <= num10 + 6.0; num11 += 0.3)
+                for (double yTrama = yLeyenda; yTrama <= yLeyenda + 6.0; yTrama += 0.3)
                 {
-                    PB_CLARA.Drawing.DrawLine(num9 + 4.0, num11, num9 + Margin, num11);
+                    dibujo.Drawing.DrawLine(xLeyenda + 4.0, yTrama, xLeyenda + Margin, yTrama);
                 }
-                PB_CLARA.Drawing.DrawRectangle(num9 + 4.0, num10, num9 + Margin, num10 + 6.0);
-                PB_CLARA.Drawing.DrawText(num9 + 18.0, num10 + 5.0, Resources.Messages.bmo(), 2.5, false);
-                num10 -= 11.0;
-                PB_CLARA.Drawing.DrawRectangle(num9, num10 + 1.5, num9 + 14.0, num10 + 4.5);
-                PB_CLARA.Drawing.DrawText(num9 + 18.0, num10 + 5.0, Resources.Messages.bNG(), 2.5, false);
-                num10 -= 11.0;
-                DrawDimensionLine(num9, num10 + 3.0, num9 + 14.0, num10 + 3.0, ref PB_CLARA);
-                PB_CLARA.Drawing.DrawText(num9 + 18.0, num10 + 5.0, Resources.Messages.bNg(), 2.5, false);
-                PB_CLARA.Drawing.DrawText(num9 + 18.0, num10 + 0.5, Resources.Messages.bNH(), 2.5, false);
-                num10 -= 14.0;
-                DrawDimensionLine(num9, num10 + 3.0, num9 + 14.0, num10 + 3.0, ref PB_CLARA);
-                DrawDimensionLine(num9 + 7.0, num10 - 3.0, num9 + 7.0, num10 + 9.0, ref PB_CLARA);
-                PB_CLARA.Drawing.DrawText(num9 + 18.0, num10 + 5.0, Resources.Messages.bNh(), 2.5, false);
-                PB_CLARA.Drawing.DrawText(num9 + 18.0, num10 + 0.5, Resources.Messages.bNI(), 2.5, false);
+                dibujo.Drawing.DrawRectangle(xLeyenda + 4.0, yLeyenda, xLeyenda + Margin, yLeyenda + 6.0);
+                dibujo.Drawing.DrawText(xLeyenda + 18.0, yLeyenda + 5.0, Resources.Messages.bmo(), 2.5, false);
+                yLeyenda -= 11.0;
+                dibujo.Drawing.DrawRectangle(xLeyenda, yLeyenda + 1.5, xLeyenda + 14.0, yLeyenda + 4.5);
+                dibujo.Drawing.DrawText(xLeyenda + 18.0, yLeyenda + 5.0, Resources.Messages.bNG(), 2.5, false);
+                yLeyenda -= 11.0;
+                DrawDimensionLine(xLeyenda, yLeyenda + 3.0, xLeyenda + 14.0, yLeyenda + 3.0, ref dibujo);
+                dibujo.Drawing.DrawText(xLeyenda + 18.0, yLeyenda + 5.0, Resources.Messages.bNg(), 2.5, false);
+                dibujo.Drawing.DrawText(xLeyenda + 18.0, yLeyenda + 0.5, Resources.Messages.bNH(), 2.5, false);
+                yLeyenda -= 14.0;
+                DrawDimensionLine(xLeyenda, yLeyenda + 3.0, xLeyenda + 14.0, yLeyenda + 3.0, ref dibujo);
+                DrawDimensionLine(xLeyenda + 7.0, yLeyenda - 3.0, xLeyenda + 7.0, yLeyenda + 9.0, ref dibujo);
+                dibujo.Drawing.DrawText(xLeyenda + 18.0, yLeyenda + 5.0, Resources.Messages.bNh(), 2.5, false);
+                dibujo.Drawing.DrawText(xLeyenda + 18.0, yLeyenda + 0.5, Resources.Messages.bNI(), 2.5, false);
                 // The title block fills the cell bounded by x 620 to 829 and y 12 to 120, which
                 // was framed at the start of this sheet.
-                LaminaVolumetria.DrawTitleBlock(PB_CLARA.Drawing, SplitX, 829.0, 12.0, 120.0, doc, Resources.Messages.bNb(), text, Resources.Messages.BZT() + u.ToString(CultureInfo.InvariantCulture), viewSheet.SheetNumber);
-                list2.Add(viewSheet);
+                LaminaVolumetria.DrawTitleBlock(dibujo.Drawing, SplitX, 829.0, 12.0, 120.0, proyecto, Resources.Messages.bNb(), direccion, Resources.Messages.BZT() + u.ToString(CultureInfo.InvariantCulture), viewSheet.SheetNumber);
+                laminas.Add(viewSheet);
             }
-            return list2;
+            return laminas;
         }
 
         /// <summary>
@@ -219,20 +219,20 @@ namespace MelteLor.Documentacion
             {
                 return;
             }
-            foreach (GeometryObject item in s)
+            foreach (GeometryObject objeto in s)
             {
-                Solid solid = item as Solid;
+                Solid solid = objeto as Solid;
                 if (solid != null && solid.Volume > 1E-09)
                 {
-                    foreach (Face item2 in solid.Faces)
+                    foreach (Face candidata in solid.Faces)
                     {
-                        if (item2 is PlanarFace face && Math.Abs(face.FaceNormal.Z) > 0.99 && (t.mejor == null || face.Area > t.mejor.Area))
+                        if (candidata is PlanarFace face && Math.Abs(face.FaceNormal.Z) > 0.99 && (t.mejor == null || face.Area > t.mejor.Area))
                         {
                             t.mejor = face;
                         }
                     }
                 }
-                else if (item is GeometryInstance gi)
+                else if (objeto is GeometryInstance gi)
                 {
                     FindLargestTopFace(gi.GetInstanceGeometry(), ref t);
                 }
@@ -247,10 +247,10 @@ namespace MelteLor.Documentacion
         {
             try
             {
-                Category item = u.doc.Settings.Categories[s];
-                if (item != null)
+                Category cat = u.doc.Settings.Categories[s];
+                if (cat != null)
                 {
-                    u.View.SetCategoryOverrides(item.Id, t);
+                    u.View.SetCategoryOverrides(cat.Id, t);
                 }
             }
             catch (Exception)
@@ -268,9 +268,9 @@ namespace MelteLor.Documentacion
             {
                 return;
             }
-            foreach (GeometryObject item in s)
+            foreach (GeometryObject objeto in s)
             {
-                Solid solid = item as Solid;
+                Solid solid = objeto as Solid;
                 if (solid != null && solid.Volume > 1E-09)
                 {
                     foreach (Edge edge in solid.Edges)
@@ -278,7 +278,7 @@ namespace MelteLor.Documentacion
                         t.Points.AddRange(edge.Tessellate());
                     }
                 }
-                else if (item is GeometryInstance gi)
+                else if (objeto is GeometryInstance gi)
                 {
                     CollectEdgePoints(gi.GetInstanceGeometry(), ref t);
                 }
@@ -295,9 +295,9 @@ namespace MelteLor.Documentacion
             {
                 return;
             }
-            foreach (GeometryObject item in s)
+            foreach (GeometryObject objeto in s)
             {
-                Solid solid = item as Solid;
+                Solid solid = objeto as Solid;
                 if (solid != null && solid.Volume > 1E-09)
                 {
                     foreach (Face face in solid.Faces)
@@ -308,7 +308,7 @@ namespace MelteLor.Documentacion
                         }
                     }
                 }
-                else if (item is GeometryInstance gi)
+                else if (objeto is GeometryInstance gi)
                 {
                     CollectUpwardFaces(gi.GetInstanceGeometry(), ref t);
                 }
@@ -325,20 +325,20 @@ namespace MelteLor.Documentacion
             {
                 return;
             }
-            foreach (GeometryObject item in s)
+            foreach (GeometryObject objeto in s)
             {
-                Solid solid = item as Solid;
+                Solid solid = objeto as Solid;
                 if (solid != null && solid.Volume > 1E-09)
                 {
-                    foreach (Face item2 in solid.Faces)
+                    foreach (Face candidata in solid.Faces)
                     {
-                        if (item2 is PlanarFace face && Math.Abs(face.FaceNormal.Z) > 0.99 && (t.mejor == null || face.Area > t.mejor.Area))
+                        if (candidata is PlanarFace face && Math.Abs(face.FaceNormal.Z) > 0.99 && (t.mejor == null || face.Area > t.mejor.Area))
                         {
                             t.mejor = face;
                         }
                     }
                 }
-                else if (item is GeometryInstance gi)
+                else if (objeto is GeometryInstance gi)
                 {
                     FindLargestTopFace(gi.GetInstanceGeometry(), ref t);
                 }
@@ -352,10 +352,10 @@ namespace MelteLor.Documentacion
         /// </summary>
         private static (Floor, Face, UV)? FindFloorIntersection(XYZ s, ref FloorFaceSearch t)
         {
-            foreach ((Floor, Face) item in t.caras)
+            foreach ((Floor, Face) par in t.caras)
             {
-                Floor losa = item.Item1;
-                Face cara = item.Item2;
+                Floor losa = par.Item1;
+                Face cara = par.Item2;
                 IntersectionResult proyeccion = cara.Project(new XYZ(s.X, s.Y, t.Elevation));
                 if (proyeccion != null && Math.Abs(proyeccion.XYZPoint.Z - t.Elevation) < 1.3123359580052494 + SystemHelpers.GetValueOrDefault(t.sube, losa.Id))
                 {
@@ -371,28 +371,28 @@ namespace MelteLor.Documentacion
         /// </summary>
         private static XYZ FindJoistDirection(Floor s, XYZ t, ref FloorFaceSearch u)
         {
-            Dictionary<int, (double, XYZ)> dictionary = new Dictionary<int, (double, XYZ)>();
-            foreach (var item in SystemHelpers.GetValueOrDefault(u.viguetas, s.Id) ?? new List<(XYZ, XYZ, XYZ, int)>())
+            Dictionary<int, (double, XYZ)> votos = new Dictionary<int, (double, XYZ)>();
+            foreach (var banda in SystemHelpers.GetValueOrDefault(u.viguetas, s.Id) ?? new List<(XYZ, XYZ, XYZ, int)>())
             {
-                XYZ origen = item.Item1;
-                XYZ direccion = item.Item2;
-                XYZ ancho = item.Item3;
-                int cantidad = item.Item4;
+                XYZ origen = banda.Item1;
+                XYZ direccion = banda.Item2;
+                XYZ ancho = banda.Item3;
+                int cantidad = banda.Item4;
                 if (IsPointInRebarBand(origen, direccion, ancho, cantidad, t))
                 {
                     XYZ dir = direccion.Normalize();
                     // Folds the angle into whole degrees in [0, 180), so opposite directions share
                     // a bucket. (-1, 0) gives 180 % 180 = 0, and (0, -1) gives (-90 % 180 + 180) %
                     // 180 = 90.
-                    int num = ((int)Math.Round(Math.Atan2(dir.Y, dir.X) * 180.0 / Math.PI) % 180 + 180) % 180;
+                    int grados = ((int)Math.Round(Math.Atan2(dir.Y, dir.X) * 180.0 / Math.PI) % 180 + 180) % 180;
                     // Counts add up per bucket, and the direction stored is the one from the last
                     // band counted in that bucket.
-                    dictionary[num] = ((dictionary.TryGetValue(num, out var value) ? value.Item1 : 0.0) + cantidad, dir);
+                    votos[grados] = ((votos.TryGetValue(grados, out var previo) ? previo.Item1 : 0.0) + cantidad, dir);
                 }
             }
-            if (dictionary.Count != 0)
+            if (votos.Count != 0)
             {
-                return dictionary.Values.OrderByDescending(DelegateCache.Instance.GetPairValue).First().Item2;
+                return votos.Values.OrderByDescending(DelegateCache.Instance.GetPairValue).First().Item2;
             }
             return null;
         }
@@ -432,24 +432,24 @@ namespace MelteLor.Documentacion
         /// </summary>
         private static int SelectScaleAndLayout((double, double, double, double)[] rs, ref ScaleOptions s)
         {
-            SheetSizeLimits t = new SheetSizeLimits();
-            t.anchoMm = rs.Min(DelegateCache.Instance.GetFrameWidth);
-            t.altoMm = rs.Min(DelegateCache.Instance.GetFrameHeight);
-            int[] array = s.escalas;
-            for (int i = 0; i < array.Length; i++)
+            SheetSizeLimits limites = new SheetSizeLimits();
+            limites.anchoMm = rs.Min(DelegateCache.Instance.GetFrameWidth);
+            limites.altoMm = rs.Min(DelegateCache.Instance.GetFrameHeight);
+            int[] escalas = s.escalas;
+            for (int i = 0; i < escalas.Length; i++)
             {
-                ScaleCandidate u = new ScaleCandidate();
-                u.Limits = t;
-                u.Scale = array[i];
-                if (s.vistas.All(u.FitsLimits))
+                ScaleCandidate candidato = new ScaleCandidate();
+                candidato.Limits = limites;
+                candidato.Scale = escalas[i];
+                if (s.vistas.All(candidato.FitsLimits))
                 {
-                    return u.Scale;
+                    return candidato.Scale;
                 }
             }
             // When no scale fits, ten times the last scale is returned. For scales {50, 100} that
             // gives 1000.
-            int[] array2 = s.escalas;
-            return array2[array2.Length - 1] * 10;
+            int[] lista = s.escalas;
+            return lista[lista.Length - 1] * 10;
         }
 
         /// <summary>
@@ -461,22 +461,22 @@ namespace MelteLor.Documentacion
         private static void DrawDimensionLine(double s, double t, double u, double v, ref DrawingHolder w)
         {
             w.Drawing.DrawLine(s, t, u, v);
-            double a = Math.Sqrt((u - s) * (u - s) + (v - t) * (v - t));
-            double num = (u - s) / a;
-            double num2 = (v - t) / a;
-            (double, double, double)[] array = new (double, double, double)[2]
+            double largo = Math.Sqrt((u - s) * (u - s) + (v - t) * (v - t));
+            double dx = (u - s) / largo;
+            double dy = (v - t) / largo;
+            (double, double, double)[] extremos = new (double, double, double)[2]
             {
                 (s, t, 1.0),
                 (u, v, -1.0)
             };
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < extremos.Length; i++)
             {
-                var tuple = array[i];
-                double item = tuple.Item1;
-                double item2 = tuple.Item2;
-                double item3 = tuple.Item3;
-                w.Drawing.DrawLine(item, item2, item + item3 * (num * 1.6 - num2 * 0.8), item2 + item3 * (num2 * 1.6 + num * 0.8));
-                w.Drawing.DrawLine(item, item2, item + item3 * (num * 1.6 + num2 * 0.8), item2 + item3 * (num2 * 1.6 - num * 0.8));
+                var extremo = extremos[i];
+                double x = extremo.Item1;
+                double y = extremo.Item2;
+                double signo = extremo.Item3;
+                w.Drawing.DrawLine(x, y, x + signo * (dx * 1.6 - dy * 0.8), y + signo * (dy * 1.6 + dx * 0.8));
+                w.Drawing.DrawLine(x, y, x + signo * (dx * 1.6 + dy * 0.8), y + signo * (dy * 1.6 - dx * 0.8));
             }
         }
 
@@ -513,12 +513,12 @@ namespace MelteLor.Documentacion
             /// </summary>
             public static BoundingBox FromPoints(IEnumerable<XYZ> s)
             {
-                List<XYZ> t = s.ToList();
+                List<XYZ> lista = s.ToList();
                 return new BoundingBox(
-                    t.Min(BoundingBoxCache.Instance.GetX),
-                    t.Min(BoundingBoxCache.Instance.GetY),
-                    t.Max(BoundingBoxCache.Instance.GetXCopy),
-                    t.Max(BoundingBoxCache.Instance.GetYCopy));
+                    lista.Min(BoundingBoxCache.Instance.GetX),
+                    lista.Min(BoundingBoxCache.Instance.GetY),
+                    lista.Max(BoundingBoxCache.Instance.GetXCopy),
+                    lista.Max(BoundingBoxCache.Instance.GetYCopy));
             }
         }
     }

@@ -26,86 +26,86 @@ namespace MelteLor.Documentacion
             // The AboveBaseFilter is shared by the level query and, through BaseFilter, by every
             // ElementContext. Its BaseElevation u and its Tolerance therefore govern both the
             // level list and the later bounding-box rejection.
-            PlantasEncofradoCommand.AboveBaseFilter local = new PlantasEncofradoCommand.AboveBaseFilter();
-            local.BaseElevation = u;
-            local.Tolerance = 1.148293963254593;
-            System.Collections.Generic.List<Level> list = (from lvl in t
-                                                           where local.IsAboveLevelBase(lvl)
+            PlantasEncofradoCommand.AboveBaseFilter filtro = new PlantasEncofradoCommand.AboveBaseFilter();
+            filtro.BaseElevation = u;
+            filtro.Tolerance = 1.148293963254593;
+            System.Collections.Generic.List<Level> nivelesArriba = (from lvl in t
+                                                           where filtro.IsAboveLevelBase(lvl)
                                                            orderby lvl.ProjectElevation
                                                            select lvl).ToList<Level>();
             // With no level above the base, v is returned as given: not sorted and with its Piso
             // values untouched.
-            if (list.Count == 0)
+            if (nivelesArriba.Count == 0)
             {
                 return v;
             }
-            // Seeds the set with every element the existing contexts already hold. hashSet.Add
+            // Seeds the set with every element the existing contexts already hold. asignados.Add
             // below then skips anything assigned before, and an element seen twice in the beam and
             // floor collections is taken only once.
-            System.Collections.Generic.HashSet<ElementId> hashSet = v.SelectMany((PlantasEncofradoCommand.ColumnContext p) => p.Columnas.Select((FamilyInstance c) => c.Id).Concat(p.Vigas.Select((FamilyInstance b) => b.Id)).Concat(p.Losas.Select((Floor l) => l.Id))).ToHashSet<ElementId>();
+            System.Collections.Generic.HashSet<ElementId> asignados = v.SelectMany((PlantasEncofradoCommand.ColumnContext p) => p.Columnas.Select((FamilyInstance c) => c.Id).Concat(p.Vigas.Select((FamilyInstance b) => b.Id)).Concat(p.Losas.Select((Floor l) => l.Id))).ToHashSet<ElementId>();
             // Columns are fetched only when the first new context is needed, then reused for every
             // later context.
-            System.Collections.Generic.List<FamilyInstance> list2 = null;
+            System.Collections.Generic.List<FamilyInstance> columnas = null;
             foreach (Element elem in PlantasEncofradoCommand.GetBeams(s).Cast<Element>().Concat(PlantasEncofradoCommand.GetFloors(s)))
             {
-                PlantasEncofradoCommand.ElementContext local2 = new PlantasEncofradoCommand.ElementContext();
-                local2.BaseFilter = local;
+                PlantasEncofradoCommand.ElementContext asignacion = new PlantasEncofradoCommand.ElementContext();
+                asignacion.BaseFilter = filtro;
                 ElementType elementType = elem.Document.GetElement(elem.GetTypeId()) as ElementType;
                 // Elements whose family plus type name contains "Rebar", in any case, are skipped.
                 // Add both removes duplicates and marks the element as taken.
-                if ((elementType != null ? elementType.FamilyName + " " + elementType.Name : "").IndexOf("Rebar", System.StringComparison.OrdinalIgnoreCase) < 0 && hashSet.Add(elem.Id))
+                if ((elementType != null ? elementType.FamilyName + " " + elementType.Name : "").IndexOf("Rebar", System.StringComparison.OrdinalIgnoreCase) < 0 && asignados.Add(elem.Id))
                 {
                     BoundingBoxXYZ boundingBoxXYZ = elem.get_BoundingBox(null);
                     if (boundingBoxXYZ == null)
                     {
-                        hashSet.Remove(elem.Id);
+                        asignados.Remove(elem.Id);
                     }
                     else
                     {
-                        (double Bottom, double Top) tuple = PlantasEncofradoCommand.GetElevationRange(elem);
+                        (double Bottom, double Top) rango = PlantasEncofradoCommand.GetElevationRange(elem);
                         // GetElevationRange gives NaN only when there is no bounding box. bajo and
                         // alto are stored on the ElementContext so that its level predicates can
                         // read them.
-                        local2.bajo = tuple.Item1;
-                        local2.alto = tuple.Item2;
-                        if (double.IsNaN(local2.bajo))
+                        asignacion.bajo = rango.Item1;
+                        asignacion.alto = rango.Item2;
+                        if (double.IsNaN(asignacion.bajo))
                         {
-                            hashSet.Remove(elem.Id);
+                            asignados.Remove(elem.Id);
                         }
                         else
                         {
                             // Among the levels IsNearLower accepts, the one with the smallest
                             // LowerDistance wins. Failing that, the highest level IsBelowUpper
-                            // accepts is used, since list is in ascending order.
-                            Level level = (from l in list
-                                           where local2.IsNearLower(l)
-                                           orderby local2.LowerDistance(l)
-                                           select l).FirstOrDefault<Level>() ?? list.LastOrDefault(local2.IsBelowUpper);
+                            // accepts is used, since nivelesArriba is in ascending order.
+                            Level level = (from l in nivelesArriba
+                                           where asignacion.IsNearLower(l)
+                                           orderby asignacion.LowerDistance(l)
+                                           select l).FirstOrDefault<Level>() ?? nivelesArriba.LastOrDefault(asignacion.IsBelowUpper);
                             // Rejects the element when no level matched, or when its bounding box
                             // starts more than Tolerance above that level. For example, with a
                             // level at 10.0, a Min.Z of 11.2 exceeds 10.0 + 1.148... and is
                             // dropped.
-                            if (level == null || boundingBoxXYZ.Min.Z > level.ProjectElevation + local2.BaseFilter.Tolerance)
+                            if (level == null || boundingBoxXYZ.Min.Z > level.ProjectElevation + asignacion.BaseFilter.Tolerance)
                             {
-                                hashSet.Remove(elem.Id);
+                                asignados.Remove(elem.Id);
                             }
                             else
                             {
                                 // TargetElevation drives IsNearTarget, TargetDistance and
                                 // IsWithinTargetBand, so it must be set before the context lookup.
-                                local2.TargetElevation = level.ProjectElevation;
+                                asignacion.TargetElevation = level.ProjectElevation;
                                 // An existing context is reused when IsNearTarget accepts it, and
                                 // the smallest TargetDistance wins. An element can therefore join
                                 // a context whose Nivel is not exactly the chosen level.
                                 PlantasEncofradoCommand.ColumnContext context = (from p in v
-                                                                                 where local2.IsNearTarget(p)
-                                                                                 orderby local2.TargetDistance(p)
+                                                                                 where asignacion.IsNearTarget(p)
+                                                                                 orderby asignacion.TargetDistance(p)
                                                                                  select p).FirstOrDefault<PlantasEncofradoCommand.ColumnContext>();
                                 if (context == null)
                                 {
-                                    if (list2 == null)
+                                    if (columnas == null)
                                     {
-                                        list2 = PlantasEncofradoCommand.GetColumns(s);
+                                        columnas = PlantasEncofradoCommand.GetColumns(s);
                                     }
                                     // A new context takes the chosen level and the columns
                                     // IsWithinTargetBand accepts. It is appended to v so later
@@ -113,7 +113,7 @@ namespace MelteLor.Documentacion
                                     context = new PlantasEncofradoCommand.ColumnContext
                                     {
                                         Nivel = level,
-                                        Columnas = list2.Where(local2.IsWithinTargetBand).ToList<FamilyInstance>()
+                                        Columnas = columnas.Where(asignacion.IsWithinTargetBand).ToList<FamilyInstance>()
                                     };
                                     v.Add(context);
                                 }
@@ -139,20 +139,20 @@ namespace MelteLor.Documentacion
             }
             // Sorts all contexts, including those passed in, by level elevation and numbers them
             // from 1. Levels at 6.0, 0.0 and 3.0 get Piso 3, 1 and 2.
-            List<PlantasEncofradoCommand.ColumnContext> list3 = v.OrderBy((PlantasEncofradoCommand.ColumnContext p) => p.Nivel.ProjectElevation).ToList<PlantasEncofradoCommand.ColumnContext>();
-            for (int i = 0; i < list3.Count; i++)
+            List<PlantasEncofradoCommand.ColumnContext> ordenadas = v.OrderBy((PlantasEncofradoCommand.ColumnContext p) => p.Nivel.ProjectElevation).ToList<PlantasEncofradoCommand.ColumnContext>();
+            for (int i = 0; i < ordenadas.Count; i++)
             {
-                list3[i].Piso = i + 1;
+                ordenadas[i].Piso = i + 1;
             }
-            return list3;
+            return ordenadas;
         }
         private static System.Collections.Generic.List<Face> GetTopFaces(Floor s)
         {
-            PlantasEncofradoCommand.FloorGeometryResolver local = new PlantasEncofradoCommand.FloorGeometryResolver();
-            local.Floor = s;
+            PlantasEncofradoCommand.FloorGeometryResolver resolutor = new PlantasEncofradoCommand.FloorGeometryResolver();
+            resolutor.Floor = s;
             // HostObjectUtils yields references to the top faces. GetFaceGeometry resolves each
             // one, and OfType drops any result that is not a Face.
-            return HostObjectUtils.GetTopFaces(local.Floor).Select(local.GetFaceGeometry).OfType<Face>().ToList<Face>();
+            return HostObjectUtils.GetTopFaces(resolutor.Floor).Select(resolutor.GetFaceGeometry).OfType<Face>().ToList<Face>();
         }
         private static XYZ GetFaceNormal(Face s)
         {
@@ -190,14 +190,14 @@ namespace MelteLor.Documentacion
                     Line line = locationCurve.Curve as Line;
                     if (line != null)
                     {
-                        XYZ endPoint = line.GetEndPoint(0);
-                        XYZ endPoint2 = line.GetEndPoint(1);
-                        double num = Math.Sqrt((endPoint2.X - endPoint.X) * (endPoint2.X - endPoint.X) + (endPoint2.Y - endPoint.Y) * (endPoint2.Y - endPoint.Y));
-                        if (num <= 1E-06)
+                        XYZ inicio = line.GetEndPoint(0);
+                        XYZ fin = line.GetEndPoint(1);
+                        double largoPlanta = Math.Sqrt((fin.X - inicio.X) * (fin.X - inicio.X) + (fin.Y - inicio.Y) * (fin.Y - inicio.Y));
+                        if (largoPlanta <= 1E-06)
                         {
                             return 0.0;
                         }
-                        return Math.Abs(endPoint2.Z - endPoint.Z) / num;
+                        return Math.Abs(fin.Z - inicio.Z) / largoPlanta;
                     }
                 }
             }
@@ -208,15 +208,15 @@ namespace MelteLor.Documentacion
                 // each measured at UV (0.5, 0.5). Any geometry exception gives 0.
                 try
                 {
-                    PlantasEncofradoCommand.FaceMaxContext local = new PlantasEncofradoCommand.FaceMaxContext();
+                    PlantasEncofradoCommand.FaceMaxContext filtro = new PlantasEncofradoCommand.FaceMaxContext();
                     System.Collections.Generic.List<Face> lista = PlantasEncofradoCommand.GetTopFaces(floor);
                     if (lista.Count == 0)
                     {
                         return 0.0;
                     }
                     // mayor must hold the largest top-face area before IsLargeFace is evaluated.
-                    local.mayor = lista.Max((Face f) => f.Area);
-                    return lista.Where(local.IsLargeFace).Select((Face f) => PlantasEncofradoCommand.GetSlopeRatio(f.ComputeNormal(new UV(0.5, 0.5)))).DefaultIfEmpty(0.0).Max();
+                    filtro.mayor = lista.Max((Face f) => f.Area);
+                    return lista.Where(filtro.IsLargeFace).Select((Face f) => PlantasEncofradoCommand.GetSlopeRatio(f.ComputeNormal(new UV(0.5, 0.5)))).DefaultIfEmpty(0.0).Max();
                 }
                 catch (System.Exception)
                 {
@@ -248,8 +248,8 @@ namespace MelteLor.Documentacion
                         // For a straight-line instance the top is the bounding-box top and the
                         // bottom is that top minus the rise of the location line. A box top of
                         // 10.5 with ends at Z 9.0 and 10.0 gives (9.5, 10.5).
-                        double num = Math.Abs(line.GetEndPoint(1).Z - line.GetEndPoint(0).Z);
-                        return (boundingBoxXYZ.Max.Z - num, boundingBoxXYZ.Max.Z);
+                        double subida = Math.Abs(line.GetEndPoint(1).Z - line.GetEndPoint(0).Z);
+                        return (boundingBoxXYZ.Max.Z - subida, boundingBoxXYZ.Max.Z);
                     }
                 }
             }
@@ -260,11 +260,11 @@ namespace MelteLor.Documentacion
                 {
                     // For a floor, every top-face edge is tessellated and the point Z values give
                     // the range, so a sloped slab spans its lowest and highest top points.
-                    List<double> list = PlantasEncofradoCommand.GetTopFaces(floor).SelectMany((Face f) => f.GetEdgesAsCurveLoops().SelectMany((CurveLoop cl) => cl)).SelectMany((Curve c) => c.Tessellate()).Select((XYZ p) => p.Z)
+                    List<double> cotas = PlantasEncofradoCommand.GetTopFaces(floor).SelectMany((Face f) => f.GetEdgesAsCurveLoops().SelectMany((CurveLoop cl) => cl)).SelectMany((Curve c) => c.Tessellate()).Select((XYZ p) => p.Z)
                         .ToList();
-                    if (list.Count > 0)
+                    if (cotas.Count > 0)
                     {
-                        return (list.Min(), list.Max());
+                        return (cotas.Min(), cotas.Max());
                     }
                 }
                 catch (System.Exception)
@@ -292,33 +292,33 @@ namespace MelteLor.Documentacion
             // Takes the first positive value from four sources, in order: the instance parameter,
             // the FloorType compound-structure width, the type's parameter, then the bounding-box
             // height. The result stays 0 only if all four fail.
-            double num = s.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? 0.0;
-            if (num <= 0.0)
+            double espesor = s.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? 0.0;
+            if (espesor <= 0.0)
             {
-                double? num2 = (element as FloorType)?.GetCompoundStructure()?.GetWidth();
-                num = (num2.HasValue ? num2.GetValueOrDefault() : 0.0);
+                double? candidato = (element as FloorType)?.GetCompoundStructure()?.GetWidth();
+                espesor = (candidato.HasValue ? candidato.GetValueOrDefault() : 0.0);
             }
-            if (num <= 0.0)
+            if (espesor <= 0.0)
             {
-                double? num2 = element?.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble();
-                num = (num2.HasValue ? num2.GetValueOrDefault() : 0.0);
+                double? candidato = element?.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble();
+                espesor = (candidato.HasValue ? candidato.GetValueOrDefault() : 0.0);
             }
-            if (num <= 0.0)
+            if (espesor <= 0.0)
             {
                 BoundingBoxXYZ boundingBoxXYZ = s.get_BoundingBox(null);
                 if (boundingBoxXYZ != null)
                 {
-                    num = boundingBoxXYZ.Max.Z - boundingBoxXYZ.Min.Z;
+                    espesor = boundingBoxXYZ.Max.Z - boundingBoxXYZ.Min.Z;
                 }
             }
-            return num;
+            return espesor;
         }
         private static bool HasSlabKeyword(Floor s)
         {
             // Checks the lower-cased type name for four substrings. A floor without a type returns
             // false.
-            string text = (s.Document.GetElement(s.GetTypeId())?.Name ?? "").ToLowerInvariant();
-            return text.Contains("escalera") || text.Contains("stair") || text.Contains("ramp") || text.Contains("rampa");
+            string nombre = (s.Document.GetElement(s.GetTypeId())?.Name ?? "").ToLowerInvariant();
+            return nombre.Contains("escalera") || nombre.Contains("stair") || nombre.Contains("ramp") || nombre.Contains("rampa");
         }
         private static bool IsColumnFamily(FamilyInstance s)
         {
@@ -329,10 +329,10 @@ namespace MelteLor.Documentacion
         {
             // Every non-template floor plan in the document is passed to
             // ViewPruner.PruneCopies.
-            System.Collections.Generic.List<ElementId> list = (from v in new FilteredElementCollector(s).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
+            System.Collections.Generic.List<ElementId> vistas = (from v in new FilteredElementCollector(s).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                                                                where v.ViewType == ViewType.FloorPlan && !v.IsTemplate
                                                                select v.Id).ToList<ElementId>();
-            global::Geometry.ViewPruner.PruneCopies(s, list, null);
+            global::Geometry.ViewPruner.PruneCopies(s, vistas, null);
         }
         private static void SetPlanViewRange(ViewPlan s, Level t)
         {
@@ -340,7 +340,7 @@ namespace MelteLor.Documentacion
             // All four planes are tied to level t. The offsets are given in metres and multiplied
             // by MetersToFeet to reach feet, the API's internal length unit: cut -0.1, top clip
             // 0, bottom clip and view depth -1.2.
-            foreach (ValueTuple<PlanViewPlane, double> valueTuple in new ValueTuple<PlanViewPlane, double>[]
+            foreach (ValueTuple<PlanViewPlane, double> par in new ValueTuple<PlanViewPlane, double>[]
             {
                 new ValueTuple<PlanViewPlane, double>(PlanViewPlane.CutPlane, -0.1),
                 new ValueTuple<PlanViewPlane, double>(PlanViewPlane.TopClipPlane, 0.0),
@@ -348,10 +348,10 @@ namespace MelteLor.Documentacion
                 new ValueTuple<PlanViewPlane, double>(PlanViewPlane.ViewDepthPlane, -1.2)
             })
             {
-                PlanViewPlane planeId = valueTuple.Item1;
-                double num = valueTuple.Item2;
+                PlanViewPlane planeId = par.Item1;
+                double desp = par.Item2;
                 viewRange.SetLevelId(planeId, t.Id);
-                viewRange.SetOffset(planeId, num * MetersToFeet);
+                viewRange.SetOffset(planeId, desp * MetersToFeet);
             }
             // The edited range takes effect only once it is written back to the view.
             s.SetViewRange(viewRange);
@@ -365,7 +365,7 @@ namespace MelteLor.Documentacion
         /// </summary>
         private static System.Collections.Generic.List<(ElementId vista, XYZ posicion, string texto, ElementId tipo, double rotacionRad, HorizontalTextAlignment halign, VerticalTextAlignment valign)> GetTextNotes(Document s)
         {
-            System.Collections.Generic.List<(ElementId, XYZ, string, ElementId, double, HorizontalTextAlignment, VerticalTextAlignment)> list = new System.Collections.Generic.List<(ElementId, XYZ, string, ElementId, double, HorizontalTextAlignment, VerticalTextAlignment)>();
+            System.Collections.Generic.List<(ElementId, XYZ, string, ElementId, double, HorizontalTextAlignment, VerticalTextAlignment)> notas = new System.Collections.Generic.List<(ElementId, XYZ, string, ElementId, double, HorizontalTextAlignment, VerticalTextAlignment)>();
             foreach (ViewPlan viewPlan in new FilteredElementCollector(s).OfClass(typeof(ViewPlan)).Cast<ViewPlan>().Where((ViewPlan v) => v.ViewType == ViewType.FloorPlan && !v.IsTemplate))
             {
                 foreach (TextNote textNote in new FilteredElementCollector(s, viewPlan.Id).OfClass(typeof(TextNote)).Cast<TextNote>())
@@ -376,69 +376,69 @@ namespace MelteLor.Documentacion
                         // The angle comes from Math.Atan2 on BaseDirection, so direction (0,1)
                         // gives π/2. Trailing CR and LF characters are trimmed from the text, and
                         // the level id comes from the view's GenLevel.
-                        list.Add((viewPlan.GenLevel.Id, ((TextElement)textNote).Coord, ((TextElement)textNote).Text.TrimEnd(new char[] { '\r', '\n' }), ((Element)textNote).GetTypeId(), Math.Atan2(baseDirection.Y, baseDirection.X), ((TextElement)textNote).HorizontalAlignment, ((TextElement)textNote).VerticalAlignment));
+                        notas.Add((viewPlan.GenLevel.Id, ((TextElement)textNote).Coord, ((TextElement)textNote).Text.TrimEnd(new char[] { '\r', '\n' }), ((Element)textNote).GetTypeId(), Math.Atan2(baseDirection.Y, baseDirection.X), ((TextElement)textNote).HorizontalAlignment, ((TextElement)textNote).VerticalAlignment));
                     }
                 }
             }
-            return list;
+            return notas;
         }
         private static int FillColumnRegions(Document s, PlantasEncofradoCommand.ColumnContext t, ElementId u)
         {
             // Draws one filled region of type u in the context's view for each qualifying column
             // and returns how many were drawn. A context without a Vista draws nothing.
-            int num = 0;
+            int dibujadas = 0;
             ViewPlan vista = t.Vista;
             if (vista == null)
             {
                 return 0;
             }
             double projectElevation = t.Nivel.ProjectElevation;
-            // Only columns whose bounding-box top lies below num2, the level minus 0.328..., are
+            // Only columns whose bounding-box top lies below tope, the level minus 0.328..., are
             // drawn. Columns reaching up to or past it are skipped, as are columns without a
             // bounding box.
-            double num2 = projectElevation - 0.32808398950131235;
+            double tope = projectElevation - 0.32808398950131235;
             foreach (FamilyInstance columna in t.Columnas)
             {
-                PlantasEncofradoCommand.BestFaceResult local;
+                PlantasEncofradoCommand.BestFaceResult busqueda;
                 BoundingBoxXYZ boundingBoxXYZ = columna.get_BoundingBox(null);
-                if (boundingBoxXYZ != null && !(boundingBoxXYZ.Max.Z >= num2))
+                if (boundingBoxXYZ != null && !(boundingBoxXYZ.Max.Z >= tope))
                 {
                     // mejor is cleared first so that a face found for the previous column is not
                     // reused.
-                    local.mejor = null;
+                    busqueda.mejor = null;
                     try
                     {
                         PlantasEncofradoCommand.FindLargestTopFace(columna.get_Geometry(new Options
                         {
                             DetailLevel = ViewDetailLevel.Fine
-                        }), ref local);
-                        if (local.mejor == null)
+                        }), ref busqueda);
+                        if (busqueda.mejor == null)
                         {
                             continue;
                         }
                         // The loop with the greatest length is taken as the outline, so inner
                         // loops of the face are left out.
-                        CurveLoop curveLoop = local.mejor.GetEdgesAsCurveLoops().OrderByDescending((CurveLoop cl) => cl.GetExactLength()).FirstOrDefault();
+                        CurveLoop curveLoop = busqueda.mejor.GetEdgesAsCurveLoops().OrderByDescending((CurveLoop cl) => cl.GetExactLength()).FirstOrDefault();
                         if (curveLoop == null)
                         {
                             continue;
                         }
                         // Moves the outline from the face Origin height to the level elevation. A
                         // face at 9.2 under a level at 10.0 is raised by 0.8.
-                        Transform transform = Transform.CreateTranslation(new XYZ(0.0, 0.0, projectElevation - local.mejor.Origin.Z));
-                        CurveLoop curveLoop2 = CurveLoop.CreateViaTransform(curveLoop, transform);
+                        Transform transform = Transform.CreateTranslation(new XYZ(0.0, 0.0, projectElevation - busqueda.mejor.Origin.Z));
+                        CurveLoop contornoEnNivel = CurveLoop.CreateViaTransform(curveLoop, transform);
                         // The loop is turned counter-clockwise about +Z before the region is
                         // created.
-                        if (!curveLoop2.IsCounterclockwise(XYZ.BasisZ))
+                        if (!contornoEnNivel.IsCounterclockwise(XYZ.BasisZ))
                         {
-                            curveLoop2.Flip();
+                            contornoEnNivel.Flip();
                         }
-                        FilledRegion.Create(s, u, vista.Id, new System.Collections.Generic.List<CurveLoop> { curveLoop2 });
-                        num++;
+                        FilledRegion.Create(s, u, vista.Id, new System.Collections.Generic.List<CurveLoop> { contornoEnNivel });
+                        dibujadas++;
                     }
                     catch (System.Exception ex)
                     {
-                        // A failure on one column is logged and the loop moves on, so num counts
+                        // A failure on one column is logged and the loop moves on, so dibujadas counts
                         // only regions actually created.
                         ModoPrueba.Registrar("  ⚠ Columna omitida: " + ex.Message);
                     }
@@ -446,9 +446,9 @@ namespace MelteLor.Documentacion
             }
             if (ModoPrueba.Activo)
             {
-                ModoPrueba.Registrar(string.Format("Planta de Encofrado – '{0}': {1} columnas en negro.", t.Nivel.Name, num, t.Columnas.Count));
+                ModoPrueba.Registrar(string.Format("Planta de Encofrado – '{0}': {1} columnas en negro.", t.Nivel.Name, dibujadas, t.Columnas.Count));
             }
-            return num;
+            return dibujadas;
         }
         private static bool IsInCutRange(BoundingBoxXYZ s, double t)
         {

@@ -220,11 +220,11 @@ namespace MelteLor.Documentacion
                 foreach (ColumnContext planta in plantas) FitCropBoxToElements(doc, planta);
                 doc.Regenerate();
 
-                (int, (double, double, double, double)[]) ck = SelectScaleAndLayout(plantas.Select(planta => planta.Vista).ToList(), escalaElegida);
+                (int, (double, double, double, double)[]) eleccion = SelectScaleAndLayout(plantas.Select(planta => planta.Vista).ToList(), escalaElegida);
                 // One scale is applied to all views so they match. The layout tuples are kept for
                 // the sheets.
-                int escala = ck.Item1;
-                (double, double, double, double)[] disposicion = ck.Item2;
+                int escala = eleccion.Item1;
+                (double, double, double, double)[] disposicion = eleccion.Item2;
                 foreach (ColumnContext planta in plantas) planta.Vista.Scale = escala;
                 // Regenerates at the final scale before the annotations, which are sized from
                 // escala.
