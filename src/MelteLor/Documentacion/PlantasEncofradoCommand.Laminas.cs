@@ -49,32 +49,32 @@ namespace MelteLor.Documentacion
         }
 
         /// <summary>
-        /// Needs ceil(t.Count / frames) sheets, so 5 levels in 2 frames gives (5 + 2 - 1) / 2 = 3
-        /// sheets. Sheets are filled in the order of t, so level k goes to sheet k / frames, frame
+        /// Needs ceil(plantas.Count / frames) sheets, so 5 levels in 2 frames gives (5 + 2 - 1) / 2 = 3
+        /// sheets. Sheets are filled in the order of plantas, so level k goes to sheet k / frames, frame
         /// k % frames.
         /// </summary>
-        private static List<ViewSheet> BuildPlanSheets(Document s, List<ColumnContext> t, int u, (double X0, double Y0, double X1, double Y1)[] recuadros)
+        private static List<ViewSheet> BuildPlanSheets(Document doc, List<ColumnContext> plantas, int escala, (double X0, double Y0, double X1, double Y1)[] recuadros)
         {
             // Existing matching sheets are sorted by sheet number with ordinal comparison, so the
             // same sheets are reused in a stable order on each run.
-            List<ViewSheet> existentes = new FilteredElementCollector(s).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
+            List<ViewSheet> existentes = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
                 .Where(DelegateCache.Instance.IsNotPlaceholder).ToList()
                 .Where(DelegateCache.Instance.HasTargetName)
                 .OrderBy(DelegateCache.Instance.SheetNumberOf, StringComparer.Ordinal)
                 .ToList();
             int porLamina = recuadros.Length;
-            int nLaminas = (t.Count + porLamina - 1) / porLamina;
+            int nLaminas = (plantas.Count + porLamina - 1) / porLamina;
             // Surplus sheets from an earlier run with more levels are deleted, so no stale plans
             // are left behind.
             if (existentes.Count > nLaminas)
             {
-                s.Delete(existentes.Skip(nLaminas).Select(DelegateCache.Instance.SheetId).ToList());
+                doc.Delete(existentes.Skip(nLaminas).Select(DelegateCache.Instance.SheetId).ToList());
             }
-            // The u value appears both in every level caption here and in the title block field
+            // The escala value appears both in every level caption here and in the title block field
             // further down.
-            string cdesde = Resources.Messages.aqW() + u.ToString(Resources.Messages.Xx(), CultureInfo.GetCultureInfo(Resources.Messages.aiR()));
-            string proyecto = ElevacionesCommand.IsDefaultRoomName(s.ProjectInformation?.Name);
-            string direccion = ElevacionesCommand.IsDefaultRoomName(s.ProjectInformation?.Address);
+            string cdesde = Resources.Messages.aqW() + escala.ToString(Resources.Messages.Xx(), CultureInfo.GetCultureInfo(Resources.Messages.aiR()));
+            string proyecto = ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Name);
+            string direccion = ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Address);
             List<ViewSheet> laminas = new List<ViewSheet>();
 
             for (int i = 0; i < nLaminas; i++)
@@ -87,8 +87,8 @@ namespace MelteLor.Documentacion
                 }
                 else
                 {
-                    string numero = MelteLor.Comun.Tablas.NumeroLibre(s, Resources.Messages.blY(), 2);
-                    viewSheet = LaminaVolumetria.CreateSheet(s, numero);
+                    string numero = MelteLor.Comun.Tablas.NumeroLibre(doc, Resources.Messages.blY(), 2);
+                    viewSheet = LaminaVolumetria.CreateSheet(doc, numero);
                     viewSheet.Name = Resources.Messages.bNb();
                     // When the created sheet does not get the number asked for, the user is told
                     // which number it actually received.
@@ -99,8 +99,8 @@ namespace MelteLor.Documentacion
                 }
                 // Reused sheets are cleared first, so redrawing does not stack a second set of
                 // lines and viewports.
-                LaminaVolumetria.ClearSheetContents(s, viewSheet);
-                dibujo.Drawing = new LaminaVolumetria.SheetDrawer(s, viewSheet);
+                LaminaVolumetria.ClearSheetContents(doc, viewSheet);
+                dibujo.Drawing = new LaminaVolumetria.SheetDrawer(doc, viewSheet);
                 // Draws the outer border and the inner frame, then the vertical divider at x = 620
                 // and the horizontal line at y = 120 that closes off the title block cell.
                 dibujo.Drawing.DrawRectangle(Margin, Margin, 831.0, 584.0);
@@ -109,9 +109,9 @@ namespace MelteLor.Documentacion
                 dibujo.Drawing.DrawLine(SplitX, 120.0, 829.0, 120.0);
                 // The second condition stops the last sheet early when it has fewer levels than
                 // frames.
-                for (int j = 0; j < porLamina && porLamina * i + j < t.Count; j++)
+                for (int j = 0; j < porLamina && porLamina * i + j < plantas.Count; j++)
                 {
-                    ColumnContext planta = t[porLamina * i + j];
+                    ColumnContext planta = plantas[porLamina * i + j];
                     var recuadro = recuadros[j];
                     double x0 = recuadro.Item1;
                     double y0 = recuadro.Item2;
@@ -120,7 +120,7 @@ namespace MelteLor.Documentacion
                     // The viewport is centred in its frame, with millimetres converted to feet.
                     // The first side-by-side frame centres at ((18 + 314) / 2, (44 + 566) / 2) =
                     // (166, 305) mm.
-                    LaminaVolumetria.PlaceViewport(s, viewSheet, planta.Vista, new XYZ((x0 + x1) / 2.0 * FeetPerMillimeter, (y0 + y1) / 2.0 * FeetPerMillimeter, 0.0));
+                    LaminaVolumetria.PlaceViewport(doc, viewSheet, planta.Vista, new XYZ((x0 + x1) / 2.0 * FeetPerMillimeter, (y0 + y1) / 2.0 * FeetPerMillimeter, 0.0));
                     // The caption sits Margin below the bottom edge of the frame, 4 mm in from its
                     // left edge.
                     double xRotulo = x0 + 4.0;
@@ -149,7 +149,7 @@ namespace MelteLor.Documentacion
                 };
                 // Only the levels on this sheet are checked, so the extra legend lines appear only
                 // on sheets whose levels pass the HasSuggested or HasInclined test.
-                List<ColumnContext> plantasLamina = t.Skip(porLamina * i).Take(porLamina).ToList();
+                List<ColumnContext> plantasLamina = plantas.Skip(porLamina * i).Take(porLamina).ToList();
                 if (plantasLamina.Any(DelegateCache.Instance.HasSuggested))
                 {
                     leyenda.AddRange(new string[2]
@@ -201,7 +201,7 @@ namespace MelteLor.Documentacion
                 dibujo.Drawing.DrawText(xLeyenda + 18.0, yLeyenda + 0.5, Resources.Messages.bNI(), 2.5, false);
                 // The title block fills the cell bounded by x 620 to 829 and y 12 to 120, which
                 // was framed at the start of this sheet.
-                LaminaVolumetria.DrawTitleBlock(dibujo.Drawing, SplitX, 829.0, 12.0, 120.0, proyecto, Resources.Messages.bNb(), direccion, Resources.Messages.BZT() + u.ToString(CultureInfo.InvariantCulture), viewSheet.SheetNumber);
+                LaminaVolumetria.DrawTitleBlock(dibujo.Drawing, SplitX, 829.0, 12.0, 120.0, proyecto, Resources.Messages.bNb(), direccion, Resources.Messages.BZT() + escala.ToString(CultureInfo.InvariantCulture), viewSheet.SheetNumber);
                 laminas.Add(viewSheet);
             }
             return laminas;
@@ -213,28 +213,28 @@ namespace MelteLor.Documentacion
         /// Solids of near-zero volume are skipped, and instances are searched through their
         /// instance geometry.
         /// </summary>
-        private static void FindLargestTopFace(GeometryElement s, ref BestFaceResult t)
+        private static void FindLargestTopFace(GeometryElement geometria, ref BestFaceResult resultado)
         {
-            if (s == null)
+            if (geometria == null)
             {
                 return;
             }
-            foreach (GeometryObject objeto in s)
+            foreach (GeometryObject objeto in geometria)
             {
                 Solid solid = objeto as Solid;
                 if (solid != null && solid.Volume > 1E-09)
                 {
                     foreach (Face candidata in solid.Faces)
                     {
-                        if (candidata is PlanarFace face && Math.Abs(face.FaceNormal.Z) > 0.99 && (t.mejor == null || face.Area > t.mejor.Area))
+                        if (candidata is PlanarFace face && Math.Abs(face.FaceNormal.Z) > 0.99 && (resultado.mejor == null || face.Area > resultado.mejor.Area))
                         {
-                            t.mejor = face;
+                            resultado.mejor = face;
                         }
                     }
                 }
                 else if (objeto is GeometryInstance gi)
                 {
-                    FindLargestTopFace(gi.GetInstanceGeometry(), ref t);
+                    FindLargestTopFace(gi.GetInstanceGeometry(), ref resultado);
                 }
             }
         }
@@ -243,14 +243,14 @@ namespace MelteLor.Documentacion
         /// Any failure while looking up or applying the category is swallowed, so a category the
         /// view rejects leaves the other overrides in place.
         /// </summary>
-        private static void ApplyCategoryOverride(BuiltInCategory s, OverrideGraphicSettings t, ref CategoryOverrideContext u)
+        private static void ApplyCategoryOverride(BuiltInCategory categoria, OverrideGraphicSettings ajustes, ref CategoryOverrideContext contexto)
         {
             try
             {
-                Category cat = u.doc.Settings.Categories[s];
+                Category cat = contexto.doc.Settings.Categories[categoria];
                 if (cat != null)
                 {
-                    u.View.SetCategoryOverrides(cat.Id, t);
+                    contexto.View.SetCategoryOverrides(cat.Id, ajustes);
                 }
             }
             catch (Exception)
@@ -262,25 +262,25 @@ namespace MelteLor.Documentacion
         /// Adds the tessellated points of every edge of every non-empty solid, including solids
         /// inside nested instances, to the shared list.
         /// </summary>
-        private static void CollectEdgePoints(GeometryElement s, ref EdgePointCollector t)
+        private static void CollectEdgePoints(GeometryElement geometria, ref EdgePointCollector colector)
         {
-            if (s == null)
+            if (geometria == null)
             {
                 return;
             }
-            foreach (GeometryObject objeto in s)
+            foreach (GeometryObject objeto in geometria)
             {
                 Solid solid = objeto as Solid;
                 if (solid != null && solid.Volume > 1E-09)
                 {
                     foreach (Edge edge in solid.Edges)
                     {
-                        t.Points.AddRange(edge.Tessellate());
+                        colector.Points.AddRange(edge.Tessellate());
                     }
                 }
                 else if (objeto is GeometryInstance gi)
                 {
-                    CollectEdgePoints(gi.GetInstanceGeometry(), ref t);
+                    CollectEdgePoints(gi.GetInstanceGeometry(), ref colector);
                 }
             }
         }
@@ -289,13 +289,13 @@ namespace MelteLor.Documentacion
         /// Keeps faces whose normal has Z above 0.5, meaning faces tilted less than 60 degrees from
         /// horizontal. This includes curved faces and sloped slab tops as well as flat ones.
         /// </summary>
-        private static void CollectUpwardFaces(GeometryElement s, ref FaceCollector t)
+        private static void CollectUpwardFaces(GeometryElement geometria, ref FaceCollector colector)
         {
-            if (s == null)
+            if (geometria == null)
             {
                 return;
             }
-            foreach (GeometryObject objeto in s)
+            foreach (GeometryObject objeto in geometria)
             {
                 Solid solid = objeto as Solid;
                 if (solid != null && solid.Volume > 1E-09)
@@ -304,13 +304,13 @@ namespace MelteLor.Documentacion
                     {
                         if (GetFaceNormal(face).Z > 0.5)
                         {
-                            t.caras.Add(face);
+                            colector.caras.Add(face);
                         }
                     }
                 }
                 else if (objeto is GeometryInstance gi)
                 {
-                    CollectUpwardFaces(gi.GetInstanceGeometry(), ref t);
+                    CollectUpwardFaces(gi.GetInstanceGeometry(), ref colector);
                 }
             }
         }
@@ -319,45 +319,45 @@ namespace MelteLor.Documentacion
         /// Same search as the BestFaceResult overload, writing into a BestFaceHolder accumulator
         /// instead.
         /// </summary>
-        private static void FindLargestTopFace(GeometryElement s, ref BestFaceHolder t)
+        private static void FindLargestTopFace(GeometryElement geometria, ref BestFaceHolder resultado)
         {
-            if (s == null)
+            if (geometria == null)
             {
                 return;
             }
-            foreach (GeometryObject objeto in s)
+            foreach (GeometryObject objeto in geometria)
             {
                 Solid solid = objeto as Solid;
                 if (solid != null && solid.Volume > 1E-09)
                 {
                     foreach (Face candidata in solid.Faces)
                     {
-                        if (candidata is PlanarFace face && Math.Abs(face.FaceNormal.Z) > 0.99 && (t.mejor == null || face.Area > t.mejor.Area))
+                        if (candidata is PlanarFace face && Math.Abs(face.FaceNormal.Z) > 0.99 && (resultado.mejor == null || face.Area > resultado.mejor.Area))
                         {
-                            t.mejor = face;
+                            resultado.mejor = face;
                         }
                     }
                 }
                 else if (objeto is GeometryInstance gi)
                 {
-                    FindLargestTopFace(gi.GetInstanceGeometry(), ref t);
+                    FindLargestTopFace(gi.GetInstanceGeometry(), ref resultado);
                 }
             }
         }
 
         /// <summary>
         /// The point is lifted to the search elevation and projected onto each candidate face, and
-        /// the first face in t.caras that is close enough wins. The tolerance is 1.3123 ft (0.4 m)
-        /// plus any per-floor allowance in t.sube. Null is returned when no face matches.
+        /// the first face in busqueda.caras that is close enough wins. The tolerance is 1.3123 ft (0.4 m)
+        /// plus any per-floor allowance in busqueda.sube. Null is returned when no face matches.
         /// </summary>
-        private static (Floor, Face, UV)? FindFloorIntersection(XYZ s, ref FloorFaceSearch t)
+        private static (Floor, Face, UV)? FindFloorIntersection(XYZ punto, ref FloorFaceSearch busqueda)
         {
-            foreach ((Floor, Face) par in t.caras)
+            foreach ((Floor, Face) par in busqueda.caras)
             {
                 Floor losa = par.Item1;
                 Face cara = par.Item2;
-                IntersectionResult proyeccion = cara.Project(new XYZ(s.X, s.Y, t.Elevation));
-                if (proyeccion != null && Math.Abs(proyeccion.XYZPoint.Z - t.Elevation) < 1.3123359580052494 + SystemHelpers.GetValueOrDefault(t.sube, losa.Id))
+                IntersectionResult proyeccion = cara.Project(new XYZ(punto.X, punto.Y, busqueda.Elevation));
+                if (proyeccion != null && Math.Abs(proyeccion.XYZPoint.Z - busqueda.Elevation) < 1.3123359580052494 + SystemHelpers.GetValueOrDefault(busqueda.sube, losa.Id))
                 {
                     return (losa, cara, proyeccion.UVPoint);
                 }
@@ -369,16 +369,16 @@ namespace MelteLor.Documentacion
         /// Each joist band that contains the point votes for its direction, weighted by its
         /// cantidad. Null is returned when the floor has no bands or none contains the point.
         /// </summary>
-        private static XYZ FindJoistDirection(Floor s, XYZ t, ref FloorFaceSearch u)
+        private static XYZ FindJoistDirection(Floor losa, XYZ punto, ref FloorFaceSearch busqueda)
         {
             Dictionary<int, (double, XYZ)> votos = new Dictionary<int, (double, XYZ)>();
-            foreach (var banda in SystemHelpers.GetValueOrDefault(u.viguetas, s.Id) ?? new List<(XYZ, XYZ, XYZ, int)>())
+            foreach (var banda in SystemHelpers.GetValueOrDefault(busqueda.viguetas, losa.Id) ?? new List<(XYZ, XYZ, XYZ, int)>())
             {
                 XYZ origen = banda.Item1;
                 XYZ direccion = banda.Item2;
                 XYZ ancho = banda.Item3;
                 int cantidad = banda.Item4;
-                if (IsPointInRebarBand(origen, direccion, ancho, cantidad, t))
+                if (IsPointInRebarBand(origen, direccion, ancho, cantidad, punto))
                 {
                     XYZ dir = direccion.Normalize();
                     // Folds the angle into whole degrees in [0, 180), so opposite directions share
@@ -400,55 +400,55 @@ namespace MelteLor.Documentacion
         /// <summary>
         /// Drops Z, projecting the vector or point onto the XY plane.
         /// </summary>
-        internal static XYZ Flatten(XYZ s)
+        internal static XYZ Flatten(XYZ punto)
         {
-            return new XYZ(s.X, s.Y, 0.0);
+            return new XYZ(punto.X, punto.Y, 0.0);
         }
 
         /// <summary>
-        /// Returns the longest straight segment of the centerline at bar position s, or null when
+        /// Returns the longest straight segment of the centerline at bar position posicion, or null when
         /// that position has no straight segment.
         /// </summary>
-        private static Line LongestCenterline(int s, ref RebarHolder t)
+        private static Line LongestCenterline(int posicion, ref RebarHolder barra)
         {
-            return t.Rebar.GetTransformedCenterlineCurves(false, true, true, Autodesk.Revit.DB.Structure.MultiplanarOption.IncludeAllMultiplanarCurves, s).OfType<Line>()
+            return barra.Rebar.GetTransformedCenterlineCurves(false, true, true, Autodesk.Revit.DB.Structure.MultiplanarOption.IncludeAllMultiplanarCurves, posicion).OfType<Line>()
                 .OrderByDescending(DelegateCache.Instance.GetLineLength)
                 .FirstOrDefault();
         }
 
         /// <summary>
-        /// Rotates counterclockwise by t radians in plan and discards Z, so (1, 0, z) rotated by
+        /// Rotates counterclockwise by angulo radians in plan and discards Z, so (1, 0, z) rotated by
         /// pi/2 gives (0, 1, 0).
         /// </summary>
-        internal static XYZ RotateAroundZ(XYZ s, double t)
+        internal static XYZ RotateAroundZ(XYZ vector, double angulo)
         {
-            return new XYZ(s.X * Math.Cos(t) - s.Y * Math.Sin(t), s.X * Math.Sin(t) + s.Y * Math.Cos(t), 0.0);
+            return new XYZ(vector.X * Math.Cos(angulo) - vector.Y * Math.Sin(angulo), vector.X * Math.Sin(angulo) + vector.Y * Math.Cos(angulo), 0.0);
         }
 
         /// <summary>
         /// Every view must fit the smallest frame width and height among the rectangles. The first
-        /// scale in s.escalas for which all views fit is returned, so the order of that array
+        /// scale in opciones.escalas for which all views fit is returned, so the order of that array
         /// decides which scale is preferred.
         /// </summary>
-        private static int SelectScaleAndLayout((double, double, double, double)[] rs, ref ScaleOptions s)
+        private static int SelectScaleAndLayout((double, double, double, double)[] rs, ref ScaleOptions opciones)
         {
             SheetSizeLimits limites = new SheetSizeLimits();
             limites.anchoMm = rs.Min(DelegateCache.Instance.GetFrameWidth);
             limites.altoMm = rs.Min(DelegateCache.Instance.GetFrameHeight);
-            int[] escalas = s.escalas;
+            int[] escalas = opciones.escalas;
             for (int i = 0; i < escalas.Length; i++)
             {
                 ScaleCandidate candidato = new ScaleCandidate();
                 candidato.Limits = limites;
                 candidato.Scale = escalas[i];
-                if (s.vistas.All(candidato.FitsLimits))
+                if (opciones.vistas.All(candidato.FitsLimits))
                 {
                     return candidato.Scale;
                 }
             }
             // When no scale fits, ten times the last scale is returned. For scales {50, 100} that
             // gives 1000.
-            int[] lista = s.escalas;
+            int[] lista = opciones.escalas;
             return lista[lista.Length - 1] * 10;
         }
 
@@ -458,16 +458,16 @@ namespace MelteLor.Documentacion
         /// mirror each other. The endpoints must differ, because the direction is divided by the
         /// segment length.
         /// </summary>
-        private static void DrawDimensionLine(double s, double t, double u, double v, ref DrawingHolder w)
+        private static void DrawDimensionLine(double x0, double y0, double x1, double y1, ref DrawingHolder dibujo)
         {
-            w.Drawing.DrawLine(s, t, u, v);
-            double largo = Math.Sqrt((u - s) * (u - s) + (v - t) * (v - t));
-            double dx = (u - s) / largo;
-            double dy = (v - t) / largo;
+            dibujo.Drawing.DrawLine(x0, y0, x1, y1);
+            double largo = Math.Sqrt((x1 - x0) * (x1 - x0) + (y1 - y0) * (y1 - y0));
+            double dx = (x1 - x0) / largo;
+            double dy = (y1 - y0) / largo;
             (double, double, double)[] extremos = new (double, double, double)[2]
             {
-                (s, t, 1.0),
-                (u, v, -1.0)
+                (x0, y0, 1.0),
+                (x1, y1, -1.0)
             };
             for (int i = 0; i < extremos.Length; i++)
             {
@@ -475,8 +475,8 @@ namespace MelteLor.Documentacion
                 double x = extremo.Item1;
                 double y = extremo.Item2;
                 double signo = extremo.Item3;
-                w.Drawing.DrawLine(x, y, x + signo * (dx * 1.6 - dy * 0.8), y + signo * (dy * 1.6 + dx * 0.8));
-                w.Drawing.DrawLine(x, y, x + signo * (dx * 1.6 + dy * 0.8), y + signo * (dy * 1.6 - dx * 0.8));
+                dibujo.Drawing.DrawLine(x, y, x + signo * (dx * 1.6 - dy * 0.8), y + signo * (dy * 1.6 + dx * 0.8));
+                dibujo.Drawing.DrawLine(x, y, x + signo * (dx * 1.6 + dy * 0.8), y + signo * (dy * 1.6 - dx * 0.8));
             }
         }
 
@@ -502,18 +502,18 @@ namespace MelteLor.Documentacion
             /// Uses strict comparisons, so boxes that only touch along an edge do not count as
             /// overlapping. For example, [0, 1] and [1, 2] on X fail the test 1 &lt; 1.
             /// </summary>
-            public bool Overlaps(BoundingBox s)
+            public bool Overlaps(BoundingBox otra)
             {
-                return MinX < s.EndX && s.MinX < EndX && MinY < s.EndY && s.MinY < EndY;
+                return MinX < otra.EndX && otra.MinX < EndX && MinY < otra.EndY && otra.MinY < EndY;
             }
 
             /// <summary>
             /// The input is materialised once so the four passes do not enumerate it again. An
             /// empty sequence makes Min throw.
             /// </summary>
-            public static BoundingBox FromPoints(IEnumerable<XYZ> s)
+            public static BoundingBox FromPoints(IEnumerable<XYZ> puntos)
             {
-                List<XYZ> lista = s.ToList();
+                List<XYZ> lista = puntos.ToList();
                 return new BoundingBox(
                     lista.Min(BoundingBoxCache.Instance.GetX),
                     lista.Min(BoundingBoxCache.Instance.GetY),

@@ -25,7 +25,7 @@ namespace MelteLor.Documentacion
         /// dos familias de ejes cruzadas) dibuja las cotas de luz y el texto con el canto y la
         /// dirección de las viguetas. Devuelve el número de recuadros anotados.
         /// </summary>
-        static int DrawSlabAnnotations(Document s, ViewPlan vista, ColumnContext ctx, int escala,
+        static int DrawSlabAnnotations(Document doc, ViewPlan vista, ColumnContext ctx, int escala,
             GraphicsStyle estilo, ElementId tipoTexto)
         {
             // With no slabs nothing is annotated and the grid scan is skipped.
@@ -50,14 +50,14 @@ namespace MelteLor.Documentacion
                 // rise of zero.
                 busqueda.sube[losa.Id] = double.IsNaN(bajo) ? 0 : Math.Max(0, alto - bajo);
                 // Each slab's rebar lines are measured only against that slab's own top faces.
-                busqueda.viguetas[losa.Id] = GetRebarLayoutLines(s, losa,
+                busqueda.viguetas[losa.Id] = GetRebarLayoutLines(doc, losa,
                     busqueda.caras.Where(c => c.Item1.Id == losa.Id).Select(c => c.Item2).ToList());
             }
 
             // familias de ejes: dirección, normal y las cotas de cada eje sobre la normal
             var ejes = new List<(XYZ, XYZ, List<double>)>();
             // Only grids in this view are read, and non-line grids are skipped.
-            foreach (Grid eje in new FilteredElementCollector(s, vista.Id).OfClass(typeof(Grid)).Cast<Grid>())
+            foreach (Grid eje in new FilteredElementCollector(doc, vista.Id).OfClass(typeof(Grid)).Cast<Grid>())
             {
                 var familia = new GridDirection();
                 if (!(eje.Curve is Line linea)) continue;
@@ -147,7 +147,7 @@ namespace MelteLor.Documentacion
                         // at zero, which suppresses the slope note.
                         try { pendiente = GetSlopeRatio(cara.ComputeNormal(uv)); }
                         catch (Exception) { }
-                        AddSlabRebarNotes(s, vista, centro, dir, luz, ancho, losa, escala, estilo, tipoTexto,
+                        AddSlabRebarNotes(doc, vista, centro, dir, luz, ancho, losa, escala, estilo, tipoTexto,
                             conViguetas, conViguetas && vigueta == null, pendiente);
                         anotados++;
                     }
@@ -174,7 +174,7 @@ namespace MelteLor.Documentacion
                     bool conViguetas = HasSlabKeyword(losa) || vigueta != null;
                     if (conViguetas && vigueta == null) ctx.Sugeridos++;
                     // Here the slope is the whole slab's GetInclination, not a face normal.
-                    AddSlabRebarNotes(s, vista, centro, dir, enX ? dx : dy, enX ? dy : dx, losa, escala, estilo, tipoTexto,
+                    AddSlabRebarNotes(doc, vista, centro, dir, enX ? dx : dy, enX ? dy : dx, losa, escala, estilo, tipoTexto,
                         conViguetas, conViguetas && vigueta == null, GetInclination(losa));
                     anotados++;
                 }
@@ -186,14 +186,14 @@ namespace MelteLor.Documentacion
         /// Barras de la losa que quedan en la cara inferior (por debajo de medio canto): origen,
         /// tramo y reparto en planta, con el número de posiciones de cada conjunto.
         /// </summary>
-        static List<(XYZ, XYZ, XYZ, int)> GetRebarLayoutLines(Document s, Floor losa, List<Face> caras)
+        static List<(XYZ, XYZ, XYZ, int)> GetRebarLayoutLines(Document doc, Floor losa, List<Face> caras)
         {
             // An empty list is returned when the slab's bars cannot be found or there are none.
             var lineas = new List<(XYZ, XYZ, XYZ, int)>();
             List<ElementId> barras;
             try
             {
-                barras = SlabRebarOwnership.Find(s, losa).Item1;
+                barras = SlabRebarOwnership.Find(doc, losa).Item1;
             }
             catch (Exception)
             {
@@ -211,7 +211,7 @@ namespace MelteLor.Documentacion
             foreach (ElementId id in barras)
             {
                 RebarHolder barra;
-                barra.Rebar = s.GetElement(id) as Rebar;
+                barra.Rebar = doc.GetElement(id) as Rebar;
                 if (barra.Rebar == null) continue;
                 try
                 {
@@ -292,18 +292,18 @@ namespace MelteLor.Documentacion
         /// <summary>
         /// Cotas de luz del recuadro y los textos de canto/viguetas y, si la losa está inclinada, de pendiente.
         /// </summary>
-        static void AddSlabRebarNotes(Document s, ViewPlan vista, XYZ centro, XYZ dir, double luz, double ancho,
+        static void AddSlabRebarNotes(Document doc, ViewPlan vista, XYZ centro, XYZ dir, double luz, double ancho,
             Floor losa, int escala, GraphicsStyle estilo, ElementId tipoTexto, bool conViguetas, bool sugerido,
             double pendiente)
         {
             // Line length is 55% of the span, capped at 45% of the longer side. Example: span 5 m
             // and width 7 m give min(2.75, 3.15) = 2.75 m.
             double largo = Math.Min(0.55 * luz, 0.45 * Math.Max(luz, ancho));
-            DrawDimensionLine(s, vista, centro, dir, largo, escala, estilo);
+            DrawDimensionLine(doc, vista, centro, dir, largo, escala, estilo);
             XYZ perp = new XYZ(-dir.Y, dir.X, 0);
             // The crosswise dimension is drawn only for slabs without joists.
             if (!conViguetas)
-                DrawDimensionLine(s, vista, centro, perp, Math.Min(0.55 * ancho, 0.45 * luz), escala, estilo);
+                DrawDimensionLine(doc, vista, centro, perp, Math.Min(0.55 * ancho, 0.45 * luz), escala, estilo);
 
             // Thickness is converted from feet to metres and formatted with the invariant culture,
             // so the decimal separator does not depend on the machine.
@@ -324,7 +324,7 @@ namespace MelteLor.Documentacion
                 // The note is offset to one side of the line by FeetPerMillimeter times the scale
                 // and shifted along it by 22% of the line length. Bottom alignment puts the text
                 // above that point. A failure skips only this note.
-                TextNote.Create(s, vista.Id, centro + normal * (FeetPerMillimeter * escala) + lectura * (largo * 0.22), texto, opciones);
+                TextNote.Create(doc, vista.Id, centro + normal * (FeetPerMillimeter * escala) + lectura * (largo * 0.22), texto, opciones);
             }
             catch (Exception) { }
 
@@ -340,7 +340,7 @@ namespace MelteLor.Documentacion
                 };
                 // The slope note mirrors the main note on the other side of the line and is
                 // top-aligned, so it sits below.
-                TextNote.Create(s, vista.Id, centro - normal * (FeetPerMillimeter * escala) + lectura * (largo * 0.22),
+                TextNote.Create(doc, vista.Id, centro - normal * (FeetPerMillimeter * escala) + lectura * (largo * 0.22),
                     Resources.Messages.PrefijoPendiente() + FormatCentimeters(pendiente) + Resources.Messages.SufijoPendiente(), opciones);
             }
             catch (Exception) { }
@@ -349,7 +349,7 @@ namespace MelteLor.Documentacion
         /// <summary>
         /// Línea de cota centrada en <paramref name="centro"/> con una punta de flecha en cada extremo.
         /// </summary>
-        static void DrawDimensionLine(Document s, ViewPlan vista, XYZ centro, XYZ dir, double largo, int escala,
+        static void DrawDimensionLine(Document doc, ViewPlan vista, XYZ centro, XYZ dir, double largo, int escala,
             GraphicsStyle estilo)
         {
             // The line is centred on the point and extends half its length each way along dir.
@@ -357,23 +357,23 @@ namespace MelteLor.Documentacion
             XYZ p1 = centro + dir * (largo / 2);
             // flecha de 1,8 mm en papel
             double flecha = 0.005905511811023622 * escala;
-            CreateDetailLine(s, vista, p0, p1, estilo);
+            CreateDetailLine(doc, vista, p0, p1, estilo);
             // Each end gets two strokes pointing back along the line, rotated equally to either
             // side of it.
             foreach (var (punta, sentido) in new[] { (p0, dir), (p1, dir.Negate()) })
             {
-                CreateDetailLine(s, vista, punta, punta + RotateAroundZ(sentido, 0.42) * flecha, estilo);
-                CreateDetailLine(s, vista, punta, punta + RotateAroundZ(sentido, -0.42) * flecha, estilo);
+                CreateDetailLine(doc, vista, punta, punta + RotateAroundZ(sentido, 0.42) * flecha, estilo);
+                CreateDetailLine(doc, vista, punta, punta + RotateAroundZ(sentido, -0.42) * flecha, estilo);
             }
         }
 
-        static void CreateDetailLine(Document s, ViewPlan vista, XYZ a, XYZ b, GraphicsStyle estilo)
+        static void CreateDetailLine(Document doc, ViewPlan vista, XYZ a, XYZ b, GraphicsStyle estilo)
         {
             // Segments shorter than 0.01 are not drawn.
             if (a.DistanceTo(b) < 0.01) return;
             try
             {
-                DetailCurve linea = s.Create.NewDetailCurve(vista, Line.CreateBound(a, b));
+                DetailCurve linea = doc.Create.NewDetailCurve(vista, Line.CreateBound(a, b));
                 if (estilo != null)
                     linea.LineStyle = estilo;
             }

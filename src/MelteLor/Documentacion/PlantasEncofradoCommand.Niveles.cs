@@ -21,32 +21,32 @@ namespace MelteLor.Documentacion
     {
         // ──────────────── extracción ────────────────
 
-        private static System.Collections.Generic.List<PlantasEncofradoCommand.ColumnContext> BuildFormworkPlans(Document s, System.Collections.Generic.List<Level> t, double u, System.Collections.Generic.List<PlantasEncofradoCommand.ColumnContext> v)
+        private static System.Collections.Generic.List<PlantasEncofradoCommand.ColumnContext> BuildFormworkPlans(Document doc, System.Collections.Generic.List<Level> niveles, double cotaBase, System.Collections.Generic.List<PlantasEncofradoCommand.ColumnContext> plantas)
         {
             // The AboveBaseFilter is shared by the level query and, through BaseFilter, by every
-            // ElementContext. Its BaseElevation u and its Tolerance therefore govern both the
+            // ElementContext. Its BaseElevation cotaBase and its Tolerance therefore govern both the
             // level list and the later bounding-box rejection.
             PlantasEncofradoCommand.AboveBaseFilter filtro = new PlantasEncofradoCommand.AboveBaseFilter();
-            filtro.BaseElevation = u;
+            filtro.BaseElevation = cotaBase;
             filtro.Tolerance = 1.148293963254593;
-            System.Collections.Generic.List<Level> nivelesArriba = (from lvl in t
+            System.Collections.Generic.List<Level> nivelesArriba = (from lvl in niveles
                                                            where filtro.IsAboveLevelBase(lvl)
                                                            orderby lvl.ProjectElevation
                                                            select lvl).ToList<Level>();
-            // With no level above the base, v is returned as given: not sorted and with its Piso
+            // With no level above the base, plantas is returned as given: not sorted and with its Piso
             // values untouched.
             if (nivelesArriba.Count == 0)
             {
-                return v;
+                return plantas;
             }
             // Seeds the set with every element the existing contexts already hold. asignados.Add
             // below then skips anything assigned before, and an element seen twice in the beam and
             // floor collections is taken only once.
-            System.Collections.Generic.HashSet<ElementId> asignados = v.SelectMany((PlantasEncofradoCommand.ColumnContext p) => p.Columnas.Select((FamilyInstance c) => c.Id).Concat(p.Vigas.Select((FamilyInstance b) => b.Id)).Concat(p.Losas.Select((Floor l) => l.Id))).ToHashSet<ElementId>();
+            System.Collections.Generic.HashSet<ElementId> asignados = plantas.SelectMany((PlantasEncofradoCommand.ColumnContext p) => p.Columnas.Select((FamilyInstance c) => c.Id).Concat(p.Vigas.Select((FamilyInstance b) => b.Id)).Concat(p.Losas.Select((Floor l) => l.Id))).ToHashSet<ElementId>();
             // Columns are fetched only when the first new context is needed, then reused for every
             // later context.
             System.Collections.Generic.List<FamilyInstance> columnas = null;
-            foreach (Element elem in PlantasEncofradoCommand.GetBeams(s).Cast<Element>().Concat(PlantasEncofradoCommand.GetFloors(s)))
+            foreach (Element elem in PlantasEncofradoCommand.GetBeams(doc).Cast<Element>().Concat(PlantasEncofradoCommand.GetFloors(doc)))
             {
                 PlantasEncofradoCommand.ElementContext asignacion = new PlantasEncofradoCommand.ElementContext();
                 asignacion.BaseFilter = filtro;
@@ -97,7 +97,7 @@ namespace MelteLor.Documentacion
                                 // An existing context is reused when IsNearTarget accepts it, and
                                 // the smallest TargetDistance wins. An element can therefore join
                                 // a context whose Nivel is not exactly the chosen level.
-                                PlantasEncofradoCommand.ColumnContext context = (from p in v
+                                PlantasEncofradoCommand.ColumnContext context = (from p in plantas
                                                                                  where asignacion.IsNearTarget(p)
                                                                                  orderby asignacion.TargetDistance(p)
                                                                                  select p).FirstOrDefault<PlantasEncofradoCommand.ColumnContext>();
@@ -105,17 +105,17 @@ namespace MelteLor.Documentacion
                                 {
                                     if (columnas == null)
                                     {
-                                        columnas = PlantasEncofradoCommand.GetColumns(s);
+                                        columnas = PlantasEncofradoCommand.GetColumns(doc);
                                     }
                                     // A new context takes the chosen level and the columns
-                                    // IsWithinTargetBand accepts. It is appended to v so later
+                                    // IsWithinTargetBand accepts. It is appended to plantas so later
                                     // elements in the loop can find it.
                                     context = new PlantasEncofradoCommand.ColumnContext
                                     {
                                         Nivel = level,
                                         Columnas = columnas.Where(asignacion.IsWithinTargetBand).ToList<FamilyInstance>()
                                     };
-                                    v.Add(context);
+                                    plantas.Add(context);
                                 }
                                 // FamilyInstance elements go to Vigas and Floor elements go to
                                 // Losas.
@@ -139,49 +139,49 @@ namespace MelteLor.Documentacion
             }
             // Sorts all contexts, including those passed in, by level elevation and numbers them
             // from 1. Levels at 6.0, 0.0 and 3.0 get Piso 3, 1 and 2.
-            List<PlantasEncofradoCommand.ColumnContext> ordenadas = v.OrderBy((PlantasEncofradoCommand.ColumnContext p) => p.Nivel.ProjectElevation).ToList<PlantasEncofradoCommand.ColumnContext>();
+            List<PlantasEncofradoCommand.ColumnContext> ordenadas = plantas.OrderBy((PlantasEncofradoCommand.ColumnContext p) => p.Nivel.ProjectElevation).ToList<PlantasEncofradoCommand.ColumnContext>();
             for (int i = 0; i < ordenadas.Count; i++)
             {
                 ordenadas[i].Piso = i + 1;
             }
             return ordenadas;
         }
-        private static System.Collections.Generic.List<Face> GetTopFaces(Floor s)
+        private static System.Collections.Generic.List<Face> GetTopFaces(Floor losa)
         {
             PlantasEncofradoCommand.FloorGeometryResolver resolutor = new PlantasEncofradoCommand.FloorGeometryResolver();
-            resolutor.Floor = s;
+            resolutor.Floor = losa;
             // HostObjectUtils yields references to the top faces. GetFaceGeometry resolves each
             // one, and OfType drops any result that is not a Face.
             return HostObjectUtils.GetTopFaces(resolutor.Floor).Select(resolutor.GetFaceGeometry).OfType<Face>().ToList<Face>();
         }
-        private static XYZ GetFaceNormal(Face s)
+        private static XYZ GetFaceNormal(Face cara)
         {
             // A planar face has a single normal. Any other face is sampled at the centre of its UV
             // bounding box, so a curved face reports only that point's normal.
-            PlanarFace planarFace = s as PlanarFace;
+            PlanarFace planarFace = cara as PlanarFace;
             if (planarFace != null)
             {
                 return planarFace.FaceNormal;
             }
-            BoundingBoxUV boundingBox = s.GetBoundingBox();
-            return s.ComputeNormal((boundingBox.Min + boundingBox.Max) / 2.0);
+            BoundingBoxUV boundingBox = cara.GetBoundingBox();
+            return cara.ComputeNormal((boundingBox.Min + boundingBox.Max) / 2.0);
         }
-        private static double GetSlopeRatio(XYZ s)
+        private static double GetSlopeRatio(XYZ normal)
         {
             // Returns the horizontal part of the normal over its vertical part, the tangent of the
             // face tilt: (0.6, 0, 0.8) gives 0.75. A normal with |Z| below 1E-06 returns 0 rather
             // than dividing by almost nothing.
-            if (Math.Abs(s.Z) >= 1E-06)
+            if (Math.Abs(normal.Z) >= 1E-06)
             {
-                return Math.Sqrt(s.X * s.X + s.Y * s.Y) / Math.Abs(s.Z);
+                return Math.Sqrt(normal.X * normal.X + normal.Y * normal.Y) / Math.Abs(normal.Z);
             }
             return 0.0;
         }
-        private static double GetInclination(Element s)
+        private static double GetInclination(Element elemento)
         {
             // For a straight-line family instance this is rise over plan run: ends at (0,0,0) and
             // (4,0,1) give 0.25. A line whose plan length is at most 1E-06 gives 0.
-            FamilyInstance familyInstance = s as FamilyInstance;
+            FamilyInstance familyInstance = elemento as FamilyInstance;
             if (familyInstance != null)
             {
                 LocationCurve locationCurve = familyInstance.Location as LocationCurve;
@@ -201,7 +201,7 @@ namespace MelteLor.Documentacion
                     }
                 }
             }
-            Floor floor = s as Floor;
+            Floor floor = elemento as Floor;
             if (floor != null)
             {
                 // For a floor it is the steepest slope among the top faces IsLargeFace accepts,
@@ -276,23 +276,23 @@ namespace MelteLor.Documentacion
             return (boundingBoxXYZ.Max.Z, boundingBoxXYZ.Max.Z);
         }
 
-        private static bool IsThickFloor(Floor s)
+        private static bool IsThickFloor(Floor losa)
         {
             // A floor whose type name ContainsKeyword accepts is never thick. Any other floor
             // compares GetFloorThickness with 10.0 / 25.4 in internal units.
-            if (global::Geometry.FormworkTools.ContainsKeyword(s.Document.GetElement(s.GetTypeId())?.Name ?? ""))
+            if (global::Geometry.FormworkTools.ContainsKeyword(losa.Document.GetElement(losa.GetTypeId())?.Name ?? ""))
             {
                 return false;
             }
-            return GetFloorThickness(s) >= 10.0 / 25.4;
+            return GetFloorThickness(losa) >= 10.0 / 25.4;
         }
-        private static double GetFloorThickness(Floor s)
+        private static double GetFloorThickness(Floor losa)
         {
-            Element element = s.Document.GetElement(s.GetTypeId());
+            Element element = losa.Document.GetElement(losa.GetTypeId());
             // Takes the first positive value from four sources, in order: the instance parameter,
             // the FloorType compound-structure width, the type's parameter, then the bounding-box
             // height. The result stays 0 only if all four fail.
-            double espesor = s.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? 0.0;
+            double espesor = losa.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? 0.0;
             if (espesor <= 0.0)
             {
                 double? candidato = (element as FloorType)?.GetCompoundStructure()?.GetWidth();
@@ -305,7 +305,7 @@ namespace MelteLor.Documentacion
             }
             if (espesor <= 0.0)
             {
-                BoundingBoxXYZ boundingBoxXYZ = s.get_BoundingBox(null);
+                BoundingBoxXYZ boundingBoxXYZ = losa.get_BoundingBox(null);
                 if (boundingBoxXYZ != null)
                 {
                     espesor = boundingBoxXYZ.Max.Z - boundingBoxXYZ.Min.Z;
@@ -313,31 +313,31 @@ namespace MelteLor.Documentacion
             }
             return espesor;
         }
-        private static bool HasSlabKeyword(Floor s)
+        private static bool HasSlabKeyword(Floor losa)
         {
             // Checks the lower-cased type name for four substrings. A floor without a type returns
             // false.
-            string nombre = (s.Document.GetElement(s.GetTypeId())?.Name ?? "").ToLowerInvariant();
+            string nombre = (losa.Document.GetElement(losa.GetTypeId())?.Name ?? "").ToLowerInvariant();
             return nombre.Contains("escalera") || nombre.Contains("stair") || nombre.Contains("ramp") || nombre.Contains("rampa");
         }
-        private static bool IsColumnFamily(FamilyInstance s)
+        private static bool IsColumnFamily(FamilyInstance columna)
         {
             // True when either the type name or the family name starts with "ESP", ignoring case.
-            return s.Symbol.Name.StartsWith("ESP", System.StringComparison.OrdinalIgnoreCase) || s.Symbol.FamilyName.StartsWith("ESP", System.StringComparison.OrdinalIgnoreCase);
+            return columna.Symbol.Name.StartsWith("ESP", System.StringComparison.OrdinalIgnoreCase) || columna.Symbol.FamilyName.StartsWith("ESP", System.StringComparison.OrdinalIgnoreCase);
         }
-        private static void ProcessPlanViews(Document s)
+        private static void ProcessPlanViews(Document doc)
         {
             // Every non-template floor plan in the document is passed to
             // ViewPruner.PruneCopies.
-            System.Collections.Generic.List<ElementId> vistas = (from v in new FilteredElementCollector(s).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
+            System.Collections.Generic.List<ElementId> vistas = (from v in new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                                                                where v.ViewType == ViewType.FloorPlan && !v.IsTemplate
                                                                select v.Id).ToList<ElementId>();
-            global::Geometry.ViewPruner.PruneCopies(s, vistas, null);
+            global::Geometry.ViewPruner.PruneCopies(doc, vistas, null);
         }
-        private static void SetPlanViewRange(ViewPlan s, Level t)
+        private static void SetPlanViewRange(ViewPlan vista, Level nivel)
         {
-            PlanViewRange viewRange = s.GetViewRange();
-            // All four planes are tied to level t. The offsets are given in metres and multiplied
+            PlanViewRange viewRange = vista.GetViewRange();
+            // All four planes are tied to level nivel. The offsets are given in metres and multiplied
             // by MetersToFeet to reach feet, the API's internal length unit: cut -0.1, top clip
             // 0, bottom clip and view depth -1.2.
             foreach (ValueTuple<PlanViewPlane, double> par in new ValueTuple<PlanViewPlane, double>[]
@@ -350,25 +350,25 @@ namespace MelteLor.Documentacion
             {
                 PlanViewPlane planeId = par.Item1;
                 double desp = par.Item2;
-                viewRange.SetLevelId(planeId, t.Id);
+                viewRange.SetLevelId(planeId, nivel.Id);
                 viewRange.SetOffset(planeId, desp * MetersToFeet);
             }
             // The edited range takes effect only once it is written back to the view.
-            s.SetViewRange(viewRange);
+            vista.SetViewRange(viewRange);
         }
         /// <summary>
-        /// Recoge, de las vistas en planta de <paramref name="s"/>, cada
+        /// Recoge, de las vistas en planta de <paramref name="doc"/>, cada
         /// <see cref="TextNote"/> de un tipo concreto, con el nivel de la vista,
         /// su posición de inserción, su texto, su tipo, su dirección de lectura
         /// (<c>TextElement.BaseDirection</c>, en radianes) y su alineación.
         /// Devuelve la lista con el orden en que se encuentran las notas.
         /// </summary>
-        private static System.Collections.Generic.List<(ElementId vista, XYZ posicion, string texto, ElementId tipo, double rotacionRad, HorizontalTextAlignment halign, VerticalTextAlignment valign)> GetTextNotes(Document s)
+        private static System.Collections.Generic.List<(ElementId vista, XYZ posicion, string texto, ElementId tipo, double rotacionRad, HorizontalTextAlignment halign, VerticalTextAlignment valign)> GetTextNotes(Document doc)
         {
             System.Collections.Generic.List<(ElementId, XYZ, string, ElementId, double, HorizontalTextAlignment, VerticalTextAlignment)> notas = new System.Collections.Generic.List<(ElementId, XYZ, string, ElementId, double, HorizontalTextAlignment, VerticalTextAlignment)>();
-            foreach (ViewPlan viewPlan in new FilteredElementCollector(s).OfClass(typeof(ViewPlan)).Cast<ViewPlan>().Where((ViewPlan v) => v.ViewType == ViewType.FloorPlan && !v.IsTemplate))
+            foreach (ViewPlan viewPlan in new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>().Where((ViewPlan v) => v.ViewType == ViewType.FloorPlan && !v.IsTemplate))
             {
-                foreach (TextNote textNote in new FilteredElementCollector(s, viewPlan.Id).OfClass(typeof(TextNote)).Cast<TextNote>())
+                foreach (TextNote textNote in new FilteredElementCollector(doc, viewPlan.Id).OfClass(typeof(TextNote)).Cast<TextNote>())
                 {
                     if (((Element)textNote.TextNoteType)?.Name == global::Resources.Messages.bez())
                     {
@@ -382,22 +382,22 @@ namespace MelteLor.Documentacion
             }
             return notas;
         }
-        private static int FillColumnRegions(Document s, PlantasEncofradoCommand.ColumnContext t, ElementId u)
+        private static int FillColumnRegions(Document doc, PlantasEncofradoCommand.ColumnContext planta, ElementId tipoRegion)
         {
-            // Draws one filled region of type u in the context's view for each qualifying column
+            // Draws one filled region of type tipoRegion in the context's view for each qualifying column
             // and returns how many were drawn. A context without a Vista draws nothing.
             int dibujadas = 0;
-            ViewPlan vista = t.Vista;
+            ViewPlan vista = planta.Vista;
             if (vista == null)
             {
                 return 0;
             }
-            double projectElevation = t.Nivel.ProjectElevation;
+            double projectElevation = planta.Nivel.ProjectElevation;
             // Only columns whose bounding-box top lies below tope, the level minus 0.328..., are
             // drawn. Columns reaching up to or past it are skipped, as are columns without a
             // bounding box.
             double tope = projectElevation - 0.32808398950131235;
-            foreach (FamilyInstance columna in t.Columnas)
+            foreach (FamilyInstance columna in planta.Columnas)
             {
                 PlantasEncofradoCommand.BestFaceResult busqueda;
                 BoundingBoxXYZ boundingBoxXYZ = columna.get_BoundingBox(null);
@@ -433,7 +433,7 @@ namespace MelteLor.Documentacion
                         {
                             contornoEnNivel.Flip();
                         }
-                        FilledRegion.Create(s, u, vista.Id, new System.Collections.Generic.List<CurveLoop> { contornoEnNivel });
+                        FilledRegion.Create(doc, tipoRegion, vista.Id, new System.Collections.Generic.List<CurveLoop> { contornoEnNivel });
                         dibujadas++;
                     }
                     catch (System.Exception ex)
@@ -446,15 +446,15 @@ namespace MelteLor.Documentacion
             }
             if (ModoPrueba.Activo)
             {
-                ModoPrueba.Registrar(string.Format("Planta de Encofrado – '{0}': {1} columnas en negro.", t.Nivel.Name, dibujadas, t.Columnas.Count));
+                ModoPrueba.Registrar(string.Format("Planta de Encofrado – '{0}': {1} columnas en negro.", planta.Nivel.Name, dibujadas, planta.Columnas.Count));
             }
             return dibujadas;
         }
-        private static bool IsInCutRange(BoundingBoxXYZ s, double t)
+        private static bool IsInCutRange(BoundingBoxXYZ caja, double cota)
         {
-            // True when the box overlaps the band from t - 4.92... to t - 0.328.... For example, t
+            // True when the box overlaps the band from cota - 4.92... to cota - 0.328.... For example, cota
             // = 10 accepts a box from 5.0 to 6.0, because 5.0 < 9.67 and 6.0 > 5.08.
-            return s.Min.Z < t - 0.32808398950131235 && s.Max.Z > t - 4.921259842519684;
+            return caja.Min.Z < cota - 0.32808398950131235 && caja.Max.Z > cota - 4.921259842519684;
         }
     }
 }
