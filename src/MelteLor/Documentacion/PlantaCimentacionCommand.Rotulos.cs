@@ -126,12 +126,12 @@ namespace MelteLor.Documentacion
 
             context.ZCoord = cara.Origin.Z;
             context.bordes = new List<Curve>();
-            foreach (object current in cara.EdgeLoops)
+            foreach (object lazo in cara.EdgeLoops)
             {
-                EdgeArray edgeArray = (EdgeArray)current;
-                foreach (object current2 in edgeArray)
+                EdgeArray edgeArray = (EdgeArray)lazo;
+                foreach (object arista in edgeArray)
                 {
-                    Edge edge = (Edge)current2;
+                    Edge edge = (Edge)arista;
                     context.bordes.Add(edge.AsCurve());
                 }
             }
