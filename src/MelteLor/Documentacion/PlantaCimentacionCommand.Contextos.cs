@@ -31,9 +31,9 @@ namespace MelteLor.Documentacion
             public Dictionary<ElementId, List<GridLabel>> mallas = new Dictionary<ElementId, List<GridLabel>>();
 
             /// <summary>Within 1 m (3.28 ft) of the reference level, as the foundations themselves.</summary>
-            private bool EnBanda(BoundingBoxXYZ b) => b != null && b.Max.Z <= BaseZ + 3.280839895013123 && b.Max.Z >= BaseZ - 3.280839895013123;
+            private bool EnBanda(BoundingBoxXYZ b) => b != null && b.Max.Z <= BaseZ + FeetPerMetre && b.Max.Z >= BaseZ - FeetPerMetre;
             /// <summary>Column boxes that cross the band of 1 m around the reference level.</summary>
-            public bool IsInBand(BoundingBoxXYZ b) => b != null && b.Min.Z <= BaseZ + 3.280839895013123 && b.Max.Z >= BaseZ - 3.280839895013123;
+            public bool IsInBand(BoundingBoxXYZ b) => b != null && b.Min.Z <= BaseZ + FeetPerMetre && b.Max.Z >= BaseZ - FeetPerMetre;
             public bool IsFootingInRange(FamilyInstance fi) => EnBanda(fi.get_BoundingBox(null));
             public bool IsFloorInRange(Floor f) => EnBanda(f.get_BoundingBox(null));
             public (double, double, double) DimensionsOf(FamilyInstance fi) { var (a, l) = DimensionsById[fi.Id]; return (a, l, 0); }
@@ -159,11 +159,11 @@ namespace MelteLor.Documentacion
                 XYZ n = new XYZ(-d.Y, d.X, 0);
                 var esquinas = new[] { bb.Min, bb.Max, new XYZ(bb.Min.X, bb.Max.Y, 0), new XYZ(bb.Max.X, bb.Min.Y, 0) };
                 double ancho = esquinas.Max(p => p.DotProduct(n)) - esquinas.Min(p => p.DotProduct(n));
-                return (Math.Round(ancho / 3.280839895013123 * 100), Math.Round((bb.Max.Z - bb.Min.Z) / 3.280839895013123 * 100));
+                return (Math.Round(ancho / FeetPerMetre * 100), Math.Round((bb.Max.Z - bb.Min.Z) / FeetPerMetre * 100));
             }
             public string GetSlabLabel(FloorPlacement s) => s.Floor.Document?.GetElement(s.Floor.GetTypeId())?.Name ?? s.Floor.Name;
-            public bool IsFamilyTypeA(ViewFamilyType t) => t.ViewFamily == ViewFamily.Section;
-            public bool IsFamilyTypeB(ViewFamilyType t) => t.ViewFamily == ViewFamily.StructuralPlan || t.ViewFamily == ViewFamily.FloorPlan;
+            public bool IsSectionFamily(ViewFamilyType t) => t.ViewFamily == ViewFamily.Section;
+            public bool IsPlanFamily(ViewFamilyType t) => t.ViewFamily == ViewFamily.StructuralPlan || t.ViewFamily == ViewFamily.FloorPlan;
             public int GetFamilyTypeOrder(ViewFamilyType t) => t.ViewFamily == ViewFamily.StructuralPlan ? 0 : 1;
             public bool IsPlanMatch(ViewPlan v) => !v.IsTemplate && v.Name.StartsWith(Resources.Messages.ByJ(), StringComparison.Ordinal);
             public bool IsSectionMatch(ViewSection v) => !v.IsTemplate && v.Name.StartsWith(Resources.Messages.VistaDetalle(), StringComparison.Ordinal);
@@ -175,13 +175,13 @@ namespace MelteLor.Documentacion
             public long GetCuboidId(ColumnRecord c) => c.Host.Id.Value;
             public string GetPlacementLabel((FamilyInstance col, double av, double esp, XYZ pt, XYZ ejeY) z) => z.col.Symbol?.Name ?? z.col.Name;
             public string GetSlabGroupKey(IGrouping<string, FloorPlacement> g) => string.Format("{0} ({1})", g.Key, g.Count());
-            public string GetCuboidKeyB(IGrouping<string, ColumnRecord> g)
+            public string GetCuboidKey(IGrouping<string, ColumnRecord> g)
                 => string.Format("{0}: {1} × {2} × {3} ({4})", g.Key, FormatNumber(g.First().Width), FormatNumber(g.First().Length), FormatNumber(g.First().Height), g.Count());
             public bool IsFloor(ColumnRecord c) => c.Host is Floor;
             public string GetSectionCodigo(FootingRecord r) => r.Codigo;
             public bool IsBelowProject(Level l) => l.ProjectElevation <= 0;
-            public bool IsWallMatch(Wall w) => w.StructuralUsage == StructuralWallUsage.NonBearing;
-            public BoundingBoxXYZ GetBoundingBoxB(Element e) => e.get_BoundingBox(null);
+            public bool IsNonBearingWall(Wall w) => w.StructuralUsage == StructuralWallUsage.NonBearing;
+            public BoundingBoxXYZ GetBoundingBox(Element e) => e.get_BoundingBox(null);
             public double PieceArea(FloorPlacement s) => s.Area;
             public double PieceDepth(FloorPlacement s) => s.Fondo;
             public double BeamLength(BeamItem b) => b.Largo;

@@ -49,99 +49,99 @@ namespace MelteLor.Documentacion
         }
 
         /// <summary>
-        /// Needs ceil(t.Count / frames) sheets, so 5 levels in 2 frames gives (5 + 2 - 1) / 2 = 3
-        /// sheets. Sheets are filled in the order of t, so level k goes to sheet k / frames, frame
+        /// Needs ceil(plantas.Count / frames) sheets, so 5 levels in 2 frames gives (5 + 2 - 1) / 2 = 3
+        /// sheets. Sheets are filled in the order of plantas, so level k goes to sheet k / frames, frame
         /// k % frames.
         /// </summary>
-        private static List<ViewSheet> BuildPlanSheets(Document s, List<ColumnContext> t, int u, (double X0, double Y0, double X1, double Y1)[] recuadros)
+        private static List<ViewSheet> BuildPlanSheets(Document doc, List<ColumnContext> plantas, int escala, (double X0, double Y0, double X1, double Y1)[] recuadros)
         {
             // Existing matching sheets are sorted by sheet number with ordinal comparison, so the
             // same sheets are reused in a stable order on each run.
-            List<ViewSheet> list = new FilteredElementCollector(s).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
+            List<ViewSheet> existentes = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
                 .Where(DelegateCache.Instance.IsNotPlaceholder).ToList()
                 .Where(DelegateCache.Instance.HasTargetName)
                 .OrderBy(DelegateCache.Instance.SheetNumberOf, StringComparer.Ordinal)
                 .ToList();
-            int num = recuadros.Length;
-            int num2 = (t.Count + num - 1) / num;
+            int porLamina = recuadros.Length;
+            int nLaminas = (plantas.Count + porLamina - 1) / porLamina;
             // Surplus sheets from an earlier run with more levels are deleted, so no stale plans
             // are left behind.
-            if (list.Count > num2)
+            if (existentes.Count > nLaminas)
             {
-                s.Delete(list.Skip(num2).Select(DelegateCache.Instance.SheetId).ToList());
+                doc.Delete(existentes.Skip(nLaminas).Select(DelegateCache.Instance.SheetId).ToList());
             }
-            // The u value appears both in every level caption here and in the title block field
+            // The escala value appears both in every level caption here and in the title block field
             // further down.
-            string cdesde = Resources.Messages.aqW() + u.ToString(Resources.Messages.Xx(), CultureInfo.GetCultureInfo(Resources.Messages.aiR()));
-            string doc = ElevacionesCommand.IsDefaultRoomName(s.ProjectInformation?.Name);
-            string text = ElevacionesCommand.IsDefaultRoomName(s.ProjectInformation?.Address);
-            List<ViewSheet> list2 = new List<ViewSheet>();
+            string cdesde = Resources.Messages.aqW() + escala.ToString(Resources.Messages.Xx(), CultureInfo.GetCultureInfo(Resources.Messages.aiR()));
+            string proyecto = ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Name);
+            string direccion = ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Address);
+            List<ViewSheet> laminas = new List<ViewSheet>();
 
-            for (int i = 0; i < num2; i++)
+            for (int i = 0; i < nLaminas; i++)
             {
-                DrawingHolder PB_CLARA;
+                DrawingHolder dibujo;
                 ViewSheet viewSheet;
-                if (i < list.Count)
+                if (i < existentes.Count)
                 {
-                    viewSheet = list[i];
+                    viewSheet = existentes[i];
                 }
                 else
                 {
-                    string text2 = MelteLor.Comun.Tablas.NumeroLibre(s, Resources.Messages.blY(), 2);
-                    viewSheet = LaminaVolumetria.CreateSheet(s, text2);
+                    string numero = MelteLor.Comun.Tablas.NumeroLibre(doc, Resources.Messages.blY(), 2);
+                    viewSheet = LaminaVolumetria.CreateSheet(doc, numero);
                     viewSheet.Name = Resources.Messages.bNb();
                     // When the created sheet does not get the number asked for, the user is told
                     // which number it actually received.
-                    if (viewSheet.SheetNumber != text2)
+                    if (viewSheet.SheetNumber != numero)
                     {
                         MelteLor.Comun.Aviso.Mostrar(Resources.Messages.bmp(), Resources.Messages.bNC() + viewSheet.SheetNumber + Resources.Messages.bAY());
                     }
                 }
                 // Reused sheets are cleared first, so redrawing does not stack a second set of
                 // lines and viewports.
-                LaminaVolumetria.ClearSheetContents(s, viewSheet);
-                PB_CLARA.Drawing = new LaminaVolumetria.SheetDrawer(s, viewSheet);
+                LaminaVolumetria.ClearSheetContents(doc, viewSheet);
+                dibujo.Drawing = new LaminaVolumetria.SheetDrawer(doc, viewSheet);
                 // Draws the outer border and the inner frame, then the vertical divider at x = 620
                 // and the horizontal line at y = 120 that closes off the title block cell.
-                PB_CLARA.Drawing.DrawRectangle(Margin, Margin, 831.0, 584.0);
-                PB_CLARA.Drawing.DrawRectangle(12.0, 12.0, 829.0, 582.0);
-                PB_CLARA.Drawing.DrawLine(620.0, 12.0, 620.0, 582.0);
-                PB_CLARA.Drawing.DrawLine(620.0, 120.0, 829.0, 120.0);
+                dibujo.Drawing.DrawRectangle(Margin, Margin, 831.0, 584.0);
+                dibujo.Drawing.DrawRectangle(12.0, 12.0, 829.0, 582.0);
+                dibujo.Drawing.DrawLine(SplitX, 12.0, SplitX, 582.0);
+                dibujo.Drawing.DrawLine(SplitX, 120.0, 829.0, 120.0);
                 // The second condition stops the last sheet early when it has fewer levels than
                 // frames.
-                for (int j = 0; j < num && num * i + j < t.Count; j++)
+                for (int j = 0; j < porLamina && porLamina * i + j < plantas.Count; j++)
                 {
-                    ColumnContext item = t[num * i + j];
-                    var tuple = recuadros[j];
-                    double num3 = tuple.Item1;
-                    double num4 = tuple.Item2;
-                    double num5 = tuple.Item3;
-                    double num6 = tuple.Item4;
+                    ColumnContext planta = plantas[porLamina * i + j];
+                    var recuadro = recuadros[j];
+                    double x0 = recuadro.Item1;
+                    double y0 = recuadro.Item2;
+                    double x1 = recuadro.Item3;
+                    double y1 = recuadro.Item4;
                     // The viewport is centred in its frame, with millimetres converted to feet.
                     // The first side-by-side frame centres at ((18 + 314) / 2, (44 + 566) / 2) =
                     // (166, 305) mm.
-                    LaminaVolumetria.PlaceViewport(s, viewSheet, item.Vista, new XYZ((num3 + num5) / 2.0 * FeetPerMillimeter, (num4 + num6) / 2.0 * FeetPerMillimeter, 0.0));
+                    LaminaVolumetria.PlaceViewport(doc, viewSheet, planta.Vista, new XYZ((x0 + x1) / 2.0 * FeetPerMillimeter, (y0 + y1) / 2.0 * FeetPerMillimeter, 0.0));
                     // The caption sits Margin below the bottom edge of the frame, 4 mm in from its
                     // left edge.
-                    double num7 = num3 + 4.0;
-                    double num8 = num4 - Margin;
-                    PB_CLARA.Drawing.DrawCircle(num7 + 5.0, num8, 5.0);
+                    double xRotulo = x0 + 4.0;
+                    double yRotulo = y0 - Margin;
+                    dibujo.Drawing.DrawCircle(xRotulo + 5.0, yRotulo, 5.0);
                     // The number in the circle counts across all sheets, so the second frame of
                     // the second sheet with two frames shows 2 * 1 + 1 + 1 = 4.
-                    PB_CLARA.Drawing.DrawText(num7 + 3.2, num8 + 2.4, (num * i + j + 1).ToString(CultureInfo.InvariantCulture), 4.0, true);
-                    PB_CLARA.Drawing.DrawText(num7 + 13.0, num8 + 5.5, Resources.Messages.bNc() + item.Nivel.Name.ToUpper(CultureInfo.GetCultureInfo(Resources.Messages.aiR())), 4.5, true);
-                    PB_CLARA.Drawing.DrawLine(num7 + 13.0, num8 - 1.0, num7 + 140.0, num8 - 1.0);
+                    dibujo.Drawing.DrawText(xRotulo + 3.2, yRotulo + 2.4, (porLamina * i + j + 1).ToString(CultureInfo.InvariantCulture), 4.0, true);
+                    dibujo.Drawing.DrawText(xRotulo + 13.0, yRotulo + 5.5, Resources.Messages.bNc() + planta.Nivel.Name.ToUpper(CultureInfo.GetCultureInfo(Resources.Messages.aiR())), 4.5, true);
+                    dibujo.Drawing.DrawLine(xRotulo + 13.0, yRotulo - 1.0, xRotulo + 140.0, yRotulo - 1.0);
                     // Elevation is in feet, and dividing by 3.28084 gives metres for the caption.
-                    string cota = (item.Nivel.Elevation / 3.280839895013123).ToString(Resources.Messages.BKp(), CultureInfo.InvariantCulture);
-                    PB_CLARA.Drawing.DrawText(num7 + 13.0, num8 - 2.5, Resources.Messages.bLk() + cota + Resources.Messages.bLL() + cdesde, 2.6, false);
+                    string cota = (planta.Nivel.Elevation / MetersToFeet).ToString(Resources.Messages.BKp(), CultureInfo.InvariantCulture);
+                    dibujo.Drawing.DrawText(xRotulo + 13.0, yRotulo - 2.5, Resources.Messages.bLk() + cota + Resources.Messages.bLL() + cdesde, 2.6, false);
                 }
                 // The legend column starts at x = 628, y = 570 and moves down the sheet as each
                 // entry is drawn.
-                double num9 = 628.0;
-                double num10 = 570.0;
-                PB_CLARA.Drawing.DrawText(num9, num10, Resources.Messages.BZP(), 3.5, true);
-                num10 -= 9.0;
-                List<string> list3 = new List<string>
+                double xLeyenda = 628.0;
+                double yLeyenda = 570.0;
+                dibujo.Drawing.DrawText(xLeyenda, yLeyenda, Resources.Messages.BZP(), 3.5, true);
+                yLeyenda -= 9.0;
+                List<string> leyenda = new List<string>
                 {
                     Resources.Messages.bmM(),
                     Resources.Messages.bND(),
@@ -149,62 +149,62 @@ namespace MelteLor.Documentacion
                 };
                 // Only the levels on this sheet are checked, so the extra legend lines appear only
                 // on sheets whose levels pass the HasSuggested or HasInclined test.
-                List<ColumnContext> list4 = t.Skip(num * i).Take(num).ToList();
-                if (list4.Any(DelegateCache.Instance.HasSuggested))
+                List<ColumnContext> plantasLamina = plantas.Skip(porLamina * i).Take(porLamina).ToList();
+                if (plantasLamina.Any(DelegateCache.Instance.HasSuggested))
                 {
-                    list3.AddRange(new string[2]
+                    leyenda.AddRange(new string[2]
                     {
                         Resources.Messages.bNE(),
                         Resources.Messages.bNe()
                     });
                 }
-                if (list4.Any(DelegateCache.Instance.HasInclined))
+                if (plantasLamina.Any(DelegateCache.Instance.HasInclined))
                 {
-                    list3.AddRange(new string[2]
+                    leyenda.AddRange(new string[2]
                     {
                         Resources.Messages.bNF(),
                         Resources.Messages.bNf()
                     });
                 }
-                list3.AddRange(new string[2]
+                leyenda.AddRange(new string[2]
                 {
                     Resources.Messages.bLp(),
                     Resources.Messages.bLQ()
                 });
-                foreach (string item in list3)
+                foreach (string linea in leyenda)
                 {
-                    PB_CLARA.Drawing.DrawText(num9, num10, item, 2.5, false);
-                    num10 -= 5.0;
+                    dibujo.Drawing.DrawText(xLeyenda, yLeyenda, linea, 2.5, false);
+                    yLeyenda -= 5.0;
                 }
-                num10 -= 6.0;
-                PB_CLARA.Drawing.DrawText(num9, num10, Resources.Messages.agn(), 3.5, true);
-                num10 -= 16.0;
+                yLeyenda -= 6.0;
+                dibujo.Drawing.DrawText(xLeyenda, yLeyenda, Resources.Messages.agn(), 3.5, true);
+                yLeyenda -= 16.0;
                 // Fills the legend swatch with horizontal lines every 0.3 mm over its 6 mm height,
                 // then outlines it on the next step.
-                for (double num11 = num10; num11 <= num10 + 6.0; num11 += 0.3)
+                for (double yTrama = yLeyenda; yTrama <= yLeyenda + 6.0; yTrama += 0.3)
                 {
-                    PB_CLARA.Drawing.DrawLine(num9 + 4.0, num11, num9 + Margin, num11);
+                    dibujo.Drawing.DrawLine(xLeyenda + 4.0, yTrama, xLeyenda + Margin, yTrama);
                 }
-                PB_CLARA.Drawing.DrawRectangle(num9 + 4.0, num10, num9 + Margin, num10 + 6.0);
-                PB_CLARA.Drawing.DrawText(num9 + 18.0, num10 + 5.0, Resources.Messages.bmo(), 2.5, false);
-                num10 -= 11.0;
-                PB_CLARA.Drawing.DrawRectangle(num9, num10 + 1.5, num9 + 14.0, num10 + 4.5);
-                PB_CLARA.Drawing.DrawText(num9 + 18.0, num10 + 5.0, Resources.Messages.bNG(), 2.5, false);
-                num10 -= 11.0;
-                DrawDimensionLine(num9, num10 + 3.0, num9 + 14.0, num10 + 3.0, ref PB_CLARA);
-                PB_CLARA.Drawing.DrawText(num9 + 18.0, num10 + 5.0, Resources.Messages.bNg(), 2.5, false);
-                PB_CLARA.Drawing.DrawText(num9 + 18.0, num10 + 0.5, Resources.Messages.bNH(), 2.5, false);
-                num10 -= 14.0;
-                DrawDimensionLine(num9, num10 + 3.0, num9 + 14.0, num10 + 3.0, ref PB_CLARA);
-                DrawDimensionLine(num9 + 7.0, num10 - 3.0, num9 + 7.0, num10 + 9.0, ref PB_CLARA);
-                PB_CLARA.Drawing.DrawText(num9 + 18.0, num10 + 5.0, Resources.Messages.bNh(), 2.5, false);
-                PB_CLARA.Drawing.DrawText(num9 + 18.0, num10 + 0.5, Resources.Messages.bNI(), 2.5, false);
+                dibujo.Drawing.DrawRectangle(xLeyenda + 4.0, yLeyenda, xLeyenda + Margin, yLeyenda + 6.0);
+                dibujo.Drawing.DrawText(xLeyenda + 18.0, yLeyenda + 5.0, Resources.Messages.bmo(), 2.5, false);
+                yLeyenda -= 11.0;
+                dibujo.Drawing.DrawRectangle(xLeyenda, yLeyenda + 1.5, xLeyenda + 14.0, yLeyenda + 4.5);
+                dibujo.Drawing.DrawText(xLeyenda + 18.0, yLeyenda + 5.0, Resources.Messages.bNG(), 2.5, false);
+                yLeyenda -= 11.0;
+                DrawDimensionLine(xLeyenda, yLeyenda + 3.0, xLeyenda + 14.0, yLeyenda + 3.0, ref dibujo);
+                dibujo.Drawing.DrawText(xLeyenda + 18.0, yLeyenda + 5.0, Resources.Messages.bNg(), 2.5, false);
+                dibujo.Drawing.DrawText(xLeyenda + 18.0, yLeyenda + 0.5, Resources.Messages.bNH(), 2.5, false);
+                yLeyenda -= 14.0;
+                DrawDimensionLine(xLeyenda, yLeyenda + 3.0, xLeyenda + 14.0, yLeyenda + 3.0, ref dibujo);
+                DrawDimensionLine(xLeyenda + 7.0, yLeyenda - 3.0, xLeyenda + 7.0, yLeyenda + 9.0, ref dibujo);
+                dibujo.Drawing.DrawText(xLeyenda + 18.0, yLeyenda + 5.0, Resources.Messages.bNh(), 2.5, false);
+                dibujo.Drawing.DrawText(xLeyenda + 18.0, yLeyenda + 0.5, Resources.Messages.bNI(), 2.5, false);
                 // The title block fills the cell bounded by x 620 to 829 and y 12 to 120, which
                 // was framed at the start of this sheet.
-                LaminaVolumetria.DrawTitleBlock(PB_CLARA.Drawing, 620.0, 829.0, 12.0, 120.0, doc, Resources.Messages.bNb(), text, Resources.Messages.BZT() + u.ToString(CultureInfo.InvariantCulture), viewSheet.SheetNumber);
-                list2.Add(viewSheet);
+                LaminaVolumetria.DrawTitleBlock(dibujo.Drawing, SplitX, 829.0, 12.0, 120.0, proyecto, Resources.Messages.bNb(), direccion, Resources.Messages.BZT() + escala.ToString(CultureInfo.InvariantCulture), viewSheet.SheetNumber);
+                laminas.Add(viewSheet);
             }
-            return list2;
+            return laminas;
         }
 
         /// <summary>
@@ -213,28 +213,28 @@ namespace MelteLor.Documentacion
         /// Solids of near-zero volume are skipped, and instances are searched through their
         /// instance geometry.
         /// </summary>
-        private static void FindLargestTopFace(GeometryElement s, ref BestFaceResult t)
+        private static void FindLargestTopFace(GeometryElement geometria, ref BestFaceResult resultado)
         {
-            if (s == null)
+            if (geometria == null)
             {
                 return;
             }
-            foreach (GeometryObject item in s)
+            foreach (GeometryObject objeto in geometria)
             {
-                Solid solid = item as Solid;
+                Solid solid = objeto as Solid;
                 if (solid != null && solid.Volume > 1E-09)
                 {
-                    foreach (Face item2 in solid.Faces)
+                    foreach (Face candidata in solid.Faces)
                     {
-                        if (item2 is PlanarFace face && Math.Abs(face.FaceNormal.Z) > 0.99 && (t.mejor == null || face.Area > t.mejor.Area))
+                        if (candidata is PlanarFace face && Math.Abs(face.FaceNormal.Z) > 0.99 && (resultado.mejor == null || face.Area > resultado.mejor.Area))
                         {
-                            t.mejor = face;
+                            resultado.mejor = face;
                         }
                     }
                 }
-                else if (item is GeometryInstance gi)
+                else if (objeto is GeometryInstance gi)
                 {
-                    FindLargestTopFace(gi.GetInstanceGeometry(), ref t);
+                    FindLargestTopFace(gi.GetInstanceGeometry(), ref resultado);
                 }
             }
         }
@@ -243,14 +243,14 @@ namespace MelteLor.Documentacion
         /// Any failure while looking up or applying the category is swallowed, so a category the
         /// view rejects leaves the other overrides in place.
         /// </summary>
-        private static void ApplyCategoryOverride(BuiltInCategory s, OverrideGraphicSettings t, ref CategoryOverrideContext u)
+        private static void ApplyCategoryOverride(BuiltInCategory categoria, OverrideGraphicSettings ajustes, ref CategoryOverrideContext contexto)
         {
             try
             {
-                Category item = u.doc.Settings.Categories[s];
-                if (item != null)
+                Category cat = contexto.doc.Settings.Categories[categoria];
+                if (cat != null)
                 {
-                    u.View.SetCategoryOverrides(item.Id, t);
+                    contexto.View.SetCategoryOverrides(cat.Id, ajustes);
                 }
             }
             catch (Exception)
@@ -262,25 +262,25 @@ namespace MelteLor.Documentacion
         /// Adds the tessellated points of every edge of every non-empty solid, including solids
         /// inside nested instances, to the shared list.
         /// </summary>
-        private static void CollectEdgePoints(GeometryElement s, ref EdgePointCollector t)
+        private static void CollectEdgePoints(GeometryElement geometria, ref EdgePointCollector colector)
         {
-            if (s == null)
+            if (geometria == null)
             {
                 return;
             }
-            foreach (GeometryObject item in s)
+            foreach (GeometryObject objeto in geometria)
             {
-                Solid solid = item as Solid;
+                Solid solid = objeto as Solid;
                 if (solid != null && solid.Volume > 1E-09)
                 {
                     foreach (Edge edge in solid.Edges)
                     {
-                        t.Points.AddRange(edge.Tessellate());
+                        colector.Points.AddRange(edge.Tessellate());
                     }
                 }
-                else if (item is GeometryInstance gi)
+                else if (objeto is GeometryInstance gi)
                 {
-                    CollectEdgePoints(gi.GetInstanceGeometry(), ref t);
+                    CollectEdgePoints(gi.GetInstanceGeometry(), ref colector);
                 }
             }
         }
@@ -289,28 +289,28 @@ namespace MelteLor.Documentacion
         /// Keeps faces whose normal has Z above 0.5, meaning faces tilted less than 60 degrees from
         /// horizontal. This includes curved faces and sloped slab tops as well as flat ones.
         /// </summary>
-        private static void CollectUpwardFaces(GeometryElement s, ref FaceCollector t)
+        private static void CollectUpwardFaces(GeometryElement geometria, ref FaceCollector colector)
         {
-            if (s == null)
+            if (geometria == null)
             {
                 return;
             }
-            foreach (GeometryObject item in s)
+            foreach (GeometryObject objeto in geometria)
             {
-                Solid solid = item as Solid;
+                Solid solid = objeto as Solid;
                 if (solid != null && solid.Volume > 1E-09)
                 {
                     foreach (Face face in solid.Faces)
                     {
                         if (GetFaceNormal(face).Z > 0.5)
                         {
-                            t.caras.Add(face);
+                            colector.caras.Add(face);
                         }
                     }
                 }
-                else if (item is GeometryInstance gi)
+                else if (objeto is GeometryInstance gi)
                 {
-                    CollectUpwardFaces(gi.GetInstanceGeometry(), ref t);
+                    CollectUpwardFaces(gi.GetInstanceGeometry(), ref colector);
                 }
             }
         }
@@ -319,45 +319,45 @@ namespace MelteLor.Documentacion
         /// Same search as the BestFaceResult overload, writing into a BestFaceHolder accumulator
         /// instead.
         /// </summary>
-        private static void FindLargestTopFace(GeometryElement s, ref BestFaceHolder t)
+        private static void FindLargestTopFace(GeometryElement geometria, ref BestFaceHolder resultado)
         {
-            if (s == null)
+            if (geometria == null)
             {
                 return;
             }
-            foreach (GeometryObject item in s)
+            foreach (GeometryObject objeto in geometria)
             {
-                Solid solid = item as Solid;
+                Solid solid = objeto as Solid;
                 if (solid != null && solid.Volume > 1E-09)
                 {
-                    foreach (Face item2 in solid.Faces)
+                    foreach (Face candidata in solid.Faces)
                     {
-                        if (item2 is PlanarFace face && Math.Abs(face.FaceNormal.Z) > 0.99 && (t.mejor == null || face.Area > t.mejor.Area))
+                        if (candidata is PlanarFace face && Math.Abs(face.FaceNormal.Z) > 0.99 && (resultado.mejor == null || face.Area > resultado.mejor.Area))
                         {
-                            t.mejor = face;
+                            resultado.mejor = face;
                         }
                     }
                 }
-                else if (item is GeometryInstance gi)
+                else if (objeto is GeometryInstance gi)
                 {
-                    FindLargestTopFace(gi.GetInstanceGeometry(), ref t);
+                    FindLargestTopFace(gi.GetInstanceGeometry(), ref resultado);
                 }
             }
         }
 
         /// <summary>
         /// The point is lifted to the search elevation and projected onto each candidate face, and
-        /// the first face in t.caras that is close enough wins. The tolerance is 1.3123 ft (0.4 m)
-        /// plus any per-floor allowance in t.sube. Null is returned when no face matches.
+        /// the first face in busqueda.caras that is close enough wins. The tolerance is 1.3123 ft (0.4 m)
+        /// plus any per-floor allowance in busqueda.sube. Null is returned when no face matches.
         /// </summary>
-        private static (Floor, Face, UV)? FindFloorIntersection(XYZ s, ref FloorFaceSearch t)
+        private static (Floor, Face, UV)? FindFloorIntersection(XYZ punto, ref FloorFaceSearch busqueda)
         {
-            foreach ((Floor, Face) item in t.caras)
+            foreach ((Floor, Face) par in busqueda.caras)
             {
-                Floor losa = item.Item1;
-                Face cara = item.Item2;
-                IntersectionResult proyeccion = cara.Project(new XYZ(s.X, s.Y, t.Elevation));
-                if (proyeccion != null && Math.Abs(proyeccion.XYZPoint.Z - t.Elevation) < 1.3123359580052494 + SystemHelpers.GetValueOrDefault(t.sube, losa.Id))
+                Floor losa = par.Item1;
+                Face cara = par.Item2;
+                IntersectionResult proyeccion = cara.Project(new XYZ(punto.X, punto.Y, busqueda.Elevation));
+                if (proyeccion != null && Math.Abs(proyeccion.XYZPoint.Z - busqueda.Elevation) < 1.3123359580052494 + SystemHelpers.GetValueOrDefault(busqueda.sube, losa.Id))
                 {
                     return (losa, cara, proyeccion.UVPoint);
                 }
@@ -369,30 +369,30 @@ namespace MelteLor.Documentacion
         /// Each joist band that contains the point votes for its direction, weighted by its
         /// cantidad. Null is returned when the floor has no bands or none contains the point.
         /// </summary>
-        private static XYZ FindJoistDirection(Floor s, XYZ t, ref FloorFaceSearch u)
+        private static XYZ FindJoistDirection(Floor losa, XYZ punto, ref FloorFaceSearch busqueda)
         {
-            Dictionary<int, (double, XYZ)> dictionary = new Dictionary<int, (double, XYZ)>();
-            foreach (var item in SystemHelpers.GetValueOrDefault(u.viguetas, s.Id) ?? new List<(XYZ, XYZ, XYZ, int)>())
+            Dictionary<int, (double, XYZ)> votos = new Dictionary<int, (double, XYZ)>();
+            foreach (var banda in SystemHelpers.GetValueOrDefault(busqueda.viguetas, losa.Id) ?? new List<(XYZ, XYZ, XYZ, int)>())
             {
-                XYZ origen = item.Item1;
-                XYZ direccion = item.Item2;
-                XYZ ancho = item.Item3;
-                int cantidad = item.Item4;
-                if (IsPointInRebarBand(origen, direccion, ancho, cantidad, t))
+                XYZ origen = banda.Item1;
+                XYZ direccion = banda.Item2;
+                XYZ ancho = banda.Item3;
+                int cantidad = banda.Item4;
+                if (IsPointInRebarBand(origen, direccion, ancho, cantidad, punto))
                 {
                     XYZ dir = direccion.Normalize();
                     // Folds the angle into whole degrees in [0, 180), so opposite directions share
                     // a bucket. (-1, 0) gives 180 % 180 = 0, and (0, -1) gives (-90 % 180 + 180) %
                     // 180 = 90.
-                    int num = ((int)Math.Round(Math.Atan2(dir.Y, dir.X) * 180.0 / Math.PI) % 180 + 180) % 180;
+                    int grados = ((int)Math.Round(Math.Atan2(dir.Y, dir.X) * 180.0 / Math.PI) % 180 + 180) % 180;
                     // Counts add up per bucket, and the direction stored is the one from the last
                     // band counted in that bucket.
-                    dictionary[num] = ((dictionary.TryGetValue(num, out var value) ? value.Item1 : 0.0) + cantidad, dir);
+                    votos[grados] = ((votos.TryGetValue(grados, out var previo) ? previo.Item1 : 0.0) + cantidad, dir);
                 }
             }
-            if (dictionary.Count != 0)
+            if (votos.Count != 0)
             {
-                return dictionary.Values.OrderByDescending(DelegateCache.Instance.GetPairValue).First().Item2;
+                return votos.Values.OrderByDescending(DelegateCache.Instance.GetPairValue).First().Item2;
             }
             return null;
         }
@@ -400,56 +400,56 @@ namespace MelteLor.Documentacion
         /// <summary>
         /// Drops Z, projecting the vector or point onto the XY plane.
         /// </summary>
-        internal static XYZ Flatten(XYZ s)
+        internal static XYZ Flatten(XYZ punto)
         {
-            return new XYZ(s.X, s.Y, 0.0);
+            return new XYZ(punto.X, punto.Y, 0.0);
         }
 
         /// <summary>
-        /// Returns the longest straight segment of the centerline at bar position s, or null when
+        /// Returns the longest straight segment of the centerline at bar position posicion, or null when
         /// that position has no straight segment.
         /// </summary>
-        private static Line LongestCenterline(int s, ref RebarHolder t)
+        private static Line LongestCenterline(int posicion, ref RebarHolder barra)
         {
-            return t.Rebar.GetTransformedCenterlineCurves(false, true, true, Autodesk.Revit.DB.Structure.MultiplanarOption.IncludeAllMultiplanarCurves, s).OfType<Line>()
+            return barra.Rebar.GetTransformedCenterlineCurves(false, true, true, Autodesk.Revit.DB.Structure.MultiplanarOption.IncludeAllMultiplanarCurves, posicion).OfType<Line>()
                 .OrderByDescending(DelegateCache.Instance.GetLineLength)
                 .FirstOrDefault();
         }
 
         /// <summary>
-        /// Rotates counterclockwise by t radians in plan and discards Z, so (1, 0, z) rotated by
+        /// Rotates counterclockwise by angulo radians in plan and discards Z, so (1, 0, z) rotated by
         /// pi/2 gives (0, 1, 0).
         /// </summary>
-        internal static XYZ RotateAroundZ(XYZ s, double t)
+        internal static XYZ RotateAroundZ(XYZ vector, double angulo)
         {
-            return new XYZ(s.X * Math.Cos(t) - s.Y * Math.Sin(t), s.X * Math.Sin(t) + s.Y * Math.Cos(t), 0.0);
+            return new XYZ(vector.X * Math.Cos(angulo) - vector.Y * Math.Sin(angulo), vector.X * Math.Sin(angulo) + vector.Y * Math.Cos(angulo), 0.0);
         }
 
         /// <summary>
         /// Every view must fit the smallest frame width and height among the rectangles. The first
-        /// scale in s.escalas for which all views fit is returned, so the order of that array
+        /// scale in opciones.escalas for which all views fit is returned, so the order of that array
         /// decides which scale is preferred.
         /// </summary>
-        private static int SelectScaleAndLayout((double, double, double, double)[] rs, ref ScaleOptions s)
+        private static int SelectScaleAndLayout((double, double, double, double)[] rs, ref ScaleOptions opciones)
         {
-            SheetSizeLimits t = new SheetSizeLimits();
-            t.anchoMm = rs.Min(DelegateCache.Instance.GetPairValue);
-            t.altoMm = rs.Min(DelegateCache.Instance.GetFaceOfPair);
-            int[] array = s.escalas;
-            for (int i = 0; i < array.Length; i++)
+            SheetSizeLimits limites = new SheetSizeLimits();
+            limites.anchoMm = rs.Min(DelegateCache.Instance.GetFrameWidth);
+            limites.altoMm = rs.Min(DelegateCache.Instance.GetFrameHeight);
+            int[] escalas = opciones.escalas;
+            for (int i = 0; i < escalas.Length; i++)
             {
-                ScaleCandidate u = new ScaleCandidate();
-                u.Limits = t;
-                u.Scale = array[i];
-                if (s.vistas.All(u.FitsLimits))
+                ScaleCandidate candidato = new ScaleCandidate();
+                candidato.Limits = limites;
+                candidato.Scale = escalas[i];
+                if (opciones.vistas.All(candidato.FitsLimits))
                 {
-                    return u.Scale;
+                    return candidato.Scale;
                 }
             }
             // When no scale fits, ten times the last scale is returned. For scales {50, 100} that
             // gives 1000.
-            int[] array2 = s.escalas;
-            return array2[array2.Length - 1] * 10;
+            int[] lista = opciones.escalas;
+            return lista[lista.Length - 1] * 10;
         }
 
         /// <summary>
@@ -458,25 +458,25 @@ namespace MelteLor.Documentacion
         /// mirror each other. The endpoints must differ, because the direction is divided by the
         /// segment length.
         /// </summary>
-        private static void DrawDimensionLine(double s, double t, double u, double v, ref DrawingHolder w)
+        private static void DrawDimensionLine(double x0, double y0, double x1, double y1, ref DrawingHolder dibujo)
         {
-            w.Drawing.DrawLine(s, t, u, v);
-            double a = Math.Sqrt((u - s) * (u - s) + (v - t) * (v - t));
-            double num = (u - s) / a;
-            double num2 = (v - t) / a;
-            (double, double, double)[] array = new (double, double, double)[2]
+            dibujo.Drawing.DrawLine(x0, y0, x1, y1);
+            double largo = Math.Sqrt((x1 - x0) * (x1 - x0) + (y1 - y0) * (y1 - y0));
+            double dx = (x1 - x0) / largo;
+            double dy = (y1 - y0) / largo;
+            (double, double, double)[] extremos = new (double, double, double)[2]
             {
-                (s, t, 1.0),
-                (u, v, -1.0)
+                (x0, y0, 1.0),
+                (x1, y1, -1.0)
             };
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < extremos.Length; i++)
             {
-                var tuple = array[i];
-                double item = tuple.Item1;
-                double item2 = tuple.Item2;
-                double item3 = tuple.Item3;
-                w.Drawing.DrawLine(item, item2, item + item3 * (num * 1.6 - num2 * 0.8), item2 + item3 * (num2 * 1.6 + num * 0.8));
-                w.Drawing.DrawLine(item, item2, item + item3 * (num * 1.6 + num2 * 0.8), item2 + item3 * (num2 * 1.6 - num * 0.8));
+                var extremo = extremos[i];
+                double x = extremo.Item1;
+                double y = extremo.Item2;
+                double signo = extremo.Item3;
+                dibujo.Drawing.DrawLine(x, y, x + signo * (dx * 1.6 - dy * 0.8), y + signo * (dy * 1.6 + dx * 0.8));
+                dibujo.Drawing.DrawLine(x, y, x + signo * (dx * 1.6 + dy * 0.8), y + signo * (dy * 1.6 - dx * 0.8));
             }
         }
 
@@ -502,23 +502,23 @@ namespace MelteLor.Documentacion
             /// Uses strict comparisons, so boxes that only touch along an edge do not count as
             /// overlapping. For example, [0, 1] and [1, 2] on X fail the test 1 &lt; 1.
             /// </summary>
-            public bool Overlaps(BoundingBox s)
+            public bool Overlaps(BoundingBox otra)
             {
-                return MinX < s.EndX && s.MinX < EndX && MinY < s.EndY && s.MinY < EndY;
+                return MinX < otra.EndX && otra.MinX < EndX && MinY < otra.EndY && otra.MinY < EndY;
             }
 
             /// <summary>
             /// The input is materialised once so the four passes do not enumerate it again. An
             /// empty sequence makes Min throw.
             /// </summary>
-            public static BoundingBox FromPoints(IEnumerable<XYZ> s)
+            public static BoundingBox FromPoints(IEnumerable<XYZ> puntos)
             {
-                List<XYZ> t = s.ToList();
+                List<XYZ> lista = puntos.ToList();
                 return new BoundingBox(
-                    t.Min(BoundingBoxCache.Instance.GetX),
-                    t.Min(BoundingBoxCache.Instance.GetY),
-                    t.Max(BoundingBoxCache.Instance.GetXCopy),
-                    t.Max(BoundingBoxCache.Instance.GetYCopy));
+                    lista.Min(BoundingBoxCache.Instance.GetX),
+                    lista.Min(BoundingBoxCache.Instance.GetY),
+                    lista.Max(BoundingBoxCache.Instance.GetXCopy),
+                    lista.Max(BoundingBoxCache.Instance.GetYCopy));
             }
         }
     }
