@@ -55,7 +55,7 @@ namespace MelteLor.Documentacion
         /// Label and Parameters must be set before ComputeDistance runs; Distance is only a
         /// delegate slot and no method here reads it.
         /// </summary>
-        private sealed class CandidateSearch2
+        private sealed class LabelCenterDistance
         {
             public LabelRect Label;
 
@@ -63,7 +63,7 @@ namespace MelteLor.Documentacion
 
             public Func<(double, double), double> Distance;
 
-            public CandidateSearch2()
+            public LabelCenterDistance()
             {
             }
 
@@ -85,7 +85,7 @@ namespace MelteLor.Documentacion
 
             public double PointZ;
 
-            public CandidateSearch2 Scorer;
+            public LabelCenterDistance Scorer;
 
             public NearbyRoomFilter()
             {
