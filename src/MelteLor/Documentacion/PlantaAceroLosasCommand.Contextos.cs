@@ -26,14 +26,14 @@ namespace MelteLor.Documentacion
             public SlabFrame frameGeometry;
             public double espesor;
             /// <summary>Bottom bar: deeper than half the slab under the read frame.</summary>
-            public bool A(Line barra) => -marco.DepthOf(barra.Evaluate(0.5, true)) > espesor / 2;
+            public bool IsBottomBar(Line barra) => -marco.DepthOf(barra.Evaluate(0.5, true)) > espesor / 2;
             /// <summary>Main layer: one whose bars are bottom bars.</summary>
-            public bool A((RebarBarType tipo, List<Line> barras) capa) => capa.barras.Count > 0 && A(capa.barras[0]);
+            public bool IsBottomLayer((RebarBarType tipo, List<Line> barras) capa) => capa.barras.Count > 0 && IsBottomBar(capa.barras[0]);
         }
 
         /// <summary>
-        /// Bar coordinates in the drawn frame: along the bar (U when segunU, else V) its start (A)
-        /// and end (a), and across it its position (B).
+        /// Bar coordinates in the drawn frame: along the bar (U when segunU, else V) its start (StartAlong)
+        /// and end (EndAlong), and across it its position (Across).
         /// </summary>
         private sealed class DirectionClassifier
         {
@@ -41,9 +41,9 @@ namespace MelteLor.Documentacion
             public bool segunU;
             private double Largo(XYZ p) => segunU ? frameHolder.frameGeometry.SpanOf(p) : frameHolder.frameGeometry.CrossOf(p);
             private double Ancho(XYZ p) => segunU ? frameHolder.frameGeometry.CrossOf(p) : frameHolder.frameGeometry.SpanOf(p);
-            public double A(Line barra) => Math.Min(Largo(barra.GetEndPoint(0)), Largo(barra.GetEndPoint(1)));
-            public double a(Line barra) => Math.Max(Largo(barra.GetEndPoint(0)), Largo(barra.GetEndPoint(1)));
-            public double B(Line barra) => Ancho(barra.Evaluate(0.5, true));
+            public double StartAlong(Line barra) => Math.Min(Largo(barra.GetEndPoint(0)), Largo(barra.GetEndPoint(1)));
+            public double EndAlong(Line barra) => Math.Max(Largo(barra.GetEndPoint(0)), Largo(barra.GetEndPoint(1)));
+            public double Across(Line barra) => Ancho(barra.Evaluate(0.5, true));
         }
 
         /// <summary>The level a slab belongs to, by the heights of its top (alto) within tolerance.</summary>
@@ -52,13 +52,13 @@ namespace MelteLor.Documentacion
             public Floor floor;
             public List<Level> niveles;
             public double tolerance, alto;
-            public GeometryObject A(Reference r) => floor.GetGeometryObjectFromReference(r);
+            public GeometryObject GeometryOf(Reference r) => floor.GetGeometryObjectFromReference(r);
             /// <summary>The level nearest the height z within the tolerance, or null.</summary>
-            public Level A(double z) => niveles.Where(n => Math.Abs(n.ProjectElevation - z) <= tolerance)
+            public Level NearestLevel(double z) => niveles.Where(n => Math.Abs(n.ProjectElevation - z) <= tolerance)
                 .OrderBy(n => Math.Abs(n.ProjectElevation - z)).FirstOrDefault();
             /// <summary>Levels at or under the slab top (within the tolerance).</summary>
-            public bool A(Level n) => n.ProjectElevation <= alto + tolerance;
-            public double a(Level n) => Math.Abs(n.ProjectElevation - alto);
+            public bool IsAtOrBelowTop(Level n) => n.ProjectElevation <= alto + tolerance;
+            public double DistanceToTop(Level n) => Math.Abs(n.ProjectElevation - alto);
         }
 
         private sealed partial class FloorGeometryHolder
@@ -102,7 +102,7 @@ namespace MelteLor.Documentacion
         /// The plan shows the drawn bars instead of the model's: rebar and area reinforcement are
         /// hidden, and what the plan cuts (walls, columns, beams) gets the solid fill.
         /// </summary>
-        private static void A(Document doc, ViewPlan vista, LevelGroup grupo, ElementId relleno)
+        private static void ApplyPlanOverrides(Document doc, ViewPlan vista, LevelGroup grupo, ElementId relleno)
         {
             PlanViewContext contexto;
             contexto.doc = doc;
@@ -206,30 +206,30 @@ namespace MelteLor.Documentacion
             public static Func<Curve, IEnumerable<XYZ>> CurveVerticesSelector;
             public static Func<XYZ, double> VertexHeightSelector;
 
-            public double A(Line l) => l.Length;
-            public double A((RebarBarType tipo, List<Line> barras) capa) => capa.barras.Sum(l => l.Length);
-            public double A(SlabSupport s) => s.Station;
-            public double A(double v) => v;
-            public double A(double anterior, double siguiente) => siguiente - anterior;
-            public bool a(double separacion) => separacion > 1e-6;
-            public double B(double v) => v;
-            public IEnumerable<CurveLoop> A(Face f) => f.GetEdgesAsCurveLoops();
-            public IEnumerable<Curve> A(CurveLoop lazo) => lazo;
-            public IEnumerable<XYZ> A(Curve c) => c.Tessellate();
-            public double A(XYZ p) => p.Z;
-            public string A(KeyValuePair<string, List<double>> baston) => baston.Key;
-            public IEnumerable<XYZ> a((XYZ, XYZ) tramo) => new[] { tramo.Item1, tramo.Item2 };
-            // The sheets of the plans: real ones (a), this command's by its tag and name (B), the
-            // ones with that name but not its tag (C), and the ones with its tag (D, d, E).
-            public bool a(ViewSheet s) => !s.IsPlaceholder;
-            public bool B(ViewSheet s) => LaminaVolumetria.IsMatchingSheet(s, Resources.Messages.ByD(), Resources.Messages.bku(), true);
-            public bool C(ViewSheet s) => s.Name == Resources.Messages.bku() && !B(s);
-            public bool D(ViewSheet s) => LaminaVolumetria.IsMatchingSheet(s, Resources.Messages.ByD(), null, false);
-            public bool d(ViewSheet s) => D(s);
-            public bool E(ViewSheet s) => D(s);
-            public string b(ViewSheet s) => s.SheetNumber;
-            public string c(ViewSheet s) => s.SheetNumber;
-            public string e(ViewSheet s) => s.SheetNumber;
+            public double LineLength(Line l) => l.Length;
+            public double LayerLength((RebarBarType tipo, List<Line> barras) capa) => capa.barras.Sum(l => l.Length);
+            public double SupportPosition(SlabSupport s) => s.Station;
+            public double Position(double v) => v;
+            public double Gap(double anterior, double siguiente) => siguiente - anterior;
+            public bool IsPositive(double separacion) => separacion > 1e-6;
+            public double Spacing(double v) => v;
+            public IEnumerable<CurveLoop> FaceLoops(Face f) => f.GetEdgesAsCurveLoops();
+            public IEnumerable<Curve> LoopCurves(CurveLoop lazo) => lazo;
+            public IEnumerable<XYZ> CurveVertices(Curve c) => c.Tessellate();
+            public double VertexHeight(XYZ p) => p.Z;
+            public string BastonKey(KeyValuePair<string, List<double>> baston) => baston.Key;
+            public IEnumerable<XYZ> SegmentEnds((XYZ, XYZ) tramo) => new[] { tramo.Item1, tramo.Item2 };
+            // The sheets of the plans: real ones (IsRealSheet), this command's by its tag and name (IsOwnSheet), the
+            // ones with that name but not its tag (IsForeignSheet), and the ones with its tag (IsTaggedSheet, IsTaggedAmongOwn, IsTaggedAmongForeign).
+            public bool IsRealSheet(ViewSheet s) => !s.IsPlaceholder;
+            public bool IsOwnSheet(ViewSheet s) => LaminaVolumetria.IsMatchingSheet(s, Resources.Messages.ByD(), Resources.Messages.bku(), true);
+            public bool IsForeignSheet(ViewSheet s) => s.Name == Resources.Messages.bku() && !IsOwnSheet(s);
+            public bool IsTaggedSheet(ViewSheet s) => LaminaVolumetria.IsMatchingSheet(s, Resources.Messages.ByD(), null, false);
+            public bool IsTaggedAmongOwn(ViewSheet s) => IsTaggedSheet(s);
+            public bool IsTaggedAmongForeign(ViewSheet s) => IsTaggedSheet(s);
+            public string OwnSheetNumber(ViewSheet s) => s.SheetNumber;
+            public string ForeignSheetNumber(ViewSheet s) => s.SheetNumber;
+            public string SurplusSheetNumber(ViewSheet s) => s.SheetNumber;
         }
     }
 }

@@ -156,7 +156,7 @@ namespace MelteLor.Documentacion
             }
             // Baston entries are ordered ordinally by the string the cached selector returns, so
             // the sheet order does not depend on dictionary order.
-            foreach (KeyValuePair<string, List<double>> baston in grupo.Bastones.OrderBy<KeyValuePair<string, List<double>>, string>(DelegateCache.Instance.A, StringComparer.Ordinal))
+            foreach (KeyValuePair<string, List<double>> baston in grupo.Bastones.OrderBy<KeyValuePair<string, List<double>>, string>(DelegateCache.Instance.BastonKey, StringComparer.Ordinal))
             {
                 double minimo = baston.Value.Min();
                 double maximo = baston.Value.Max();
@@ -186,23 +186,23 @@ namespace MelteLor.Documentacion
         {
             DocumentHolder documentHolder = default(DocumentHolder);
             documentHolder.doc = document;
-            List<ViewSheet> existentes = new FilteredElementCollector(documentHolder.doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().Where(DelegateCache.Instance.a).ToList();
-            List<ViewSheet> propias = existentes.Where(DelegateCache.Instance.B).OrderBy<ViewSheet, string>(DelegateCache.Instance.b, StringComparer.Ordinal).ToList();
-            List<ViewSheet> ajenas = existentes.Where(DelegateCache.Instance.C).ToList();
+            List<ViewSheet> existentes = new FilteredElementCollector(documentHolder.doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().Where(DelegateCache.Instance.IsRealSheet).ToList();
+            List<ViewSheet> propias = existentes.Where(DelegateCache.Instance.IsOwnSheet).OrderBy<ViewSheet, string>(DelegateCache.Instance.OwnSheetNumber, StringComparer.Ordinal).ToList();
+            List<ViewSheet> ajenas = existentes.Where(DelegateCache.Instance.IsForeignSheet).ToList();
             if (ajenas.Count > 0)
             {
-                avisos.Add(string.Format(Resources.Messages.bKH(), ajenas.Count, string.Join(Resources.Messages.gX(), ajenas.Select<ViewSheet, string>(DelegateCache.Instance.c))) + Resources.Messages.bKh());
+                avisos.Add(string.Format(Resources.Messages.bKH(), ajenas.Count, string.Join(Resources.Messages.gX(), ajenas.Select<ViewSheet, string>(DelegateCache.Instance.ForeignSheetNumber))) + Resources.Messages.bKh());
             }
             // The count of other sheets subtracts the own and foreign matches from the overall
             // match, so sheets already warned about are not counted twice.
-            int otras = existentes.Count(DelegateCache.Instance.D) - propias.Count(DelegateCache.Instance.d) - ajenas.Count(DelegateCache.Instance.E);
+            int otras = existentes.Count(DelegateCache.Instance.IsTaggedSheet) - propias.Count(DelegateCache.Instance.IsTaggedAmongOwn) - ajenas.Count(DelegateCache.Instance.IsTaggedAmongForeign);
             if (otras > 0)
             {
                 avisos.Add(string.Format(Resources.Messages.bAv(), otras, Resources.Messages.bku()));
             }
             if (propias.Count > grupos.Count)
             {
-                avisos.Add(string.Format(Resources.Messages.bLG(), propias.Count - grupos.Count) + Resources.Messages.adg() + string.Join(Resources.Messages.gX(), propias.Skip(grupos.Count).Select<ViewSheet, string>(DelegateCache.Instance.e)) + Resources.Messages.bLg());
+                avisos.Add(string.Format(Resources.Messages.bLG(), propias.Count - grupos.Count) + Resources.Messages.adg() + string.Join(Resources.Messages.gX(), propias.Skip(grupos.Count).Select<ViewSheet, string>(DelegateCache.Instance.SurplusSheetNumber)) + Resources.Messages.bLg());
             }
             // Surplus own sheets beyond the number of levels are left untouched and only listed in
             // the warning above.
@@ -405,7 +405,7 @@ namespace MelteLor.Documentacion
         {
             DirectionProjector proyector = new DirectionProjector();
             proyector.dir = direccion;
-            List<double> valores = holder.Layout.Bordes.SelectMany<(XYZ, XYZ), XYZ>(DelegateCache.Instance.a).Select<XYZ, double>(proyector.ProjectOnDirection).ToList();
+            List<double> valores = holder.Layout.Bordes.SelectMany<(XYZ, XYZ), XYZ>(DelegateCache.Instance.SegmentEnds).Select<XYZ, double>(proyector.ProjectOnDirection).ToList();
             return valores.Max() - valores.Min();
         }
 

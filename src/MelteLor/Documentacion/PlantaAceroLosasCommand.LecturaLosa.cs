@@ -76,7 +76,7 @@ namespace MelteLor.Documentacion
                         // Only Line segments count, so hooks and bends drawn as arcs never become
                         // the axis of a bar.
                         var longest = rebar.GetTransformedCenterlineCurves(false, true, true, MultiplanarOption.IncludeAllMultiplanarCurves, position)
-                            .OfType<Line>().OrderByDescending(DelegateCache.LineLengthKey ?? (DelegateCache.LineLengthKey = new Func<Line, double>(DelegateCache.Instance.A))).FirstOrDefault(); // la más larga
+                            .OfType<Line>().OrderByDescending(DelegateCache.LineLengthKey ?? (DelegateCache.LineLengthKey = new Func<Line, double>(DelegateCache.Instance.LineLength))).FirstOrDefault(); // la más larga
                         if (longest != null) lines.Add(longest);
                     }
                     catch (Exception) { }
@@ -88,11 +88,11 @@ namespace MelteLor.Documentacion
             if (layers.Count == 0) return data;
 
             // la armadura principal marca la dirección de los apoyos
-            var main = layers.Where(filter.A).ToList();
+            var main = layers.Where(filter.IsBottomLayer).ToList();
             // With main layers, the direction is that of the first bar of the top-ranked main
             // layer. Otherwise it comes from the floor's SpanDirectionAngle in plan: for an angle
             // of 0 that is (1, 0, 0).
-            var spanDirection = main.Count > 0 ? main.OrderByDescending(DelegateCache.LayerLengthKey ?? (DelegateCache.LayerLengthKey = new Func<(RebarBarType tipo, List<Line> barras), double>(DelegateCache.Instance.A))).First().barras[0].Direction : new XYZ(Math.Cos(floor.SpanDirectionAngle), Math.Sin(floor.SpanDirectionAngle), 0);
+            var spanDirection = main.Count > 0 ? main.OrderByDescending(DelegateCache.LayerLengthKey ?? (DelegateCache.LayerLengthKey = new Func<(RebarBarType tipo, List<Line> barras), double>(DelegateCache.Instance.LayerLength))).First().barras[0].Direction : new XYZ(Math.Cos(floor.SpanDirectionAngle), Math.Sin(floor.SpanDirectionAngle), 0);
             var aligned = geometry;
             // Abs makes opposite directions equal. The slab is read again only when the angle
             // between U and the span direction passes about 2.6 degrees, since acos(0.999) is
@@ -105,7 +105,7 @@ namespace MelteLor.Documentacion
                 catch (Exception) { aligned = null; }
             }
             data.Marco = aligned?.Frame ?? CreateSlabFrame(floor, spanDirection, geometry?.Frame);
-            data.Apoyos = aligned?.Supports.OrderBy(DelegateCache.SupportPositionKey ?? (DelegateCache.SupportPositionKey = new Func<SlabSupport, double>(DelegateCache.Instance.A))).ToList() ?? new List<SlabSupport>();
+            data.Apoyos = aligned?.Supports.OrderBy(DelegateCache.SupportPositionKey ?? (DelegateCache.SupportPositionKey = new Func<SlabSupport, double>(DelegateCache.Instance.SupportPosition))).ToList() ?? new List<SlabSupport>();
             data.ConApoyos = aligned != null;
             // This must be set before the loop below, because each classifier reads the frame
             // through frameHolder.
@@ -121,33 +121,33 @@ namespace MelteLor.Documentacion
                 var first = lines[0];
                 // The whole layer takes its role from its first bar. For example, a direction
                 // (0.95, 0.31, 0) against U = (1, 0, 0) gives alongU = 0.95. That passes 0.9,
-                // which is about 26 degrees, so the boolean from A picks Positivo (bottom) when true and
+                // which is about 26 degrees, so the boolean from IsBottomBar picks Positivo (bottom) when true and
                 // Baston (top) when false.
                 var alongU = Math.Abs(first.Direction.DotProduct(classifier.frameHolder.frameGeometry.U));
                 var alongV = Math.Abs(first.Direction.DotProduct(classifier.frameHolder.frameGeometry.V));
-                var bottom = classifier.frameHolder.A(first);
+                var bottom = classifier.frameHolder.IsBottomBar(first);
                 RebarRole role;
-                // Bars along V are kept only when A returns false, as Temperatura. Bars along V
-                // with A true, and bars at a skew to both axes, only raise Otras.
+                // Bars along V are kept only when IsBottomBar returns false, as Temperatura. Bars along V
+                // with IsBottomBar true, and bars at a skew to both axes, only raise Otras.
                 if (alongU >= 0.9) role = bottom ? RebarRole.Positivo : RebarRole.Baston;
                 else if (alongV >= 0.9 && !bottom) role = RebarRole.Temperatura;
                 else { data.Otras++; continue; }
                 classifier.segunU = role != RebarRole.Temperatura;
 
-                // The extent is the smallest value from the classifier's A and the largest from
-                // its a, taken over all bars. Pos holds one value per bar from B, in the cached
+                // The extent is the smallest value from the classifier's StartAlong and the largest
+                // from its EndAlong, taken over all bars. Pos holds one value per bar from Across, in the cached
                 // order.
                 var series = new RebarSeries
                 {
                     Papel = role,
                     Tipo = barType,
                     Diam = BarDiameterText(barType),
-                    LengthStart = lines.Min(classifier.A),
-                    LengthEnd = lines.Max(classifier.a),
-                    Pos = lines.Select(classifier.B).OrderBy(DelegateCache.PositionKey ?? (DelegateCache.PositionKey = new Func<double, double>(DelegateCache.Instance.A))).ToList()
+                    LengthStart = lines.Min(classifier.StartAlong),
+                    LengthEnd = lines.Max(classifier.EndAlong),
+                    Pos = lines.Select(classifier.Across).OrderBy(DelegateCache.PositionKey ?? (DelegateCache.PositionKey = new Func<double, double>(DelegateCache.Instance.Position))).ToList()
                 };
                 // separación típica: mediana de la distancia entre barras contiguas
-                var gaps = series.Pos.Zip(series.Pos.Skip(1), DelegateCache.SpanDifference ?? (DelegateCache.SpanDifference = new Func<double, double, double>(DelegateCache.Instance.A))).Where(DelegateCache.IsPositiveSpan ?? (DelegateCache.IsPositiveSpan = new Func<double, bool>(DelegateCache.Instance.a))).OrderBy(DelegateCache.SpacingKey ?? (DelegateCache.SpacingKey = new Func<double, double>(DelegateCache.Instance.B))).ToList();
+                var gaps = series.Pos.Zip(series.Pos.Skip(1), DelegateCache.SpanDifference ?? (DelegateCache.SpanDifference = new Func<double, double, double>(DelegateCache.Instance.Gap))).Where(DelegateCache.IsPositiveSpan ?? (DelegateCache.IsPositiveSpan = new Func<double, bool>(DelegateCache.Instance.IsPositive))).OrderBy(DelegateCache.SpacingKey ?? (DelegateCache.SpacingKey = new Func<double, double>(DelegateCache.Instance.Spacing))).ToList();
                 // The middle element of the ordered gaps is taken. With three gaps index 1 is
                 // used; with four, index 2, the upper of the two middle ones. With fewer than two
                 // bars, or no gap passing the filter, Sep is 0.
@@ -276,10 +276,10 @@ namespace MelteLor.Documentacion
             var low = selector.alto;
             try
             {
-                var heights = HostObjectUtils.GetTopFaces(selector.floor).Select(selector.A).OfType<Face>()
-                  .SelectMany(DelegateCache.FaceLoopsSelector ?? (DelegateCache.FaceLoopsSelector = new Func<Face, IEnumerable<CurveLoop>>(DelegateCache.Instance.A)))
-                  .SelectMany(DelegateCache.LoopCurvesSelector ?? (DelegateCache.LoopCurvesSelector = new Func<CurveLoop, IEnumerable<Curve>>(DelegateCache.Instance.A)))
-                  .SelectMany(DelegateCache.CurveVerticesSelector ?? (DelegateCache.CurveVerticesSelector = new Func<Curve, IEnumerable<XYZ>>(DelegateCache.Instance.A))).Select(DelegateCache.VertexHeightSelector ?? (DelegateCache.VertexHeightSelector = new Func<XYZ, double>(DelegateCache.Instance.A))).ToList();
+                var heights = HostObjectUtils.GetTopFaces(selector.floor).Select(selector.GeometryOf).OfType<Face>()
+                  .SelectMany(DelegateCache.FaceLoopsSelector ?? (DelegateCache.FaceLoopsSelector = new Func<Face, IEnumerable<CurveLoop>>(DelegateCache.Instance.FaceLoops)))
+                  .SelectMany(DelegateCache.LoopCurvesSelector ?? (DelegateCache.LoopCurvesSelector = new Func<CurveLoop, IEnumerable<Curve>>(DelegateCache.Instance.LoopCurves)))
+                  .SelectMany(DelegateCache.CurveVerticesSelector ?? (DelegateCache.CurveVerticesSelector = new Func<Curve, IEnumerable<XYZ>>(DelegateCache.Instance.CurveVertices))).Select(DelegateCache.VertexHeightSelector ?? (DelegateCache.VertexHeightSelector = new Func<XYZ, double>(DelegateCache.Instance.VertexHeight))).ToList();
                 // The spread of top-face vertex heights is how a sloped or stepped top is
                 // detected.
                 if (heights.Count > 0) { low = heights.Min(); selector.alto = heights.Max(); }
@@ -287,11 +287,11 @@ namespace MelteLor.Documentacion
             catch (Exception) { }
             // For a sloped top spanning more than Tolerance, the low height is tried first and
             // then the high one. A flat top tries only its height.
-            var level = selector.alto - low > Tolerance ? selector.A(low) ?? selector.A(selector.alto) : selector.A(selector.alto);
-            // If no level matched, the fallbacks are the last level passing the selector's A and
-            // then the first level in the selector's a order. The list is never empty here because
+            var level = selector.alto - low > Tolerance ? selector.NearestLevel(low) ?? selector.NearestLevel(selector.alto) : selector.NearestLevel(selector.alto);
+            // If no level matched, the fallbacks are the last level passing the selector's IsAtOrBelowTop
+            // and then the first level in the selector's DistanceToTop order. The list is never empty here because
             // of the check above.
-            return level ?? selector.niveles.LastOrDefault(selector.A) ?? selector.niveles.OrderBy(selector.a).First();
+            return level ?? selector.niveles.LastOrDefault(selector.IsAtOrBelowTop) ?? selector.niveles.OrderBy(selector.DistanceToTop).First();
         }
 
         // ---------- geometría ----------

@@ -327,7 +327,7 @@ namespace MelteLor.Documentacion
                     SetPlanViewRange(viewPlan, levelGroup);
                     viewPlan.DetailLevel = ViewDetailLevel.Medium;
                     viewPlan.DisplayStyle = DisplayStyle.HLR;
-                    A(document, viewPlan, levelGroup, solidFillId);
+                    ApplyPlanOverrides(document, viewPlan, levelGroup, solidFillId);
                     levelGroup.Vista = viewPlan;
                 }
                 // Regeneration is needed so the crop boxes are computed from the newly created
