@@ -74,7 +74,7 @@ namespace MelteLor.Documentacion
         /// Hides in the view the direct shapes MelteLor itself made (ApplicationId bAO, the same
         /// shapes Ejecutar offers to halftone or hide).
         /// </summary>
-        internal static void a(Document doc, View vista)
+        internal static void OcultarFormasPropias(Document doc, View vista)
         {
             List<ElementId> formas = new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Cast<DirectShape>()
                 .Where(d => d.ApplicationId == Resources.Messages.bAO() && d.CanBeHidden(vista))

@@ -326,7 +326,7 @@ namespace MelteLor.Documentacion
                 }
                 catch (Exception) { }
             }
-            ElevacionesCommand.a(doc, v);
+            ElevacionesCommand.OcultarFormasPropias(doc, v);
             // niveles y rejillas ocultos en secciones
             if (v is ViewSection)
             {
