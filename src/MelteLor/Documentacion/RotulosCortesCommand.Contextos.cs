@@ -294,7 +294,7 @@ namespace MelteLor.Documentacion
             /// Model obstacles a label must not cover: the fixtures, equipment and generic models
             /// the view shows, as rectangles in Modelo; NMuebles counts them.
             /// </summary>
-            public void a()
+            public void CollectModelObstacles()
             {
                 var categorias = new[]
                 {

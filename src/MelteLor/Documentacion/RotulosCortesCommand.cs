@@ -438,7 +438,7 @@ namespace MelteLor.Documentacion
                 if (cajas.Count > 0)
                 {
                     rotulado = true;
-                    contexto.a();
+                    contexto.CollectModelObstacles();
                     contexto.BoundingRect(cajas.Select(d => (d.Face.Contorno, d.FloorZ, d.CeilingZ)));
                     if (ModoPrueba.Activo)
                         ModoPrueba.Registrar(string.Format(Messages.bOR(), vista.Name, contexto.NMuebles));
