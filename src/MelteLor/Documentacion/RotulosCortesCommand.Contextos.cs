@@ -404,9 +404,9 @@ namespace MelteLor.Documentacion
             public string GetNormalizedCode(PlantaAcabadosCommand.FinishCatalogEntry e) => e.Codigo.Trim().ToUpperInvariant();
             public bool IsNotNullElement(Element e) => e != null;
             public string GetUniqueId(Element e) => e.UniqueId;
-            public bool IsFloorPlanFamily(ViewFamilyType t) => t.ViewFamily == ViewFamily.ThreeDimensional;
+            public bool IsThreeDimensionalFamily(ViewFamilyType t) => t.ViewFamily == ViewFamily.ThreeDimensional;
             /// <summary>Plain element types, the kind arrowheads are.</summary>
-            public bool HasWidthParameter(ElementType t) => t.GetType() == typeof(ElementType);
+            public bool IsPlainElementType(ElementType t) => t.GetType() == typeof(ElementType);
             // The first commit picks the arrowhead by six name tests whose texts it withholds;
             // without them each test accepts any candidate, so the first one found is used.
             public bool HasDescriptionNames(ElementType t) => true;

@@ -503,11 +503,11 @@ namespace MelteLor.Documentacion
         {
             try
             {
-                // Keeps only the element types that pass HasWidthParameter, then tries six name
+                // Keeps only the element types that pass IsPlainElementType, then tries six name
                 // tests in priority order. The first test with any match decides the result, even
                 // if later tests would also match.
                 List<ElementType> list = new FilteredElementCollector(s).OfClass(typeof(ElementType)).Cast<ElementType>()
-                    .Where(DelegateCache.Instance.HasWidthParameter).ToList();
+                    .Where(DelegateCache.Instance.IsPlainElementType).ToList();
                 ElementType tipo = list.FirstOrDefault(DelegateCache.Instance.HasDescriptionNames)
                     ?? list.FirstOrDefault(DelegateCache.Instance.HasNamePair)
                     ?? list.FirstOrDefault(DelegateCache.Instance.HasCodeOnly)
@@ -717,7 +717,7 @@ namespace MelteLor.Documentacion
             try
             {
                 ViewFamilyType tipo = new FilteredElementCollector(s).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
-                    .FirstOrDefault(DelegateCache.Instance.IsFloorPlanFamily);
+                    .FirstOrDefault(DelegateCache.Instance.IsThreeDimensionalFamily);
                 if (tipo == null)
                 {
                     return null;
