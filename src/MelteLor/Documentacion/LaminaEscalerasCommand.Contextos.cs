@@ -225,7 +225,7 @@ namespace MelteLor.Documentacion
             public bool IsPlanLikeViewNamed(View v) => !v.IsTemplate && v.Name.StartsWith(Resources.Messages.bEN(), StringComparison.Ordinal);
             public ElementId ViewId(View v) => v.Id;
             /// <summary>Notes owned by those views.</summary>
-            public bool HasTextNoteType(TextNote n) => n.Document?.GetElement(n.OwnerViewId) is View v && IsPlanLikeViewNamed(v);
+            public bool IsInPlanLikeView(TextNote n) => n.Document?.GetElement(n.OwnerViewId) is View v && IsPlanLikeViewNamed(v);
             public ElementId TextNoteId(TextNote n) => n.Id;
             public string NumberLabel(StairFlight t) => FormatOrdinal(t.Numero);
             public IEnumerable<Rebar> RebarsOfStep(StairFlight t) => t.Acero;
@@ -233,10 +233,10 @@ namespace MelteLor.Documentacion
             public Element RunElement(Landing l) => l.LandingElement;
             // Boxes (x0, z0, x1, z1).
             public double BottomValue((double, double, double, double) c) => c.Item2;
-            public double DepthCopy((double, double, double, double) c) => c.Item1;
-            public double FirstPair((double, double, double, double) c) => c.Item1;
-            public double DepthLevel((double, double, double, double) c) => c.Item3;
-            public double MiddleValue((double, double, double, double) c) => c.Item2;
+            public double LeftValue((double, double, double, double) c) => c.Item1;
+            public double MinX((double, double, double, double) c) => c.Item1;
+            public double MaxX((double, double, double, double) c) => c.Item3;
+            public double MinZ((double, double, double, double) c) => c.Item2;
             public double TopValue((double, double, double, double) c) => c.Item4;
             public double EndY((double, double, double, double) c) => c.Item2;
             public double LeftBound((double, double, double, double) c) => c.Item1;
@@ -246,11 +246,11 @@ namespace MelteLor.Documentacion
             public double TopBound((double, double, double, double) c) => c.Item4;
             public double CenterX((double, double, double, double) c) => (c.Item1 + c.Item3) / 2;
             // Samples (x, bottom, top) of the concrete along the unrolled path.
-            public double BottomValue((double, double, double) m) => m.Item3;
-            public double DepthCopy((double, double, double) m) => m.Item3;
-            public (double, double) FirstPair((double, double, double) m) => (m.Item1, m.Item2);
-            public double DepthLevel((double, double, double) m) => m.Item3;
-            public double MiddleValue((double, double, double) m) => m.Item2;
+            public double StartLandingTop((double, double, double) m) => m.Item3;
+            public double EndLandingTop((double, double, double) m) => m.Item3;
+            public (double, double) UndersidePoint((double, double, double) m) => (m.Item1, m.Item2);
+            public double WindowTop((double, double, double) m) => m.Item3;
+            public double WindowBottom((double, double, double) m) => m.Item2;
             public int TextLength(string s) => s.Length;
             public bool IsWallNamedLike(Wall w) => FormworkTools.ContainsKeyword(w.WallType?.Name);
             public bool IsFloorAllowed(Floor f) => FormworkTools.ContainsKeyword(f.Document?.GetElement(f.GetTypeId())?.Name);

@@ -59,7 +59,7 @@ namespace MelteLor.Documentacion
                 List<(double, double, double)> antes = muestras.Where(perfil.IsLeftOfStart).ToList();
                 // The landing height comes from samples left of the first tread's start. If there
                 // are none, it falls back to the first tread's elevation.
-                double zInicio = antes.Count > 0 ? antes.Max(p => DelegateCache.Instance.BottomValue(p)) : perfil.Steps[0].Elevation;
+                double zInicio = antes.Count > 0 ? antes.Max(p => DelegateCache.Instance.StartLandingTop(p)) : perfil.Steps[0].Elevation;
                 perfil.AddPoint(0.0, zInicio, -1);
                 perfil.AddPoint(perfil.Steps[0].StartX, zInicio, -1);
             }
@@ -80,13 +80,13 @@ namespace MelteLor.Documentacion
             if (largo - ultima.EndX > 0.03280839895013123)
             {
                 List<(double, double, double)> despues = muestras.Where(perfil.IsRightOfEnd).ToList();
-                double zFinal = despues.Count > 0 ? despues.Max(p => DelegateCache.Instance.DepthCopy(p)) : ultima.Elevation;
+                double zFinal = despues.Count > 0 ? despues.Max(p => DelegateCache.Instance.EndLandingTop(p)) : ultima.Elevation;
                 perfil.AddPoint(ultima.EndX, zFinal, -1);
                 perfil.AddPoint(largo, zFinal, -1);
             }
 
             // Fondo, recorrido de vuelta
-            List<(double, double)> fondo = muestras.Select(p => DelegateCache.Instance.FirstPair(p)).ToList();
+            List<(double, double)> fondo = muestras.Select(p => DelegateCache.Instance.UndersidePoint(p)).ToList();
             fondo[0] = (0.0, fondo[0].Item2);
             fondo[fondo.Count - 1] = (largo, fondo[fondo.Count - 1].Item2);
             // Only the simplified underside goes into the outline. The unsimplified fondo is what
@@ -127,7 +127,7 @@ namespace MelteLor.Documentacion
                 List<(double, double, double)> enVentana = muestras.Where(ventana.IsWithinRange).ToList();
                 if (enVentana.Count != 0)
                 {
-                    double zMax = enVentana.Max(p => DelegateCache.Instance.DepthLevel(p));
+                    double zMax = enVentana.Max(p => DelegateCache.Instance.WindowTop(p));
                     foreach (StairCenter h in perfil.Steps)
                     {
                         // A tread that overlaps the window raises the box top to the tread's
@@ -137,7 +137,7 @@ namespace MelteLor.Documentacion
                             zMax = Math.Max(zMax, h.Elevation);
                         }
                     }
-                    double zMin = enVentana.Min(p => DelegateCache.Instance.MiddleValue(p));
+                    double zMin = enVentana.Min(p => DelegateCache.Instance.WindowBottom(p));
                     cajas.Add((ventana.Anchor.StartX, ventana.EndX, zMin, zMax));
                 }
                 ancla.StartX = ancla.StartX + paso;

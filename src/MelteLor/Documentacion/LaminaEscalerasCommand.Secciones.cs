@@ -105,7 +105,7 @@ namespace MelteLor.Documentacion
             }
             foreach (ElementId id in new FilteredElementCollector(doc).OfClass(typeof(TextNote))
                          .Cast<TextNote>()
-                         .Where(DelegateCache.Instance.HasTextNoteType)
+                         .Where(DelegateCache.Instance.IsInPlanLikeView)
                          .Select(DelegateCache.Instance.TextNoteId).ToList())
             {
                 // Nota a nota: una que no se pueda borrar no arrastra a las otras.
@@ -268,7 +268,7 @@ namespace MelteLor.Documentacion
                 if (!conNotas)
                 {
                     double xL = issQ.Min(DelegateCache.Instance.BottomValue) - 4 * g1.ScaleMm;
-                    double zB = issQ.Min(DelegateCache.Instance.DepthCopy);
+                    double zB = issQ.Min(DelegateCache.Instance.LeftValue);
                     CreateTextNote(doc, sec, g1.PointAt(zB, xL),
                         string.Join(Resources.Messages.bV(), lineas),
                         z1.GetOrCreateTextType(2.3, false), HorizontalTextAlignment.Left, VerticalTextAlignment.Top);
@@ -282,8 +282,8 @@ namespace MelteLor.Documentacion
                 double Am = 2 * g1.ScaleMm;
                 // The crop limits are the extremes over all collected rectangles, padded by twice
                 // ScaleMm on each side.
-                double xM = issQ.Min(DelegateCache.Instance.FirstPair) - Am, xX = issQ.Max(DelegateCache.Instance.DepthLevel) + Am;
-                double zA = issQ.Min(DelegateCache.Instance.MiddleValue) - Am, zF = issQ.Max(DelegateCache.Instance.TopValue) + Am;
+                double xM = issQ.Min(DelegateCache.Instance.MinX) - Am, xX = issQ.Max(DelegateCache.Instance.MaxX) + Am;
+                double zA = issQ.Min(DelegateCache.Instance.MinZ) - Am, zF = issQ.Max(DelegateCache.Instance.TopValue) + Am;
 
                 SetCropBox(sec, g1, xM, zA, xX, zF);
 
