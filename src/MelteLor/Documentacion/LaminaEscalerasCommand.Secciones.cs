@@ -3,7 +3,7 @@
  * geometry into a StairFlight with a tread list, a representative going and riser, and base and
  * arrival levels. CreateSheetView frames a section box around that flight and its landings, hides
  * categories through HideNonEssentialCategories, and places marks, rebar labels and a data note.
- * It collects every annotation's extent in issQ and fits the crop box to them with SetCropBox.
+ * It collects every annotation's extent in cajas and fits the crop box to them with SetCropBox.
  * DeleteOldViews removes views and text notes from earlier runs so that repeated runs do not pile
  * up.
  */
@@ -217,30 +217,30 @@ namespace MelteLor.Documentacion
                     Prof = prof,
                     ScaleMm = MillimetersToFeet * escala
                 };
-                // Each entry of issQ is an annotation rectangle in view coordinates. The first
+                // Each entry of cajas is an annotation rectangle in view coordinates. The first
                 // entry is the framed stair itself, with heights taken relative to the origin's Z.
-                var issQ = new List<(double, double, double, double)>();
+                var cajas = new List<(double, double, double, double)>();
                 double qA = g1.ProjectOnX(run1.Direction * aL + run1.WidthDirection * run1.MidWidth),
                        qB = g1.ProjectOnX(run1.Direction * aR + run1.WidthDirection * run1.MidWidth);
-                issQ.Add((Math.Min(qA, qB), aZ - aA.Z, Math.Max(qA, qB), zT - aA.Z));
+                cajas.Add((Math.Min(qA, qB), aZ - aA.Z, Math.Max(qA, qB), zT - aA.Z));
 
                 // ---- spot elevations + notas mixtas -----------------------
                 var z1 = new MelteLor.Ubicacion.LaminaVolumetria.SheetDrawer(doc, sec);
                 // Item1 and Item2 are added to the spot and text counters. Item3 is passed on to
                 // the rebar samples.
-                var issN = CreateStairDimensions(doc, g1, run1, escala, plimit, relleno, anotacion,
-                                                  z1, issQ, errs);
-                argAcero.Spot += issN.Item1;
-                argAcero.Texto += issN.Item2;
+                var cotas = CreateStairDimensions(doc, g1, run1, escala, plimit, relleno, anotacion,
+                                                  z1, cajas, errs);
+                argAcero.Spot += cotas.Item1;
+                argAcero.Texto += cotas.Item2;
 
                 // muestras de armado en vista si se pidió
-                if (muestrasAcero && escala <= 25 && DrawRebarSamples(doc, g1, run1, issN.Item3, issQ))
+                if (muestrasAcero && escala <= 25 && DrawRebarSamples(doc, g1, run1, cotas.Item3, cajas))
                 {
                     argAcero.Cotas++;
                 }
 
                 // etiquetas de armado por tramo
-                argAcero.Grupos += DrawRebarLabels(doc, g1, run1, z1.GetOrCreateTextType(2.0, false), issQ);
+                argAcero.Grupos += DrawRebarLabels(doc, g1, run1, z1.GetOrCreateTextType(2.0, false), cajas);
 
                 // The first note line gives going, riser and, when known, thickness, each divided
                 // by the same factor before formatting, followed by the riser count.
@@ -264,26 +264,26 @@ namespace MelteLor.Documentacion
 
                 // With conNotas the lines are not drawn; they are returned in Notas instead.
                 // Otherwise the note is placed beyond the collected rectangles, and its estimated
-                // size is added to issQ so the crop includes it.
+                // size is added to cajas so the crop includes it.
                 if (!conNotas)
                 {
-                    double xL = issQ.Min(DelegateCache.Instance.BottomValue) - 4 * g1.ScaleMm;
-                    double zB = issQ.Min(DelegateCache.Instance.LeftValue);
+                    double xL = cajas.Min(DelegateCache.Instance.BottomValue) - 4 * g1.ScaleMm;
+                    double zB = cajas.Min(DelegateCache.Instance.LeftValue);
                     CreateTextNote(doc, sec, g1.PointAt(zB, xL),
                         string.Join(Resources.Messages.bV(), lineas),
                         z1.GetOrCreateTextType(2.3, false), HorizontalTextAlignment.Left, VerticalTextAlignment.Top);
                     // The width estimate is the longest line's length times 1.9 × 2.3 / 2.5 times
                     // ScaleMm. A 40-character line gives about 69.9 ScaleMm.
                     double anchoN = lineas.Max(DelegateCache.Instance.TextLength) * 1.9 * 2.3 / 2.5 * g1.ScaleMm;
-                    issQ.Add((zB, xL - lineas.Count * LineaNotaMm * g1.ScaleMm, zB + anchoN, xL));
+                    cajas.Add((zB, xL - lineas.Count * LineaNotaMm * g1.ScaleMm, zB + anchoN, xL));
                 }
 
                 // encuadre
                 double Am = 2 * g1.ScaleMm;
                 // The crop limits are the extremes over all collected rectangles, padded by twice
                 // ScaleMm on each side.
-                double xM = issQ.Min(DelegateCache.Instance.MinX) - Am, xX = issQ.Max(DelegateCache.Instance.MaxX) + Am;
-                double zA = issQ.Min(DelegateCache.Instance.MinZ) - Am, zF = issQ.Max(DelegateCache.Instance.TopValue) + Am;
+                double xM = cajas.Min(DelegateCache.Instance.MinX) - Am, xX = cajas.Max(DelegateCache.Instance.MaxX) + Am;
+                double zA = cajas.Min(DelegateCache.Instance.MinZ) - Am, zF = cajas.Max(DelegateCache.Instance.TopValue) + Am;
 
                 SetCropBox(sec, g1, xM, zA, xX, zF);
 
