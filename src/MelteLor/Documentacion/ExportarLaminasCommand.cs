@@ -199,13 +199,13 @@ namespace MelteLor.Documentacion
                     // comparison would put "10" first.
                     if (char.IsDigit(a[i]) && char.IsDigit(b[j]))
                     {
-                        int ini = i, jni = j;
+                        int iniA = i, iniB = j;
                         while (i < a.Length && char.IsDigit(a[i])) i++;
                         while (j < b.Length && char.IsDigit(b[j])) j++;
                         // Cada tramo de dígitos se compara por su valor numérico (hasta 18 dígitos),
                         // no como secuencia de caracteres: "1-9" < "1-10" y "2" < "10".
-                        int cmp = long.Parse(a.Substring(ini, i - ini).PadLeft(1, '0').Substring(0, Math.Min(18, i - ini))).CompareTo(
-                                  long.Parse(b.Substring(jni, j - jni).PadLeft(1, '0').Substring(0, Math.Min(18, j - jni))));
+                        int cmp = long.Parse(a.Substring(iniA, i - iniA).PadLeft(1, '0').Substring(0, Math.Min(18, i - iniA))).CompareTo(
+                                  long.Parse(b.Substring(iniB, j - iniB).PadLeft(1, '0').Substring(0, Math.Min(18, j - iniB))));
                         // Runs with equal value, such as "01" and "1", do not decide the order,
                         // and the walk continues.
                         if (cmp != 0) return cmp;
