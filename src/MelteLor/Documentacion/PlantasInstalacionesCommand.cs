@@ -28,11 +28,11 @@ namespace MelteLor.Documentacion
     {
         private const string Titulo = "Plantas de instalaciones";
         /// <summary>
-        /// kud scales the metre values in Specialty (Corte, Fondo) and the view-range offsets
-        /// before they reach the API, and Mm, which is kud divided by 1000, turns the millimetre
+        /// PiesPorMetro scales the metre values in Specialty (Corte, Fondo) and the view-range offsets
+        /// before they reach the API, and Mm, which is PiesPorMetro divided by 1000, turns the millimetre
         /// sheet coordinates into the same units.
         /// </summary>
-        private const double kud = 3.280839895013123, Mm = 0.0032808398950131233;
+        private const double PiesPorMetro = 3.280839895013123, Mm = 0.0032808398950131233;
         static readonly CultureInfo Es = CultureInfo.GetCultureInfo("es-MX");
 
         /// <summary>
@@ -185,9 +185,9 @@ namespace MelteLor.Documentacion
                                 var bb = el.get_BoundingBox(null);
                                 // An element is kept when its bounding box reaches above the view
                                 // depth and starts below a fixed height over the level. Example:
-                                // at z0 = 0 with fondo 0.40, a box whose top is at 0.40 × kud or
+                                // at z0 = 0 with fondo 0.40, a box whose top is at 0.40 × PiesPorMetro or
                                 // lower is dropped. Elements with no bounding box are dropped too.
-                                return bb is not null && bb.Max.Z > z0 + fondo * kud && bb.Min.Z < z0 + 9.842519685039369;
+                                return bb is not null && bb.Max.Z > z0 + fondo * PiesPorMetro && bb.Min.Z < z0 + 9.842519685039369;
                             }).ToList();
                         // Walls and rooms come from the architectural plan, and the trade elements
                         // go in Extra. CropToContent later works on this model.
@@ -248,7 +248,7 @@ namespace MelteLor.Documentacion
             var rango = vista.GetViewRange();
             // All four planes use this level. Top is max(3.0, Corte + 0.1), cut is Corte, and
             // bottom and depth are both fondo. With Corte 0.90 and fondo 0.40 that gives 3.0,
-            // 0.90, 0.40 and 0.40 before scaling by kud.
+            // 0.90, 0.40 and 0.40 before scaling by PiesPorMetro.
             foreach (var (plane, off) in new[]
             {
                 (PlanViewPlane.TopClipPlane, Math.Max(3.0, esp.Corte + 0.1)),
@@ -258,7 +258,7 @@ namespace MelteLor.Documentacion
             })
             {
                 rango.SetLevelId(plane, nivel.Id);
-                rango.SetOffset(plane, off * kud);
+                rango.SetOffset(plane, off * PiesPorMetro);
             }
             try { vista.SetViewRange(rango); } catch { }
         }
