@@ -45,7 +45,7 @@ namespace MelteLor.Documentacion
         /// W and H are the sheet extents and Xc the x of the divider between the drawing area and
         /// the side column, all in the same millimetres as Recuadros.
         /// </summary>
-        const double Mm = 0.0032808398950131233, W = 841.0, H = 594.0, Mg = 10.0, Xc = 620.0, Fi = 3.280839895013123;
+        const double Mm = 0.0032808398950131233, W = 841.0, H = 594.0, Mg = 10.0, Xc = 620.0, Metro = 3.280839895013123;
 
         protected override Result Ejecutar(ExternalCommandData cmd, ref string message, ElementSet els) =>
             Ejecutar(cmd.Application, ref message);
@@ -94,11 +94,11 @@ namespace MelteLor.Documentacion
                 // The section along uX looks along vY and spans the U extent; the other crosses it.
                 foreach (var (normal, semi, fondo, letra) in new[]
                 {
-                    (vY, (maxU - minU) / 2 + Fi, (maxV - minV) / 2 + Fi, "A"),
-                    (uX, (maxV - minV) / 2 + Fi, (maxU - minU) / 2 + Fi, "B"),
+                    (vY, (maxU - minU) / 2 + Metro, (maxV - minV) / 2 + Metro, "A"),
+                    (uX, (maxV - minV) / 2 + Metro, (maxU - minU) / 2 + Metro, "B"),
                 })
                 {
-                    var s = CreateSection(doc, tipo, centro, zSuelo - 1.25 * Fi, zTope, normal, semi, fondo);
+                    var s = CreateSection(doc, tipo, centro, zSuelo - 1.25 * Metro, zTope, normal, semi, fondo);
                     if (s == null) { avisos.Add(Messages.Bzs()); continue; }
                     s.Name = ElevacionesCommand.UniqueViewName(doc, Messages.Byo() + letra);
                     vistas.Add((s, "CORTE " + letra + "-" + letra));
@@ -146,7 +146,7 @@ namespace MelteLor.Documentacion
                 {
                     Transform = transform,
                     Min = new XYZ(-semiAncho, -4.101049868766403, 0),
-                    Max = new XYZ(semiAncho, zTope - zBase + (2 * Fi), profundidad)
+                    Max = new XYZ(semiAncho, zTope - zBase + (2 * Metro), profundidad)
                 };
 
                 var vista = ViewSection.CreateSection(doc, tipo.Id, caja);
