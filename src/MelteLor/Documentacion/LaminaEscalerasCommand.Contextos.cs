@@ -93,7 +93,7 @@ namespace MelteLor.Documentacion
             /// <summary>A height that needs millimetres (not a whole centimetre) asks for the precise spot type.</summary>
             public bool IsListedDimension((double z, double p, bool c) punto)
             {
-                double cm = (punto.z - cero) / 3.280839895013123 * 100;
+                double cm = (punto.z - cero) / FeetPerMeter * 100;
                 return Math.Abs(cm - Math.Round(cm)) > 0.05;
             }
             public bool IsListedDimension((int i, SpotDimension d, double dz) cota) => conCota.Contains(cota.i);

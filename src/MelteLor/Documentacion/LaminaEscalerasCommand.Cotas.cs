@@ -181,9 +181,9 @@ namespace MelteLor.Documentacion
                 XYZ location = flight.Direction * along + (flight.WidthDirection * flight.MidWidth) + (XYZ.BasisZ * elevation);
                 double px = ctx.ProjectOnX(location), py = ctx.ProjectOnZ(location);
                 double height = (alternate && (i % 2) == 1) ? (offset + extraOffset) : offset;
-                // Revit stores lengths in feet, so dividing by 3.280839895013123 gives meters for
+                // Revit stores lengths in feet, so dividing by FeetPerMeter gives meters for
                 // the label.
-                string label = Resources.Messages.ElevationPrefix() + FormatLengthOrDash((elevation - context.cero) / 3.280839895013123);
+                string label = Resources.Messages.ElevationPrefix() + FormatLengthOrDash((elevation - context.cero) / FeetPerMeter);
                 // Estimated label width: characters × 1.9 × textHeight / 2.5, plus 1.5 where a
                 // spot is kept. For example, 7 characters at text height 2.0 gives 10.64.
                 double width = label.Length * 1.9 * textHeight / 2.5 + (context.conCota.Contains(i) ? 1.5 : 0);

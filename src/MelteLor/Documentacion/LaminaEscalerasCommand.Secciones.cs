@@ -246,8 +246,8 @@ namespace MelteLor.Documentacion
                 // by the same factor before formatting, followed by the riser count.
                 var lineas = new List<string>
                 {
-                    Resources.Messages.bEo() + FormatDecimal(run1.Projection / 3.280839895013123) + Resources.Messages.bEP() + FormatDecimal(run1.CenterProjection / 3.280839895013123)
-                    + Resources.Messages.Hm() + (run1.Thickness > 0 ? (Resources.Messages.bEQ() + FormatRounded(run1.Thickness / 3.280839895013123)) : Resources.Messages.bEp())
+                    Resources.Messages.bEo() + FormatDecimal(run1.Projection / FeetPerMeter) + Resources.Messages.bEP() + FormatDecimal(run1.CenterProjection / FeetPerMeter)
+                    + Resources.Messages.Hm() + (run1.Thickness > 0 ? (Resources.Messages.bEQ() + FormatRounded(run1.Thickness / FeetPerMeter)) : Resources.Messages.bEp())
                     + string.Format(Resources.Messages.bEq(), run1.Contrapasos)
                 };
                 if (varios) lineas.Add(Resources.Messages.bER() + FormatOrdinal(run1.Numero) + Resources.Messages.bEr()

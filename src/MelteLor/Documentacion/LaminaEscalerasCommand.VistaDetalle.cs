@@ -124,7 +124,7 @@ namespace MelteLor.Documentacion
             string s = n == 1 ? Messages.beb() : Messages.Un();
             // For a group, the spacing is divided by feet per metre before rounding. When no
             // spacing could be found, fallback text is used instead.
-            s += diam + (n == 1 ? Messages.bu() : Messages.JK() + (paso.HasValue ? FormatRounded(paso.Value / 3.280839895013123) : Messages.Bwb()));
+            s += diam + (n == 1 ? Messages.bu() : Messages.JK() + (paso.HasValue ? FormatRounded(paso.Value / FeetPerMeter) : Messages.Bwb()));
             return s + Messages.bv() + nota;
         }
 
@@ -303,11 +303,11 @@ namespace MelteLor.Documentacion
                 double barrido = curva.Barrido * 180 / Math.PI;
                 var n = new List<string>();
                 // Lengths are divided by feet per metre before formatting.
-                n.Add(Messages.bEo() + FormatDecimal(se.Projection / 3.280839895013123) + Messages.bed() + FormatRounded(curva.PathRadius / 3.280839895013123)
-                    + Messages.beE() + FormatDecimal(se.CenterProjection / 3.280839895013123) + Messages.Hm() + (se.Thickness > 0
-                    ? Messages.bEQ() + FormatRounded(se.Thickness / 3.280839895013123) : Messages.bEp()) + string.Format(Messages.bEq(), se.Contrapasos));
+                n.Add(Messages.bEo() + FormatDecimal(se.Projection / FeetPerMeter) + Messages.bed() + FormatRounded(curva.PathRadius / FeetPerMeter)
+                    + Messages.beE() + FormatDecimal(se.CenterProjection / FeetPerMeter) + Messages.Hm() + (se.Thickness > 0
+                    ? Messages.bEQ() + FormatRounded(se.Thickness / FeetPerMeter) : Messages.bEp()) + string.Format(Messages.bEq(), se.Contrapasos));
                 n.Add(Messages.bee() + barrido.ToString(Messages.Hp(), Inv) + Messages.beF()
-                    + FormatRounded(curva.InnerRadius / 3.280839895013123) + Messages.iD() + FormatRounded(curva.OuterRadius / 3.280839895013123)
+                    + FormatRounded(curva.InnerRadius / FeetPerMeter) + Messages.iD() + FormatRounded(curva.OuterRadius / FeetPerMeter)
                     + Messages.bef() + (curva.RDeRevit ? Messages.beg() : Messages.beG()));
                 // The steel note distinguishes three cases: no bars in the stair, no bars in this
                 // flight, or bars present.

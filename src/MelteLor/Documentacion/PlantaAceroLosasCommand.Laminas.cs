@@ -118,7 +118,7 @@ namespace MelteLor.Documentacion
             }
             if (punto != null)
             {
-                contexto.PlaceLabel(punto, Resources.Messages.bLD(), XYZ.BasisX, true, 3.280839895013123, true);
+                contexto.PlaceLabel(punto, Resources.Messages.bLD(), XYZ.BasisX, true, FeetPerMeter, true);
             }
         }
 
@@ -270,7 +270,7 @@ namespace MelteLor.Documentacion
                 cursor.Drawing.DrawLine(x + 13d, y - 1d, x + 150d, y - 1d);
                 // The elevation is converted from feet to metres using 3.2808 ft per metre before
                 // formatting.
-                string cota = (grupo.Nivel.Elevation / 3.280839895013123).ToString(Resources.Messages.BKp(), Inv);
+                string cota = (grupo.Nivel.Elevation / FeetPerMeter).ToString(Resources.Messages.BKp(), Inv);
                 cursor.Drawing.DrawText(x + 13d, y - 2.5, Resources.Messages.bLk() + cota + Resources.Messages.bLL() + textoEscala, 2.6, false);
                 // The side column starts at x = 628 mm, y = 570 mm. Every block below lowers
                 // OffsetY, so the order of these blocks sets their vertical layout.

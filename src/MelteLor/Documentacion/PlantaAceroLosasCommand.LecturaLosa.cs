@@ -225,7 +225,7 @@ namespace MelteLor.Documentacion
         }
 
         // Longitud en pies a metros, como texto.
-        private static string FeetToMetersText(double feet) => (feet / 3.280839895013123).ToString(Resources.Messages.JO(), Inv);
+        private static string FeetToMetersText(double feet) => (feet / FeetPerMeter).ToString(Resources.Messages.JO(), Inv);
 
         /// <summary>
         /// If the type cannot be found, a fixed resource text is used as the name.

@@ -41,7 +41,7 @@ namespace MelteLor.Documentacion
             // The floor height is taken relative to session.Cero and converted from feet (Revit
             // internal units) to meters, so an offset of 9.8425 ft prints as 3.
             string levelText = Resources.Messages.blv() + FormatCoordinate(
-                    (box.FloorZ - state.Session.Cero) / 3.280839895013123);
+                    (box.FloorZ - state.Session.Cero) / MetersToFeet);
             LabelPlacement placement = new LabelPlacement
             {
                 Offset = state.CenterX,
@@ -377,7 +377,7 @@ namespace MelteLor.Documentacion
                 (int)Math.Ceiling((end - start) / 0.4921259842519684)));
             // The rays start 1 m above the crop top, so surfaces just under the crop edge are
             // still hit from above.
-            double probeZ = view.Recorte.Y1 + 3.280839895013123;
+            double probeZ = view.Recorte.Y1 + MetersToFeet;
             var hits = new List<(double, double, Reference, XYZ)>();
             for (int i = 0; i <= steps; i++)
             {
@@ -395,7 +395,7 @@ namespace MelteLor.Documentacion
             if (hits.Count == 0) return false;
             top = hits.Max(item => item.Item2);
             // A top less than 1 m above BaseElevation is not marked.
-            if (top < session.BaseElevation + 3.280839895013123) return false;
+            if (top < session.BaseElevation + MetersToFeet) return false;
             filter.tope = top;
             // meseta keeps only the hits that filter.IsWithinTop accepts relative to the maximum,
             // storing x, reference and point.
@@ -416,7 +416,7 @@ namespace MelteLor.Documentacion
         {
             MedianDistance median = new MedianDistance();
             double mm = view.MmScale;
-            double meters = (top - session.Cero) / 3.280839895013123;
+            double meters = (top - session.Cero) / MetersToFeet;
             string text = Resources.Messages.bOu() + FormatCoordinate(meters);
             // With 10 characters at mm = 0.1, the text width is 2.1 and the length is max(2.7,
             // 2.0) = 2.7.
@@ -568,7 +568,7 @@ namespace MelteLor.Documentacion
                     if (value != null && value.StorageType ==
                         StorageType.Double)
                     {
-                        measured = value.AsDouble() / 3.280839895013123;
+                        measured = value.AsDouble() / MetersToFeet;
                     }
                 }
                 catch (Exception) { }
