@@ -466,20 +466,20 @@ namespace MelteLor.Documentacion
             }
         }
 
-        private static ElementId GetOrCreateNoteType(Document s, bool t)
+        private static ElementId GetOrCreateNoteType(Document doc, bool negrita)
         {
             TextNoteNameFilter filtro = new TextNoteNameFilter();
             // The type name is Messages.boH(); the bold variant adds Messages.aUd(). The lookup
             // and the duplicate use this same name, so later runs find the type created earlier.
-            filtro.nombre = Messages.boH() + (t ? Messages.aUd() : Messages.bu());
-            List<TextNoteType> source = new FilteredElementCollector(s).OfClass(typeof(TextNoteType)).Cast<TextNoteType>().ToList();
+            filtro.nombre = Messages.boH() + (negrita ? Messages.aUd() : Messages.bu());
+            List<TextNoteType> source = new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)).Cast<TextNoteType>().ToList();
             TextNoteType existente = source.FirstOrDefault(filtro.MatchesName);
             // An existing type is returned without changes. Editing the settings below only
             // affects documents where the type does not exist yet.
             if (existente != null)
                 return existente.Id;
 
-            TextNoteType porDefecto = s.GetElement(s.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType)) as TextNoteType;
+            TextNoteType porDefecto = doc.GetElement(doc.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType)) as TextNoteType;
             // Copies the document's default text type, or the first text type found when there is
             // no default.
             TextNoteType nuevo = (TextNoteType)(porDefecto ?? source.First()).Duplicate(filtro.nombre);
@@ -488,10 +488,10 @@ namespace MelteLor.Documentacion
             SetParameterValue(nuevo, BuiltInParameter.TEXT_FONT, Messages.aqp());
             // Bold is passed as an int, 1 or 0, so SetParameterValue calls the integer Set
             // overload.
-            SetParameterValue(nuevo, BuiltInParameter.TEXT_STYLE_BOLD, t ? 1 : 0);
+            SetParameterValue(nuevo, BuiltInParameter.TEXT_STYLE_BOLD, negrita ? 1 : 0);
             SetParameterValue(nuevo, BuiltInParameter.TEXT_BACKGROUND, 0);
             SetParameterValue(nuevo, BuiltInParameter.TEXT_WIDTH_SCALE, 1.0);
-            ElementId flecha = FindFallbackTypeId(s);
+            ElementId flecha = FindFallbackTypeId(doc);
             // The arrowhead is set only when FindFallbackTypeId finds a candidate. Otherwise the
             // copied type keeps its own arrowhead.
             if (flecha != null)
@@ -499,14 +499,14 @@ namespace MelteLor.Documentacion
             return nuevo.Id;
         }
 
-        private static ElementId FindFallbackTypeId(Document s)
+        private static ElementId FindFallbackTypeId(Document doc)
         {
             try
             {
                 // Keeps only the element types that pass IsPlainElementType, then tries six name
                 // tests in priority order. The first test with any match decides the result, even
                 // if later tests would also match.
-                List<ElementType> list = new FilteredElementCollector(s).OfClass(typeof(ElementType)).Cast<ElementType>()
+                List<ElementType> list = new FilteredElementCollector(doc).OfClass(typeof(ElementType)).Cast<ElementType>()
                     .Where(DelegateCache.Instance.IsPlainElementType).ToList();
                 ElementType tipo = list.FirstOrDefault(DelegateCache.Instance.HasDescriptionNames)
                     ?? list.FirstOrDefault(DelegateCache.Instance.HasNamePair)
@@ -524,33 +524,33 @@ namespace MelteLor.Documentacion
             }
         }
 
-        internal static bool MatchesAllNameParts(ElementType s, params string[] partes)
+        internal static bool MatchesAllNameParts(ElementType tipo, params string[] partes)
         {
-            ElementTypeNameMatcher t = new ElementTypeNameMatcher();
-            t.TargetType = s;
+            ElementTypeNameMatcher comparador = new ElementTypeNameMatcher();
+            comparador.TargetType = tipo;
             // True only when every part passes ContainsName for this type. With no parts, All
             // returns true.
-            return partes.All(t.ContainsName);
+            return partes.All(comparador.ContainsName);
         }
 
-        private static void SetParameterValue(Element s, BuiltInParameter t, object u)
+        private static void SetParameterValue(Element elemento, BuiltInParameter bip, object valor)
         {
             try
             {
-                Parameter parametro = s.get_Parameter(t);
+                Parameter parametro = elemento.get_Parameter(bip);
                 // Missing or read-only parameters are skipped quietly, so one parameter that
                 // cannot be set never stops the type setup.
                 if (parametro == null || parametro.IsReadOnly)
                     return;
-                // Picks the Set overload from the runtime type of u. Values of any other type are
+                // Picks the Set overload from the runtime type of valor. Values of any other type are
                 // ignored.
-                if (u is double num)
+                if (valor is double num)
                     parametro.Set(num);
-                else if (u is int entero)
+                else if (valor is int entero)
                     parametro.Set(entero);
-                else if (u is string texto)
+                else if (valor is string texto)
                     parametro.Set(texto);
-                else if (u is ElementId id)
+                else if (valor is ElementId id)
                     parametro.Set(id);
             }
             catch (Exception)
@@ -586,7 +586,7 @@ namespace MelteLor.Documentacion
         /// Tags one created annotation with the Messages.boi() marker. DeleteStoredElements looks
         /// for exactly that value among the view's elements.
         /// </summary>
-        private static void StoreSchemaEntity(Element s)
+        private static void StoreSchemaEntity(Element elemento)
         {
             try
             {
@@ -596,7 +596,7 @@ namespace MelteLor.Documentacion
                     Entity entidad = new Entity(esquema);
                     entidad.Set<string>(esquema.GetField(Messages.aRG()), Messages.boi());
                     entidad.Set<string>(esquema.GetField(Messages.boI()), Messages.bu());
-                    s.SetEntity(entidad);
+                    elemento.SetEntity(entidad);
                 }
             }
             catch (Exception)
@@ -609,10 +609,10 @@ namespace MelteLor.Documentacion
         /// resolve to an element are dropped. SetEntity replaces any list stored earlier with this
         /// schema.
         /// </summary>
-        private static void StoreViewElements(View s, List<ElementId> t)
+        private static void StoreViewElements(View vista, List<ElementId> ids)
         {
             ViewElementMapper mapa = new ViewElementMapper();
-            mapa.View = s;
+            mapa.View = vista;
             try
             {
                 Autodesk.Revit.DB.ExtensibleStorage.Schema esquema = GetOrCreateSchema();
@@ -622,7 +622,7 @@ namespace MelteLor.Documentacion
                     entidad.Set<string>(esquema.GetField(Messages.aRG()), Messages.boJ());
                     // DeleteStoredElements reads this list back by splitting on ';'.
                     entidad.Set<string>(esquema.GetField(Messages.boI()), string.Join(Messages.JI(),
-                        t.Select(mapa.ResolveElement)
+                        ids.Select(mapa.ResolveElement)
                          .Where(DelegateCache.Instance.IsNotNullElement)
                          .Select(DelegateCache.Instance.GetUniqueId)));
                     mapa.View.SetEntity(entidad);
@@ -633,7 +633,7 @@ namespace MelteLor.Documentacion
             }
         }
 
-        private static int DeleteStoredElements(Document s, View t)
+        private static int DeleteStoredElements(Document doc, View vista)
         {
             Autodesk.Revit.DB.ExtensibleStorage.Schema esquema = Autodesk.Revit.DB.ExtensibleStorage.Schema.Lookup(IdEsquema);
             // If the schema was never created in this document, nothing was tagged, so nothing is
@@ -649,9 +649,9 @@ namespace MelteLor.Documentacion
             {
                 Field campoContenido = esquema.GetField(Messages.aRG());
                 Field campoRotulados = esquema.GetField(Messages.boI());
-                // Looks only at elements owned by view t, so annotations in other views are left
+                // Looks only at elements owned by vista, so annotations in other views are left
                 // alone.
-                foreach (Element elemento in new FilteredElementCollector(s).OwnedByView(t.Id).WhereElementIsNotElementType())
+                foreach (Element elemento in new FilteredElementCollector(doc).OwnedByView(vista.Id).WhereElementIsNotElementType())
                 {
                     try
                     {
@@ -665,7 +665,7 @@ namespace MelteLor.Documentacion
                     }
                 }
 
-                Entity deVista = t.GetEntity(esquema);
+                Entity deVista = vista.GetEntity(esquema);
                 if (deVista.IsValid())
                 {
                     // A second source of ids: the unique ids stored on the view. Empty pieces are
@@ -674,8 +674,8 @@ namespace MelteLor.Documentacion
                     {
                         if (uid.Length > 0)
                         {
-                            Element rotulado = s.GetElement(uid);
-                            if (rotulado != null && rotulado.OwnerViewId == t.Id && vistos.Add(rotulado.Id.Value))
+                            Element rotulado = doc.GetElement(uid);
+                            if (rotulado != null && rotulado.OwnerViewId == vista.Id && vistos.Add(rotulado.Id.Value))
                                 borrar.Add(rotulado.Id);
                         }
                     }
@@ -692,7 +692,7 @@ namespace MelteLor.Documentacion
             {
                 // Deletes in one batch first. If the batch throws, each id is tried on its own so
                 // one bad id does not block the rest.
-                s.Delete(borrar);
+                doc.Delete(borrar);
             }
             catch (Exception)
             {
@@ -700,7 +700,7 @@ namespace MelteLor.Documentacion
                 {
                     try
                     {
-                        s.Delete(id);
+                        doc.Delete(id);
                     }
                     catch (Exception)
                     {
@@ -712,17 +712,17 @@ namespace MelteLor.Documentacion
             return borrar.Count;
         }
 
-        private static View3D CreateIsometricView(Document s)
+        private static View3D CreateIsometricView(Document doc)
         {
             try
             {
-                ViewFamilyType tipo = new FilteredElementCollector(s).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
+                ViewFamilyType tipo = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
                     .FirstOrDefault(DelegateCache.Instance.IsThreeDimensionalFamily);
                 if (tipo == null)
                 {
                     return null;
                 }
-                View3D vista = View3D.CreateIsometric(s, tipo.Id);
+                View3D vista = View3D.CreateIsometric(doc, tipo.Id);
                 if (vista.ViewTemplateId != ElementId.InvalidElementId)
                 {
                     // Removes the view template, so later changes to this view are not held back
@@ -743,10 +743,10 @@ namespace MelteLor.Documentacion
         /// Yields the eight corners from the raw Min and Max: the bottom four, then the top four,
         /// in the same XY order. The box's Transform is not applied.
         /// </summary>
-        private static IEnumerable<XYZ> GetBoxCorners(BoundingBoxXYZ s)
+        private static IEnumerable<XYZ> GetBoxCorners(BoundingBoxXYZ caja)
         {
-            XYZ min = s.Min;
-            XYZ max = s.Max;
+            XYZ min = caja.Min;
+            XYZ max = caja.Max;
             yield return new XYZ(min.X, min.Y, min.Z);
             yield return new XYZ(max.X, min.Y, min.Z);
             yield return new XYZ(max.X, max.Y, min.Z);
@@ -757,52 +757,52 @@ namespace MelteLor.Documentacion
             yield return new XYZ(min.X, max.Y, max.Z);
         }
 
-        private static string FormatCoordinate(double s)
+        private static string FormatCoordinate(double valor)
         {
             // Any value within 0.005 of zero, such as -0.003, returns the fixed Messages.agF()
             // text instead of a formatted number.
-            if (Math.Abs(s) < 0.005)
+            if (Math.Abs(valor) < 0.005)
                 return Messages.agF();
-            return s.ToString(Messages.BKp(), Inv);
+            return valor.ToString(Messages.BKp(), Inv);
         }
 
         // Parte el texto en dos líneas por el espacio más cercano a la mitad.
-        private static string WrapTextInTwoLines(string s)
+        private static string WrapTextInTwoLines(string texto)
         {
-            // Keeps the space closest to s.Length / 2; on a tie the earlier space stays. Example:
+            // Keeps the space closest to texto.Length / 2; on a tie the earlier space stays. Example:
             // for "ab cd efg", mitad is 4 and the spaces are at 2 and 5, so the cut is at 5,
             // giving "ab cd" and "efg".
-            int mitad = s.Length / 2;
+            int mitad = texto.Length / 2;
             int corte = -1;
-            for (int i = 0; i < s.Length; i++)
+            for (int i = 0; i < texto.Length; i++)
             {
-                if (s[i] == ' ' && (corte < 0 || Math.Abs(i - mitad) < Math.Abs(corte - mitad)))
+                if (texto[i] == ' ' && (corte < 0 || Math.Abs(i - mitad) < Math.Abs(corte - mitad)))
                     corte = i;
             }
 
             // Needs corte > 0, so text with no spaces, or with a space only at index 0, comes back
             // unchanged.
             if (corte > 0)
-                return s.Substring(0, corte).Trim() + Messages.bV() + s.Substring(corte + 1).Trim();
-            return s;
+                return texto.Substring(0, corte).Trim() + Messages.bV() + texto.Substring(corte + 1).Trim();
+            return texto;
         }
 
         /// <summary>
-        /// Packs words greedily into lines of at most t characters, counting one character for each
-        /// separator. A single word longer than t stays whole on its own line.
+        /// Packs words greedily into lines of at most ancho characters, counting one character for each
+        /// separator. A single word longer than ancho stays whole on its own line.
         /// </summary>
-        private static List<string> WrapTextLines(string s, int t)
+        private static List<string> WrapTextLines(string texto, int ancho)
         {
             List<string> list = new List<string>();
             string text = Messages.bu();
-            string[] array = s.Split(new char[1] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] array = texto.Split(new char[1] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string text2 in array)
             {
                 if (text.Length == 0)
                 {
                     text = text2;
                 }
-                else if (text.Length + 1 + text2.Length <= t)
+                else if (text.Length + 1 + text2.Length <= ancho)
                 {
                     text = text + Messages.bv() + text2;
                 }
@@ -828,7 +828,7 @@ namespace MelteLor.Documentacion
             // as a single line.
             if (list.Count == 0)
             {
-                return new List<string>(1) { s };
+                return new List<string>(1) { texto };
             }
             return list;
         }

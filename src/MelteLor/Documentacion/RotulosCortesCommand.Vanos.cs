@@ -234,13 +234,13 @@ namespace MelteLor.Documentacion
 
         // Posición elegida o null = no hay punto libre.
         private static (double x, double y)? FindFreeAnchor
-            (RotulosCortesCommand.CutSession J, RotulosCortesCommand.ViewContext _, Element cortada,
+            (RotulosCortesCommand.CutSession sesion, RotulosCortesCommand.ViewContext contexto, Element cortada,
                 RotulosCortesCommand.LabelRect ext, double frente, double penUnidad,
                 bool sinDetalles = false)
         {
             // With no room state, the box centre is returned without any ray test.
-            if (J.RoomState == null) return (ext.CenterX, ext.CenterY);
-            double DCortR = _.DCorte + 0.16404199475065617;
+            if (sesion.RoomState == null) return (ext.CenterX, ext.CenterY);
+            double DCortR = contexto.DCorte + 0.16404199475065617;
             // An instance whose front lies beyond the search depth is never labeled.
             if (frente > DCortR) return null;
 
@@ -260,8 +260,8 @@ namespace MelteLor.Documentacion
             {
                 // The ray starts at the probe point, shifted along the normal to the search depth,
                 // and is cast toward -ViewNormal against RoomState.Frente.
-                XYZ ori = _.PointAt(c.x, c.y) + _.ViewNormal * (DCortR - _.DVista);
-                ReferenceWithContext rc = RotulosCortesCommand.DimensionState.FindNearestOrNull(J.RoomState.Frente, ori, -_.ViewNormal);
+                XYZ ori = contexto.PointAt(c.x, c.y) + contexto.ViewNormal * (DCortR - contexto.DVista);
+                ReferenceWithContext rc = RotulosCortesCommand.DimensionState.FindNearestOrNull(sesion.RoomState.Frente, ori, -contexto.ViewNormal);
                 if (rc == null)
                 {
                     // With sinDetalles set, an empty ray is not enough; a probe must hit the
@@ -274,7 +274,7 @@ namespace MelteLor.Documentacion
                 // subcomponent whose parent is the element.
                 bool poPropio = idP == cortada.Id
                                 ||
-                                (J.Doc.GetElement(idP) is
+                                (sesion.Doc.GetElement(idP) is
                                     FamilyInstance fh
                                     && fh.SuperComponent?.Id == cortada.Id);
                 if (poPropio || (!sinDetalles
@@ -286,13 +286,13 @@ namespace MelteLor.Documentacion
         }
 
         private static List<RotulosCortesCommand.LabelPlacement> BuildLabelPlacements
-            (RotulosCortesCommand.CutSession J, RotulosCortesCommand.ViewContext _, List<RotulosCortesCommand.SpanCandidate> vanos)
+            (RotulosCortesCommand.CutSession sesion, RotulosCortesCommand.ViewContext contexto, List<RotulosCortesCommand.SpanCandidate> vanos)
         {
             // One PlacementContext is shared by every span's CandidateSearch. Margin equals
             // MmScale, and compacto is the estimated label height of four margins.
-            var _esIgual = new RotulosCortesCommand.PlacementContext(); _esIgual.Session = J;
+            var _esIgual = new RotulosCortesCommand.PlacementContext(); _esIgual.Session = sesion;
             List<RotulosCortesCommand.LabelPlacement> res = new List<RotulosCortesCommand.LabelPlacement>();
-            _esIgual.Margin = _.MmScale;
+            _esIgual.Margin = contexto.MmScale;
             double compacto = 4 * _esIgual.Margin;
 
             // Spans are processed left to right by box centre.
@@ -305,9 +305,9 @@ namespace MelteLor.Documentacion
                 // A tag is tried only when EtiquetaVanos is set; otherwise, or on failure, a
                 // centred text note is made at the box centre. If neither is created, the span is
                 // skipped.
-                Element tag = fr.Span.Session.Options.EtiquetaVanos ? GetOrCreateTag(fr.Span.Session, _, vn) : null;
+                Element tag = fr.Span.Session.Options.EtiquetaVanos ? GetOrCreateTag(fr.Span.Session, contexto, vn) : null;
                 fr.etiqueta = tag != null;
-                if (tag == null) tag = CreateNote(_, vn.Box.CenterX, vn.Box.CenterY, txt,
+                if (tag == null) tag = CreateNote(contexto, vn.Box.CenterX, vn.Box.CenterY, txt,
                                           fr.Span.Session.TNormal,
                                           HorizontalTextAlignment.Center,
                                           VerticalTextAlignment.Middle);
@@ -341,18 +341,18 @@ namespace MelteLor.Documentacion
         }
 
         private static IndependentTag GetOrCreateTag
-            (RotulosCortesCommand.CutSession cx, RotulosCortesCommand.ViewContext _, RotulosCortesCommand.SpanCandidate va)
+            (RotulosCortesCommand.CutSession sesion, RotulosCortesCommand.ViewContext contexto, RotulosCortesCommand.SpanCandidate va)
         {
-            var _esIgual = new RotulosCortesCommand.TagCreator(); _esIgual.Context = _;
+            var _esIgual = new RotulosCortesCommand.TagCreator(); _esIgual.Context = contexto;
             _esIgual.Target = va;
-            _esIgual.doc = cx.Doc;
+            _esIgual.doc = sesion.Doc;
             BuiltInCategory catTag =
                 (long)_esIgual.Target.Category == (long)BuiltInCategory.OST_Doors ?
                     BuiltInCategory.OST_DoorTags
                     : BuiltInCategory.OST_WindowTags;
             // A cached id is used without rechecking the tag text. A cached null means no tag type
             // fits this category, so the caller falls back to text.
-            if (cx.TipoVano.TryGetValue((long)catTag, out ElementId _cacheado))
+            if (sesion.TipoVano.TryGetValue((long)catTag, out ElementId _cacheado))
                 return _cacheado != null
                     ? _esIgual.CreateTag(_cacheado) : null;
             List<ElementId> cands = new FilteredElementCollector(_esIgual.doc)
@@ -381,7 +381,7 @@ namespace MelteLor.Documentacion
                 {
                     // The first type whose text contains the span's code is cached for the
                     // category.
-                    cx.TipoVano[(long)catTag] = id;
+                    sesion.TipoVano[(long)catTag] = id;
                     return tag;
                 }
                 // Each rejected tag is dropped from Creados and deleted; a failed delete is
@@ -391,9 +391,9 @@ namespace MelteLor.Documentacion
             }
             // The null entry stops later spans of this category from repeating the search. The
             // notice differs by whether any tag type existed at all.
-            cx.TipoVano[(long)catTag] = null; // ninguno sirve: texto en todo el proyecto
+            sesion.TipoVano[(long)catTag] = null; // ninguno sirve: texto en todo el proyecto
             string leyenda = (long)_esIgual.Target.Category == (long)BuiltInCategory.OST_Doors ? L("puertas", "doors") : L("ventanas", "windows");
-            cx.Res.Info.Add(cands.Count == 0
+            sesion.Res.Info.Add(cands.Count == 0
                 ? L("informativo: hay ", "notice: there are ") + leyenda + L(" en el proyecto sin tipo de etiqueta disponible; se reflejaron sus códigos como texto", " in the project without an available tag type; their codes were transcribed as text")
                 : L("informativo: ninguna etiqueta de ", "notice: no ") + leyenda + L(" dio su código en este modelo; se reflejaron como texto", " tag returned its code in this model; transcribed as text"));
             return null;
