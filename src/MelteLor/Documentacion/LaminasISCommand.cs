@@ -49,9 +49,9 @@ namespace MelteLor.Documentacion
 
         #region Generación de las láminas
 
-        internal static (string, string, string, string) IsDefaultRoomName(string h)
+        internal static (string, string, string, string) IsDefaultRoomName(string titulo)
         {
-            Match i = Regex.Match(h ?? "", @"^(\d{2,3})\.(\d{2,3})(.*?)([A-Z]{3}).*$");
+            Match i = Regex.Match(titulo ?? "", @"^(\d{2,3})\.(\d{2,3})(.*?)([A-Z]{3}).*$");
 
             if (!i.Success)
             {
@@ -61,14 +61,14 @@ namespace MelteLor.Documentacion
             return (i.Groups[1].Value, i.Groups[2].Value, i.Groups[4].Value, i.Groups[3].Value);
         }
 
-        private static string GetUniqueSheetNumber(Document h, string raiz, string sub, string i, int j, ElementId k)
+        private static string GetUniqueSheetNumber(Document doc, string raiz, string sub, string parte, int numero, ElementId excluida)
         {
             string m = (raiz != null)
-                ? string.Format("PB IS {0} {1} {2} {3}", raiz, sub, i, j)
-                : string.Format("PB IS {0} POR PLANTA", j);
+                ? string.Format("PB IS {0} {1} {2} {3}", raiz, sub, parte, numero)
+                : string.Format("PB IS {0} POR PLANTA", numero);
 
-            HashSet<string> n = new HashSet<string>(from ViewSheet u in new FilteredElementCollector(h).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
-                                                   where u.Id != k
+            HashSet<string> n = new HashSet<string>(from ViewSheet u in new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
+                                                   where u.Id != excluida
                                                    select u.SheetNumber);
 
             if (!n.Contains(m))
@@ -78,7 +78,7 @@ namespace MelteLor.Documentacion
 
             if (raiz == null)
             {
-                for (int o = j + 1; o < 100; o++)
+                for (int o = numero + 1; o < 100; o++)
                 {
                     if (!n.Contains(string.Format("PB IS {0} POR PLANTA", o)))
                     {
@@ -100,12 +100,12 @@ namespace MelteLor.Documentacion
             }
         }
 
-        internal static void CopySheetParameters(Document h, ViewSheet i, ViewSheet j)
+        internal static void CopySheetParameters(Document doc, ViewSheet origen, ViewSheet destino)
         {
-            CopyMatchingParameters(i, j);
+            CopyMatchingParameters(origen, destino);
 
-            Element k = new FilteredElementCollector(h, i.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).FirstElement();
-            Element l = new FilteredElementCollector(h, j.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).FirstElement();
+            Element k = new FilteredElementCollector(doc, origen.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).FirstElement();
+            Element l = new FilteredElementCollector(doc, destino.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).FirstElement();
 
             if (k != null && l != null && k.GetTypeId() == l.GetTypeId())
             {
@@ -117,9 +117,9 @@ namespace MelteLor.Documentacion
         /// Quita las diacríticas (acentos, diéresis, tildes) de un texto en mayúsculas,
         /// para poder comparar nombres independientemente de cómo se escriban.
         /// </summary>
-        private static string RemoveDiacritics(string h)
+        private static string RemoveDiacritics(string texto)
         {
-            string m = h.ToUpperInvariant().Normalize(NormalizationForm.FormD);
+            string m = texto.ToUpperInvariant().Normalize(NormalizationForm.FormD);
             StringBuilder i = new StringBuilder();
 
             foreach (var j in m)
@@ -133,11 +133,11 @@ namespace MelteLor.Documentacion
             return i.ToString();
         }
 
-        private static ParameterFilterElement GetOrCreateSystemFilter(Document h, SystemDefinition i, Dictionary<ElementId, string> j)
+        private static ParameterFilterElement GetOrCreateSystemFilter(Document doc, SystemDefinition sistema, Dictionary<ElementId, string> clavesPorTipo)
         {
-            string nombre = "Filtro IS - " + i.Vista;
+            string nombre = "Filtro IS - " + sistema.Vista;
 
-            ParameterFilterElement l = new FilteredElementCollector(h).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().FirstOrDefault(x => x.Name == nombre);
+            ParameterFilterElement l = new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().FirstOrDefault(x => x.Name == nombre);
 
             List<ElementId> m = new List<ElementId>
             {
@@ -149,7 +149,7 @@ namespace MelteLor.Documentacion
 
             ElementId param = new ElementId(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM);
 
-            List<ElementFilter> n = j.Where(k => k.Value == i.Clave)
+            List<ElementFilter> n = clavesPorTipo.Where(k => k.Value == sistema.Clave)
                 .Select(k => (ElementFilter)new ElementParameterFilter(ParameterFilterRuleFactory.CreateNotEqualsRule(param, k.Key)))
                 .ToList();
 
@@ -162,13 +162,13 @@ namespace MelteLor.Documentacion
                 return l;
             }
 
-            return ParameterFilterElement.Create(h, nombre, m, o);
+            return ParameterFilterElement.Create(doc, nombre, m, o);
         }
 
 
-        private static ParameterFilterElement GetOrCreateSystemsFilter(Document h)
+        private static ParameterFilterElement GetOrCreateSystemsFilter(Document doc)
         {
-            ParameterFilterElement i = new FilteredElementCollector(h).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().FirstOrDefault(j => j.Name == "IS Sistemas");
+            ParameterFilterElement i = new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().FirstOrDefault(j => j.Name == "IS Sistemas");
 
             if (i != null)
             {
@@ -185,15 +185,15 @@ namespace MelteLor.Documentacion
 
             FilterRule rule = ParameterFilterRuleFactory.CreateHasValueParameterRule(new ElementId(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM));
 
-            return ParameterFilterElement.Create(h, "IS Sistemas", k, new ElementParameterFilter(rule));
+            return ParameterFilterElement.Create(doc, "IS Sistemas", k, new ElementParameterFilter(rule));
         }
 
-        private static (XYZ, XYZ) GetPipeBounds(List<Pipe> h)
+        private static (XYZ, XYZ) GetPipeBounds(List<Pipe> tubos)
         {
             List<double> i = new List<double>();
             List<double> j = new List<double>();
 
-            foreach (Pipe q in h)
+            foreach (Pipe q in tubos)
             {
                 if (!(q.Location is LocationCurve curva))
                     continue;
@@ -223,10 +223,10 @@ namespace MelteLor.Documentacion
         /// y corte a 1,2 m sobre el nivel; el inferior y la profundidad de vista se
         /// calculan a partir de las tuberías del nivel.
         /// </summary>
-        private static void AdjustViewRange(ViewPlan h, Level i, string j, IEnumerable<Pipe> k)
+        private static void AdjustViewRange(ViewPlan vista, Level nivel, string clave, IEnumerable<Pipe> tubos)
         {
-            double y = ComputeViewDepth(i, k, (j == SistemasIS.AguaPotable || j == SistemasIS.AguasResiduales) ? -0.9 : -0.3);
-            PlanViewRange l = h.GetViewRange();
+            double y = ComputeViewDepth(nivel, tubos, (clave == SistemasIS.AguaPotable || clave == SistemasIS.AguasResiduales) ? -0.9 : -0.3);
+            PlanViewRange l = vista.GetViewRange();
 
             var p = new (PlanViewPlane Plane, double offsetMetros)[]
             {
@@ -238,13 +238,13 @@ namespace MelteLor.Documentacion
 
             foreach (var (Plane, offsetMetros) in p)
             {
-                l.SetLevelId(Plane, i.Id);
+                l.SetLevelId(Plane, nivel.Id);
                 l.SetOffset(Plane, offsetMetros * (1.0 / 0.3048)); // metros a pies
             }
 
             try
             {
-                h.SetViewRange(l);
+                vista.SetViewRange(l);
             }
             catch (Exception)
             {
@@ -259,12 +259,12 @@ namespace MelteLor.Documentacion
         /// 0,1 m. El resultado no baja de -3 m si no hay niveles inferiores con
         /// tuberías, ni de -1,5 m si los hay. Sin tubos devuelve el valor por defecto.
         /// </summary>
-        internal static double ComputeViewDepth(Level h, IEnumerable<Element> i, double j)
+        internal static double ComputeViewDepth(Level nivel, IEnumerable<Element> elementos, double porDefecto)
         {
-            double z0 = h.ProjectElevation;
+            double z0 = nivel.ProjectElevation;
             double l = double.MaxValue;
 
-            foreach (Element k in i)
+            foreach (Element k in elementos)
             {
                 if (!(k.Location is LocationCurve curva))
                     continue;
@@ -286,19 +286,19 @@ namespace MelteLor.Documentacion
 
             if (l == double.MaxValue)
             {
-                return j;
+                return porDefecto;
             }
 
-            HashSet<long> conTubos = new HashSet<long>(new FilteredElementCollector(h.Document).OfClass(typeof(MEPCurve)).Cast<MEPCurve>().Where(m => m.ReferenceLevel != null).Select(m => m.ReferenceLevel.Id.Value));
+            HashSet<long> conTubos = new HashSet<long>(new FilteredElementCollector(nivel.Document).OfClass(typeof(MEPCurve)).Cast<MEPCurve>().Where(m => m.ReferenceLevel != null).Select(m => m.ReferenceLevel.Id.Value));
 
-            bool b = !new FilteredElementCollector(h.Document).OfClass(typeof(Level)).Cast<Level>().Any(m => m.ProjectElevation < z0 - 1e-6 && conTubos.Contains(m.Id.Value));
+            bool b = !new FilteredElementCollector(nivel.Document).OfClass(typeof(Level)).Cast<Level>().Any(m => m.ProjectElevation < z0 - 1e-6 && conTubos.Contains(m.Id.Value));
 
-            return Math.Max(Math.Min(j, b ? -3.0 : -1.5), Math.Min(j, (l - z0) / MetrosAPies - 0.1));
+            return Math.Max(Math.Min(porDefecto, b ? -3.0 : -1.5), Math.Min(porDefecto, (l - z0) / MetrosAPies - 0.1));
         }
 
-        private static bool IsSystemSheet(Document h, ViewSheet i)
+        private static bool IsSystemSheet(Document doc, ViewSheet hoja)
         {
-            string n = RemoveDiacritics(i.Name ?? "");
+            string n = RemoveDiacritics(hoja.Name ?? "");
 
             bool esSistemaPv = n.Contains("IS") && Sistemas.Any(s =>
                 n.StartsWith(RemoveDiacritics(s.Nombre) + " ", StringComparison.Ordinal));
@@ -310,9 +310,9 @@ namespace MelteLor.Documentacion
                 return false;
             }
 
-            return i.GetAllViewports().All(vpId =>
-                h.GetElement(vpId) is Viewport vp &&
-                h.GetElement(vp.ViewId) is View vist &&
+            return hoja.GetAllViewports().All(vpId =>
+                doc.GetElement(vpId) is Viewport vp &&
+                doc.GetElement(vp.ViewId) is View vist &&
                 (vist.ViewType == ViewType.Legend || vist.Name.StartsWith("IS - ", StringComparison.Ordinal)));
         }
 
@@ -320,12 +320,12 @@ namespace MelteLor.Documentacion
         /// Devuelve, para cada vínculo cargado del documento, su identificador, el
         /// título del documento vinculado y si se ignora en la lámina.
         /// </summary>
-        internal static List<(ElementId id, string nombre, bool ignorado)> BuildLinkList(Document h)
+        internal static List<(ElementId id, string nombre, bool ignorado)> BuildLinkList(Document doc)
         {
-            string i = ParseLinkName(h.Title).Item1;
+            string i = ParseLinkName(doc.Title).Item1;
             List<(ElementId, string, bool)> j = new List<(ElementId, string, bool)>();
 
-            foreach (RevitLinkInstance l in new FilteredElementCollector(h).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>())
+            foreach (RevitLinkInstance l in new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>())
             {
                 Document m = null;
                 try { m = l.GetLinkDocument(); } catch (Exception) { }
@@ -345,9 +345,9 @@ namespace MelteLor.Documentacion
         /// anfitrión (ambas numéricas y no nulas), o su código de disciplina es uno
         /// de los que no se anotan en la lámina.
         /// </summary>
-        internal static bool IsSameZone(string h, string zonaHost)
+        internal static bool IsSameZone(string nombreVinculo, string zonaHost)
         {
-            var (zonaLink, matriz) = ParseLinkName(h);
+            var (zonaLink, matriz) = ParseLinkName(nombreVinculo);
 
             if (int.TryParse(zonaLink, out int i)
                 && int.TryParse(zonaHost, out int j)
@@ -367,9 +367,9 @@ namespace MelteLor.Documentacion
                  || matriz == "R25X_FP");
         }
 
-        private static (string, string) ParseLinkName(string h)
+        private static (string, string) ParseLinkName(string nombre)
         {
-            Match i = Regex.Match(RemoveDiacritics(h ?? ""), @"^(?:(\d+)[._-])?([A-Z0-9_]+)");
+            Match i = Regex.Match(RemoveDiacritics(nombre ?? ""), @"^(?:(\d+)[._-])?([A-Z0-9_]+)");
 
             if (!i.Success)
             {
@@ -383,7 +383,7 @@ namespace MelteLor.Documentacion
         /// Oculta en la vista los vínculos ignorados; el resto, y los que no se
         /// pueden ocultar, se muestran en medio tono.
         /// </summary>
-        internal static void ApplyLinkVisibility(Document h, View i, List<(ElementId id, string nombre, bool ignorado)> vinculos)
+        internal static void ApplyLinkVisibility(Document doc, View vista, List<(ElementId id, string nombre, bool ignorado)> vinculos)
         {
             if (vinculos.Count == 0)
             {
@@ -394,9 +394,9 @@ namespace MelteLor.Documentacion
             {
                 ElementId id = new ElementId(BuiltInCategory.OST_RvtLinks);
 
-                if (i.CanCategoryBeHidden(id))
+                if (vista.CanCategoryBeHidden(id))
                 {
-                    i.SetCategoryHidden(id, false);
+                    vista.SetCategoryHidden(id, false);
                 }
             }
             catch (Exception) { }
@@ -413,8 +413,8 @@ namespace MelteLor.Documentacion
                 {
                     try
                     {
-                        Element vincular = h.GetElement(id);
-                        ocultado = (vincular != null) && vincular.CanBeHidden(i) && !vincular.IsHidden(i);
+                        Element vincular = doc.GetElement(id);
+                        ocultado = (vincular != null) && vincular.CanBeHidden(vista) && !vincular.IsHidden(vista);
                     }
                     catch (Exception) { }
                 }
@@ -433,7 +433,7 @@ namespace MelteLor.Documentacion
             {
                 try
                 {
-                    i.HideElements(ids);
+                    vista.HideElements(ids);
                 }
                 catch (Exception)
                 {
@@ -448,7 +448,7 @@ namespace MelteLor.Documentacion
             {
                 try
                 {
-                    i.SetElementOverrides(elemento, medio);
+                    vista.SetElementOverrides(elemento, medio);
                 }
                 catch (Exception) { }
             }
@@ -466,14 +466,14 @@ namespace MelteLor.Documentacion
                 + "\n";
         }
 
-        private static ElementType GetMostUsedPlanViewportType(Document h)
+        private static ElementType GetMostUsedPlanViewportType(Document doc)
         {
-            var i = new FilteredElementCollector(h).OfClass(typeof(Viewport)).Cast<Viewport>()
-                .Where(v => h.GetElement(v.ViewId) is ViewPlan);
+            var i = new FilteredElementCollector(doc).OfClass(typeof(Viewport)).Cast<Viewport>()
+                .Where(v => doc.GetElement(v.ViewId) is ViewPlan);
 
             var j = i.GroupBy(v => v.GetTypeId()).OrderByDescending(g => g.Count()).FirstOrDefault();
 
-            return (j == null) ? null : h.GetElement(j.Key) as ElementType;
+            return (j == null) ? null : doc.GetElement(j.Key) as ElementType;
         }
 
         #endregion
@@ -481,11 +481,11 @@ namespace MelteLor.Documentacion
 
         #region Recogida de datos IS
 
-        internal static void CopyMatchingParameters(Autodesk.Revit.DB.Element h, Autodesk.Revit.DB.Element i)
+        internal static void CopyMatchingParameters(Autodesk.Revit.DB.Element origen, Autodesk.Revit.DB.Element destino)
         {
-            if (h == null || i == null) return;
+            if (origen == null || destino == null) return;
 
-            foreach (Parameter p in h.Parameters)
+            foreach (Parameter p in origen.Parameters)
             {
                 if (p.IsReadOnly || !p.HasValue) continue;
 
@@ -501,7 +501,7 @@ namespace MelteLor.Documentacion
                     || bip == Autodesk.Revit.DB.BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM
                     || bip == Autodesk.Revit.DB.BuiltInParameter.SYMBOL_ID_PARAM) continue;
 
-                Parameter q = i.get_Parameter(p.Definition);
+                Parameter q = destino.get_Parameter(p.Definition);
 
                 if (q == null || q.IsReadOnly || q.StorageType != p.StorageType) continue;
 
@@ -519,9 +519,9 @@ namespace MelteLor.Documentacion
         }
 
         #endregion
-        internal static double GetPercentile(List<double> h, double i)
+        internal static double GetPercentile(List<double> valores, double fraccion)
         {
-            return h[ValueHelpers.Clamp((int)Math.Round(i * (h.Count - 1)), 0, h.Count - 1)];
+            return valores[ValueHelpers.Clamp((int)Math.Round(fraccion * (valores.Count - 1)), 0, valores.Count - 1)];
         }
 
         /// <summary>
