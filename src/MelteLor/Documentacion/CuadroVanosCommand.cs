@@ -205,8 +205,8 @@ namespace MelteLor.Documentacion
         /// Excludes nested instances, those with a SuperComponent, so only top-level doors and
         /// windows are counted and scheduled.
         /// </summary>
-        internal static List<FamilyInstance> CollectInstances(Document c, BuiltInCategory d)
-            => new FilteredElementCollector(c).OfCategory(d).OfClass(typeof(FamilyInstance))
+        internal static List<FamilyInstance> CollectInstances(Document doc, BuiltInCategory categoria)
+            => new FilteredElementCollector(doc).OfCategory(categoria).OfClass(typeof(FamilyInstance))
                 .Cast<FamilyInstance>().Where(f => f.SuperComponent == null).ToList();
 
         /// <summary>
@@ -214,11 +214,11 @@ namespace MelteLor.Documentacion
         /// qualifies. Example: given width 0.9 and height 2.1, passed as width then height, it
         /// returns 0.9; with no width parameter it returns 2.1.
         /// </summary>
-        internal static double ReadDimension(FamilySymbol c, params BuiltInParameter[] ps)
+        internal static double ReadDimension(FamilySymbol tipo, params BuiltInParameter[] ps)
         {
             foreach (var p2 in ps)
             {
-                var p = c.get_Parameter(p2);
+                var p = tipo.get_Parameter(p2);
                 if (p != null && p.StorageType == StorageType.Double && p.AsDouble() > 0) return p.AsDouble();
             }
             return 0;
@@ -228,20 +228,20 @@ namespace MelteLor.Documentacion
         /// True only for non-blank text whose trimmed characters are all digits: " 12 " gives true,
         /// while "P1" and "" give false.
         /// </summary>
-        internal static bool IsDefaultRoomName(string c) => !string.IsNullOrWhiteSpace(c) && c.Trim().All(char.IsDigit);
+        internal static bool IsDefaultRoomName(string marca) => !string.IsNullOrWhiteSpace(marca) && marca.Trim().All(char.IsDigit);
 
         /// <summary>
         /// Writes a new type mark to each pending type of the given instances and returns how many
-        /// marks were written. d is the mark prefix, e and f are the width and height parameters
-        /// used for ordering, and g also treats numeric marks as pending.
+        /// marks were written. prefijo is the mark prefix, parametroAncho and parametroAlto are the width and height parameters
+        /// used for ordering, and incluirNumeros also treats numeric marks as pending.
         /// </summary>
-        internal static int NumberTypes(List<FamilyInstance> c, string d, BuiltInParameter e, BuiltInParameter f, bool g = false)
+        internal static int NumberTypes(List<FamilyInstance> instancias, string prefijo, BuiltInParameter parametroAncho, BuiltInParameter parametroAlto, bool incluirNumeros = false)
         {
-            var tipos = SystemHelpers.DistinctBy(c.Select(x => x.Symbol), x => x.Id).ToList();
+            var tipos = SystemHelpers.DistinctBy(instancias.Select(x => x.Symbol), x => x.Id).ToList();
             Func<FamilySymbol, bool> pendiente = x =>
             {
                 string m = x.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_MARK)?.AsString();
-                return string.IsNullOrWhiteSpace(m) || g && IsDefaultRoomName(m);
+                return string.IsNullOrWhiteSpace(m) || incluirNumeros && IsDefaultRoomName(m);
             };
             // Marks kept by non-pending types, compared case-insensitively, so generated marks
             // never repeat them.
@@ -253,13 +253,13 @@ namespace MelteLor.Documentacion
             var candidatos = tipos.Where(pendiente).ToList();
             // Sorted by smallest width first, then smallest height; types with no positive
             // dimension read as 0 and come first.
-            foreach (var t in candidatos.OrderBy(x => ReadDimension(x, e, BuiltInParameter.FAMILY_WIDTH_PARAM)).ThenBy(x => ReadDimension(x, f, BuiltInParameter.FAMILY_HEIGHT_PARAM)))
+            foreach (var t in candidatos.OrderBy(x => ReadDimension(x, parametroAncho, BuiltInParameter.FAMILY_WIDTH_PARAM)).ThenBy(x => ReadDimension(x, parametroAlto, BuiltInParameter.FAMILY_HEIGHT_PARAM)))
             {
                 string marca;
                 // Skips every counter value whose mark is already taken. Example: if the second
                 // generated mark belongs to a kept type, that value is passed over and the
                 // candidate gets the third.
-                do { marca = d + (k++).ToString(Resources.Messages.abl()); } while (usados.Contains(marca));
+                do { marca = prefijo + (k++).ToString(Resources.Messages.abl()); } while (usados.Contains(marca));
                 var p = t.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_MARK);
                 // A missing or read-only mark is left unchanged, but its counter value stays
                 // consumed.
