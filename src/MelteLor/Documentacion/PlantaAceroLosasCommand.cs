@@ -37,15 +37,15 @@ namespace MelteLor.Documentacion
         internal const string ClaveLamina = "PlantaAceroLosas";
 
         /// <summary>
-        /// Estimates the model-space size of a text from its character count. When w is true the
-        /// per-character factor is 0.66, otherwise 0.62. The height is 1.4 times v. Both are
-        /// multiplied by v in millimetres, converted to feet, and scaled by x. Example: "ABC" with
-        /// v=2.5, w=false and x=50 gives 3·0.62·2.5 = 4.65 mm, times 50 = 232.5 mm, about 0.763 ft
+        /// Estimates the model-space size of a text from its character count. When negrita is true the
+        /// per-character factor is 0.66, otherwise 0.62. The height is 1.4 times altura. Both are
+        /// multiplied by altura in millimetres, converted to feet, and scaled by escala. Example: "ABC" with
+        /// altura=2.5, negrita=false and escala=50 gives 3·0.62·2.5 = 4.65 mm, times 50 = 232.5 mm, about 0.763 ft
         /// wide.
         /// </summary>
-        private static (double w, double h) MeasureText(string texto, double v, bool w, int x)
+        private static (double w, double h) MeasureText(string texto, double altura, bool negrita, int escala)
         {
-            return (texto.Length * (w ? .66 : .62) * v * MmToFeet * x, 1.4 * v * MmToFeet * x);
+            return (texto.Length * (negrita ? .66 : .62) * altura * MmToFeet * escala, 1.4 * altura * MmToFeet * escala);
         }
 
         private const string EstiloInferior = "MelteLor - Acero inferior";
