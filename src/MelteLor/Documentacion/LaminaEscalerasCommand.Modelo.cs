@@ -17,14 +17,14 @@ namespace MelteLor.Documentacion;
 public partial class LaminaEscalerasCommand : ComandoSeguro
 {
     /// <summary>
-    /// Returns 0 when y equals the gD resource string, 1 when it equals bEZ, and 2 for any other
+    /// Returns 0 when modo equals the gD resource string, 1 when it equals bEZ, and 2 for any other
     /// value.
     /// </summary>
-    internal static int ClassifyMode(string y)
+    internal static int ClassifyMode(string modo)
     {
-        if (!(y == Resources.Messages.gD()))
+        if (!(modo == Resources.Messages.gD()))
         {
-            if (!(y == Resources.Messages.bEZ()))
+            if (!(modo == Resources.Messages.bEZ()))
             {
                 return 2;
             }
@@ -179,14 +179,14 @@ public partial class LaminaEscalerasCommand : ComandoSeguro
         /// Offset from Origin dotted with AxisX. In non-Plano mode with unit axes, this undoes the
         /// y term of PointAt.
         /// </summary>
-        public double ProjectOnX(XYZ y)
+        public double ProjectOnX(XYZ punto)
         {
-            return (y - this.Origin).DotProduct(this.AxisX);
+            return (punto - this.Origin).DotProduct(this.AxisX);
         }
 
-        public double ProjectOnZ(XYZ y)
+        public double ProjectOnZ(XYZ punto)
         {
-            return (y - this.Origin).DotProduct(this.AxisZ);
+            return (punto - this.Origin).DotProduct(this.AxisZ);
         }
 
         /// <summary>

@@ -114,7 +114,7 @@ namespace MelteLor.Documentacion
         }
 
         // -----------------------------------------------------------------
-        private static DetailViewResult CreateSheetView(Document doc, ViewFamilyType rAf,
+        private static DetailViewResult CreateSheetView(Document doc, ViewFamilyType tipoSeccion,
                          StairFlight run1, List<StairFlight> tramos, int escala, double plimit,
                          bool relleno, bool muestrasAcero, bool conNotas, string escTexto,
                          DimensionOutcome anotacion, DrawingCounts argAcero, List<string> errs)
@@ -166,7 +166,7 @@ namespace MelteLor.Documentacion
                     Min = new XYZ(-(aR - aL) / 2, -(zT - aZ) / 2, 0),
                     Max = new XYZ((aR - aL) / 2, (zT - aZ) / 2, prof)
                 };
-                sec = ViewSection.CreateSection(doc, rAf.Id, bbx);
+                sec = ViewSection.CreateSection(doc, tipoSeccion.Id, bbx);
                 if (sec.RightDirection.DotProduct(run1.Direction) > 0.5 || flip) break;
                 doc.Delete(sec.Id);
                 sec = null;
@@ -352,14 +352,14 @@ namespace MelteLor.Documentacion
                 try { v.HideElements(hosp); } catch (Exception) { }
         }
 
-        private static void SetCropBox(ViewSection sec, CircleContext g, double a, double b, double c, double e)
+        private static void SetCropBox(ViewSection sec, CircleContext g, double xMin, double zMin, double xMax, double zMax)
         {
             BoundingBoxXYZ cb = sec.CropBox;
             Transform inv = cb.Transform.Inverse;
             // All four corners are mapped into the crop box's local frame, because after the
             // inverse transform the extremes may come from any corner. Only X and Y are refitted,
             // and the box's depth in Z keeps its old Min and Max.
-            List<XYZ> ps = new XYZ[] { g.PointAt(a, b), g.PointAt(c, e), g.PointAt(a, e), g.PointAt(c, b) }
+            List<XYZ> ps = new XYZ[] { g.PointAt(xMin, zMin), g.PointAt(xMax, zMax), g.PointAt(xMin, zMax), g.PointAt(xMax, zMin) }
                 .Select(inv.OfPoint).ToList();
             cb.Min = new XYZ(ps.Min(p => p.X), ps.Min(p => p.Y), cb.Min.Z);
             cb.Max = new XYZ(ps.Max(p => p.X), ps.Max(p => p.Y), cb.Max.Z);
