@@ -93,14 +93,14 @@ namespace MelteLor.Documentacion
 
             internal bool IsNear(ValueTuple<long, LabelRect> v)
             {
-                ValueTuple<long, LabelRect> valueTuple = v;
-                LabelRect item = valueTuple.Item2;
-                ValueTuple<double, double> valueTuple2 = new ValueTuple<double, double>(PointU, PointZ);
+                ValueTuple<long, LabelRect> entrada = v;
+                LabelRect caja = entrada.Item2;
+                ValueTuple<double, double> punto = new ValueTuple<double, double>(PointU, PointZ);
                 // Tolerance is two units of MmScale; with MmScale 0.5 the rectangle grows by 1.0
                 // on every side before the containment test.
                 double dentroM = 2d * Scorer.Parameters.MmScale;
                 // Only the rectangle is tested; the long in the tuple plays no part.
-                return item.Inflate(dentroM).ContainsPoint(valueTuple2.Item1, valueTuple2.Item2);
+                return caja.Inflate(dentroM).ContainsPoint(punto.Item1, punto.Item2);
             }
         }
 
@@ -108,19 +108,19 @@ namespace MelteLor.Documentacion
         {
             internal IEnumerable<ElementId> GetFacadeWalls(Level s)
             {
-                IEnumerable<ElementId> result;
+                IEnumerable<ElementId> muros;
                 // Levels with no entry in the map get a new empty list rather than null, so
                 // callers can enumerate the result without checking.
-                if (!Finishes.MurosFachada.TryGetValue(((Element)s).Id.Value, out var value2))
+                if (!Finishes.MurosFachada.TryGetValue(((Element)s).Id.Value, out var registrados))
                 {
-                    IEnumerable<ElementId> enumerable = new List<ElementId>();
-                    result = enumerable;
+                    IEnumerable<ElementId> vacia = new List<ElementId>();
+                    muros = vacia;
                 }
                 else
                 {
-                    result = value2;
+                    muros = registrados;
                 }
-                return result;
+                return muros;
             }
 
             internal bool IsVisible(ElementId s)

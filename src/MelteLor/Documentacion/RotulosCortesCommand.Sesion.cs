@@ -793,44 +793,44 @@ namespace MelteLor.Documentacion
         /// </summary>
         private static List<string> WrapTextLines(string texto, int ancho)
         {
-            List<string> list = new List<string>();
-            string text = Messages.bu();
-            string[] array = texto.Split(new char[1] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (string text2 in array)
+            List<string> lineas = new List<string>();
+            string linea = Messages.bu();
+            string[] palabras = texto.Split(new char[1] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (string palabra in palabras)
             {
-                if (text.Length == 0)
+                if (linea.Length == 0)
                 {
-                    text = text2;
+                    linea = palabra;
                 }
-                else if (text.Length + 1 + text2.Length <= ancho)
+                else if (linea.Length + 1 + palabra.Length <= ancho)
                 {
-                    text = text + Messages.bv() + text2;
+                    linea = linea + Messages.bv() + palabra;
                 }
                 else
                 {
-                    list.Add(text);
-                    text = text2;
+                    lineas.Add(linea);
+                    linea = palabra;
                 }
             }
 
-            if (text.Length > 0)
+            if (linea.Length > 0)
             {
-                list.Add(text);
+                lineas.Add(linea);
             }
             // Keeps at most four lines. Messages.bKf() is added to the fourth line to show that
             // text was cut off.
-            if (list.Count > 4)
+            if (lineas.Count > 4)
             {
-                list = list.Take(4).ToList();
-                list[3] = list[3] + Messages.bKf();
+                lineas = lineas.Take(4).ToList();
+                lineas[3] = lineas[3] + Messages.bKf();
             }
             // Text that is empty or only spaces has no words, so the original string is returned
             // as a single line.
-            if (list.Count == 0)
+            if (lineas.Count == 0)
             {
                 return new List<string>(1) { texto };
             }
-            return list;
+            return lineas;
         }
     }
 }
