@@ -51,52 +51,52 @@ namespace MelteLor.Documentacion
 
         internal static (string, string, string, string) IsDefaultRoomName(string titulo)
         {
-            Match i = Regex.Match(titulo ?? "", @"^(\d{2,3})\.(\d{2,3})(.*?)([A-Z]{3}).*$");
+            Match coincidencia = Regex.Match(titulo ?? "", @"^(\d{2,3})\.(\d{2,3})(.*?)([A-Z]{3}).*$");
 
-            if (!i.Success)
+            if (!coincidencia.Success)
             {
                 return (null, null, null, "");
             }
 
-            return (i.Groups[1].Value, i.Groups[2].Value, i.Groups[4].Value, i.Groups[3].Value);
+            return (coincidencia.Groups[1].Value, coincidencia.Groups[2].Value, coincidencia.Groups[4].Value, coincidencia.Groups[3].Value);
         }
 
         private static string GetUniqueSheetNumber(Document doc, string raiz, string sub, string parte, int numero, ElementId excluida)
         {
-            string m = (raiz != null)
+            string candidato = (raiz != null)
                 ? string.Format("PB IS {0} {1} {2} {3}", raiz, sub, parte, numero)
                 : string.Format("PB IS {0} POR PLANTA", numero);
 
-            HashSet<string> n = new HashSet<string>(from ViewSheet u in new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
-                                                   where u.Id != excluida
-                                                   select u.SheetNumber);
+            HashSet<string> usados = new HashSet<string>(from ViewSheet hoja in new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
+                                                   where hoja.Id != excluida
+                                                   select hoja.SheetNumber);
 
-            if (!n.Contains(m))
+            if (!usados.Contains(candidato))
             {
-                return m;
+                return candidato;
             }
 
             if (raiz == null)
             {
-                for (int o = numero + 1; o < 100; o++)
+                for (int otro = numero + 1; otro < 100; otro++)
                 {
-                    if (!n.Contains(string.Format("PB IS {0} POR PLANTA", o)))
+                    if (!usados.Contains(string.Format("PB IS {0} POR PLANTA", otro)))
                     {
-                        return string.Format("PB IS {0} POR PLANTA", o);
+                        return string.Format("PB IS {0} POR PLANTA", otro);
                     }
                 }
             }
 
-            int p = 1;
+            int indice = 1;
 
             while (true)
             {
-                if (!n.Contains(m + " " + ((p > 1) ? p.ToString() : "")))
+                if (!usados.Contains(candidato + " " + ((indice > 1) ? indice.ToString() : "")))
                 {
-                    return m + " " + ((p > 1) ? p.ToString() : "");
+                    return candidato + " " + ((indice > 1) ? indice.ToString() : "");
                 }
 
-                p++;
+                indice++;
             }
         }
 
@@ -104,12 +104,12 @@ namespace MelteLor.Documentacion
         {
             CopyMatchingParameters(origen, destino);
 
-            Element k = new FilteredElementCollector(doc, origen.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).FirstElement();
-            Element l = new FilteredElementCollector(doc, destino.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).FirstElement();
+            Element cajetinOrigen = new FilteredElementCollector(doc, origen.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).FirstElement();
+            Element cajetinDestino = new FilteredElementCollector(doc, destino.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).FirstElement();
 
-            if (k != null && l != null && k.GetTypeId() == l.GetTypeId())
+            if (cajetinOrigen != null && cajetinDestino != null && cajetinOrigen.GetTypeId() == cajetinDestino.GetTypeId())
             {
-                CopyMatchingParameters(k, l);
+                CopyMatchingParameters(cajetinOrigen, cajetinDestino);
             }
         }
 
@@ -119,27 +119,27 @@ namespace MelteLor.Documentacion
         /// </summary>
         private static string RemoveDiacritics(string texto)
         {
-            string m = texto.ToUpperInvariant().Normalize(NormalizationForm.FormD);
-            StringBuilder i = new StringBuilder();
+            string descompuesto = texto.ToUpperInvariant().Normalize(NormalizationForm.FormD);
+            StringBuilder resultado = new StringBuilder();
 
-            foreach (var j in m)
+            foreach (var caracter in descompuesto)
             {
-                if (CharUnicodeInfo.GetUnicodeCategory(j) != UnicodeCategory.NonSpacingMark)
+                if (CharUnicodeInfo.GetUnicodeCategory(caracter) != UnicodeCategory.NonSpacingMark)
                 {
-                    i.Append(j);
+                    resultado.Append(caracter);
                 }
             }
 
-            return i.ToString();
+            return resultado.ToString();
         }
 
         private static ParameterFilterElement GetOrCreateSystemFilter(Document doc, SystemDefinition sistema, Dictionary<ElementId, string> clavesPorTipo)
         {
             string nombre = "Filtro IS - " + sistema.Vista;
 
-            ParameterFilterElement l = new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().FirstOrDefault(x => x.Name == nombre);
+            ParameterFilterElement existente = new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().FirstOrDefault(x => x.Name == nombre);
 
-            List<ElementId> m = new List<ElementId>
+            List<ElementId> categorias = new List<ElementId>
             {
                 new ElementId(BuiltInCategory.OST_PipeCurves),
                 new ElementId(BuiltInCategory.OST_PipeFitting),
@@ -149,33 +149,33 @@ namespace MelteLor.Documentacion
 
             ElementId param = new ElementId(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM);
 
-            List<ElementFilter> n = clavesPorTipo.Where(k => k.Value == sistema.Clave)
-                .Select(k => (ElementFilter)new ElementParameterFilter(ParameterFilterRuleFactory.CreateNotEqualsRule(param, k.Key)))
+            List<ElementFilter> reglas = clavesPorTipo.Where(par => par.Value == sistema.Clave)
+                .Select(par => (ElementFilter)new ElementParameterFilter(ParameterFilterRuleFactory.CreateNotEqualsRule(param, par.Key)))
                 .ToList();
 
-            ElementFilter o = n.Count == 1 ? n[0] : new LogicalAndFilter(n);
+            ElementFilter filtro = reglas.Count == 1 ? reglas[0] : new LogicalAndFilter(reglas);
 
-            if (l != null)
+            if (existente != null)
             {
-                l.SetCategories(m);
-                l.SetElementFilter(o);
-                return l;
+                existente.SetCategories(categorias);
+                existente.SetElementFilter(filtro);
+                return existente;
             }
 
-            return ParameterFilterElement.Create(doc, nombre, m, o);
+            return ParameterFilterElement.Create(doc, nombre, categorias, filtro);
         }
 
 
         private static ParameterFilterElement GetOrCreateSystemsFilter(Document doc)
         {
-            ParameterFilterElement i = new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().FirstOrDefault(j => j.Name == "IS Sistemas");
+            ParameterFilterElement existente = new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().FirstOrDefault(f => f.Name == "IS Sistemas");
 
-            if (i != null)
+            if (existente != null)
             {
-                return i;
+                return existente;
             }
 
-            var k = new List<ElementId>
+            var categorias = new List<ElementId>
             {
                 new ElementId(BuiltInCategory.OST_PipeCurves),
                 new ElementId(BuiltInCategory.OST_PipeFitting),
@@ -185,37 +185,37 @@ namespace MelteLor.Documentacion
 
             FilterRule rule = ParameterFilterRuleFactory.CreateHasValueParameterRule(new ElementId(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM));
 
-            return ParameterFilterElement.Create(doc, "IS Sistemas", k, new ElementParameterFilter(rule));
+            return ParameterFilterElement.Create(doc, "IS Sistemas", categorias, new ElementParameterFilter(rule));
         }
 
         private static (XYZ, XYZ) GetPipeBounds(List<Pipe> tubos)
         {
-            List<double> i = new List<double>();
-            List<double> j = new List<double>();
+            List<double> xs = new List<double>();
+            List<double> ys = new List<double>();
 
-            foreach (Pipe q in tubos)
+            foreach (Pipe tubo in tubos)
             {
-                if (!(q.Location is LocationCurve curva))
+                if (!(tubo.Location is LocationCurve curva))
                     continue;
 
-                foreach (XYZ l in new[] { curva.Curve.GetEndPoint(0), curva.Curve.GetEndPoint(1) })
+                foreach (XYZ punto in new[] { curva.Curve.GetEndPoint(0), curva.Curve.GetEndPoint(1) })
                 {
-                    i.Add(l.X);
-                    j.Add(l.Y);
+                    xs.Add(punto.X);
+                    ys.Add(punto.Y);
                 }
             }
 
-            i.Sort();
-            j.Sort();
+            xs.Sort();
+            ys.Sort();
 
-            double k = 1.5 * MetrosAPies;
+            double margen = 1.5 * MetrosAPies;
 
-            double m = GetPercentile(i, 0.015) - k;
-            double n = GetPercentile(j, 0.015) - k;
-            double o = GetPercentile(i, 0.985) + k;
-            double p = GetPercentile(j, 0.985) + k;
+            double minX = GetPercentile(xs, 0.015) - margen;
+            double minY = GetPercentile(ys, 0.015) - margen;
+            double maxX = GetPercentile(xs, 0.985) + margen;
+            double maxY = GetPercentile(ys, 0.985) + margen;
 
-            return (new XYZ(m, n, 0.0), new XYZ(o, p, 0.0));
+            return (new XYZ(minX, minY, 0.0), new XYZ(maxX, maxY, 0.0));
         }
 
         /// <summary>
@@ -225,26 +225,26 @@ namespace MelteLor.Documentacion
         /// </summary>
         private static void AdjustViewRange(ViewPlan vista, Level nivel, string clave, IEnumerable<Pipe> tubos)
         {
-            double y = ComputeViewDepth(nivel, tubos, (clave == SistemasIS.AguaPotable || clave == SistemasIS.AguasResiduales) ? -0.9 : -0.3);
-            PlanViewRange l = vista.GetViewRange();
+            double inferior = ComputeViewDepth(nivel, tubos, (clave == SistemasIS.AguaPotable || clave == SistemasIS.AguasResiduales) ? -0.9 : -0.3);
+            PlanViewRange rango = vista.GetViewRange();
 
-            var p = new (PlanViewPlane Plane, double offsetMetros)[]
+            var planos = new (PlanViewPlane Plane, double offsetMetros)[]
             {
                 (PlanViewPlane.TopClipPlane, 2.8),
                 (PlanViewPlane.CutPlane, 1.2),
-                (PlanViewPlane.BottomClipPlane, y),
-                (PlanViewPlane.ViewDepthPlane, y)
+                (PlanViewPlane.BottomClipPlane, inferior),
+                (PlanViewPlane.ViewDepthPlane, inferior)
             };
 
-            foreach (var (Plane, offsetMetros) in p)
+            foreach (var (Plane, offsetMetros) in planos)
             {
-                l.SetLevelId(Plane, nivel.Id);
-                l.SetOffset(Plane, offsetMetros * (1.0 / 0.3048)); // metros a pies
+                rango.SetLevelId(Plane, nivel.Id);
+                rango.SetOffset(Plane, offsetMetros * (1.0 / 0.3048)); // metros a pies
             }
 
             try
             {
-                vista.SetViewRange(l);
+                vista.SetViewRange(rango);
             }
             catch (Exception)
             {
@@ -262,11 +262,11 @@ namespace MelteLor.Documentacion
         internal static double ComputeViewDepth(Level nivel, IEnumerable<Element> elementos, double porDefecto)
         {
             double z0 = nivel.ProjectElevation;
-            double l = double.MaxValue;
+            double zMin = double.MaxValue;
 
-            foreach (Element k in elementos)
+            foreach (Element elemento in elementos)
             {
-                if (!(k.Location is LocationCurve curva))
+                if (!(elemento.Location is LocationCurve curva))
                     continue;
 
                 XYZ p0 = curva.Curve.GetEndPoint(0);
@@ -276,34 +276,34 @@ namespace MelteLor.Documentacion
                 if (longitud < 1e-6 || Math.Abs(p1.Z - p0.Z) / longitud >= 0.5)
                     continue;
 
-                BoundingBoxXYZ bb = k.get_BoundingBox(null);
+                BoundingBoxXYZ bb = elemento.get_BoundingBox(null);
 
                 if (bb != null)
                 {
-                    l = Math.Min(l, bb.Min.Z);
+                    zMin = Math.Min(zMin, bb.Min.Z);
                 }
             }
 
-            if (l == double.MaxValue)
+            if (zMin == double.MaxValue)
             {
                 return porDefecto;
             }
 
             HashSet<long> conTubos = new HashSet<long>(new FilteredElementCollector(nivel.Document).OfClass(typeof(MEPCurve)).Cast<MEPCurve>().Where(m => m.ReferenceLevel != null).Select(m => m.ReferenceLevel.Id.Value));
 
-            bool b = !new FilteredElementCollector(nivel.Document).OfClass(typeof(Level)).Cast<Level>().Any(m => m.ProjectElevation < z0 - 1e-6 && conTubos.Contains(m.Id.Value));
+            bool sinInferiores = !new FilteredElementCollector(nivel.Document).OfClass(typeof(Level)).Cast<Level>().Any(m => m.ProjectElevation < z0 - 1e-6 && conTubos.Contains(m.Id.Value));
 
-            return Math.Max(Math.Min(porDefecto, b ? -3.0 : -1.5), Math.Min(porDefecto, (l - z0) / MetrosAPies - 0.1));
+            return Math.Max(Math.Min(porDefecto, sinInferiores ? -3.0 : -1.5), Math.Min(porDefecto, (zMin - z0) / MetrosAPies - 0.1));
         }
 
         private static bool IsSystemSheet(Document doc, ViewSheet hoja)
         {
-            string n = RemoveDiacritics(hoja.Name ?? "");
+            string nombre = RemoveDiacritics(hoja.Name ?? "");
 
-            bool esSistemaPv = n.Contains("IS") && Sistemas.Any(s =>
-                n.StartsWith(RemoveDiacritics(s.Nombre) + " ", StringComparison.Ordinal));
+            bool esSistemaPv = nombre.Contains("IS") && Sistemas.Any(s =>
+                nombre.StartsWith(RemoveDiacritics(s.Nombre) + " ", StringComparison.Ordinal));
 
-            bool esPlanoVinculo = Sistemas.Any(s => n == RemoveDiacritics(s.Nombre));
+            bool esPlanoVinculo = Sistemas.Any(s => nombre == RemoveDiacritics(s.Nombre));
 
             if (!esSistemaPv && !esPlanoVinculo)
             {
@@ -322,22 +322,22 @@ namespace MelteLor.Documentacion
         /// </summary>
         internal static List<(ElementId id, string nombre, bool ignorado)> BuildLinkList(Document doc)
         {
-            string i = ParseLinkName(doc.Title).Item1;
-            List<(ElementId, string, bool)> j = new List<(ElementId, string, bool)>();
+            string zonaHost = ParseLinkName(doc.Title).Item1;
+            List<(ElementId, string, bool)> lista = new List<(ElementId, string, bool)>();
 
-            foreach (RevitLinkInstance l in new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>())
+            foreach (RevitLinkInstance vinculo in new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>())
             {
-                Document m = null;
-                try { m = l.GetLinkDocument(); } catch (Exception) { }
+                Document docVinculo = null;
+                try { docVinculo = vinculo.GetLinkDocument(); } catch (Exception) { }
 
-                if (m != null)
+                if (docVinculo != null)
                 {
-                    string n = m.Title ?? "";
-                    j.Add((l.Id, n, IsSameZone(n, i)));
+                    string titulo = docVinculo.Title ?? "";
+                    lista.Add((vinculo.Id, titulo, IsSameZone(titulo, zonaHost)));
                 }
             }
 
-            return j;
+            return lista;
         }
 
         /// <summary>
@@ -349,9 +349,9 @@ namespace MelteLor.Documentacion
         {
             var (zonaLink, matriz) = ParseLinkName(nombreVinculo);
 
-            if (int.TryParse(zonaLink, out int i)
-                && int.TryParse(zonaHost, out int j)
-                && i != 0 && j != 0 && i != j)
+            if (int.TryParse(zonaLink, out int numeroLink)
+                && int.TryParse(zonaHost, out int numeroHost)
+                && numeroLink != 0 && numeroHost != 0 && numeroLink != numeroHost)
             {
                 return true;
             }
@@ -369,14 +369,14 @@ namespace MelteLor.Documentacion
 
         private static (string, string) ParseLinkName(string nombre)
         {
-            Match i = Regex.Match(RemoveDiacritics(nombre ?? ""), @"^(?:(\d+)[._-])?([A-Z0-9_]+)");
+            Match coincidencia = Regex.Match(RemoveDiacritics(nombre ?? ""), @"^(?:(\d+)[._-])?([A-Z0-9_]+)");
 
-            if (!i.Success)
+            if (!coincidencia.Success)
             {
                 return (null, null);
             }
 
-            return (i.Groups[1].Success ? i.Groups[1].Value : null, i.Groups[2].Value);
+            return (coincidencia.Groups[1].Success ? coincidencia.Groups[1].Value : null, coincidencia.Groups[2].Value);
         }
 
         /// <summary>
@@ -468,12 +468,12 @@ namespace MelteLor.Documentacion
 
         private static ElementType GetMostUsedPlanViewportType(Document doc)
         {
-            var i = new FilteredElementCollector(doc).OfClass(typeof(Viewport)).Cast<Viewport>()
+            var vistasPlanta = new FilteredElementCollector(doc).OfClass(typeof(Viewport)).Cast<Viewport>()
                 .Where(v => doc.GetElement(v.ViewId) is ViewPlan);
 
-            var j = i.GroupBy(v => v.GetTypeId()).OrderByDescending(g => g.Count()).FirstOrDefault();
+            var grupo = vistasPlanta.GroupBy(v => v.GetTypeId()).OrderByDescending(g => g.Count()).FirstOrDefault();
 
-            return (j == null) ? null : doc.GetElement(j.Key) as ElementType;
+            return (grupo == null) ? null : doc.GetElement(grupo.Key) as ElementType;
         }
 
         #endregion
