@@ -239,7 +239,7 @@ namespace MelteLor.Documentacion
             foreach (var (Plane, offsetMetros) in planos)
             {
                 rango.SetLevelId(Plane, nivel.Id);
-                rango.SetOffset(Plane, offsetMetros * (1.0 / 0.3048)); // metros a pies
+                rango.SetOffset(Plane, offsetMetros * MetrosAPies); // metros a pies
             }
 
             try
