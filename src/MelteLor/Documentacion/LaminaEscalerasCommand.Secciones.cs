@@ -3,7 +3,7 @@
  * geometry into a StairFlight with a tread list, a representative going and riser, and base and
  * arrival levels. CreateSheetView frames a section box around that flight and its landings, hides
  * categories through HideNonEssentialCategories, and places marks, rebar labels and a data note.
- * It collects every annotation's extent in issQ and fits the crop box to them with SetCropBox.
+ * It collects every annotation's extent in cajas and fits the crop box to them with SetCropBox.
  * DeleteOldViews removes views and text notes from earlier runs so that repeated runs do not pile
  * up.
  */
@@ -105,7 +105,7 @@ namespace MelteLor.Documentacion
             }
             foreach (ElementId id in new FilteredElementCollector(doc).OfClass(typeof(TextNote))
                          .Cast<TextNote>()
-                         .Where(DelegateCache.Instance.HasTextNoteType)
+                         .Where(DelegateCache.Instance.IsInPlanLikeView)
                          .Select(DelegateCache.Instance.TextNoteId).ToList())
             {
                 // Nota a nota: una que no se pueda borrar no arrastra a las otras.
@@ -114,7 +114,7 @@ namespace MelteLor.Documentacion
         }
 
         // -----------------------------------------------------------------
-        private static DetailViewResult CreateSheetView(Document doc, ViewFamilyType rAf,
+        private static DetailViewResult CreateSheetView(Document doc, ViewFamilyType tipoSeccion,
                          StairFlight run1, List<StairFlight> tramos, int escala, double plimit,
                          bool relleno, bool muestrasAcero, bool conNotas, string escTexto,
                          DimensionOutcome anotacion, DrawingCounts argAcero, List<string> errs)
@@ -166,7 +166,7 @@ namespace MelteLor.Documentacion
                     Min = new XYZ(-(aR - aL) / 2, -(zT - aZ) / 2, 0),
                     Max = new XYZ((aR - aL) / 2, (zT - aZ) / 2, prof)
                 };
-                sec = ViewSection.CreateSection(doc, rAf.Id, bbx);
+                sec = ViewSection.CreateSection(doc, tipoSeccion.Id, bbx);
                 if (sec.RightDirection.DotProduct(run1.Direction) > 0.5 || flip) break;
                 doc.Delete(sec.Id);
                 sec = null;
@@ -217,37 +217,37 @@ namespace MelteLor.Documentacion
                     Prof = prof,
                     ScaleMm = MillimetersToFeet * escala
                 };
-                // Each entry of issQ is an annotation rectangle in view coordinates. The first
+                // Each entry of cajas is an annotation rectangle in view coordinates. The first
                 // entry is the framed stair itself, with heights taken relative to the origin's Z.
-                var issQ = new List<(double, double, double, double)>();
+                var cajas = new List<(double, double, double, double)>();
                 double qA = g1.ProjectOnX(run1.Direction * aL + run1.WidthDirection * run1.MidWidth),
                        qB = g1.ProjectOnX(run1.Direction * aR + run1.WidthDirection * run1.MidWidth);
-                issQ.Add((Math.Min(qA, qB), aZ - aA.Z, Math.Max(qA, qB), zT - aA.Z));
+                cajas.Add((Math.Min(qA, qB), aZ - aA.Z, Math.Max(qA, qB), zT - aA.Z));
 
                 // ---- spot elevations + notas mixtas -----------------------
                 var z1 = new MelteLor.Ubicacion.LaminaVolumetria.SheetDrawer(doc, sec);
                 // Item1 and Item2 are added to the spot and text counters. Item3 is passed on to
                 // the rebar samples.
-                var issN = CreateStairDimensions(doc, g1, run1, escala, plimit, relleno, anotacion,
-                                                  z1, issQ, errs);
-                argAcero.Spot += issN.Item1;
-                argAcero.Texto += issN.Item2;
+                var cotas = CreateStairDimensions(doc, g1, run1, escala, plimit, relleno, anotacion,
+                                                  z1, cajas, errs);
+                argAcero.Spot += cotas.Item1;
+                argAcero.Texto += cotas.Item2;
 
                 // muestras de armado en vista si se pidió
-                if (muestrasAcero && escala <= 25 && DrawRebarSamples(doc, g1, run1, issN.Item3, issQ))
+                if (muestrasAcero && escala <= 25 && DrawRebarSamples(doc, g1, run1, cotas.Item3, cajas))
                 {
                     argAcero.Cotas++;
                 }
 
                 // etiquetas de armado por tramo
-                argAcero.Grupos += DrawRebarLabels(doc, g1, run1, z1.GetOrCreateTextType(2.0, false), issQ);
+                argAcero.Grupos += DrawRebarLabels(doc, g1, run1, z1.GetOrCreateTextType(2.0, false), cajas);
 
                 // The first note line gives going, riser and, when known, thickness, each divided
                 // by the same factor before formatting, followed by the riser count.
                 var lineas = new List<string>
                 {
-                    Resources.Messages.bEo() + FormatDecimal(run1.Projection / 3.280839895013123) + Resources.Messages.bEP() + FormatDecimal(run1.CenterProjection / 3.280839895013123)
-                    + Resources.Messages.Hm() + (run1.Thickness > 0 ? (Resources.Messages.bEQ() + FormatRounded(run1.Thickness / 3.280839895013123)) : Resources.Messages.bEp())
+                    Resources.Messages.bEo() + FormatDecimal(run1.Projection / FeetPerMeter) + Resources.Messages.bEP() + FormatDecimal(run1.CenterProjection / FeetPerMeter)
+                    + Resources.Messages.Hm() + (run1.Thickness > 0 ? (Resources.Messages.bEQ() + FormatRounded(run1.Thickness / FeetPerMeter)) : Resources.Messages.bEp())
                     + string.Format(Resources.Messages.bEq(), run1.Contrapasos)
                 };
                 if (varios) lineas.Add(Resources.Messages.bER() + FormatOrdinal(run1.Numero) + Resources.Messages.bEr()
@@ -264,26 +264,26 @@ namespace MelteLor.Documentacion
 
                 // With conNotas the lines are not drawn; they are returned in Notas instead.
                 // Otherwise the note is placed beyond the collected rectangles, and its estimated
-                // size is added to issQ so the crop includes it.
+                // size is added to cajas so the crop includes it.
                 if (!conNotas)
                 {
-                    double xL = issQ.Min(DelegateCache.Instance.BottomValue) - 4 * g1.ScaleMm;
-                    double zB = issQ.Min(DelegateCache.Instance.DepthCopy);
+                    double xL = cajas.Min(DelegateCache.Instance.BottomValue) - 4 * g1.ScaleMm;
+                    double zB = cajas.Min(DelegateCache.Instance.LeftValue);
                     CreateTextNote(doc, sec, g1.PointAt(zB, xL),
                         string.Join(Resources.Messages.bV(), lineas),
                         z1.GetOrCreateTextType(2.3, false), HorizontalTextAlignment.Left, VerticalTextAlignment.Top);
                     // The width estimate is the longest line's length times 1.9 × 2.3 / 2.5 times
                     // ScaleMm. A 40-character line gives about 69.9 ScaleMm.
                     double anchoN = lineas.Max(DelegateCache.Instance.TextLength) * 1.9 * 2.3 / 2.5 * g1.ScaleMm;
-                    issQ.Add((zB, xL - lineas.Count * LineaNotaMm * g1.ScaleMm, zB + anchoN, xL));
+                    cajas.Add((zB, xL - lineas.Count * LineaNotaMm * g1.ScaleMm, zB + anchoN, xL));
                 }
 
                 // encuadre
                 double Am = 2 * g1.ScaleMm;
                 // The crop limits are the extremes over all collected rectangles, padded by twice
                 // ScaleMm on each side.
-                double xM = issQ.Min(DelegateCache.Instance.FirstPair) - Am, xX = issQ.Max(DelegateCache.Instance.DepthLevel) + Am;
-                double zA = issQ.Min(DelegateCache.Instance.MiddleValue) - Am, zF = issQ.Max(DelegateCache.Instance.TopValue) + Am;
+                double xM = cajas.Min(DelegateCache.Instance.MinX) - Am, xX = cajas.Max(DelegateCache.Instance.MaxX) + Am;
+                double zA = cajas.Min(DelegateCache.Instance.MinZ) - Am, zF = cajas.Max(DelegateCache.Instance.TopValue) + Am;
 
                 SetCropBox(sec, g1, xM, zA, xX, zF);
 
@@ -326,7 +326,7 @@ namespace MelteLor.Documentacion
                 }
                 catch (Exception) { }
             }
-            ElevacionesCommand.a(doc, v);
+            ElevacionesCommand.OcultarFormasPropias(doc, v);
             // niveles y rejillas ocultos en secciones
             if (v is ViewSection)
             {
@@ -352,14 +352,14 @@ namespace MelteLor.Documentacion
                 try { v.HideElements(hosp); } catch (Exception) { }
         }
 
-        private static void SetCropBox(ViewSection sec, CircleContext g, double a, double b, double c, double e)
+        private static void SetCropBox(ViewSection sec, CircleContext g, double xMin, double zMin, double xMax, double zMax)
         {
             BoundingBoxXYZ cb = sec.CropBox;
             Transform inv = cb.Transform.Inverse;
             // All four corners are mapped into the crop box's local frame, because after the
             // inverse transform the extremes may come from any corner. Only X and Y are refitted,
             // and the box's depth in Z keeps its old Min and Max.
-            List<XYZ> ps = new XYZ[] { g.PointAt(a, b), g.PointAt(c, e), g.PointAt(a, e), g.PointAt(c, b) }
+            List<XYZ> ps = new XYZ[] { g.PointAt(xMin, zMin), g.PointAt(xMax, zMax), g.PointAt(xMin, zMax), g.PointAt(xMax, zMin) }
                 .Select(inv.OfPoint).ToList();
             cb.Min = new XYZ(ps.Min(p => p.X), ps.Min(p => p.Y), cb.Min.Z);
             cb.Max = new XYZ(ps.Max(p => p.X), ps.Max(p => p.Y), cb.Max.Z);

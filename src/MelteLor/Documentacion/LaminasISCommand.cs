@@ -49,67 +49,67 @@ namespace MelteLor.Documentacion
 
         #region Generación de las láminas
 
-        internal static (string, string, string, string) IsDefaultRoomName(string h)
+        internal static (string, string, string, string) IsDefaultRoomName(string titulo)
         {
-            Match i = Regex.Match(h ?? "", @"^(\d{2,3})\.(\d{2,3})(.*?)([A-Z]{3}).*$");
+            Match coincidencia = Regex.Match(titulo ?? "", @"^(\d{2,3})\.(\d{2,3})(.*?)([A-Z]{3}).*$");
 
-            if (!i.Success)
+            if (!coincidencia.Success)
             {
                 return (null, null, null, "");
             }
 
-            return (i.Groups[1].Value, i.Groups[2].Value, i.Groups[4].Value, i.Groups[3].Value);
+            return (coincidencia.Groups[1].Value, coincidencia.Groups[2].Value, coincidencia.Groups[4].Value, coincidencia.Groups[3].Value);
         }
 
-        private static string GetUniqueSheetNumber(Document h, string raiz, string sub, string i, int j, ElementId k)
+        private static string GetUniqueSheetNumber(Document doc, string raiz, string sub, string parte, int numero, ElementId excluida)
         {
-            string m = (raiz != null)
-                ? string.Format("PB IS {0} {1} {2} {3}", raiz, sub, i, j)
-                : string.Format("PB IS {0} POR PLANTA", j);
+            string candidato = (raiz != null)
+                ? string.Format("PB IS {0} {1} {2} {3}", raiz, sub, parte, numero)
+                : string.Format("PB IS {0} POR PLANTA", numero);
 
-            HashSet<string> n = new HashSet<string>(from ViewSheet u in new FilteredElementCollector(h).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
-                                                   where u.Id != k
-                                                   select u.SheetNumber);
+            HashSet<string> usados = new HashSet<string>(from ViewSheet hoja in new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
+                                                   where hoja.Id != excluida
+                                                   select hoja.SheetNumber);
 
-            if (!n.Contains(m))
+            if (!usados.Contains(candidato))
             {
-                return m;
+                return candidato;
             }
 
             if (raiz == null)
             {
-                for (int o = j + 1; o < 100; o++)
+                for (int otro = numero + 1; otro < 100; otro++)
                 {
-                    if (!n.Contains(string.Format("PB IS {0} POR PLANTA", o)))
+                    if (!usados.Contains(string.Format("PB IS {0} POR PLANTA", otro)))
                     {
-                        return string.Format("PB IS {0} POR PLANTA", o);
+                        return string.Format("PB IS {0} POR PLANTA", otro);
                     }
                 }
             }
 
-            int p = 1;
+            int indice = 1;
 
             while (true)
             {
-                if (!n.Contains(m + " " + ((p > 1) ? p.ToString() : "")))
+                if (!usados.Contains(candidato + " " + ((indice > 1) ? indice.ToString() : "")))
                 {
-                    return m + " " + ((p > 1) ? p.ToString() : "");
+                    return candidato + " " + ((indice > 1) ? indice.ToString() : "");
                 }
 
-                p++;
+                indice++;
             }
         }
 
-        internal static void CopySheetParameters(Document h, ViewSheet i, ViewSheet j)
+        internal static void CopySheetParameters(Document doc, ViewSheet origen, ViewSheet destino)
         {
-            CopyMatchingParameters(i, j);
+            CopyMatchingParameters(origen, destino);
 
-            Element k = new FilteredElementCollector(h, i.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).FirstElement();
-            Element l = new FilteredElementCollector(h, j.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).FirstElement();
+            Element cajetinOrigen = new FilteredElementCollector(doc, origen.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).FirstElement();
+            Element cajetinDestino = new FilteredElementCollector(doc, destino.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).FirstElement();
 
-            if (k != null && l != null && k.GetTypeId() == l.GetTypeId())
+            if (cajetinOrigen != null && cajetinDestino != null && cajetinOrigen.GetTypeId() == cajetinDestino.GetTypeId())
             {
-                CopyMatchingParameters(k, l);
+                CopyMatchingParameters(cajetinOrigen, cajetinDestino);
             }
         }
 
@@ -117,29 +117,29 @@ namespace MelteLor.Documentacion
         /// Quita las diacríticas (acentos, diéresis, tildes) de un texto en mayúsculas,
         /// para poder comparar nombres independientemente de cómo se escriban.
         /// </summary>
-        private static string RemoveDiacritics(string h)
+        private static string RemoveDiacritics(string texto)
         {
-            string m = h.ToUpperInvariant().Normalize(NormalizationForm.FormD);
-            StringBuilder i = new StringBuilder();
+            string descompuesto = texto.ToUpperInvariant().Normalize(NormalizationForm.FormD);
+            StringBuilder resultado = new StringBuilder();
 
-            foreach (var j in m)
+            foreach (var caracter in descompuesto)
             {
-                if (CharUnicodeInfo.GetUnicodeCategory(j) != UnicodeCategory.NonSpacingMark)
+                if (CharUnicodeInfo.GetUnicodeCategory(caracter) != UnicodeCategory.NonSpacingMark)
                 {
-                    i.Append(j);
+                    resultado.Append(caracter);
                 }
             }
 
-            return i.ToString();
+            return resultado.ToString();
         }
 
-        private static ParameterFilterElement GetOrCreateSystemFilter(Document h, SystemDefinition i, Dictionary<ElementId, string> j)
+        private static ParameterFilterElement GetOrCreateSystemFilter(Document doc, SystemDefinition sistema, Dictionary<ElementId, string> clavesPorTipo)
         {
-            string nombre = "Filtro IS - " + i.Vista;
+            string nombre = "Filtro IS - " + sistema.Vista;
 
-            ParameterFilterElement l = new FilteredElementCollector(h).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().FirstOrDefault(x => x.Name == nombre);
+            ParameterFilterElement existente = new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().FirstOrDefault(x => x.Name == nombre);
 
-            List<ElementId> m = new List<ElementId>
+            List<ElementId> categorias = new List<ElementId>
             {
                 new ElementId(BuiltInCategory.OST_PipeCurves),
                 new ElementId(BuiltInCategory.OST_PipeFitting),
@@ -149,33 +149,33 @@ namespace MelteLor.Documentacion
 
             ElementId param = new ElementId(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM);
 
-            List<ElementFilter> n = j.Where(k => k.Value == i.Clave)
-                .Select(k => (ElementFilter)new ElementParameterFilter(ParameterFilterRuleFactory.CreateNotEqualsRule(param, k.Key)))
+            List<ElementFilter> reglas = clavesPorTipo.Where(par => par.Value == sistema.Clave)
+                .Select(par => (ElementFilter)new ElementParameterFilter(ParameterFilterRuleFactory.CreateNotEqualsRule(param, par.Key)))
                 .ToList();
 
-            ElementFilter o = n.Count == 1 ? n[0] : new LogicalAndFilter(n);
+            ElementFilter filtro = reglas.Count == 1 ? reglas[0] : new LogicalAndFilter(reglas);
 
-            if (l != null)
+            if (existente != null)
             {
-                l.SetCategories(m);
-                l.SetElementFilter(o);
-                return l;
+                existente.SetCategories(categorias);
+                existente.SetElementFilter(filtro);
+                return existente;
             }
 
-            return ParameterFilterElement.Create(h, nombre, m, o);
+            return ParameterFilterElement.Create(doc, nombre, categorias, filtro);
         }
 
 
-        private static ParameterFilterElement GetOrCreateSystemsFilter(Document h)
+        private static ParameterFilterElement GetOrCreateSystemsFilter(Document doc)
         {
-            ParameterFilterElement i = new FilteredElementCollector(h).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().FirstOrDefault(j => j.Name == "IS Sistemas");
+            ParameterFilterElement existente = new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().FirstOrDefault(f => f.Name == "IS Sistemas");
 
-            if (i != null)
+            if (existente != null)
             {
-                return i;
+                return existente;
             }
 
-            var k = new List<ElementId>
+            var categorias = new List<ElementId>
             {
                 new ElementId(BuiltInCategory.OST_PipeCurves),
                 new ElementId(BuiltInCategory.OST_PipeFitting),
@@ -185,37 +185,37 @@ namespace MelteLor.Documentacion
 
             FilterRule rule = ParameterFilterRuleFactory.CreateHasValueParameterRule(new ElementId(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM));
 
-            return ParameterFilterElement.Create(h, "IS Sistemas", k, new ElementParameterFilter(rule));
+            return ParameterFilterElement.Create(doc, "IS Sistemas", categorias, new ElementParameterFilter(rule));
         }
 
-        private static (XYZ, XYZ) GetPipeBounds(List<Pipe> h)
+        private static (XYZ, XYZ) GetPipeBounds(List<Pipe> tubos)
         {
-            List<double> i = new List<double>();
-            List<double> j = new List<double>();
+            List<double> xs = new List<double>();
+            List<double> ys = new List<double>();
 
-            foreach (Pipe q in h)
+            foreach (Pipe tubo in tubos)
             {
-                if (!(q.Location is LocationCurve curva))
+                if (!(tubo.Location is LocationCurve curva))
                     continue;
 
-                foreach (XYZ l in new[] { curva.Curve.GetEndPoint(0), curva.Curve.GetEndPoint(1) })
+                foreach (XYZ punto in new[] { curva.Curve.GetEndPoint(0), curva.Curve.GetEndPoint(1) })
                 {
-                    i.Add(l.X);
-                    j.Add(l.Y);
+                    xs.Add(punto.X);
+                    ys.Add(punto.Y);
                 }
             }
 
-            i.Sort();
-            j.Sort();
+            xs.Sort();
+            ys.Sort();
 
-            double k = 1.5 * MetrosAPies;
+            double margen = 1.5 * MetrosAPies;
 
-            double m = GetPercentile(i, 0.015) - k;
-            double n = GetPercentile(j, 0.015) - k;
-            double o = GetPercentile(i, 0.985) + k;
-            double p = GetPercentile(j, 0.985) + k;
+            double minX = GetPercentile(xs, 0.015) - margen;
+            double minY = GetPercentile(ys, 0.015) - margen;
+            double maxX = GetPercentile(xs, 0.985) + margen;
+            double maxY = GetPercentile(ys, 0.985) + margen;
 
-            return (new XYZ(m, n, 0.0), new XYZ(o, p, 0.0));
+            return (new XYZ(minX, minY, 0.0), new XYZ(maxX, maxY, 0.0));
         }
 
         /// <summary>
@@ -223,28 +223,28 @@ namespace MelteLor.Documentacion
         /// y corte a 1,2 m sobre el nivel; el inferior y la profundidad de vista se
         /// calculan a partir de las tuberías del nivel.
         /// </summary>
-        private static void AdjustViewRange(ViewPlan h, Level i, string j, IEnumerable<Pipe> k)
+        private static void AdjustViewRange(ViewPlan vista, Level nivel, string clave, IEnumerable<Pipe> tubos)
         {
-            double y = ComputeViewDepth(i, k, (j == SistemasIS.AguaPotable || j == SistemasIS.AguasResiduales) ? -0.9 : -0.3);
-            PlanViewRange l = h.GetViewRange();
+            double inferior = ComputeViewDepth(nivel, tubos, (clave == SistemasIS.AguaPotable || clave == SistemasIS.AguasResiduales) ? -0.9 : -0.3);
+            PlanViewRange rango = vista.GetViewRange();
 
-            var p = new (PlanViewPlane Plane, double offsetMetros)[]
+            var planos = new (PlanViewPlane Plane, double offsetMetros)[]
             {
                 (PlanViewPlane.TopClipPlane, 2.8),
                 (PlanViewPlane.CutPlane, 1.2),
-                (PlanViewPlane.BottomClipPlane, y),
-                (PlanViewPlane.ViewDepthPlane, y)
+                (PlanViewPlane.BottomClipPlane, inferior),
+                (PlanViewPlane.ViewDepthPlane, inferior)
             };
 
-            foreach (var (Plane, offsetMetros) in p)
+            foreach (var (Plane, offsetMetros) in planos)
             {
-                l.SetLevelId(Plane, i.Id);
-                l.SetOffset(Plane, offsetMetros * (1.0 / 0.3048)); // metros a pies
+                rango.SetLevelId(Plane, nivel.Id);
+                rango.SetOffset(Plane, offsetMetros * MetrosAPies); // metros a pies
             }
 
             try
             {
-                h.SetViewRange(l);
+                vista.SetViewRange(rango);
             }
             catch (Exception)
             {
@@ -259,14 +259,14 @@ namespace MelteLor.Documentacion
         /// 0,1 m. El resultado no baja de -3 m si no hay niveles inferiores con
         /// tuberías, ni de -1,5 m si los hay. Sin tubos devuelve el valor por defecto.
         /// </summary>
-        internal static double ComputeViewDepth(Level h, IEnumerable<Element> i, double j)
+        internal static double ComputeViewDepth(Level nivel, IEnumerable<Element> elementos, double porDefecto)
         {
-            double z0 = h.ProjectElevation;
-            double l = double.MaxValue;
+            double z0 = nivel.ProjectElevation;
+            double zMin = double.MaxValue;
 
-            foreach (Element k in i)
+            foreach (Element elemento in elementos)
             {
-                if (!(k.Location is LocationCurve curva))
+                if (!(elemento.Location is LocationCurve curva))
                     continue;
 
                 XYZ p0 = curva.Curve.GetEndPoint(0);
@@ -276,43 +276,43 @@ namespace MelteLor.Documentacion
                 if (longitud < 1e-6 || Math.Abs(p1.Z - p0.Z) / longitud >= 0.5)
                     continue;
 
-                BoundingBoxXYZ bb = k.get_BoundingBox(null);
+                BoundingBoxXYZ bb = elemento.get_BoundingBox(null);
 
                 if (bb != null)
                 {
-                    l = Math.Min(l, bb.Min.Z);
+                    zMin = Math.Min(zMin, bb.Min.Z);
                 }
             }
 
-            if (l == double.MaxValue)
+            if (zMin == double.MaxValue)
             {
-                return j;
+                return porDefecto;
             }
 
-            HashSet<long> conTubos = new HashSet<long>(new FilteredElementCollector(h.Document).OfClass(typeof(MEPCurve)).Cast<MEPCurve>().Where(m => m.ReferenceLevel != null).Select(m => m.ReferenceLevel.Id.Value));
+            HashSet<long> conTubos = new HashSet<long>(new FilteredElementCollector(nivel.Document).OfClass(typeof(MEPCurve)).Cast<MEPCurve>().Where(m => m.ReferenceLevel != null).Select(m => m.ReferenceLevel.Id.Value));
 
-            bool b = !new FilteredElementCollector(h.Document).OfClass(typeof(Level)).Cast<Level>().Any(m => m.ProjectElevation < z0 - 1e-6 && conTubos.Contains(m.Id.Value));
+            bool sinInferiores = !new FilteredElementCollector(nivel.Document).OfClass(typeof(Level)).Cast<Level>().Any(m => m.ProjectElevation < z0 - 1e-6 && conTubos.Contains(m.Id.Value));
 
-            return Math.Max(Math.Min(j, b ? -3.0 : -1.5), Math.Min(j, (l - z0) / MetrosAPies - 0.1));
+            return Math.Max(Math.Min(porDefecto, sinInferiores ? -3.0 : -1.5), Math.Min(porDefecto, (zMin - z0) / MetrosAPies - 0.1));
         }
 
-        private static bool IsSystemSheet(Document h, ViewSheet i)
+        private static bool IsSystemSheet(Document doc, ViewSheet hoja)
         {
-            string n = RemoveDiacritics(i.Name ?? "");
+            string nombre = RemoveDiacritics(hoja.Name ?? "");
 
-            bool esSistemaPv = n.Contains("IS") && Sistemas.Any(s =>
-                n.StartsWith(RemoveDiacritics(s.Nombre) + " ", StringComparison.Ordinal));
+            bool esSistemaPv = nombre.Contains("IS") && Sistemas.Any(s =>
+                nombre.StartsWith(RemoveDiacritics(s.Nombre) + " ", StringComparison.Ordinal));
 
-            bool esPlanoVinculo = Sistemas.Any(s => n == RemoveDiacritics(s.Nombre));
+            bool esPlanoVinculo = Sistemas.Any(s => nombre == RemoveDiacritics(s.Nombre));
 
             if (!esSistemaPv && !esPlanoVinculo)
             {
                 return false;
             }
 
-            return i.GetAllViewports().All(vpId =>
-                h.GetElement(vpId) is Viewport vp &&
-                h.GetElement(vp.ViewId) is View vist &&
+            return hoja.GetAllViewports().All(vpId =>
+                doc.GetElement(vpId) is Viewport vp &&
+                doc.GetElement(vp.ViewId) is View vist &&
                 (vist.ViewType == ViewType.Legend || vist.Name.StartsWith("IS - ", StringComparison.Ordinal)));
         }
 
@@ -320,24 +320,24 @@ namespace MelteLor.Documentacion
         /// Devuelve, para cada vínculo cargado del documento, su identificador, el
         /// título del documento vinculado y si se ignora en la lámina.
         /// </summary>
-        internal static List<(ElementId id, string nombre, bool ignorado)> BuildLinkList(Document h)
+        internal static List<(ElementId id, string nombre, bool ignorado)> BuildLinkList(Document doc)
         {
-            string i = ParseLinkName(h.Title).Item1;
-            List<(ElementId, string, bool)> j = new List<(ElementId, string, bool)>();
+            string zonaHost = ParseLinkName(doc.Title).Item1;
+            List<(ElementId, string, bool)> lista = new List<(ElementId, string, bool)>();
 
-            foreach (RevitLinkInstance l in new FilteredElementCollector(h).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>())
+            foreach (RevitLinkInstance vinculo in new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>())
             {
-                Document m = null;
-                try { m = l.GetLinkDocument(); } catch (Exception) { }
+                Document docVinculo = null;
+                try { docVinculo = vinculo.GetLinkDocument(); } catch (Exception) { }
 
-                if (m != null)
+                if (docVinculo != null)
                 {
-                    string n = m.Title ?? "";
-                    j.Add((l.Id, n, IsSameZone(n, i)));
+                    string titulo = docVinculo.Title ?? "";
+                    lista.Add((vinculo.Id, titulo, IsSameZone(titulo, zonaHost)));
                 }
             }
 
-            return j;
+            return lista;
         }
 
         /// <summary>
@@ -345,13 +345,13 @@ namespace MelteLor.Documentacion
         /// anfitrión (ambas numéricas y no nulas), o su código de disciplina es uno
         /// de los que no se anotan en la lámina.
         /// </summary>
-        internal static bool IsSameZone(string h, string zonaHost)
+        internal static bool IsSameZone(string nombreVinculo, string zonaHost)
         {
-            var (zonaLink, matriz) = ParseLinkName(h);
+            var (zonaLink, matriz) = ParseLinkName(nombreVinculo);
 
-            if (int.TryParse(zonaLink, out int i)
-                && int.TryParse(zonaHost, out int j)
-                && i != 0 && j != 0 && i != j)
+            if (int.TryParse(zonaLink, out int numeroLink)
+                && int.TryParse(zonaHost, out int numeroHost)
+                && numeroLink != 0 && numeroHost != 0 && numeroLink != numeroHost)
             {
                 return true;
             }
@@ -367,23 +367,23 @@ namespace MelteLor.Documentacion
                  || matriz == "R25X_FP");
         }
 
-        private static (string, string) ParseLinkName(string h)
+        private static (string, string) ParseLinkName(string nombre)
         {
-            Match i = Regex.Match(RemoveDiacritics(h ?? ""), @"^(?:(\d+)[._-])?([A-Z0-9_]+)");
+            Match coincidencia = Regex.Match(RemoveDiacritics(nombre ?? ""), @"^(?:(\d+)[._-])?([A-Z0-9_]+)");
 
-            if (!i.Success)
+            if (!coincidencia.Success)
             {
                 return (null, null);
             }
 
-            return (i.Groups[1].Success ? i.Groups[1].Value : null, i.Groups[2].Value);
+            return (coincidencia.Groups[1].Success ? coincidencia.Groups[1].Value : null, coincidencia.Groups[2].Value);
         }
 
         /// <summary>
         /// Oculta en la vista los vínculos ignorados; el resto, y los que no se
         /// pueden ocultar, se muestran en medio tono.
         /// </summary>
-        internal static void ApplyLinkVisibility(Document h, View i, List<(ElementId id, string nombre, bool ignorado)> vinculos)
+        internal static void ApplyLinkVisibility(Document doc, View vista, List<(ElementId id, string nombre, bool ignorado)> vinculos)
         {
             if (vinculos.Count == 0)
             {
@@ -394,9 +394,9 @@ namespace MelteLor.Documentacion
             {
                 ElementId id = new ElementId(BuiltInCategory.OST_RvtLinks);
 
-                if (i.CanCategoryBeHidden(id))
+                if (vista.CanCategoryBeHidden(id))
                 {
-                    i.SetCategoryHidden(id, false);
+                    vista.SetCategoryHidden(id, false);
                 }
             }
             catch (Exception) { }
@@ -413,8 +413,8 @@ namespace MelteLor.Documentacion
                 {
                     try
                     {
-                        Element vincular = h.GetElement(id);
-                        ocultado = (vincular != null) && vincular.CanBeHidden(i) && !vincular.IsHidden(i);
+                        Element vincular = doc.GetElement(id);
+                        ocultado = (vincular != null) && vincular.CanBeHidden(vista) && !vincular.IsHidden(vista);
                     }
                     catch (Exception) { }
                 }
@@ -433,7 +433,7 @@ namespace MelteLor.Documentacion
             {
                 try
                 {
-                    i.HideElements(ids);
+                    vista.HideElements(ids);
                 }
                 catch (Exception)
                 {
@@ -448,7 +448,7 @@ namespace MelteLor.Documentacion
             {
                 try
                 {
-                    i.SetElementOverrides(elemento, medio);
+                    vista.SetElementOverrides(elemento, medio);
                 }
                 catch (Exception) { }
             }
@@ -466,14 +466,14 @@ namespace MelteLor.Documentacion
                 + "\n";
         }
 
-        private static ElementType GetMostUsedPlanViewportType(Document h)
+        private static ElementType GetMostUsedPlanViewportType(Document doc)
         {
-            var i = new FilteredElementCollector(h).OfClass(typeof(Viewport)).Cast<Viewport>()
-                .Where(v => h.GetElement(v.ViewId) is ViewPlan);
+            var vistasPlanta = new FilteredElementCollector(doc).OfClass(typeof(Viewport)).Cast<Viewport>()
+                .Where(v => doc.GetElement(v.ViewId) is ViewPlan);
 
-            var j = i.GroupBy(v => v.GetTypeId()).OrderByDescending(g => g.Count()).FirstOrDefault();
+            var grupo = vistasPlanta.GroupBy(v => v.GetTypeId()).OrderByDescending(g => g.Count()).FirstOrDefault();
 
-            return (j == null) ? null : h.GetElement(j.Key) as ElementType;
+            return (grupo == null) ? null : doc.GetElement(grupo.Key) as ElementType;
         }
 
         #endregion
@@ -481,11 +481,11 @@ namespace MelteLor.Documentacion
 
         #region Recogida de datos IS
 
-        internal static void CopyMatchingParameters(Autodesk.Revit.DB.Element h, Autodesk.Revit.DB.Element i)
+        internal static void CopyMatchingParameters(Autodesk.Revit.DB.Element origen, Autodesk.Revit.DB.Element destino)
         {
-            if (h == null || i == null) return;
+            if (origen == null || destino == null) return;
 
-            foreach (Parameter p in h.Parameters)
+            foreach (Parameter p in origen.Parameters)
             {
                 if (p.IsReadOnly || !p.HasValue) continue;
 
@@ -501,7 +501,7 @@ namespace MelteLor.Documentacion
                     || bip == Autodesk.Revit.DB.BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM
                     || bip == Autodesk.Revit.DB.BuiltInParameter.SYMBOL_ID_PARAM) continue;
 
-                Parameter q = i.get_Parameter(p.Definition);
+                Parameter q = destino.get_Parameter(p.Definition);
 
                 if (q == null || q.IsReadOnly || q.StorageType != p.StorageType) continue;
 
@@ -519,9 +519,9 @@ namespace MelteLor.Documentacion
         }
 
         #endregion
-        internal static double GetPercentile(List<double> h, double i)
+        internal static double GetPercentile(List<double> valores, double fraccion)
         {
-            return h[ValueHelpers.Clamp((int)Math.Round(i * (h.Count - 1)), 0, h.Count - 1)];
+            return valores[ValueHelpers.Clamp((int)Math.Round(fraccion * (valores.Count - 1)), 0, valores.Count - 1)];
         }
 
         /// <summary>
