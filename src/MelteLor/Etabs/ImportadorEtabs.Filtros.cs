@@ -1,5 +1,5 @@
 /*
- * Holds the small helper classes behind the ETABS import into Revit. ImportContext2 bundles the
+ * Holds the small helper classes behind the ETABS import into Revit. ImportRun bundles the
  * document, the parsed model, the options, a name resolver and the running result. It fixes the
  * import order and, for each element kind, exposes a trio of methods: one builds the lookup key,
  * one creates the element and reports success, and one adds to the matching counter in Resultado.
@@ -69,7 +69,7 @@ namespace MelteLor.Etabs
         /// Carries the shared state for one import run; every method reads the same doc, Model,
         /// NameResolver and Result fields, so all of them must be set before any method is called.
         /// </summary>
-        private sealed class ImportContext2
+        private sealed class ImportRun
         {
             public Document doc;
 
@@ -88,7 +88,7 @@ namespace MelteLor.Etabs
             /// </summary>
             public Resultado Result;
 
-            public ImportContext2()
+            public ImportRun()
             { }
 
             /// <summary>
@@ -298,7 +298,7 @@ namespace MelteLor.Etabs
         {
             public Dictionary<string, global::Autodesk.Revit.DB.Floor> losas;
 
-            public ImportContext2 Context;
+            public ImportRun Context;
 
             public LosaContext()
             { }

@@ -108,9 +108,9 @@ namespace MelteLor.Etabs
         /// <summary>Importa el modelo en el documento y devuelve lo creado junto con los avisos.</summary>
         public static Resultado Importar(Document doc, LectorE2k.Modelo m, Opciones op)
         {
-            // One ImportContext2 carries the document, model, options, result and name resolver,
+            // One ImportRun carries the document, model, options, result and name resolver,
             // so every step delegate passed below shares the same state.
-            var t = new ImportContext2();
+            var t = new ImportRun();
             t.doc = doc;
             t.Model = m;
             t.Options = op;
