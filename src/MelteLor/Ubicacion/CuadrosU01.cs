@@ -22,7 +22,7 @@ public static class CuadrosU01
     /// Null, empty and whitespace-only text all become Vacio, and anything else is trimmed, so no
     /// cell is left blank for an undeclared parameter.
     /// </summary>
-    private static string A(string v) => string.IsNullOrWhiteSpace(v) ? Vacio : v.Trim();
+    private static string ValorOVacio(string v) => string.IsNullOrWhiteSpace(v) ? Vacio : v.Trim();
 
     /// <summary>
     /// Filas del Cuadro U-01: para cada parámetro, lo declarado en la Carta (NORMATIVO)
@@ -46,16 +46,16 @@ public static class CuadrosU01
         // The row order here is the order of the printed table.
         return new List<FilaNormativa>
         {
-            new("ZONIFICACIÓN",                A(n.Zonificacion),     A(n.ZonificacionProyecto)),
-            new("ESTRUCTURACIÓN",              A(n.Estructuracion),   A(n.EstructuracionProyecto)),
-            new("USOS PERMITIDOS",             A(n.Usos),             A(n.UsosProyecto)),
-            new("DENSIDAD",                    A(n.Densidad),         A(n.DensidadProyecto)),
-            new("COEFICIENTE DE OCUPACIÓN",    A(n.Coeficiente),      hayTerreno ? Formato.Decimal(r.Coeficiente) : Vacio),
-            new("ÁREA LIBRE",                  A(n.AreaLibre),        hayTerreno ? Formato.Porcentaje(r.PorcentajeLibre) : Vacio),
-            new("NÚMERO DE PISOS / ALTURA",    A(n.Altura),           pisos),
-            new("RETIROS",                     A(n.Retiro),           A(n.RetiroProyecto)),
-            new("ALINEAMIENTO",                A(n.Alineamiento),     A(n.AlineamientoProyecto)),
-            new("ESTACIONAMIENTOS PRIVADOS",   A(n.Estacionamiento),  A(n.EstacionamientoProyecto)),
+            new("ZONIFICACIÓN",                ValorOVacio(n.Zonificacion),     ValorOVacio(n.ZonificacionProyecto)),
+            new("ESTRUCTURACIÓN",              ValorOVacio(n.Estructuracion),   ValorOVacio(n.EstructuracionProyecto)),
+            new("USOS PERMITIDOS",             ValorOVacio(n.Usos),             ValorOVacio(n.UsosProyecto)),
+            new("DENSIDAD",                    ValorOVacio(n.Densidad),         ValorOVacio(n.DensidadProyecto)),
+            new("COEFICIENTE DE OCUPACIÓN",    ValorOVacio(n.Coeficiente),      hayTerreno ? Formato.Decimal(r.Coeficiente) : Vacio),
+            new("ÁREA LIBRE",                  ValorOVacio(n.AreaLibre),        hayTerreno ? Formato.Porcentaje(r.PorcentajeLibre) : Vacio),
+            new("NÚMERO DE PISOS / ALTURA",    ValorOVacio(n.Altura),           pisos),
+            new("RETIROS",                     ValorOVacio(n.Retiro),           ValorOVacio(n.RetiroProyecto)),
+            new("ALINEAMIENTO",                ValorOVacio(n.Alineamiento),     ValorOVacio(n.AlineamientoProyecto)),
+            new("ESTACIONAMIENTOS PRIVADOS",   ValorOVacio(n.Estacionamiento),  ValorOVacio(n.EstacionamientoProyecto)),
         };
     }
 

@@ -1049,8 +1049,8 @@ namespace MelteLor.Ubicacion
 
             foreach (HostObject host in hospedantes)
             {
-                // Hosts for which A returns no level are skipped entirely.
-                Level nivel = A(doc, host);
+                // Hosts for which NivelDe returns no level are skipped entirely.
+                Level nivel = NivelDe(doc, host);
                 if (nivel == null)
                     continue;
                 // The type exclusion is checked before the bounding box, so excluded types do not
@@ -1261,7 +1261,7 @@ namespace MelteLor.Ubicacion
 
         /// <summary>Línea de propiedad del lote: la de mayor área entre las que tienen contorno.</summary>
         /// <summary>Nivel de la losa o techo (null si no lo tiene).</summary>
-        private static Level A(Document doc, HostObject host) => doc.GetElement(host.LevelId) as Level;
+        private static Level NivelDe(Document doc, HostObject host) => doc.GetElement(host.LevelId) as Level;
 
         internal static PropertyLine ElegirTramo(List<PropertyLine> tramos, List<string> avisos)
         {

@@ -243,9 +243,9 @@ namespace MelteLor.Ubicacion
 			}
 
 			XYZ direccion = new XYZ(1, 1, -0.85).Normalize();
-			View3D axonometria = A(doc, Resources.Messages.aqT(), direccion, caja, null);
+			View3D axonometria = CrearVista3D(doc, Resources.Messages.aqT(), direccion, caja, null);
 			ApplyColorOverrides(axonometria, modelo, solido, ColorProyecto);
-			View3D planta = A(doc, Resources.Messages.aqt(), -XYZ.BasisZ, caja, XYZ.BasisY);
+			View3D planta = CrearVista3D(doc, Resources.Messages.aqt(), -XYZ.BasisZ, caja, XYZ.BasisY);
 			ApplyColorOverrides(planta, modelo, solido, ColorProyecto);
 			// Building overrides come after the general project colour, so in plan each listed
 			// building replaces it with its class tone or the assumed colour. Elements that reject
@@ -284,7 +284,7 @@ namespace MelteLor.Ubicacion
 					extremos.Add(new XYZ(ex, d.Centro.Y, cota));
 				}
 			}
-			View3D alzado = A(doc, Resources.Messages.aqU(), XYZ.BasisY, cajaAlzado, XYZ.BasisZ);
+			View3D alzado = CrearVista3D(doc, Resources.Messages.aqU(), XYZ.BasisY, cajaAlzado, XYZ.BasisZ);
 			ApplyColorOverrides(alzado, modelo, solido, ColorProyecto);
 
 			// The sheet frame runs from 10 to 831 mm by 10 to 584 mm, with an inner rectangle 2 mm
@@ -521,7 +521,7 @@ namespace MelteLor.Ubicacion
 		/// <summary>Vista 3D de la lámina con su nombre, mirando en <paramref name="direccion"/> (con
 		/// <paramref name="arriba"/> hacia arriba en la vista, o la vertical si es null), limitada a la caja
 		/// por su caja de sección; su caja de recorte sigue los ejes de la vista.</summary>
-		private static View3D A(Document doc, string nombre, XYZ direccion, BoundingBoxXYZ caja, XYZ? arriba)
+		private static View3D CrearVista3D(Document doc, string nombre, XYZ direccion, BoundingBoxXYZ caja, XYZ? arriba)
 		{
 			var tipo = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
 				.First(t => t.ViewFamily == ViewFamily.ThreeDimensional);

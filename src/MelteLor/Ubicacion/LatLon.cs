@@ -44,9 +44,9 @@ public static class LatLon
             for (int i = 0; i < 2; i++)
             {
                 var g = gms[i];
-                double gr = A(g.Groups["d"].Value);
-                double mi = g.Groups["m"].Success ? A(g.Groups["m"].Value) : 0;
-                double se = g.Groups["s"].Success ? A(g.Groups["s"].Value) : 0;
+                double gr = LeerNumero(g.Groups["d"].Value);
+                double mi = g.Groups["m"].Success ? LeerNumero(g.Groups["m"].Value) : 0;
+                double se = g.Groups["s"].Success ? LeerNumero(g.Groups["s"].Value) : 0;
                 // Minutes and seconds are optional and default to zero; for example, 12°30'36"
                 // gives 12 + 0.5 + 0.01 = 12.51.
                 double v = Math.Abs(gr) + mi / 60 + se / 3600;
@@ -70,8 +70,8 @@ public static class LatLon
             // one value and fails the count.
             var ns = Numero.Matches(t);
             if (ns.Count != 2) { error = "se necesitan exactamente dos valores (latitud y longitud)"; return false; }
-            latitud = A(ns[0].Value);
-            longitud = A(ns[1].Value);
+            latitud = LeerNumero(ns[0].Value);
+            longitud = LeerNumero(ns[1].Value);
         }
 
         if (latitud is < -90 or > 90 || longitud is < -180 or > 180)
@@ -91,6 +91,6 @@ public static class LatLon
     /// Commas become dots before an invariant-culture parse, so the result does not depend on the
     /// machine's locale.
     /// </summary>
-    private static double A(string s) =>
+    private static double LeerNumero(string s) =>
         double.Parse(s.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture);
 }
