@@ -450,7 +450,7 @@ namespace MelteLor.Ubicacion
 		}
 
 		/// <summary>Elementos del modelo que se colorean en las vistas de la lámina.</summary>
-		private static List<ElementId> CollectModelElements(Document g, double zSuelo)
+		private static List<ElementId> CollectModelElements(Document doc, double zSuelo)
 		{
 			// These category ids are compared with each element's raw category id. One more
 			// category is added by parsing its enum name, and it is simply skipped if the parse
@@ -467,7 +467,7 @@ namespace MelteLor.Ubicacion
 			// Keeps view-independent, non-type elements of model categories that are not excluded.
 			// It drops DirectShapes with one particular ApplicationId and anything IsBelowLevel
 			// reports.
-			return (from e in new FilteredElementCollector(g).WhereElementIsNotElementType().WhereElementIsViewIndependent()
+			return (from e in new FilteredElementCollector(doc).WhereElementIsNotElementType().WhereElementIsViewIndependent()
 				where e.Category is { CategoryType: CategoryType.Model } cat && !excluir.Contains(cat.Id.Value) &&
 					  !(e is DirectShape ds && ds.ApplicationId == Resources.Messages.bAO()) &&
 					  !IsBelowLevel(e)
@@ -493,26 +493,26 @@ namespace MelteLor.Ubicacion
 		/// <summary>
 		/// Without a solid pattern no override is applied at all, not even the line colour.
 		/// </summary>
-		private static void ApplyColorOverrides(View3D g, List<ElementId> h, FillPatternElement? solido, Color i)
+		private static void ApplyColorOverrides(View3D vista, List<ElementId> elementos, FillPatternElement? solido, Color color)
 		{
 			if (solido == null)
 				return;
 			OverrideGraphicSettings ogr = new OverrideGraphicSettings();
 			ogr.SetSurfaceForegroundPatternId(solido.Id);
-			ogr.SetSurfaceForegroundPatternColor(i);
+			ogr.SetSurfaceForegroundPatternColor(color);
 			ogr.SetCutForegroundPatternId(solido.Id);
-			ogr.SetCutForegroundPatternColor(i);
+			ogr.SetCutForegroundPatternColor(color);
 			// Each channel is cut to 60% and truncated; project colour (217, 98, 43) gives lines
 			// of (130, 58, 25).
 			ogr.SetProjectionLineColor(new Color(
-				(byte)(i.Red * 0.6), (byte)(i.Green * 0.6), (byte)(i.Blue * 0.6)));
+				(byte)(color.Red * 0.6), (byte)(color.Green * 0.6), (byte)(color.Blue * 0.6)));
 			// One settings object serves every element. An element that cannot be overridden in
 			// this view is skipped without stopping the rest.
-			foreach (ElementId element in h)
+			foreach (ElementId element in elementos)
 			{
 				try
 				{
-					g.SetElementOverrides(element, ogr);
+					vista.SetElementOverrides(element, ogr);
 				}
 				catch (Exception) { }
 			}
@@ -549,12 +549,12 @@ namespace MelteLor.Ubicacion
 		}
 
 		/// <summary>Ajusta la caja de recorte a los puntos y elige la menor escala que cabe en el hueco.</summary>
-		private static int FitCropAndScale(View3D g, IReadOnlyList<XYZ> h, double anchoMm, double altoMm)
+		private static int FitCropAndScale(View3D vista, IReadOnlyList<XYZ> puntos, double anchoMm, double altoMm)
 		{
 			// The crop is enforced but its frame is hidden on the sheet.
-			g.CropBoxActive = true;
-			g.CropBoxVisible = false;
-			BoundingBoxXYZ cropBox = g.CropBox;
+			vista.CropBoxActive = true;
+			vista.CropBoxVisible = false;
+			BoundingBoxXYZ cropBox = vista.CropBox;
 			// Points are brought into crop-box coordinates through the inverse transform, so their
 			// X and Y extents follow the view's own axes, whatever its direction.
 			Transform val = cropBox.Transform.Inverse;
@@ -562,7 +562,7 @@ namespace MelteLor.Ubicacion
 			double num2 = double.MaxValue;
 			double num3 = double.MinValue;
 			double num4 = double.MinValue;
-			foreach (XYZ floorZ in h)
+			foreach (XYZ floorZ in puntos)
 			{
 				XYZ floorZ2 = val.OfPoint(floorZ);
 				r1 = Math.Min(r1, floorZ2.X);
@@ -576,7 +576,7 @@ namespace MelteLor.Ubicacion
 			double num5 = Math.Max(num3 - r1, num4 - num2) * 0.02;
 			cropBox.Min = new XYZ(r1 - num5, num2 - num5, cropBox.Min.Z);
 			cropBox.Max = new XYZ(num3 + num5, num4 + num5, cropBox.Max.Z);
-			g.CropBox = cropBox;
+			vista.CropBox = cropBox;
 			double anchoPies = cropBox.Max.X - cropBox.Min.X;
 			double altoPies = cropBox.Max.Y - cropBox.Min.Y;
 			// Scales run from largest drawing to smallest. The first one whose paper width and
@@ -591,7 +591,7 @@ namespace MelteLor.Ubicacion
 				localScale = escalas[escalas.Length - 1];
 			}
 
-			g.Scale = localScale;
+			vista.Scale = localScale;
 			return localScale;
 		}
 
@@ -614,21 +614,21 @@ namespace MelteLor.Ubicacion
 		}
 
 		/// <summary>Quita de la hoja los dibujos y las vistas colocadas antes de regenerarla.</summary>
-		internal static void ClearSheetContents(Document g, ViewSheet h)
+		internal static void ClearSheetContents(Document doc, ViewSheet hoja)
 		{
-			global::Geometry.ViewPruner.BackupIfChanged(g, h, null);
+			global::Geometry.ViewPruner.BackupIfChanged(doc, hoja, null);
 			// Only lines, texts, filled regions and viewports owned by the sheet are removed.
 			// Viewports for which IsSpecificationViewport returns true are kept, as are families
 			// and other content.
-			List<ElementId> obsoletos = new FilteredElementCollector(g, h.Id).WhereElementIsNotElementType()
-				.Where(e => e.OwnerViewId == h.Id
+			List<ElementId> obsoletos = new FilteredElementCollector(doc, hoja.Id).WhereElementIsNotElementType()
+				.Where(e => e.OwnerViewId == hoja.Id
 					&& (e is CurveElement or TextElement or FilledRegion
 						|| (e is Viewport vp && !MelteLor.Documentacion.EspecificacionesEstructurasCommand.IsSpecificationViewport(vp))))
 				.Select(e => e.Id)
 				.ToList();
 			if (obsoletos.Count > 0)
 			{
-				g.Delete(obsoletos);
+				doc.Delete(obsoletos);
 			}
 		}
 
@@ -650,60 +650,60 @@ namespace MelteLor.Ubicacion
 		}
 
 		/// <summary>Estampa la hoja como propia de esta lámina (entidad en la hoja).</summary>
-		internal static void StoreSheetTag(ViewSheet g, string h)
+		internal static void StoreSheetTag(ViewSheet hoja, string clave)
 		{
 			var schema = GetSchema();
 			Entity entity = new(schema);
 			// The stored text is the key, a separator and the sheet's UniqueId. A sheet whose
 			// stamp names another UniqueId fails MatchesTag but still counts as stamped, so
 			// IsMatchingSheet rejects it.
-			entity.Set(schema.GetField(Resources.Messages.aRG()), h + Resources.Messages.nK() + g.UniqueId);
-			g.SetEntity(entity);
+			entity.Set(schema.GetField(Resources.Messages.aRG()), clave + Resources.Messages.nK() + hoja.UniqueId);
+			hoja.SetEntity(entity);
 		}
 
 		/// <summary>Busca la hoja que lleva el sello con la clave dada; <c>null</c> si no existe.</summary>
-		internal static ViewSheet? FindSheetByKey(Document g, string clave)
+		internal static ViewSheet? FindSheetByKey(Document doc, string clave)
 		{
 			// Placeholder sheets are skipped, and the first match in collector order is returned.
-			return new FilteredElementCollector(g).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
+			return new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
 				.FirstOrDefault(h => !h.IsPlaceholder && MatchesTag(h, clave, out _));
 		}
 
 		/// <summary>Indica si la hoja no lleva ningún sello.</summary>
-		internal static bool IsUntagged(ViewSheet g)
+		internal static bool IsUntagged(ViewSheet hoja)
 		{
 			// Only the out flag matters here; the key passed in has no effect on the result.
-			MatchesTag(g, Resources.Messages.aRg(), out bool tieneSello);
+			MatchesTag(hoja, Resources.Messages.aRg(), out bool tieneSello);
 			return !tieneSello;
 		}
 
-		/// <param name="i">Sale <c>true</c> si la hoja lleva un sello válido, coincida o no.</param>
-		private static bool MatchesTag(ViewSheet g, string h, out bool i)
+		/// <param name="tieneSello">Sale <c>true</c> si la hoja lleva un sello válido, coincida o no.</param>
+		private static bool MatchesTag(ViewSheet hoja, string clave, out bool tieneSello)
 		{
-			// i becomes true whenever a valid entity exists, whether or not its text matches h.
-			i = false;
+			// tieneSello becomes true whenever a valid entity exists, whether or not its text matches clave.
+			tieneSello = false;
 			var by = Schema.Lookup(IdLaminaPropia);
 			if (by == null)
 			{
 				return false;
 			}
-			Entity entity = g.GetEntity(by);
+			Entity entity = hoja.GetEntity(by);
 			if (entity == null || !entity.IsValid())
 			{
 				return false;
 			}
-			i = true;
+			tieneSello = true;
 			// A null field value falls back to a fixed message before the comparison.
 			string text = entity.Get<string>(by.GetField(Resources.Messages.aRG())) ?? Resources.Messages.bu();
 			// Accepts either the bare key or the key bound to this sheet's own UniqueId.
-			return text == h || text == h + Resources.Messages.nK() + g.UniqueId;
+			return text == clave || text == clave + Resources.Messages.nK() + hoja.UniqueId;
 		}
 
 		/// <summary>
 		/// <c>true</c> si la hoja no contiene familias, importaciones, tablas, imágenes ni vistas
 		/// ajenas a las especificaciones.
 		/// </summary>
-		private static bool HasOnlyOwnContent(ViewSheet g)
+		private static bool HasOnlyOwnContent(ViewSheet hoja)
 		{
 			try
 			{
@@ -711,8 +711,8 @@ namespace MelteLor.Ubicacion
 				// Any family instance, import, schedule, image or viewport other than a
 				// specification one makes the sheet foreign. Any exception also returns false, so
 				// a sheet that cannot be checked is not reused.
-				return !new FilteredElementCollector(g.Document, g.Id).WhereElementIsNotElementType()
-					.Where(e => e.OwnerViewId == g.Id)
+				return !new FilteredElementCollector(hoja.Document, hoja.Id).WhereElementIsNotElementType()
+					.Where(e => e.OwnerViewId == hoja.Id)
 					.Any(e => e is FamilyInstance || e is ImportInstance
 						|| e is ScheduleSheetInstance
 						|| (e is Viewport vp && !MelteLor.Documentacion.EspecificacionesEstructurasCommand.IsSpecificationViewport(vp))
@@ -728,33 +728,33 @@ namespace MelteLor.Ubicacion
 		/// Decide si la hoja puede reutilizarse: con el sello de la clave (y limpia si se exige),
 		/// o sin sello, con el nombre dado y sólo con dibujos.
 		/// </summary>
-		internal static bool IsMatchingSheet(ViewSheet g, string h, string? nombre, bool i = true)
+		internal static bool IsMatchingSheet(ViewSheet hoja, string clave, string? nombre, bool exigirLimpia = true)
 		{
-			if (g.IsPlaceholder)
+			if (hoja.IsPlaceholder)
 			{
 				return false;
 			}
-			// Stamped with this key: the sheet is reused, subject to HasOnlyOwnContent when i is
+			// Stamped with this key: the sheet is reused, subject to HasOnlyOwnContent when exigirLimpia is
 			// true. Stamped with any other key: never.
-			if (MatchesTag(g, h, out bool j))
+			if (MatchesTag(hoja, clave, out bool tieneSello))
 			{
-				return !i || HasOnlyOwnContent(g);
+				return !exigirLimpia || HasOnlyOwnContent(hoja);
 			}
-			if (j)
+			if (tieneSello)
 			{
 				return false;
 			}
 			// Unstamped sheets qualify only under the exact name nombre, and only if every element
 			// they own is a curve, text or filled region. An empty sheet passes, since All is true
 			// when there are no elements.
-			if (nombre == null || g.Name != nombre)
+			if (nombre == null || hoja.Name != nombre)
 			{
 				return false;
 			}
 			try
 			{
-				return new FilteredElementCollector(g.Document, g.Id).WhereElementIsNotElementType()
-					.Where(e => e.OwnerViewId == g.Id)
+				return new FilteredElementCollector(hoja.Document, hoja.Id).WhereElementIsNotElementType()
+					.Where(e => e.OwnerViewId == hoja.Id)
 					.All(e => e is CurveElement or TextElement or FilledRegion);
 			}
 			catch (Exception)
@@ -764,31 +764,31 @@ namespace MelteLor.Ubicacion
 		}
 
 		/// <summary>Hoja con el sello de la clave pero con contenido ajeno.</summary>
-		internal static bool IsManagedSheet(ViewSheet g, string h)
+		internal static bool IsManagedSheet(ViewSheet hoja, string clave)
 		{
 			// These are stamped sheets that were not reused because of foreign content; Crear
 			// lists their numbers in a warning.
-			return !g.IsPlaceholder && MatchesTag(g, h, out _) && !HasOnlyOwnContent(g);
+			return !hoja.IsPlaceholder && MatchesTag(hoja, clave, out _) && !HasOnlyOwnContent(hoja);
 		}
 
 		/// <summary>
 		/// Coloca la vista en el punto indicado.
 		/// </summary>
-		internal static Viewport? PlaceViewport(Document g, ViewSheet h, View i, XYZ j)
+		internal static Viewport? PlaceViewport(Document doc, ViewSheet hoja, View vista, XYZ punto)
 		{
 			// Regeneration before CanAddViewToSheet lets views created in this transaction be
 			// checked. A null return means the view was not placed.
-			g.Regenerate();
-			if (!Viewport.CanAddViewToSheet(g, h.Id, i.Id))
+			doc.Regenerate();
+			if (!Viewport.CanAddViewToSheet(doc, hoja.Id, vista.Id))
 				return null;
-			var viewport = Viewport.Create(g, h.Id, i.Id, j);
+			var viewport = Viewport.Create(doc, hoja.Id, vista.Id, punto);
 			if (viewport == null)
 				return null;
-			AssignViewportType(g, viewport);
-			// After the type change and a regeneration, the box is centred on j again so it ends
+			AssignViewportType(doc, viewport);
+			// After the type change and a regeneration, the box is centred on punto again so it ends
 			// exactly at the requested point.
-			g.Regenerate();
-			viewport.SetBoxCenter(j);
+			doc.Regenerate();
+			viewport.SetBoxCenter(punto);
 			return viewport;
 		}
 
@@ -819,15 +819,15 @@ namespace MelteLor.Ubicacion
 		}
 
 		/// <summary>Crea una vista de dibujo a escala 1 para la leyenda.</summary>
-		private static ViewDrafting CreateDraftingView(Document g, string h)
+		private static ViewDrafting CreateDraftingView(Document doc, string nombre)
 		{
 			// Requires at least one drafting view family type; First throws otherwise.
-			ViewFamilyType family = new FilteredElementCollector(g).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
+			ViewFamilyType family = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
 				.First(vt => vt.ViewFamily == ViewFamily.Drafting);
-			ViewDrafting viewDrafting = ViewDrafting.Create(g, family.Id);
+			ViewDrafting viewDrafting = ViewDrafting.Create(doc, family.Id);
 			// The shared prefix lets the next run of Crear collect this legend view with the other
 			// old views.
-			viewDrafting.Name = Resources.Messages.aRe() + h;
+			viewDrafting.Name = Resources.Messages.aRe() + nombre;
 			// Any view template is removed first, and scale 1 makes the drafting coordinates equal
 			// paper millimetres.
 			if (viewDrafting.ViewTemplateId != ElementId.InvalidElementId)
@@ -841,17 +841,17 @@ namespace MelteLor.Ubicacion
 		}
 
 		/// <summary>
-		/// Text longer than h is cut to h − 1 characters plus a suffix message; with h = 48, a
-		/// 60-character name keeps 47 characters. h must be at least 1.
+		/// Text longer than maximo is cut to maximo − 1 characters plus a suffix message; with maximo = 48, a
+		/// 60-character name keeps 47 characters. maximo must be at least 1.
 		/// </summary>
-		internal static string TruncateText(string g, int h)
+		internal static string TruncateText(string texto, int maximo)
 		{
-			if (g.Length > h)
+			if (texto.Length > maximo)
 			{
-				return g.Substring(0, h - 1) + Resources.Messages.Hl();
+				return texto.Substring(0, maximo - 1) + Resources.Messages.Hl();
 			}
 
-			return g;
+			return texto;
 		}
 
 		/// <summary>Dibuja líneas, textos y rellenos en milímetros de papel sobre una vista.</summary>
