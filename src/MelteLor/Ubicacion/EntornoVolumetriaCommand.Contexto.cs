@@ -28,11 +28,11 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
         /// Any exception while reading the rendering asset counts as the property being absent, so
         /// a broken asset yields false instead of stopping the caller.
         /// </summary>
-        internal bool HasAppearanceProperty(AppearanceAssetElement k)
+        internal bool HasAppearanceProperty(AppearanceAssetElement aspecto)
         {
             try
             {
-                return k.GetRenderingAsset().FindByName(global::Resources.Messages.CGF()) != null;
+                return aspecto.GetRenderingAsset().FindByName(global::Resources.Messages.CGF()) != null;
             }
             catch
             {
@@ -43,32 +43,32 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
         /// <summary>
         /// Unlike HasAppearanceProperty, this lets exceptions from FindByName reach the caller.
         /// </summary>
-        internal bool AssetHasProperty(Asset k)
+        internal bool AssetHasProperty(Asset recurso)
         {
-            return k.FindByName(global::Resources.Messages.CGF()) != null;
+            return recurso.FindByName(global::Resources.Messages.CGF()) != null;
         }
 
         /// <summary>
         /// Accepts the exact name, or any name ending with the given suffix unless it also starts
         /// with the excluded prefix.
         /// </summary>
-        internal bool IsAppearancePropertyName(string k)
+        internal bool IsAppearancePropertyName(string nombre)
         {
-            return k == global::Resources.Messages.CGF()
-                || k.EndsWith(global::Resources.Messages.CGf()) && !k.StartsWith(global::Resources.Messages.CGG());
+            return nombre == global::Resources.Messages.CGF()
+                || nombre.EndsWith(global::Resources.Messages.CGf()) && !nombre.StartsWith(global::Resources.Messages.CGG());
         }
 
         /// <summary>
         /// Templates are rejected even when their name matches.
         /// </summary>
-        internal bool IsNamedUserView(View3D k)
+        internal bool IsNamedUserView(View3D vista)
         {
-            return !k.IsTemplate && k.Name == global::Resources.Messages.bSH();
+            return !vista.IsTemplate && vista.Name == global::Resources.Messages.bSH();
         }
 
-        internal bool IsThreeDimensionalType(ViewFamilyType k)
+        internal bool IsThreeDimensionalType(ViewFamilyType tipo)
         {
-            return k.ViewFamily == ViewFamily.ThreeDimensional;
+            return tipo.ViewFamily == ViewFamily.ThreeDimensional;
         }
     }
 
@@ -123,11 +123,11 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
                 bajarHuellas ? descarga.ReadFootprintsAsync() : Task.CompletedTask).ConfigureAwait(false);
         }
 
-        internal (double, double) ToUtm(double k, double l)
+        internal (double, double) ToUtm(double latitud, double longitud)
         {
             // Every point is forced into the zone and hemisphere of centro, so all coordinates
             // share the centre's grid.
-            PuntoUtm m = Utm.DesdeLatLon(k, l, centro.Zona, centro.Sur);
+            PuntoUtm m = Utm.DesdeLatLon(latitud, longitud, centro.Zona, centro.Sur);
             return (m.Este, m.Norte);
         }
 
@@ -153,9 +153,9 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
             return new PuntoTopo(global::Resources.Messages.bu(), item, item2, 0.0, global::Resources.Messages.bu());
         }
 
-        internal List<(double Item1, double Item2)> ProjectFootprint(BuildingFootprint k)
+        internal List<(double Item1, double Item2)> ProjectFootprint(BuildingFootprint huella)
         {
-            return k.Contorno.Select(ProjectPoint).ToList();
+            return huella.Contorno.Select(ProjectPoint).ToList();
         }
 
         internal (double Item1, double Item2) ProjectPoint((double Item1, double Item2) p) => this.ToUtm(p.Item1, p.Item2);
@@ -163,17 +163,17 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
         internal (double Item1, double Item2) ProjectPointAlt((double Item1, double Item2) p) => this.ToUtm(p.Item1, p.Item2);
 
         /// <summary>Anillo exterior del contorno en coordenadas UTM.</summary>
-        internal List<(double Item1, double Item2)> GetFootprintRing(BuildingFootprint k)
+        internal List<(double Item1, double Item2)> GetFootprintRing(BuildingFootprint huella)
         {
-            return k.Contorno.Select(ProjectRingPoint).ToList();
+            return huella.Contorno.Select(ProjectRingPoint).ToList();
         }
 
         internal (double Item1, double Item2) ProjectRingPoint((double Item1, double Item2) p) => this.ToUtm(p.Item1, p.Item2);
 
         /// <summary>El contorno contiene el punto base del lote o alguna de sus aristas queda a menos de un radio.</summary>
-        internal bool TouchesSite(BuildingFootprint k)
+        internal bool TouchesSite(BuildingFootprint huella)
         {
-            List<(double Item1, double Item2)> item = this.GetFootprintRing(k);
+            List<(double Item1, double Item2)> item = this.GetFootprintRing(huella);
             if (EntornoVolumetriaCommand.EnPoligono(item, this.centro.Este, this.centro.Norte)) return true;
             // Each edge runs from vertex i to the next, wrapping to vertex 0, so the ring needs no
             // repeated closing point.
@@ -196,23 +196,23 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
         }
 
         /// <summary>El punto base del lote cae DENTRO del contorno.</summary>
-        internal bool ContainsSiteCenter(BuildingFootprint k) => EntornoVolumetriaCommand.EnPoligono(this.GetFootprintRing(k), this.centro.Este, this.centro.Norte);
+        internal bool ContainsSiteCenter(BuildingFootprint huella) => EntornoVolumetriaCommand.EnPoligono(this.GetFootprintRing(huella), this.centro.Este, this.centro.Norte);
 
         /// <summary>
         /// Membership uses the equality of BuildingFootprint as List.Contains applies it.
         /// </summary>
-        internal bool IsOutsideLot(BuildingFootprint k) => !this.delLote.Contains(k);
+        internal bool IsOutsideLot(BuildingFootprint huella) => !this.delLote.Contains(huella);
 
         /// <summary>Comentario del elemento de entorno: nombre, altura de la que procede y área del contorno.</summary>
-        internal string DescribeFootprint(BuildingFootprint k)
+        internal string DescribeFootprint(BuildingFootprint huella)
         {
-            List<(double Item1, double Item2)> item = this.GetFootprintRing(k);
+            List<(double Item1, double Item2)> item = this.GetFootprintRing(huella);
             double num = 0.0;
             // Shoelace sum over the wrapped ring; half its absolute value is the area whatever the
             // winding. Example: square (0,0),(10,0),(10,10),(0,10) sums to 200, giving 100 u².
             for (int i = 0; i < item.Count; i++) num += item[i].Item1 * item[(i + 1) % item.Count].Item2
                 - item[(i + 1) % item.Count].Item1 * item[i].Item2;
-            double? item2 = k.Altura;
+            double? item2 = huella.Altura;
             string str;
             // An explicit height wins only above 1; otherwise a floor count of at least 1 is
             // shown, and with neither the default label is used.
@@ -223,7 +223,7 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
             }
             else
             {
-                item2 = k.Pisos;
+                item2 = huella.Pisos;
                 str = ((item2.HasValue && item2.GetValueOrDefault() >= 1.0)
                     ? string.Format("{0} planta(s)", item2.Value)
                     : "altura por defecto");
@@ -231,33 +231,33 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
             string item3 = str;
             // The name prefix is added only when Nombre is non-empty; the area is shown with
             // thousands grouping and no decimals.
-            return (k.Nombre.Length > 0 ? "«" + k.Nombre + "» — " : "")
+            return (huella.Nombre.Length > 0 ? "«" + huella.Nombre + "» — " : "")
                 + string.Format("{0} · {1:#,##0} u²", item3, Math.Abs(num) / 2.0);
         }
 
         /// <summary>Sin altura ni plantas conocidas: copia del contorno con la altura leída del mapa de alturas.</summary>
-        internal BuildingFootprint WithSatelliteHeight(BuildingFootprint k)
+        internal BuildingFootprint WithSatelliteHeight(BuildingFootprint huella)
         {
-            double? altura = k.Altura;
+            double? altura = huella.Altura;
             // Uses the same thresholds as DescribeFootprint, so a footprint with a usable height
             // or floor count is returned unchanged.
             if (altura.HasValue && altura.GetValueOrDefault() > 1.0)
-                return k;
-            altura = k.Pisos;
+                return huella;
+            altura = huella.Pisos;
             if (altura.HasValue && altura.GetValueOrDefault() >= 1.0)
-                return k;
+                return huella;
             // The record copy leaves the original untouched; AlturaSat comes from the height map
             // read over the contour in UTM.
-            return k with { AlturaSat = this.alturas.AlturaDe(k.Contorno.Select(ProjectForHeight).ToList()) };
+            return huella with { AlturaSat = this.alturas.AlturaDe(huella.Contorno.Select(ProjectForHeight).ToList()) };
         }
 
         internal (double Item1, double Item2) ProjectForHeight((double Item1, double Item2) p) => this.ToUtm(p.Item1, p.Item2);
 
         /// <summary>Caja de la zona de vías (en internas) para recortar volúmenes. Null = sin zona.</summary>
-        internal Solid CreateZoneBox(ElementId m, (double W, double S, double E, double N)? r)
+        internal Solid CreateZoneBox(ElementId material, (double W, double S, double E, double N)? zona)
         {
-            if (!r.HasValue) return null;
-            (double W, double S, double E, double N) k = r.GetValueOrDefault();
+            if (!zona.HasValue) return null;
+            (double W, double S, double E, double N) k = zona.GetValueOrDefault();
             // The base sits 32.808… (10 × the metre-to-foot factor) below z0 and the box rises
             // 1312.3… (400 × that factor), so clipping covers that whole vertical span.
             return EntornoVolumetriaCommand.ExtrudePolygon(new XYZ[]
@@ -269,38 +269,38 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
                 },
                 this.z0 - 32.80839895013123,
                 1312.3359580052493,
-                m);
+                material);
         }
 
-        internal bool IsInRange(XYZ k)
+        internal bool IsInRange(XYZ punto)
         {
             // Planar distance in internal feet from cI, with radio converted from metres.
-            if (Math.Sqrt(Math.Pow(k.X - this.cI.X, 2.0) + Math.Pow(k.Y - this.cI.Y, 2.0)) > this.radio * 3.280839895013123)
+            if (Math.Sqrt(Math.Pow(punto.X - this.cI.X, 2.0) + Math.Pow(punto.Y - this.cI.Y, 2.0)) > this.radio * 3.280839895013123)
                 return false;
             (double W, double S, double E, double N)? v = zonaVias;
             // With a zone present, only points strictly inside all four edges fail; points on an
             // edge, or any point when there is no zone, stay in range.
-            return !v.HasValue || !(k.X > v.GetValueOrDefault().W) || !(k.X < v.GetValueOrDefault().E) || !(k.Y > v.GetValueOrDefault().S) || !(k.Y < v.GetValueOrDefault().N);
+            return !v.HasValue || !(punto.X > v.GetValueOrDefault().W) || !(punto.X < v.GetValueOrDefault().E) || !(punto.Y > v.GetValueOrDefault().S) || !(punto.Y < v.GetValueOrDefault().N);
         }
 
-        internal void CreateDirectShape(List<Solid> k, string l, string m, string n)
+        internal void CreateDirectShape(List<Solid> solidos, string nombre, string comentario, string fuente)
         {
             // An empty solid list creates nothing, so no element without geometry is added.
-            if (k.Count == 0) return;
+            if (solidos.Count == 0) return;
             DirectShape directShape = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
             directShape.ApplicationId = "MelteLor-Ubicacion";
-            // ApplicationId and the caller's n tag each shape with its source.
-            directShape.ApplicationDataId = n;
-            directShape.SetShape(k.Cast<GeometryObject>().ToList());
-            ((Element)directShape).Name = EntornoVolumetriaCommand.CleanText(l);
-            ((Element)directShape).get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set(m);
+            // ApplicationId and the caller's fuente tag each shape with its source.
+            directShape.ApplicationDataId = fuente;
+            directShape.SetShape(solidos.Cast<GeometryObject>().ToList());
+            ((Element)directShape).Name = EntornoVolumetriaCommand.CleanText(nombre);
+            ((Element)directShape).get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set(comentario);
         }
 
         /// <summary>Traza del eje → internas + ancho de la vía en pies.</summary>
-        internal (List<XYZ>, double) GetRoadAxis(SpaceRecord k)
-            => (this.ToInternalPoints(k.Eje), Osm.AnchoVia(k.Tipo, k.Ancho) * 3.280839895013123);
+        internal (List<XYZ>, double) GetRoadAxis(SpaceRecord via)
+            => (this.ToInternalPoints(via.Eje), Osm.AnchoVia(via.Tipo, via.Ancho) * 3.280839895013123);
 
-        internal List<(double Item1, double Item2)> ProjectPolygon(LabeledPolygon k) => k.Contorno.Select(ProjectPolygonPoint).ToList();
+        internal List<(double Item1, double Item2)> ProjectPolygon(LabeledPolygon poligono) => poligono.Contorno.Select(ProjectPolygonPoint).ToList();
 
         internal (double Item1, double Item2) ProjectPolygonPoint((double Item1, double Item2) q)
         {
@@ -357,10 +357,10 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
         public CancellationTokenSource corteArboles;
         public ConsultaArboles consulta;
 
-        internal void ReportarVegetacion(string k)
+        internal void ReportarVegetacion(string mensaje)
         {
             // Vegetation messages always report progress 0.
-            this.avisar.Invoke(0, "vegetación: " + k);
+            this.avisar.Invoke(0, "vegetación: " + mensaje);
         }
 
         internal async Task LeerAlturasAsync()
@@ -384,9 +384,9 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
             }
         }
 
-        internal void ReportarAlturas(string k)
+        internal void ReportarAlturas(string mensaje)
         {
-            this.avisar.Invoke(this.consulta.lAlturas, "alturas: " + k);
+            this.avisar.Invoke(this.consulta.lAlturas, "alturas: " + mensaje);
         }
     }
 

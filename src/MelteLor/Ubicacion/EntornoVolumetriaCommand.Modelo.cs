@@ -61,9 +61,9 @@ namespace MelteLor.Ubicacion
 
         /// <summary>
         /// Caja en planta de los elementos constructivos del modelo. Devuelve null si no
-        /// hay ninguno o si la caja supera el doble de <paramref name="v"/> en algun sentido.
+        /// hay ninguno o si la caja supera el doble de <paramref name="radio"/> en algun sentido.
         /// </summary>
-        internal static (double Mnx, double Mny, double Mxx, double Mxy)? LimitesDelModelo(Document doc, double v, bool s)
+        internal static (double Mnx, double Mny, double Mxx, double Mxy)? LimitesDelModelo(Document doc, double radio, bool conPisos)
         {
             // Elementos constructivos del modelo; los pisos solo si se piden.
             var categorias = new List<BuiltInCategory>
@@ -76,7 +76,7 @@ namespace MelteLor.Ubicacion
                 BuiltInCategory.OST_Stairs,                  // -2000120
                 BuiltInCategory.OST_Columns                  // -2000100
             };
-            if (s)
+            if (conPisos)
                 categorias.Add(BuiltInCategory.OST_Floors); // -2000032
             var filtro = new ElementMulticategoryFilter(categorias);
             // These sentinels matter: if no element yields a bounding box, mnx stays above mxx and
@@ -91,25 +91,25 @@ namespace MelteLor.Ubicacion
                 mnx = Math.Min(mnx, b.Min.X); mny = Math.Min(mny, b.Min.Y);
                 mxx = Math.Max(mxx, b.Max.X); mxy = Math.Max(mxy, b.Max.Y);
             }
-            // The comparison uses Revit internal units (feet), so v must be given in feet; for
-            // example, with v = 100 a box 180 ft wide is kept and one 250 ft wide gives null.
-            if (mnx > mxx || mxx - mnx > 2 * v || mxy - mny > 2 * v) return null;
+            // The comparison uses Revit internal units (feet), so radio must be given in feet; for
+            // example, with radio = 100 a box 180 ft wide is kept and one 250 ft wide gives null.
+            if (mnx > mxx || mxx - mnx > 2 * radio || mxy - mny > 2 * radio) return null;
             return (mnx, mny, mxx, mxy);
         }
 
         /// <summary>True si el contorno, extruido un metro, comparte mas de un metro cubico con el solido.</summary>
-        private static bool IntersectaSolido(CurveLoop C, double i, Solid A, ElementId E)
+        private static bool IntersectaSolido(CurveLoop contorno, double altura, Solid solido, ElementId material)
         {
             try
             {
                 // The loop is extruded 1 m (3.2808 ft) upward from its own elevation, so it only
-                // meets A if the loop sits at a height that A occupies.
+                // meets solido if the loop sits at a height that solido occupies.
                 var S = BooleanOperationsUtils.ExecuteBooleanOperation(
-                    GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { C }, XYZ.BasisZ,
-                        3.280839895013123, new SolidOptions(E, ElementId.InvalidElementId)),
-                    A, BooleanOperationsType.Intersect);
+                    GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { contorno }, XYZ.BasisZ,
+                        3.280839895013123, new SolidOptions(material, ElementId.InvalidElementId)),
+                    solido, BooleanOperationsType.Intersect);
                 // Dividing by 35.3147 turns cubic feet into cubic metres; a footprint overlapping
-                // A by 0.8 m² over the whole metre of height gives 0.8 m³ and returns false. A
+                // solido by 0.8 m² over the whole metre of height gives 0.8 m³ and returns false. A
                 // failed boolean operation also returns false.
                 return S != null && S.Volume / 35.31466672148858 > 1d;
             }
@@ -118,12 +118,12 @@ namespace MelteLor.Ubicacion
 
         /// <summary>Material propio por nombre: lo reutiliza si ya existe con aspecto, o lo crea
         /// con el color dado y le asigna un aspecto. Devuelve su Id.</summary>
-        private static ElementId ObtenerMaterial(Document doc, string n, Color c, params string[] pistas)
+        private static ElementId ObtenerMaterial(Document doc, string nombre, Color color, params string[] pistas)
         {
             // The first material with exactly this name is used, and the name is the only key.
             var m = new FilteredElementCollector(doc).OfClass(typeof(Material)).Cast<Material>()
-                .FirstOrDefault(x => x.Name == n);
-            // For an existing material that already has an appearance, the colour argument c is
+                .FirstOrDefault(x => x.Name == nombre);
+            // For an existing material that already has an appearance, the colour argument color is
             // ignored; its own colour is written into the asset, so a colour changed on the
             // material carries over to rendering.
             if (m != null && m.AppearanceAssetId != ElementId.InvalidElementId)
@@ -132,11 +132,11 @@ namespace MelteLor.Ubicacion
                 return m.Id;
             }
             // An existing material without an appearance keeps its colour; only a newly created
-            // material takes c.
+            // material takes color.
             if (m == null)
             {
-                m = (Material)doc.GetElement(Material.Create(doc, n));
-                m.Color = c;
+                m = (Material)doc.GetElement(Material.Create(doc, nombre));
+                m.Color = color;
             }
             global::Geometry.MaterialAppearance.ApplyAppearance(doc, m, pistas);
             // This is the fallback when ApplyAppearance leaves no asset; if ObtenerAspecto also
@@ -144,7 +144,7 @@ namespace MelteLor.Ubicacion
             // nothing.
             if (m.AppearanceAssetId == ElementId.InvalidElementId)
             {
-                var aspecto = ObtenerAspecto(doc, n);
+                var aspecto = ObtenerAspecto(doc, nombre);
                 if (aspecto != null)
                     m.AppearanceAssetId = aspecto.Id;
             }
@@ -154,7 +154,7 @@ namespace MelteLor.Ubicacion
 
         /// <summary>Aspecto con el nombre dado; si no esta, duplica uno existente o lo crea
         /// desde la biblioteca. Null si no se puede.</summary>
-        private static AppearanceAssetElement? ObtenerAspecto(Document doc, string n)
+        private static AppearanceAssetElement? ObtenerAspecto(Document doc, string nombre)
         {
             try
             {
@@ -163,31 +163,31 @@ namespace MelteLor.Ubicacion
                 // The lookup order is: an asset with the requested name, then a duplicate of the
                 // first asset that has a rendering asset, then a new asset from the first
                 // appearance asset in the application library.
-                var existente = existentes.FirstOrDefault(a => a.Name == n);
+                var existente = existentes.FirstOrDefault(a => a.Name == nombre);
                 if (existente != null)
                     return existente;
                 // Duplicar crea un aspecto propio en vez de colorear el de otro material.
                 var base_ = existentes.FirstOrDefault(a => a.GetRenderingAsset() != null);
                 if (base_ != null)
-                    return base_.Duplicate(n);
+                    return base_.Duplicate(nombre);
                 var asset = doc.Application.GetAssets(AssetType.Appearance)
                     .FirstOrDefault(a => a != null);
-                return asset != null ? AppearanceAssetElement.Create(doc, n, asset) : null;
+                return asset != null ? AppearanceAssetElement.Create(doc, nombre, asset) : null;
             }
             catch { return null; }
         }
 
         /// <summary>Pone el color dado en las propiedades de color editables del aspecto del
         /// material, quitando las texturas conectadas.</summary>
-        private static void AplicarColorAspecto(Document doc, Material n, Color c)
+        private static void AplicarColorAspecto(Document doc, Material material, Color color)
         {
-            if (n.AppearanceAssetId == ElementId.InvalidElementId) return;
+            if (material.AppearanceAssetId == ElementId.InvalidElementId) return;
             try
             {
                 // The using declaration disposes the edit scope whether it was committed,
                 // cancelled or left by an exception.
                 using var s = new AppearanceAssetEditScope(doc);
-                var v = s.Start(n.AppearanceAssetId);
+                var v = s.Start(material.AppearanceAssetId);
                 var m = false;
                 // The property names are collected into a list first, and each colour property is
                 // then fetched again by name before it is edited.
@@ -196,15 +196,15 @@ namespace MelteLor.Ubicacion
                     if (v.FindByName(nombre) is AssetPropertyDoubleArray4d d && d.IsEditable())
                     {
                         var k = d.GetValueAsColor();
-                        // A property is written only if its RGB differs from c or a texture is
+                        // A property is written only if its RGB differs from color or a texture is
                         // connected, so assets that already match cause no edit.
-                        if (k.Red != c.Red || k.Green != c.Green || k.Blue != c.Blue
+                        if (k.Red != color.Red || k.Green != color.Green || k.Blue != color.Blue
                             || d.NumberOfConnectedProperties != 0)
                         {
                             // Removing the connected asset drops any texture map, so the flat
                             // colour shows in shaded and rendered views.
                             if (d.NumberOfConnectedProperties > 0) d.RemoveConnectedAsset();
-                            d.SetValueAsColor(c); m = true;
+                            d.SetValueAsColor(color); m = true;
                         }
                     }
                 // The edit is committed only when at least one property changed; otherwise it is

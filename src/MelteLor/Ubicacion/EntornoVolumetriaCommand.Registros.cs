@@ -113,9 +113,9 @@ namespace MelteLor.Ubicacion
             /// </summary>
             public static readonly CacheDelegados Instance = new CacheDelegados();
 
-            internal double GetElevation(Level b)
+            internal double GetElevation(Level nivel)
             {
-                return b.Elevation;
+                return nivel.Elevation;
             }
 
             /// <summary>
@@ -123,9 +123,9 @@ namespace MelteLor.Ubicacion
             /// both give 3.5. Ordering by this value therefore ignores which side of zero a level
             /// lies on.
             /// </summary>
-            internal double GetAbsoluteProjectElevation(Level b)
+            internal double GetAbsoluteProjectElevation(Level nivel)
             {
-                return Math.Abs(b.ProjectElevation);
+                return Math.Abs(nivel.ProjectElevation);
             }
 
             /// <summary>
@@ -181,19 +181,19 @@ namespace MelteLor.Ubicacion
             /// Reads Solid.Volume directly, in Revit internal units, with no checks for empty
             /// solids.
             /// </summary>
-            internal double GetSolidVolume(Solid i)
+            internal double GetSolidVolume(Solid solido)
             {
-                return i.Volume;
+                return solido.Volume;
             }
 
             /// <summary>
-            /// SolidUtils.CreateTransformed returns a new solid and leaves g unchanged. The
+            /// SolidUtils.CreateTransformed returns a new solid and leaves solido unchanged. The
             /// translation is 0.03280839895013123 along Z only, so a solid whose bottom face sat at
             /// z = 0 ends with that face at z = 0.03280839895013123, and its X and Y stay the same.
             /// </summary>
-            internal Solid TranslateSolid(Solid g)
+            internal Solid TranslateSolid(Solid solido)
             {
-                return SolidUtils.CreateTransformed(g, Transform.CreateTranslation(new XYZ(0, 0, 0.03280839895013123)));
+                return SolidUtils.CreateTransformed(solido, Transform.CreateTranslation(new XYZ(0, 0, 0.03280839895013123)));
             }
 
             /// <summary>
@@ -202,12 +202,12 @@ namespace MelteLor.Ubicacion
             /// third string sets flag to true and returns false. Area = false with any other Tipo,
             /// including null, returns true.
             /// </summary>
-            internal bool ShouldKeepSpace(SpaceRecord k)
+            internal bool ShouldKeepSpace(SpaceRecord via)
             {
-                bool result = !k.Area;
+                bool result = !via.Area;
                 if (result)
                 {
-                    string text = k.Tipo;
+                    string text = via.Tipo;
                     bool flag;
                     // The first three strings are the same ones IsStandardSpace accepts. The
                     // fourth is tested only here, so a space of that type is dropped by this
@@ -230,9 +230,9 @@ namespace MelteLor.Ubicacion
             /// including for a null Tipo. The comparisons are ordinal and case-sensitive, so a
             /// label that differs only in letter case is kept.
             /// </summary>
-            internal bool ShouldKeepShape(LabeledPolygon l)
+            internal bool ShouldKeepShape(LabeledPolygon poligono)
             {
-                string tipo = l.Tipo;
+                string tipo = poligono.Tipo;
                 bool flag;
                 if (!(tipo == Resources.Messages.bRH()) && !(tipo == Resources.Messages.bRh()))
                 {
@@ -249,9 +249,9 @@ namespace MelteLor.Ubicacion
             /// True only for the first three types that ShouldKeepSpace excludes. Area is not read
             /// here, so a record with Area set can still count as standard.
             /// </summary>
-            internal bool IsStandardSpace(SpaceRecord k)
+            internal bool IsStandardSpace(SpaceRecord via)
             {
-                string tipo = k.Tipo;
+                string tipo = via.Tipo;
                 return tipo == Resources.Messages.bqu() || tipo == Resources.Messages.bqV() || tipo == Resources.Messages.bqv();
             }
 
