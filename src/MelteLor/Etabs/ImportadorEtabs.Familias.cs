@@ -143,8 +143,8 @@ public static partial class ImportadorEtabs
                     string? materialAlterno = ReadFamilyTypeName(a);
                     if (materialAlterno is not null)
                     {
-                        if (!doc.LoadFamilySymbol(a, materialAlterno, out FamilySymbol ayc) || ayc is null) continue;
-                        fam = ayc.Family;
+                        if (!doc.LoadFamilySymbol(a, materialAlterno, out FamilySymbol simbolo) || simbolo is null) continue;
+                        fam = simbolo.Family;
                         break;
                     }
 
