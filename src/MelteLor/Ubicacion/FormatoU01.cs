@@ -427,9 +427,9 @@ namespace MelteLor.Ubicacion
                 if (e.Osm is not null)
                 {
                     double tc = Math.Max(1.1, b1 * 0.75);
-                    var cr = Messages.aQu(); double smk = DiagramaLamina.AnchoLinea(cr, tc, false);
-                    lp.Add(new Texto(ca.X1 - 1.5 - smk, ca.Y1 - 1.5 - tc, cr, tc, false));
-                    ob.Add(new Caja(ca.X1 - 2.5 - smk, ca.Y1 - 2.5 - tc, ca.X1, ca.Y1));
+                    var cr = Messages.aQu(); double anchoTexto = DiagramaLamina.AnchoLinea(cr, tc, false);
+                    lp.Add(new Texto(ca.X1 - 1.5 - anchoTexto, ca.Y1 - 1.5 - tc, cr, tc, false));
+                    ob.Add(new Caja(ca.X1 - 2.5 - anchoTexto, ca.Y1 - 2.5 - tc, ca.X1, ca.Y1));
                     var osm = e.Osm;
                     // The world frame is centred on the box centre and grown by 60 m.
                     var marcoM = new Caja((ca.X0 - c1.X) / k, -(ca.Y1 - c1.Y) / k, (ca.X1 - c1.X) / k, -(ca.Y0 - c1.Y) / k).Inflar(60);
