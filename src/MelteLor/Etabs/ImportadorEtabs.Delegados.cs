@@ -54,8 +54,8 @@ namespace MelteLor.Etabs
         private sealed partial class DelegateCache
         {
             public static readonly DelegateCache Instance = new DelegateCache();
-            public static Func<FamilySymbol, bool>? FamilySymbolNameFilter, FamilySymbolFilterAlt, FamilySymbolFilterB;
-            public static Func<Parameter, bool>? ParameterHasStringFilter;
+            public static Func<FamilySymbol, bool>? HasFamilyFilter, NotInPlaceFilter, StructuralFirstKey;
+            public static Func<Parameter, bool>? DoubleParameterFilter;
             public static Func<ValueTuple<double, double>, bool>? PairDeviationWithinTest;
             public static Func<ValueTuple<double, double>, double>? PairAbsDiffSelector;
 
@@ -87,7 +87,7 @@ namespace MelteLor.Etabs
 
             // Floors are paired with their comment, which holds the key they were created with.
             internal (Floor, string?) PairFloorWithName(Floor f) => (f, f.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString());
-            internal bool GetNamedArrayLabel((Floor, string?) p) => IsEtabsLabel(p.Item2);
+            internal bool HasEtabsLabel((Floor, string?) p) => IsEtabsLabel(p.Item2);
             internal string GetFloorEntryName((Floor, string?) p) => p.Item2!;
 
             internal string GetLevelName(Level l) => l.Name;
@@ -99,10 +99,10 @@ namespace MelteLor.Etabs
             internal string GetPlatePier(LectorE2k.Placa p) => p.Pier;
 
             // Loadable families only, not in-place ones; structural ones are tried first.
-            internal bool IsNonSystemFamily(FamilySymbol s) => s.Family != null;
-            internal bool IsNotNonSystemFamily(FamilySymbol s) => !s.Family.IsInPlace;
-            internal bool HasSpecialFamilyName(FamilySymbol s) => IsStructuralFamily(s);
-            internal bool IsStringParameter(Parameter p) => p != null && p.StorageType == StorageType.Double;
+            internal bool HasFamily(FamilySymbol s) => s.Family != null;
+            internal bool IsNotInPlace(FamilySymbol s) => !s.Family.IsInPlace;
+            internal bool IsStructural(FamilySymbol s) => IsStructuralFamily(s);
+            internal bool IsDoubleParameter(Parameter p) => p != null && p.StorageType == StorageType.Double;
 
             // Catalog dimensions within 3 % of the reference, as PrefixValueFilter compares one.
             internal bool IsWithinTolerance(ValueTuple<double, double> q) => Math.Abs(q.Item1 - q.Item2) <= 0.03 * Math.Abs(q.Item2);

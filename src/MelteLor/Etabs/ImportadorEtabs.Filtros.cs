@@ -44,9 +44,9 @@ namespace MelteLor.Etabs
             internal bool IsDownFacing(PlanarFace t) => t.FaceNormal.Z < -0.99;
 
             /// <summary>
-            /// Returns the third component of the triple under this name.
+            /// Returns the third component of the triple.
             /// </summary>
-            internal double GetNamedArrayLabel(ValueTuple<double, double, double> q) => q.Item3;
+            internal double ThirdValue(ValueTuple<double, double, double> q) => q.Item3;
 
             internal double GetPlanX(ValueTuple<double, double> q) => q.Item1;
 
@@ -502,7 +502,7 @@ namespace MelteLor.Etabs
                             new global::Autodesk.Revit.DB.FilteredElementCollector(doc).OfCategory(Category)
                             .OfClass(typeof(global::Autodesk.Revit.DB.FamilySymbol))
                         ),
-                        DelegateCache.FamilySymbolNameFilter ??= new Func<FamilySymbol, bool>(DelegateCache.Instance.IsNonSystemFamily)
+                        DelegateCache.HasFamilyFilter ??= new Func<FamilySymbol, bool>(DelegateCache.Instance.HasFamily)
                     );
                 // The two filters are created on the first call and kept in FirstFilter and
                 // SecondFilter, so later calls reuse the same delegates.
@@ -522,16 +522,16 @@ namespace MelteLor.Etabs
                     ak = ao;
                 }
                 t = items;
-                // OrderByDescending on a bool puts types for which HasSpecialFamilyName is true
+                // OrderByDescending on a bool puts types for which IsStructural is true
                 // first, so those families are tried before the rest.
                 foreach (FamilySymbol s in Enumerable.OrderByDescending<FamilySymbol, bool>
                              (Enumerable.Where<FamilySymbol>
                                   (
                                       Enumerable.Where<FamilySymbol>
                                       (al, ak),
-                                      DelegateCache.FamilySymbolFilterAlt ??= new Func<FamilySymbol, bool>(DelegateCache.Instance.IsNotNonSystemFamily)
+                                      DelegateCache.NotInPlaceFilter ??= new Func<FamilySymbol, bool>(DelegateCache.Instance.IsNotInPlace)
                                   ),
-                              DelegateCache.FamilySymbolFilterB ??= new Func<FamilySymbol, bool>(DelegateCache.Instance.HasSpecialFamilyName)))
+                              DelegateCache.StructuralFirstKey ??= new Func<FamilySymbol, bool>(DelegateCache.Instance.IsStructural)))
                 {
                     // For each type, the name pairs are tried in list order, and the first pair
                     // that passes returns at once.
@@ -743,7 +743,7 @@ namespace MelteLor.Etabs
             internal double ReadFirstParam(params string[] ps)
             {
                 global::Autodesk.Revit.DB.Parameter p = ps.Select(this.LookupParam)
-                    .FirstOrDefault(ImportadorEtabs.DelegateCache.ParameterHasStringFilter ??= new Func<Parameter, bool>(DelegateCache.Instance.IsStringParameter));
+                    .FirstOrDefault(ImportadorEtabs.DelegateCache.DoubleParameterFilter ??= new Func<Parameter, bool>(DelegateCache.Instance.IsDoubleParameter));
                 if (p == null)
                     return 0;
                 // Converts feet to metres, for example 0.984252 ft gives 0.3.

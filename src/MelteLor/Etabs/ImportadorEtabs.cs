@@ -246,7 +246,7 @@ namespace MelteLor.Etabs
                     // found wins.
                     losa.losas = new FilteredElementCollector(losa.Context.doc).OfClass(typeof(Floor)).Cast<Floor>()
                         .Select(DelegateCache.Instance.PairFloorWithName)
-                        .Where(DelegateCache.Instance.GetNamedArrayLabel)
+                        .Where(DelegateCache.Instance.HasEtabsLabel)
                         .GroupBy(DelegateCache.Instance.GetFloorEntryName, StringComparer.Ordinal)
                         .ToDictionary(g => g.Key, g => g.First().Item1, StringComparer.Ordinal);
 
