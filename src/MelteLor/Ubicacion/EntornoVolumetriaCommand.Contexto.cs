@@ -160,7 +160,7 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
 
         internal (double Item1, double Item2) ProjectPoint((double Item1, double Item2) p) => this.ToUtm(p.Item1, p.Item2);
 
-        internal (double Item1, double Item2) ProjectPointAlt((double Item1, double Item2) p) => this.ToUtm(p.Item1, p.Item2);
+        internal (double Item1, double Item2) ProjectLatLon((double Item1, double Item2) p) => this.ToUtm(p.Item1, p.Item2);
 
         /// <summary>Anillo exterior del contorno en coordenadas UTM.</summary>
         internal List<(double Item1, double Item2)> GetFootprintRing(BuildingFootprint huella)

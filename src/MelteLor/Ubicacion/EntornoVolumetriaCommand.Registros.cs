@@ -32,7 +32,7 @@ namespace MelteLor.Ubicacion
 
             public static Func<Level, double> LevelProjectElevation;
 
-            public static Func<DirectShape, bool> IsOwnDirectShape2;
+            public static Func<DirectShape, bool> OwnDirectShape;
 
             public static Func<DirectShape, ElementId> DirectShapeId;
 
@@ -283,7 +283,7 @@ namespace MelteLor.Ubicacion
             }
 
             /// <summary>
-            /// The tuple accessors return Item1 or Item2 unchanged. The Alt and Ordinate variants
+            /// The tuple accessors return Item1 or Item2 unchanged. The GetTuple and Ordinate variants
             /// are duplicates and give identical results.
             /// </summary>
             internal double GetFirstItem(ValueTuple<double, double> p)
@@ -291,7 +291,7 @@ namespace MelteLor.Ubicacion
                 return p.Item1;
             }
 
-            internal double GetFirstItemAlt(ValueTuple<double, double> p)
+            internal double GetTupleX(ValueTuple<double, double> p)
             {
                 return p.Item1;
             }
@@ -301,7 +301,7 @@ namespace MelteLor.Ubicacion
                 return p.Item2;
             }
 
-            internal double GetSecondItemAlt(ValueTuple<double, double> p)
+            internal double GetTupleY(ValueTuple<double, double> p)
             {
                 return p.Item2;
             }
@@ -311,7 +311,7 @@ namespace MelteLor.Ubicacion
                 return p.Item1;
             }
 
-            internal double GetFirstItemOrdinateAlt(ValueTuple<double, double> p)
+            internal double GetTupleXOrdinate(ValueTuple<double, double> p)
             {
                 return p.Item1;
             }
@@ -321,7 +321,7 @@ namespace MelteLor.Ubicacion
                 return p.Item2;
             }
 
-            internal double GetSecondItemOrdinateAlt(ValueTuple<double, double> p)
+            internal double GetTupleYOrdinate(ValueTuple<double, double> p)
             {
                 return p.Item2;
             }
