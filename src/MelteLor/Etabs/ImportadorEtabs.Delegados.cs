@@ -36,7 +36,7 @@ namespace MelteLor.Etabs
             {
                 // Both coordinates are scaled by feet per metre, and Z comes from Elevation, so
                 // Elevation must be set before points are built.
-                return new XYZ(q.Item1 * 3.280839895013123, q.Item2 * 3.280839895013123, Elevation);
+                return new XYZ(q.Item1 * FeetPerMeter, q.Item2 * FeetPerMeter, Elevation);
             }
         }
 
@@ -59,7 +59,7 @@ namespace MelteLor.Etabs
             public static Func<ValueTuple<double, double>, bool>? PairDeviationWithinTest;
             public static Func<ValueTuple<double, double>, double>? PairAbsDiffSelector;
 
-            private static XYZ Plan(double x, double y) => new XYZ(x * 3.280839895013123, y * 3.280839895013123, 0);
+            private static XYZ Plan(double x, double y) => new XYZ(x * FeetPerMeter, y * FeetPerMeter, 0);
 
             internal LectorE2k.SeccionPortico GetColumnSection(LectorE2k.Columna c) => c.Seccion;
             internal bool IsContourSection(LectorE2k.SeccionPortico s) => s.Forma == LectorE2k.Forma.Contorno;

@@ -172,7 +172,7 @@ namespace MelteLor.Etabs
             Solid union = null;
             foreach (var rect in rectangulos)
             {
-                var puntos = rect.Select(q => new XYZ(q.Item1 * 3.280839895013123, q.Item2 * 3.280839895013123, 0)).ToList();
+                var puntos = rect.Select(q => new XYZ(q.Item1 * FeetPerMeter, q.Item2 * FeetPerMeter, 0)).ToList();
                 var lazo = new CurveLoop();
                 for (int i = 0; i < puntos.Count; i++) lazo.Append(Line.CreateBound(puntos[i], puntos[(i + 1) % puntos.Count]));
                 var prisma = GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { lazo }, XYZ.BasisZ, 1);
@@ -192,7 +192,7 @@ namespace MelteLor.Etabs
                     // the points in loop order. Dividing by the factor converts them back to
                     // metres.
                     var p = arista.AsCurveFollowingFace(caras[0]).GetEndPoint(0);
-                    contorno.Add((p.X / 3.280839895013123, p.Y / 3.280839895013123));
+                    contorno.Add((p.X / FeetPerMeter, p.Y / FeetPerMeter));
                 }
                 contorno = RemoveCollinearPoints(contorno);
                 // Loops with fewer than 3 points left after cleaning are dropped.
@@ -246,7 +246,7 @@ namespace MelteLor.Etabs
         {
             if (!ctx.TiposForma.TryGetValue(f.Forma, out var tipo)) return false;
             if (!ctx.Niveles.TryGetValue(f.PisoBase, out var baseLvl) || !ctx.Niveles.TryGetValue(f.Piso, out var topLvl)) return false;
-            var punto = new XYZ(f.X * 3.280839895013123, f.Y * 3.280839895013123, baseLvl.ProjectElevation);
+            var punto = new XYZ(f.X * FeetPerMeter, f.Y * FeetPerMeter, baseLvl.ProjectElevation);
             var col = doc.Create.NewFamilyInstance(punto, tipo, baseLvl, StructuralType.Column);
             col.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM)?.Set(topLvl.Id);
             col.get_Parameter(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM)?.Set(ctx.ToFeetWithOffset(f.ZBase) - baseLvl.ProjectElevation);
@@ -260,8 +260,8 @@ namespace MelteLor.Etabs
         {
             // Beams need both a level and a type keyed by the section name.
             if (!ctx.Niveles.TryGetValue(b.Piso, out var lvl) || !ctx.TiposViga.TryGetValue(b.Seccion.Nombre, out var tipo)) return false;
-            var p1 = new XYZ(b.X1 * 3.280839895013123, b.Y1 * 3.280839895013123, ctx.ToFeetWithOffset(b.Z1));
-            var p2 = new XYZ(b.X2 * 3.280839895013123, b.Y2 * 3.280839895013123, ctx.ToFeetWithOffset(b.Z2));
+            var p1 = new XYZ(b.X1 * FeetPerMeter, b.Y1 * FeetPerMeter, ctx.ToFeetWithOffset(b.Z1));
+            var p2 = new XYZ(b.X2 * FeetPerMeter, b.Y2 * FeetPerMeter, ctx.ToFeetWithOffset(b.Z2));
             // Segments shorter than 0.05 m, expressed in feet, are skipped.
             if (p1.DistanceTo(p2) < 0.16404199475065617) return false;
             var vig = doc.Create.NewFamilyInstance(Line.CreateBound(p1, p2), tipo, lvl, tipoModelo);
@@ -287,8 +287,8 @@ namespace MelteLor.Etabs
             // El alto del muro es la altura del propio objeto.
             if (!ctx.Niveles.TryGetValue(p.PisoBase, out var lvl) || !tiposMuro.TryGetValue(p.Prop.Nombre, out var tipo)) return false;
             // The wall line lies at the base level's elevation.
-            var linea = Line.CreateBound(new XYZ(p.X1 * 3.280839895013123, p.Y1 * 3.280839895013123, lvl.ProjectElevation), new XYZ(p.X2 * 3.280839895013123, p.Y2 * 3.280839895013123, lvl.ProjectElevation));
-            var muro = Wall.Create(doc, linea, tipo.Id, lvl.Id, (p.ZTope - p.ZBase) * 3.280839895013123, ctx.ToFeetWithOffset(p.ZBase) - lvl.ProjectElevation, false, true);
+            var linea = Line.CreateBound(new XYZ(p.X1 * FeetPerMeter, p.Y1 * FeetPerMeter, lvl.ProjectElevation), new XYZ(p.X2 * FeetPerMeter, p.Y2 * FeetPerMeter, lvl.ProjectElevation));
+            var muro = Wall.Create(doc, linea, tipo.Id, lvl.Id, (p.ZTope - p.ZBase) * FeetPerMeter, ctx.ToFeetWithOffset(p.ZBase) - lvl.ProjectElevation, false, true);
             var filtroNivel = new LevelTopFilter { Resolver = ctx, Plate = p };
             // The first level the filter accepts becomes the wall's top, with zero offset, in
             // place of the fixed height.

@@ -185,7 +185,7 @@ public static partial class ImportadorEtabs
             {
                 // Applies the same 3.2808… factor that turns metre values such as espesorMetros
                 // into the document's internal length values.
-                par.Set(valor * 3.280839895013123);
+                par.Set(valor * FeetPerMeter);
             }
             else if (parametro != Resources.Messages.aMB()) omitidos.Add(parametro);
         }
@@ -395,7 +395,7 @@ public static partial class ImportadorEtabs
         if (encontrado is not null) return encontrado;
 
         CompoundStructure cs = CompoundStructure.CreateSingleLayerCompoundStructure(
-            MaterialFunctionAssignment.Structure, espesorMetros * 3.280839895013123,
+            MaterialFunctionAssignment.Structure, espesorMetros * FeetPerMeter,
             albanileria ? GetOrCreateBrickMaterial(doc).Id : GetOrCreateConcreteMaterial(doc).Id);
         // Requires at least one basic wall type in the document to duplicate; otherwise First
         // throws.
@@ -445,7 +445,7 @@ public static partial class ImportadorEtabs
         if (encontrado is not null) return encontrado;
 
         CompoundStructure cs = CompoundStructure.CreateSingleLayerCompoundStructure(
-            MaterialFunctionAssignment.Structure, de.Espesor * 3.280839895013123,
+            MaterialFunctionAssignment.Structure, de.Espesor * FeetPerMeter,
             GetOrCreateConcreteMaterial(doc).Id);
         // Turns off end caps on the single structural layer before it is applied to the new type.
         cs.EndCap = EndCapCondition.NoEndCap;
@@ -475,8 +475,8 @@ public static partial class ImportadorEtabs
             // Inclined columns are placed along a line between the base and top points. The level
             // offsets and rotation below are not applied to them, only the comment key.
             Line linea = Line.CreateBound(
-                new XYZ(col.X * 3.280839895013123, col.Y * 3.280839895013123, c.ToFeetWithOffset(col.ZBase)),
-                new XYZ(col.XT * 3.280839895013123, col.YT * 3.280839895013123, c.ToFeetWithOffset(col.ZTope)));
+                new XYZ(col.X * FeetPerMeter, col.Y * FeetPerMeter, c.ToFeetWithOffset(col.ZBase)),
+                new XYZ(col.XT * FeetPerMeter, col.YT * FeetPerMeter, c.ToFeetWithOffset(col.ZTope)));
             Parameter? parComentario = (doc.Create.NewFamilyInstance(linea, tipo, baseL,
                 StructuralType.Column)).get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
             // The instance comment stores the key built from the column id and story, the same way
@@ -485,7 +485,7 @@ public static partial class ImportadorEtabs
             return true;
         }
 
-        XYZ pt = new(col.X * 3.280839895013123, col.Y * 3.280839895013123, baseL.ProjectElevation);
+        XYZ pt = new(col.X * FeetPerMeter, col.Y * FeetPerMeter, baseL.ProjectElevation);
         FamilyInstance fi = doc.Create.NewFamilyInstance(pt, tipo, baseL, StructuralType.Column);
         fi.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM)?.Set(topL.Id);
         // Offsets are the absolute heights from ToFeetWithOffset minus each level's elevation. For
@@ -513,7 +513,7 @@ public static partial class ImportadorEtabs
                 // test runs before any rotation, so the box reflects the family's own orientation.
                 doc.Regenerate();
                 BoundingBoxXYZ? caja = fi.get_BoundingBox(null);
-                double anchoRevit = caja is null ? ancho : (caja.Max.X - caja.Min.X) / 3.280839895013123;
+                double anchoRevit = caja is null ? ancho : (caja.Max.X - caja.Min.X) / FeetPerMeter;
                 // The family counts as swapped when its X extent, converted back to metres, equals
                 // the depth within 0.01 but differs from the width by more than 0.01. If there is
                 // no bounding box, the width is assumed, which gives false.

@@ -35,7 +35,7 @@ namespace MelteLor.Etabs
             /// </summary>
             internal Autodesk.Revit.DB.XYZ ToXyz(ValueTuple<double, double> q)
                 => new Autodesk.Revit.DB.XYZ(
-                    q.Item1 * 3.280839895013123, q.Item2 * 3.280839895013123, 0);
+                    q.Item1 * FeetPerMeter, q.Item2 * FeetPerMeter, 0);
 
             /// <summary>
             /// A face counts as facing down only when its normal's Z is below -0.99, which leaves
@@ -747,7 +747,7 @@ namespace MelteLor.Etabs
                 if (p == null)
                     return 0;
                 // Converts feet to metres, for example 0.984252 ft gives 0.3.
-                return p.AsDouble() / 3.280839895013123;
+                return p.AsDouble() / FeetPerMeter;
             }
 
             internal global::Autodesk.Revit.DB.Parameter LookupParam(string t)
@@ -1132,8 +1132,8 @@ namespace MelteLor.Etabs
             internal bool IsCenterMatch(BoundingBoxXYZ t)
             {
                 return Math.Abs
-                    ((t.Min.X + t.Max.X) / 2.0 / 3.280839895013123 - CenterX) < 0.05 &&
-                Math.Abs((t.Min.Y + t.Max.Y) / 2.0 / 3.280839895013123 - CenterY) < 0.05;
+                    ((t.Min.X + t.Max.X) / 2.0 / FeetPerMeter - CenterX) < 0.05 &&
+                Math.Abs((t.Min.Y + t.Max.Y) / 2.0 / FeetPerMeter - CenterY) < 0.05;
             }
         }
 

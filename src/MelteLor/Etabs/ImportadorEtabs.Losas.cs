@@ -84,7 +84,7 @@ public static partial class ImportadorEtabs
         /// Converts meters to feet and then adds Cero, which is therefore in feet; 3 m with Cero 0
         /// gives about 9.843 ft.
         /// </summary>
-        public double ToFeetWithOffset(double metros) => metros * 3.280839895013123 + Cero;
+        public double ToFeetWithOffset(double metros) => metros * FeetPerMeter + Cero;
 
         /// <summary>
         /// Creates the point list for a key on first use, so points under the same key accumulate.
@@ -187,7 +187,7 @@ public static partial class ImportadorEtabs
                 // The arrow starts at the vertex with the lowest Z, drawn at the level elevation,
                 // and points along the gradient, which is uphill.
                 var top = pts.OrderBy(p => p.Z).First();
-                XYZ origin = new XYZ(top.X * 3.280839895013123, top.Y * 3.280839895013123, L.ProjectElevation);
+                XYZ origin = new XYZ(top.X * FeetPerMeter, top.Y * FeetPerMeter, L.ProjectElevation);
                 XYZ direction = new XYZ(slopeX / lenXY, slopeY / lenXY, 0);
                 var slopeLine = Autodesk.Revit.DB.Line.CreateBound(origin, origin + direction);
 
@@ -219,9 +219,9 @@ public static partial class ImportadorEtabs
         // Lookup order is exact key, then the NormalizeLabel form, then any floor whose key ends
         // with the ExtractLabelName suffix and whose bounding box, widened by 1 ft, contains the
         // center in feet.
-        if (losaE2k != null) { string id = ctx.MakeKey(losaE2k.Id, losaE2k.Piso); if (!losas.TryGetValue(id, out losa)) losas.TryGetValue(NormalizeLabel(id), out losa); if (losa == null) { string sufijo = ExtractLabelName(id); double px = cx * 3.280839895013123; double py = cy * 3.280839895013123; losa = losas.Where(k => k.Key.EndsWith(sufijo) || k.Key.EndsWith(ExtractLabelName(sufijo))).Select(k => k.Value).FirstOrDefault(f => f.get_BoundingBox(null) is { } bb && px >= bb.Min.X - 1 && px <= bb.Max.X + 1 && py >= bb.Min.Y - 1 && py <= bb.Max.Y + 1); } }
+        if (losaE2k != null) { string id = ctx.MakeKey(losaE2k.Id, losaE2k.Piso); if (!losas.TryGetValue(id, out losa)) losas.TryGetValue(NormalizeLabel(id), out losa); if (losa == null) { string sufijo = ExtractLabelName(id); double px = cx * FeetPerMeter; double py = cy * FeetPerMeter; losa = losas.Where(k => k.Key.EndsWith(sufijo) || k.Key.EndsWith(ExtractLabelName(sufijo))).Select(k => k.Value).FirstOrDefault(f => f.get_BoundingBox(null) is { } bb && px >= bb.Min.X - 1 && px <= bb.Max.X + 1 && py >= bb.Min.Y - 1 && py <= bb.Max.Y + 1); } }
         if (losa == null) { res.Avisos.Add(Loc.T("ETABS_AVISO_ABERT")+abertura.Id+Loc.T("ETABS_AVISO_PISO")+abertura.Piso+Loc.T("ETABS_AVISO_SIN")); return false; }
-        double cxPies = cx * 3.280839895013123, cyPies = cy * 3.280839895013123;
+        double cxPies = cx * FeetPerMeter, cyPies = cy * FeetPerMeter;
         // An opening already hosted by this floor whose bounding-box center lies within 0.1 ft in
         // both X and Y counts as the same opening, so a repeated import skips it.
         if (new FilteredElementCollector(doc).OfClass(typeof(Opening)).Cast<Opening>()
@@ -245,7 +245,7 @@ public static partial class ImportadorEtabs
     /// degenerate lines.
     /// </summary>
     private static CurveLoop ToCurveLoop(List<(double X, double Y)> pts, double z)
-    { var cl = new CurveLoop(); var x = pts.Select(p => new XYZ(p.X * 3.280839895013123, p.Y * 3.280839895013123, z)).ToList(); for (int i = 0; i < x.Count; i++) { var a = x[i]; var b = x[(i + 1) % x.Count]; if (a.DistanceTo(b) > 0.003) cl.Append(Autodesk.Revit.DB.Line.CreateBound(a, b)); } return cl; }
+    { var cl = new CurveLoop(); var x = pts.Select(p => new XYZ(p.X * FeetPerMeter, p.Y * FeetPerMeter, z)).ToList(); for (int i = 0; i < x.Count; i++) { var a = x[i]; var b = x[(i + 1) % x.Count]; if (a.DistanceTo(b) > 0.003) cl.Append(Autodesk.Revit.DB.Line.CreateBound(a, b)); } return cl; }
 
     /// <summary>
     /// Even-odd ray casting: each edge that straddles the horizontal line through py and crosses it

@@ -456,8 +456,8 @@ public static partial class ImportadorEtabs
         matcher.doc = doc;
         matcher.Match = info;
         matcher.nombre = nombre;
-        matcher.ExpectedA = dimA * 3.280839895013123;
-        matcher.ExpectedB = dimB * 3.280839895013123;
+        matcher.ExpectedA = dimA * FeetPerMeter;
+        matcher.ExpectedB = dimB * FeetPerMeter;
         List<FamilySymbol> list = matcher.Match.Familia.GetFamilySymbolIds().Select(matcher.GetSymbol).ToList();
         // The lookup is by exact section name; the match counts only if its dimensions also equal
         // the expected ones.
