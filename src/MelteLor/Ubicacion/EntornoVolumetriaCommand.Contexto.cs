@@ -275,7 +275,7 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
         internal bool IsInRange(XYZ punto)
         {
             // Planar distance in internal feet from cI, with radio converted from metres.
-            if (Math.Sqrt(Math.Pow(punto.X - this.cI.X, 2.0) + Math.Pow(punto.Y - this.cI.Y, 2.0)) > this.radio * 3.280839895013123)
+            if (Math.Sqrt(Math.Pow(punto.X - this.cI.X, 2.0) + Math.Pow(punto.Y - this.cI.Y, 2.0)) > this.radio * FeetPerMeter)
                 return false;
             (double W, double S, double E, double N)? v = zonaVias;
             // With a zone present, only points strictly inside all four edges fail; points on an
@@ -298,7 +298,7 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
 
         /// <summary>Traza del eje → internas + ancho de la vía en pies.</summary>
         internal (List<XYZ>, double) GetRoadAxis(SpaceRecord via)
-            => (this.ToInternalPoints(via.Eje), Osm.AnchoVia(via.Tipo, via.Ancho) * 3.280839895013123);
+            => (this.ToInternalPoints(via.Eje), Osm.AnchoVia(via.Tipo, via.Ancho) * FeetPerMeter);
 
         internal List<(double Item1, double Item2)> ProjectPolygon(LabeledPolygon poligono) => poligono.Contorno.Select(ProjectPolygonPoint).ToList();
 

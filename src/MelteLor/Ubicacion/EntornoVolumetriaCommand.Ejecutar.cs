@@ -29,10 +29,6 @@ namespace MelteLor.Ubicacion
         /// </summary>
         public Result Ejecutar(UIApplication app, ref string message)
         {
-            // Feet per metre, since Revit works internally in feet. For example, a 40 m radius
-            // becomes about 131.23 ft.
-            const double PiesPorMetro = 3.280839895013123;
-
             // The gate is checked before anything else, so no document is read or changed when the
             // command is refused.
             if (!global::App.Icons.LicenseGate.IsCommandAllowed(app, GetType(), true))
@@ -434,9 +430,9 @@ namespace MelteLor.Ubicacion
             // ZonaIntermediaCaja. Each is null when the option is off. Their Item1–Item4 are used
             // below as minimum X, minimum Y, maximum X and maximum Y.
             var zonaArb = !form.LeerSiNo(Messages.bQE()) ? null
-                : LimitesDelModelo(doc, radio * PiesPorMetro, true);
+                : LimitesDelModelo(doc, radio * FeetPerMeter, true);
             var zonaVias = !form.LeerSiNo(Messages.bQE()) ? null
-                : LimitesDelModelo(doc, radio * PiesPorMetro, false);
+                : LimitesDelModelo(doc, radio * FeetPerMeter, false);
             cx.zonaVias = zonaVias;
 
             int nAltura = 0, nEstim = 0, nAlturaSat = 0, nAlturaEstim = 0, edif = 0, huellasIa = 0;
@@ -561,7 +557,7 @@ namespace MelteLor.Ubicacion
                                 // always fully contains any overlapping footprint mass. A failure
                                 // here just means no hole is recorded for this building.
                                 huecosEdificios.Add((ExtrudePolygon(loop.Select(CacheDelegados.Instance.GetCurveAnchor).ToList(),
-                                    z0 - 1.0 * PiesPorMetro, 500 * PiesPorMetro, matEdif), hx0, hy0, hx1, hy1));
+                                    z0 - 1.0 * FeetPerMeter, 500 * FeetPerMeter, matEdif), hx0, hy0, hx1, hy1));
                             }
                             catch { }
                         }
@@ -608,7 +604,7 @@ namespace MelteLor.Ubicacion
                 {
                     // The disc spans 0.29 m to 0.09 m below the level. Intersecting the merged
                     // roads with it clips them to the circle of the radius.
-                    Solid discoVias = CreateCylinder(cI, radio * PiesPorMetro, z0 - 0.29 * PiesPorMetro, 0.2 * PiesPorMetro, matViaEnt);
+                    Solid discoVias = CreateCylinder(cI, radio * FeetPerMeter, z0 - 0.29 * FeetPerMeter, 0.2 * FeetPerMeter, matViaEnt);
                     foreach (var carril in pistas)
                     {
                         string tipo = carril.Tipo;
@@ -617,10 +613,10 @@ namespace MelteLor.Ubicacion
                         if (tipo == Messages.bqu() || tipo == Messages.bqV() || tipo == Messages.bqv()) continue;
 
                         var ruta = cx.ToInternalPoints(carril.Eje);
-                        double anchoVia = Osm.AnchoVia(carril.Tipo, carril.Ancho) * PiesPorMetro;
+                        double anchoVia = Osm.AnchoVia(carril.Tipo, carril.Ancho) * FeetPerMeter;
                         // A per-road sidewalk width overrides the form value, and the side setting
                         // decides whether the left, the right or both sides are widened.
-                        double anchoVer = (carril.AnchoVereda ?? anchoVereda) * PiesPorMetro;
+                        double anchoVer = (carril.AnchoVereda ?? anchoVereda) * FeetPerMeter;
                         double sobI = carril.Vereda is SideOption.Ambos or SideOption.Izquierda ? anchoVer : 0;
                         double sobD = carril.Vereda is SideOption.Ambos or SideOption.Derecha ? anchoVer : 0;
 
@@ -639,8 +635,8 @@ namespace MelteLor.Ubicacion
                                     try
                                     {
                                         veredas.Add(GeometryCreationUtilities.CreateExtrusionGeometry(
-                                            new List<CurveLoop> { CurveLoop.CreateViaTransform(lp, Transform.CreateTranslation(new XYZ(0, 0, -0.35 * PiesPorMetro))) },
-                                            XYZ.BasisZ, 0.5 * PiesPorMetro, new SolidOptions(matPatio, ElementId.InvalidElementId)));
+                                            new List<CurveLoop> { CurveLoop.CreateViaTransform(lp, Transform.CreateTranslation(new XYZ(0, 0, -0.35 * FeetPerMeter))) },
+                                            XYZ.BasisZ, 0.5 * FeetPerMeter, new SolidOptions(matPatio, ElementId.InvalidElementId)));
                                         nPatios++;
                                     }
                                     catch { }
@@ -650,12 +646,12 @@ namespace MelteLor.Ubicacion
                             {
                                 // Segments are limited to the radius plus half the width, so
                                 // strips just reaching into the circle still appear.
-                                foreach (var (pa, pb2) in EnumerateSegmentPairs(ruta, cI, radio * PiesPorMetro + anchoVia / 2))
+                                foreach (var (pa, pb2) in EnumerateSegmentPairs(ruta, cI, radio * FeetPerMeter + anchoVia / 2))
                                 {
                                     try
                                     {
                                         veredas.Add(ExtrudePolygon(ComputeWallCorners(pa, pb2, anchoVia / 2, anchoVia / 2, anchoVia / 2),
-                                            z0 - 0.35 * PiesPorMetro, 0.5 * PiesPorMetro, matPatio));
+                                            z0 - 0.35 * FeetPerMeter, 0.5 * FeetPerMeter, matPatio));
                                         nPatios++;
                                     }
                                     catch { }
@@ -667,19 +663,19 @@ namespace MelteLor.Ubicacion
                             // The road slab sits 0.24 m to 0.14 m below the level. When sidewalks
                             // are on, the same strip is also stored as a hole, and a wider strip
                             // is added as the sidewalk.
-                            foreach (var (pa, pb2) in EnumerateSegmentPairs(ruta, cI, radio * PiesPorMetro + anchoVia / 2 + anchoVer))
+                            foreach (var (pa, pb2) in EnumerateSegmentPairs(ruta, cI, radio * FeetPerMeter + anchoVia / 2 + anchoVer))
                             {
                                 try
                                 {
                                     cuerpos.Add(ExtrudePolygon(ComputeWallCorners(pa, pb2, anchoVia / 2, anchoVia / 2, anchoVia / 2),
-                                        z0 - 0.24 * PiesPorMetro, 0.1 * PiesPorMetro, matViaEnt));
+                                        z0 - 0.24 * FeetPerMeter, 0.1 * FeetPerMeter, matViaEnt));
                                     // This continue leaves the road slab in place but skips only
                                     // this segment's hole and sidewalk.
                                     if (!conLado) continue;
                                     huecosCalzada.Add(ExtrudePolygon(ComputeWallCorners(pa, pb2, anchoVia / 2, anchoVia / 2, anchoVia / 2),
-                                        z0 - 0.4 * PiesPorMetro, 0.6 * PiesPorMetro, matPatio));
+                                        z0 - 0.4 * FeetPerMeter, 0.6 * FeetPerMeter, matPatio));
                                     veredas.Add(ExtrudePolygon(ComputeWallCorners(pa, pb2, anchoVia / 2 + sobI, anchoVia / 2 + sobD, anchoVia / 2),
-                                        z0 - 0.35 * PiesPorMetro, 0.5 * PiesPorMetro, matPatio));
+                                        z0 - 0.35 * FeetPerMeter, 0.5 * FeetPerMeter, matPatio));
                                 }
                                 catch { }
                             }
@@ -713,7 +709,7 @@ namespace MelteLor.Ubicacion
                     // Sidewalks run from 0.35 m below to 0.15 m above the level, and the disc
                     // keeps only 0.14 m below to 0.01 m above. With roads topping out at 0.14 m
                     // below, this leaves a 0.15 m kerb.
-                    Solid discoVeredas = CreateCylinder(cI, radio * PiesPorMetro, z0 - 0.14 * PiesPorMetro, 0.15 * PiesPorMetro, matPatio);
+                    Solid discoVeredas = CreateCylinder(cI, radio * FeetPerMeter, z0 - 0.14 * FeetPerMeter, 0.15 * FeetPerMeter, matPatio);
                     var superficieVeredas = UnionSolids(veredas);
                     // Removing the road holes keeps sidewalk paving off the carriageway where the
                     // widened strips overlap neighbouring roads.
@@ -744,7 +740,7 @@ namespace MelteLor.Ubicacion
                         Messages.aOA(), Messages.bRc(), Messages.bRD(), Messages.bRd());
                     // The green disc reaches 0.03 m above the level, slightly above the sidewalks,
                     // and clips the green areas to the circle.
-                    Solid discoVerde = CreateCylinder(cI, radio * PiesPorMetro, z0 - 0.14 * PiesPorMetro, 0.17 * PiesPorMetro, matCesped);
+                    Solid discoVerde = CreateCylinder(cI, radio * FeetPerMeter, z0 - 0.14 * FeetPerMeter, 0.17 * FeetPerMeter, matCesped);
                     var veredasVerde = UnionSolids(veredas);
                     var matTierra = ObtenerMaterial(doc, Messages.bRE(), new Color(184, 104, 78), Messages.ht(), Messages.bqJ(), Messages.anm());
                     var matAgua = ObtenerMaterial(doc, Messages.bRe(), new Color(96, 150, 192),
@@ -804,27 +800,27 @@ namespace MelteLor.Ubicacion
                         var puntosArbol = cx.ToInternalPoints(arbol.Puntos);
                         // A tree row is resampled every 6 m, so one line yields evenly spaced
                         // trees.
-                        if (arbol.Fila) puntosArbol = ResamplePolyline(puntosArbol, 6.0 * PiesPorMetro);
+                        if (arbol.Fila) puntosArbol = ResamplePolyline(puntosArbol, 6.0 * FeetPerMeter);
                         foreach (var q in puntosArbol)
                         {
-                            if (Math.Sqrt(Math.Pow(q.X - cI.X, 2) + Math.Pow(q.Y - cI.Y, 2)) > radio * PiesPorMetro) continue;
+                            if (Math.Sqrt(Math.Pow(q.X - cI.X, 2) + Math.Pow(q.Y - cI.Y, 2)) > radio * FeetPerMeter) continue;
                             // Trees inside the zone box grown by the crown radius are skipped, so
                             // no crown reaches into the zone.
                             if (zonaArb.HasValue)
                             {
                                 var zz = zonaArb.Value;
-                                double margen = copa / 2 * PiesPorMetro;
+                                double margen = copa / 2 * FeetPerMeter;
                                 if (q.X > zz.Item1 - margen && q.X < zz.Item3 + margen && q.Y > zz.Item2 - margen && q.Y < zz.Item4 + margen)
                                     continue;
                             }
                             try
                             {
-                                double radioCopa = copa / 2 * PiesPorMetro;
-                                double zCopa = z0 + alto * PiesPorMetro - radioCopa;
+                                double radioCopa = copa / 2 * FeetPerMeter;
+                                double zCopa = z0 + alto * FeetPerMeter - radioCopa;
                                 var baseArbol = new XYZ(q.X, q.Y, z0);
                                 var formas = new List<GeometryObject>
                                 {
-                                    CreateCylinder(baseArbol, 0.12 * PiesPorMetro, z0, Math.Max(0.5 * PiesPorMetro, zCopa - z0), matTronco),
+                                    CreateCylinder(baseArbol, 0.12 * FeetPerMeter, z0, Math.Max(0.5 * FeetPerMeter, zCopa - z0), matTronco),
                                     CreateSphere(new XYZ(q.X, q.Y, zCopa), radioCopa, matCopa)
                                 };
                                 var da = DirectShape.CreateElement(doc, catArbol);
@@ -859,33 +855,33 @@ namespace MelteLor.Ubicacion
                         Messages.bqL(), Messages.bqJ(), Messages.bql());
                     // Paint lies 0.136 m below the level, just 4 mm above the road top at 0.14 m
                     // below, and is 8 mm thick.
-                    double zPintura = z0 - 0.136 * PiesPorMetro;
+                    double zPintura = z0 - 0.136 * FeetPerMeter;
                     var ejes = pistas.Where(CacheDelegados.Instance.ShouldKeepSpace).Select(cx.GetRoadAxis).ToList();
 
                     var marcas = new List<Solid>();
                     foreach (var (eje, anchoEje) in ejes)
                     {
                         // Centre lines are drawn only on roads at least 6 m wide.
-                        if (anchoEje < 6.0 * PiesPorMetro) continue;
-                        foreach (var (a0, a1) in EnumerateSegmentPairs(eje, cI, radio * PiesPorMetro))
+                        if (anchoEje < 6.0 * FeetPerMeter) continue;
+                        foreach (var (a0, a1) in EnumerateSegmentPairs(eje, cI, radio * FeetPerMeter))
                         {
                             var dir = new XYZ(a1.X - a0.X, a1.Y - a0.Y, 0);
                             double largo = dir.GetLength();
-                            if (largo < 1.0 * PiesPorMetro) continue;
+                            if (largo < 1.0 * FeetPerMeter) continue;
                             dir /= largo;
                             // Dashes are 3 m long and repeat every 6 m, starting 1.5 m in. For
                             // example, a 20 m segment gets dashes at 1.5, 7.5 and 13.5 m, since
                             // the next one would end past 20 m.
-                            for (double s = 1.5 * PiesPorMetro; s + 3.0 * PiesPorMetro <= largo; s += 6.0 * PiesPorMetro)
+                            for (double s = 1.5 * FeetPerMeter; s + 3.0 * FeetPerMeter <= largo; s += 6.0 * FeetPerMeter)
                             {
                                 var c0 = a0 + dir * s;
-                                var c1 = a0 + dir * (s + 3.0 * PiesPorMetro);
+                                var c1 = a0 + dir * (s + 3.0 * FeetPerMeter);
                                 if (cx.IsInRange(c0) && cx.IsInRange(c1))
                                 {
                                     try
                                     {
-                                        marcas.Add(ExtrudePolygon(ComputeWallCorners(c0, c1, 0.06 * PiesPorMetro, 0.06 * PiesPorMetro, 0),
-                                            zPintura, 0.008 * PiesPorMetro, matPintura));
+                                        marcas.Add(ExtrudePolygon(ComputeWallCorners(c0, c1, 0.06 * FeetPerMeter, 0.06 * FeetPerMeter, 0),
+                                            zPintura, 0.008 * FeetPerMeter, matPintura));
                                     }
                                     catch { }
                                 }
@@ -915,13 +911,13 @@ namespace MelteLor.Ubicacion
                                 // For example, a 7 m road gives stripes at -3.15 to 2.85 m, seven
                                 // stripes in all.
                                 var (dirEje, ancho, dist) = FindNearestEdge(sitio);
-                                if (dist > 6.0 * PiesPorMetro || ancho <= 0) continue;
+                                if (dist > 6.0 * FeetPerMeter || ancho <= 0) continue;
                                 var perp = new XYZ(-dirEje.Y, dirEje.X, 0);
-                                for (double t = -ancho / 2 + 0.35 * PiesPorMetro; t <= ancho / 2 - 0.25 * PiesPorMetro; t += 1.0 * PiesPorMetro)
+                                for (double t = -ancho / 2 + 0.35 * FeetPerMeter; t <= ancho / 2 - 0.25 * FeetPerMeter; t += 1.0 * FeetPerMeter)
                                 {
                                     var c = sitio + perp * t;
-                                    cebras.Add(ExtrudePolygon(ComputeWallCorners(c - dirEje * (1.5 * PiesPorMetro), c + dirEje * (1.5 * PiesPorMetro),
-                                        0.25 * PiesPorMetro, 0.25 * PiesPorMetro, 0), zPintura, 0.008 * PiesPorMetro, matPintura));
+                                    cebras.Add(ExtrudePolygon(ComputeWallCorners(c - dirEje * (1.5 * FeetPerMeter), c + dirEje * (1.5 * FeetPerMeter),
+                                        0.25 * FeetPerMeter, 0.25 * FeetPerMeter, 0), zPintura, 0.008 * FeetPerMeter, matPintura));
                                 }
                                 nPasos++;
                             }
@@ -932,30 +928,30 @@ namespace MelteLor.Ubicacion
                                 // A sign next to a road within 6 m is moved to 0.4 m beyond the
                                 // road edge; otherwise it stays at its point. It gets a 3.2 m pole
                                 // with a plate above it.
-                                var pie = dist < 6.0 * PiesPorMetro && ancho > 0 ? sitio + perp * (ancho / 2 + 0.4 * PiesPorMetro) : sitio;
-                                senales.Add(CreateCylinder(pie, 0.06 * PiesPorMetro, z0, 3.2 * PiesPorMetro, matMetal));
-                                senales.Add(ExtrudePolygon(EsquinasRectangulo(pie, 0.15 * PiesPorMetro, 0.15 * PiesPorMetro),
-                                    z0 + 3.2 * PiesPorMetro, 0.9 * PiesPorMetro, matMetal));
+                                var pie = dist < 6.0 * FeetPerMeter && ancho > 0 ? sitio + perp * (ancho / 2 + 0.4 * FeetPerMeter) : sitio;
+                                senales.Add(CreateCylinder(pie, 0.06 * FeetPerMeter, z0, 3.2 * FeetPerMeter, matMetal));
+                                senales.Add(ExtrudePolygon(EsquinasRectangulo(pie, 0.15 * FeetPerMeter, 0.15 * FeetPerMeter),
+                                    z0 + 3.2 * FeetPerMeter, 0.9 * FeetPerMeter, matMetal));
                                 nSenales++;
                             }
                             else if (punto.Tipo == Messages.bpo())
                             {
                                 // A street light is a 7 m pole with a lamp sphere of radius 0.22 m
                                 // centred at 7.1 m.
-                                farolas.Add(CreateCylinder(sitio, 0.07 * PiesPorMetro, z0, 7.0 * PiesPorMetro, matMetal));
-                                farolas.Add(CreateSphere(new XYZ(sitio.X, sitio.Y, z0 + 7.1 * PiesPorMetro), 0.22 * PiesPorMetro, matPintura));
+                                farolas.Add(CreateCylinder(sitio, 0.07 * FeetPerMeter, z0, 7.0 * FeetPerMeter, matMetal));
+                                farolas.Add(CreateSphere(new XYZ(sitio.X, sitio.Y, z0 + 7.1 * FeetPerMeter), 0.22 * FeetPerMeter, matPintura));
                                 nFarolas++;
                             }
                             else if (punto.Tipo == Messages.bpP())
                             {
                                 // A bench is a seat at 0.4 m with two supports set 0.65 m to each
                                 // side of its point.
-                                bancos.Add(ExtrudePolygon(EsquinasRectangulo(sitio, 0.8 * PiesPorMetro, 0.22 * PiesPorMetro),
-                                    z0 + 0.4 * PiesPorMetro, 0.06 * PiesPorMetro, matMadera));
-                                bancos.Add(ExtrudePolygon(EsquinasRectangulo(sitio + new XYZ(-0.65 * PiesPorMetro, 0, 0), 0.05 * PiesPorMetro, 0.15 * PiesPorMetro),
-                                    z0, 0.4 * PiesPorMetro, matMetal));
-                                bancos.Add(ExtrudePolygon(EsquinasRectangulo(sitio + new XYZ(0.65 * PiesPorMetro, 0, 0), 0.05 * PiesPorMetro, 0.15 * PiesPorMetro),
-                                    z0, 0.4 * PiesPorMetro, matMetal));
+                                bancos.Add(ExtrudePolygon(EsquinasRectangulo(sitio, 0.8 * FeetPerMeter, 0.22 * FeetPerMeter),
+                                    z0 + 0.4 * FeetPerMeter, 0.06 * FeetPerMeter, matMadera));
+                                bancos.Add(ExtrudePolygon(EsquinasRectangulo(sitio + new XYZ(-0.65 * FeetPerMeter, 0, 0), 0.05 * FeetPerMeter, 0.15 * FeetPerMeter),
+                                    z0, 0.4 * FeetPerMeter, matMetal));
+                                bancos.Add(ExtrudePolygon(EsquinasRectangulo(sitio + new XYZ(0.65 * FeetPerMeter, 0, 0), 0.05 * FeetPerMeter, 0.15 * FeetPerMeter),
+                                    z0, 0.4 * FeetPerMeter, matMetal));
                                 nBancos++;
                             }
                         }
@@ -1000,13 +996,13 @@ namespace MelteLor.Ubicacion
                         bool esCiclovia = senda.Tipo == Messages.bqV();
                         // Default widths are 2.4 m for cycle paths and 1.8 m for paths. The slab
                         // starts 0.01 m above the level and is 0.035 m thick.
-                        double anchoSenda = (senda.Ancho ?? (esCiclovia ? 2.4 : 1.8)) * PiesPorMetro;
-                        foreach (var (a0, a1) in EnumerateSegmentPairs(cx.ToInternalPoints(senda.Eje), cI, radio * PiesPorMetro))
+                        double anchoSenda = (senda.Ancho ?? (esCiclovia ? 2.4 : 1.8)) * FeetPerMeter;
+                        foreach (var (a0, a1) in EnumerateSegmentPairs(cx.ToInternalPoints(senda.Eje), cI, radio * FeetPerMeter))
                         {
                             try
                             {
                                 (esCiclovia ? ciclovias : sendas).Add(ExtrudePolygon(ComputeWallCorners(a0, a1, anchoSenda / 2, anchoSenda / 2, anchoSenda / 2),
-                                    z0 + 0.01 * PiesPorMetro, 0.035 * PiesPorMetro, esCiclovia ? matCiclovia : matSendero));
+                                    z0 + 0.01 * FeetPerMeter, 0.035 * FeetPerMeter, esCiclovia ? matCiclovia : matSendero));
                             }
                             catch { }
                         }

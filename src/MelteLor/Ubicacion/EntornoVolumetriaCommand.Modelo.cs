@@ -106,7 +106,7 @@ namespace MelteLor.Ubicacion
                 // meets solido if the loop sits at a height that solido occupies.
                 var S = BooleanOperationsUtils.ExecuteBooleanOperation(
                     GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { contorno }, XYZ.BasisZ,
-                        3.280839895013123, new SolidOptions(material, ElementId.InvalidElementId)),
+                        FeetPerMeter, new SolidOptions(material, ElementId.InvalidElementId)),
                     solido, BooleanOperationsType.Intersect);
                 // Dividing by 35.3147 turns cubic feet into cubic metres; a footprint overlapping
                 // solido by 0.8 m² over the whole metre of height gives 0.8 m³ and returns false. A
@@ -297,9 +297,9 @@ namespace MelteLor.Ubicacion
             return GeometryCreationUtilities.CreateExtrusionGeometry(
                 new List<CurveLoop>
                 {
-                    CurveLoop.CreateViaTransform(contorno, Transform.CreateTranslation(new XYZ(0, 0, cota * 3.280839895013123)))
+                    CurveLoop.CreateViaTransform(contorno, Transform.CreateTranslation(new XYZ(0, 0, cota * FeetPerMeter)))
                 },
-                XYZ.BasisZ, altura * 3.280839895013123, new SolidOptions(material, ElementId.InvalidElementId));
+                XYZ.BasisZ, altura * FeetPerMeter, new SolidOptions(material, ElementId.InvalidElementId));
         }
     }
 }
