@@ -319,7 +319,7 @@ public partial class EstudioSombrasCommand : ComandoSeguro
         var vista = View3D.CreateIsometric(d, vft.Id);
         vista.Name = nombre;
         vista.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION)?.Set(titulo);
-        double r = radioM * 3.280839895013123;
+        double r = radioM * F;
         var (x0, y0, x1, y1) = extension ?? (-r, -r, r, r);
         vista.SetOrientation(new ViewOrientation3D(new XYZ((x0 + x1) / 2, (y0 + y1) / 2, nivel.ProjectElevation + 2 * r), XYZ.BasisY, -XYZ.BasisZ));
         vista.CropBoxActive = true;
