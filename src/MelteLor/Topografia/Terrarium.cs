@@ -54,7 +54,7 @@ namespace MelteLor.Topografia
         {
             // n is the world width in pixels: 256·2^zoom, so 256 at zoom 0 and 4,194,304 at zoom
             // 14.
-            double n = 256.0 * Math.Pow(2, zoom);
+            double n = TamanoTile * Math.Pow(2, zoom);
             // Clamping to ±85.05112878° keeps tan and 1/cos finite near the poles, where the
             // Mercator y would diverge.
             double lat = Math.Max(-85.05112878, Math.Min(85.05112878, latitud)) * Math.PI / 180.0;
