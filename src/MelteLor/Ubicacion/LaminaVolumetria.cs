@@ -401,9 +401,9 @@ namespace MelteLor.Ubicacion
 			var viewport = PlaceViewport(doc, hoja, leyenda, new XYZ((x + 70) * Mm, (z - 40) * Mm, 0d));
 			if (viewport != null)
 			{
-				var element = viewport.GetBoxOutline();
-				var xYZ = new XYZ((x + 8) * Mm - element.MinimumPoint.X, (z - 8) * Mm - element.MaximumPoint.Y, 0d);
-				viewport.SetBoxCenter(viewport.GetBoxCenter() + xYZ);
+				var marco = viewport.GetBoxOutline();
+				var desplazamiento = new XYZ((x + 8) * Mm - marco.MinimumPoint.X, (z - 8) * Mm - marco.MaximumPoint.Y, 0d);
+				viewport.SetBoxCenter(viewport.GetBoxCenter() + desplazamiento);
 			}
 
 			// The title block fills the right column from x to 829 mm and from 12 mm up to aa.
@@ -557,25 +557,25 @@ namespace MelteLor.Ubicacion
 			BoundingBoxXYZ cropBox = vista.CropBox;
 			// Points are brought into crop-box coordinates through the inverse transform, so their
 			// X and Y extents follow the view's own axes, whatever its direction.
-			Transform val = cropBox.Transform.Inverse;
-			double r1 = double.MaxValue;
-			double num2 = double.MaxValue;
-			double num3 = double.MinValue;
-			double num4 = double.MinValue;
-			foreach (XYZ floorZ in puntos)
+			Transform inversa = cropBox.Transform.Inverse;
+			double minX = double.MaxValue;
+			double minY = double.MaxValue;
+			double maxX = double.MinValue;
+			double maxY = double.MinValue;
+			foreach (XYZ punto in puntos)
 			{
-				XYZ floorZ2 = val.OfPoint(floorZ);
-				r1 = Math.Min(r1, floorZ2.X);
-				num3 = Math.Max(num3, floorZ2.X);
-				num2 = Math.Min(num2, floorZ2.Y);
-				num4 = Math.Max(num4, floorZ2.Y);
+				XYZ enVista = inversa.OfPoint(punto);
+				minX = Math.Min(minX, enVista.X);
+				maxX = Math.Max(maxX, enVista.X);
+				minY = Math.Min(minY, enVista.Y);
+				maxY = Math.Max(maxY, enVista.Y);
 			}
 
 			// A margin of 2% of the larger extent is added on every side; for example, extents of
 			// 200 by 150 ft get 4 ft. The crop's Z limits are kept.
-			double num5 = Math.Max(num3 - r1, num4 - num2) * 0.02;
-			cropBox.Min = new XYZ(r1 - num5, num2 - num5, cropBox.Min.Z);
-			cropBox.Max = new XYZ(num3 + num5, num4 + num5, cropBox.Max.Z);
+			double margen = Math.Max(maxX - minX, maxY - minY) * 0.02;
+			cropBox.Min = new XYZ(minX - margen, minY - margen, cropBox.Min.Z);
+			cropBox.Max = new XYZ(maxX + margen, maxY + margen, cropBox.Max.Z);
 			vista.CropBox = cropBox;
 			double anchoPies = cropBox.Max.X - cropBox.Min.X;
 			double altoPies = cropBox.Max.Y - cropBox.Min.Y;
