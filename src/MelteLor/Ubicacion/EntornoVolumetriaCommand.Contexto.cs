@@ -127,8 +127,8 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
         {
             // Every point is forced into the zone and hemisphere of centro, so all coordinates
             // share the centre's grid.
-            PuntoUtm m = Utm.DesdeLatLon(latitud, longitud, centro.Zona, centro.Sur);
-            return (m.Este, m.Norte);
+            PuntoUtm utm = Utm.DesdeLatLon(latitud, longitud, centro.Zona, centro.Sur);
+            return (utm.Este, utm.Norte);
         }
 
         internal List<XYZ> ToInternalPoints(IEnumerable<(double, double)> pts)
@@ -149,8 +149,7 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
             var (Este, Norte) = this.ToUtm(p.Item1, p.Item2);
             // PuntoTopo receives northing before easting here. Elevation is 0 and both labels use
             // the same resource string.
-            double item = Norte; double item2 = Este;
-            return new PuntoTopo(global::Resources.Messages.bu(), item, item2, 0.0, global::Resources.Messages.bu());
+            return new PuntoTopo(global::Resources.Messages.bu(), Norte, Este, 0.0, global::Resources.Messages.bu());
         }
 
         internal List<(double Item1, double Item2)> ProjectFootprint(BuildingFootprint huella)
@@ -173,14 +172,14 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
         /// <summary>El contorno contiene el punto base del lote o alguna de sus aristas queda a menos de un radio.</summary>
         internal bool TouchesSite(BuildingFootprint huella)
         {
-            List<(double Item1, double Item2)> item = this.GetFootprintRing(huella);
-            if (EntornoVolumetriaCommand.EnPoligono(item, this.centro.Este, this.centro.Norte)) return true;
+            List<(double Item1, double Item2)> anillo = this.GetFootprintRing(huella);
+            if (EntornoVolumetriaCommand.EnPoligono(anillo, this.centro.Este, this.centro.Norte)) return true;
             // Each edge runs from vertex i to the next, wrapping to vertex 0, so the ring needs no
             // repeated closing point.
-            for (int i = 0; i < item.Count; i++)
+            for (int i = 0; i < anillo.Count; i++)
             {
-                var (S, O) = item[i];
-                var (E, N) = item[(i + 1) % item.Count];
+                var (S, O) = anillo[i];
+                var (E, N) = anillo[(i + 1) % anillo.Count];
                 double dx = E - S;
                 double dy = N - O;
                 double l0 = dx * dx + dy * dy;
@@ -206,33 +205,31 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
         /// <summary>Comentario del elemento de entorno: nombre, altura de la que procede y área del contorno.</summary>
         internal string DescribeFootprint(BuildingFootprint huella)
         {
-            List<(double Item1, double Item2)> item = this.GetFootprintRing(huella);
-            double num = 0.0;
+            List<(double Item1, double Item2)> anillo = this.GetFootprintRing(huella);
+            double suma = 0.0;
             // Shoelace sum over the wrapped ring; half its absolute value is the area whatever the
             // winding. Example: square (0,0),(10,0),(10,10),(0,10) sums to 200, giving 100 u².
-            for (int i = 0; i < item.Count; i++) num += item[i].Item1 * item[(i + 1) % item.Count].Item2
-                - item[(i + 1) % item.Count].Item1 * item[i].Item2;
-            double? item2 = huella.Altura;
-            string str;
+            for (int i = 0; i < anillo.Count; i++) suma += anillo[i].Item1 * anillo[(i + 1) % anillo.Count].Item2
+                - anillo[(i + 1) % anillo.Count].Item1 * anillo[i].Item2;
+            double? dato = huella.Altura;
+            string alturaTexto;
             // An explicit height wins only above 1; otherwise a floor count of at least 1 is
             // shown, and with neither the default label is used.
-            if (item2.HasValue && item2.GetValueOrDefault() > 1.0)
+            if (dato.HasValue && dato.GetValueOrDefault() > 1.0)
             {
-                double num2 = item2.Value;
-                str = string.Format("{0} m", num2);
+                alturaTexto = string.Format("{0} m", dato.Value);
             }
             else
             {
-                item2 = huella.Pisos;
-                str = ((item2.HasValue && item2.GetValueOrDefault() >= 1.0)
-                    ? string.Format("{0} planta(s)", item2.Value)
+                dato = huella.Pisos;
+                alturaTexto = ((dato.HasValue && dato.GetValueOrDefault() >= 1.0)
+                    ? string.Format("{0} planta(s)", dato.Value)
                     : "altura por defecto");
             }
-            string item3 = str;
             // The name prefix is added only when Nombre is non-empty; the area is shown with
             // thousands grouping and no decimals.
             return (huella.Nombre.Length > 0 ? "«" + huella.Nombre + "» — " : "")
-                + string.Format("{0} · {1:#,##0} u²", item3, Math.Abs(num) / 2.0);
+                + string.Format("{0} · {1:#,##0} u²", alturaTexto, Math.Abs(suma) / 2.0);
         }
 
         /// <summary>Sin altura ni plantas conocidas: copia del contorno con la altura leída del mapa de alturas.</summary>
@@ -257,15 +254,15 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
         internal Solid CreateZoneBox(ElementId material, (double W, double S, double E, double N)? zona)
         {
             if (!zona.HasValue) return null;
-            (double W, double S, double E, double N) k = zona.GetValueOrDefault();
+            (double W, double S, double E, double N) caja = zona.GetValueOrDefault();
             // The base sits 32.808… (10 × the metre-to-foot factor) below z0 and the box rises
             // 1312.3… (400 × that factor), so clipping covers that whole vertical span.
             return EntornoVolumetriaCommand.ExtrudePolygon(new XYZ[]
                 {
-                    new XYZ(k.W, k.S, 0.0),
-                    new XYZ(k.E, k.S, 0.0),
-                    new XYZ(k.E, k.N, 0.0),
-                    new XYZ(k.W, k.N, 0.0)
+                    new XYZ(caja.W, caja.S, 0.0),
+                    new XYZ(caja.E, caja.S, 0.0),
+                    new XYZ(caja.E, caja.N, 0.0),
+                    new XYZ(caja.W, caja.N, 0.0)
                 },
                 this.z0 - 32.80839895013123,
                 1312.3359580052493,
@@ -306,8 +303,7 @@ public partial class EntornoVolumetriaCommand : ComandoSeguro
         {
             // Keeps easting first, unlike the order passed to PuntoTopo in ToPuntoTopo.
             var (Este, Norte) = this.ToUtm(q.Item1, q.Item2);
-            double item = Este; double item2 = Norte;
-            return (item, item2);
+            return (Este, Norte);
         }
     }
 
