@@ -89,8 +89,8 @@ public static class HuellasMicrosoft
             avisar(Messages.bsu());
             // Parsing runs on the thread pool. The token also stops it from inside, and an
             // OperationCanceledException passes straight out to the caller.
-            var item = await Task.Run(() => LeerArchivo(archivo, caja, ct), ct).ConfigureAwait(false);
-            todas.AddRange(item);
+            var leidas = await Task.Run(() => LeerArchivo(archivo, caja, ct), ct).ConfigureAwait(false);
+            todas.AddRange(leidas);
         }
         avisar(string.Format(Messages.bsV(), todas.Count));
         return todas;
@@ -276,47 +276,47 @@ public static class HuellasMicrosoft
                                 altura = default(double?);
                             }
                             geometry = root.GetProperty(Messages.Tq());
-                            var geometry2 = geometry.GetProperty(Messages.wP());
-                            var str = geometry2.GetString() ?? Messages.bu();
-                            var enumerable = geometry.GetProperty(Messages.aql());
-                            List<JsonElement> enumerable2;
+                            var tipoJson = geometry.GetProperty(Messages.wP());
+                            var tipo = tipoJson.GetString() ?? Messages.bu();
+                            var coordenadas = geometry.GetProperty(Messages.aql());
+                            List<JsonElement> anillos;
                             // For the Messages.aqM() type, the first ring of each element is
                             // taken. For Messages.aqm(), only the first ring is taken. Any other
                             // type gives no rings.
-                            if (!(str == Messages.aqM()))
+                            if (!(tipo == Messages.aqM()))
                             {
-                                if (!(str == Messages.aqm()))
+                                if (!(tipo == Messages.aqm()))
                                 {
-                                    enumerable2 = new List<JsonElement>();
+                                    anillos = new List<JsonElement>();
                                 }
                                 else
                                 {
-                                    enumerable2 = new List<JsonElement>
+                                    anillos = new List<JsonElement>
                                     {
-                                        enumerable[0]
+                                        coordenadas[0]
                                     };
                                 }
                             }
                             else
                             {
-                                enumerable2 = (from p in enumerable.EnumerateArray()
+                                anillos = (from p in coordenadas.EnumerateArray()
                                               select p[0]).ToList<JsonElement>();
                             }
-                            foreach (var anillo in enumerable2)
+                            foreach (var anillo in anillos)
                             {
                                 // Each position is swapped into (lat, lon), taking the second
                                 // number as latitude to match Contorno.
-                                var list = anillo.EnumerateArray()
+                                var puntos = anillo.EnumerateArray()
                                     .Select(p => (p[1].GetDouble(), p[0].GetDouble()))
                                     .ToList();
                                 // Rings with fewer than four positions are skipped.
-                                if (list.Count < 4)
+                                if (puntos.Count < 4)
                                 {
                                     continue;
                                 }
                                 // Fuente is set from Messages.aqN(), not from the record's default
                                 // value.
-                                result.Add(new Huella(n, list, altura, Messages.aqN()));
+                                result.Add(new Huella(n, puntos, altura, Messages.aqN()));
                             }
                         }
                         catch (Exception ex) when (ex is JsonException || ex is InvalidOperationException || ex is KeyNotFoundException || ex is IndexOutOfRangeException)
