@@ -470,9 +470,8 @@ namespace MelteLor.Etabs
             /// </summary>
             internal ColumnFamilyInfo FindFamilyMatch()
             {
-                (string, string)[] t;
-                IEnumerable<global::Autodesk.Revit.DB.FamilySymbol> ah, al;
-                Func<FamilySymbol, bool> ak, ao;
+                IEnumerable<global::Autodesk.Revit.DB.FamilySymbol> tipos, coinciden;
+                Func<FamilySymbol, bool> filtro, nuevo;
                 // Each pair gives the parameter to set first and a second one; the circular list
                 // pairs every name with the same partner. The lists are tried in order, so earlier
                 // pairs win.
@@ -495,7 +494,7 @@ namespace MelteLor.Etabs
                 };
                 // Starts from every FamilySymbol of Category, narrowed by a predicate cached on
                 // DelegateCache so it is built only once.
-                ah = Enumerable.Where<FamilySymbol>
+                tipos = Enumerable.Where<FamilySymbol>
                     (
                         Enumerable.Cast<FamilySymbol>
                         (
@@ -506,36 +505,35 @@ namespace MelteLor.Etabs
                     );
                 // The two filters are created on the first call and kept in FirstFilter and
                 // SecondFilter, so later calls reuse the same delegates.
-                ak = FirstFilter;
-                if (ak == null)
+                filtro = FirstFilter;
+                if (filtro == null)
                 {
-                    FirstFilter = ao = new Func<FamilySymbol, bool>(this.MatchesCircularity);
-                    ak = ao;
+                    FirstFilter = nuevo = new Func<FamilySymbol, bool>(this.MatchesCircularity);
+                    filtro = nuevo;
                 }
-                al = Enumerable.Where<FamilySymbol>(ah, ak);
-                ak = SecondFilter;
-                if (ak == null)
+                coinciden = Enumerable.Where<FamilySymbol>(tipos, filtro);
+                filtro = SecondFilter;
+                if (filtro == null)
                 {
                     // IsCategoryOrSpecial accepts every type when Category is structural columns;
                     // otherwise it keeps only types whose family name IsBraceFamilyName accepts.
-                    SecondFilter = ao = new Func<FamilySymbol, bool>(this.IsCategoryOrSpecial);
-                    ak = ao;
+                    SecondFilter = nuevo = new Func<FamilySymbol, bool>(this.IsCategoryOrSpecial);
+                    filtro = nuevo;
                 }
-                t = items;
                 // OrderByDescending on a bool puts types for which IsStructural is true
                 // first, so those families are tried before the rest.
                 foreach (FamilySymbol s in Enumerable.OrderByDescending<FamilySymbol, bool>
                              (Enumerable.Where<FamilySymbol>
                                   (
                                       Enumerable.Where<FamilySymbol>
-                                      (al, ak),
+                                      (coinciden, filtro),
                                       DelegateCache.NotInPlaceFilter ??= new Func<FamilySymbol, bool>(DelegateCache.Instance.IsNotInPlace)
                                   ),
                               DelegateCache.StructuralFirstKey ??= new Func<FamilySymbol, bool>(DelegateCache.Instance.IsStructural)))
                 {
                     // For each type, the name pairs are tried in list order, and the first pair
                     // that passes returns at once.
-                    foreach ((string actual, string otro) in t)
+                    foreach ((string actual, string otro) in items)
                     {
                         Parameter p1 = (s as global::Autodesk.Revit.DB.Element).LookupParameter(actual);
                         // An empty second name means one parameter serves for both dimensions, so
