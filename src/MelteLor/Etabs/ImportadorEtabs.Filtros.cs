@@ -1,5 +1,5 @@
 /*
- * Holds the small helper classes behind the ETABS import into Revit. ImportContext2 bundles the
+ * Holds the small helper classes behind the ETABS import into Revit. ImportRun bundles the
  * document, the parsed model, the options, a name resolver and the running result. It fixes the
  * import order and, for each element kind, exposes a trio of methods: one builds the lookup key,
  * one creates the element and reports success, and one adds to the matching counter in Resultado.
@@ -35,7 +35,7 @@ namespace MelteLor.Etabs
             /// </summary>
             internal Autodesk.Revit.DB.XYZ ToXyz(ValueTuple<double, double> q)
                 => new Autodesk.Revit.DB.XYZ(
-                    q.Item1 * 3.280839895013123, q.Item2 * 3.280839895013123, 0);
+                    q.Item1 * FeetPerMeter, q.Item2 * FeetPerMeter, 0);
 
             /// <summary>
             /// A face counts as facing down only when its normal's Z is below -0.99, which leaves
@@ -44,9 +44,9 @@ namespace MelteLor.Etabs
             internal bool IsDownFacing(PlanarFace t) => t.FaceNormal.Z < -0.99;
 
             /// <summary>
-            /// Returns the third component of the triple under this name.
+            /// Returns the third component of the triple.
             /// </summary>
-            internal double GetNamedArrayLabel(ValueTuple<double, double, double> q) => q.Item3;
+            internal double ThirdValue(ValueTuple<double, double, double> q) => q.Item3;
 
             internal double GetPlanX(ValueTuple<double, double> q) => q.Item1;
 
@@ -69,7 +69,7 @@ namespace MelteLor.Etabs
         /// Carries the shared state for one import run; every method reads the same doc, Model,
         /// NameResolver and Result fields, so all of them must be set before any method is called.
         /// </summary>
-        private sealed class ImportContext2
+        private sealed class ImportRun
         {
             public Document doc;
 
@@ -88,7 +88,7 @@ namespace MelteLor.Etabs
             /// </summary>
             public Resultado Result;
 
-            public ImportContext2()
+            public ImportRun()
             { }
 
             /// <summary>
@@ -298,7 +298,7 @@ namespace MelteLor.Etabs
         {
             public Dictionary<string, global::Autodesk.Revit.DB.Floor> losas;
 
-            public ImportContext2 Context;
+            public ImportRun Context;
 
             public LosaContext()
             { }
@@ -470,9 +470,8 @@ namespace MelteLor.Etabs
             /// </summary>
             internal ColumnFamilyInfo FindFamilyMatch()
             {
-                (string, string)[] t;
-                IEnumerable<global::Autodesk.Revit.DB.FamilySymbol> ah, al;
-                Func<FamilySymbol, bool> ak, ao;
+                IEnumerable<global::Autodesk.Revit.DB.FamilySymbol> tipos, coinciden;
+                Func<FamilySymbol, bool> filtro, nuevo;
                 // Each pair gives the parameter to set first and a second one; the circular list
                 // pairs every name with the same partner. The lists are tried in order, so earlier
                 // pairs win.
@@ -495,47 +494,46 @@ namespace MelteLor.Etabs
                 };
                 // Starts from every FamilySymbol of Category, narrowed by a predicate cached on
                 // DelegateCache so it is built only once.
-                ah = Enumerable.Where<FamilySymbol>
+                tipos = Enumerable.Where<FamilySymbol>
                     (
                         Enumerable.Cast<FamilySymbol>
                         (
                             new global::Autodesk.Revit.DB.FilteredElementCollector(doc).OfCategory(Category)
                             .OfClass(typeof(global::Autodesk.Revit.DB.FamilySymbol))
                         ),
-                        DelegateCache.FamilySymbolNameFilter ??= new Func<FamilySymbol, bool>(DelegateCache.Instance.IsNonSystemFamily)
+                        DelegateCache.HasFamilyFilter ??= new Func<FamilySymbol, bool>(DelegateCache.Instance.HasFamily)
                     );
                 // The two filters are created on the first call and kept in FirstFilter and
                 // SecondFilter, so later calls reuse the same delegates.
-                ak = FirstFilter;
-                if (ak == null)
+                filtro = FirstFilter;
+                if (filtro == null)
                 {
-                    FirstFilter = ao = new Func<FamilySymbol, bool>(this.MatchesCircularity);
-                    ak = ao;
+                    FirstFilter = nuevo = new Func<FamilySymbol, bool>(this.MatchesCircularity);
+                    filtro = nuevo;
                 }
-                al = Enumerable.Where<FamilySymbol>(ah, ak);
-                ak = SecondFilter;
-                if (ak == null)
+                coinciden = Enumerable.Where<FamilySymbol>(tipos, filtro);
+                filtro = SecondFilter;
+                if (filtro == null)
                 {
                     // IsCategoryOrSpecial accepts every type when Category is structural columns;
                     // otherwise it keeps only types whose family name IsBraceFamilyName accepts.
-                    SecondFilter = ao = new Func<FamilySymbol, bool>(this.IsCategoryOrSpecial);
-                    ak = ao;
+                    SecondFilter = nuevo = new Func<FamilySymbol, bool>(this.IsCategoryOrSpecial);
+                    filtro = nuevo;
                 }
-                t = items;
-                // OrderByDescending on a bool puts types for which HasSpecialFamilyName is true
+                // OrderByDescending on a bool puts types for which IsStructural is true
                 // first, so those families are tried before the rest.
                 foreach (FamilySymbol s in Enumerable.OrderByDescending<FamilySymbol, bool>
                              (Enumerable.Where<FamilySymbol>
                                   (
                                       Enumerable.Where<FamilySymbol>
-                                      (al, ak),
-                                      DelegateCache.FamilySymbolFilterAlt ??= new Func<FamilySymbol, bool>(DelegateCache.Instance.IsNotNonSystemFamily)
+                                      (coinciden, filtro),
+                                      DelegateCache.NotInPlaceFilter ??= new Func<FamilySymbol, bool>(DelegateCache.Instance.IsNotInPlace)
                                   ),
-                              DelegateCache.FamilySymbolFilterB ??= new Func<FamilySymbol, bool>(DelegateCache.Instance.HasSpecialFamilyName)))
+                              DelegateCache.StructuralFirstKey ??= new Func<FamilySymbol, bool>(DelegateCache.Instance.IsStructural)))
                 {
                     // For each type, the name pairs are tried in list order, and the first pair
                     // that passes returns at once.
-                    foreach ((string actual, string otro) in t)
+                    foreach ((string actual, string otro) in items)
                     {
                         Parameter p1 = (s as global::Autodesk.Revit.DB.Element).LookupParameter(actual);
                         // An empty second name means one parameter serves for both dimensions, so
@@ -743,11 +741,11 @@ namespace MelteLor.Etabs
             internal double ReadFirstParam(params string[] ps)
             {
                 global::Autodesk.Revit.DB.Parameter p = ps.Select(this.LookupParam)
-                    .FirstOrDefault(ImportadorEtabs.DelegateCache.ParameterHasStringFilter ??= new Func<Parameter, bool>(DelegateCache.Instance.IsStringParameter));
+                    .FirstOrDefault(ImportadorEtabs.DelegateCache.DoubleParameterFilter ??= new Func<Parameter, bool>(DelegateCache.Instance.IsDoubleParameter));
                 if (p == null)
                     return 0;
                 // Converts feet to metres, for example 0.984252 ft gives 0.3.
-                return p.AsDouble() / 3.280839895013123;
+                return p.AsDouble() / FeetPerMeter;
             }
 
             internal global::Autodesk.Revit.DB.Parameter LookupParam(string t)
@@ -1132,8 +1130,8 @@ namespace MelteLor.Etabs
             internal bool IsCenterMatch(BoundingBoxXYZ t)
             {
                 return Math.Abs
-                    ((t.Min.X + t.Max.X) / 2.0 / 3.280839895013123 - CenterX) < 0.05 &&
-                Math.Abs((t.Min.Y + t.Max.Y) / 2.0 / 3.280839895013123 - CenterY) < 0.05;
+                    ((t.Min.X + t.Max.X) / 2.0 / FeetPerMeter - CenterX) < 0.05 &&
+                Math.Abs((t.Min.Y + t.Max.Y) / 2.0 / FeetPerMeter - CenterY) < 0.05;
             }
         }
 
