@@ -648,7 +648,7 @@ namespace Geometry {
         /// Dibuja cada recinto con su contorno relleno, traza los vanos con el color del
         /// interior y, si se pide, rotula los nombres bajo su centro.
         /// </summary>
-        public static void DrawRooms(Canvas bloque, FloorPlanMapper vista, IEnumerable<Opening2> espacios, bool rotulos = true) {
+        public static void DrawRooms(Canvas bloque, FloorPlanMapper vista, IEnumerable<RoomPlanData> espacios, bool rotulos = true) {
             // Rooms are drawn in three passes (outlines, then openings, then names), so each layer
             // lies over all of the previous one, including neighbouring rooms; espacios is
             // enumerated once per pass.

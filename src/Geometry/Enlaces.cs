@@ -57,7 +57,7 @@ internal static class PlannerDialog{
 /// The result is non-null only after Accept, because resultado is set only there and ShowDialog
 /// must return true; group is called again with fresh options on every control change.
 /// </summary>
-public static PlanOptions ShowPlannerDialog(nint owner,string subtitle,List<Opening2>rooms,List<Outlet>outlets,List<Board>boards,Func<PlanOptions,List<Circuit>>group){
+public static PlanOptions ShowPlannerDialog(nint owner,string subtitle,List<RoomPlanData>rooms,List<Outlet>outlets,List<Board>boards,Func<PlanOptions,List<Circuit>>group){
 var state=new DialogState{ambientes=rooms,salidas=outlets,tableros=boards,agrupar=group};
 // These saved values seed every control built below, so the dialog reopens with the last accepted
 // choices.
@@ -179,7 +179,7 @@ public System.Windows.Controls.CheckBox cbCol;
 public System.Windows.Controls.CheckBox WiringCheck;
 public System.Windows.Controls.CheckBox RedoCheck;
 public System.Windows.Controls.Canvas lienzo;
-public List<Opening2>ambientes;
+public List<RoomPlanData>ambientes;
 public List<Outlet>salidas;
 public List<Board>tableros;
 public System.Windows.Media.SolidColorBrush apagado;

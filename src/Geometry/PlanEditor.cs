@@ -27,7 +27,7 @@ namespace Geometry
         /// interactively.
         /// </summary>
         internal static WiringSettings ShowPlanDialog(IntPtr owner, string ttl,
-                                      List<Opening2> ambientes, List<string> famTomas,
+                                      List<RoomPlanData> ambientes, List<string> famTomas,
                                       List<string> famInts, List<string> famLuces,
                                       Func<WiringSettings, PlacementResult> calcular)
         {
@@ -261,7 +261,7 @@ namespace Geometry
             public Func<double> LightHeightSource;
             public CheckBox OmitCheckBox;
             public Canvas lienzo;
-            public List<Opening2> ambientes;
+            public List<RoomPlanData> ambientes;
             /// <summary>
             /// The most recent output of calcular. UpdateAll replaces it and Draw reads it,
             /// including on resize, when nothing is recalculated.

@@ -114,7 +114,7 @@ namespace MelteLor.Electricas
             var ambientes = salidas.Select(f => GetRoomOf(doc, f)).Where(r => r != null).Cast<Room>()
                 .GroupBy(r => r.Id.Value).Select(g => g.First()).ToList();
 
-            var cuartos = new List<Opening2>();
+            var cuartos = new List<RoomPlanData>();
             foreach (var ambiente in ambientes)
             {
                 try

@@ -156,8 +156,8 @@ namespace MelteLor.Electricas
             {
             }
             // Plan data for all rooms is built once and reused by every preview redraw.
-            List<Opening2> datosAmbientes = (from ambiente in ambientes
-                                             select ToRoomData(ambiente)).ToList<Opening2>();
+            List<RoomPlanData> datosAmbientes = (from ambiente in ambientes
+                                                 select ToRoomData(ambiente)).ToList<RoomPlanData>();
             // The first room's level supplies the subtitle suffix. bu() is the fallback value
             // here, so the level part is added only when a real level name was found.
             string text2 = (document.GetElement(list[0].LevelId) as Level)?.Name ?? Resources.Messages.bu();
@@ -410,7 +410,7 @@ namespace MelteLor.Electricas
         /// and each opening as the two plan points at its ends. For example, an opening centred at
         /// 3 with width 1 becomes the points at 2.5 and 3.5 along its side.
         /// </summary>
-        internal static Opening2 ToRoomData(RoomBoundary ambiente)
+        internal static RoomPlanData ToRoomData(RoomBoundary ambiente)
         {
             List<ValueTuple<ValueTuple<double, double>, ValueTuple<double, double>>> list = new List<ValueTuple<ValueTuple<double, double>, ValueTuple<double, double>>>();
             foreach (WallSegment2 lado in ambiente.Lados)
@@ -423,7 +423,7 @@ namespace MelteLor.Electricas
                 }
             }
             XYZ centroide = ambiente.Centroide;
-            return new Opening2
+            return new RoomPlanData
             {
                 Nombre = (ambiente.Room.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString() ?? ambiente.Room.Name),
                 Contorno = (from punto in ambiente.Contorno

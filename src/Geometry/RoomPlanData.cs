@@ -6,7 +6,7 @@ namespace Geometry
     /// <summary>
     /// Plain 2D plan data of one detected space.
     /// </summary>
-    internal sealed class Opening2
+    internal sealed class RoomPlanData
     {
         /// <summary>Detected name.</summary>
         public string Nombre { get; set; } = String.Empty;
