@@ -16,7 +16,7 @@ using MelteLor.Comun;
 namespace Geometry
 {
     /// <summary>Lado de un ambiente: un muro con sus puertas (muescas libres).</summary>
-    internal sealed class WallSegment2
+    internal sealed class BoundarySide
     {
         /// <summary>Extremos Start→End en planta, recto desde la cara finish respectiva.</summary>
         public required XYZ Start { get; init; }
@@ -55,7 +55,7 @@ namespace Geometry
     {
         public required Room Room { get; init; }
         /// <summary>Lados rectos en el orden del contorno.</summary>
-        public required List<WallSegment2> Lados { get; init; }
+        public required List<BoundarySide> Lados { get; init; }
         /// <summary>Puntos iniciales de cada segmento del contorno exterior.</summary>
         public required List<XYZ> Contorno { get; init; }
         /// <summary>
@@ -142,7 +142,7 @@ namespace Geometry
 
             // Doors and windows hosted by walls are gathered once for the whole document and then
             // filtered per side. Only instances in the Doors category are recorded.
-            var lados = new List<WallSegment2>();
+            var lados = new List<BoundarySide>();
             foreach (BoundarySegment seg in rectos)
             {
                 var linea = (Line)seg.GetCurve();
@@ -153,7 +153,7 @@ namespace Geometry
                 // normal hacia el interior del polígono
                 var interior = new XYZ(-dir.Y * sentido, dir.X * sentido, 0);
 
-                var lado = new WallSegment2
+                var lado = new BoundarySide
                 {
                     Start = a,
                     End = b,

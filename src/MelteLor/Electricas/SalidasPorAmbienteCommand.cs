@@ -321,9 +321,9 @@ namespace MelteLor.Electricas
                     }
                     if (calc.Toma != null && (!calc.Omitir || !HasExisting(existentes, ambiente.Room, BuiltInCategory.OST_ElectricalFixtures)))
                     {
-                        foreach (ValueTuple<WallSegment2, double> posicion in ComputeOutletPositions(ambiente, calc, null))
+                        foreach (ValueTuple<BoundarySide, double> posicion in ComputeOutletPositions(ambiente, calc, null))
                         {
-                            WallSegment2 lado = posicion.Item1;
+                            BoundarySide lado = posicion.Item1;
                             double distancia = posicion.Item2;
                             // Wall points are shifted by 0.45 times lado.Interior so the marker
                             // sits off the wall line on the room side in the plan.
@@ -333,9 +333,9 @@ namespace MelteLor.Electricas
                     }
                     if (calc.Interruptor != null && (!calc.Omitir || !HasExisting(existentes, ambiente.Room, BuiltInCategory.OST_LightingDevices)))
                     {
-                        foreach (ValueTuple<WallSegment2, double> posicion in ComputeSwitchPositions(ambiente, calc, null))
+                        foreach (ValueTuple<BoundarySide, double> posicion in ComputeSwitchPositions(ambiente, calc, null))
                         {
-                            WallSegment2 lado = posicion.Item1;
+                            BoundarySide lado = posicion.Item1;
                             double distancia = posicion.Item2;
                             XYZ xyz2 = lado.PointAlong(distancia) + (lado.Interior * 0.45);
                             resultado.Interruptores.Add(new ValueTuple<double, double>(xyz2.X, xyz2.Y));
@@ -413,7 +413,7 @@ namespace MelteLor.Electricas
         internal static RoomPlanData ToRoomData(RoomBoundary ambiente)
         {
             List<ValueTuple<ValueTuple<double, double>, ValueTuple<double, double>>> list = new List<ValueTuple<ValueTuple<double, double>, ValueTuple<double, double>>>();
-            foreach (WallSegment2 lado in ambiente.Lados)
+            foreach (BoundarySide lado in ambiente.Lados)
             {
                 foreach (DoorOpening puerta in lado.Puertas)
                 {
@@ -440,12 +440,12 @@ namespace MelteLor.Electricas
         /// one continuous length L; n = ceil(L / TomaSep), with at least one outlet, and outlet i
         /// goes at (i + 0.5) * L / n along that combined length.
         /// </summary>
-        private static List<ValueTuple<WallSegment2, double>> ComputeOutletPositions(RoomBoundary ambiente, CircuitSettings ajustes, List<string> list)
+        private static List<ValueTuple<BoundarySide, double>> ComputeOutletPositions(RoomBoundary ambiente, CircuitSettings ajustes, List<string> list)
         {
-            List<ValueTuple<WallSegment2, double>> list2 = new List<ValueTuple<WallSegment2, double>>();
-            List<ValueTuple<WallSegment2, double, double>> list3 = new List<ValueTuple<WallSegment2, double, double>>();
+            List<ValueTuple<BoundarySide, double>> list2 = new List<ValueTuple<BoundarySide, double>>();
+            List<ValueTuple<BoundarySide, double, double>> list3 = new List<ValueTuple<BoundarySide, double, double>>();
             // Sides without a Muro cannot host a device and contribute no length.
-            foreach (WallSegment2 lado in from l in ambiente.Lados
+            foreach (BoundarySide lado in from l in ambiente.Lados
                                           where l.Muro != null
                                           select l)
             {
@@ -459,11 +459,11 @@ namespace MelteLor.Electricas
                     double item2 = tramo.Item2;
                     if (item2 - item > 0.15)
                     {
-                        list3.Add(new ValueTuple<WallSegment2, double, double>(lado, item, item2));
+                        list3.Add(new ValueTuple<BoundarySide, double, double>(lado, item, item2));
                     }
                 }
             }
-            double puntosDeTomachica = list3.Sum((ValueTuple<WallSegment2, double, double> x) => x.Item3 - x.Item2);
+            double puntosDeTomachica = list3.Sum((ValueTuple<BoundarySide, double, double> x) => x.Item3 - x.Item2);
             // No usable length means no outlets for this room. The note is added only when an
             // issue list is given, and the preview does not pass one.
             if (puntosDeTomachica <= 0.0)
@@ -481,9 +481,9 @@ namespace MelteLor.Electricas
                 // falls inside one. Continuing the example, 1.25 and 3.75 land on the first piece,
                 // while 6.25 becomes 0.25 and 8.75 becomes 2.75 on the second; each is then offset
                 // by that piece's start.
-                foreach (ValueTuple<WallSegment2, double, double> valueTuple2 in list3)
+                foreach (ValueTuple<BoundarySide, double, double> valueTuple2 in list3)
                 {
-                    WallSegment2 item3 = valueTuple2.Item1;
+                    BoundarySide item3 = valueTuple2.Item1;
                     double item4 = valueTuple2.Item2;
                     double num3 = valueTuple2.Item3 - item4;
                     if (num2 > num3)
@@ -492,7 +492,7 @@ namespace MelteLor.Electricas
                     }
                     else
                     {
-                        list2.Add(new ValueTuple<WallSegment2, double>(item3, item4 + num2));
+                        list2.Add(new ValueTuple<BoundarySide, double>(item3, item4 + num2));
                         break;
                     }
                 }
@@ -507,9 +507,9 @@ namespace MelteLor.Electricas
         private static int PlaceOutlets(Document document, RoomBoundary ambiente, CircuitSettings ajustes, List<string> list)
         {
             int num = 0;
-            foreach (ValueTuple<WallSegment2, double> valueTuple in ComputeOutletPositions(ambiente, ajustes, list))
+            foreach (ValueTuple<BoundarySide, double> valueTuple in ComputeOutletPositions(ambiente, ajustes, list))
             {
-                WallSegment2 item = valueTuple.Item1;
+                BoundarySide item = valueTuple.Item1;
                 double item2 = valueTuple.Item2;
                 if (PlaceWallDevice(document, ajustes.Toma, item, item2, ajustes.TomaAltura, ambiente, list))
                 {
@@ -525,16 +525,16 @@ namespace MelteLor.Electricas
         /// candidates lying IntVano beyond each jamb; a candidate must be more than 0.25 from both
         /// wall ends and clear of every opening on that side.
         /// </summary>
-        private static List<ValueTuple<WallSegment2, double>> ComputeSwitchPositions(RoomBoundary ambiente, CircuitSettings ajustes, List<string> list)
+        private static List<ValueTuple<BoundarySide, double>> ComputeSwitchPositions(RoomBoundary ambiente, CircuitSettings ajustes, List<string> list)
         {
-            List<ValueTuple<WallSegment2, double>> list2 = new List<ValueTuple<WallSegment2, double>>();
-            List<ValueTuple<WallSegment2, DoorOpening>> list3 = (from x in (from l in ambiente.Lados
+            List<ValueTuple<BoundarySide, double>> list2 = new List<ValueTuple<BoundarySide, double>>();
+            List<ValueTuple<BoundarySide, DoorOpening>> list3 = (from x in (from l in ambiente.Lados
                                                                             where l.Muro != null
-                                                                            select l).SelectMany((WallSegment2 lado) => from DoorOpening puerta in lado.Puertas
+                                                                            select l).SelectMany((BoundarySide lado) => from DoorOpening puerta in lado.Puertas
                                                                                                                         where puerta.EsPuerta
-                                                                                                                        select new ValueTuple<WallSegment2, DoorOpening>(lado, puerta))
+                                                                                                                        select new ValueTuple<BoundarySide, DoorOpening>(lado, puerta))
                                                                  orderby x.Item2.Ancho descending
-                                                                 select x).ToList<ValueTuple<WallSegment2, DoorOpening>>();
+                                                                 select x).ToList<ValueTuple<BoundarySide, DoorOpening>>();
             if (list3.Count == 0)
             {
                 list?.Add(ambiente.Room.Name + Resources.Messages.BWg());
@@ -542,11 +542,11 @@ namespace MelteLor.Electricas
             }
             if (!ajustes.IntTodas)
             {
-                list3 = list3.Take(1).ToList<ValueTuple<WallSegment2, DoorOpening>>();
+                list3 = list3.Take(1).ToList<ValueTuple<BoundarySide, DoorOpening>>();
             }
-            foreach (ValueTuple<WallSegment2, DoorOpening> valueTuple in list3)
+            foreach (ValueTuple<BoundarySide, DoorOpening> valueTuple in list3)
             {
-                WallSegment2 item = valueTuple.Item1;
+                BoundarySide item = valueTuple.Item1;
                 DoorOpening item2 = valueTuple.Item2;
                 double num = item2.Centro - item2.Ancho / 2.0 - ajustes.IntVano;
                 double num2 = item2.Centro + item2.Ancho / 2.0 + ajustes.IntVano;
@@ -564,7 +564,7 @@ namespace MelteLor.Electricas
                 }
                 else
                 {
-                    list2.Add(new ValueTuple<WallSegment2, double>(item, num3.Value));
+                    list2.Add(new ValueTuple<BoundarySide, double>(item, num3.Value));
                 }
             }
             return list2;
@@ -576,9 +576,9 @@ namespace MelteLor.Electricas
         private static int PlaceSwitches(Document document, RoomBoundary ambiente, CircuitSettings ajustes, List<string> list)
         {
             int num = 0;
-            foreach (ValueTuple<WallSegment2, double> valueTuple in ComputeSwitchPositions(ambiente, ajustes, list))
+            foreach (ValueTuple<BoundarySide, double> valueTuple in ComputeSwitchPositions(ambiente, ajustes, list))
             {
-                WallSegment2 item = valueTuple.Item1;
+                BoundarySide item = valueTuple.Item1;
                 double item2 = valueTuple.Item2;
                 if (PlaceWallDevice(document, ajustes.Interruptor, item, item2, ajustes.IntAltura, ambiente, list))
                 {
@@ -592,7 +592,7 @@ namespace MelteLor.Electricas
         /// A position is clear when it lies more than half the opening width plus 0.05 from every
         /// opening centre on that side, so a switch never lands inside or flush against an opening.
         /// </summary>
-        private static bool IsClearOfDoors(WallSegment2 lado, double posicion)
+        private static bool IsClearOfDoors(BoundarySide lado, double posicion)
         {
             return lado.Puertas.All((DoorOpening puerta) => Math.Abs(posicion - puerta.Centro) > puerta.Ancho / 2.0 + 0.05);
         }
@@ -728,7 +728,7 @@ namespace MelteLor.Electricas
         /// placement type, is logged under the room name and returns false, so callers count only
         /// successes.
         /// </summary>
-        private static bool PlaceWallDevice(Document document, FamilySymbol simbolo, WallSegment2 lado, double distancia, double altura, RoomBoundary ambiente, List<string> list)
+        private static bool PlaceWallDevice(Document document, FamilySymbol simbolo, BoundarySide lado, double distancia, double altura, RoomBoundary ambiente, List<string> list)
         {
             try
             {
