@@ -975,18 +975,18 @@ namespace MelteLor.Ia.Familias
                             // The same inclusion rule as for the envelope applies. Variants of
                             // later types become null and are skipped on both sides of the
                             // comparison.
-                            List<BoundingBoxXYZ?> ndn = cuerposSolidos.Select((e, i) => tipoSolido[i] <= 0 ? e.get_BoundingBox(null) : null).ToList();
+                            List<BoundingBoxXYZ?> cajas = cuerposSolidos.Select((e, i) => tipoSolido[i] <= 0 ? e.get_BoundingBox(null) : null).ToList();
                             const double holguraSueltos = 0.004921259842519685;
-                            for (int i = 0; i < ndn.Count; i++)
+                            for (int i = 0; i < cajas.Count; i++)
                             {
-                                BoundingBoxXYZ? bi = ndn[i];
+                                BoundingBoxXYZ? bi = cajas[i];
                                 if (bi == null) continue;
                                 bool toca = false;
                                 double menor = double.MaxValue;
-                                for (int j = 0; j < ndn.Count && !toca; j++)
+                                for (int j = 0; j < cajas.Count && !toca; j++)
                                 {
-                                    if (j == i || ndn[j] == null) continue;
-                                    BoundingBoxXYZ bj = ndn[j]!;
+                                    if (j == i || cajas[j] == null) continue;
+                                    BoundingBoxXYZ bj = cajas[j]!;
                                     // Per axis, the gap is the positive distance between the
                                     // boxes, or 0 where they overlap. For example, boxes 2 mm
                                     // apart in X that overlap in Y and Z give d equal to 2 mm in
@@ -1263,45 +1263,45 @@ namespace MelteLor.Ia.Familias
         /// Returns the raw JSON text of a required key, so numbers and strings both pass. A missing
         /// or empty value throws with the key's name.
         /// </summary>
-        private static string Requerido(JsonObject l, string m)
+        private static string Requerido(JsonObject objeto, string clave)
         {
-            string? n = l[m]?.ToString();
-            if (n == null || n.Length <= 0)
+            string? valor = objeto[clave]?.ToString();
+            if (valor == null || valor.Length <= 0)
             {
-                throw new InvalidOperationException(Resources.Messages.aKR() + m + Resources.Messages.ajT());
+                throw new InvalidOperationException(Resources.Messages.aKR() + clave + Resources.Messages.ajT());
             }
-            return n;
+            return valor;
         }
 
         /// <summary>
-        /// Closed counter-clockwise loop of four lines at z = 0 from corner (l, m) to corner (n,
-        /// o). Callers check beforehand that l &lt; n and m &lt; o.
+        /// Closed counter-clockwise loop of four lines at z = 0 from corner (xi, yi) to corner (xf,
+        /// yf). Callers check beforehand that xi &lt; xf and yi &lt; yf.
         /// </summary>
-        private static CurveArray Rectangulo(double l, double m, double n, double o)
+        private static CurveArray Rectangulo(double xi, double yi, double xf, double yf)
         {
-            XYZ[] p = new[] { new XYZ(l, m, 0), new XYZ(n, m, 0), new XYZ(n, o, 0), new XYZ(l, o, 0) };
-            CurveArray q = new CurveArray();
-            for (int r = 0; r < 4; r++)
+            XYZ[] esquinas = new[] { new XYZ(xi, yi, 0), new XYZ(xf, yi, 0), new XYZ(xf, yf, 0), new XYZ(xi, yf, 0) };
+            CurveArray ca = new CurveArray();
+            for (int i = 0; i < 4; i++)
             {
-                q.Append(Line.CreateBound(p[r], p[(r + 1) % 4]));
+                ca.Append(Line.CreateBound(esquinas[i], esquinas[(i + 1) % 4]));
             }
-            return q;
+            return ca;
         }
 
         /// <summary>
-        /// The same rectangle with a quarter arc of radius p at each corner. p is clamped to half
+        /// The same rectangle with a quarter arc of radius radio at each corner. radio is clamped to half
         /// the shorter side, and below a small tolerance a plain rectangle is returned.
         /// </summary>
-        private static CurveArray RectanguloRedondeado(double l, double m, double n, double o, double p)
+        private static CurveArray RectanguloRedondeado(double xi, double yi, double xf, double yf, double radio)
         {
-            double menor = Math.Min(n - l, o - m);
-            if (p > (menor / 2) - 0.003)
+            double menor = Math.Min(xf - xi, yf - yi);
+            if (radio > (menor / 2) - 0.003)
             {
-                p = menor / 2;
+                radio = menor / 2;
             }
-            if (p < 0.003)
+            if (radio < 0.003)
             {
-                return Rectangulo(l, m, n, o);
+                return Rectangulo(xi, yi, xf, yf);
             }
             CurveArray ca = new CurveArray();
 
@@ -1315,17 +1315,17 @@ namespace MelteLor.Ia.Familias
                 }
             }
 
-            XYZ s = XYZ.BasisX, t = XYZ.BasisY;
-            Tramo(new XYZ(l + p, m, 0), new XYZ(n - p, m, 0));
+            XYZ ejeX = XYZ.BasisX, ejeY = XYZ.BasisY;
+            Tramo(new XYZ(xi + radio, yi, 0), new XYZ(xf - radio, yi, 0));
             // The arcs run counter-clockwise: bottom-right from 270° to 360°, then top-right,
             // top-left and bottom-left, each starting where the previous piece ends.
-            ca.Append(Arc.Create(new XYZ(n - p, m + p, 0), p, 1.5 * Math.PI, 2 * Math.PI, s, t));
-            Tramo(new XYZ(n, m + p, 0), new XYZ(n, o - p, 0));
-            ca.Append(Arc.Create(new XYZ(n - p, o - p, 0), p, 0, Math.PI / 2, s, t));
-            Tramo(new XYZ(n - p, o, 0), new XYZ(l + p, o, 0));
-            ca.Append(Arc.Create(new XYZ(l + p, o - p, 0), p, Math.PI / 2, Math.PI, s, t));
-            Tramo(new XYZ(l, o - p, 0), new XYZ(l, m + p, 0));
-            ca.Append(Arc.Create(new XYZ(l + p, m + p, 0), p, Math.PI, 1.5 * Math.PI, s, t));
+            ca.Append(Arc.Create(new XYZ(xf - radio, yi + radio, 0), radio, 1.5 * Math.PI, 2 * Math.PI, ejeX, ejeY));
+            Tramo(new XYZ(xf, yi + radio, 0), new XYZ(xf, yf - radio, 0));
+            ca.Append(Arc.Create(new XYZ(xf - radio, yf - radio, 0), radio, 0, Math.PI / 2, ejeX, ejeY));
+            Tramo(new XYZ(xf - radio, yf, 0), new XYZ(xi + radio, yf, 0));
+            ca.Append(Arc.Create(new XYZ(xi + radio, yf - radio, 0), radio, Math.PI / 2, Math.PI, ejeX, ejeY));
+            Tramo(new XYZ(xi, yf - radio, 0), new XYZ(xi, yi + radio, 0));
+            ca.Append(Arc.Create(new XYZ(xi + radio, yi + radio, 0), radio, Math.PI, 1.5 * Math.PI, ejeX, ejeY));
             return ca;
         }
 
@@ -1363,11 +1363,11 @@ namespace MelteLor.Ia.Familias
         }
 
         // Sólido libre: el cuerpo con los vaciados que lo tocan ya restados.
-        private static GenericForm Prep(Document d, JsonObject l, string m, FormulaEvaluator ev, IEnumerable<Solid> huecos, List<string> avisos)
+        private static GenericForm Prep(Document d, JsonObject solido, string forma, FormulaEvaluator ev, IEnumerable<Solid> huecos, List<string> avisos)
         {
             // The body is built as standalone geometry, and each overlapping void is subtracted in
             // turn. A void that cannot be cut leaves the body as it was and adds a warning.
-            Solid cuerpo = Sol(l, m, ev);
+            Solid cuerpo = Sol(solido, forma, ev);
             foreach (Solid s in huecos)
             {
                 if (!Solapan(cuerpo, s)) continue;
@@ -1378,7 +1378,7 @@ namespace MelteLor.Ia.Familias
                 }
                 else
                 {
-                    avisos.Add((l[Resources.Messages.iI()]?.ToString() ?? Resources.Messages.aKr()) + Resources.Messages.aKS());
+                    avisos.Add((solido[Resources.Messages.iI()]?.ToString() ?? Resources.Messages.aKr()) + Resources.Messages.aKS());
                 }
             }
             // The result is a free-form element with fixed geometry, so it is not tied to the
@@ -1390,17 +1390,17 @@ namespace MelteLor.Ia.Familias
         /// Builds the same shapes as CreateGeometry as standalone solids in feet without changing
         /// the document. These solids are used for overlap tests, void solids and free-form bodies.
         /// </summary>
-        private static Solid Sol(JsonObject l, string m, FormulaEvaluator ev)
+        private static Solid Sol(JsonObject solido, string forma, FormulaEvaluator ev)
         {
             double V(string expr) => ev.Evaluate(expr) * MM;
 
-            double rot = l[Resources.Messages.aKs()] != null && l[Resources.Messages.aKs()]!.ToString().Trim().Length > 0 ? ev.Evaluate(l[Resources.Messages.aKs()]!.ToString()) : 0;
+            double rot = solido[Resources.Messages.aKs()] != null && solido[Resources.Messages.aKs()]!.ToString().Trim().Length > 0 ? ev.Evaluate(solido[Resources.Messages.aKs()]!.ToString()) : 0;
             Solid sol;
-            if (m == Resources.Messages.aKT())
+            if (forma == Resources.Messages.aKT())
             {
-                string[] ejX = Par(l, Resources.Messages.JR());
-                string[] ejY = Par(l, Resources.Messages.uk());
-                string[] ejZ = Par(l, Resources.Messages.Xj());
+                string[] ejX = Par(solido, Resources.Messages.JR());
+                string[] ejY = Par(solido, Resources.Messages.uk());
+                string[] ejZ = Par(solido, Resources.Messages.Xj());
                 double xi = V(ejX[0]), xf = V(ejX[1]);
                 double yi = V(ejY[0]), yf = V(ejY[1]);
                 double zi = V(ejZ[0]), zf = V(ejZ[1]);
@@ -1408,7 +1408,7 @@ namespace MelteLor.Ia.Familias
                 {
                     throw new InvalidOperationException(Resources.Messages.aKW());
                 }
-                double esq = l[Resources.Messages.aKw()] != null && l[Resources.Messages.aKw()]!.ToString().Trim().Length > 0 ? V(l[Resources.Messages.aKw()]!.ToString()) : 0;
+                double esq = solido[Resources.Messages.aKw()] != null && solido[Resources.Messages.aKw()]!.ToString().Trim().Length > 0 ? V(solido[Resources.Messages.aKw()]!.ToString()) : 0;
                 esq = Math.Min(esq, Math.Min(xf - xi, yf - yi) / 2 - 0.0001);
                 CurveArray ca = esq > 0.0001 ? RectanguloRedondeado(xi, yi, xf, yf, esq) : Rectangulo(xi, yi, xf, yf);
                 // ALazo moves the profile up to zi before it is extruded along Z by the box
@@ -1416,15 +1416,15 @@ namespace MelteLor.Ia.Familias
                 sol = GeometryCreationUtilities.CreateExtrusionGeometry(
                     new List<CurveLoop> { ALazo(ca, new XYZ(0, 0, zi)) }, XYZ.BasisZ, zf - zi);
             }
-            else if (m == Resources.Messages.aKt() || m == Resources.Messages.aKU())
+            else if (forma == Resources.Messages.aKt() || forma == Resources.Messages.aKU())
             {
-                string lado = (l[Resources.Messages.aKX()]?.GetValue<string>() ?? Resources.Messages.Xj()).Trim().ToLowerInvariant();
-                string[] pos = Par(l, Resources.Messages.Ha());
+                string lado = (solido[Resources.Messages.aKX()]?.GetValue<string>() ?? Resources.Messages.Xj()).Trim().ToLowerInvariant();
+                string[] pos = Par(solido, Resources.Messages.Ha());
                 double p1 = V(pos[0]), p2 = V(pos[1]);
-                double rad = V(Requerido(l, Resources.Messages.aKx()));
-                double intr = m == Resources.Messages.aKU() ? V(Requerido(l, Resources.Messages.aKY())) : 0;
-                double c0 = V(Requerido(l, Resources.Messages.HA())), c1 = V(Requerido(l, Resources.Messages.HB()));
-                if (rad < 0.0001 || c1 - c0 < 0.0001 || intr < 0 || (m == Resources.Messages.aKU() && intr >= rad - 0.0001))
+                double rad = V(Requerido(solido, Resources.Messages.aKx()));
+                double intr = forma == Resources.Messages.aKU() ? V(Requerido(solido, Resources.Messages.aKY())) : 0;
+                double c0 = V(Requerido(solido, Resources.Messages.HA())), c1 = V(Requerido(solido, Resources.Messages.HB()));
+                if (rad < 0.0001 || c1 - c0 < 0.0001 || intr < 0 || (forma == Resources.Messages.aKU() && intr >= rad - 0.0001))
                 {
                     throw new InvalidOperationException(Resources.Messages.aKW());
                 }
@@ -1445,23 +1445,23 @@ namespace MelteLor.Ia.Familias
                 }
                 sol = GeometryCreationUtilities.CreateExtrusionGeometry(cl, dir, c1 - c0);
             }
-            else if (m == Resources.Messages.aKu())
+            else if (forma == Resources.Messages.aKu())
             {
-                string[] pos = Par(l, Resources.Messages.Ha());
-                double rx = V(Requerido(l, Resources.Messages.aKx())), ry = V(Requerido(l, Resources.Messages.aKy()));
-                double d0 = V(Requerido(l, Resources.Messages.HA())), d1 = V(Requerido(l, Resources.Messages.HB()));
+                string[] pos = Par(solido, Resources.Messages.Ha());
+                double rx = V(Requerido(solido, Resources.Messages.aKx())), ry = V(Requerido(solido, Resources.Messages.aKy()));
+                double d0 = V(Requerido(solido, Resources.Messages.HA())), d1 = V(Requerido(solido, Resources.Messages.HB()));
                 if (rx < 0.0001 || ry < 0.0001 || d1 - d0 < 0.0001)
                 {
                     throw new InvalidOperationException(Resources.Messages.aKW());
                 }
                 sol = GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { ALazo(Elipse(V(pos[0]), V(pos[1]), d0, rx, ry), XYZ.Zero) }, XYZ.BasisZ, d1 - d0);
             }
-            else if (m == Resources.Messages.aKV())
+            else if (forma == Resources.Messages.aKV())
             {
-                string[] pos = Par(l, Resources.Messages.Ha());
-                double ra = V(Requerido(l, Resources.Messages.aKx())), rb = V(Requerido(l, Resources.Messages.aKy()));
-                double d0 = V(Requerido(l, Resources.Messages.HA())), d1 = V(Requerido(l, Resources.Messages.HB()));
-                JsonArray? corner = l[Resources.Messages.aKZ()] as JsonArray;
+                string[] pos = Par(solido, Resources.Messages.Ha());
+                double ra = V(Requerido(solido, Resources.Messages.aKx())), rb = V(Requerido(solido, Resources.Messages.aKy()));
+                double d0 = V(Requerido(solido, Resources.Messages.HA())), d1 = V(Requerido(solido, Resources.Messages.HB()));
+                JsonArray? corner = solido[Resources.Messages.aKZ()] as JsonArray;
                 if (corner == null || corner.Count != 4) throw new InvalidOperationException(Resources.Messages.aKz());
                 double rt = V(corner[2]!.ToString()), ru = V(corner[3]!.ToString());
                 if (ra < 0.001 || rb < 0.001 || rt < 0.001 || ru < 0.001 || d1 - d0 < 0.001) throw new InvalidOperationException(Resources.Messages.aKW());
@@ -1471,10 +1471,10 @@ namespace MelteLor.Ia.Familias
                 // vertices 0 with 0 and 1 with 1, where the two half curves of each ellipse meet.
                 sol = GeometryCreationUtilities.CreateBlendGeometry(c0, c1, new List<VertexPair> { new VertexPair(0, 0), new VertexPair(1, 1) });
             }
-            else if (m == Resources.Messages.aKv())
+            else if (forma == Resources.Messages.aKv())
             {
                 // Figura de revolución alrededor del eje Z que pasa por su centro.
-                string[] ctr = Par(l, Resources.Messages.Ha());
+                string[] ctr = Par(solido, Resources.Messages.Ha());
                 double cx = V(ctr[0]), cy = V(ctr[1]);
 
                 XYZ Punto(string r, string z)
@@ -1487,7 +1487,7 @@ namespace MelteLor.Ia.Familias
                     return new XYZ(cx + Math.Max(0.5 * MM, d), cy, V(z));
                 }
 
-                List<JsonObject> lista = (l[Resources.Messages.akA()] as JsonArray)?.OfType<JsonObject>().ToList()
+                List<JsonObject> lista = (solido[Resources.Messages.akA()] as JsonArray)?.OfType<JsonObject>().ToList()
                     ?? throw new InvalidOperationException(Resources.Messages.aka());
                 if (lista.Count < 3)
                 {
@@ -1512,7 +1512,7 @@ namespace MelteLor.Ia.Familias
             }
             else
             {
-                throw new InvalidOperationException(Resources.Messages.akb() + m + Resources.Messages.ajT());
+                throw new InvalidOperationException(Resources.Messages.akb() + forma + Resources.Messages.ajT());
             }
             // The rotation is about the vertical axis through the origin, matching the rotation
             // that CreateGeometry applies to parametric forms.
@@ -1523,11 +1523,11 @@ namespace MelteLor.Ia.Familias
             return sol;
         }
 
-        private static bool EsVacio(JsonObject l)
+        private static bool EsVacio(JsonObject solido)
         {
             // The void flag is read as text, so both a string and a JSON boolean work. Any of four
             // resource keywords marks the entry as a void.
-            string b = (l[Resources.Messages.akC()]?.ToString() ?? Resources.Messages.bu()).Trim().ToLowerInvariant();
+            string b = (solido[Resources.Messages.akC()]?.ToString() ?? Resources.Messages.bu()).Trim().ToLowerInvariant();
             return b == Resources.Messages.akc() || b == Resources.Messages.WX() || b == Resources.Messages.akD() || b == Resources.Messages.akd();
         }
 
@@ -1552,27 +1552,27 @@ namespace MelteLor.Ia.Familias
         }
 
         /// <summary>
-        /// Turns a curve array into a CurveLoop, translating each curve by m unless m has zero
+        /// Turns a curve array into a CurveLoop, translating each curve by desplazamiento unless it has zero
         /// length.
         /// </summary>
-        private static CurveLoop ALazo(CurveArray l, XYZ m)
+        private static CurveLoop ALazo(CurveArray curvas, XYZ desplazamiento)
         {
-            Transform? n = m.IsZeroLength() ? null : Transform.CreateTranslation(m);
-            List<Curve> o = new List<Curve>();
-            foreach (Curve q in l) { o.Add(n == null ? q : q.CreateTransformed(n)); }
-            return CurveLoop.Create(o);
+            Transform? traslado = desplazamiento.IsZeroLength() ? null : Transform.CreateTranslation(desplazamiento);
+            List<Curve> lista = new List<Curve>();
+            foreach (Curve c in curvas) { lista.Add(traslado == null ? c : c.CreateTransformed(traslado)); }
+            return CurveLoop.Create(lista);
         }
 
         // Primer sólido (fuera de los que fallan siempre) que no cierra con los valores del tipo.
-        private static string? PrimerFallo(FormulaEvaluator evBase, FormulaEvaluator evTipo, List<JsonObject> n, ISet<int>? rotas = null)
+        private static string? PrimerFallo(FormulaEvaluator evBase, FormulaEvaluator evTipo, List<JsonObject> solidos, ISet<int>? rotas = null)
         {
             // Returns the first failure message in recipe order, skipping the indices in rotas, or
             // null when every checked solid closes.
-            for (int i = 0; i < n.Count; i++)
+            for (int i = 0; i < solidos.Count; i++)
             {
                 if (rotas != null && rotas.Contains(i)) continue;
-                string? p = Fallo(n[i], evBase, evTipo);
-                if (p != null) { return p; }
+                string? motivo = Fallo(solidos[i], evBase, evTipo);
+                if (motivo != null) { return motivo; }
             }
             return null;
         }
@@ -1587,13 +1587,13 @@ namespace MelteLor.Ia.Familias
             string? Opcional(string clave) =>
                 s[clave] == null || s[clave]!.ToString().Trim().Length <= 0 ? null : s[clave]!.ToString();
 
-            string q = s[Resources.Messages.iI()]?.GetValue<string>() ?? Resources.Messages.akE();
+            string nombre = s[Resources.Messages.iI()]?.GetValue<string>() ?? Resources.Messages.akE();
             try
             {
                 string forma = (s[Resources.Messages.ake()]?.GetValue<string>() ?? Resources.Messages.aKT()).Trim().ToLowerInvariant();
                 string tv = (s[Resources.Messages.akC()]?.ToString() ?? Resources.Messages.bu()).Trim().ToLowerInvariant();
                 bool esVacio = tv == Resources.Messages.akc() || tv == Resources.Messages.WX() || tv == Resources.Messages.akD() || tv == Resources.Messages.akd();
-                string plano = Resources.Messages.akF() + q + Resources.Messages.akf();
+                string plano = Resources.Messages.akF() + nombre + Resources.Messages.akf();
                 if (forma == Resources.Messages.aKT())
                 {
                     string[] ejX = Par(s, Resources.Messages.JR());
@@ -1617,7 +1617,7 @@ namespace MelteLor.Ia.Familias
                         // with type 0.3 gives 0.3 < 0.5, and the message names that expression.
                         if (Math.Abs(av) > 1e-6 && Val(pn) * Math.Sign(av) < 0.5)
                         {
-                            return Resources.Messages.akF() + q + Resources.Messages.akG() + pn + Resources.Messages.GS();
+                            return Resources.Messages.akF() + nombre + Resources.Messages.akG() + pn + Resources.Messages.GS();
                         }
                     }
                     return null;
@@ -1659,38 +1659,38 @@ namespace MelteLor.Ia.Familias
             {
                 // Evaluation errors, such as unknown names, missing keys or bad syntax, become a
                 // message instead of an exception, so they disqualify the type.
-                return Resources.Messages.akg() + q + Resources.Messages.aKJ() + ex.Message + Resources.Messages.GS();
+                return Resources.Messages.akg() + nombre + Resources.Messages.aKJ() + ex.Message + Resources.Messages.GS();
             }
             return null;
         }
 
         // Firma de los valores numéricos de un sólido con un juego de valores; distingue los tipos que lo cambian.
-        private static string Firma(JsonObject l, FormulaEvaluator ev)
+        private static string Firma(JsonObject solido, FormulaEvaluator ev)
         {
             // Joins every numeric value of the solid, each rounded to two decimals in invariant
             // culture. Two types give the same signature exactly when all rounded values match,
             // for example 100.004 and 100.001 both become 100.
             try
             {
-                List<double> wcs = new List<double>();
+                List<double> valores = new List<double>();
                 foreach (string k in new[] { Resources.Messages.JR(), Resources.Messages.uk(), Resources.Messages.Xj(), Resources.Messages.Ha(), Resources.Messages.aKx(), Resources.Messages.aKY(), Resources.Messages.aKy(), Resources.Messages.HA(), Resources.Messages.HB(), Resources.Messages.aKs(), Resources.Messages.aKw(), Resources.Messages.aKZ() })
                 {
-                    if (l[k] is JsonArray arr)
+                    if (solido[k] is JsonArray arr)
                     {
-                        wcs.AddRange(arr.Select(z => ev.Evaluate(z!.ToString())));
+                        valores.AddRange(arr.Select(z => ev.Evaluate(z!.ToString())));
                     }
-                    else if (l[k] != null && l[k]!.ToString().Trim().Length > 0)
+                    else if (solido[k] != null && solido[k]!.ToString().Trim().Length > 0)
                     {
-                        wcs.Add(ev.Evaluate(l[k]!.ToString()));
+                        valores.Add(ev.Evaluate(solido[k]!.ToString()));
                     }
                 }
-                foreach (JsonObject lo in (l[Resources.Messages.akA()] as JsonArray)?.OfType<JsonObject>() ?? Enumerable.Empty<JsonObject>())
+                foreach (JsonObject lo in (solido[Resources.Messages.akA()] as JsonArray)?.OfType<JsonObject>() ?? Enumerable.Empty<JsonObject>())
                 {
-                    wcs.Add(ev.Evaluate(Requerido(lo, Resources.Messages.JJ())));
-                    wcs.Add(ev.Evaluate(Requerido(lo, Resources.Messages.Xj())));
-                    if (lo[Resources.Messages.uA()] is JsonArray av) wcs.AddRange(av.Select(z => ev.Evaluate(z!.ToString())));
+                    valores.Add(ev.Evaluate(Requerido(lo, Resources.Messages.JJ())));
+                    valores.Add(ev.Evaluate(Requerido(lo, Resources.Messages.Xj())));
+                    if (lo[Resources.Messages.uA()] is JsonArray av) valores.AddRange(av.Select(z => ev.Evaluate(z!.ToString())));
                 }
-                return string.Join(Resources.Messages.JI(), wcs.Select(q => Math.Round(q, 2).ToString(CultureInfo.InvariantCulture)));
+                return string.Join(Resources.Messages.JI(), valores.Select(q => Math.Round(q, 2).ToString(CultureInfo.InvariantCulture)));
             }
             catch
             {
@@ -1701,26 +1701,26 @@ namespace MelteLor.Ia.Familias
         }
 
         // Caja sin esquinas redondeadas ni giro: se mueve con parámetros en todos los tipos.
-        private static bool EsCajaSimple(JsonObject l, string m, FormulaEvaluator n)
+        private static bool EsCajaSimple(JsonObject solido, string forma, FormulaEvaluator ev)
         {
-            if (m != Resources.Messages.aKT() || EsVacio(l)) return false;
-            if (l[Resources.Messages.aKw()] != null && l[Resources.Messages.aKw()]!.ToString().Trim().Length > 0) return false;
+            if (forma != Resources.Messages.aKT() || EsVacio(solido)) return false;
+            if (solido[Resources.Messages.aKw()] != null && solido[Resources.Messages.aKw()]!.ToString().Trim().Length > 0) return false;
             // A rotation that cannot be evaluated makes the box count as not simple.
-            try { return l[Resources.Messages.aKs()] == null || l[Resources.Messages.aKs()]!.ToString().Trim().Length == 0 || Math.Abs(n.Evaluate(l[Resources.Messages.aKs()]!.ToString())) < 1e-6; } catch { return false; }
+            try { return solido[Resources.Messages.aKs()] == null || solido[Resources.Messages.aKs()]!.ToString().Trim().Length == 0 || Math.Abs(ev.Evaluate(solido[Resources.Messages.aKs()]!.ToString())) < 1e-6; } catch { return false; }
         }
 
         // Borra las cotas de bocetos que no están bloqueadas ni etiquetadas con un parámetro.
-        private static int QuitarCotasSueltas(Document l)
+        private static int QuitarCotasSueltas(Document doc)
         {
-            ElementClassFilter m = new ElementClassFilter(typeof(Dimension));
-            List<ElementId> k = new List<ElementId>();
-            foreach (Sketch r in new FilteredElementCollector(l).OfClass(typeof(Sketch)).Cast<Sketch>())
+            ElementClassFilter filtro = new ElementClassFilter(typeof(Dimension));
+            List<ElementId> borrar = new List<ElementId>();
+            foreach (Sketch boceto in new FilteredElementCollector(doc).OfClass(typeof(Sketch)).Cast<Sketch>())
             {
-                foreach (ElementId d in r.GetDependentElements(m))
+                foreach (ElementId id in boceto.GetDependentElements(filtro))
                 {
                     // Only objects of a class derived from Dimension are considered for deletion;
                     // plain Dimension instances are always skipped.
-                    if (l.GetElement(d) is Dimension dc && dc.GetType() != typeof(Dimension))
+                    if (doc.GetElement(id) is Dimension dc && dc.GetType() != typeof(Dimension))
                     {
                         try
                         {
@@ -1730,87 +1730,87 @@ namespace MelteLor.Ia.Familias
                             // label. Locked or labelled dimensions are always kept.
                             try { fl = dc.FamilyLabel; } catch { }
                             if (fl != null) continue;
-                            k.Add(d);
+                            borrar.Add(id);
                         }
                         catch { }
                     }
                 }
             }
-            if (k.Count > 0)
+            if (borrar.Count > 0)
             {
                 // If the delete fails, the method returns 0. Callers ignore the count either way.
-                try { l.Delete(k); } catch { return 0; }
+                try { doc.Delete(borrar); } catch { return 0; }
             }
-            return k.Count;
+            return borrar.Count;
         }
 
         // Borra los avisos y recoge los errores de la transacción para informar de ellos.
-        private static FailureCollector Errores(Transaction l)
+        private static FailureCollector Errores(Transaction transaccion)
         {
             // Installs a new FailureCollector on the transaction: warnings are deleted, errors are
             // recorded and force a rollback, no modal dialog appears, and failures are cleared
             // after the rollback.
             FailureCollector pp = new FailureCollector();
-            FailureHandlingOptions fo = l.GetFailureHandlingOptions();
+            FailureHandlingOptions fo = transaccion.GetFailureHandlingOptions();
             fo.SetFailuresPreprocessor(pp);
             fo.SetClearAfterRollback(true);
             fo.SetForcedModalHandling(false);
-            l.SetFailureHandlingOptions(fo);
+            transaccion.SetFailureHandlingOptions(fo);
             return pp;
         }
 
         /// <summary>
-        /// Ellipse centred at (l, m, n) with radius o along X and p along Y, built as two half
+        /// Ellipse centred at (cx, cy, cz) with radius rx along X and ry along Y, built as two half
         /// curves that form a closed loop.
         /// </summary>
-        private static CurveArray Elipse(double l, double m, double n, double o, double p)
+        private static CurveArray Elipse(double cx, double cy, double cz, double rx, double ry)
         {
-            XYZ r = new XYZ(l, m, n);
-            CurveArray q = new CurveArray();
-            q.Append(Ellipse.CreateCurve(r, o, p, XYZ.BasisX, XYZ.BasisY, 0, Math.PI));
-            q.Append(Ellipse.CreateCurve(r, o, p, XYZ.BasisX, XYZ.BasisY, Math.PI, 2 * Math.PI));
-            return q;
+            XYZ centro = new XYZ(cx, cy, cz);
+            CurveArray ca = new CurveArray();
+            ca.Append(Ellipse.CreateCurve(centro, rx, ry, XYZ.BasisX, XYZ.BasisY, 0, Math.PI));
+            ca.Append(Ellipse.CreateCurve(centro, rx, ry, XYZ.BasisX, XYZ.BasisY, Math.PI, 2 * Math.PI));
+            return ca;
         }
 
         /// <summary>
-        /// Full circle of radius m in the plane spanned by n and o, built as two half arcs.
+        /// Full circle of radius radio in the plane spanned by eje1 and eje2, built as two half arcs.
         /// </summary>
-        private static CurveArray Circulo(XYZ l, double m, XYZ n, XYZ o)
+        private static CurveArray Circulo(XYZ centro, double radio, XYZ eje1, XYZ eje2)
         {
-            CurveArray p = new CurveArray();
-            p.Append(Arc.Create(l, m, 0, Math.PI, n, o));
-            p.Append(Arc.Create(l, m, Math.PI, 2 * Math.PI, n, o));
-            return p;
+            CurveArray ca = new CurveArray();
+            ca.Append(Arc.Create(centro, radio, 0, Math.PI, eje1, eje2));
+            ca.Append(Arc.Create(centro, radio, Math.PI, 2 * Math.PI, eje1, eje2));
+            return ca;
         }
 
         // Plano de referencia que pasa por el origen con la normal pedida (o la opuesta).
-        private static ReferencePlane? PlanoCentral(List<ReferencePlane> l, XYZ m)
+        private static ReferencePlane? PlanoCentral(List<ReferencePlane> planos, XYZ normal)
         {
-            // A plane matches when its normal is ±m and its bubble end lies on the plane through
-            // the origin perpendicular to m. For example, for m = X the bubble end must have x =
+            // A plane matches when its normal is ±normal and its bubble end lies on the plane through
+            // the origin perpendicular to normal. For example, for normal = X the bubble end must have x =
             // 0.
-            return l.FirstOrDefault(r =>
-                (r.Normal.IsAlmostEqualTo(m) || r.Normal.IsAlmostEqualTo(m.Negate()))
-                && Math.Abs(r.BubbleEnd.DotProduct(m)) < 1e-6);
+            return planos.FirstOrDefault(r =>
+                (r.Normal.IsAlmostEqualTo(normal) || r.Normal.IsAlmostEqualTo(normal.Negate()))
+                && Math.Abs(r.BubbleEnd.DotProduct(normal)) < 1e-6);
         }
 
         // Cara plana con la normal dada y referencia; primero en la vista, luego con detalle fino.
-        private static PlanarFace? CaraPlana(Extrusion l, XYZ m, View n)
+        private static PlanarFace? CaraPlana(Extrusion extrusion, XYZ normal, View vista)
         {
             // The first pass reads geometry as seen in the plan view, the second at fine detail.
             // Only faces whose normal matches and that carry a reference can take an alignment.
             foreach (bool visible in new[] { true, false })
             {
                 Options op = new Options { ComputeReferences = true };
-                if (visible) op.View = n;
+                if (visible) op.View = vista;
                 else op.DetailLevel = ViewDetailLevel.Fine;
-                foreach (GeometryObject go in l.get_Geometry(op))
+                foreach (GeometryObject go in extrusion.get_Geometry(op))
                 {
                     Solid? sol = go as Solid;
                     if (sol == null) continue;
                     foreach (Face f in sol.Faces)
                     {
-                        if (f is PlanarFace pf && pf.FaceNormal.IsAlmostEqualTo(m) && pf.Reference != null) return pf;
+                        if (f is PlanarFace pf && pf.FaceNormal.IsAlmostEqualTo(normal) && pf.Reference != null) return pf;
                     }
                 }
             }
@@ -1818,26 +1818,26 @@ namespace MelteLor.Ia.Familias
         }
 
         // Vista isométrica de las formas visibles, recortada a su caja y exportada como imagen.
-        private static Adjunto Capturar(Document l, XYZ m, DisplayStyle n, int o, int p, string q)
+        private static Adjunto Capturar(Document doc, XYZ ojo, DisplayStyle estilo, int transparencia, int escala, string nombre)
         {
             View3D v;
-            using (Transaction t = new Transaction(l, Resources.Messages.aHw()))
+            using (Transaction t = new Transaction(doc, Resources.Messages.aHw()))
             {
                 t.Start();
-                ViewFamilyType a3t = new FilteredElementCollector(l).OfClass(typeof(ViewFamilyType))
+                ViewFamilyType tipo3D = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType))
                     .Cast<ViewFamilyType>().First(vt => vt.ViewFamily == ViewFamily.ThreeDimensional);
-                v = View3D.CreateIsometric(l, a3t.Id);
-                // The view looks from eye position m toward the origin. Up is Z with its component
-                // along the view direction removed, so it stays perpendicular; for example, m =
+                v = View3D.CreateIsometric(doc, tipo3D.Id);
+                // The view looks from eye position ojo toward the origin. Up is Z with its component
+                // along the view direction removed, so it stays perpendicular; for example, ojo =
                 // (-8, -12, 6) looks down from negative X and Y.
-                XYZ eZ = m.Negate().Normalize();
+                XYZ eZ = ojo.Negate().Normalize();
                 XYZ eX = (XYZ.BasisZ - eZ * XYZ.BasisZ.DotProduct(eZ)).Normalize();
-                v.SetOrientation(new ViewOrientation3D(m, eX, eZ));
-                v.DisplayStyle = n; v.DetailLevel = ViewDetailLevel.Fine;
-                if (p > 0) v.Scale = p;
+                v.SetOrientation(new ViewOrientation3D(ojo, eX, eZ));
+                v.DisplayStyle = estilo; v.DetailLevel = ViewDetailLevel.Fine;
+                if (escala > 0) v.Scale = escala;
                 XYZ? mn = null, mx = null;
                 List<ElementId> ocultas = new List<ElementId>();
-                foreach (Element e in new FilteredElementCollector(l).OfClass(typeof(GenericForm)))
+                foreach (Element e in new FilteredElementCollector(doc).OfClass(typeof(GenericForm)))
                 {
                     // Forms hidden for the current type are deleted, or hidden in the view if
                     // deletion fails, so only the visible variant shows and the section box is
@@ -1845,15 +1845,15 @@ namespace MelteLor.Ia.Familias
                     if (e.get_Parameter(BuiltInParameter.IS_VISIBLE_PARAM)?.AsInteger() == 0) ocultas.Add(e.Id);
                     else { BoundingBoxXYZ? bb = e.get_BoundingBox(null); if (bb != null) { mn = mn == null ? bb.Min : new XYZ(Math.Min(mn.X, bb.Min.X), Math.Min(mn.Y, bb.Min.Y), Math.Min(mn.Z, bb.Min.Z)); mx = mx == null ? bb.Max : new XYZ(Math.Max(mx.X, bb.Max.X), Math.Max(mx.Y, bb.Max.Y), Math.Max(mx.Z, bb.Max.Z)); } }
                 }
-                if (ocultas.Count > 0) { try { l.Delete(ocultas); } catch { try { v.HideElements(ocultas); } catch { } } }
+                if (ocultas.Count > 0) { try { doc.Delete(ocultas); } catch { try { v.HideElements(ocultas); } catch { } } }
                 // larg is the largest extent of the visible forms in feet, or 3 when nothing is
                 // visible. The margin acoL is 10% of it, kept between a fixed minimum and 0.3
                 // feet.
                 double larg = mn != null && mx != null ? Math.Max(mx.X - mn.X, Math.Max(mx.Y - mn.Y, mx.Z - mn.Z)) : 3.0;
                 double acoL = Math.Max(0.03280839895013123, Math.Min(0.3, larg * 0.1));
-                if (p < 0)
+                if (escala < 0)
                 { double mmE = (larg + 2 * acoL) / MM; try { v.Scale = (int)global::Annotations.ValueHelpers.Clamp(Math.Round(mmE / 120.0), 1, 500); } catch { } }
-                if (o > 0) { try { ViewDisplayModel d2 = v.GetViewDisplayModel(); d2.Transparency = o; v.SetViewDisplayModel(d2); } catch { } }
+                if (transparencia > 0) { try { ViewDisplayModel d2 = v.GetViewDisplayModel(); d2.Transparency = transparencia; v.SetViewDisplayModel(d2); } catch { } }
                 try
                 {
                     if (mn != null && mx != null)
@@ -1884,8 +1884,8 @@ namespace MelteLor.Ia.Familias
                 FilePath = Path.Combine(dir, Resources.Messages.aHS())
             };
             opciones.SetViewsAndSheets(new List<ElementId> { v.Id });
-            l.ExportImage(opciones);
-            Adjunto adjunto = new Adjunto(File.ReadAllBytes(Directory.GetFiles(dir, Resources.Messages.aHv()).First()), Resources.Messages.aIE(), q);
+            doc.ExportImage(opciones);
+            Adjunto adjunto = new Adjunto(File.ReadAllBytes(Directory.GetFiles(dir, Resources.Messages.aHv()).First()), Resources.Messages.aIE(), nombre);
             try { Directory.Delete(dir, true); } catch { }
             return adjunto;
         }
@@ -1904,22 +1904,22 @@ namespace MelteLor.Ia.Familias
         }
 
         // Par de expresiones [inicio, fin] de un eje.
-        private static string[] Par(JsonObject l, string m)
+        private static string[] Par(JsonObject objeto, string clave)
         {
             // Requires exactly two elements and returns both ends as raw text for the evaluator. A
             // missing key or a different count throws with the key's name.
-            JsonArray? n = l[m] as JsonArray;
-            if (n == null || n.Count != 2)
+            JsonArray? par = objeto[clave] as JsonArray;
+            if (par == null || par.Count != 2)
             {
-                throw new InvalidOperationException(Resources.Messages.aKR() + m + Resources.Messages.akh());
+                throw new InvalidOperationException(Resources.Messages.aKR() + clave + Resources.Messages.akh());
             }
-            return new[] { n[0]!.ToString(), n[1]!.ToString() };
+            return new[] { par[0]!.ToString(), par[1]!.ToString() };
         }
 
-        private static double Numero(JsonObject l, string m)
+        private static double Numero(JsonObject objeto, string clave)
         {
             // Returns 0 for a missing key or for a value that is not a number, such as a string.
-            try { return l[m]?.GetValue<double>() ?? 0; } catch { return 0; }
+            try { return objeto[clave]?.GetValue<double>() ?? 0; } catch { return 0; }
         }
 
         private static bool TryParseColor(string? hex, out Color color)
@@ -1947,11 +1947,11 @@ namespace MelteLor.Ia.Familias
             }
         }
 
-        internal static string SanitizeFileName(string l)
+        internal static string SanitizeFileName(string nombre)
         {
             // Removes invalid characters by splitting on them and joining the pieces again, then
             // trims; for example, "a:b" becomes "ab".
-            return string.Concat(l.Split(Path.GetInvalidFileNameChars())).Trim();
+            return string.Concat(nombre.Split(Path.GetInvalidFileNameChars())).Trim();
         }
 
         // Plantillas por categoría; si no se encuentra ninguna se usa la de la categoría por defecto.
@@ -1969,12 +1969,12 @@ namespace MelteLor.Ia.Familias
         };
 
         // Esquinas mínima y máxima de la caja del sólido en coordenadas del modelo.
-        internal static (XYZ, XYZ) GetBoundsCorners(Solid l)
+        internal static (XYZ, XYZ) GetBoundsCorners(Solid solido)
         {
             // Transforms all eight corners of the solid's box into model coordinates and takes the
             // minimum and maximum per axis. This gives an axis-aligned box even when the box's own
             // transform rotates it.
-            BoundingBoxXYZ bbox = l.GetBoundingBox();
+            BoundingBoxXYZ bbox = solido.GetBoundingBox();
             Transform t = bbox.Transform;
             List<XYZ> lx = new XYZ[]
                 { bbox.Min, bbox.Max, new XYZ(bbox.Min.X, bbox.Min.Y, bbox.Max.Z), new XYZ(bbox.Min.X, bbox.Max.Y, bbox.Min.Z), new XYZ(bbox.Max.X, bbox.Min.Y, bbox.Min.Z), new XYZ(bbox.Max.X, bbox.Max.Y, bbox.Min.Z), new XYZ(bbox.Max.X, bbox.Min.Y, bbox.Max.Z), new XYZ(bbox.Min.X, bbox.Max.Y, bbox.Max.Z) }
