@@ -35,7 +35,7 @@ namespace MelteLor.Electricas
         /// Steps run in a fixed order: license check, room and boundary collection, family loading,
         /// symbol lists, existing-device scan, optional light-family correction, preview dialog,
         /// and then one transaction. The family check that may open a family document must happen
-        /// before the transaction starts. list2 gathers the issue lines from every stage and is
+        /// before the transaction starts. avisos gathers the issue lines from every stage and is
         /// shown in the final report, whether the commit succeeds or fails.
         /// </summary>
         protected override Result Ejecutar(ExternalCommandData commandData, ref string message, ElementSet elements)
@@ -54,51 +54,51 @@ namespace MelteLor.Electricas
                 return Result.Failed;
             }
             Document document = uidocument.Document;
-            string text;
-            // text receives a label for where the rooms came from, and that label is shown in the
+            string origen;
+            // origen receives a label for where the rooms came from, and that label is shown in the
             // dialog subtitle.
-            List<Room> list = GetTargetRooms(uidocument, out text);
+            List<Room> cuartos = GetTargetRooms(uidocument, out origen);
             // Only placed rooms with positive area are returned, so an empty list means there is
             // nowhere to place devices.
-            if (list.Count == 0)
+            if (cuartos.Count == 0)
             {
                 TaskDialog.Show(Resources.Messages.ef(), Resources.Messages.BvW());
                 return Result.Cancelled;
             }
             List<RoomBoundary> ambientes = new List<RoomBoundary>();
-            List<string> list2 = new List<string>();
+            List<string> avisos = new List<string>();
             // A room whose boundary cannot be built is not processed further. A null result and an
             // exception are both logged under the room's name, and the other rooms continue.
-            foreach (Room room in list)
+            foreach (Room room in cuartos)
             {
                 try
                 {
-                    RoomBoundary i = RoomBoundary.Create(document, room);
-                    if (i != null)
+                    RoomBoundary ambiente = RoomBoundary.Create(document, room);
+                    if (ambiente != null)
                     {
-                        ambientes.Add(i);
+                        ambientes.Add(ambiente);
                     }
                     else
                     {
-                        list2.Add(room.Name + Resources.Messages.Bvw());
+                        avisos.Add(room.Name + Resources.Messages.Bvw());
                     }
                 }
-                catch (Exception tex)
+                catch (Exception ex)
                 {
-                    list2.Add(room.Name + Resources.Messages.gH() + tex.Message);
+                    avisos.Add(room.Name + Resources.Messages.gH() + ex.Message);
                 }
             }
-            // Three families are requested. list2 is passed in so the loader can add its own
+            // Three families are requested. avisos is passed in so the loader can add its own
             // issues, and any entries it returns are reported together on one line.
-            List<string> list3 = ElectricalFamilyLoader.LoadFamilies(document, new string[]
+            List<string> noEncontradas = ElectricalFamilyLoader.LoadFamilies(document, new string[]
             {
                 Resources.Messages.aOv(),
                 Resources.Messages.aOW(),
                 Resources.Messages.aOV()
-            }, list2);
-            if (list3.Count > 0)
+            }, avisos);
+            if (noEncontradas.Count > 0)
             {
-                list2.Add(Resources.Messages.BvX() + string.Join(Resources.Messages.gX(), list3) + Resources.Messages.Bvx());
+                avisos.Add(Resources.Messages.BvX() + string.Join(Resources.Messages.gX(), noEncontradas) + Resources.Messages.Bvx());
             }
             // Symbols are read after loading so that newly loaded families are included.
             // Electrical fixture types matching IsExcludedSymbol are kept out of the outlet list
@@ -124,13 +124,13 @@ namespace MelteLor.Electricas
             // Every device instance of the three categories that has a point location is recorded
             // by its plan XY, so the preview can draw what already exists. Instances with other
             // location types are dropped by the null check.
-            IEnumerable<FamilyInstance> source = new FilteredElementCollector(document).WherePasses(new ElementMulticategoryFilter(new List<BuiltInCategory>
+            IEnumerable<FamilyInstance> dispositivos = new FilteredElementCollector(document).WherePasses(new ElementMulticategoryFilter(new List<BuiltInCategory>
             {
                 BuiltInCategory.OST_ElectricalFixtures,
                 BuiltInCategory.OST_LightingDevices,
                 BuiltInCategory.OST_LightingFixtures
             })).WhereElementIsNotElementType().OfType<FamilyInstance>();
-            List<ValueTuple<double, double>> existentesPlano = (from instancia in source
+            List<ValueTuple<double, double>> existentesPlano = (from instancia in dispositivos
                                                                 select (instancia.Location as LocationPoint)?.Point into punto
                                                                 where punto != null
                                                                 select new ValueTuple<double, double>(punto.X, punto.Y)).ToList<ValueTuple<double, double>>();
@@ -139,17 +139,17 @@ namespace MelteLor.Electricas
             // added. Any failure here is ignored, and the saved setting stays as it was.
             try
             {
-                WiringSettings i2 = ControlFactory.LoadSetting<WiringSettings>(Resources.Messages.jp());
-                int indice = LightNames.IndexOf(i2.LuzFamilia);
+                WiringSettings guardado = ControlFactory.LoadSetting<WiringSettings>(Resources.Messages.jp());
+                int indice = LightNames.IndexOf(guardado.LuzFamilia);
                 FamilySymbol sugerido = LightSymbols.FirstOrDefault((FamilySymbol simbolo) => simbolo.FamilyName.StartsWith(Resources.Messages.u(), StringComparison.Ordinal));
                 // Needs a saved light found in the list, a suggestion of a different type, and a
                 // connector check that fails. SymbolHasElectricalConnector returns true on error,
                 // which blocks the swap.
                 if (indice >= 0 && sugerido != null && LightSymbols[indice].Id != sugerido.Id && !SymbolHasElectricalConnector(document, LightSymbols[indice]))
                 {
-                    list2.Add(Resources.Messages.BvY() + LightSymbols[indice].FamilyName + Resources.Messages.Bvy() + sugerido.FamilyName + Resources.Messages.BvZ());
-                    i2.LuzFamilia = GetSymbolLabel(sugerido);
-                    ControlFactory.SaveSetting<WiringSettings>(Resources.Messages.jp(), i2);
+                    avisos.Add(Resources.Messages.BvY() + LightSymbols[indice].FamilyName + Resources.Messages.Bvy() + sugerido.FamilyName + Resources.Messages.BvZ());
+                    guardado.LuzFamilia = GetSymbolLabel(sugerido);
+                    ControlFactory.SaveSetting<WiringSettings>(Resources.Messages.jp(), guardado);
                 }
             }
             catch (Exception)
@@ -160,48 +160,48 @@ namespace MelteLor.Electricas
                                                  select ToRoomData(ambiente)).ToList<RoomPlanData>();
             // The first room's level supplies the subtitle suffix. bu() is the fallback value
             // here, so the level part is added only when a real level name was found.
-            string text2 = (document.GetElement(list[0].LevelId) as Level)?.Name ?? Resources.Messages.bu();
-            string subtitulo = string.Format(Resources.Messages.Bvz(), ambientes.Count, text) + ((text2 != Resources.Messages.bu()) ? (Resources.Messages.Hm() + text2) : Resources.Messages.bu());
+            string nombreNivel = (document.GetElement(cuartos[0].LevelId) as Level)?.Name ?? Resources.Messages.bu();
+            string subtitulo = string.Format(Resources.Messages.Bvz(), ambientes.Count, origen) + ((nombreNivel != Resources.Messages.bu()) ? (Resources.Messages.Hm() + nombreNivel) : Resources.Messages.bu());
             // ShowPlanDialog returns null when the user cancels and the chosen options otherwise.
             // BuildPlanResult is passed as the callback that turns options into preview points.
-            WiringSettings i3 = PlanEditor.ShowPlanDialog(commandData.Application.MainWindowHandle, subtitulo, datosAmbientes, nTomas, SwitchNames, LightNames, new Func<WiringSettings, PlacementResult>(BuildPlanResult));
-            if (i3 == null)
+            WiringSettings elegidas = PlanEditor.ShowPlanDialog(commandData.Application.MainWindowHandle, subtitulo, datosAmbientes, nTomas, SwitchNames, LightNames, new Func<WiringSettings, PlacementResult>(BuildPlanResult));
+            if (elegidas == null)
             {
                 return Result.Cancelled;
             }
             // An enabled category can still resolve to a null symbol, because FindSymbolByName
             // falls back to the first symbol and that is null only when the list is empty.
-            CircuitSettings ajustes = ReadSettings(i3);
-            List<string> list4 = new List<string>();
-            if (i3.Toma && ajustes.Toma == null)
+            CircuitSettings ajustes = ReadSettings(elegidas);
+            List<string> sinSimbolo = new List<string>();
+            if (elegidas.Toma && ajustes.Toma == null)
             {
-                list4.Add(Resources.Messages.BWA());
+                sinSimbolo.Add(Resources.Messages.BWA());
             }
-            if (i3.Interruptor && ajustes.Interruptor == null)
+            if (elegidas.Interruptor && ajustes.Interruptor == null)
             {
-                list4.Add(Resources.Messages.BWa());
+                sinSimbolo.Add(Resources.Messages.BWa());
             }
-            if (i3.Luz && ajustes.Light == null)
+            if (elegidas.Luz && ajustes.Light == null)
             {
-                list4.Add(Resources.Messages.BWB());
+                sinSimbolo.Add(Resources.Messages.BWB());
             }
             // Cancels only when something was requested and nothing at all can be placed. If at
             // least one requested category has a symbol, the missing ones become issue lines and
             // placement continues.
-            if (list4.Count > 0 && ajustes.Toma == null && ajustes.Interruptor == null && ajustes.Light == null)
+            if (sinSimbolo.Count > 0 && ajustes.Toma == null && ajustes.Interruptor == null && ajustes.Light == null)
             {
-                Aviso.Mostrar(Resources.Messages.ef(), Resources.Messages.BWb() + string.Join(Resources.Messages.gX(), list4) + Resources.Messages.BWC());
+                Aviso.Mostrar(Resources.Messages.ef(), Resources.Messages.BWb() + string.Join(Resources.Messages.gX(), sinSimbolo) + Resources.Messages.BWC());
                 return Result.Cancelled;
             }
-            if (list4.Count > 0)
+            if (sinSimbolo.Count > 0)
             {
-                list2.Add(Resources.Messages.BWc() + string.Join(Resources.Messages.gX(), list4) + Resources.Messages.BWD());
+                avisos.Add(Resources.Messages.BWc() + string.Join(Resources.Messages.gX(), sinSimbolo) + Resources.Messages.BWD());
             }
             // Running totals of outlets, switches and lights actually created, shown in the final
             // report together with the room count.
-            int num = 0;
-            int num2 = 0;
-            int num3 = 0;
+            int tomas = 0;
+            int interruptores = 0;
+            int luces = 0;
             using (Transaction transaccion = new Transaction(document, Resources.Messages.BWd()))
             {
                 transaccion.Start();
@@ -231,47 +231,47 @@ namespace MelteLor.Electricas
                 // The three passes for a room share one try block. An exception stops the
                 // remaining passes for that room only, devices already placed in it stay in the
                 // transaction, and the next room continues.
-                foreach (RoomBoundary i4 in ambientes)
+                foreach (RoomBoundary ambiente in ambientes)
                 {
-                    string name = i4.Room.Name;
+                    string name = ambiente.Room.Name;
                     try
                     {
                         // With Omitir set, a category is skipped in any room that already held at
                         // least one device of that category when the command started.
-                        if (ajustes.Toma != null && (!ajustes.Omitir || !HasExisting(existentes, i4.Room, BuiltInCategory.OST_ElectricalFixtures)))
+                        if (ajustes.Toma != null && (!ajustes.Omitir || !HasExisting(existentes, ambiente.Room, BuiltInCategory.OST_ElectricalFixtures)))
                         {
-                            num += PlaceOutlets(document, i4, ajustes, list2);
+                            tomas += PlaceOutlets(document, ambiente, ajustes, avisos);
                         }
-                        if (ajustes.Interruptor != null && (!ajustes.Omitir || !HasExisting(existentes, i4.Room, BuiltInCategory.OST_LightingDevices)))
+                        if (ajustes.Interruptor != null && (!ajustes.Omitir || !HasExisting(existentes, ambiente.Room, BuiltInCategory.OST_LightingDevices)))
                         {
-                            num2 += PlaceSwitches(document, i4, ajustes, list2);
+                            interruptores += PlaceSwitches(document, ambiente, ajustes, avisos);
                         }
-                        if (ajustes.Light != null && (!ajustes.Omitir || !HasExisting(existentes, i4.Room, BuiltInCategory.OST_LightingFixtures)))
+                        if (ajustes.Light != null && (!ajustes.Omitir || !HasExisting(existentes, ambiente.Room, BuiltInCategory.OST_LightingFixtures)))
                         {
-                            num3 += PlaceLights(document, i4, ajustes, vista3d, list2);
+                            luces += PlaceLights(document, ambiente, ajustes, vista3d, avisos);
                         }
                     }
-                    catch (Exception tex2)
+                    catch (Exception ex)
                     {
-                        list2.Add(name + Resources.Messages.gH() + tex2.Message);
+                        avisos.Add(name + Resources.Messages.gH() + ex.Message);
                     }
                 }
                 // A failed commit discards every placement, so no counts are reported and only the
                 // collected issues are shown.
                 if (transaccion.Commit() != TransactionStatus.Committed)
                 {
-                    Informe.Mostrar(Resources.Messages.ef(), Resources.Messages.BWE(), list2);
+                    Informe.Mostrar(Resources.Messages.ef(), Resources.Messages.BWE(), avisos);
                     return Result.Failed;
                 }
             }
             // The format receives the outlet, switch, light and room counts in that order.
             Informe.Mostrar(Resources.Messages.ef(), string.Format(Resources.Messages.BWe(), new object[]
             {
-                num,
-                num2,
-                num3,
+                tomas,
+                interruptores,
+                luces,
                 ambientes.Count
-            }) + Resources.Messages.BWF(), list2);
+            }) + Resources.Messages.BWF(), avisos);
             return Result.Succeeded;
 
             // Local function that closes over the symbol and label lists, so the preview and the
@@ -307,9 +307,9 @@ namespace MelteLor.Electricas
                 CircuitSettings calc = ReadSettings(opciones);
                 PlacementResult resultado = new PlacementResult();
                 // Existing devices are copied into every result, so each redraw shows them.
-                foreach (ValueTuple<double, double> item in existentesPlano)
+                foreach (ValueTuple<double, double> existente in existentesPlano)
                 {
-                    resultado.Existentes.Add(item);
+                    resultado.Existentes.Add(existente);
                 }
                 foreach (RoomBoundary ambiente in ambientes)
                 {
@@ -327,8 +327,8 @@ namespace MelteLor.Electricas
                             double distancia = posicion.Item2;
                             // Wall points are shifted by 0.45 times lado.Interior so the marker
                             // sits off the wall line on the room side in the plan.
-                            XYZ xyz = lado.PointAlong(distancia) + (lado.Interior * 0.45);
-                            resultado.Tomas.Add(new ValueTuple<double, double>(xyz.X, xyz.Y));
+                            XYZ marca = lado.PointAlong(distancia) + (lado.Interior * 0.45);
+                            resultado.Tomas.Add(new ValueTuple<double, double>(marca.X, marca.Y));
                         }
                     }
                     if (calc.Interruptor != null && (!calc.Omitir || !HasExisting(existentes, ambiente.Room, BuiltInCategory.OST_LightingDevices)))
@@ -337,15 +337,15 @@ namespace MelteLor.Electricas
                         {
                             BoundarySide lado = posicion.Item1;
                             double distancia = posicion.Item2;
-                            XYZ xyz2 = lado.PointAlong(distancia) + (lado.Interior * 0.45);
-                            resultado.Interruptores.Add(new ValueTuple<double, double>(xyz2.X, xyz2.Y));
+                            XYZ marca = lado.PointAlong(distancia) + (lado.Interior * 0.45);
+                            resultado.Interruptores.Add(new ValueTuple<double, double>(marca.X, marca.Y));
                         }
                     }
                     if (calc.Light != null && (!calc.Omitir || !HasExisting(existentes, ambiente.Room, BuiltInCategory.OST_LightingFixtures)))
                     {
-                        foreach (XYZ xyz3 in ComputeLightPositions(ambiente, calc))
+                        foreach (XYZ luz in ComputeLightPositions(ambiente, calc))
                         {
-                            resultado.Luces.Add(new ValueTuple<double, double>(xyz3.X, xyz3.Y));
+                            resultado.Luces.Add(new ValueTuple<double, double>(luz.X, luz.Y));
                         }
                     }
                 }
@@ -377,23 +377,23 @@ namespace MelteLor.Electricas
         internal static List<Room> GetTargetRooms(UIDocument uidoc, out string origen)
         {
             Document doc = uidoc.Document;
-            List<Room> list = uidoc.Selection.GetElementIds().Select((ElementId id) => doc.GetElement(id)).OfType<Room>().Where(IsPlacedRoom).ToList<Room>();
-            if (list.Count > 0)
+            List<Room> seleccion = uidoc.Selection.GetElementIds().Select((ElementId id) => doc.GetElement(id)).OfType<Room>().Where(IsPlacedRoom).ToList<Room>();
+            if (seleccion.Count > 0)
             {
                 origen = Resources.Messages.BWf();
-                return list;
+                return seleccion;
             }
             // Collecting by the active view can throw for some views, and any error falls through
             // to the whole-model search.
             try
             {
-                List<Room> list2 = (from room in new FilteredElementCollector(doc, doc.ActiveView.Id).OfCategory(BuiltInCategory.OST_Rooms).WhereElementIsNotElementType().OfType<Room>()
-                                    where IsPlacedRoom(room)
-                                    select room).ToList<Room>();
-                if (list2.Count > 0)
+                List<Room> visibles = (from room in new FilteredElementCollector(doc, doc.ActiveView.Id).OfCategory(BuiltInCategory.OST_Rooms).WhereElementIsNotElementType().OfType<Room>()
+                                       where IsPlacedRoom(room)
+                                       select room).ToList<Room>();
+                if (visibles.Count > 0)
                 {
                     origen = Resources.Messages.BVP();
-                    return list2;
+                    return visibles;
                 }
             }
             catch
@@ -412,14 +412,14 @@ namespace MelteLor.Electricas
         /// </summary>
         internal static RoomPlanData ToRoomData(RoomBoundary ambiente)
         {
-            List<ValueTuple<ValueTuple<double, double>, ValueTuple<double, double>>> list = new List<ValueTuple<ValueTuple<double, double>, ValueTuple<double, double>>>();
+            List<ValueTuple<ValueTuple<double, double>, ValueTuple<double, double>>> vanos = new List<ValueTuple<ValueTuple<double, double>, ValueTuple<double, double>>>();
             foreach (BoundarySide lado in ambiente.Lados)
             {
                 foreach (DoorOpening puerta in lado.Puertas)
                 {
-                    XYZ xyz = lado.PointAlong(puerta.Centro - puerta.Ancho / 2.0);
-                    XYZ xyz2 = lado.PointAlong(puerta.Centro + puerta.Ancho / 2.0);
-                    list.Add(new ValueTuple<ValueTuple<double, double>, ValueTuple<double, double>>(new ValueTuple<double, double>(xyz.X, xyz.Y), new ValueTuple<double, double>(xyz2.X, xyz2.Y)));
+                    XYZ inicio = lado.PointAlong(puerta.Centro - puerta.Ancho / 2.0);
+                    XYZ fin = lado.PointAlong(puerta.Centro + puerta.Ancho / 2.0);
+                    vanos.Add(new ValueTuple<ValueTuple<double, double>, ValueTuple<double, double>>(new ValueTuple<double, double>(inicio.X, inicio.Y), new ValueTuple<double, double>(fin.X, fin.Y)));
                 }
             }
             XYZ centroide = ambiente.Centroide;
@@ -429,7 +429,7 @@ namespace MelteLor.Electricas
                 Contorno = (from punto in ambiente.Contorno
                             select new ValueTuple<double, double>(punto.X, punto.Y)).ToList<ValueTuple<double, double>>(),
                 Centro = new ValueTuple<double, double>(centroide.X, centroide.Y),
-                Vanos = list
+                Vanos = vanos
             };
         }
 
@@ -440,10 +440,10 @@ namespace MelteLor.Electricas
         /// one continuous length L; n = ceil(L / TomaSep), with at least one outlet, and outlet i
         /// goes at (i + 0.5) * L / n along that combined length.
         /// </summary>
-        private static List<ValueTuple<BoundarySide, double>> ComputeOutletPositions(RoomBoundary ambiente, CircuitSettings ajustes, List<string> list)
+        private static List<ValueTuple<BoundarySide, double>> ComputeOutletPositions(RoomBoundary ambiente, CircuitSettings ajustes, List<string> avisos)
         {
-            List<ValueTuple<BoundarySide, double>> list2 = new List<ValueTuple<BoundarySide, double>>();
-            List<ValueTuple<BoundarySide, double, double>> list3 = new List<ValueTuple<BoundarySide, double, double>>();
+            List<ValueTuple<BoundarySide, double>> posiciones = new List<ValueTuple<BoundarySide, double>>();
+            List<ValueTuple<BoundarySide, double, double>> piezas = new List<ValueTuple<BoundarySide, double, double>>();
             // Sides without a Muro cannot host a device and contribute no length.
             foreach (BoundarySide lado in from l in ambiente.Lados
                                           where l.Muro != null
@@ -455,68 +455,68 @@ namespace MelteLor.Electricas
                 // widened by 0.5, leaves the ranges (1, 4.5) and (7.5, 11).
                 foreach (ValueTuple<double, double> tramo in SubtractRanges(new ValueTuple<double, double>(ajustes.TomaEsquina, lado.Largo - ajustes.TomaEsquina), vanos))
                 {
-                    double item = tramo.Item1;
-                    double item2 = tramo.Item2;
-                    if (item2 - item > 0.15)
+                    double desde = tramo.Item1;
+                    double hasta = tramo.Item2;
+                    if (hasta - desde > 0.15)
                     {
-                        list3.Add(new ValueTuple<BoundarySide, double, double>(lado, item, item2));
+                        piezas.Add(new ValueTuple<BoundarySide, double, double>(lado, desde, hasta));
                     }
                 }
             }
-            double puntosDeTomachica = list3.Sum((ValueTuple<BoundarySide, double, double> x) => x.Item3 - x.Item2);
+            double puntosDeTomachica = piezas.Sum((ValueTuple<BoundarySide, double, double> x) => x.Item3 - x.Item2);
             // No usable length means no outlets for this room. The note is added only when an
             // issue list is given, and the preview does not pass one.
             if (puntosDeTomachica <= 0.0)
             {
-                list?.Add(ambiente.Room.Name + Resources.Messages.BWG());
-                return list2;
+                avisos?.Add(ambiente.Room.Name + Resources.Messages.BWG());
+                return posiciones;
             }
             // Example: pieces of 6 and 4 give L = 10. With TomaSep 3, n = ceil(3.33) = 4, and the
             // targets are 1.25, 3.75, 6.25 and 8.75.
-            int num = Math.Max(1, (int)Math.Ceiling(puntosDeTomachica / ajustes.TomaSep));
-            for (int i = 0; i < num; i++)
+            int cantidad = Math.Max(1, (int)Math.Ceiling(puntosDeTomachica / ajustes.TomaSep));
+            for (int i = 0; i < cantidad; i++)
             {
-                double num2 = ((double)i + 0.5) * puntosDeTomachica / (double)num;
+                double objetivo = ((double)i + 0.5) * puntosDeTomachica / (double)cantidad;
                 // Walks the pieces in order, subtracting each piece's length until the target
                 // falls inside one. Continuing the example, 1.25 and 3.75 land on the first piece,
                 // while 6.25 becomes 0.25 and 8.75 becomes 2.75 on the second; each is then offset
                 // by that piece's start.
-                foreach (ValueTuple<BoundarySide, double, double> valueTuple2 in list3)
+                foreach (ValueTuple<BoundarySide, double, double> pieza in piezas)
                 {
-                    BoundarySide item3 = valueTuple2.Item1;
-                    double item4 = valueTuple2.Item2;
-                    double num3 = valueTuple2.Item3 - item4;
-                    if (num2 > num3)
+                    BoundarySide ladoPieza = pieza.Item1;
+                    double inicioPieza = pieza.Item2;
+                    double largoPieza = pieza.Item3 - inicioPieza;
+                    if (objetivo > largoPieza)
                     {
-                        num2 -= num3;
+                        objetivo -= largoPieza;
                     }
                     else
                     {
-                        list2.Add(new ValueTuple<BoundarySide, double>(item3, item4 + num2));
+                        posiciones.Add(new ValueTuple<BoundarySide, double>(ladoPieza, inicioPieza + objetivo));
                         break;
                     }
                 }
             }
-            return list2;
+            return posiciones;
         }
 
         /// <summary>
         /// Places one outlet per computed position at TomaAltura and returns how many were created.
         /// Failed placements are logged by PlaceWallDevice and not counted.
         /// </summary>
-        private static int PlaceOutlets(Document document, RoomBoundary ambiente, CircuitSettings ajustes, List<string> list)
+        private static int PlaceOutlets(Document document, RoomBoundary ambiente, CircuitSettings ajustes, List<string> avisos)
         {
-            int num = 0;
-            foreach (ValueTuple<BoundarySide, double> valueTuple in ComputeOutletPositions(ambiente, ajustes, list))
+            int colocadas = 0;
+            foreach (ValueTuple<BoundarySide, double> posicion in ComputeOutletPositions(ambiente, ajustes, avisos))
             {
-                BoundarySide item = valueTuple.Item1;
-                double item2 = valueTuple.Item2;
-                if (PlaceWallDevice(document, ajustes.Toma, item, item2, ajustes.TomaAltura, ambiente, list))
+                BoundarySide lado = posicion.Item1;
+                double distancia = posicion.Item2;
+                if (PlaceWallDevice(document, ajustes.Toma, lado, distancia, ajustes.TomaAltura, ambiente, avisos))
                 {
-                    num++;
+                    colocadas++;
                 }
             }
-            return num;
+            return colocadas;
         }
 
         /// <summary>
@@ -525,67 +525,67 @@ namespace MelteLor.Electricas
         /// candidates lying IntVano beyond each jamb; a candidate must be more than 0.25 from both
         /// wall ends and clear of every opening on that side.
         /// </summary>
-        private static List<ValueTuple<BoundarySide, double>> ComputeSwitchPositions(RoomBoundary ambiente, CircuitSettings ajustes, List<string> list)
+        private static List<ValueTuple<BoundarySide, double>> ComputeSwitchPositions(RoomBoundary ambiente, CircuitSettings ajustes, List<string> avisos)
         {
-            List<ValueTuple<BoundarySide, double>> list2 = new List<ValueTuple<BoundarySide, double>>();
-            List<ValueTuple<BoundarySide, DoorOpening>> list3 = (from x in (from l in ambiente.Lados
+            List<ValueTuple<BoundarySide, double>> posiciones = new List<ValueTuple<BoundarySide, double>>();
+            List<ValueTuple<BoundarySide, DoorOpening>> pares = (from x in (from l in ambiente.Lados
                                                                             where l.Muro != null
                                                                             select l).SelectMany((BoundarySide lado) => from DoorOpening puerta in lado.Puertas
                                                                                                                         where puerta.EsPuerta
                                                                                                                         select new ValueTuple<BoundarySide, DoorOpening>(lado, puerta))
                                                                  orderby x.Item2.Ancho descending
                                                                  select x).ToList<ValueTuple<BoundarySide, DoorOpening>>();
-            if (list3.Count == 0)
+            if (pares.Count == 0)
             {
-                list?.Add(ambiente.Room.Name + Resources.Messages.BWg());
-                return list2;
+                avisos?.Add(ambiente.Room.Name + Resources.Messages.BWg());
+                return posiciones;
             }
             if (!ajustes.IntTodas)
             {
-                list3 = list3.Take(1).ToList<ValueTuple<BoundarySide, DoorOpening>>();
+                pares = pares.Take(1).ToList<ValueTuple<BoundarySide, DoorOpening>>();
             }
-            foreach (ValueTuple<BoundarySide, DoorOpening> valueTuple in list3)
+            foreach (ValueTuple<BoundarySide, DoorOpening> candidata in pares)
             {
-                BoundarySide item = valueTuple.Item1;
-                DoorOpening item2 = valueTuple.Item2;
-                double num = item2.Centro - item2.Ancho / 2.0 - ajustes.IntVano;
-                double num2 = item2.Centro + item2.Ancho / 2.0 + ajustes.IntVano;
-                bool flag = num > 0.25 && IsClearOfDoors(item, num);
-                bool flag2 = num2 < item.Largo - 0.25 && IsClearOfDoors(item, num2);
+                BoundarySide lado = candidata.Item1;
+                DoorOpening puerta = candidata.Item2;
+                double antes = puerta.Centro - puerta.Ancho / 2.0 - ajustes.IntVano;
+                double despues = puerta.Centro + puerta.Ancho / 2.0 + ajustes.IntVano;
+                bool antesLibre = antes > 0.25 && IsClearOfDoors(lado, antes);
+                bool despuesLibre = despues < lado.Largo - 0.25 && IsClearOfDoors(lado, despues);
                 // When both sides qualify, the side with more wall beyond it wins. Example: a wall
                 // of 10 with a door centred at 3, width 3 and IntVano 0.5 gives candidates 1.0 and
                 // 5.0. The wall before 1.0 measures 1.0 and the wall after 5.0 measures 5.0, so
                 // 5.0 is chosen. With one valid side that side is used, and with none the door is
                 // reported.
-                double? num3 = (flag && flag2) ? new double?((num > item.Largo - num2) ? num : num2) : (flag ? new double?(num) : (flag2 ? new double?(num2) : null));
-                if (num3 == null)
+                double? elegida = (antesLibre && despuesLibre) ? new double?((antes > lado.Largo - despues) ? antes : despues) : (antesLibre ? new double?(antes) : (despuesLibre ? new double?(despues) : null));
+                if (elegida == null)
                 {
-                    list?.Add(ambiente.Room.Name + Resources.Messages.BWH());
+                    avisos?.Add(ambiente.Room.Name + Resources.Messages.BWH());
                 }
                 else
                 {
-                    list2.Add(new ValueTuple<BoundarySide, double>(item, num3.Value));
+                    posiciones.Add(new ValueTuple<BoundarySide, double>(lado, elegida.Value));
                 }
             }
-            return list2;
+            return posiciones;
         }
 
         /// <summary>
         /// Counts the same way as PlaceOutlets, using the switch symbol and IntAltura.
         /// </summary>
-        private static int PlaceSwitches(Document document, RoomBoundary ambiente, CircuitSettings ajustes, List<string> list)
+        private static int PlaceSwitches(Document document, RoomBoundary ambiente, CircuitSettings ajustes, List<string> avisos)
         {
-            int num = 0;
-            foreach (ValueTuple<BoundarySide, double> valueTuple in ComputeSwitchPositions(ambiente, ajustes, list))
+            int colocados = 0;
+            foreach (ValueTuple<BoundarySide, double> posicion in ComputeSwitchPositions(ambiente, ajustes, avisos))
             {
-                BoundarySide item = valueTuple.Item1;
-                double item2 = valueTuple.Item2;
-                if (PlaceWallDevice(document, ajustes.Interruptor, item, item2, ajustes.IntAltura, ambiente, list))
+                BoundarySide lado = posicion.Item1;
+                double distancia = posicion.Item2;
+                if (PlaceWallDevice(document, ajustes.Interruptor, lado, distancia, ajustes.IntAltura, ambiente, avisos))
                 {
-                    num++;
+                    colocados++;
                 }
             }
-            return num;
+            return colocados;
         }
 
         /// <summary>
@@ -605,69 +605,69 @@ namespace MelteLor.Electricas
         /// </summary>
         private static List<XYZ> ComputeLightPositions(RoomBoundary ambiente, CircuitSettings ajustes)
         {
-            List<XYZ> list = new List<XYZ>();
+            List<XYZ> puntos = new List<XYZ>();
             if (ajustes.LuzCuadricula)
             {
-                double num = ambiente.Contorno.Min((XYZ p) => p.X);
-                double num2 = ambiente.Contorno.Max((XYZ p) => p.X);
-                double num3 = ambiente.Contorno.Min((XYZ p) => p.Y);
-                double num4 = ambiente.Contorno.Max((XYZ p) => p.Y);
-                int num5 = Math.Max(1, (int)Math.Ceiling((num2 - num) / ajustes.LightSpacing));
-                int num6 = Math.Max(1, (int)Math.Ceiling((num4 - num3) / ajustes.LightSpacing));
-                for (int i = 0; i < num5; i++)
+                double minX = ambiente.Contorno.Min((XYZ p) => p.X);
+                double maxX = ambiente.Contorno.Max((XYZ p) => p.X);
+                double minY = ambiente.Contorno.Min((XYZ p) => p.Y);
+                double maxY = ambiente.Contorno.Max((XYZ p) => p.Y);
+                int columnas = Math.Max(1, (int)Math.Ceiling((maxX - minX) / ajustes.LightSpacing));
+                int filas = Math.Max(1, (int)Math.Ceiling((maxY - minY) / ajustes.LightSpacing));
+                for (int i = 0; i < columnas; i++)
                 {
-                    for (int j = 0; j < num6; j++)
+                    for (int j = 0; j < filas; j++)
                     {
-                        XYZ xyz = new XYZ(num + (((double)i + 0.5) * (num2 - num) / (double)num5), num3 + (((double)j + 0.5) * (num4 - num3) / (double)num6), ambiente.Elevation);
+                        XYZ punto = new XYZ(minX + (((double)i + 0.5) * (maxX - minX) / (double)columnas), minY + (((double)j + 0.5) * (maxY - minY) / (double)filas), ambiente.Elevation);
                         // The containment test uses a point one unit above the room elevation.
                         // Cells whose centre falls outside an irregular outline are dropped.
-                        if (ambiente.Room.IsPointInRoom(xyz + XYZ.BasisZ))
+                        if (ambiente.Room.IsPointInRoom(punto + XYZ.BasisZ))
                         {
-                            list.Add(xyz);
+                            puntos.Add(punto);
                         }
                     }
                 }
             }
             // With grid mode off, or when no grid point fell inside, a single light goes at the
             // centroid, or at the room's location point when the centroid lies outside the room.
-            if (list.Count == 0)
+            if (puntos.Count == 0)
             {
-                XYZ xyz2 = ambiente.Centroide;
-                if (!ambiente.Room.IsPointInRoom(xyz2 + XYZ.BasisZ))
+                XYZ centro = ambiente.Centroide;
+                if (!ambiente.Room.IsPointInRoom(centro + XYZ.BasisZ))
                 {
                     LocationPoint locationPoint = ambiente.Room.Location as LocationPoint;
                     if (locationPoint != null)
                     {
-                        xyz2 = new XYZ(locationPoint.Point.X, locationPoint.Point.Y, ambiente.Elevation);
+                        centro = new XYZ(locationPoint.Point.X, locationPoint.Point.Y, ambiente.Elevation);
                     }
                 }
-                list.Add(xyz2);
+                puntos.Add(centro);
             }
-            return list;
+            return puntos;
         }
 
         /// <summary>
         /// Each light is placed in its own try, so one failure is logged and the room's remaining
         /// lights are still attempted.
         /// </summary>
-        private static int PlaceLights(Document document, RoomBoundary ambiente, CircuitSettings ajustes, View3D vista3d, List<string> list)
+        private static int PlaceLights(Document document, RoomBoundary ambiente, CircuitSettings ajustes, View3D vista3d, List<string> avisos)
         {
-            int num = 0;
+            int colocadas = 0;
             foreach (XYZ point in ComputeLightPositions(ambiente, ajustes))
             {
                 try
                 {
                     if (PlaceLight(document, ajustes.Light, point, ambiente, ajustes.LuzAltura, vista3d))
                     {
-                        num++;
+                        colocadas++;
                     }
                 }
-                catch (Exception tex)
+                catch (Exception ex)
                 {
-                    list.Add(ambiente.Room.Name + Resources.Messages.BWh() + tex.Message);
+                    avisos.Add(ambiente.Room.Name + Resources.Messages.BWh() + ex.Message);
                 }
             }
-            return num;
+            return colocadas;
         }
 
         /// <summary>
@@ -714,11 +714,11 @@ namespace MelteLor.Electricas
             }
             // Reaching this point without a level throws, and PlaceLights records that as an issue
             // for the room.
-            Level level2 = (document.GetElement(ambiente.Room.LevelId) as Level) ?? throw new InvalidOperationException(Resources.Messages.BWI());
+            Level nivel = (document.GetElement(ambiente.Room.LevelId) as Level) ?? throw new InvalidOperationException(Resources.Messages.BWI());
             // Elevation is relative to the level. For example, a ceiling hit at Z 12 on a level at
             // elevation 2 gives 10.
-            double val = (referenceWithContext != null) ? (referenceWithContext.GetReference().GlobalPoint.Z - level2.Elevation) : altura;
-            document.Create.NewFamilyInstance(new XYZ(punto.X, punto.Y, level2.Elevation), simbolo, level2, StructuralType.NonStructural).get_Parameter(BuiltInParameter.INSTANCE_ELEVATION_PARAM)?.Set(val);
+            double elevacion = (referenceWithContext != null) ? (referenceWithContext.GetReference().GlobalPoint.Z - nivel.Elevation) : altura;
+            document.Create.NewFamilyInstance(new XYZ(punto.X, punto.Y, nivel.Elevation), simbolo, nivel, StructuralType.NonStructural).get_Parameter(BuiltInParameter.INSTANCE_ELEVATION_PARAM)?.Set(elevacion);
             return true;
         }
 
@@ -728,28 +728,28 @@ namespace MelteLor.Electricas
         /// placement type, is logged under the room name and returns false, so callers count only
         /// successes.
         /// </summary>
-        private static bool PlaceWallDevice(Document document, FamilySymbol simbolo, BoundarySide lado, double distancia, double altura, RoomBoundary ambiente, List<string> list)
+        private static bool PlaceWallDevice(Document document, FamilySymbol simbolo, BoundarySide lado, double distancia, double altura, RoomBoundary ambiente, List<string> avisos)
         {
             try
             {
-                XYZ xyz = lado.PointAlong(distancia);
-                XYZ xyz2 = new XYZ(xyz.X, xyz.Y, ambiente.Elevation + altura);
+                XYZ puntoLado = lado.PointAlong(distancia);
+                XYZ destino = new XYZ(puntoLado.X, puntoLado.Y, ambiente.Elevation + altura);
                 FamilyPlacementType familyPlacementType = simbolo.Family.FamilyPlacementType;
                 FamilyInstance familyInstance;
                 if (familyPlacementType == FamilyPlacementType.WorkPlaneBased)
                 {
                     // Work-plane families need a face reference. The wall side face nearest the
                     // target point supplies both the reference and the projected insertion point.
-                    ValueTuple<Reference, XYZ>? valueTuple = FindNearestWallFace(lado.Muro, xyz2);
-                    if (valueTuple == null)
+                    ValueTuple<Reference, XYZ>? cara = FindNearestWallFace(lado.Muro, destino);
+                    if (cara == null)
                     {
                         throw new InvalidOperationException(Resources.Messages.BWi());
                     }
-                    familyInstance = document.Create.NewFamilyInstance(valueTuple.Value.Item1, valueTuple.Value.Item2, lado.Direccion, simbolo);
+                    familyInstance = document.Create.NewFamilyInstance(cara.Value.Item1, cara.Value.Item2, lado.Direccion, simbolo);
                 }
                 else if (familyPlacementType == FamilyPlacementType.OneLevelBasedHosted)
                 {
-                    familyInstance = document.Create.NewFamilyInstance(xyz2, simbolo, lado.Direccion, lado.Muro, StructuralType.NonStructural);
+                    familyInstance = document.Create.NewFamilyInstance(destino, simbolo, lado.Direccion, lado.Muro, StructuralType.NonStructural);
                     familyInstance.get_Parameter(BuiltInParameter.INSTANCE_ELEVATION_PARAM)?.Set(altura);
                     // Regenerate makes FacingOrientation reflect the new instance before it is
                     // compared with the interior direction. A negative dot product means the
@@ -769,24 +769,24 @@ namespace MelteLor.Electricas
                     Level level = (document.GetElement(ambiente.Room.LevelId) as Level) ?? throw new InvalidOperationException(Resources.Messages.BWI());
                     // Level-based families are placed at the level, pushed 0.05 along the interior
                     // vector, and given altura through the elevation parameter.
-                    XYZ xyz3 = new XYZ(xyz2.X, xyz2.Y, level.Elevation) + lado.Interior * 0.05;
-                    familyInstance = document.Create.NewFamilyInstance(xyz3, simbolo, level, StructuralType.NonStructural);
+                    XYZ insercion = new XYZ(destino.X, destino.Y, level.Elevation) + lado.Interior * 0.05;
+                    familyInstance = document.Create.NewFamilyInstance(insercion, simbolo, level, StructuralType.NonStructural);
                     familyInstance.get_Parameter(BuiltInParameter.INSTANCE_ELEVATION_PARAM)?.Set(altura);
                     document.Regenerate();
                     // The signed angle from the facing direction to the interior vector around Z
                     // is applied as a rotation about a vertical axis through the insertion point.
                     // Angles below 0.001 are left alone.
-                    double num = familyInstance.FacingOrientation.AngleOnPlaneTo(lado.Interior, XYZ.BasisZ);
-                    if (Math.Abs(num) > 0.001)
+                    double angulo = familyInstance.FacingOrientation.AngleOnPlaneTo(lado.Interior, XYZ.BasisZ);
+                    if (Math.Abs(angulo) > 0.001)
                     {
-                        ElementTransformUtils.RotateElement(document, familyInstance.Id, Line.CreateBound(xyz3, xyz3 + XYZ.BasisZ), num);
+                        ElementTransformUtils.RotateElement(document, familyInstance.Id, Line.CreateBound(insercion, insercion + XYZ.BasisZ), angulo);
                     }
                 }
                 return true;
             }
             catch (Exception ex)
             {
-                list.Add(ambiente.Room.Name + Resources.Messages.gH() + ex.Message);
+                avisos.Add(ambiente.Room.Name + Resources.Messages.gH() + ex.Message);
                 return false;
             }
         }
@@ -799,20 +799,20 @@ namespace MelteLor.Electricas
         /// </summary>
         private static ValueTuple<Reference, XYZ>? FindNearestWallFace(Wall muro, XYZ punto)
         {
-            List<Reference> list = new List<Reference>();
-            list.AddRange(HostObjectUtils.GetSideFaces(muro, ShellLayerType.Interior));
-            list.AddRange(HostObjectUtils.GetSideFaces(muro, ShellLayerType.Exterior));
+            List<Reference> caras = new List<Reference>();
+            caras.AddRange(HostObjectUtils.GetSideFaces(muro, ShellLayerType.Interior));
+            caras.AddRange(HostObjectUtils.GetSideFaces(muro, ShellLayerType.Exterior));
             ValueTuple<Reference, XYZ>? result = null;
-            double num = double.MaxValue;
-            foreach (Reference reference in list)
+            double menor = double.MaxValue;
+            foreach (Reference reference in caras)
             {
                 Face face = muro.GetGeometryObjectFromReference(reference) as Face;
                 if (face != null)
                 {
                     IntersectionResult intersectionResult = face.Project(punto);
-                    if (intersectionResult != null && intersectionResult.Distance < num)
+                    if (intersectionResult != null && intersectionResult.Distance < menor)
                     {
-                        num = intersectionResult.Distance;
+                        menor = intersectionResult.Distance;
                         result = new ValueTuple<Reference, XYZ>?(new ValueTuple<Reference, XYZ>(reference, intersectionResult.XYZPoint));
                     }
                 }
@@ -828,37 +828,37 @@ namespace MelteLor.Electricas
         /// </summary>
         private static List<ValueTuple<double, double>> SubtractRanges(ValueTuple<double, double> rango, IEnumerable<ValueTuple<double, double>> quitar)
         {
-            List<ValueTuple<double, double>> list = new List<ValueTuple<double, double>>
+            List<ValueTuple<double, double>> piezas = new List<ValueTuple<double, double>>
             {
                 rango
             };
-            foreach (ValueTuple<double, double> valueTuple in quitar)
+            foreach (ValueTuple<double, double> hueco in quitar)
             {
-                List<ValueTuple<double, double>> list2 = new List<ValueTuple<double, double>>();
-                foreach (ValueTuple<double, double> valueTuple2 in list)
+                List<ValueTuple<double, double>> restantes = new List<ValueTuple<double, double>>();
+                foreach (ValueTuple<double, double> pieza in piezas)
                 {
-                    double item = valueTuple2.Item1;
-                    double item2 = valueTuple2.Item2;
+                    double desde = pieza.Item1;
+                    double hasta = pieza.Item2;
                     // No overlap, so the piece is kept unchanged.
-                    if (valueTuple.Item2 <= item || valueTuple.Item1 >= item2)
+                    if (hueco.Item2 <= desde || hueco.Item1 >= hasta)
                     {
-                        list2.Add(new ValueTuple<double, double>(item, item2));
+                        restantes.Add(new ValueTuple<double, double>(desde, hasta));
                     }
                     else
                     {
-                        if (valueTuple.Item1 > item)
+                        if (hueco.Item1 > desde)
                         {
-                            list2.Add(new ValueTuple<double, double>(item, valueTuple.Item1));
+                            restantes.Add(new ValueTuple<double, double>(desde, hueco.Item1));
                         }
-                        if (valueTuple.Item2 < item2)
+                        if (hueco.Item2 < hasta)
                         {
-                            list2.Add(new ValueTuple<double, double>(valueTuple.Item2, item2));
+                            restantes.Add(new ValueTuple<double, double>(hueco.Item2, hasta));
                         }
                     }
                 }
-                list = list2;
+                piezas = restantes;
             }
-            return (from tramo in list
+            return (from tramo in piezas
                     where tramo.Item2 > tramo.Item1
                     select tramo).ToList<ValueTuple<double, double>>();
         }
@@ -871,14 +871,14 @@ namespace MelteLor.Electricas
         /// </summary>
         private static Dictionary<ValueTuple<long, long>, int> CountExistingDevices(Document document)
         {
-            Dictionary<ValueTuple<long, long>, int> dictionary = new Dictionary<ValueTuple<long, long>, int>();
-            List<BuiltInCategory> list = new List<BuiltInCategory>
+            Dictionary<ValueTuple<long, long>, int> conteo = new Dictionary<ValueTuple<long, long>, int>();
+            List<BuiltInCategory> categorias = new List<BuiltInCategory>
             {
                 BuiltInCategory.OST_ElectricalFixtures,
                 BuiltInCategory.OST_LightingDevices,
                 BuiltInCategory.OST_LightingFixtures
             };
-            foreach (FamilyInstance familyInstance in new FilteredElementCollector(document).WherePasses(new ElementMulticategoryFilter(list)).WhereElementIsNotElementType().OfType<FamilyInstance>())
+            foreach (FamilyInstance familyInstance in new FilteredElementCollector(document).WherePasses(new ElementMulticategoryFilter(categorias)).WhereElementIsNotElementType().OfType<FamilyInstance>())
             {
                 Room room = CircuitosTableroCommand.GetRoomOf(document, familyInstance);
                 if (room != null && familyInstance.Category != null)
@@ -886,12 +886,12 @@ namespace MelteLor.Electricas
                     if (familyInstance.Category.Id.Value != (long)BuiltInCategory.OST_LightingFixtures || HasElectricalConnector(familyInstance))
                     {
                         ValueTuple<long, long> key = new ValueTuple<long, long>(room.Id.Value, familyInstance.Category.Id.Value);
-                        int num;
-                        dictionary[key] = 1 + (dictionary.TryGetValue(key, out num) ? num : 0);
+                        int previo;
+                        conteo[key] = 1 + (conteo.TryGetValue(key, out previo) ? previo : 0);
                     }
                 }
             }
-            return dictionary;
+            return conteo;
         }
 
         /// <summary>
@@ -907,9 +907,9 @@ namespace MelteLor.Electricas
                 {
                     return false;
                 }
-                foreach (object obj in connectorManager.Connectors)
+                foreach (object conector in connectorManager.Connectors)
                 {
-                    if (((Connector)obj).Domain == Domain.DomainElectrical)
+                    if (((Connector)conector).Domain == Domain.DomainElectrical)
                     {
                         return true;
                     }
@@ -962,9 +962,9 @@ namespace MelteLor.Electricas
         /// Only presence matters here, and the counts stored by CountExistingDevices are not
         /// compared.
         /// </summary>
-        private static bool HasExisting(Dictionary<ValueTuple<long, long>, int> dictionary, Room room, BuiltInCategory categoria)
+        private static bool HasExisting(Dictionary<ValueTuple<long, long>, int> conteo, Room room, BuiltInCategory categoria)
         {
-            return dictionary.ContainsKey(new ValueTuple<long, long>(room.Id.Value, (long)categoria));
+            return conteo.ContainsKey(new ValueTuple<long, long>(room.Id.Value, (long)categoria));
         }
 
         /// <summary>
@@ -1016,12 +1016,12 @@ namespace MelteLor.Electricas
         /// </summary>
         internal static FamilySymbol FindSymbolByName(List<FamilySymbol> simbolos, List<string> nombres, string nombre)
         {
-            int num = nombres.IndexOf(nombre);
-            if (num < 0)
+            int indice = nombres.IndexOf(nombre);
+            if (indice < 0)
             {
                 return simbolos.FirstOrDefault<FamilySymbol>();
             }
-            return simbolos[num];
+            return simbolos[indice];
         }
 
         /// <summary>
