@@ -44,8 +44,8 @@ namespace Geometry
             public static Func<XYZ, double> YOfVertex;
             public static Func<Face, bool> SlantedPlanarFaceTest;
             public static Func<Solid, bool> SolidHasVolumeTest;
-            public static Func<CompoundStructureLayer, bool> StructuralLayerTest;
-            public static Func<CompoundStructureLayer, bool> StructuralLayerTestCopy;
+            public static Func<CompoundStructureLayer, bool> FinishLayerTest;
+            public static Func<CompoundStructureLayer, bool> FinishLayerTestCopy;
             public static Func<Solid, double> SolidVolumeFunc;
             public static Func<FilteredElementCollector, IEnumerable<Element>> NonTypeCategoryTen;
             public static Func<FilteredElementCollector, IEnumerable<Element>> NonTypeCategoryEleven;
@@ -134,12 +134,12 @@ namespace Geometry
             /// and returns that same collector, so the caller's collector is narrowed in place by
             /// this and the similar methods below.
             /// </summary>
-            internal IEnumerable<Element> NonTypeElementsInCategoryOne(FilteredElementCollector collector)
+            internal IEnumerable<Element> NonTypeFramingElements(FilteredElementCollector collector)
             {
                 return collector.OfCategory(BuiltInCategory.OST_StructuralFraming).WhereElementIsNotElementType();
             }
 
-            internal IEnumerable<Element> NonTypeElementsInCategoryTwo(FilteredElementCollector collector)
+            internal IEnumerable<Element> NonTypeRoofElements(FilteredElementCollector collector)
             {
                 return collector.OfCategory(BuiltInCategory.OST_Roofs).WhereElementIsNotElementType();
             }
@@ -179,13 +179,13 @@ namespace Geometry
             /// True for layers whose function is Finish1 or Finish2 and false for every other
             /// function; the method below applies the same test.
             /// </summary>
-            internal bool IsStructuralLayer(CompoundStructureLayer layer)
+            internal bool IsFinishLayer(CompoundStructureLayer layer)
             {
                 MaterialFunctionAssignment function = layer.Function;
                 return function == MaterialFunctionAssignment.Finish1 || function == MaterialFunctionAssignment.Finish2;
             }
 
-            internal bool IsStructuralLayerCopy(CompoundStructureLayer layer)
+            internal bool IsFinishLayerCopy(CompoundStructureLayer layer)
             {
                 MaterialFunctionAssignment function = layer.Function;
                 return function == MaterialFunctionAssignment.Finish1 || function == MaterialFunctionAssignment.Finish2;
@@ -193,12 +193,12 @@ namespace Geometry
 
             internal double GetSolidVolume(Solid solid) => solid.Volume;
 
-            internal IEnumerable<Element> NonTypeElementsInCategoryThree(FilteredElementCollector collector)
+            internal IEnumerable<Element> NonTypeRoofElementsCopy(FilteredElementCollector collector)
             {
                 return collector.OfCategory(BuiltInCategory.OST_Roofs).WhereElementIsNotElementType();
             }
 
-            internal IEnumerable<Element> NonTypeElementsInCategoryFour(FilteredElementCollector collector)
+            internal IEnumerable<Element> NonTypeFramingElementsCopy(FilteredElementCollector collector)
             {
                 return collector.OfCategory(BuiltInCategory.OST_StructuralFraming).WhereElementIsNotElementType();
             }
@@ -217,7 +217,7 @@ namespace Geometry
 
             internal IEnumerable<BoundarySegment> AsBoundarySegments(IList<BoundarySegment> segments) => segments;
 
-            internal IEnumerable<Element> NonTypeElementsInCategoryTen(FilteredElementCollector collector)
+            internal IEnumerable<Element> NonTypeRoofElementsThird(FilteredElementCollector collector)
             {
                 return collector.OfCategory(BuiltInCategory.OST_Roofs).WhereElementIsNotElementType();
             }
@@ -227,22 +227,22 @@ namespace Geometry
                 loop.Flip();
             }
 
-            internal IEnumerable<Element> NonTypeElementsInCategoryFive(FilteredElementCollector collector)
+            internal IEnumerable<Element> NonTypeRoofElementsSecond(FilteredElementCollector collector)
             {
                 return collector.OfCategory(BuiltInCategory.OST_Roofs).WhereElementIsNotElementType();
             }
 
-            internal IEnumerable<Element> NonTypeElementsInCategorySix(FilteredElementCollector collector)
+            internal IEnumerable<Element> NonTypeFramingElementsSecond(FilteredElementCollector collector)
             {
                 return collector.OfCategory(BuiltInCategory.OST_StructuralFraming).WhereElementIsNotElementType();
             }
 
-            internal IEnumerable<Element> NonTypeElementsInCategorySeven(FilteredElementCollector collector)
+            internal IEnumerable<Element> NonTypeFramingElementsThird(FilteredElementCollector collector)
             {
                 return collector.OfCategory(BuiltInCategory.OST_StructuralFraming).WhereElementIsNotElementType();
             }
 
-            internal IEnumerable<Element> NonTypeElementsInCategoryEight(FilteredElementCollector collector)
+            internal IEnumerable<Element> NonTypeFramingElementsFourth(FilteredElementCollector collector)
             {
                 return collector.OfCategory(BuiltInCategory.OST_StructuralFraming).WhereElementIsNotElementType();
             }
@@ -264,7 +264,7 @@ namespace Geometry
 
             internal double GetCajaMinZPlain(BoxElement box) => box.Caja.Min.Z;
 
-            internal IEnumerable<Element> NonTypeElementsInCategoryNine(FilteredElementCollector collector)
+            internal IEnumerable<Element> NonTypeFramingElementsFifth(FilteredElementCollector collector)
             {
                 return collector.OfCategory(BuiltInCategory.OST_StructuralFraming).WhereElementIsNotElementType();
             }

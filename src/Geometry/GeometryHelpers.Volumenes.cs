@@ -293,10 +293,10 @@ internal static partial class GeometryHelpers
         // ► criterio 2 – capas de la estructura compuesta
         var cs = wt.GetCompoundStructure();
         // A null structure or one with no layers counts as not simple; otherwise every layer must
-        // pass IsStructuralLayer, and one failing layer makes the type not simple.
+        // pass IsFinishLayer, and one failing layer makes the type not simple.
         if (cs is not null && cs.LayerCount > 0)
         {
-            return cs.GetLayers().All(SelectorCache.SharedInstance.IsStructuralLayer);
+            return cs.GetLayers().All(SelectorCache.SharedInstance.IsFinishLayer);
         }
         return false;
     }
@@ -316,7 +316,7 @@ internal static partial class GeometryHelpers
         if (cs is not null && cs.LayerCount > 0)
         {
             return cs.GetLayers()
-                .All(SelectorCache.SharedInstance.IsStructuralLayerCopy);
+                .All(SelectorCache.SharedInstance.IsFinishLayerCopy);
         }
         return false;
     }
@@ -344,17 +344,17 @@ internal static partial class GeometryHelpers
         // zTope starts at the top of the room's box before any element is collected.
         filter.zTope = filter.bounds.Max.Z;
 
-        // Walls from the host document are combined with linked elements of the third selector
+        // Walls from the host document are combined with linked elements of the roof
         // category, and only those passing IsWithinFloor are kept; without any of them the room
         // counts as unoccupied.
         var muros = CollectElements(doc, true)
-            .Concat(CollectWithLinkedElements(doc, SelectorCache.SharedInstance.NonTypeElementsInCategoryThree, true))
+            .Concat(CollectWithLinkedElements(doc, SelectorCache.SharedInstance.NonTypeRoofElementsCopy, true))
             .Where(filter.IsWithinFloor).ToList();
         if (muros.Count == 0) return (null, 0, null);
 
-        // Fourth-category elements are added to the union solid only, so they never set the
+        // Structural framing elements are added to the union solid only, so they never set the
         // returned elevation or take part in IsBlockedAbove.
-        var emps = CollectWithLinkedElements(doc, SelectorCache.SharedInstance.NonTypeElementsInCategoryFour, true)
+        var emps = CollectWithLinkedElements(doc, SelectorCache.SharedInstance.NonTypeFramingElementsCopy, true)
             .Where(filter.IsWithinFloor).ToList();
         
         // The slab runs from one foot below the floor elevation up to the floor elevation itself.

@@ -405,9 +405,9 @@ namespace Geometry
         // =================================================================
 
         /// <summary>Cajas de los obstáculos del documento.</summary>
-        public static List<BoxElement> CollectAllOpenings(Document document) => CollectWithLinkedElements(document, SelectorCache.SharedInstance.NonTypeElementsInCategoryOne, true)
-            .Concat(CollectElements(document, true)).Concat(CollectWithLinkedElements(document, SelectorCache.SharedInstance.NonTypeElementsInCategoryTwo, true))
-            .Concat(CollectWithLinkedElements(document, SelectorCache.SharedInstance.NonTypeElementsInCategoryThree, true)).ToList();
+        public static List<BoxElement> CollectAllOpenings(Document document) => CollectWithLinkedElements(document, SelectorCache.SharedInstance.NonTypeFramingElements, true)
+            .Concat(CollectElements(document, true)).Concat(CollectWithLinkedElements(document, SelectorCache.SharedInstance.NonTypeRoofElements, true))
+            .Concat(CollectWithLinkedElements(document, SelectorCache.SharedInstance.NonTypeRoofElementsCopy, true)).ToList();
 
         /// <summary>Intervalos ocupados por las cajas a lo largo de un tramo recto.</summary>
         public static List<(double, double, double?)> SampleLinePlacements(List<BoxElement> boxes, XYZ origin, XYZ direction, double length, double lower, double upper)
