@@ -201,8 +201,8 @@ internal static partial class GeometryHelpers
             var filter = new MaterialNameFilter();
             if (layer.Function == MaterialFunctionAssignment.Structure)
             {
-                filter.material3 = wall.Document.GetElement(layer.MaterialId) as Material;
-                if (filter.material3 != null)
+                filter.material = wall.Document.GetElement(layer.MaterialId) as Material;
+                if (filter.material != null)
                 {
                     return new[]
                     {
@@ -218,11 +218,11 @@ internal static partial class GeometryHelpers
 
     private sealed class MaterialNameFilter
     {
-        public Material material3;
+        public Material material;
 
         internal bool MatchesName(string name)
         {
-            return Formulario.ContainsIgnoringAccents(material3.Name, name);
+            return Formulario.ContainsIgnoringAccents(material.Name, name);
         }
     }
 
@@ -497,8 +497,8 @@ internal static partial class GeometryHelpers
             var filter = new MaterialLayerNameFilter();
             if (layer.Function == MaterialFunctionAssignment.Structure)
             {
-                filter.material2 = wallType.Document.GetElement(layer.MaterialId) as Material;
-                if (filter.material2 != null)
+                filter.material = wallType.Document.GetElement(layer.MaterialId) as Material;
+                if (filter.material != null)
                 {
                     return new[] { Resources.Messages.Bik(), Resources.Messages.acK(), Resources.Messages.alc() }
                         .Any(filter.MatchesName);
@@ -510,11 +510,11 @@ internal static partial class GeometryHelpers
 
     private sealed class MaterialLayerNameFilter
     {
-        public Material material2;
+        public Material material;
 
         internal bool MatchesName(string name)
         {
-            return Formulario.ContainsIgnoringAccents(material2.Name, name);
+            return Formulario.ContainsIgnoringAccents(material.Name, name);
         }
     }
 
