@@ -188,7 +188,7 @@ public class EscaleraArmadoCommand : ComandoSeguro
     /// Roles decide preview colour and layer, summary grouping and order (by declaration order),
     /// and the wording in error messages.
     /// </summary>
-    internal enum BarRole2
+    internal enum StairBarRole
     {
         Inferior,
         Reparticion,
@@ -200,7 +200,7 @@ public class EscaleraArmadoCommand : ComandoSeguro
     /// out over Largo at a spacing no greater than Separacion. When Libres is set, each inner list
     /// is one complete free-form bar, and Cantidad and the length totals come from Libres instead.
     /// </summary>
-    internal sealed record RebarBarSet(Stairs Anfitrion, RebarBarType Tipo, XYZ Normal, List<Curve> Curvas, double Separacion, double Largo, BarRole2 Rol, string Donde)
+    internal sealed record RebarBarSet(Stairs Anfitrion, RebarBarType Tipo, XYZ Normal, List<Curve> Curvas, double Separacion, double Largo, StairBarRole Rol, string Donde)
     {
         public List<List<Curve>> Libres { get; init; }
         /// <summary>
@@ -342,8 +342,8 @@ public class EscaleraArmadoCommand : ComandoSeguro
                 // relies on the curves forming one connected chain.
                 var path = new System.Collections.Generic.List<XYZ> { j.Curvas[0].GetEndPoint(0) };
                 path.AddRange(j.Curvas.Select(c => c.GetEndPoint(1)));
-                var color = j.Rol == BarRole2.Reparticion ? Reparticion : j.Rol == BarRole2.Superior ? Superior : Inferior;
-                var capa = j.Rol == BarRole2.Reparticion ? Visor3DCapa.Reparticion : Visor3DCapa.Refuerzo;
+                var color = j.Rol == StairBarRole.Reparticion ? Reparticion : j.Rol == StairBarRole.Superior ? Superior : Inferior;
+                var capa = j.Rol == StairBarRole.Reparticion ? Visor3DCapa.Reparticion : Visor3DCapa.Refuerzo;
                 // Tube radius is 80% of the bar's model diameter in metres, with a floor of 0.009
                 // m. A diameter of 0.05 ft gives 0.05 × 0.3048 × 0.8 ≈ 0.0122 m, while 0.03 ft
                 // would give 0.0073 m and is raised to 0.009 m.
@@ -417,7 +417,7 @@ public class EscaleraArmadoCommand : ComandoSeguro
         return filas;
     }
 
-    internal static string RoleHeading(BarRole2 r) => r == BarRole2.Reparticion ? Resources.Messages.bYq() : r == BarRole2.Superior ? Resources.Messages.gK() : Resources.Messages.gk();
+    internal static string RoleHeading(StairBarRole r) => r == StairBarRole.Reparticion ? Resources.Messages.bYq() : r == StairBarRole.Superior ? Resources.Messages.gK() : Resources.Messages.gk();
 
     private static RebarSettings ReadSettings(Formulario f)
     {
@@ -531,7 +531,7 @@ public class EscaleraArmadoCommand : ComandoSeguro
         }
     }
 
-    private static string RoleName(BarRole2 r) => r == BarRole2.Reparticion ? Resources.Messages.bEZ() : r == BarRole2.Superior ? Resources.Messages.gc() : Resources.Messages.gD();
+    private static string RoleName(StairBarRole r) => r == StairBarRole.Reparticion ? Resources.Messages.bEZ() : r == StairBarRole.Superior ? Resources.Messages.gc() : Resources.Messages.gD();
 
     private static Rebar TryCreateFreeForm(Autodesk.Revit.DB.Document doc, RebarBarSet juego, System.Collections.Generic.IList<System.Collections.Generic.IList<Curve>> curves, out string motivo)
     {
@@ -638,7 +638,7 @@ public class EscaleraArmadoCommand : ComandoSeguro
         if (sinPerfil > 0) AddWarning(string.Format(Resources.Messages.byb(), donde, sinPerfil));
         // One free-form set holds all lower bars. The first bar only fills the shape field, and
         // Largo 0 leaves layout to Libres.
-        juegos.Add(new RebarBarSet(stair, barraL, XYZ.BasisZ, inferiores[0], p.LowerSpacing, 0, BarRole2.Inferior, donde) { Libres = inferiores });
+        juegos.Add(new RebarBarSet(stair, barraL, XYZ.BasisZ, inferiores[0], p.LowerSpacing, 0, StairBarRole.Inferior, donde) { Libres = inferiores });
 
         // Transverse bars are straight radial lines from the inner to the outer covered radius.
         var rIn = geom.InnerRadius + rec;
@@ -662,7 +662,7 @@ public class EscaleraArmadoCommand : ComandoSeguro
             var hasta = geom.PointAt(rOut, fi, zOut);
             // Each transverse bar is its own set with Largo 0, so CreateSet makes it as a single
             // shape-driven bar, with its Normal along the local tangent.
-            juegos.Add(new RebarBarSet(stair, barraT, geom.TangentAt(fi), new System.Collections.Generic.List<Curve> { Line.CreateBound(desde, hasta) }, p.TransverseSpacing, 0, BarRole2.Reparticion, donde));
+            juegos.Add(new RebarBarSet(stair, barraT, geom.TangentAt(fi), new System.Collections.Generic.List<Curve> { Line.CreateBound(desde, hasta) }, p.TransverseSpacing, 0, StairBarRole.Reparticion, donde));
         }
 
         // A negative top length means a quarter of the helix length along the path.
@@ -696,9 +696,9 @@ public class EscaleraArmadoCommand : ComandoSeguro
             // Start and end top bars form two separate free-form sets, and an empty group adds no
             // set.
             if (arranque.Count > 0)
-                juegos.Add(new RebarBarSet(stair, barraS, XYZ.BasisZ, arranque[0], p.TopSpacing, 0, BarRole2.Superior, donde) { Libres = arranque });
+                juegos.Add(new RebarBarSet(stair, barraS, XYZ.BasisZ, arranque[0], p.TopSpacing, 0, StairBarRole.Superior, donde) { Libres = arranque });
             if (llegada.Count > 0)
-                juegos.Add(new RebarBarSet(stair, barraS, XYZ.BasisZ, llegada[0], p.TopSpacing, 0, BarRole2.Superior, donde) { Libres = llegada });
+                juegos.Add(new RebarBarSet(stair, barraS, XYZ.BasisZ, llegada[0], p.TopSpacing, 0, StairBarRole.Superior, donde) { Libres = llegada });
         }
         else if (largoSup > 0)
             avisos.Add(string.Format(Resources.Messages.byC(), donde, perfil.Espesor * 30.48));
@@ -911,10 +911,10 @@ public class EscaleraArmadoCommand : ComandoSeguro
         var donde = string.Format(Resources.Messages.byB(), run.Id);
         // The lower set is one bar up the slope at the first covered width position, copied across
         // the covered width.
-        juegos.Add(new RebarBarSet(stair, barraL, ancho, BuildBar(lp0 + rec, lp1 - rec, zInf, anclaje, anclaje, false, barraL.BarModelDiameter), sepL, w1 - w0 - 2 * rec, BarRole2.Inferior, donde));
+        juegos.Add(new RebarBarSet(stair, barraL, ancho, BuildBar(lp0 + rec, lp1 - rec, zInf, anclaje, anclaje, false, barraL.BarModelDiameter), sepL, w1 - w0 - 2 * rec, StairBarRole.Inferior, donde));
         // The distribution set is one bar across the width at the lowest covered slope position,
         // copied up the slope.
-        juegos.Add(new RebarBarSet(stair, barraT, pend, new System.Collections.Generic.List<Curve> { Line.CreateBound(Punto(w0 + rec, lp0 + rec, zRep), Punto(w1 - rec, lp0 + rec, zRep)) }, sepT, lp1 - lp0 - 2 * rec, BarRole2.Reparticion, donde));
+        juegos.Add(new RebarBarSet(stair, barraT, pend, new System.Collections.Generic.List<Curve> { Line.CreateBound(Punto(w0 + rec, lp0 + rec, zRep), Punto(w1 - rec, lp0 + rec, zRep)) }, sepT, lp1 - lp0 - 2 * rec, StairBarRole.Reparticion, donde));
         // A negative top length means a quarter of the slope length.
         var largo = largoSup < 0 ? (lp1 - lp0) / 4 : largoSup;
         var zSup = espesor - rec - barraS.BarModelDiameter / 2;
@@ -924,8 +924,8 @@ public class EscaleraArmadoCommand : ComandoSeguro
         {
             // The lower-end top bar is anchored only at its start and the upper-end one only at
             // its end. Both are clamped to the covered slope range.
-            juegos.Add(new RebarBarSet(stair, barraS, ancho, BuildBar(lp0 + rec, Math.Min(lp1 - rec, lp0 + rec + largo), zSup, anclaje, 0, true, barraS.BarModelDiameter), sepS, w1 - w0 - 2 * rec, BarRole2.Superior, donde));
-            juegos.Add(new RebarBarSet(stair, barraS, ancho, BuildBar(Math.Max(lp0 + rec, lp1 - rec - largo), lp1 - rec, zSup, 0, anclaje, true, barraS.BarModelDiameter), sepS, w1 - w0 - 2 * rec, BarRole2.Superior, donde));
+            juegos.Add(new RebarBarSet(stair, barraS, ancho, BuildBar(lp0 + rec, Math.Min(lp1 - rec, lp0 + rec + largo), zSup, anclaje, 0, true, barraS.BarModelDiameter), sepS, w1 - w0 - 2 * rec, StairBarRole.Superior, donde));
+            juegos.Add(new RebarBarSet(stair, barraS, ancho, BuildBar(Math.Max(lp0 + rec, lp1 - rec - largo), lp1 - rec, zSup, 0, anclaje, true, barraS.BarModelDiameter), sepS, w1 - w0 - 2 * rec, StairBarRole.Superior, donde));
         }
         else if (largo > 0)
             avisos.Add(string.Format(Resources.Messages.byD(), run.Id, espesor * 30.48));
@@ -1203,9 +1203,9 @@ public class EscaleraArmadoCommand : ComandoSeguro
         var donde = string.Format(Resources.Messages.byE(), landing.Id);
         // The lower set is one bar across the short side at the first covered position, copied
         // along the long side.
-        juegos.Add(new RebarBarSet(stair, barraL, dirInf, new System.Collections.Generic.List<Curve> { Line.CreateBound(PuntoOrientado(b0 + rec, a0 + rec, zInf), PuntoOrientado(b1 - rec, a0 + rec, zInf)) }, sepL, a1 - a0 - 2 * rec, BarRole2.Inferior, donde));
+        juegos.Add(new RebarBarSet(stair, barraL, dirInf, new System.Collections.Generic.List<Curve> { Line.CreateBound(PuntoOrientado(b0 + rec, a0 + rec, zInf), PuntoOrientado(b1 - rec, a0 + rec, zInf)) }, sepL, a1 - a0 - 2 * rec, StairBarRole.Inferior, donde));
         // The transverse set is one bar along the long side, copied across the short side.
-        juegos.Add(new RebarBarSet(stair, barraT, dirRep, new System.Collections.Generic.List<Curve> { Line.CreateBound(PuntoOrientado(b0 + rec, a0 + rec, zRep), PuntoOrientado(b0 + rec, a1 - rec, zRep)) }, sepT, b1 - b0 - 2 * rec, BarRole2.Reparticion, donde));
+        juegos.Add(new RebarBarSet(stair, barraT, dirRep, new System.Collections.Generic.List<Curve> { Line.CreateBound(PuntoOrientado(b0 + rec, a0 + rec, zRep), PuntoOrientado(b0 + rec, a1 - rec, zRep)) }, sepT, b1 - b0 - 2 * rec, StairBarRole.Reparticion, donde));
         return true;
 
         // Builds an absolute model point from plan coordinates along u and v plus a height.
