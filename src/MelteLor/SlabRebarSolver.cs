@@ -337,7 +337,7 @@ namespace MelteLor
             // rib are never merged.
             foreach ((int level, double depth) in PositiveLevels(definition, type.BarModelDiameter))
             {
-                List<BarPlacement2> candidates = new List<BarPlacement2>();
+                List<BarCandidate> candidates = new List<BarCandidate>();
                 foreach (SlabRibAxis rib in layout.Ribs)
                 {
                     foreach (SlabRibSegment segment in rib.Segments)
@@ -426,7 +426,7 @@ namespace MelteLor
 
                         // The bar's offset is the rib centre plus this level's offset across the
                         // rib.
-                        candidates.Add(new BarPlacement2(
+                        candidates.Add(new BarCandidate(
                                            rib.Cross + depth,
                                            start,
                                            end,
@@ -880,7 +880,7 @@ namespace MelteLor
             double level = geometry.TopDepth - layout.TopCover - (barType.BarModelDiameter / 2d);
             SlabHookShape hook = SlabHookShape.For(barType, definition.Negative.HookType);
 
-            List<BarPlacement2> candidates = new List<BarPlacement2>();
+            List<BarCandidate> candidates = new List<BarCandidate>();
             // The field named shortest holds the greatest length among the dropped pieces, which
             // the warning below reports.
             int skipped = 0;
@@ -986,7 +986,7 @@ namespace MelteLor
                         continue;
                     }
 
-                    candidates.Add(new BarPlacement2(
+                    candidates.Add(new BarCandidate(
                                        rib.Cross + offsetFromTop,
                                        start,
                                        end,
@@ -1051,7 +1051,7 @@ namespace MelteLor
                 return;
             }
 
-            List<BarPlacement2> candidates = new List<BarPlacement2>();
+            List<BarCandidate> candidates = new List<BarCandidate>();
             // Stations start one end cover in from the span bounds and repeat at the set spacing,
             // and the tolerance keeps a station that lands exactly on the end.
             double start = geometry.SpanMin + definition.Options.EndCover;
@@ -1071,7 +1071,7 @@ namespace MelteLor
 
                     // Temperature bars are straight and unanchored, and their offset is the
                     // station along the span.
-                    candidates.Add(new BarPlacement2(station, toStart, toEnd, false, false, null, null));
+                    candidates.Add(new BarCandidate(station, toStart, toEnd, false, false, null, null));
                 }
             }
 
@@ -1338,7 +1338,7 @@ namespace MelteLor
         /// a group into one run.
         /// </summary>
         private static void AddRun(
-            List<BarPlacement2> candidates,
+            List<BarCandidate> candidates,
             SlabBarRole role,
             bool alongSpan,
             double depth,
@@ -1500,7 +1500,7 @@ namespace MelteLor
         }
 
         /// <summary>One bar before it is grouped into a run: its offset, ends, hooks and anchors.</summary>
-        private readonly record struct BarPlacement2(
+        private readonly record struct BarCandidate(
             double Offset,
             double Start,
             double End,
