@@ -96,7 +96,7 @@ namespace MelteLor.Encofrado
                         continue;
                     try
                     {
-                        WallSectionBuilder.SectionFrame2? frame = WallSectionBuilder.SectionFrame2.DeViga(beam, options);
+                        WallSectionBuilder.BeamSectionFrame? frame = WallSectionBuilder.BeamSectionFrame.DeViga(beam, options);
                         if (frame == null)
                         {
                             informe.Add(Resources.Messages.ElementPrefix() + beam.Id.Value.ToString() + Resources.Messages.NoSolidsSuffix());
@@ -130,7 +130,7 @@ namespace MelteLor.Encofrado
         // ---------- Datos de la viga ----------
 
         // pendiente del eje y cotas inferior/superior medidas respecto a esa pendiente
-        private static bool MeasureBeamSlope(Element beam, WallSectionBuilder.SectionFrame2 frame, Options options, out double slope, out double zBottom, out double zTop)
+        private static bool MeasureBeamSlope(Element beam, WallSectionBuilder.BeamSectionFrame frame, Options options, out double slope, out double zBottom, out double zTop)
         {
             // The out values are set before any early return, so a caller that gets false still
             // reads slope 0 and the frame's own heights.
@@ -194,7 +194,7 @@ namespace MelteLor.Encofrado
         private static List<ValueTuple<PlanarFace, double, double>> FindFreeEndSegments(
             Document doc,
             Element beam,
-            WallSectionBuilder.SectionFrame2 frame,
+            WallSectionBuilder.BeamSectionFrame frame,
             Options options,
             double slope,
             double zBottom,
@@ -271,7 +271,7 @@ namespace MelteLor.Encofrado
         private static Wall CreateFaceWall(
             Document doc,
             PlanarFace face,
-            WallSectionBuilder.SectionFrame2 frame,
+            WallSectionBuilder.BeamSectionFrame frame,
             double segmentStart,
             double segmentEnd,
             double thickness,
@@ -359,7 +359,7 @@ namespace MelteLor.Encofrado
 
         // ---------- Capa: lateral con perfil inclinado ----------
 
-        private static Wall CreateSideWall(Document doc, WallSectionBuilder.SectionFrame2 frame, double start, double end, double side, double espesor, double slope, double bottomZ, double topZ, WallType wallType, Level level, double baseOffset)
+        private static Wall CreateSideWall(Document doc, WallSectionBuilder.BeamSectionFrame frame, double start, double end, double side, double espesor, double slope, double bottomZ, double topZ, WallType wallType, Level level, double baseOffset)
         {
             // Outward normal of the chosen side; side is expected to be +1 or -1.
             XYZ normal = frame.Perp.Multiply(side);
@@ -411,7 +411,7 @@ namespace MelteLor.Encofrado
 
         // ---------- Capa: losa de fondo ----------
 
-        private static Floor CreateSlopedBottomFloor(Document doc, WallSectionBuilder.SectionFrame2 frame, double start, double end, double extraWidth, double slope, double bottomZ, FloorType floorType, Level level, double offset)
+        private static Floor CreateSlopedBottomFloor(Document doc, WallSectionBuilder.BeamSectionFrame frame, double start, double end, double extraWidth, double slope, double bottomZ, FloorType floorType, Level level, double offset)
         {
             // extraWidth is added on both sides of the axis.
             double halfWidth = frame.SemiAncho + extraWidth;
@@ -458,7 +458,7 @@ namespace MelteLor.Encofrado
         /// <summary>
         /// Flat variant: the same rectangle, with no slope arrow.
         /// </summary>
-        private static Floor CreateBottomFloor(Document doc, WallSectionBuilder.SectionFrame2 frame, double start, double end, double extraWidth, FloorType floorType, Level level, double offset)
+        private static Floor CreateBottomFloor(Document doc, WallSectionBuilder.BeamSectionFrame frame, double start, double end, double extraWidth, FloorType floorType, Level level, double offset)
         {
             double halfWidth = frame.SemiAncho + extraWidth;
             double levelZ = FormworkTools.GetElevation(level);

@@ -13,7 +13,7 @@ namespace MelteLor.Encofrado
 {
     internal static class WallSectionBuilder
     {
-        internal sealed class SectionFrame2
+        internal sealed class BeamSectionFrame
         {
             public XYZ Origin { get; private set; }
             public XYZ Axis { get; private set; }
@@ -26,7 +26,7 @@ namespace MelteLor.Encofrado
             public double ZTop { get; private set; }
 
             // marco de la viga; null si no es recta o no tiene sólidos
-            public static SectionFrame2? DeViga(Element viga, Options opciones)
+            public static BeamSectionFrame? DeViga(Element viga, Options opciones)
             {
                 if (!(viga.Location is LocationCurve lc) || !(lc.Curve is Line linea))
                     return null;
@@ -41,7 +41,7 @@ namespace MelteLor.Encofrado
                     .SelectMany(e => new[] { e.AsCurve().GetEndPoint(0), e.AsCurve().GetEndPoint(1) }).ToList();
                 if (pts.Count == 0)
                     return null;
-                return new SectionFrame2
+                return new BeamSectionFrame
                 {
                     Origin = o,
                     Axis = eje,
