@@ -31,10 +31,10 @@ public sealed class SlabOptionsViewModel : ObservableObject
     }
 
     public ObservableCollection<string> AvailablePartitions { get; }
-    public bool UseHostCover { get => _useHostCover; set { if (Set(ref _useHostCover, value)) Changed2(); } }
-    public double CoverCm { get => _coverCm; set { if (Set(ref _coverCm, value)) Changed2(); } }
+    public bool UseHostCover { get => _useHostCover; set { if (Set(ref _useHostCover, value)) OnSettingChanged(); } }
+    public double CoverCm { get => _coverCm; set { if (Set(ref _coverCm, value)) OnSettingChanged(); } }
     /// <summary>End cover of the bars, in cm.</summary>
-    public double EndCoverCm { get => _endCoverCm; set { if (Set(ref _endCoverCm, value)) Changed2(); } }
+    public double EndCoverCm { get => _endCoverCm; set { if (Set(ref _endCoverCm, value)) OnSettingChanged(); } }
     public bool UnobscuredInView { get => _unobscuredInView; set => Set(ref _unobscuredInView, value); }
     /// <summary>
     /// Null is stored as an empty string.
@@ -49,7 +49,7 @@ public sealed class SlabOptionsViewModel : ObservableObject
         ? string.Format(UiStrings.Get("CC92"), Units.FeetToCm(_hostCover.Value))
         : UiStrings.Get("CC93");
 
-    void Changed2() { OnPropertyChanged(nameof(HostCoverSummary)); Changed?.Invoke(); }
+    void OnSettingChanged() { OnPropertyChanged(nameof(HostCoverSummary)); Changed?.Invoke(); }
     readonly double? _hostCover;
     double _coverCm = 2.0;
     double _endCoverCm = 2.5;

@@ -22,10 +22,10 @@ public sealed class SlabTemperatureViewModel : ObservableObject
     }
 
     public ObservableCollection<BarTypeInfo> AvailableBarTypes { get; }
-    public bool Enabled { get => _enabled; set { if (Set(ref _enabled, value)) Changed2(); } }
-    public BarTypeInfo? BarType { get => _barType; set { if (Set(ref _barType, value)) Changed2(); } }
+    public bool Enabled { get => _enabled; set { if (Set(ref _enabled, value)) OnSettingChanged(); } }
+    public BarTypeInfo? BarType { get => _barType; set { if (Set(ref _barType, value)) OnSettingChanged(); } }
     /// <summary>Centre-to-centre spacing of the bars, in cm.</summary>
-    public double SpacingCm { get => _spacingCm; set { if (Set(ref _spacingCm, value)) Changed2(); } }
+    public double SpacingCm { get => _spacingCm; set { if (Set(ref _spacingCm, value)) OnSettingChanged(); } }
 
     public double AreaPerMetre
     {
@@ -47,7 +47,7 @@ public sealed class SlabTemperatureViewModel : ObservableObject
     /// <summary>
     /// Used by every setter so that the derived properties and listeners stay in step.
     /// </summary>
-    void Changed2()
+    void OnSettingChanged()
     {
         OnPropertyChanged(nameof(AreaPerMetre));
         OnPropertyChanged(nameof(Summary));
