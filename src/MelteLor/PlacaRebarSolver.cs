@@ -443,18 +443,18 @@ namespace MelteLor
                     // BarsPerFace counts only the intermediate bars, and the two end bars are
                     // added to it. Each position places a pair of bars, one on each face. Example:
                     // BarsPerFace 2 gives fractions 0, 1/3, 2/3 and 1, so 8 bars.
-                    int bpf = Math.Max(0, definition.BarsPerFace) + 2;
+                    int barsPerFace = Math.Max(0, definition.BarsPerFace) + 2;
 
-                    for (int i = 0; i < bpf; i++)
+                    for (int i = 0; i < barsPerFace; i++)
                     {
-                        double fraction = bpf == 1 ? 0.0 : (double)i / (bpf - 1);
+                        double fraction = barsPerFace == 1 ? 0.0 : (double)i / (barsPerFace - 1);
                         XYZ along = barStart + (barEnd - barStart) * fraction;
                         barPositions.Add(along + perpendicular * barFromCenter);
                         barPositions.Add(along - perpendicular * barFromCenter);
 
                         // Cross-ties go only at intermediate positions and span from one face bar
                         // to the other.
-                        if (definition.UseCrossTies && i != 0 && i != bpf - 1)
+                        if (definition.UseCrossTies && i != 0 && i != barsPerFace - 1)
                         {
                             crossTies.Add(new CrossTieLayout()
                             {
@@ -469,7 +469,7 @@ namespace MelteLor
                     // cross-ties are used, and the whole end-to-end length otherwise. The largest
                     // value over all axes is kept. Example: a length of 0.9 with 4 positions gives
                     // 0.3.
-                    double segment = barStart.DistanceTo(barEnd) / Math.Max(1, bpf - 1);
+                    double segment = barStart.DistanceTo(barEnd) / Math.Max(1, barsPerFace - 1);
                     double supported = definition.UseCrossTies ? segment : barStart.DistanceTo(barEnd);
                     barSpacing = Math.Max(barSpacing, supported);
                 }
