@@ -421,18 +421,18 @@ namespace MelteLor.Albanileria
                 if (plano is null || plano.Reparto.Piezas.Count == 0) continue;
                 var piezas = plano.Reparto.Piezas;
                 // Internal feet to metres, so the preview is drawn in metres: 1 ft = 0.3048 m.
-                const double m2t = 0.3048;
+                const double piesAMetros = 0.3048;
                 // The lowest along and up values over every piece's polygon become the wall's
                 // local origin, so each elevation starts at x = 0 whatever the wall's position in
                 // the model.
                 double s0 = piezas.Min(p => p.Poligono.Min(v => v.Along)), z0 = piezas.Min(p => p.Poligono.Min(v => v.Up));
-                double h = (piezas.Max(p => p.Poligono.Max(v => v.Up)) - z0) * m2t;
-                double w = (piezas.Max(p => p.Poligono.Max(v => v.Along)) - s0) * m2t;
+                double h = (piezas.Max(p => p.Poligono.Max(v => v.Up)) - z0) * piesAMetros;
+                double w = (piezas.Max(p => p.Poligono.Max(v => v.Along)) - s0) * piesAMetros;
                 // Walls stack downward: each elevation sits with its top at y0 and the next y0 is
                 // 0.8 m below this one's bottom. For example, 3 m and 2.5 m walls occupy 0 to −3
                 // and −3.8 to −6.3.
                 double oy = y0 - h;
-                var vista = new Func<Point2D, System.Windows.Point>(p => new System.Windows.Point((p.Along - s0) * m2t, (p.Up - z0) * m2t + oy));
+                var vista = new Func<Point2D, System.Windows.Point>(p => new System.Windows.Point((p.Along - s0) * piesAMetros, (p.Up - z0) * piesAMetros + oy));
                 foreach (var pieza in piezas)
                 {
                     escena.Poligonos.Add(new Visor2DPoligono
