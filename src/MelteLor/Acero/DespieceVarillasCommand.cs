@@ -232,25 +232,25 @@ namespace MelteLor.Acero
 
                 ViewDrafting dibujo = TablaDibujo.Vista(documento, Messages.bxh());
                 List<(string[] Celdas, bool Destacar)> filasTabla = new List<(string[], bool)>();
-                filasTabla.Add((new[] { Messages.bxI(), Messages.bxi(), Messages.bxJ(), Messages.bxj(), Messages.bxK() + varilla.ToString(Messages.pT(), FINT) + Messages.Rx(), Messages.bxk(), Messages.bxL() }, true));
+                filasTabla.Add((new[] { Messages.bxI(), Messages.bxi(), Messages.bxJ(), Messages.bxj(), Messages.bxK() + varilla.ToString(Messages.pT(), Cultura) + Messages.Rx(), Messages.bxk(), Messages.bxL() }, true));
                 foreach ((string tipo, double _, double masaKg, int ud, double largo, int plans, double _, double rest) in resumen)
                 {
                     // Weight is length times mass per metre; purchase weight is plans × stock ×
                     // mass; waste % is waste over bought length, e.g. 1 m over 2 plans of 9 m
                     // gives 5.6%. Plans is never zero here.
-                    filasTabla.Add((new[] { Messages.bxl() + tipo, ud.ToString(Messages.Xx(), FINT), largo.ToString(Messages.BMV(), FINT) + Messages.Rx(), (largo * masaKg).ToString(Messages.BMs(), FINT) + Messages.bxM(), plans.ToString(Messages.Xx(), FINT), (plans * varilla * masaKg).ToString(Messages.BMs(), FINT) + Messages.bxM(), (rest / (plans * varilla) * 100).ToString(Messages.XZ(), FINT) + Messages.aGM() }, false));
+                    filasTabla.Add((new[] { Messages.bxl() + tipo, ud.ToString(Messages.Xx(), Cultura), largo.ToString(Messages.BMV(), Cultura) + Messages.Rx(), (largo * masaKg).ToString(Messages.BMs(), Cultura) + Messages.bxM(), plans.ToString(Messages.Xx(), Cultura), (plans * varilla * masaKg).ToString(Messages.BMs(), Cultura) + Messages.bxM(), (rest / (plans * varilla) * 100).ToString(Messages.XZ(), Cultura) + Messages.aGM() }, false));
                 }
                 // The totals row sums units, net weight, plans and purchase weight; the length and
                 // waste cells hold Messages.bu() because lengths of different diameters are not
                 // added here.
-                filasTabla.Add((new[] { Messages.Zr(), resumen.Sum(e => e.Ud).ToString(Messages.Xx(), FINT), Messages.bu(), resumen.Sum(e => e.Largo * e.Masa).ToString(Messages.BMs(), FINT) + Messages.bxM(), resumen.Sum(e => e.Planes).ToString(Messages.Xx(), FINT), resumen.Sum(e => e.Planes * varilla * e.Masa).ToString(Messages.BMs(), FINT) + Messages.bxM(), Messages.bu() }, true));
+                filasTabla.Add((new[] { Messages.Zr(), resumen.Sum(e => e.Ud).ToString(Messages.Xx(), Cultura), Messages.bu(), resumen.Sum(e => e.Largo * e.Masa).ToString(Messages.BMs(), Cultura) + Messages.bxM(), resumen.Sum(e => e.Planes).ToString(Messages.Xx(), Cultura), resumen.Sum(e => e.Planes * varilla * e.Masa).ToString(Messages.BMs(), Cultura) + Messages.bxM(), Messages.bu() }, true));
                 // The returned y is where the table ends and places the notes directly under it.
                 double yOrigen = TablaDibujo.Tabla(documento, dibujo, Messages.bxm(), filasTabla,
                     new[] { 26.0, 20, 32, 28, 36, 38, 30 }, 0.0, 0.0, 7.0);
 
                 // Notas de resumen (descarte y empalmadas) bajo la tabla.
                 List<string> notas = new List<string> { Messages.bxN(),
-                    Messages.bxn() + varilla.ToString(Messages.pT(), FINT) + Messages.bxO() + retazo.ToString(Messages.pT(), FINT) + Messages.bxo() };
+                    Messages.bxn() + varilla.ToString(Messages.pT(), Cultura) + Messages.bxO() + retazo.ToString(Messages.pT(), Cultura) + Messages.bxo() };
                 if (empalmadas > 0)
                     notas.Add(empalme > 0
                         ? string.Format(Messages.bxp(), empalmadas, empalme)
@@ -278,15 +278,15 @@ namespace MelteLor.Acero
             // waste percentage.
             foreach ((string Tipo, double Diametro, double Masa, int Ud, double Largo, int Planes, double Sobrante, double Desperdicio) fila in resumen)
             {
-                filas.Add(string.Format(Messages.bxQ(), fila.Tipo, fila.Ud, fila.Largo.ToString(Messages.BMs(), FINT), fila.Planes, varilla, (fila.Planes * varilla * fila.Masa).ToString(Messages.Xx(), FINT))
-                    + Messages.bxq() + fila.Sobrante.ToString(Messages.BMs(), FINT) + Messages.bxR()
-                    + (fila.Desperdicio / (fila.Planes * varilla) * 100).ToString(Messages.XZ(), FINT) + Messages.bxr());
+                filas.Add(string.Format(Messages.bxQ(), fila.Tipo, fila.Ud, fila.Largo.ToString(Messages.BMs(), Cultura), fila.Planes, varilla, (fila.Planes * varilla * fila.Masa).ToString(Messages.Xx(), Cultura))
+                    + Messages.bxq() + fila.Sobrante.ToString(Messages.BMs(), Cultura) + Messages.bxR()
+                    + (fila.Desperdicio / (fila.Planes * varilla) * 100).ToString(Messages.XZ(), Cultura) + Messages.bxr());
             }
             if (empalmadas > 0)
             {
                 filas.Add(empalme > 0
-                    ? string.Format(Messages.bxs(), empalmadas, maxEmpalme.ToString(Messages.JO(), FINT), empalme)
-                    : string.Format(Messages.bxS(), empalmadas, maxEmpalme.ToString(Messages.JO(), FINT)));
+                    ? string.Format(Messages.bxs(), empalmadas, maxEmpalme.ToString(Messages.JO(), Cultura), empalme)
+                    : string.Format(Messages.bxS(), empalmadas, maxEmpalme.ToString(Messages.JO(), Cultura)));
             }
             filas.Add(Messages.bxT());
             // The path line is added only when carpeta is non-empty.
@@ -298,12 +298,12 @@ namespace MelteLor.Acero
 
             Informe.Mostrar(Messages.Du(),
                 string.Format(Messages.bxU(), unidades, resumen.Sum(e => e.Planes),
-                              varilla, resumen.Sum(e => e.Planes * varilla * e.Masa).ToString(Messages.Xx(), FINT)),
+                              varilla, resumen.Sum(e => e.Planes * varilla * e.Masa).ToString(Messages.Xx(), Cultura)),
                 filas);
             return Result.Succeeded;
         }
 
-        private static readonly CultureInfo FINT = CultureInfo.GetCultureInfo(Messages.aiR());
+        private static readonly CultureInfo Cultura = CultureInfo.GetCultureInfo(Messages.aiR());
 
         /// <summary>
         /// One cut piece in metres; DeEmpalme marks pieces produced by splitting an over-long bar.
