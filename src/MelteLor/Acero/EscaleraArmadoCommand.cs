@@ -27,7 +27,7 @@ using MelteLor.Comun;
 namespace MelteLor.Acero;
 
 /// <summary>
-/// [M1][AC6]-[AC8] Genera la armadura de refuerzo de las escaleras seleccionadas: tramos
+/// Genera la armadura de refuerzo de las escaleras seleccionadas: tramos
 /// (rectos y curvos) y descansos. Las barras se anfitrionan en la escalera; las de los
 /// tramos curvos se crean como armadura libre (Rebar.CreateFreeForm).
 /// </summary>
@@ -381,7 +381,7 @@ public class EscaleraArmadoCommand : ComandoSeguro
     /// </summary>
     internal sealed record RebarPlan(System.Collections.Generic.List<RebarBarSet> Juegos, System.Collections.Generic.List<string> Avisos, int Tramos, int Descansos, int Curvos = 0);
 
-    /// <summary>[AC8][S1-12] Lista del despiece real: qué se piensa pedir a ferralla,
+    /// <summary>Lista del despiece real: qué se piensa pedir a ferralla,
     /// agrupado por rol, tipo y largo, antes de confirmar. Las barras curvas se contabilizan
     /// aparte de las rectas porque hay que medirlas por separado.</summary>
     internal static System.Collections.Generic.List<string> BuildSummaryLines(System.Collections.Generic.List<RebarBarSet> juegos)
@@ -432,7 +432,7 @@ public class EscaleraArmadoCommand : ComandoSeguro
         return new RebarSettings(bL, f.LeerCmEnPies(Resources.Messages.bYJ()), bT, f.LeerCmEnPies(Resources.Messages.bYk()), Math.Max(0, f.LeerCmEnPies(Resources.Messages.bYL())), bS, f.LeerCmEnPies(Resources.Messages.bYN()), lss, f.LeerSiNo(Resources.Messages.bYo()), f.LeerCmEnPies(Resources.Messages.bYp()));
     }
 
-    /// <summary>[M1][AC6]-[AC8] Recorre las escaleras y recopila los juegos de barras a crear.</summary>
+    /// <summary>Recorre las escaleras y recopila los juegos de barras a crear.</summary>
     private static RebarPlan BuildPlan(Autodesk.Revit.DB.Document doc, System.Collections.Generic.List<Stairs> escaleras, RebarSettings p)
     {
         // Runs per stair, collecting bar sets and warnings into shared lists that every arming
@@ -547,7 +547,7 @@ public class EscaleraArmadoCommand : ComandoSeguro
         return validez == RebarFreeFormValidationResult.Success ? rebar : null;
     }
 
-    /// <summary>[AC7] Lee una sola vez por tramo la geometría helicoidal del tramo curvo y el
+    /// <summary>Lee una sola vez por tramo la geometría helicoidal del tramo curvo y el
     /// motivo por el que no pudo leerse.</summary>
     private static SpiralStairGeometry ReadCurvedGeometry(StairsRun run, out string motivo)
     {
@@ -570,7 +570,7 @@ public class EscaleraArmadoCommand : ComandoSeguro
     /// </summary>
     private static int CountBars(double largo, double paso) => largo <= 1e-6 || paso <= 1e-6 ? 1 : (int)Math.Ceiling(largo / paso - 1e-9) + 1;
 
-    /// <summary>[AC7] Arma un tramo curvo con barras libres que siguen la hélice de la losa.</summary>
+    /// <summary>Arma un tramo curvo con barras libres que siguen la hélice de la losa.</summary>
     private static bool ArmCurvedRun(Autodesk.Revit.DB.Document doc, Stairs stair, SpiralStairGeometry geom, RebarSettings p, double rec, System.Collections.Generic.List<string> avisos, System.Collections.Generic.List<RebarBarSet> juegos)
     {
         var barraL = p.LowerBarType;
