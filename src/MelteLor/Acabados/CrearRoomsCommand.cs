@@ -421,7 +421,7 @@ namespace MelteLor.Acabados
                     // another room is looked for at the room's point,
                     // one meter above the level.
                     haytecho = nuevo.Location is LocationPoint centro
-                               && (faseNivel != null ? doc.GetRoomAtPoint(new XYZ(centro.Point.X, centro.Point.Y, lv.ProjectElevation + 1.0 / 0.3048), faseNivel) : doc.GetRoomAtPoint(new XYZ(centro.Point.X, centro.Point.Y, lv.ProjectElevation + 1.0 / 0.3048))) is Room techo
+                               && (faseNivel != null ? doc.GetRoomAtPoint(new XYZ(centro.Point.X, centro.Point.Y, lv.ProjectElevation + 1.0 / Ft), faseNivel) : doc.GetRoomAtPoint(new XYZ(centro.Point.X, centro.Point.Y, lv.ProjectElevation + 1.0 / Ft))) is Room techo
                                && techo.Id != nuevo.Id;
                 }
                 catch
