@@ -179,7 +179,7 @@ public sealed class FoundationPlanViewModel : ObservableObject
             var brush = set.Direction == MeshDirection.X ? PreviewBrushes.MeshX : PreviewBrushes.MeshY;
             // Lines are at least 1.2 px thick, so thin bars stay visible at small scales.
             double thickness = Math.Max(1.2, set.BarType.BarModelDiameter * scale);
-            for (int i = 0; i < set.Count && drawn < 400; i++, drawn++)
+            for (int i = 0; i < set.Count && drawn < MaxBarsDrawn; i++, drawn++)
             {
                 double transversal = set.FirstOffset + (i * set.Spacing);
                 if (set.Direction == MeshDirection.X)
