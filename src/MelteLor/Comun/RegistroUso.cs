@@ -248,7 +248,7 @@ public static class RegistroUso
 			limpio = Espacios.Replace(limpio, Messages.bv()).Trim();
 			// The cut keeps 149 characters and then adds a marker. If character 149 is the first
 			// half of a surrogate pair, it is dropped too, so no broken half-character is sent.
-			if (limpio.Length > 150)
+			if (limpio.Length > MotivoMax)
 			{
 				int corte = 149;
 				if (char.IsHighSurrogate(limpio[corte - 1]))
@@ -613,7 +613,7 @@ public static class RegistroUso
 				// 400-byte entries, 122 fit (16 + 122×401 = 48938), and the 123rd would reach
 				// 49339, which is more than 49152.
 				int bytes = 16;
-				while (indice < mios.Count && ids.Count < 150)
+				while (indice < mios.Count && ids.Count < PorEnvio)
 				{
 					// The entry is copied by serializing and parsing it again. Removing the
 					// account field from the copy leaves the objects in mios untouched, and the
@@ -623,7 +623,7 @@ public static class RegistroUso
 					int byteCount = Encoding.UTF8.GetByteCount(entrada.ToJsonString()) + 1;
 					// The first entry of a batch is always accepted, even if it alone is over the
 					// limit, so the loop always moves forward.
-					if (ids.Count > 0 && bytes + byteCount > 49152)
+					if (ids.Count > 0 && bytes + byteCount > BytesPorEnvio)
 					{
 						break;
 					}
