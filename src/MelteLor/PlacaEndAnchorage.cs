@@ -236,8 +236,7 @@ namespace MelteLor
                 if (distance > 1e-8 && fraction >= -1e-8 && fraction <= 1.00000001)
                     best = Math.Min(best, distance);
             }
-            double result = (double.IsInfinity(best) || double.IsNaN(best)) ? 0.0 : best;
-            return result;
+            return (double.IsInfinity(best) || double.IsNaN(best)) ? 0.0 : best;
         }
     }
 

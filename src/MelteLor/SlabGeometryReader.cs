@@ -789,10 +789,9 @@ namespace MelteLor
             {
                 return name.Trim();
             }
-            var symbol = _doc.GetElement(element.GetTypeId())?.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_NAME)?.AsString()
+            return _doc.GetElement(element.GetTypeId())?.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_NAME)?.AsString()
                          ?? element.Category?.Name
                          ?? "Support";
-            return symbol;
         }
 
         private static List<SlabSupport> MergeTouching(List<SlabSupport> supports)
