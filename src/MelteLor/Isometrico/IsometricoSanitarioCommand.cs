@@ -605,8 +605,7 @@ namespace MelteLor.Isometrico
         private static string NombreRevit(FamilyInstance fi)
         {
             // Falls back from the type name to the instance name and then to the default text.
-            string s = fi.Symbol?.Name ?? fi.Name ?? Messages.NombreSinPN();
-            return s;
+            return fi.Symbol?.Name ?? fi.Name ?? Messages.NombreSinPN();
         }
 
         /// <summary>Indica si la pieza es un aparato que se dibuja como tal: los
