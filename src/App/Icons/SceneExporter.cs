@@ -688,11 +688,10 @@ namespace App.Icons
                     {
                         nomMalla = Resources.Messages.wT() + ((seqL++).ToString());
                     }
-                    string mgv = nomMalla;
                     nmalla = mallasLista.Count;
                     mallasLista.Add(new Dictionary<string, object>
                     {
-                        [Resources.Messages.wi()] = mgv,
+                        [Resources.Messages.wi()] = nomMalla,
                         [Resources.Messages.wt()] = new[]
                         {
                             new Dictionary<string, object>
@@ -713,7 +712,7 @@ namespace App.Icons
                     nodosEscena.Add(nodos.Count);
                     nodos.Add(new Dictionary<string, object>
                     {
-                        [Resources.Messages.wi()] = mgv,
+                        [Resources.Messages.wi()] = nomMalla,
                         [Resources.Messages.wX()] = nmalla
                     });
                 }
