@@ -107,23 +107,23 @@ public sealed class PlacaSectionViewModel : ObservableObject
             return;
         }
         double minX = outline.Min((XYZ point) => point.X);
-        double num = outline.Max((XYZ point) => point.X);
+        double maxX = outline.Max((XYZ point) => point.X);
         double minY = outline.Min((XYZ point) => point.Y);
-        double num2 = outline.Max((XYZ point) => point.Y);
-        double num3 = num - minX;
-        double num4 = num2 - minY;
-        if (num3 <= 0.0 || num4 <= 0.0)
+        double maxY = outline.Max((XYZ point) => point.Y);
+        double width = maxX - minX;
+        double height = maxY - minY;
+        if (width <= 0.0 || height <= 0.0)
         {
             return;
         }
         // Takes the smaller of the two axis scales so the whole outline fits. For a 600 by 400 px
         // viewport and a 10 ft by 1 ft outline, scale = min(508/10, 308/1) = 50.8 px per ft, so
         // the width decides.
-        double scale = Math.Min((_viewportWidth - 92.0) / num3, (_viewportHeight - 92.0) / num4);
+        double scale = Math.Min((_viewportWidth - 92.0) / width, (_viewportHeight - 92.0) / height);
         double cx = _viewportWidth / 2.0;
         double cy = _viewportHeight / 2.0;
-        double midX = (minX + num) / 2.0;
-        double midY = (minY + num2) / 2.0;
+        double midX = (minX + maxX) / 2.0;
+        double midY = (minY + maxY) / 2.0;
         // Centres the outline's bounding box on the viewport centre. Y is subtracted because
         // screen Y grows downward.
         Func<XYZ, Point> project = delegate(XYZ point)
@@ -174,14 +174,14 @@ public sealed class PlacaSectionViewModel : ObservableObject
                 }
                 foreach (CrossTieLayout crossTie in boundaryElement.CrossTies)
                 {
-                    Point point = project(crossTie.Start);
-                    Point point2 = project(crossTie.End);
+                    Point start = project(crossTie.Start);
+                    Point end = project(crossTie.End);
                     Guides.Add(new PreviewLine
                     {
-                        Left = point.X,
-                        Top = point.Y,
-                        DeltaX = point2.X - point.X,
-                        DeltaY = point2.Y - point.Y,
+                        Left = start.X,
+                        Top = start.Y,
+                        DeltaX = end.X - start.X,
+                        DeltaY = end.Y - start.Y,
                         Stroke = PreviewBrushes.Hook,
                         StrokeThickness = 1.6,
                         ZIndex = 5
@@ -191,19 +191,19 @@ public sealed class PlacaSectionViewModel : ObservableObject
         }
         // Bar dot size follows the model scale, with a 4 px floor so bars stay visible when a long
         // wall is drawn small.
-        double num5 = Math.Max(4.0, Units.CmToFeet(1.2) * scale);
+        double dotSize = Math.Max(4.0, Units.CmToFeet(1.2) * scale);
         foreach (VerticalBarPlacement verticalBar in _layout.VerticalBars)
         {
             // Bars inside a boundary element are skipped here, because they are drawn below from
             // the boundary layout, larger and on top.
             if (!verticalBar.InBoundaryElement)
             {
-                Point point3 = project(verticalBar.Position);
+                Point centre = project(verticalBar.Position);
                 Bars.Add(new PreviewBar
                 {
-                    Left = point3.X - num5 / 2.0,
-                    Top = point3.Y - num5 / 2.0,
-                    Diameter = num5,
+                    Left = centre.X - dotSize / 2.0,
+                    Top = centre.Y - dotSize / 2.0,
+                    Diameter = dotSize,
                     Fill = PreviewBrushes.BarFace,
                     ZIndex = 6,
                     ToolTip = "等間距主筋；以牆水平面上的投影位置表示"
@@ -214,20 +214,20 @@ public sealed class PlacaSectionViewModel : ObservableObject
         {
             // Boundary bars are 1.35 times the distributed bar size, so at the 4 px floor they are
             // 5.4 px.
-            double diameter = num5 * 1.35;
-            foreach (BoundaryElementLayout boundaryElement2 in _layout.BoundaryElements)
+            double diameter = dotSize * 1.35;
+            foreach (BoundaryElementLayout boundaryElement in _layout.BoundaryElements)
             {
-                foreach (XYZ barPosition in boundaryElement2.BarPositions)
+                foreach (XYZ barPosition in boundaryElement.BarPositions)
                 {
-                    Point point4 = project(barPosition);
+                    Point centre = project(barPosition);
                     Bars.Add(new PreviewBar
                     {
-                        Left = point4.X - diameter / 2.0,
-                        Top = point4.Y - diameter / 2.0,
+                        Left = centre.X - diameter / 2.0,
+                        Top = centre.Y - diameter / 2.0,
                         Diameter = diameter,
                         Fill = PreviewBrushes.BarCorner,
                         ZIndex = 7,
-                        ToolTip = "加強邊緣元件主筋 #" + (boundaryElement2.NodeIndex + 1)
+                        ToolTip = "加強邊緣元件主筋 #" + (boundaryElement.NodeIndex + 1)
                     });
                 }
             }
