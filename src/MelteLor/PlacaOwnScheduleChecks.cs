@@ -24,7 +24,7 @@ public static class PlacaOwnScheduleChecks
 		{
 			return "Not on test file";
 		}
-		StringBuilder stringBuilder = new StringBuilder();
+		StringBuilder report = new StringBuilder();
 		// Rebar count before any change. It is reported beside the final count, so any Rebar left
 		// over after the rollbacks shows up in the report.
 		int elementCount = new FilteredElementCollector(doc).OfClass(typeof(Rebar)).GetElementCount();
@@ -79,13 +79,13 @@ public static class PlacaOwnScheduleChecks
 				SectionFrame frame = new SectionFrame(geometry.PointAt(XYZ.Zero, geometry.BaseElevation), geometry.LocalSystem.BasisX, geometry.LocalSystem.BasisY);
 				// The first pass uses a uniform 15 cm distribution (A) and the second a variable
 				// one (B).
-				bool[] array = new bool[2] { false, true };
-				foreach (bool flag in array)
+				bool[] previewModes = new bool[2] { false, true };
+				foreach (bool previewVariable in previewModes)
 				{
 					SketchTieDistribution distribution = new SketchTieDistribution
 					{
 						SpacingCm = 15.0,
-						Variable = flag
+						Variable = previewVariable
 					};
 					// The expected bar count is the sum of the runs' Count values, and it is
 					// logged beside the Rebar's actual NumberOfBarPositions.
@@ -99,16 +99,16 @@ public static class PlacaOwnScheduleChecks
 							using (RebarShapeDrivenAccessor accessor = rebar.GetShapeDrivenAccessor())
 							{
 								RevitExtensions.ThrowCustomSpacingUnsupported(accessor, layout.Formula, layout.ArrayLength, true, true, true);
-								stringBuilder.AppendLine((flag ? "B tie assignment/preview:" : "A tie assignment/preview:") + " formula=" + layout.Formula + "; expectedBars=" + runs.Sum((StirrupRun run) => run.Count) + "; actualBars=" + rebar.NumberOfBarPositions);
+								report.AppendLine((previewVariable ? "B tie assignment/preview:" : "A tie assignment/preview:") + " formula=" + layout.Formula + "; expectedBars=" + runs.Sum((StirrupRun run) => run.Count) + "; actualBars=" + rebar.NumberOfBarPositions);
 								doc.Regenerate();
-								stringBuilder.AppendLine("  保存告警後：" + rebar.NumberOfBarPositions);
+								report.AppendLine("  保存告警後：" + rebar.NumberOfBarPositions);
 								// With a single run, the layout is also set directly as number
 								// with spacing, and the count is logged again after regenerating.
 								if (runs.Count == 1)
 								{
 									accessor.SetLayoutAsNumberWithSpacing(runs[0].Count, runs[0].Spacing, true, true, true);
 									doc.Regenerate();
-									stringBuilder.AppendLine("  只置 B regenerate 告警後：" + rebar.NumberOfBarPositions);
+									report.AppendLine("  只置 B regenerate 告警後：" + rebar.NumberOfBarPositions);
 								}
 							}
 						}
@@ -124,14 +124,13 @@ public static class PlacaOwnScheduleChecks
 							Count = 1
 						}
 					}, options);
-					StringBuilder stringBuilder2 = stringBuilder;
 					IReadOnlyList<string> warnings = sectionSketchResult.Warnings;
-					stringBuilder2.AppendLine("section tie accessor preview warnings: " + string.Join(" / ", warnings));
+					report.AppendLine("section tie accessor preview warnings: " + string.Join(" / ", warnings));
 				}
 			}
 			catch (Exception ex)
 			{
-				stringBuilder.AppendLine("section tie accessor preview 失敗；rollback：" + ex);
+				report.AppendLine("section tie accessor preview 失敗；rollback：" + ex);
 			}
 			finally
 			{
@@ -142,8 +141,8 @@ public static class PlacaOwnScheduleChecks
 					transaction.RollBack();
 				}
 			}
-			bool[] array2 = new bool[2] { false, true };
-			foreach (bool flag2 in array2)
+			bool[] placementModes = new bool[2] { false, true };
+			foreach (bool placementVariable in placementModes)
 			{
 				using (TransactionGroup transactionGroup = new TransactionGroup(doc, "楔形梯形配置測試"))
 				{
@@ -153,27 +152,27 @@ public static class PlacaOwnScheduleChecks
 						sketchTie.Distribution = new SketchTieDistribution
 						{
 							SpacingCm = 15.0,
-							Variable = flag2
+							Variable = placementVariable
 						};
 						placaRebarDefinition.Sketches.Clear();
 						// The distribution is set on the original sketch's tie just above, and a
 						// clone then becomes the only sketch stored for this wall.
 						placaRebarDefinition.Sketches.Add(geometry.ElementId, sketch.Clone());
-						int num = sketchTie.Distribution.Solve(geometry.BaseElevation, geometry.TopElevation, geometry.Cover, sketchTie.BarType.BarModelDiameter).Sum((StirrupRun run) => run.Count);
+						int expectedTies = sketchTie.Distribution.Solve(geometry.BaseElevation, geometry.TopElevation, geometry.Cover, sketchTie.BarType.BarModelDiameter).Sum((StirrupRun run) => run.Count);
 						PlacaRebarResult placaRebarResult = new PlacaRebarService(doc).Generate(new List<PlacaGeometry> { geometry }, placaRebarDefinition);
-						int num2 = placaRebarResult.HorizontalPieces + placaRebarResult.BoundaryTiePieces + placaRebarResult.CrossTiePieces;
+						int actualTiePieces = placaRebarResult.HorizontalPieces + placaRebarResult.BoundaryTiePieces + placaRebarResult.CrossTiePieces;
 						// Horizontal, boundary-tie and cross-tie pieces together must equal the
 						// solved tie count. A mismatch throws and is logged as a failure, and the
 						// group is rolled back either way.
-						if (num2 != num)
+						if (actualTiePieces != expectedTies)
 						{
 							throw new InvalidOperationException("sketch 試驗的實際橫箍編號數量與距離階梯公式不符。");
 						}
-						stringBuilder.AppendLine("sketch placement " + (flag2 ? "B" : "A") + ": expectedTies=" + num + "; actualTiePieces=" + num2 + "; warnings=" + placaRebarResult.Warnings.Count);
+						report.AppendLine("sketch placement " + (placementVariable ? "B" : "A") + ": expectedTies=" + expectedTies + "; actualTiePieces=" + actualTiePieces + "; warnings=" + placaRebarResult.Warnings.Count);
 					}
 					catch (Exception ex)
 					{
-						stringBuilder.AppendLine("sketch placement 失敗；rollback：" + ex);
+						report.AppendLine("sketch placement 失敗；rollback：" + ex);
 					}
 					finally
 					{
@@ -184,9 +183,9 @@ public static class PlacaOwnScheduleChecks
 					}
 				}
 			}
-			int elementCount2 = new FilteredElementCollector(doc).OfClass(typeof(Rebar)).GetElementCount();
-			stringBuilder.AppendLine("placa schedule 後 Rebar 數量：preview=" + elementCount + "；變更後=" + elementCount2 + "；交易將回復。");
-			return stringBuilder.ToString();
+			int finalElementCount = new FilteredElementCollector(doc).OfClass(typeof(Rebar)).GetElementCount();
+			report.AppendLine("placa schedule 後 Rebar 數量：preview=" + elementCount + "；變更後=" + finalElementCount + "；交易將回復。");
+			return report.ToString();
 		}
 		finally
 		{
