@@ -182,9 +182,9 @@ namespace MelteLor.Metrados
             List<string> list = new List<string>();
             // Scans case-insensitively and resumes after each match, so matches never overlap.
             // Each hit is copied out of the text, which keeps its original casing.
-            for (int num = texto.IndexOf(palabra, StringComparison.OrdinalIgnoreCase); num >= 0; num = texto.IndexOf(palabra, num + palabra.Length, StringComparison.OrdinalIgnoreCase))
+            for (int indice = texto.IndexOf(palabra, StringComparison.OrdinalIgnoreCase); indice >= 0; indice = texto.IndexOf(palabra, indice + palabra.Length, StringComparison.OrdinalIgnoreCase))
             {
-                list.Add(texto.Substring(num, palabra.Length));
+                list.Add(texto.Substring(indice, palabra.Length));
             }
             return list;
         }
@@ -289,7 +289,7 @@ namespace MelteLor.Metrados
             // Hosts are deduplicated, so a host carrying many bars counts once. Bars with no host
             // are skipped.
             HashSet<ElementId> vistos = new HashSet<ElementId>();
-            int num = 0;
+            int sinMarca = 0;
             foreach (Element item in barras)
             {
                 ElementId hostId = (item is Rebar rebar) ? rebar.GetHostId() : ((item is RebarInSystem rebarInSystem) ? rebarInSystem.GetHostId() : ElementId.InvalidElementId);
@@ -299,11 +299,11 @@ namespace MelteLor.Metrados
                     // A host counts when its Mark parameter is missing, empty or only whitespace.
                     if (host != null && string.IsNullOrWhiteSpace(host.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString()))
                     {
-                        num++;
+                        sinMarca++;
                     }
                 }
             }
-            return num;
+            return sinMarca;
         }
 
         public static Resultado Hacer(Document doc, Opciones op, Document plantilla = null)
@@ -577,10 +577,10 @@ namespace MelteLor.Metrados
             if (op.PorElemento)
             {
                 // Runs only in detail mode and counts distinct hosts, not bars.
-                int num = CountHostsWithoutMark(doc, barras);
-                if (num > 0)
+                int sinMarca = CountHostsWithoutMark(doc, barras);
+                if (sinMarca > 0)
                 {
-                    resultado.Avisos.Add(string.Format("{0} barra(s) de {1}", num, PrefijoAcero) + " sin host (refuerzo independiente): se miden igual y se anotan en la bitácora del metrado");
+                    resultado.Avisos.Add(string.Format("{0} barra(s) de {1}", sinMarca, PrefijoAcero) + " sin host (refuerzo independiente): se miden igual y se anotan en la bitácora del metrado");
                 }
             }
             // The legend is rebuilt from all bars on each run and replaces any earlier value.
@@ -712,9 +712,9 @@ namespace MelteLor.Metrados
                     }
                     if (esLosa)
                     {
-                        foreach (string value2 in armadas)
+                        foreach (string armada in armadas)
                         {
-                            c.AddFilter(forma, ScheduleFilterType.NotContains, value2);
+                            c.AddFilter(forma, ScheduleFilterType.NotContains, armada);
                         }
                     }
                     // The filter budget is eight minus the ladrillo filters and, for floors, the
@@ -730,12 +730,12 @@ namespace MelteLor.Metrados
                         List<Element> sinFiltro = new List<Element>();
                         HashSet<ElementId> materiales = new HashSet<ElementId>();
                         HashSet<ElementId> tipos = new HashSet<ElementId>();
-                        foreach (Element item2 in sinEncofrado)
+                        foreach (Element elemento in sinEncofrado)
                         {
                             // Each distinct material gets one NotEqual filter while budget lasts.
                             // A later element with an already filtered material needs nothing more
                             // and is not listed.
-                            Material material = (field == null) ? null : StructuralMaterial(doc, item2);
+                            Material material = (field == null) ? null : StructuralMaterial(doc, elemento);
                             if (material != null)
                             {
                                 if (!materiales.Contains(material.Id))
@@ -750,13 +750,13 @@ namespace MelteLor.Metrados
                                         // An element whose material could not be filtered because
                                         // the budget ran out or the filter was rejected is kept
                                         // for the warnings.
-                                        sinFiltro.Add(item2);
+                                        sinFiltro.Add(elemento);
                                     }
                                 }
                             }
                             else
                             {
-                                ElementId typeId = item2.GetTypeId();
+                                ElementId typeId = elemento.GetTypeId();
                                 if (!tipos.Contains(typeId))
                                 {
                                     // Without a material, the element's type id is filtered on the
@@ -769,7 +769,7 @@ namespace MelteLor.Metrados
                                     }
                                     else
                                     {
-                                        sinFiltro.Add(item2);
+                                        sinFiltro.Add(elemento);
                                     }
                                 }
                             }
@@ -1081,18 +1081,18 @@ namespace MelteLor.Metrados
                 }
                 catch (Exception)
                 {
-                    foreach (ScheduleSheetInstance item2 in new FilteredElementCollector(doc).OfClass(typeof(ScheduleSheetInstance)).Cast<ScheduleSheetInstance>().Where(p => p.ScheduleId == anterior.Id).ToList())
+                    foreach (ScheduleSheetInstance instancia in new FilteredElementCollector(doc).OfClass(typeof(ScheduleSheetInstance)).Cast<ScheduleSheetInstance>().Where(p => p.ScheduleId == anterior.Id).ToList())
                     {
-                        doc.Delete(item2.Id);
+                        doc.Delete(instancia.Id);
                     }
                     // A retired schedule is named ' (retirada)', then ' (retirada 2)', ' (retirada
                     // 3)' and so on, until the name is unused in tablas.
                     string viejo = nombre + " (retirada)";
-                    int num = 2;
+                    int numero = 2;
                     while (tablas.Any(a => a.Name == viejo))
                     {
-                        viejo = nombre + " (retirada " + num + ")";
-                        num++;
+                        viejo = nombre + " (retirada " + numero + ")";
+                        numero++;
                     }
                     anterior.Name = viejo;
                 }
@@ -1100,9 +1100,9 @@ namespace MelteLor.Metrados
             string libre = nombre;
             // The new schedule takes the plain name if it is free in tablas, and otherwise 'nombre
             // (2)', 'nombre (3)' and so on.
-            for (int num2 = 2; tablas.Any(a => a.Name == libre); num2++)
+            for (int numero = 2; tablas.Any(a => a.Name == libre); numero++)
             {
-                libre = nombre + " (" + num2 + ")";
+                libre = nombre + " (" + numero + ")";
             }
             nueva.Name = libre;
             // Cleared again because a duplicate of the base carries the base's own sorting and
