@@ -94,7 +94,7 @@ namespace MelteLor
             // Regenerate is needed so that the centerline curves read below show the bars just
             // created, hooks included.
             this._doc.Regenerate();
-            double num = Units.CmToFeet(1.0);
+            double tipTolerance = Units.CmToFeet(1.0);
             int adjusted = 0;
             foreach ((ElementId barId, XYZ lineDir, XYZ lineStart, XYZ lineEnd, bool start, bool end) in this._hooked)
             {
@@ -108,23 +108,23 @@ namespace MelteLor
                         IList<Curve> curves = element.GetTransformedCenterlineCurves(false, false, false, MultiplanarOption.IncludeAllMultiplanarCurves, 0);
                         if (curves.Count == 0)
                             continue;
-                        XYZ xyz1 = curves[0].GetEndPoint(0);
-                        XYZ xyz2 = curves[curves.Count - 1].GetEndPoint(1);
+                        XYZ firstTip = curves[0].GetEndPoint(0);
+                        XYZ lastTip = curves[curves.Count - 1].GetEndPoint(1);
                         RebarConstraintsManager manager = element.GetRebarConstraintsManager();
                         foreach (RebarConstrainedHandle handle in manager.GetAllHandles())
                         {
                             RebarHandleType handleType = handle.GetHandleType();
-                            bool flag1 = handleType == RebarHandleType.StartOfBar;
-                            if (!(flag1 && start || handleType == RebarHandleType.EndOfBar && end))
+                            bool atStart = handleType == RebarHandleType.StartOfBar;
+                            if (!(atStart && start || handleType == RebarHandleType.EndOfBar && end))
                                 continue;
                             // For the start handle, outward means against the line direction. For
                             // the end handle, it means along it.
-                            XYZ xyz3 = flag1 ? lineDir.Negate() : lineDir;
-                            XYZ endPoint = flag1 ? lineStart : lineEnd;
+                            XYZ outward = atStart ? lineDir.Negate() : lineDir;
+                            XYZ endPoint = atStart ? lineStart : lineEnd;
                             // The gap is measured along outward from the drawn endpoint. Handles
                             // whose tip sticks out no more than Units.CmToFeet(1.0) beyond it are
                             // left alone.
-                            if (((flag1 ? xyz1 : xyz2) - endPoint).DotProduct(xyz3) <= num)
+                            if (((atStart ? firstTip : lastTip) - endPoint).DotProduct(outward) <= tipTolerance)
                                 continue;
                             RebarConstraint current = manager.GetCurrentConstraintOnHandle(handle);
                             if (current == null || current.GetTargetElement() == null)
@@ -141,7 +141,7 @@ namespace MelteLor
                                 // element are looked at, so the bar stays tied to the same host.
                                 if (!cand.IsToCover())
                                     continue;
-                                double dot = HandleOutwardDot(cand, endPoint, lineDir, xyz3);
+                                double dot = HandleOutwardDot(cand, endPoint, lineDir, outward);
                                 if (dot > bestDot)
                                 {
                                     best = cand;
@@ -180,17 +180,17 @@ namespace MelteLor
             try
             {
                 Transform transform = Transform.Identity;
-                PlanarFace obj = c.GetTargetHostFaceAndTransform(0, transform) as PlanarFace;
-                if (obj == null)
+                PlanarFace face = c.GetTargetHostFaceAndTransform(0, transform) as PlanarFace;
+                if (face == null)
                     return 0.0;
                 // The transform passed to GetTargetHostFaceAndTransform is used to bring the face
                 // normal, and the origin below, into model coordinates before comparing them with
                 // the bar line.
-                XYZ normal = transform.OfVector(obj.FaceNormal).Normalize();
+                XYZ normal = transform.OfVector(face.FaceNormal).Normalize();
                 double dotOut = normal.DotProduct(outward);
                 if (dotOut < 0.5)
                     return 0.0;
-                XYZ worldOrigin = transform.OfPoint(obj.Origin);
+                XYZ worldOrigin = transform.OfPoint(face.Origin);
                 double d = lineDir.DotProduct(normal);
                 if (System.Math.Abs(d) < 1e-9)
                     return 0.0;
@@ -202,8 +202,8 @@ namespace MelteLor
                 // The intersection point is mapped back into the face's own coordinates before
                 // projecting. It must lie within Units.CmToFeet(0.5) of the face and inside its
                 // bounds, so faces that only share the plane are rejected.
-                IntersectionResult ir = obj.Project(transform.Inverse.OfPoint(expected));
-                if (ir == null || ir.Distance > Units.CmToFeet(0.5) || !obj.IsInside(ir.UVPoint))
+                IntersectionResult ir = face.Project(transform.Inverse.OfPoint(expected));
+                if (ir == null || ir.Distance > Units.CmToFeet(0.5) || !face.IsInside(ir.UVPoint))
                     return 0.0;
                 return dotOut;
             }
@@ -392,14 +392,14 @@ namespace MelteLor
                     normal = transform.OfVector(normal);
                 }
                 Rebar rebar;
-                bool flag;
+                bool hasHook;
                 using (BarTerminationsData termProvider = new BarTerminationsData(this._doc))
                 {
                     ElementId hookId = BeamRebarService.HookId(BeamRebarService.HookOf(def, bar.Role), RebarStyle.Standard, bar.Label, result);
                     // A bar is recorded for reorientation only if a valid hook id was found and at
                     // least one end asked for a hook. If HookId returns invalid, the bar is still
                     // made, with no hooks.
-                    flag = hookId != ElementId.InvalidElementId && (bar.HookAtStart || bar.HookAtEnd);
+                    hasHook = hookId != ElementId.InvalidElementId && (bar.HookAtStart || bar.HookAtEnd);
                     termProvider.HookTypeIdAtStart = bar.HookAtStart ? hookId : ElementId.InvalidElementId;
                     termProvider.HookTypeIdAtEnd = bar.HookAtEnd ? hookId : ElementId.InvalidElementId;
                     // Top bars turn their hooks to the left and all others to the right, the same
@@ -420,15 +420,15 @@ namespace MelteLor
                         rebar.GetShapeDrivenAccessor().SetLayoutAsSingle();
                     BeamRebarService.Configure(rebar, def.Options, view);
                     result.CreatedRebarIds.Add(rebar.Id);
-                    if (flag)
+                    if (hasHook)
                     {
-                        XYZ lhs = lineCurves[0].GetEndPoint(0);
-                        XYZ rhs2 = lineCurves[0].GetEndPoint(1);
+                        XYZ lineStart = lineCurves[0].GetEndPoint(0);
+                        XYZ lineEnd = lineCurves[0].GetEndPoint(1);
                         // The stored line is the transformed one, so it is in the same coordinates
                         // as the bar's centerline read back later.
-                        XYZ xyz = rhs2 - lhs;
-                        if (xyz.GetLength() > Tolerance)
-                            this._hooked.Add((rebar.Id, xyz.Normalize(), lhs, rhs2, bar.HookAtStart, bar.HookAtEnd));
+                        XYZ lineVector = lineEnd - lineStart;
+                        if (lineVector.GetLength() > Tolerance)
+                            this._hooked.Add((rebar.Id, lineVector.Normalize(), lineStart, lineEnd, bar.HookAtStart, bar.HookAtEnd));
                     }
                     // Only these roles add to a count. A bar with any other role is still created
                     // and listed in CreatedRebarIds.
@@ -518,13 +518,13 @@ namespace MelteLor
         /// </summary>
         private Element CoverHostAt(BeamChain chain, double station)
         {
-            double num = 0.0;
+            double start = 0.0;
             foreach (BeamGeometry beam in chain.Beams)
             {
-                double b = num + beam.Length;
-                if (station >= num - Tolerance && station <= b + Tolerance)
+                double b = start + beam.Length;
+                if (station >= start - Tolerance && station <= b + Tolerance)
                     return this._doc.GetElement(beam.ElementId);
-                num = b;
+                start = b;
             }
             return this._doc.GetElement(chain.Beams[0].ElementId);
         }
@@ -576,10 +576,10 @@ namespace MelteLor
                     BeamRebarService.Configure(rebar, definition.Options, view);
                     result.CreatedRebarIds.Add(rebar.Id);
                     ++result.StirrupSets;
-                    foreach (Autodesk.Revit.DB.Structure.Rebar rebar3 in rebarList)
+                    foreach (Autodesk.Revit.DB.Structure.Rebar extra in rebarList)
                     {
-                        BeamRebarService.Configure(rebar3, definition.Options, view);
-                        result.CreatedRebarIds.Add(rebar3.Id);
+                        BeamRebarService.Configure(extra, definition.Options, view);
+                        result.CreatedRebarIds.Add(extra.Id);
                         ++result.StirrupSets;
                     }
                     result.StirrupPieces += set.Count;
@@ -605,7 +605,7 @@ namespace MelteLor
             if (curves == null || def.Stirrups.BarType == null)
                 return null;
             XYZ beamDirection = chain.Direction;
-            Rebar rha2;
+            Rebar stirrup;
             using (BarTerminationsData termProvider = new BarTerminationsData(this._doc))
             {
                 RebarHookOrientation termination = HookGeometry.Inward(curves, beamDirection);
@@ -619,9 +619,9 @@ namespace MelteLor
                     curves = (IList<Curve>)curves.Select<Curve, Curve>((Func<Curve, Curve>)(c => c.CreateTransformed(transform))).ToList<Curve>();
                     beamDirection = transform.OfVector(beamDirection);
                 }
-                rha2 = RebarFactory.CreateRebar(this._doc, RebarStyle.StirrupTie, def.Stirrups.BarType, host, beamDirection, curves, termProvider, true, true);
+                stirrup = RebarFactory.CreateRebar(this._doc, RebarStyle.StirrupTie, def.Stirrups.BarType, host, beamDirection, curves, termProvider, true, true);
             }
-            return rha2;
+            return stirrup;
         }
 
         /// <summary>
@@ -645,11 +645,11 @@ namespace MelteLor
             List<Curve> curves = new List<Curve>();
             for (int index = 0; index < point.Count; ++index)
             {
-                XYZ xyz1 = point[index];
-                XYZ xyz2 = point[(index + 1) % point.Count];
-                if (xyz1.DistanceTo(xyz2) < Tolerance)
+                XYZ corner = point[index];
+                XYZ next = point[(index + 1) % point.Count];
+                if (corner.DistanceTo(next) < Tolerance)
                     return (IList<Curve>)null;
-                curves.Add((Curve)Line.CreateBound(xyz1, xyz2));
+                curves.Add((Curve)Line.CreateBound(corner, next));
             }
             return (IList<Curve>)curves;
         }
