@@ -159,12 +159,12 @@ namespace MelteLor.Encofrado
             {
                 foreach (global::Autodesk.Revit.DB.Edge edge in solid.Edges)
                 {
-                    XYZ[] array = new XYZ[2]
+                    XYZ[] ends = new XYZ[2]
                     {
                         edge.AsCurve().GetEndPoint(0),
                         edge.AsCurve().GetEndPoint(1)
                     };
-                    foreach (XYZ point in array)
+                    foreach (XYZ point in ends)
                     {
                         // Removes the sloped rise at each point's axial position, so heights are
                         // measured against a sloped line through the origin. With slope 0.05, a
@@ -212,10 +212,10 @@ namespace MelteLor.Encofrado
             double margin = 0.03280839895013123;
             double height = zTop - zBottom;
             // Side -1 is the end at frame.TMin and side +1 is the end at frame.TMax.
-            double[] array = new double[2] { -1.0, 1.0 };
-            for (int sideIndex = 0; sideIndex < array.Length; sideIndex++)
+            double[] sides = new double[2] { -1.0, 1.0 };
+            for (int sideIndex = 0; sideIndex < sides.Length; sideIndex++)
             {
-                double side = array[sideIndex];
+                double side = sides[sideIndex];
                 PlanarFace endFace = null;
                 double maxArea = 0.0;
                 foreach (Solid solid in FormworkTools.GetSolids(beam, options))
@@ -254,12 +254,12 @@ namespace MelteLor.Encofrado
                     .ToList();
                 // Probe distances start at the -SemiAncho edge, so subtracting SemiAncho centres
                 // them: with SemiAncho 0.5, an interval (0, 0.5) becomes (-0.5, 0).
-                foreach (ValueTuple<double, double> valueTuple in FormworkTools.FindFreeIntervals(samples, 2.0 * frame.SemiAncho, 0.16404199475065617))
+                foreach (ValueTuple<double, double> interval in FormworkTools.FindFreeIntervals(samples, 2.0 * frame.SemiAncho, 0.16404199475065617))
                 {
                     retorno.Add(new ValueTuple<PlanarFace, double, double>(
                         endFace,
-                        (valueTuple.Item1 - frame.SemiAncho),
-                        (valueTuple.Item2 - frame.SemiAncho)));
+                        (interval.Item1 - frame.SemiAncho),
+                        (interval.Item2 - frame.SemiAncho)));
                 }
             }
             return retorno;
@@ -418,7 +418,7 @@ namespace MelteLor.Encofrado
             double levelZ = FormworkTools.GetElevation(level);
             // The rectangle is drawn flat at level elevation; the slope comes from the reference
             // line passed to Floor.Create.
-            XYZ[] obj = new XYZ[4]
+            XYZ[] corners = new XYZ[4]
             {
                 PlanPoint(start, halfWidth),
                 PlanPoint(end, halfWidth),
@@ -428,7 +428,7 @@ namespace MelteLor.Encofrado
             CurveLoop curveLoop = new CurveLoop();
             for (int n = 0; n < 4; n++)
             {
-                curveLoop.Append(Line.CreateBound(obj[n], obj[(n + 1) % 4]));
+                curveLoop.Append(Line.CreateBound(corners[n], corners[(n + 1) % 4]));
             }
             // With zero slope, the end station is treated as the low end.
             double low = ((slope > 0.0) ? start : end);
@@ -462,19 +462,19 @@ namespace MelteLor.Encofrado
         {
             double halfWidth = frame.SemiAncho + extraWidth;
             double levelZ = FormworkTools.GetElevation(level);
-            XYZ point = frame.Origin + frame.Axis.Multiply(start);
-            XYZ point2 = frame.Origin + frame.Axis.Multiply(end);
-            XYZ[] array = new XYZ[4]
+            XYZ startPoint = frame.Origin + frame.Axis.Multiply(start);
+            XYZ endPoint = frame.Origin + frame.Axis.Multiply(end);
+            XYZ[] corners = new XYZ[4]
             {
-                point + frame.Perp.Multiply(halfWidth),
-                point2 + frame.Perp.Multiply(halfWidth),
-                point2 + frame.Perp.Multiply(-halfWidth),
-                point + frame.Perp.Multiply(-halfWidth)
+                startPoint + frame.Perp.Multiply(halfWidth),
+                endPoint + frame.Perp.Multiply(halfWidth),
+                endPoint + frame.Perp.Multiply(-halfWidth),
+                startPoint + frame.Perp.Multiply(-halfWidth)
             };
             CurveLoop curveLoop = new CurveLoop();
-            for (int i2 = 0; i2 < 4; i2++)
+            for (int i = 0; i < 4; i++)
             {
-                Line line = FormworkTools.CreateHorizontalLine(doc, array[i2], array[(i2 + 1) % 4], levelZ);
+                Line line = FormworkTools.CreateHorizontalLine(doc, corners[i], corners[(i + 1) % 4], levelZ);
                 // If any edge cannot be made, the method returns null before a floor is created.
                 if (line == null)
                     return null;

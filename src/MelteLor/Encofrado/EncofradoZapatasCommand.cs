@@ -203,9 +203,9 @@ namespace MelteLor.Encofrado
                 return 0;
             }
             int muros = 0;
-            foreach (Solid solid2 in solidos)
+            foreach (Solid solido in solidos)
             {
-                foreach (Face face in solid2.Faces)
+                foreach (Face face in solido.Faces)
                 {
                     PlanarFace planarFace = face as PlanarFace;
                     // Only planar faces pointing straight down are used as wall footprints. A
@@ -218,8 +218,8 @@ namespace MelteLor.Encofrado
                         {
                             // The offset distance is half the chosen thickness, so the offset
                             // outline runs half a formwork thickness away from the footing edge.
-                            CurveLoop curveLoop2 = FormworkTools.GetLargestOffsetLoop(curveLoop, grosor / 2.0);
-                            if (curveLoop2 == null)
+                            CurveLoop contornoDesfasado = FormworkTools.GetLargestOffsetLoop(curveLoop, grosor / 2.0);
+                            if (contornoDesfasado == null)
                             {
                                 informe.Add(Resources.Messages.ElementPrefix() + zapata.Id.Value.ToString() + Resources.Messages.OffsetFailedSuffix());
                             }
@@ -230,7 +230,7 @@ namespace MelteLor.Encofrado
                                 // offset; for example, a face at 3.0 ft over a level at 4.0 ft
                                 // gives -1.0 ft.
                                 double desfaseBase = planarFace.Origin.Z - cotaNivel;
-                                foreach (Curve curve in EncofradoZapatasCommand.AlinearTramos(curveLoop, curveLoop2))
+                                foreach (Curve curve in EncofradoZapatasCommand.AlinearTramos(curveLoop, contornoDesfasado))
                                 {
                                     // Segments at or under the application's short-curve tolerance
                                     // are skipped, because Revit rejects walls on curves that
