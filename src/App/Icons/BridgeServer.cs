@@ -185,14 +185,14 @@ internal sealed class BridgeServer : IExternalEventHandler
 
 	private async Task ProcessRequestAsync(HttpListenerContext ctx)
 	{
-		int num = 200;
+		int status = 200;
 		object data;
 		try
 		{
 			// Every route needs the token; a missing header reads as null and is rejected.
 			if (ctx.Request.Headers[Resources.Messages.Bnw()] != _token)
 			{
-				num = 401;
+				status = 401;
 				data = new
 				{
 					ok = false,
@@ -211,7 +211,7 @@ internal sealed class BridgeServer : IExternalEventHandler
 			}
 			else if (!(ctx.Request.HttpMethod == Resources.Messages.Bny()) || !(ctx.Request.Url?.AbsolutePath == Resources.Messages.BnZ()))
 			{
-				num = 404;
+				status = 404;
 				data = new
 				{
 					ok = false,
@@ -295,7 +295,7 @@ internal sealed class BridgeServer : IExternalEventHandler
 		}
 		catch (Exception ex)
 		{
-			num = 500;
+			status = 500;
 			data = new
 			{
 				ok = false,
@@ -304,12 +304,12 @@ internal sealed class BridgeServer : IExternalEventHandler
 		}
 		try
 		{
-			byte[] array = JsonSerializer.SerializeToUtf8Bytes(data, (JsonSerializerOptions)null);
+			byte[] body = JsonSerializer.SerializeToUtf8Bytes(data, (JsonSerializerOptions)null);
 			// The status code and length are set before the body is written.
-			ctx.Response.StatusCode = num;
+			ctx.Response.StatusCode = status;
 			ctx.Response.ContentType = Resources.Messages.BOc();
-			ctx.Response.ContentLength64 = array.Length;
-			await SystemHelpers.WriteChunkAsync(ctx.Response.OutputStream, array, default(CancellationToken));
+			ctx.Response.ContentLength64 = body.Length;
+			await SystemHelpers.WriteChunkAsync(ctx.Response.OutputStream, body, default(CancellationToken));
 			ctx.Response.Close();
 		}
 		catch
