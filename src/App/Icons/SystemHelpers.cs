@@ -121,7 +121,7 @@ namespace App.Icons
         public static TV? GetValueOrDefault<TK, TV>(this IReadOnlyDictionary<TK, TV> d, TK clave) =>
             d.TryGetValue(clave, out var aa) == false ? default : aa;
 
-        // Obtiene el valor del diccionario o #2 si no existe.
+        // Obtiene el valor del diccionario o el valor de reserva si no existe.
         public static TV GetValueOrFallback<TK, TV>(this IReadOnlyDictionary<TK, TV> aa, TK ab, TV ac) =>
             aa.TryGetValue(ab, out var ad) == false ? ac : ad;
 
@@ -162,7 +162,7 @@ namespace App.Icons
             foreach (var ae in aa) if (ac.Add(ab(ae))) yield return ae;
         }
 
-        // Devuelve el primer elemento que satisface el predicado o #2 si no se encuentra.
+        // Devuelve el primer elemento que satisface el predicado o el valor de reserva si no se encuentra.
         public static T FirstOrFallback<T>(this IEnumerable<T> aa, Func<T, bool> ab, T ac)
         {
             // The fallback is returned for an empty sequence as well as when nothing matches.
