@@ -54,9 +54,9 @@ internal static partial class GeometryHelpers
     /// </summary>
     public static bool MatchesNameSpec(string w, string x)
     {
-        // True only when w has no '+' and every piece that SplitAndTrim returns for x occurs
+        // True only when w has no '+' and every piece that Split returns for x occurs
         // somewhere in w; the '+' check runs first, so the word checks are skipped when it fails.
-        return !w.Contains('+') && SystemHelpers.SplitAndTrim(x, ' ', StringSplitOptions.RemoveEmptyEntries).All(p => w.Contains(p));
+        return !w.Contains('+') && x.Split(' ', StringSplitOptions.RemoveEmptyEntries).All(p => w.Contains(p));
     }
     #endregion
 

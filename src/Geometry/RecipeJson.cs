@@ -254,7 +254,7 @@ namespace Geometry
                 string? cajaT;
                 if (t != null && t.TryGetValue<string>(out cajaT))
                 {
-                    string[] g = SystemHelpers.SplitAndTrim(cajaT, ';', SystemHelpers.GetTrimOptions() | StringSplitOptions.RemoveEmptyEntries);
+                    string[] g = cajaT.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
                     if (g.Length == 4) { solido[Messages.aKZ()] = new JsonArray(g.Select(n => (JsonNode)JsonValue.Create(n)!).ToArray()); }
                     else { solido.Remove(Messages.aKZ()); }
                 }
@@ -268,9 +268,9 @@ namespace Geometry
                 if (r != null && r.TryGetValue<string>(out perfilT))
                 {
                     JsonArray pts = new JsonArray();
-                    foreach (string p in SystemHelpers.SplitAndTrim(perfilT, '|', SystemHelpers.GetTrimOptions() | StringSplitOptions.RemoveEmptyEntries))
+                    foreach (string p in perfilT.Split('|', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
                     {
-                        string[] c = SystemHelpers.SplitAndTrim(p, ';', SystemHelpers.GetTrimOptions() | StringSplitOptions.RemoveEmptyEntries);
+                        string[] c = p.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
                         if (c.Length >= 2)
                         {
                             JsonObject pt = new JsonObject { [Messages.JJ()] = c[0], [Messages.Xj()] = c[1] };

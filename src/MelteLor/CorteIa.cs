@@ -969,7 +969,7 @@ public static class CorteIa
         List<string> partes = new(); double sep = 0;
         // Pieces are split on commas after one substitution. A piece is used only when it has text
         // before '@'.
-        foreach (var trozo in global::App.Icons.SystemHelpers.SplitAndTrim(spec!.Replace(Resources.Messages.JI(), Resources.Messages.Ji()), ',', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var trozo in spec!.Replace(Resources.Messages.JI(), Resources.Messages.Ji()).Split(',', StringSplitOptions.RemoveEmptyEntries))
         {
             var t = trozo.Trim().ToLowerInvariant().Replace(Resources.Messages.bv(), Resources.Messages.bu());
             int at = t.IndexOf('@');

@@ -64,22 +64,6 @@ namespace App.Icons
 
         // ─────────────── helpers de String
 
-        // StringSplitOptions.TrimEntries = 2 (System.StringSplitOptions de .NET Core).
-        // En .NET Framework no existe; polyfilleamos para código compartido.
-        public static StringSplitOptions GetTrimOptions() => (StringSplitOptions)2;
-
-        // Split por un carácter que respeta TrimEntries y RemoveEmptyEntries.
-        public static String[] SplitAndTrim(this String aa, Char ab, StringSplitOptions ac)
-        {
-            // Flag 2 is tested as a bit, and empty entries are checked after trimming. With both
-            // flags, "a, ,b" split on ',' gives ["a","b"]. With only RemoveEmptyEntries, the " "
-            // entry is kept.
-            var ad = (ac & (StringSplitOptions) 2) != 0;  // TrimEntries
-            var ae = (ac & StringSplitOptions.RemoveEmptyEntries) != 0;
-            var af = new List<String>();
-            foreach (var ai in aa.Split(ab)) { var aj = ad ? ai.Trim() : ai; if (ae && aj.Length == 0) continue; af.Add(aj); }
-            return af.ToArray();
-        }
         /// <summary>
         /// The last element holds the unsplit remainder, so "a=b=c" with '=' and a count of 2 gives
         /// ["a","b=c"].

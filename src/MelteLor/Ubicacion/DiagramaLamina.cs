@@ -93,7 +93,7 @@ namespace MelteLor.Ubicacion
                 // rejoined with '\n'.
                 if (builder.Length > 0) builder.Append('\n');
                 string linea = "";
-                foreach (var palabra in global::App.Icons.SystemHelpers.SplitAndTrim(original, ' ', StringSplitOptions.RemoveEmptyEntries))
+                foreach (var palabra in original.Split(' ', StringSplitOptions.RemoveEmptyEntries))
                 {
                     var trozo = palabra;
                     // With a quota of 4, "abcdefghij" emits "abcd" and "efgh" as full lines and
@@ -345,7 +345,7 @@ namespace MelteLor.Ubicacion
             foreach (var original in texto.Split('\n'))
             {
                 string linea = "";
-                foreach (var palabra in global::App.Icons.SystemHelpers.SplitAndTrim(original, ' ', StringSplitOptions.RemoveEmptyEntries))
+                foreach (var palabra in original.Split(' ', StringSplitOptions.RemoveEmptyEntries))
                 {
                     string candidata = linea.Length == 0 ? palabra : linea + " " + palabra;
                     // The first word of a line is always accepted, so a word wider than the limit
