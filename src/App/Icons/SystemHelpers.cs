@@ -137,15 +137,6 @@ namespace App.Icons
             return ad;
         }
 
-        // Filtra la secuencia eliminando elementos con claves ya vistas.
-        public static IEnumerable<T> DistinctBy<T, TK>(this IEnumerable<T> aa, Func<T, TK> ab)
-        {
-            // The method is deferred, so a fresh set is built on each enumeration, and the first
-            // element with each key is the one kept.
-            var ac = new HashSet<TK>();
-            foreach (var ae in aa) if (ac.Add(ab(ae))) yield return ae;
-        }
-
         // Devuelve el primer elemento que satisface el predicado o el valor de reserva si no se encuentra.
         public static T FirstOrFallback<T>(this IEnumerable<T> aa, Func<T, bool> ab, T ac)
         {

@@ -49,7 +49,7 @@ namespace MelteLor.Documentacion
 
             // Distinct by element id, so a type used by many instances appears once; doors and
             // windows share this single list.
-            var tipos = SystemHelpers.DistinctBy(puertas.Concat(ventanas).Select(x => x.Symbol), x => x.Id)
+            var tipos = Enumerable.DistinctBy(puertas.Concat(ventanas).Select(x => x.Symbol), x => x.Id)
                                .ToList();
             // Counts only blank marks, taken before any change, so the dialog preselects
             // auto-numbering only when pendientes is above zero.
@@ -237,7 +237,7 @@ namespace MelteLor.Documentacion
         /// </summary>
         internal static int NumberTypes(List<FamilyInstance> c, string d, BuiltInParameter e, BuiltInParameter f, bool g = false)
         {
-            var tipos = SystemHelpers.DistinctBy(c.Select(x => x.Symbol), x => x.Id).ToList();
+            var tipos = Enumerable.DistinctBy(c.Select(x => x.Symbol), x => x.Id).ToList();
             Func<FamilySymbol, bool> pendiente = x =>
             {
                 string m = x.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_MARK)?.AsString();

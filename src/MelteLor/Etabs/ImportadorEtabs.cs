@@ -168,7 +168,7 @@ namespace MelteLor.Etabs
                 IEnumerable<LectorE2k.SeccionPortico> secciones = t.Model.Columnas
                     .Select(DelegateCache.Instance.GetColumnSection)
                     .Where(DelegateCache.Instance.IsContourSection);
-                foreach (LectorE2k.SeccionPortico seccion in global::App.Icons.SystemHelpers.DistinctBy(secciones, DelegateCache.Instance.GetSectionName))
+                foreach (LectorE2k.SeccionPortico seccion in Enumerable.DistinctBy(secciones, DelegateCache.Instance.GetSectionName))
                 {
                     ImportFrameSection(t.doc, seccion, t.NameResolver, t.Result);
                 }
