@@ -49,16 +49,6 @@ namespace App.Icons
         public static Boolean IsEnumDefined<TEnum>(TEnum aa) where TEnum : struct, Enum
             => Enum.IsDefined(typeof(TEnum), aa);
 
-        // Equivalente a File.Move(origen, destino, overwrite).
-        public static void MoveFileReplacing(String aa, String ab, Boolean ac)
-        {
-            // The destination is deleted only when overwriting is requested, so with ac false an
-            // existing destination makes File.Move throw. Between the delete and the move, neither
-            // file is at the destination path.
-            if (ac && File.Exists(ab)) File.Delete(ab);
-            File.Move(aa, ab);
-        }
-
         // Crea una instancia del tipo sin ejecutar ningún constructor.
         public static Object CreateUninitializedObject(Type aa) => FormatterServices.GetUninitializedObject(aa);
 

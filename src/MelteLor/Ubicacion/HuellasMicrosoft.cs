@@ -214,7 +214,7 @@ public static class HuellasMicrosoft
         }
         // The finished file replaces any earlier file at destino only after the streams above are
         // closed.
-        SystemHelpers.MoveFileReplacing(parcial, destino, true);
+        File.Move(parcial, destino, true);
     }
 
     private static List<HuellasMicrosoft.Huella> LeerArchivo(string archivo, ValueTuple<double, double, double, double> caja, CancellationToken ct)
