@@ -152,7 +152,7 @@ public static partial class AlturasGoogle
       File.WriteAllText(local, q);
     }
     using var doc = JsonDocument.Parse(File.ReadAllText(local));
-    var raiz = SystemHelpers.ReplaceWithComparison(doc.RootElement.GetProperty(Messages.bPm()).GetString() ?? Messages.bu(),
+    var raiz = (doc.RootElement.GetProperty(Messages.bPm()).GetString() ?? Messages.bu()).Replace(
         Messages.bPN(), Messages.bPn(), StringComparison.Ordinal);
     var o = new List<TileInfo>();
     foreach (var mosaico in doc.RootElement.GetProperty(Messages.bPO()).EnumerateArray())
