@@ -90,7 +90,7 @@ internal sealed class BridgeServer : IExternalEventHandler
 		}
 		// Each start makes a new token, so a connection file left from an earlier run no longer
 		// authenticates.
-		servidor._token = ValueHelpers.ToHexString(SystemHelpers.GenerateRandomBytes(24));
+		servidor._token = ValueHelpers.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
 		Exception ex = null;
 		for (int j = PuertoBase; j < 49000; j++)
 		{
@@ -120,7 +120,7 @@ internal sealed class BridgeServer : IExternalEventHandler
 		{
 			puerto = servidor._puerto,
 			token = servidor._token,
-			pid = SystemHelpers.GetProcessId()
+			pid = Environment.ProcessId
 		}, (JsonSerializerOptions)null);
 		File.WriteAllText(ArchivoConexion, contents);
 		// The accept loop runs on the thread pool, so StartServer returns at once.

@@ -25,26 +25,6 @@ namespace App.Icons
     {
         // ─────────────── utilidades básicas
 
-        // Bytes aleatorios criptográficamente seguros.
-        public static byte[] GenerateRandomBytes(int aa)
-        {
-            // A length of zero gives an empty array, and a negative length throws when the array
-            // is created.
-            var ab = new byte[aa];
-            // The using declaration disposes the generator when the method returns, after the
-            // buffer is filled.
-            using var ac = System.Security.Cryptography.RandomNumberGenerator.Create();
-            ac.GetBytes(ab);
-            return ab;
-        }
-
-        public static int GetProcessId()
-        {
-            // Id is read before the Process object is disposed at the end of the method.
-            using var aa = System.Diagnostics.Process.GetCurrentProcess();
-            return aa.Id;
-        }
-
         // Versión genérica de Enum.IsDefined.
         public static Boolean IsEnumDefined<TEnum>(TEnum aa) where TEnum : struct, Enum
             => Enum.IsDefined(typeof(TEnum), aa);
