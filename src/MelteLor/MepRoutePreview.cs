@@ -99,7 +99,7 @@ public sealed class MepManagedRoute
                     var dependentTypes=stale.SelectMany(e=>e.GetDependentElements(null)).Distinct().ToDictionary(id=>id,id=>_doc.GetElement(id)?.GetType().FullName??"<missing>");
                     using Transaction delete=new(_doc,"彻底清理上一轮 MEP 生成");delete.Start();var deleted=_doc.Delete(previousIds.ToList());
                     // Any deleted id outside the allowed set aborts the run.
-                    var unexpected=deleted.Where(id=>!allow.Contains(id));if(unexpected.Any())throw new InvalidOperationException("清理上一轮生成时，Revit 自动删除了本禁改对象："+string.Join(",",deleted.Where(id=>!previousIds.Contains(id)).Select(id=>$"{SystemHelpers.GetValueOrFallback(dependentTypes,id,"<missing>")}#{id.Value}")));
+                    var unexpected=deleted.Where(id=>!allow.Contains(id));if(unexpected.Any())throw new InvalidOperationException("清理上一轮生成时，Revit 自动删除了本禁改对象："+string.Join(",",deleted.Where(id=>!previousIds.Contains(id)).Select(id=>$"{CollectionExtensions.GetValueOrDefault(dependentTypes,id,"<missing>")}#{id.Value}")));
                     if(delete.Commit()!=TransactionStatus.Committed)throw new InvalidOperationException("无法提交清理事务，请勿编辑禁改图元后重试。");
                 }
                 // Correction runs only when requested and the generator neither rolled back nor

@@ -71,14 +71,6 @@ namespace App.Icons
             ab = par.Value;
         }
 
-        // Obtiene el valor de la clave en el diccionario o `default` si no existe.
-        public static TV? GetValueOrDefault<TK, TV>(this IReadOnlyDictionary<TK, TV> d, TK clave) =>
-            d.TryGetValue(clave, out var aa) == false ? default : aa;
-
-        // Obtiene el valor del diccionario o el valor de reserva si no existe.
-        public static TV GetValueOrFallback<TK, TV>(this IReadOnlyDictionary<TK, TV> aa, TK ab, TV ac) =>
-            aa.TryGetValue(ab, out var ad) == false ? ac : ad;
-
         // Empareja los elementos de dos secuencias en tuplas.
         public static IEnumerable<(TA, TB)> ZipPairs<TA, TB>(this IEnumerable<TA> aa, IEnumerable<TB> ab) =>
             aa.Zip(ab, (ac, ad) => (ac, ad));

@@ -213,7 +213,7 @@ namespace MelteLor.Acabados
                                     {
                                         // Adds this level's count for the key to the total
                                         // gathered from earlier levels.
-                                        aumentarNumeros[par.Key] = SystemHelpers.GetValueOrDefault(aumentarNumeros, par.Key) + par.Value;
+                                        aumentarNumeros[par.Key] = CollectionExtensions.GetValueOrDefault(aumentarNumeros, par.Key) + par.Value;
                                     }
                                 }
 
@@ -260,7 +260,7 @@ namespace MelteLor.Acabados
                 {
                     // Only the total stored under the bmg key is shown, since NumberRooms counts
                     // under that key alone.
-                    res.Add(SystemHelpers.GetValueOrDefault(aumentarNumeros, Resources.Messages.bmg()) + Resources.Messages.CCA());
+                    res.Add(CollectionExtensions.GetValueOrDefault(aumentarNumeros, Resources.Messages.bmg()) + Resources.Messages.CCA());
                 }
 
                 if (errores.Count > 0)
@@ -518,7 +518,7 @@ namespace MelteLor.Acabados
                 // Marking the number as taken keeps later rooms, and the loop above, from reusing
                 // it.
                 manuales.Add(siguiente);
-                porLetra[Resources.Messages.bmg()] = SystemHelpers.GetValueOrDefault(porLetra, Resources.Messages.bmg()) + 1;
+                porLetra[Resources.Messages.bmg()] = CollectionExtensions.GetValueOrDefault(porLetra, Resources.Messages.bmg()) + 1;
             }
 
             // An empty dictionary means no room was numbered.

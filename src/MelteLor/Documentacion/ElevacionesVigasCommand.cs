@@ -215,7 +215,7 @@ public partial class ElevacionesVigasCommand : ComandoSeguro
         {
             // The preselected title block is the type with the most instances. OrderByDescending
             // is stable, so a tie goes to the first type in collector order.
-            f.Lista(Messages.baQ(), Messages.baq(), cajetines.Cast<Element>().ToList(), Enumerable.Range(0, cajetines.Count).OrderByDescending(n => SystemHelpers.GetValueOrDefault(usoCaj, cajetines[n].Id)).First());
+            f.Lista(Messages.baQ(), Messages.baq(), cajetines.Cast<Element>().ToList(), Enumerable.Range(0, cajetines.Count).OrderByDescending(n => CollectionExtensions.GetValueOrDefault(usoCaj, cajetines[n].Id)).First());
             f.MostrarSi(Messages.baQ(), Messages.jj(), new[] { 1 });
             List<string> opcionesCaj = new List<string> { Messages.BHw() };
             opcionesCaj.AddRange(proyecto.Select(s => s.SheetNumber + Messages.Bql() + s.Name));
@@ -399,7 +399,7 @@ public partial class ElevacionesVigasCommand : ComandoSeguro
                     continue;
                 string s = p.AsString();
                 if (s != null && Regex.IsMatch(s.Trim(), Messages.baY()))
-                    cuenta[p.Definition.Name] = SystemHelpers.GetValueOrDefault(cuenta, p.Definition.Name) + 1;
+                    cuenta[p.Definition.Name] = CollectionExtensions.GetValueOrDefault(cuenta, p.Definition.Name) + 1;
             }
         }
         var mejor = cuenta.OrderByDescending(kv => kv.Value).FirstOrDefault();

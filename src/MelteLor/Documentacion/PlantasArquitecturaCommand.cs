@@ -261,7 +261,7 @@ namespace MelteLor.Documentacion
                                 {
                                     // Counts are accumulated per key across levels. A key seen for
                                     // the first time starts from 0.
-                                    numerados[kv.Key] = SystemHelpers.GetValueOrDefault<string, int>(numerados, kv.Key) + kv.Value;
+                                    numerados[kv.Key] = CollectionExtensions.GetValueOrDefault<string, int>(numerados, kv.Key) + kv.Value;
                                 }
                                 st.Commit();
                                 // The room list is rebuilt from the model after commit. Only rooms
@@ -299,7 +299,7 @@ namespace MelteLor.Documentacion
                 {
                     foreach (KeyValuePair<string, int> kv in CrearRoomsCommand.NumberRooms(doc, sinNombre, null))
                     {
-                        numerados[kv.Key] = SystemHelpers.GetValueOrDefault<string, int>(numerados, kv.Key) + kv.Value;
+                        numerados[kv.Key] = CollectionExtensions.GetValueOrDefault<string, int>(numerados, kv.Key) + kv.Value;
                     }
                 }
                 if (numerados.Count > 0)

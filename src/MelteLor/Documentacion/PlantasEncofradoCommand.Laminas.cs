@@ -357,7 +357,7 @@ namespace MelteLor.Documentacion
                 Floor losa = item.Item1;
                 Face cara = item.Item2;
                 IntersectionResult proyeccion = cara.Project(new XYZ(s.X, s.Y, t.Elevation));
-                if (proyeccion != null && Math.Abs(proyeccion.XYZPoint.Z - t.Elevation) < 1.3123359580052494 + SystemHelpers.GetValueOrDefault(t.sube, losa.Id))
+                if (proyeccion != null && Math.Abs(proyeccion.XYZPoint.Z - t.Elevation) < 1.3123359580052494 + CollectionExtensions.GetValueOrDefault(t.sube, losa.Id))
                 {
                     return (losa, cara, proyeccion.UVPoint);
                 }
@@ -372,7 +372,7 @@ namespace MelteLor.Documentacion
         private static XYZ FindJoistDirection(Floor s, XYZ t, ref FloorFaceSearch u)
         {
             Dictionary<int, (double, XYZ)> dictionary = new Dictionary<int, (double, XYZ)>();
-            foreach (var item in SystemHelpers.GetValueOrDefault(u.viguetas, s.Id) ?? new List<(XYZ, XYZ, XYZ, int)>())
+            foreach (var item in CollectionExtensions.GetValueOrDefault(u.viguetas, s.Id) ?? new List<(XYZ, XYZ, XYZ, int)>())
             {
                 XYZ origen = item.Item1;
                 XYZ direccion = item.Item2;

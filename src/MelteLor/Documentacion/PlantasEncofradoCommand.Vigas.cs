@@ -341,7 +341,7 @@ public partial class PlantasEncofradoCommand : ComandoSeguro
             var marca = GetElementMark(fi);
             // A beam's own mark wins; otherwise the name generated in normV is used, with bmz()
             // when no entry exists.
-            var prefijo = marca != null && marca.Length > 0 ? marca : SystemHelpers.GetValueOrFallback(normV, fi.Id, bmz());
+            var prefijo = marca != null && marca.Length > 0 ? marca : CollectionExtensions.GetValueOrDefault(normV, fi.Id, bmz());
             string etiqueta = string.Format(ble(), prefijo, dup, dpar);
             geo.MinPosition = todosLosPuntos.Min(p => geo.ProjectAlongDirection(p));
             geo.MaxPosition = todosLosPuntos.Max(p => geo.ProjectFromCenter(p));

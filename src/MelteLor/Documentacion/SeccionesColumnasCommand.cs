@@ -118,7 +118,7 @@ public partial class SeccionesColumnasCommand : Comun.ComandoSeguro
             // Preselects the title-block type with the most placed instances; on equal counts the
             // stable OrderByDescending keeps list order, so the earliest type wins.
             form.Lista(Messages.PlanoCajetin(), Messages.PlanoCajetinQ(), cajetines.Cast<Autodesk.Revit.DB.Element>().ToList(),
-                Enumerable.Range(0, cajetines.Count).OrderByDescending(i => global::App.Icons.SystemHelpers.GetValueOrDefault(usoCaj, cajetines[i].Id)).First());
+                Enumerable.Range(0, cajetines.Count).OrderByDescending(i => CollectionExtensions.GetValueOrDefault(usoCaj, cajetines[i].Id)).First());
             form.MostrarSi(Messages.PlanoCajetin(), Messages.SeccionesLaminas(), 1);
             var opciones = new List<string> { Messages.PlanoHojaNueva() };
             opciones.AddRange(hojasModelo.Select(h => h.SheetNumber + " — " + h.Name));
@@ -240,7 +240,7 @@ public partial class SeccionesColumnasCommand : Comun.ComandoSeguro
                         // Values are trimmed before the pattern test, and null strings never
                         // count.
                         if (v != null && System.Text.RegularExpressions.Regex.IsMatch(v.Trim(), Messages.SeccionesPatronCodigo()))
-                            conteo[p.Definition.Name] = global::App.Icons.SystemHelpers.GetValueOrDefault(conteo, p.Definition.Name) + 1;
+                            conteo[p.Definition.Name] = CollectionExtensions.GetValueOrDefault(conteo, p.Definition.Name) + 1;
                     }
         // The highest count wins; equal counts go to the name IsDefaultRoomName scores higher,
         // with type-identifier-like names scoring 2 and mark names 1.
@@ -341,7 +341,7 @@ public partial class SeccionesColumnasCommand : Comun.ComandoSeguro
                 string dn = doc.GetElement(r.GetTypeId()) is Autodesk.Revit.DB.Structure.RebarBarType rbt ? MelteLor.Instalaciones.RotulosRedCommand.FormatDiameter(rbt.BarModelDiameter) : Messages.RotuloSinDiametro();
                 // Counts bars, not sets: a set with Quantity 4 adds 4, and Math.Max makes a set
                 // reporting 0 still count once.
-                longs[dn] = global::App.Icons.SystemHelpers.GetValueOrDefault(longs, dn) + Math.Max(1, r.Quantity);                                          // contado en UNIDADES
+                longs[dn] = CollectionExtensions.GetValueOrDefault(longs, dn) + Math.Max(1, r.Quantity);                                          // contado en UNIDADES
             }
         }
         // Estribos: las barras del anfitrión que no van en vertical y tienen forma de estribo.

@@ -142,7 +142,7 @@ namespace MelteLor.Electricas
                     nuevo[t.Id] = std;
                     // GetValueOrDefault yields N = 0 for a new key, so N counts tubes per original
                     // name; for example, three tubes with the same original text give N = 3.
-                    propagados[cu.Trim()] = (std, SystemHelpers.GetValueOrDefault(propagados, cu.Trim()).N + 1);
+                    propagados[cu.Trim()] = (std, CollectionExtensions.GetValueOrDefault(propagados, cu.Trim()).N + 1);
                 }
                 // The panel part is everything after the first '/'; with no '/', IndexOf returns
                 // -1 and the whole name is taken.
@@ -150,7 +150,7 @@ namespace MelteLor.Electricas
                 // Panel parts absent from the detected codes are tallied only when codes exist, so
                 // an empty code set reports nothing.
                 if (codigos.Count > 0 && !codigos.Contains(panel))
-                    sobredimensionados[panel] = SystemHelpers.GetValueOrDefault(sobredimensionados, panel) + 1;
+                    sobredimensionados[panel] = CollectionExtensions.GetValueOrDefault(sobredimensionados, panel) + 1;
             }
 
             // Nombre vigente de un tubo: el corregido si lo hay, si no el del parámetro.
