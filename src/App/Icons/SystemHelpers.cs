@@ -71,10 +71,6 @@ namespace App.Icons
             ab = par.Value;
         }
 
-        // Empareja los elementos de dos secuencias en tuplas.
-        public static IEnumerable<(TA, TB)> ZipPairs<TA, TB>(this IEnumerable<TA> aa, IEnumerable<TB> ab) =>
-            aa.Zip(ab, (ac, ad) => (ac, ad));
-
         // `OrderByDescending(x => x.v).First()`
         public static T? MaxBy<T, TK>(this System.Collections.Generic.IEnumerable<T> lista, Func<T, TK> clave)  =>
             ExtremeBy(lista, clave, 1);

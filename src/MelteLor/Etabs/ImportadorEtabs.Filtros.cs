@@ -908,7 +908,7 @@ namespace MelteLor.Etabs
             internal bool IsCompatible(ValueTuple<string, double[]> x)
             {
                 return x.Item2.Length == Reference.Length &&
-                global::App.Icons.SystemHelpers.ZipPairs<double, double>(x.Item2, Reference)
+                Enumerable.Zip<double, double>(x.Item2, Reference)
                     .All(ImportadorEtabs.DelegateCache.PairDeviationWithinTest ??= new Func<ValueTuple<double, double>, bool>(DelegateCache.Instance.IsWithinTolerance));
             }
 
@@ -918,7 +918,7 @@ namespace MelteLor.Etabs
             /// </summary>
             internal double SumDifference(ValueTuple<string, double[]> x)
             {
-                return global::App.Icons.SystemHelpers.ZipPairs<double, double>(x.Item2, Reference)
+                return Enumerable.Zip<double, double>(x.Item2, Reference)
                     .Sum(ImportadorEtabs.DelegateCache.PairAbsDiffSelector ??= new Func<ValueTuple<double, double>, double>(DelegateCache.Instance.GetAbsDifference));
             }
         }
