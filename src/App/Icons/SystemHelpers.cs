@@ -95,14 +95,6 @@ namespace App.Icons
             return ad;
         }
 
-        // Devuelve el primer elemento que satisface el predicado o el valor de reserva si no se encuentra.
-        public static T FirstOrFallback<T>(this IEnumerable<T> aa, Func<T, bool> ab, T ac)
-        {
-            // The fallback is returned for an empty sequence as well as when nothing matches.
-            foreach (var ae in aa) if (ab(ae)) return ae;
-            return ac;
-        }
-
         // ─────────────── extensiones async C# clásico
 
         // Lee el contenido del `HttpContent` como string cancelando la operación si el token se cancela.

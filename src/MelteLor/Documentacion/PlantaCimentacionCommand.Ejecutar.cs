@@ -279,7 +279,7 @@ namespace MelteLor.Documentacion
 
                 // Automatic scale takes the first listed scale the context accepts, falling back
                 // to 1:200.
-                int escN = escalaForm > 0 ? escalaForm : SystemHelpers.FirstOrFallback(new[] { 50, 75, 100, 125, 150, 200 }, ctx.IsCropFitting, 200);
+                int escN = escalaForm > 0 ? escalaForm : Enumerable.FirstOrDefault(new[] { 50, 75, 100, 125, 150, 200 }, ctx.IsCropFitting, 200);
                 ctx.ViewPlan.Scale = escN;
                 doc.Regenerate();
                 LaminaVolumetria.SheetDrawer lv = new LaminaVolumetria.SheetDrawer(doc, ctx.ViewPlan);
