@@ -387,10 +387,6 @@ namespace Annotations
         {
             return (A_0 < A_1) ? A_1 : ((A_0 > A_2) ? A_2 : A_0);
         }
-        /// <summary>
-        /// False for NaN and for both infinities.
-        /// </summary>
-        public static bool IsFinite(double A_0) => !double.IsNaN(A_0) && !double.IsInfinity(A_0);
 
         /// <summary>
         /// Each span is copied to a string and handed to the matching framework Parse or TryParse,

@@ -21,10 +21,10 @@ namespace MelteLor
             double beamSoffit,
             double tolerance)
         {
-            if (!ValueHelpers.IsFinite(candidateBottom)
-                || !ValueHelpers.IsFinite(candidateTop)
-                || !ValueHelpers.IsFinite(beamSoffit)
-                || !ValueHelpers.IsFinite(tolerance)
+            if (!double.IsFinite(candidateBottom)
+                || !double.IsFinite(candidateTop)
+                || !double.IsFinite(beamSoffit)
+                || !double.IsFinite(tolerance)
                 || tolerance < 0.0
                 || candidateTop <= candidateBottom)
                 return false;

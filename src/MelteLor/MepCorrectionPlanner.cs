@@ -36,7 +36,7 @@ namespace MelteLor
         /// </summary>
         public MepCorrectionProposal Propose(IReadOnlyList<CurveElement> lines, PipeRunDefinition settings, double radiusMm)
         {
-            if (!ValueHelpers.IsFinite(radiusMm) || radiusMm < 100 || radiusMm > 2000) throw new InvalidOperationException(Localization.Text("CorrectionRadiusInvalid"));
+            if (!double.IsFinite(radiusMm) || radiusMm < 100 || radiusMm > 2000) throw new InvalidOperationException(Localization.Text("CorrectionRadiusInvalid"));
             MepRoutePreview original=new MepManagedRoute(_doc).Run(lines,settings,true);Original=original;if(original.Result.Errors.Count==0&&!original.Result.RolledBack)throw new InvalidOperationException(Localization.Text("CorrectionCalculatedNoConflict"));
             var conflicts=original.Result.Diagnostics.Where(d=>d.Title.StartsWith(Localization.Text("NetworkConflict"),StringComparison.Ordinal)).ToList();if(conflicts.Count==0)throw new InvalidOperationException(Localization.Text("CorrectionConflictAtomMissing"));
             // Splits with the larger of the join tolerance and the document's short-curve

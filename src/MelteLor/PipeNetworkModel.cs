@@ -283,11 +283,11 @@ namespace MelteLor
                 errors.Add("Pipe type is required.");
             if (LevelId == ElementId.InvalidElementId)
                 errors.Add("Reference level is required.");
-            if (!ValueHelpers.IsFinite(Diameter) || Diameter <= 0d)
+            if (!double.IsFinite(Diameter) || Diameter <= 0d)
                 errors.Add("Diameter must be a finite positive number.");
-            if (!ValueHelpers.IsFinite(JoinTolerance) || JoinTolerance < 0d)
+            if (!double.IsFinite(JoinTolerance) || JoinTolerance < 0d)
                 errors.Add("Join tolerance must be a finite non-negative number.");
-            if (!ValueHelpers.IsFinite(MaxAlignmentShift) || MaxAlignmentShift < 0d)
+            if (!double.IsFinite(MaxAlignmentShift) || MaxAlignmentShift < 0d)
                 errors.Add("Max migration must be a finite non-negative number.");
             return errors;
         }

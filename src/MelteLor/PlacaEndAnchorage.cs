@@ -74,16 +74,16 @@ namespace MelteLor
             // Lengths and embedment are checked only for enabled ends, while both side enums are
             // always checked. An undefined cast value therefore fails even with both ends off.
             // Embedment may be zero, but leg lengths must be strictly positive. Values that
-            // ValueHelpers.IsFinite rejects also fail.
+            // double.IsFinite rejects also fail.
             var messages = new List<string>();
-            if (BottomEnabled && (!ValueHelpers.IsFinite(BottomLength) || BottomLength <= 0))
+            if (BottomEnabled && (!double.IsFinite(BottomLength) || BottomLength <= 0))
                 messages.Add("Bottom anchor length must be positive.");
-            if (BottomEnabled && (!ValueHelpers.IsFinite(Embedment) || Embedment < 0))
+            if (BottomEnabled && (!double.IsFinite(Embedment) || Embedment < 0))
                 messages.Add("Base embedment cannot be negative.");
             if (!Enum.IsDefined(typeof(PlacaLegSide), BottomSide)
                 || !Enum.IsDefined(typeof(PlacaLegSide), TopSide))
                 messages.Add("The anchor foot must be Interior or Exterior.");
-            if (TopEnabled && (!ValueHelpers.IsFinite(TopLength) || TopLength <= 0))
+            if (TopEnabled && (!double.IsFinite(TopLength) || TopLength <= 0))
                 messages.Add("Top anchor length must be positive.");
             return messages;
         }
@@ -108,7 +108,7 @@ namespace MelteLor
             // For example, a bottom of 0 ft with 0.5 ft embedment puts the foot at -0.5 ft. The
             // top must lie strictly above the foot.
             double zFoot = bottom - embedment;
-            if (!ValueHelpers.IsFinite(zFoot) || !ValueHelpers.IsFinite(top) || top <= zFoot)
+            if (!double.IsFinite(zFoot) || !double.IsFinite(top) || top <= zFoot)
                 throw new System.InvalidOperationException(
                     "The anchorage path has no valid vertical segment.");
 

@@ -140,7 +140,7 @@ public sealed class PlacaRebarDefinition
         // needs at least one sketch.
         if (Sketches.Count > 0 && Sketches.Values.All(s => s.Ties.All(t => t.Distribution != null)))
         {
-            if (Options.CoverOverride is { } sketchCover && (!ValueHelpers.IsFinite(sketchCover) || sketchCover < Units.CmToFeet(0.5)))
+            if (Options.CoverOverride is { } sketchCover && (!double.IsFinite(sketchCover) || sketchCover < Units.CmToFeet(0.5)))
                 issues.Add("El recubrimiento debe ser finito y de 0.5 cm como mínimo.");
             return issues;
         }

@@ -273,11 +273,11 @@ namespace MelteLor {
             Elevation.Height = height;
             // The model's embedment is in cm and is divided by 30.48 into the elevation units,
             // then clamped at zero; the bottom placa's resolved anchorage may enlarge it below.
-            double bottomAnchor = _model.Anchorage.BottomEnabled && ValueHelpers.IsFinite(_model.Anchorage.EmbedmentCm)
+            double bottomAnchor = _model.Anchorage.BottomEnabled && double.IsFinite(_model.Anchorage.EmbedmentCm)
                 ? Math.Max(0, _model.Anchorage.EmbedmentCm / 30.48) : 0;
             try {
                 PlacaEndAnchorage sample = _model.BuildDefinition().Anchorage.ParaPlaca(stack.Placas[0].ElementId);
-                if (sample.BottomEnabled && ValueHelpers.IsFinite(sample.Embedment)) {
+                if (sample.BottomEnabled && double.IsFinite(sample.Embedment)) {
                     bottomAnchor = Math.Max(bottomAnchor, sample.Embedment);
                 }
             } catch (InvalidOperationException) {

@@ -41,7 +41,7 @@ public static class SectionRowMirror
         if (source.Count < 2) {error = Resources.Messages.Tk();return Array.Empty<SketchBar>();}
         // A non-finite target, or one closer than DuplicateTolerance to the current row, is
         // refused.
-        if (!ValueHelpers.IsFinite(targetV) || Math.Abs(targetV - source[0].VerticalPosition) < DuplicateTolerance) {error = Resources.Messages.TL();return Array.Empty<SketchBar>();}
+        if (!double.IsFinite(targetV) || Math.Abs(targetV - source[0].VerticalPosition) < DuplicateTolerance) {error = Resources.Messages.TL();return Array.Empty<SketchBar>();}
         var clones=source.Select(c => {var clone=c.Clone();clone.VerticalPosition=targetV;return clone;}).ToList();
         foreach(var bar in clones)
         {

@@ -50,8 +50,8 @@ namespace MelteLor
 
         public IReadOnlyList<StirrupRun> Solve(double hostBottom, double hostTop, double cover, double diameter)
         {
-            if (!ValueHelpers.IsFinite(BottomOffsetCm) || !ValueHelpers.IsFinite(TopOffsetCm) || !ValueHelpers.IsFinite(SpacingCm)
-                || !ValueHelpers.IsFinite(hostBottom) || !ValueHelpers.IsFinite(hostTop) || !ValueHelpers.IsFinite(diameter)
+            if (!double.IsFinite(BottomOffsetCm) || !double.IsFinite(TopOffsetCm) || !double.IsFinite(SpacingCm)
+                || !double.IsFinite(hostBottom) || !double.IsFinite(hostTop) || !double.IsFinite(diameter)
                 || diameter < 0 || BottomOffsetCm < 0 || TopOffsetCm < 0 || SpacingCm <= 0)
                 throw new InvalidOperationException("Rozteč a vzdálenosti musí být kladná konečná čísla.");
             // Offsets are in centimetres and become feet, so with hostBottom 0 and a 5 cm offset
@@ -65,8 +65,8 @@ namespace MelteLor
             // branch.
             if (Variable && !TieSpacingFormula.TryParse(Formula, out parsed, out string formulaError))
                 throw new InvalidOperationException(formulaError);
-            if (Variable && (!ValueHelpers.IsFinite(parsed.RemainderSpacing)
-                || parsed.Zones.Any(z => !ValueHelpers.IsFinite(z.Spacing))))
+            if (Variable && (!double.IsFinite(parsed.RemainderSpacing)
+                || parsed.Zones.Any(z => !double.IsFinite(z.Spacing))))
                 throw new InvalidOperationException("Proměnná rozteč i zóny musí být konečná čísla.");
             if (Variable)
             {

@@ -62,12 +62,12 @@ namespace MelteLor
             var errors = new List<string>();
             // A NaN, infinite, zero or negative slope is rejected here; NaN also fails the later
             // comparison with 25, so it yields only this message.
-            if (!ValueHelpers.IsFinite(Percent) || Percent <= 0.0)
+            if (!double.IsFinite(Percent) || Percent <= 0.0)
                 errors.Add(Messages.SlopePercent);
 
             // Only a supplied elevation is checked; when it is absent, the planner uses the outlet
             // node's own Z.
-            if (OutletElevation is { } invert && !ValueHelpers.IsFinite(invert))
+            if (OutletElevation is { } invert && !double.IsFinite(invert))
                 errors.Add(Messages.OutletElevation);
 
             // Upper bound on the slope: 30 passes the first check and lands here, with its value

@@ -75,7 +75,7 @@ namespace App.Icons
                 var actual = lp > 1e-09 ? (q.Z - p.Z) / lp : double.NaN;
                 // The tolerance 0.0001 is an absolute slope difference, which is 0.01 percentage
                 // points. The message shows both slopes as percentages.
-                if (!ValueHelpers.IsFinite(actual) || System.Math.Abs(actual - expected) > 0.0001)
+                if (!double.IsFinite(actual) || System.Math.Abs(actual - expected) > 0.0001)
                     Issue((p + q) / 2, new[] { segment.SourceId }, "管段坡度与设计不一致", $"实测 {actual * 100:F2}%，期望 {expected * 100:F2}%", ref result);
             }
         }
