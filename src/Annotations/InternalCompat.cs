@@ -400,8 +400,6 @@ namespace Annotations
         public static bool TryParseLong(ReadOnlySpan<char> A_0, out long A_1) { return long.TryParse(A_0.ToString(), out A_1); }
         public static bool TryParseLong(ReadOnlySpan<char> A_0, NumberStyles A_1, IFormatProvider formato, out long A_2) { return long.TryParse(A_0.ToString(), A_1, formato, out A_2); }
 
-        public static Encoding Latin1Encoding() => Encoding.GetEncoding(28591);
-
         public static string ToHexString(byte[] A_0)
         {
             var hex = new StringBuilder(A_0.Length * 2);

@@ -222,7 +222,7 @@ namespace App.Icons
         {
             byte[] bytes = File.ReadAllBytes(ruta);
             try { return new UTF8Encoding(false, true).GetString(bytes).Split('\n'); }
-            catch (DecoderFallbackException) { return ValueHelpers.Latin1Encoding().GetString(bytes).Split('\n'); }
+            catch (DecoderFallbackException) { return Encoding.Latin1.GetString(bytes).Split('\n'); }
         }
 
         private void ActualizarSelectorPunto()
