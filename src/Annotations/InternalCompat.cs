@@ -408,12 +408,6 @@ namespace Annotations
             foreach (var b in A_0) { hex.Append(b.ToString(Resources.Messages.HexByteFormat(), CultureInfo.InvariantCulture)); }
             return hex.ToString();
         }
-
-        public static byte[] ComputeSha1(byte[] A_0)
-        {
-            // Returns the 20-byte SHA-1 hash and disposes the algorithm after this one use.
-            using (var sha1 = SHA1.Create()) { return sha1.ComputeHash(A_0); }
-        }
     }
 }
 

@@ -180,7 +180,7 @@ public static partial class AlturasGoogle
   {
     // Sixteen hex characters of the URL's SHA-1 name the header file and the block files, so every
     // tile gets its own set of cache files.
-    var id = ValueHelpers.ToHexString(ValueHelpers.ComputeSha1(Encoding.UTF8.GetBytes(t.Url))).Substring(0, 16);
+    var id = ValueHelpers.ToHexString(System.Security.Cryptography.SHA1.HashData(Encoding.UTF8.GetBytes(t.Url))).Substring(0, 16);
     long bytes = 0;
     byte[] tif;
     // Fetches the first 128 KiB in one request, expecting the header, the directory and the offset

@@ -161,7 +161,7 @@ public static class HuellasMicrosoft
         // The name joins the QuadKey with the first 10 hex characters of the URL's SHA-1. A
         // changed URL for the same tile therefore gets a new file instead of reusing an old one.
         var nombre = fila.QuadKey + Messages.wg()
-            + ValueHelpers.ToHexString(ValueHelpers.ComputeSha1(System.Text.Encoding.UTF8.GetBytes(fila.Url))).Substring(0, 10) + Messages.bsQ();
+            + ValueHelpers.ToHexString(System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(fila.Url))).Substring(0, 10) + Messages.bsQ();
         var localPath = Path.Combine(HuellasMicrosoft.Carpeta, nombre);
         // An existing file counts as complete, which holds because DescargarArchivoAsync only
         // moves a finished download into place.

@@ -122,7 +122,7 @@ namespace MelteLor.Ubicacion
         /// <summary>Nombre de archivo a partir del SHA-1 de la consulta: evita casar la consulta entera en el nombre.</summary>
         private static string RutaCache(string consulta)
         {
-            byte[] hash = global::Annotations.ValueHelpers.ComputeSha1(Encoding.UTF8.GetBytes(consulta));
+            byte[] hash = System.Security.Cryptography.SHA1.HashData(Encoding.UTF8.GetBytes(consulta));
             string carpeta = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Rentedor", "cache-osm");
             Directory.CreateDirectory(carpeta);
             return Path.Combine(carpeta, global::Annotations.ValueHelpers.ToHexString(hash) + ".json");
