@@ -2098,7 +2098,7 @@ namespace MelteLor.Ia.Familias
             private static Guid GuidFor(string nombre, ForgeTypeId spec)
             {
                 // MD5 yields exactly 16 bytes, which is the length the Guid constructor requires.
-                return new Guid(global::App.Icons.Md5Hasher.ComputeMd5(Encoding.UTF8.GetBytes(Resources.Messages.aJK() + nombre + Resources.Messages.nK() + spec.TypeId)));
+                return new Guid(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(Resources.Messages.aJK() + nombre + Resources.Messages.nK() + spec.TypeId)));
             }
 
             public void Dispose()
