@@ -392,7 +392,6 @@ namespace Annotations
         /// Each span is copied to a string and handed to the matching framework Parse or TryParse,
         /// so culture, styles and exceptions behave exactly as those methods do.
         /// </summary>
-        public static bool TryParseDouble(ReadOnlySpan<char> A_0, NumberStyles A_1, IFormatProvider formato, out double A_2) { return double.TryParse(A_0.ToString(), A_1, formato, out A_2); }
         public static double ParseDouble(ReadOnlySpan<char> A_0, NumberStyles A_1, IFormatProvider formato) { return double.Parse(A_0.ToString(), A_1, formato); }
         public static bool TryParseInt(ReadOnlySpan<char> A_0, out int A_1) { return int.TryParse(A_0.ToString(), out A_1); }
         public static bool TryParseInt(ReadOnlySpan<char> A_0, NumberStyles A_1, IFormatProvider formato, out int A_2) { return int.TryParse(A_0.ToString(), A_1, formato, out A_2); }

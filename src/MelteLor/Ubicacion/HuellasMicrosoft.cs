@@ -253,8 +253,8 @@ public static class HuellasMicrosoft
                     // line whose first point falls outside is skipped even if other points fall
                     // inside. Text parsing avoids building a full document for every line.
                     if (bIdx >= 0
-                        && ValueHelpers.TryParseDouble(text.AsSpan(iIdx, cIdx - iIdx), NumberStyles.Float, CultureInfo.InvariantCulture, out var byl)
-                        && ValueHelpers.TryParseDouble(text.AsSpan(cIdx + 1, bIdx - cIdx - 1), NumberStyles.Float, CultureInfo.InvariantCulture, out var bxl)
+                        && double.TryParse(text.AsSpan(iIdx, cIdx - iIdx), NumberStyles.Float, CultureInfo.InvariantCulture, out var byl)
+                        && double.TryParse(text.AsSpan(cIdx + 1, bIdx - cIdx - 1), NumberStyles.Float, CultureInfo.InvariantCulture, out var bxl)
                         && bxl >= caja.Item1 && bxl <= caja.Item3
                         && byl >= caja.Item2 && byl <= caja.Item4)
                     {
