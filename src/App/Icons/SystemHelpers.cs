@@ -1,7 +1,7 @@
 /*
  * Supplies static helpers and extension methods that give code on an older runtime the
- * conveniences of newer ones: random bytes, file moves, string splitting and replacing, dictionary
- * and sequence lookups, cancellable HTTP reads, stream writes, killing processes, argument
+ * conveniences of newer ones: string splitting and replacing, sequence
+ * lookups, cancellable HTTP reads, stream writes, killing processes, argument
  * quoting, EC key import and signature checks. The helpers are independent of each other, except
  * that ExtremeBy backs MaxBy and MinBy, Contiene backs ImportEcPublicKey, and the nested
  * ArgumentCollection backs CreateArgumentList. The only state anywhere is an ArgumentCollection's
