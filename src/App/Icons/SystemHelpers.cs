@@ -1,12 +1,11 @@
 /*
  * Supplies static helpers and extension methods that give code on an older runtime the
- * conveniences of newer ones: string splitting and replacing, sequence
- * lookups, cancellable HTTP reads, stream writes, killing processes, argument
+ * conveniences of newer ones: string replacing, cancellable HTTP reads, stream writes, argument
  * quoting, EC key import and signature checks. The helpers are independent of each other, except
- * that ExtremeBy backs MaxBy and MinBy, Contiene backs ImportEcPublicKey, and the nested
- * ArgumentCollection backs CreateArgumentList. The only state anywhere is an ArgumentCollection's
- * reference to the ProcessStartInfo whose Arguments string it extends. Error messages, the
- * separator, the quote prefix and the external command all come from Resources.Messages.
+ * that Contiene backs ImportEcPublicKey and the nested ArgumentCollection backs
+ * CreateArgumentList. The only state anywhere is an ArgumentCollection's reference to the
+ * ProcessStartInfo whose Arguments string it extends. Error messages, the separator and the
+ * quote prefix all come from Resources.Messages.
  */
 #nullable enable
 using System;
@@ -15,7 +14,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -23,22 +21,7 @@ namespace App.Icons
 {
     static class SystemHelpers
     {
-        // ─────────────── utilidades básicas
-
-        // Versión genérica de Enum.IsDefined.
-        public static Boolean IsEnumDefined<TEnum>(TEnum aa) where TEnum : struct, Enum
-            => Enum.IsDefined(typeof(TEnum), aa);
-
-        // Crea una instancia del tipo sin ejecutar ningún constructor.
-        public static Object CreateUninitializedObject(Type aa) => FormatterServices.GetUninitializedObject(aa);
-
         // ─────────────── helpers de String
-
-        /// <summary>
-        /// The last element holds the unsplit remainder, so "a=b=c" with '=' and a count of 2 gives
-        /// ["a","b=c"].
-        /// </summary>
-        public static String[] SplitLimited(this String aa, Char ab, Int32 ac, StringSplitOptions ad = StringSplitOptions.None) => aa.Split(new[] { ab }, ac, ad);
 
         // Reemplaza todas las apariciones usando el comparador indicado.
         public static String ReplaceWithComparison(this String aa, String ab, String? nuevo, StringComparison ac)
@@ -59,40 +42,6 @@ namespace App.Icons
             }
             // The text after the last match, or all of it if nothing matched, is copied unchanged.
             return ad.Append(aa, ae, aa.Length - ae).ToString();
-        }
-
-        // ─────────────── helpers de diccionarios y secuencias
-
-        // Carga los valores de la entrada en variables con a mano.
-        public static void Deconstruct<TK, TV>(this System.Collections.Generic.KeyValuePair<TK, TV> par, out TK aa, out TV ab)
-        {
-            // This lets a foreach over a dictionary unpack each entry as (key, value).
-            aa = par.Key;
-            ab = par.Value;
-        }
-
-        // `OrderByDescending(x => x.v).First()`
-        public static T? MaxBy<T, TK>(this System.Collections.Generic.IEnumerable<T> lista, Func<T, TK> clave)  =>
-            ExtremeBy(lista, clave, 1);
-
-        // `OrderBy(x => x.v).First()`
-        public static T? MinBy<T, TK>(this System.Collections.Generic.IEnumerable<T> lista, Func<T, TK> clave)  =>
-            ExtremeBy(lista, clave, -1);
-
-        // Extrae el elemento mínimo o máximo de la secuencia por clave en una sola pasada.
-        static T? ExtremeBy<T, TK>(System.Collections.Generic.IEnumerable<T> lista, Func<T, TK> clave, Int32 aa)
-        {
-            var ab = Comparer<TK>.Default;
-            using var ac = lista.GetEnumerator();
-            // An empty sequence returns default (null or zero) instead of throwing.
-            if (!ac.MoveNext()) return default;
-            var ad = ac.Current; var ae = clave(ad);
-            // The multiplier aa (1 for MaxBy, -1 for MinBy) flips the comparison. Only a strictly
-            // better key replaces the current pick, so ties keep the earliest element. With keys
-            // 3, 5, 5, MaxBy returns the first element with 5. Each key is computed once per
-            // element.
-            while (ac.MoveNext()) { var ag = clave(ac.Current); if (aa * ab.Compare(ag, ae) > 0) { ad = ac.Current; ae = ag; } }
-            return ad;
         }
 
         // ─────────────── extensiones async C# clásico
@@ -143,27 +92,6 @@ namespace App.Icons
                 return aa.WriteAsync(ac.Array!, ac.Offset, ac.Count, ab);
             var ad = buffer.ToArray();
             return aa.WriteAsync(ad, 0, ad.Length, ab);
-        }
-
-        // Process.Kill(entireProcessTree) no existe en el Framework: se lanza un comando
-        // externo que termina el árbol y, si el proceso sigue vivo, se llama a Process.Kill().
-        public static void KillProcessTree(this Process aa, Boolean ab)
-        {
-            // Without tree mode, only this process is killed.
-            if (!ab) { aa.Kill(); return; }
-            try
-            {
-                // The command and its argument prefix come from resources, with the target's Id
-                // appended. Shell execution is off and no window is created.
-                using var ac = Process.Start(new ProcessStartInfo(Resources.Messages.hP(), Resources.Messages.hp() + aa.Id) { CreateNoWindow = true, UseShellExecute = false });
-                // The wait is up to 5000 ms. The method continues even if the command is still
-                // running.
-                ac?.WaitForExit(5000);
-            }
-            catch { }
-            // The fallback kills only the root process, and only if the tree command left it
-            // alive.
-            if (!aa.HasExited) aa.Kill();
         }
 
         // ArgumentList no existe en el Framework: colección que añade cada argumento
