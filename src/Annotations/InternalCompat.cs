@@ -4,8 +4,7 @@
  * exception of Revit's own type through reflection. Extension methods report that custom stirrup
  * spacing cannot be created and expose property-line loops. AssemblyLoader hooks assembly
  * resolution and loads a native library, and it only helps loads that happen after its handler is
- * attached. The rest are small value helpers for clamping, parsing spans through strings, hex
- * formatting and SHA-1 hashing.
+ * attached. The rest are small value helpers for clamping and hex formatting.
  */
 using System;
 using System.Collections.Generic;
@@ -387,17 +386,6 @@ namespace Annotations
         {
             return (A_0 < A_1) ? A_1 : ((A_0 > A_2) ? A_2 : A_0);
         }
-
-        /// <summary>
-        /// Each span is copied to a string and handed to the matching framework Parse or TryParse,
-        /// so culture, styles and exceptions behave exactly as those methods do.
-        /// </summary>
-        public static double ParseDouble(ReadOnlySpan<char> A_0, NumberStyles A_1, IFormatProvider formato) { return double.Parse(A_0.ToString(), A_1, formato); }
-        public static bool TryParseInt(ReadOnlySpan<char> A_0, out int A_1) { return int.TryParse(A_0.ToString(), out A_1); }
-        public static bool TryParseInt(ReadOnlySpan<char> A_0, NumberStyles A_1, IFormatProvider formato, out int A_2) { return int.TryParse(A_0.ToString(), A_1, formato, out A_2); }
-        public static int ParseInt(ReadOnlySpan<char> A_0) { return int.Parse(A_0.ToString()); }
-        public static bool TryParseLong(ReadOnlySpan<char> A_0, out long A_1) { return long.TryParse(A_0.ToString(), out A_1); }
-        public static bool TryParseLong(ReadOnlySpan<char> A_0, NumberStyles A_1, IFormatProvider formato, out long A_2) { return long.TryParse(A_0.ToString(), A_1, formato, out A_2); }
 
         public static string ToHexString(byte[] A_0)
         {
