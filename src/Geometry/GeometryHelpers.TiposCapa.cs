@@ -54,9 +54,9 @@ internal static partial class GeometryHelpers
     /// </summary>
     public static bool MatchesNameSpec(string nombre, string palabras)
     {
-        // True only when nombre has no '+' and every piece that SplitAndTrim returns for palabras occurs
+        // True only when nombre has no '+' and every piece that Split returns for palabras occurs
         // somewhere in nombre; the '+' check runs first, so the word checks are skipped when it fails.
-        return !nombre.Contains('+') && SystemHelpers.SplitAndTrim(palabras, ' ', StringSplitOptions.RemoveEmptyEntries).All(p => nombre.Contains(p));
+        return !nombre.Contains('+') && palabras.Split(' ', StringSplitOptions.RemoveEmptyEntries).All(p => nombre.Contains(p));
     }
     #endregion
 

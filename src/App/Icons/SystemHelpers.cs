@@ -1,12 +1,11 @@
 /*
  * Supplies static helpers and extension methods that give code on an older runtime the
- * conveniences of newer ones: random bytes, file moves, string splitting and replacing, dictionary
- * and sequence lookups, cancellable HTTP reads, stream writes, killing processes, argument
+ * conveniences of newer ones: string replacing, cancellable HTTP reads, stream writes, argument
  * quoting, EC key import and signature checks. The helpers are independent of each other, except
- * that ExtremeBy backs MaxBy and MinBy, Contiene backs ImportEcPublicKey, and the nested
- * ArgumentCollection backs CreateArgumentList. The only state anywhere is an ArgumentCollection's
- * reference to the ProcessStartInfo whose Arguments string it extends. Error messages, the
- * separator, the quote prefix and the external command all come from Resources.Messages.
+ * that Contiene backs ImportEcPublicKey and the nested ArgumentCollection backs
+ * CreateArgumentList. The only state anywhere is an ArgumentCollection's reference to the
+ * ProcessStartInfo whose Arguments string it extends. Error messages, the separator and the
+ * quote prefix all come from Resources.Messages.
  */
 #nullable enable
 using System;
@@ -15,7 +14,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -23,68 +21,7 @@ namespace App.Icons
 {
     static class SystemHelpers
     {
-        // ─────────────── utilidades básicas
-
-        // Bytes aleatorios criptográficamente seguros.
-        public static byte[] GenerateRandomBytes(int aa)
-        {
-            // A length of zero gives an empty array, and a negative length throws when the array
-            // is created.
-            var ab = new byte[aa];
-            // The using declaration disposes the generator when the method returns, after the
-            // buffer is filled.
-            using var ac = System.Security.Cryptography.RandomNumberGenerator.Create();
-            ac.GetBytes(ab);
-            return ab;
-        }
-
-        public static int GetProcessId()
-        {
-            // Id is read before the Process object is disposed at the end of the method.
-            using var aa = System.Diagnostics.Process.GetCurrentProcess();
-            return aa.Id;
-        }
-
-        // Versión genérica de Enum.IsDefined.
-        public static Boolean IsEnumDefined<TEnum>(TEnum aa) where TEnum : struct, Enum
-            => Enum.IsDefined(typeof(TEnum), aa);
-
-        // Equivalente a File.Move(origen, destino, overwrite).
-        public static void MoveFileReplacing(String aa, String ab, Boolean ac)
-        {
-            // The destination is deleted only when overwriting is requested, so with ac false an
-            // existing destination makes File.Move throw. Between the delete and the move, neither
-            // file is at the destination path.
-            if (ac && File.Exists(ab)) File.Delete(ab);
-            File.Move(aa, ab);
-        }
-
-        // Crea una instancia del tipo sin ejecutar ningún constructor.
-        public static Object CreateUninitializedObject(Type aa) => FormatterServices.GetUninitializedObject(aa);
-
         // ─────────────── helpers de String
-
-        // StringSplitOptions.TrimEntries = 2 (System.StringSplitOptions de .NET Core).
-        // En .NET Framework no existe; polyfilleamos para código compartido.
-        public static StringSplitOptions GetTrimOptions() => (StringSplitOptions)2;
-
-        // Split por un carácter que respeta TrimEntries y RemoveEmptyEntries.
-        public static String[] SplitAndTrim(this String aa, Char ab, StringSplitOptions ac)
-        {
-            // Flag 2 is tested as a bit, and empty entries are checked after trimming. With both
-            // flags, "a, ,b" split on ',' gives ["a","b"]. With only RemoveEmptyEntries, the " "
-            // entry is kept.
-            var ad = (ac & (StringSplitOptions) 2) != 0;  // TrimEntries
-            var ae = (ac & StringSplitOptions.RemoveEmptyEntries) != 0;
-            var af = new List<String>();
-            foreach (var ai in aa.Split(ab)) { var aj = ad ? ai.Trim() : ai; if (ae && aj.Length == 0) continue; af.Add(aj); }
-            return af.ToArray();
-        }
-        /// <summary>
-        /// The last element holds the unsplit remainder, so "a=b=c" with '=' and a count of 2 gives
-        /// ["a","b=c"].
-        /// </summary>
-        public static String[] SplitLimited(this String aa, Char ab, Int32 ac, StringSplitOptions ad = StringSplitOptions.None) => aa.Split(new[] { ab }, ac, ad);
 
         // Reemplaza todas las apariciones usando el comparador indicado.
         public static String ReplaceWithComparison(this String aa, String ab, String? nuevo, StringComparison ac)
@@ -105,69 +42,6 @@ namespace App.Icons
             }
             // The text after the last match, or all of it if nothing matched, is copied unchanged.
             return ad.Append(aa, ae, aa.Length - ae).ToString();
-        }
-
-        // ─────────────── helpers de diccionarios y secuencias
-
-        // Carga los valores de la entrada en variables con a mano.
-        public static void Deconstruct<TK, TV>(this System.Collections.Generic.KeyValuePair<TK, TV> par, out TK aa, out TV ab)
-        {
-            // This lets a foreach over a dictionary unpack each entry as (key, value).
-            aa = par.Key;
-            ab = par.Value;
-        }
-
-        // Obtiene el valor de la clave en el diccionario o `default` si no existe.
-        public static TV? GetValueOrDefault<TK, TV>(this IReadOnlyDictionary<TK, TV> d, TK clave) =>
-            d.TryGetValue(clave, out var aa) == false ? default : aa;
-
-        // Obtiene el valor del diccionario o #2 si no existe.
-        public static TV GetValueOrFallback<TK, TV>(this IReadOnlyDictionary<TK, TV> aa, TK ab, TV ac) =>
-            aa.TryGetValue(ab, out var ad) == false ? ac : ad;
-
-        // Empareja los elementos de dos secuencias en tuplas.
-        public static IEnumerable<(TA, TB)> ZipPairs<TA, TB>(this IEnumerable<TA> aa, IEnumerable<TB> ab) =>
-            aa.Zip(ab, (ac, ad) => (ac, ad));
-
-        // `OrderByDescending(x => x.v).First()`
-        public static T? MaxBy<T, TK>(this System.Collections.Generic.IEnumerable<T> lista, Func<T, TK> clave)  =>
-            ExtremeBy(lista, clave, 1);
-
-        // `OrderBy(x => x.v).First()`
-        public static T? MinBy<T, TK>(this System.Collections.Generic.IEnumerable<T> lista, Func<T, TK> clave)  =>
-            ExtremeBy(lista, clave, -1);
-
-        // Extrae el elemento mínimo o máximo de la secuencia por clave en una sola pasada.
-        static T? ExtremeBy<T, TK>(System.Collections.Generic.IEnumerable<T> lista, Func<T, TK> clave, Int32 aa)
-        {
-            var ab = Comparer<TK>.Default;
-            using var ac = lista.GetEnumerator();
-            // An empty sequence returns default (null or zero) instead of throwing.
-            if (!ac.MoveNext()) return default;
-            var ad = ac.Current; var ae = clave(ad);
-            // The multiplier aa (1 for MaxBy, -1 for MinBy) flips the comparison. Only a strictly
-            // better key replaces the current pick, so ties keep the earliest element. With keys
-            // 3, 5, 5, MaxBy returns the first element with 5. Each key is computed once per
-            // element.
-            while (ac.MoveNext()) { var ag = clave(ac.Current); if (aa * ab.Compare(ag, ae) > 0) { ad = ac.Current; ae = ag; } }
-            return ad;
-        }
-
-        // Filtra la secuencia eliminando elementos con claves ya vistas.
-        public static IEnumerable<T> DistinctBy<T, TK>(this IEnumerable<T> aa, Func<T, TK> ab)
-        {
-            // The method is deferred, so a fresh set is built on each enumeration, and the first
-            // element with each key is the one kept.
-            var ac = new HashSet<TK>();
-            foreach (var ae in aa) if (ac.Add(ab(ae))) yield return ae;
-        }
-
-        // Devuelve el primer elemento que satisface el predicado o #2 si no se encuentra.
-        public static T FirstOrFallback<T>(this IEnumerable<T> aa, Func<T, bool> ab, T ac)
-        {
-            // The fallback is returned for an empty sequence as well as when nothing matches.
-            foreach (var ae in aa) if (ab(ae)) return ae;
-            return ac;
         }
 
         // ─────────────── extensiones async C# clásico
@@ -218,27 +92,6 @@ namespace App.Icons
                 return aa.WriteAsync(ac.Array!, ac.Offset, ac.Count, ab);
             var ad = buffer.ToArray();
             return aa.WriteAsync(ad, 0, ad.Length, ab);
-        }
-
-        // Process.Kill(entireProcessTree) no existe en el Framework: se lanza un comando
-        // externo que termina el árbol y, si el proceso sigue vivo, se llama a Process.Kill().
-        public static void KillProcessTree(this Process aa, Boolean ab)
-        {
-            // Without tree mode, only this process is killed.
-            if (!ab) { aa.Kill(); return; }
-            try
-            {
-                // The command and its argument prefix come from resources, with the target's Id
-                // appended. Shell execution is off and no window is created.
-                using var ac = Process.Start(new ProcessStartInfo(Resources.Messages.hP(), Resources.Messages.hp() + aa.Id) { CreateNoWindow = true, UseShellExecute = false });
-                // The wait is up to 5000 ms. The method continues even if the command is still
-                // running.
-                ac?.WaitForExit(5000);
-            }
-            catch { }
-            // The fallback kills only the root process, and only if the tree command left it
-            // alive.
-            if (!aa.HasExited) aa.Kill();
         }
 
         // ArgumentList no existe en el Framework: colección que añade cada argumento

@@ -357,7 +357,7 @@ namespace MelteLor.Documentacion
                 Floor losa = par.Item1;
                 Face cara = par.Item2;
                 IntersectionResult proyeccion = cara.Project(new XYZ(punto.X, punto.Y, busqueda.Elevation));
-                if (proyeccion != null && Math.Abs(proyeccion.XYZPoint.Z - busqueda.Elevation) < 1.3123359580052494 + SystemHelpers.GetValueOrDefault(busqueda.sube, losa.Id))
+                if (proyeccion != null && Math.Abs(proyeccion.XYZPoint.Z - busqueda.Elevation) < 1.3123359580052494 + CollectionExtensions.GetValueOrDefault(busqueda.sube, losa.Id))
                 {
                     return (losa, cara, proyeccion.UVPoint);
                 }
@@ -372,7 +372,7 @@ namespace MelteLor.Documentacion
         private static XYZ FindJoistDirection(Floor losa, XYZ punto, ref FloorFaceSearch busqueda)
         {
             Dictionary<int, (double, XYZ)> votos = new Dictionary<int, (double, XYZ)>();
-            foreach (var banda in SystemHelpers.GetValueOrDefault(busqueda.viguetas, losa.Id) ?? new List<(XYZ, XYZ, XYZ, int)>())
+            foreach (var banda in CollectionExtensions.GetValueOrDefault(busqueda.viguetas, losa.Id) ?? new List<(XYZ, XYZ, XYZ, int)>())
             {
                 XYZ origen = banda.Item1;
                 XYZ direccion = banda.Item2;

@@ -161,7 +161,7 @@ public static class HuellasMicrosoft
         // The name joins the QuadKey with the first 10 hex characters of the URL's SHA-1. A
         // changed URL for the same tile therefore gets a new file instead of reusing an old one.
         var nombre = fila.QuadKey + Messages.wg()
-            + ValueHelpers.ToHexString(ValueHelpers.ComputeSha1(System.Text.Encoding.UTF8.GetBytes(fila.Url))).Substring(0, 10) + Messages.bsQ();
+            + ValueHelpers.ToHexString(System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(fila.Url))).Substring(0, 10) + Messages.bsQ();
         var localPath = Path.Combine(HuellasMicrosoft.Carpeta, nombre);
         // An existing file counts as complete, which holds because DescargarArchivoAsync only
         // moves a finished download into place.
@@ -214,7 +214,7 @@ public static class HuellasMicrosoft
         }
         // The finished file replaces any earlier file at destino only after the streams above are
         // closed.
-        SystemHelpers.MoveFileReplacing(parcial, destino, true);
+        File.Move(parcial, destino, true);
     }
 
     private static List<HuellasMicrosoft.Huella> LeerArchivo(string archivo, ValueTuple<double, double, double, double> caja, CancellationToken ct)
@@ -253,8 +253,8 @@ public static class HuellasMicrosoft
                     // line whose first point falls outside is skipped even if other points fall
                     // inside. Text parsing avoids building a full document for every line.
                     if (bIdx >= 0
-                        && ValueHelpers.TryParseDouble(text.AsSpan(iIdx, cIdx - iIdx), NumberStyles.Float, CultureInfo.InvariantCulture, out var byl)
-                        && ValueHelpers.TryParseDouble(text.AsSpan(cIdx + 1, bIdx - cIdx - 1), NumberStyles.Float, CultureInfo.InvariantCulture, out var bxl)
+                        && double.TryParse(text.AsSpan(iIdx, cIdx - iIdx), NumberStyles.Float, CultureInfo.InvariantCulture, out var byl)
+                        && double.TryParse(text.AsSpan(cIdx + 1, bIdx - cIdx - 1), NumberStyles.Float, CultureInfo.InvariantCulture, out var bxl)
                         && bxl >= caja.Item1 && bxl <= caja.Item3
                         && byl >= caja.Item2 && byl <= caja.Item4)
                     {
