@@ -94,7 +94,7 @@ public class MetradosTests
 
         var tipo = typeof(TablasExcelCommand);
         var limpia = tipo.GetMethod("Limpia", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var numero = tipo.GetMethod("IsDefaultRoomName", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var numero = tipo.GetMethod("ValorCelda", BindingFlags.NonPublic | BindingFlags.Static)!;
         var usados = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var hojas = creadas.Select(n => (string)limpia.Invoke(null, new object[] { n.Replace(TablasMetrado.Prefijo, ""), usados })!).ToList();
         Assert.Equal(hojas.Count, hojas.Distinct(StringComparer.OrdinalIgnoreCase).Count());

@@ -88,7 +88,7 @@ namespace MelteLor.Metrados
                             string texto = tabla.GetCellText(SectionType.Body, r, c);
                             // Row 0 is kept as raw text for the header, and later rows go through
                             // the number conversion.
-                            fila[c] = r == 0 ? (object)texto : IsDefaultRoomName(texto);
+                            fila[c] = r == 0 ? (object)texto : ValorCelda(texto);
                         }
                         if (r == 0) h.Encabezado(fila);
                         else h.Fila(fila);
@@ -136,7 +136,7 @@ namespace MelteLor.Metrados
         }
 
         // Números se guardan como número (alineados y sumables en Excel); el resto como texto.
-        internal static object IsDefaultRoomName(string texto)
+        internal static object ValorCelda(string texto)
         {
             // Blank or whitespace-only text yields null, which is an empty cell.
             if (string.IsNullOrWhiteSpace(texto)) return null;
