@@ -356,7 +356,7 @@ namespace MelteLor.Electricas
                                 Origen = Resources.Messages.BwL()
                             });
                             ViewDrafting vista = DiagramaUnifilarCommand.GetOrCreateDraftingView(doc,
-                                DiagramaUnifilarCommand.IsDefaultRoomName(t.Nombre) + Resources.Messages.Bwl(),
+                                DiagramaUnifilarCommand.ValidViewName(t.Nombre) + Resources.Messages.Bwl(),
                                 tipo.Id, 50);
                             // Existing contents of the view are deleted before drawing, so the
                             // view holds only this run's diagram.

@@ -26,7 +26,7 @@ namespace MelteLor.Unifilar
         }
 
         /// <summary>Nombre apto para una vista: los caracteres que Revit no admite pasan a guion.</summary>
-        internal static string IsDefaultRoomName(string nombre) =>
+        internal static string ValidViewName(string nombre) =>
             new string((nombre ?? "").Select(c => "{}[]|;<>?`~:\\".IndexOf(c) < 0 ? c : '-').ToArray()).Trim();
 
         /// <summary>La vista de diseño con ese nombre, o una nueva del tipo dado, a la escala dada.</summary>
