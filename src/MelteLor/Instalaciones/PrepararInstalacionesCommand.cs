@@ -145,13 +145,13 @@ namespace MelteLor.Instalaciones
                 return null;
             }
 
-            // The lowest rank from IsDefaultRoomName wins, and ties fall back to case-insensitive
+            // The lowest rank from PrioridadArchivo wins, and ties fall back to case-insensitive
             // path order, so the choice is deterministic. An empty list returns null.
-            return candidatas.OrderBy(IsDefaultRoomName).ThenBy(r => r, StringComparer.OrdinalIgnoreCase).FirstOrDefault();
+            return candidatas.OrderBy(PrioridadArchivo).ThenBy(r => r, StringComparer.OrdinalIgnoreCase).FirstOrDefault();
         }
 
         // Orden de preferencia entre archivos homónimos: el valor menor manda.
-        internal static int IsDefaultRoomName(string ruta)
+        internal static int PrioridadArchivo(string ruta)
         {
             string archivo = Path.GetFileName(ruta);
             string carpeta = Path.GetFileName(Path.GetDirectoryName(ruta) ?? Resources.Messages.bu());
