@@ -1280,7 +1280,7 @@ public partial class ElevacionesVigasCommand : ComandoSeguro
     {
         List<ViewSheet> hojas = new List<ViewSheet>();
         // When Item1 is null, sheet numbers use the bBQ format with the counter alone.
-        string raiz = LaminasISCommand.IsDefaultRoomName(doc.Title).Item1;
+        string raiz = LaminasISCommand.SplitDocumentTitle(doc.Title).Item1;
         ViewSheet hoja = null;
         // These values describe the current sheet's frame and vertical cursor; NuevaHoja resets
         // them and the placement loop reads and advances y.

@@ -49,7 +49,7 @@ namespace MelteLor.Documentacion
 
         #region Generación de las láminas
 
-        internal static (string, string, string, string) IsDefaultRoomName(string titulo)
+        internal static (string, string, string, string) SplitDocumentTitle(string titulo)
         {
             Match coincidencia = Regex.Match(titulo ?? "", @"^(\d{2,3})\.(\d{2,3})(.*?)([A-Z]{3}).*$");
 

@@ -523,7 +523,7 @@ public partial class SeccionesColumnasCommand : Comun.ComandoSeguro
         var hojas = new System.Collections.Generic.List<Autodesk.Revit.DB.ViewSheet>();
         // Only the first tuple element derived from the document title is used, as the
         // sheet-number root; when it is null, numbers use the SecVistaNum format.
-        var (raiz, _, _, _) = MelteLor.Documentacion.LaminasISCommand.IsDefaultRoomName(doc.Title);
+        var (raiz, _, _, _) = MelteLor.Documentacion.LaminasISCommand.SplitDocumentTitle(doc.Title);
         // State shared by Nueva and the placement loop: the current sheet, its origin and size,
         // the cursor, the current row's height and the sheet counter.
         Autodesk.Revit.DB.ViewSheet? hoja = null; double x0 = 0, y0 = 0, W = 0, H = 0, x = 0, y = 0, altoFila = 0; int n = 0;
