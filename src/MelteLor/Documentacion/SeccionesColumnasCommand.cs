@@ -242,15 +242,15 @@ public partial class SeccionesColumnasCommand : Comun.ComandoSeguro
                         if (v != null && System.Text.RegularExpressions.Regex.IsMatch(v.Trim(), Messages.SeccionesPatronCodigo()))
                             conteo[p.Definition.Name] = CollectionExtensions.GetValueOrDefault(conteo, p.Definition.Name) + 1;
                     }
-        // The highest count wins; equal counts go to the name IsDefaultRoomName scores higher,
+        // The highest count wins; equal counts go to the name PrioridadNombreParametro scores higher,
         // with type-identifier-like names scoring 2 and mark names 1.
-        var mejor = conteo.OrderByDescending(kv => kv.Value).ThenByDescending(kv => IsDefaultRoomName(kv.Key)).FirstOrDefault();
+        var mejor = conteo.OrderByDescending(kv => kv.Value).ThenByDescending(kv => PrioridadNombreParametro(kv.Key)).FirstOrDefault();
         // With 10 columns, a parameter matched 5 times is chosen and one matched 4 times gives
         // null; with no candidate the default pair has a null key, so the result is null.
         return mejor.Value >= columnas.Count * 0.5 ? mejor.Key : null;   // lo rellena al menos la mitad → es el identificador del tipo
     }
     /// <summary>0 genérico · 1 nombre de marca · 2 suena a identificador de tipo</summary>
-    internal static int IsDefaultRoomName(string n) => n.IndexOf(Messages.PeTipId(), StringComparison.OrdinalIgnoreCase) >= 0
+    internal static int PrioridadNombreParametro(string n) => n.IndexOf(Messages.PeTipId(), StringComparison.OrdinalIgnoreCase) >= 0
         ? 2
         : (n.Equals(Messages.PeMark(), StringComparison.OrdinalIgnoreCase) || n.Equals(Messages.PeMarca(), StringComparison.OrdinalIgnoreCase)) ? 1 : 0;
 
