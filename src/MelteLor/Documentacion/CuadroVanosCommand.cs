@@ -4,7 +4,7 @@
  * automatically, fill blank model values, choose project or per-level tables, and place the tables
  * on a sheet. All model edits and table creation happen inside one manual transaction. The check
  * for types without a width and the final report run after commit. NumberTypes, ReadDimension and
- * IsDefaultRoomName decide which types receive a new mark and in what order.
+ * IsNumericMark decide which types receive a new mark and in what order.
  */
 using System;
 using System.Linq;
@@ -58,7 +58,7 @@ namespace MelteLor.Documentacion
             // before "10" for digit strings without leading zeros.
             var marcasPlano = tipos
                 .Select(t => t.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_MARK)?.AsString()?.Trim() ?? Resources.Messages.bu())
-                .Where(IsDefaultRoomName)
+                .Where(IsNumericMark)
                 .Distinct()
                 .OrderBy(s => s.Length)
                 .ThenBy(s => s, StringComparer.Ordinal)
@@ -228,7 +228,7 @@ namespace MelteLor.Documentacion
         /// True only for non-blank text whose trimmed characters are all digits: " 12 " gives true,
         /// while "P1" and "" give false.
         /// </summary>
-        internal static bool IsDefaultRoomName(string marca) => !string.IsNullOrWhiteSpace(marca) && marca.Trim().All(char.IsDigit);
+        internal static bool IsNumericMark(string marca) => !string.IsNullOrWhiteSpace(marca) && marca.Trim().All(char.IsDigit);
 
         /// <summary>
         /// Writes a new type mark to each pending type of the given instances and returns how many
@@ -241,7 +241,7 @@ namespace MelteLor.Documentacion
             Func<FamilySymbol, bool> pendiente = x =>
             {
                 string m = x.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_MARK)?.AsString();
-                return string.IsNullOrWhiteSpace(m) || incluirNumeros && IsDefaultRoomName(m);
+                return string.IsNullOrWhiteSpace(m) || incluirNumeros && IsNumericMark(m);
             };
             // Marks kept by non-pending types, compared case-insensitively, so generated marks
             // never repeat them.
