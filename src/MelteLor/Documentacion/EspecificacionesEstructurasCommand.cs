@@ -502,20 +502,20 @@ namespace MelteLor.Documentacion
             c.Columnas.AddRange(new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralColumns)
                 .OfClass(typeof(FamilyInstance)).ToElements());
             // Walls count as shear walls only when all of these hold: they are marked structurally
-            // significant, their type name is not excluded by IsDefaultRoomName or a formwork
+            // significant, their type name is not excluded by HasExclusionPrefix or a formwork
             // keyword, and they are concrete by material or by name.
             c.Placas.AddRange(new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>()
                 .Where(ec => ec.get_Parameter(BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT)?.AsInteger() == 1
-                             && !PlantasArquitecturaCommand.IsDefaultRoomName(ec.WallType?.Name)
+                             && !PlantasArquitecturaCommand.HasExclusionPrefix(ec.WallType?.Name)
                              && !global::Geometry.FormworkTools.ContainsKeyword(ec.WallType?.Name)
                              && EsPlacaDeConcreto(doc, ec)));
             // Floors count as slabs when they are flagged structural or are at least 0.12 m thick,
-            // unless their type name is excluded by IsDefaultRoomName.
+            // unless their type name is excluded by HasExclusionPrefix.
             c.Losas.AddRange(new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Floors)
                 .OfClass(typeof(Floor)).Cast<Floor>()
                 .Where(fo => fo.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL)?.AsInteger() == 1
                              || Espesor(doc, fo) >= 0.12)
-                .Where(fo => !PlantasArquitecturaCommand.IsDefaultRoomName(doc.GetElement(fo.GetTypeId())?.Name)));
+                .Where(fo => !PlantasArquitecturaCommand.HasExclusionPrefix(doc.GetElement(fo.GetTypeId())?.Name)));
             return c;
         }
 

@@ -68,11 +68,11 @@ public class MemoriaEstructurasCommand : ComandoSeguro
         var rebar = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Rebar).WhereElementIsNotElementType().ToElements();
         // A floor is kept if its structural flag is 1 or its thickness is at least 0.12 m, because
         // Espesor returns metres. Floors whose type name makes
-        // PlantasArquitecturaCommand.IsDefaultRoomName return true are dropped.
-        var losas = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>().Where(l => l.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL)?.AsInteger() == 1 || Espesor(l) >= 0.12).Where(l => !PlantasArquitecturaCommand.IsDefaultRoomName(doc.GetElement(l.GetTypeId())?.Name)).ToList();
+        // PlantasArquitecturaCommand.HasExclusionPrefix return true are dropped.
+        var losas = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>().Where(l => l.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL)?.AsInteger() == 1 || Espesor(l) >= 0.12).Where(l => !PlantasArquitecturaCommand.HasExclusionPrefix(doc.GetElement(l.GetTypeId())?.Name)).ToList();
         // Walls need the structural-significant flag set to 1 and must pass the same type-name
         // check as floors.
-        var muros = new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>().Where(w => w.get_Parameter(BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT)?.AsInteger() == 1 && !PlantasArquitecturaCommand.IsDefaultRoomName(w.WallType?.Name)).ToList();
+        var muros = new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>().Where(w => w.get_Parameter(BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT)?.AsInteger() == 1 && !PlantasArquitecturaCommand.HasExclusionPrefix(w.WallType?.Name)).ToList();
 
         // Walls are not part of this sum, so a model whose only structure is walls ends here.
         if (columnas.Count + porticosBrc.Count + losas.Count + rebar.Count == 0)

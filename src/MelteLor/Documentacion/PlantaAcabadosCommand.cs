@@ -1321,7 +1321,7 @@ namespace MelteLor.Documentacion
             {
                 FloorType tipo = doc.GetElement(suelo.GetTypeId()) as FloorType;
                 string nombre = tipo?.Name ?? Messages.bu();
-                if (modelo.Ocultar.Contains(suelo.Id.Value) || PlantasArquitecturaCommand.IsDefaultRoomName(nombre)
+                if (modelo.Ocultar.Contains(suelo.Id.Value) || PlantasArquitecturaCommand.HasExclusionPrefix(nombre)
                     || global::Geometry.FormworkTools.ContainsKeyword(nombre) || global::Geometry.GeometryHelpers.IsSimpleFloorType(tipo))
                     ids.Add(suelo.Id);
             }

@@ -423,7 +423,7 @@ namespace MelteLor.Documentacion
         /// true si el nombre del tipo empieza con el prefijo de los elementos
         /// que no entran a las plantas.
         /// </summary>
-        internal static bool IsDefaultRoomName(string tipo)
+        internal static bool HasExclusionPrefix(string tipo)
         {
             // A null name gives false, so elements whose type name can't be read remain in the
             // plans.
@@ -434,7 +434,7 @@ namespace MelteLor.Documentacion
         {
             // The same test both selects plan walls and hides walls in each view, which keeps the
             // two decisions consistent.
-            return IsDefaultRoomName(mu.WallType?.Name) || GeometryHelpers.IsSimpleWallType(mu.WallType);
+            return HasExclusionPrefix(mu.WallType?.Name) || GeometryHelpers.IsSimpleWallType(mu.WallType);
         }
 
         /// <summary>Niveles con al menos tres muros altos, más la azotea si tiene losas.</summary>
@@ -487,7 +487,7 @@ namespace MelteLor.Documentacion
             // Floors whose type name carries the exclusion prefix are ignored in roof detection.
             List<Floor> todasLosas = new FilteredElementCollector(doc)
                 .OfClass(typeof(Floor)).Cast<Floor>()
-                .Where(s => !IsDefaultRoomName(doc.GetElement(s.GetTypeId())?.Name)).ToList();
+                .Where(s => !HasExclusionPrefix(doc.GetElement(s.GetTypeId())?.Name)).ToList();
 
             // Losas del nivel o con su cara superior a menos de 15 cm de su cota.
             List<Element> FloorsAtLevel(Level lv)
@@ -610,7 +610,7 @@ namespace MelteLor.Documentacion
             {
                 // A floor is skipped unless its type name has the exclusion prefix or a formwork
                 // keyword. A null name is tested as the fallback message string.
-                if (!IsDefaultRoomName(doc.GetElement(s.GetTypeId())?.Name)
+                if (!HasExclusionPrefix(doc.GetElement(s.GetTypeId())?.Name)
                     && !FormworkTools.ContainsKeyword(doc.GetElement(s.GetTypeId())?.Name ?? Messages.bu()))
                 {
                     continue;
