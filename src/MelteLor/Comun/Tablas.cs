@@ -156,7 +156,7 @@ public static class Tablas
             m.DrawLine(620, 12, 620, 582);                 // tabla derecha de identificación
             m.DrawLine(620, 120, 829, 120);
             // Tabla superior de identificación.
-            string eq = MelteLor.Documentacion.ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Name);
+            string eq = MelteLor.Documentacion.ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Name);
             Ubicacion.LaminaVolumetria.DrawTitleBlock(m, 620, 829, 12, 120, eq, nombre, Messages.zp(), Messages.aUE(), lamina.SheetNumber);
             // The frame is drawn in millimetres, so the layout limits are converted to feet. For
             // example, 576 mm × (1 / 304.8) ≈ 1.89 ft.

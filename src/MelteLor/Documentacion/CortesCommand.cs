@@ -223,7 +223,7 @@ namespace MelteLor.Documentacion
             // Warns when fewer than two sections were given.
             if (vistas.Count < 2) avisos.Add(Messages.BZs());
 
-            string p = ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Name), q = ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Address);
+            string p = ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Name), q = ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Address);
 
             LaminaVolumetria.DrawTitleBlock(l, Xc, W - 12.0, 12.0, 120.0, p, Messages.BZO(), q,
                 Messages.BZT() + numero.ToString(CultureInfo.InvariantCulture), v.SheetNumber);

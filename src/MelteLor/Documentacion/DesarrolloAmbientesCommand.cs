@@ -333,8 +333,8 @@ namespace MelteLor.Documentacion
             if (libres.Count > necesarias) doc.Delete(libres.Skip(necesarias).Select(v => v.Id).ToList());
 
             var ordinal = CultureInfo.GetCultureInfo("es-CO");
-            string proyecto = ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Name);
-            string direccion = ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Address);
+            string proyecto = ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Name);
+            string direccion = ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Address);
             var nuevas = new List<ViewSheet>();
             for (int q = 0; q < necesarias; q++)
             {

@@ -1313,10 +1313,10 @@ namespace MelteLor.Documentacion
 
             // A note is added when fewer than four views reached the sheet.
             if (vistas.Count < 4) apuntes.Add(Resources.Messages.bAV());
-            // Project name and address are passed through IsDefaultRoomName, so a default value is
+            // Project name and address are passed through CleanProjectInfo, so a default value is
             // replaced before it reaches the title block.
-            string titular = IsDefaultRoomName(doc.ProjectInformation?.Name);
-            string direccion = IsDefaultRoomName(doc.ProjectInformation?.Address);
+            string titular = CleanProjectInfo(doc.ProjectInformation?.Name);
+            string direccion = CleanProjectInfo(doc.ProjectInformation?.Address);
             LaminaVolumetria.DrawTitleBlock(dibujo, XCartela, 829, 12, 120, titular, Resources.Messages.bAs(), direccion,
                 string.Concat(Resources.Messages.BZT(), escala.ToString(CultureInfo.InvariantCulture)), lamina.SheetNumber);
             return lamina;
@@ -1380,7 +1380,7 @@ namespace MelteLor.Documentacion
         /// <summary>
         /// Texto limpio del proyecto; vacío si es uno de los valores por defecto.
         /// </summary>
-        internal static string IsDefaultRoomName(string s)
+        internal static string CleanProjectInfo(string s)
         {
             // Null becomes the fallback text and is trimmed. Text matching one of six values,
             // ignoring case, is replaced with that fallback. Any other value comes back trimmed.

@@ -1297,11 +1297,11 @@ namespace MelteLor.Documentacion
                 dibujo.DrawText(x, y, linea, 2.5, false);
                 y -= 5.0;
             }
-            // The project name and address are passed through IsDefaultRoomName before they go
+            // The project name and address are passed through CleanProjectInfo before they go
             // into the title block; the scale shown is 'S/E'.
             LaminaVolumetria.DrawTitleBlock(dibujo, Xc, 829.0, 12.0, TopeCajetin,
-                ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Name), NombreLamina,
-                ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Address), "S/E", hoja.SheetNumber);
+                ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Name), NombreLamina,
+                ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Address), "S/E", hoja.SheetNumber);
 
             // The view is first placed at a provisional point. It is then moved so its box's left
             // edge sits at 20 mm and its top edge at 574 mm, which is 20 mm from the sheet's

@@ -118,10 +118,10 @@ namespace MelteLor.Documentacion
                 pos++;
             }
 
-            // Project name and address go through IsDefaultRoomName. The results fill the title
+            // Project name and address go through CleanProjectInfo. The results fill the title
             // block fields for every sheet.
-            string empresa = ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Name),
-                   dir = ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Address);
+            string empresa = ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Name),
+                   dir = ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Address);
             foreach (var sh in hojas)
             {
                 var dibujo = new LaminaVolumetria.SheetDrawer(doc, sh);

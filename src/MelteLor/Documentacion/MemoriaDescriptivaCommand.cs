@@ -272,12 +272,12 @@ namespace MelteLor.Documentacion
         }
 
         /// <summary>
-        /// The value returned by IsDefaultRoomName becomes Completar when it is null, one character
+        /// The value returned by CleanProjectInfo becomes Completar when it is null, one character
         /// or shorter, already Completar, or listed in Relleno.
         /// </summary>
         private static string Limpiar(string s)
         {
-            string conLinea = ElevacionesCommand.IsDefaultRoomName(s);
+            string conLinea = ElevacionesCommand.CleanProjectInfo(s);
             return conLinea == null || conLinea.Length <= 1 || conLinea == Completar
                 || Relleno.Any(V => string.Equals(V, conLinea, StringComparison.OrdinalIgnoreCase))
                 ? Completar : conLinea;

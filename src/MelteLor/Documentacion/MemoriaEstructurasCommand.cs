@@ -192,10 +192,10 @@ public class MemoriaEstructurasCommand : ComandoSeguro
     }
 
     /// <summary>
-    /// Delegates to ElevacionesCommand.IsDefaultRoomName and replaces a null or one-character
+    /// Delegates to ElevacionesCommand.CleanProjectInfo and replaces a null or one-character
     /// result with the completion text.
     /// </summary>
-    internal static string IsDefaultRoomName(string? s) { var v = ElevacionesCommand.IsDefaultRoomName(s); return v == null || v.Length <= 1 ? Textos.Completar : v; }
+    internal static string IsDefaultRoomName(string? s) { var v = ElevacionesCommand.CleanProjectInfo(s); return v == null || v.Length <= 1 ? Textos.Completar : v; }
 
     /// <summary>
     /// Dimensiones de columnas y vigas en cm, leídas de las aristas de los sólidos de la instancia y

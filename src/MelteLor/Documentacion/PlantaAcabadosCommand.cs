@@ -2025,8 +2025,8 @@ namespace MelteLor.Documentacion
             // Sheet references for the notes: the table's sheet, and the range of plan sheets.
             string hojaCuadro = hojaAparte ? colu[colu.Count - 1].SheetNumber : colu[0].SheetNumber;
             string hojasPlantas = hojasPlanta == 1 ? colu[0].SheetNumber : colu[0].SheetNumber + Messages.iD() + colu[hojasPlanta - 1].SheetNumber;
-            string proyecto = ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Name);
-            string ruta = ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Address);
+            string proyecto = ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Name);
+            string ruta = ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Address);
             // The revision field of plan sheets shows the scale number.
             string revision = "Rev. " + escala.ToString(CultureInfo.InvariantCulture);
             // North arrow direction on paper from the project position angle at the origin, as

@@ -207,8 +207,8 @@ namespace MelteLor.Documentacion
             // Surplus own sheets beyond the number of levels are left untouched and only listed in
             // the warning above.
             reutilizadas = Math.Min(propias.Count, grupos.Count);
-            string proyecto = ElevacionesCommand.IsDefaultRoomName(documentHolder.doc.ProjectInformation?.Name);
-            string direccion = ElevacionesCommand.IsDefaultRoomName(documentHolder.doc.ProjectInformation?.Address);
+            string proyecto = ElevacionesCommand.CleanProjectInfo(documentHolder.doc.ProjectInformation?.Name);
+            string direccion = ElevacionesCommand.CleanProjectInfo(documentHolder.doc.ProjectInformation?.Address);
             string textoEscala = Resources.Messages.aqW() + escala.ToString(Resources.Messages.Xx(), spanishCulture);
             List<ViewSheet> hojas = new List<ViewSheet>();
             SheetCursor cursor = default(SheetCursor);

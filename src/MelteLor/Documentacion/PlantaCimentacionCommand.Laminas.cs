@@ -176,7 +176,7 @@ namespace MelteLor.Documentacion
             if (vistas.Count > 0) { np.Add(cabeFicha ? Resources.Messages.CortesNotaPlusHorTodos() : Resources.Messages.CortesNotaCinForas() + string.Join(Resources.Messages.SheetSep(), otras.Select(o => o.SheetNumber)) + Resources.Messages.CortesDot()); np.Add(Resources.Messages.CortesNotaTag()); np.Add(Resources.Messages.CortesNotaLinia()); }
             foreach (var pt in np) { ctx.Writer.DrawText(ctx.OriginX, ctx.OriginY, pt, 2.5, false); ctx.OriginY -= 5; }
 
-            LaminaVolumetria.DrawTitleBlock(ctx.Writer, InfoColumnX, 829, 12, 120, ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Name), Resources.Messages.CortesHoja(), ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Address), Resources.Messages.CortesEscalaTitulo() + nivel.ToString(Inv), sheet.SheetNumber);
+            LaminaVolumetria.DrawTitleBlock(ctx.Writer, InfoColumnX, 829, 12, 120, ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Name), Resources.Messages.CortesHoja(), ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Address), Resources.Messages.CortesEscalaTitulo() + nivel.ToString(Inv), sheet.SheetNumber);
             return sheet;
         }
 
@@ -293,7 +293,7 @@ namespace MelteLor.Documentacion
                     Resources.Messages.CortesPgN() + planta.SheetNumber + Resources.Messages.CortesDot(), Resources.Messages.CortesNota6(), Resources.Messages.CortesNota7() };
                 foreach (var pt in notes) { dib.DrawText(nx, ny, pt, 2.5, false); ny -= 5; }
                 // The scale shown in this title block is the section scale, not the plan's.
-                LaminaVolumetria.DrawTitleBlock(dib, InfoColumnX, 829, 12, 120, ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Name), Resources.Messages.CortesHojaCont(), ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Address), Resources.Messages.CortesEscalaTitulo() + EscalaCorte.ToString(Inv), sheet.SheetNumber);
+                LaminaVolumetria.DrawTitleBlock(dib, InfoColumnX, 829, 12, 120, ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Name), Resources.Messages.CortesHojaCont(), ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Address), Resources.Messages.CortesEscalaTitulo() + EscalaCorte.ToString(Inv), sheet.SheetNumber);
 
                 hojas.Add(sheet);
                 inicio += n;

@@ -1216,8 +1216,8 @@ namespace MelteLor.Documentacion
 
             CultureInfo ci = CultureInfo.GetCultureInfo(Messages.aiR());
             string escTexto = Messages.aqW() + escala.ToString(Messages.Xx(), ci);
-            string proyecto = ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Name);
-            string direccion = ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Address);
+            string proyecto = ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Name);
+            string direccion = ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Address);
             // The north vector (sin a, cos a) is built from the project position angle at the
             // origin. An angle of 0 gives +Y.
             double ang = doc.ActiveProjectLocation.GetProjectPosition(XYZ.Zero).Angle;

@@ -73,8 +73,8 @@ namespace MelteLor.Documentacion
             // The escala value appears both in every level caption here and in the title block field
             // further down.
             string cdesde = Resources.Messages.aqW() + escala.ToString(Resources.Messages.Xx(), CultureInfo.GetCultureInfo(Resources.Messages.aiR()));
-            string proyecto = ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Name);
-            string direccion = ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Address);
+            string proyecto = ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Name);
+            string direccion = ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Address);
             List<ViewSheet> laminas = new List<ViewSheet>();
 
             for (int i = 0; i < nLaminas; i++)

@@ -383,7 +383,7 @@ namespace MelteLor.Documentacion
                     "VA — proyecto de hidráulica o contraincendio.", "DS — cuando existe el colector en el plano." })
                 { L.DrawText(xb, yb, t, 2.5, false); yb -= 5; }
                 // The title block fills the box bounded by Xc, W − 12, 12 and 120.
-                LaminaVolumetria.DrawTitleBlock(L, Xc, W - 12, 12, 120, ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Name), esp.Lamina, ElevacionesCommand.IsDefaultRoomName(doc.ProjectInformation?.Address),
+                LaminaVolumetria.DrawTitleBlock(L, Xc, W - 12, 12, 120, ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Name), esp.Lamina, ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Address),
                     "Escala: 1:" + escala.ToString(CultureInfo.InvariantCulture), h.SheetNumber);
                 vista_f.Add(h);
             }
