@@ -32,7 +32,7 @@ public class MemoriaEstructurasCommand : ComandoSeguro
 {
     private const string Titulo = "Memoria de estructuras";
     /// <summary>
-    /// Marker appended to every field the engineer must fill in. IsDefaultRoomName also falls back
+    /// Marker appended to every field the engineer must fill in. DatoOCompletar also falls back
     /// to Textos.Completar.
     /// </summary>
     private const string Completar = "[completar]";
@@ -92,8 +92,8 @@ public class MemoriaEstructurasCommand : ComandoSeguro
         word.Titulo("Memoria de estructuras");
         word.Subtitulo("Borrador interno: la estructura debe ser dimensionada, justificada y firmada por el ingeniero estructural y cumplir NSR-10.", 1);
         // Missing or one-character project name and address are written as the completion marker.
-        word.Dato("Proyecto", IsDefaultRoomName(info?.Name));
-        word.Dato("Dirección", IsDefaultRoomName(info?.Address));
+        word.Dato("Proyecto", DatoOCompletar(info?.Name));
+        word.Dato("Dirección", DatoOCompletar(info?.Address));
         word.Dato("Fecha", DateTime.Now.ToString("d MMMM yyyy", Es));
         // Levels are listed from lowest to highest project elevation.
         var niveles = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(n => n.ProjectElevation).ToList();
@@ -195,7 +195,7 @@ public class MemoriaEstructurasCommand : ComandoSeguro
     /// Delegates to ElevacionesCommand.CleanProjectInfo and replaces a null or one-character
     /// result with the completion text.
     /// </summary>
-    internal static string IsDefaultRoomName(string? s) { var v = ElevacionesCommand.CleanProjectInfo(s); return v == null || v.Length <= 1 ? Textos.Completar : v; }
+    internal static string DatoOCompletar(string? s) { var v = ElevacionesCommand.CleanProjectInfo(s); return v == null || v.Length <= 1 ? Textos.Completar : v; }
 
     /// <summary>
     /// Dimensiones de columnas y vigas en cm, leídas de las aristas de los sólidos de la instancia y
