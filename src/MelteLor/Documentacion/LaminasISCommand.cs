@@ -333,7 +333,7 @@ namespace MelteLor.Documentacion
                 if (docVinculo != null)
                 {
                     string titulo = docVinculo.Title ?? "";
-                    lista.Add((vinculo.Id, titulo, IsSameZone(titulo, zonaHost)));
+                    lista.Add((vinculo.Id, titulo, IsIgnoredLink(titulo, zonaHost)));
                 }
             }
 
@@ -345,7 +345,7 @@ namespace MelteLor.Documentacion
         /// anfitrión (ambas numéricas y no nulas), o su código de disciplina es uno
         /// de los que no se anotan en la lámina.
         /// </summary>
-        internal static bool IsSameZone(string nombreVinculo, string zonaHost)
+        internal static bool IsIgnoredLink(string nombreVinculo, string zonaHost)
         {
             var (zonaLink, matriz) = ParseLinkName(nombreVinculo);
 
