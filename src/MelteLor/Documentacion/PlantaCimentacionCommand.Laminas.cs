@@ -21,7 +21,7 @@ namespace MelteLor.Documentacion
     public partial class PlantaCimentacionCommand : ComandoSeguro
     {
         /// <summary>
-        /// Used for counts and level numbers shown to the user, while dimensions and depths are
+        /// Used for counts and the scale shown to the user, while dimensions and depths are
         /// formatted with Inv.
         /// </summary>
         private static readonly CultureInfo LocalCulture = CultureInfo.GetCultureInfo(Resources.Messages.Cultura());
@@ -37,7 +37,7 @@ namespace MelteLor.Documentacion
         /// (empty when everything fits), and cabeFicha is true only when every view in vistas was
         /// placed on this sheet.
         /// </summary>
-        private static ViewSheet CreatePlantaCimentacionSheet(Document doc, ViewPlan plan, int nivel, List<ColumnRecord> lZap, List<BeamItem> lCol, List<FloorPlacement> lMur, Dictionary<ElementId, string> codZ, Dictionary<ElementId, string> codC, Dictionary<ElementId, string> codP, int paginaIni, Level nivelRef, List<string> faltas, List<FootingRecord> vistas, bool colLocalizados, out bool errorInit, out List<ViewSheet> otras, out bool cabeFicha)
+        private static ViewSheet CreatePlantaCimentacionSheet(Document doc, ViewPlan plan, int escala, List<ColumnRecord> lZap, List<BeamItem> lCol, List<FloorPlacement> lMur, Dictionary<ElementId, string> codZ, Dictionary<ElementId, string> codC, Dictionary<ElementId, string> codP, int paginaIni, Level nivelRef, List<string> faltas, List<FootingRecord> vistas, bool colLocalizados, out bool errorInit, out List<ViewSheet> otras, out bool cabeFicha)
         {
             // The three code dictionaries let the writer turn each record into the grouping key
             // used by the tables below.
@@ -108,7 +108,7 @@ namespace MelteLor.Documentacion
             ctx.Writer.DrawText(fx + 3.2, fy + 2.4, Resources.Messages.CortesTitulo(), 4, true);
             ctx.Writer.DrawText(fx + 13, fy + 5.5, Resources.Messages.CortesHoja(), 4.5, true);
             ctx.Writer.DrawLine(fx + 13, fy - 1, fx + 140, fy - 1);
-            ctx.Writer.DrawText(fx + 13, fy - 2.5, Resources.Messages.CortesEscalaLbl() + nivel.ToString(Resources.Messages.NumFormato(), LocalCulture) + Resources.Messages.CortesDe() + nivelRef.Name, 2.6, false);
+            ctx.Writer.DrawText(fx + 13, fy - 2.5, Resources.Messages.CortesEscalaLbl() + escala.ToString(Resources.Messages.NumFormato(), LocalCulture) + Resources.Messages.CortesDe() + nivelRef.Name, 2.6, false);
 
             // The tables start at the top of the info column and each WriteLines call moves
             // OriginY down, so the three tables and the notes stack in order.
@@ -176,7 +176,7 @@ namespace MelteLor.Documentacion
             if (vistas.Count > 0) { np.Add(cabeFicha ? Resources.Messages.CortesNotaPlusHorTodos() : Resources.Messages.CortesNotaCinForas() + string.Join(Resources.Messages.SheetSep(), otras.Select(o => o.SheetNumber)) + Resources.Messages.CortesDot()); np.Add(Resources.Messages.CortesNotaTag()); np.Add(Resources.Messages.CortesNotaLinia()); }
             foreach (var pt in np) { ctx.Writer.DrawText(ctx.OriginX, ctx.OriginY, pt, 2.5, false); ctx.OriginY -= 5; }
 
-            LaminaVolumetria.DrawTitleBlock(ctx.Writer, InfoColumnX, 829, 12, 120, ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Name), Resources.Messages.CortesHoja(), ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Address), Resources.Messages.CortesEscalaTitulo() + nivel.ToString(Inv), sheet.SheetNumber);
+            LaminaVolumetria.DrawTitleBlock(ctx.Writer, InfoColumnX, 829, 12, 120, ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Name), Resources.Messages.CortesHoja(), ElevacionesCommand.CleanProjectInfo(doc.ProjectInformation?.Address), Resources.Messages.CortesEscalaTitulo() + escala.ToString(Inv), sheet.SheetNumber);
             return sheet;
         }
 
