@@ -32,7 +32,7 @@ public class MemoriaEstructurasCommand : ComandoSeguro
 {
     private const string Titulo = "Memoria de estructuras";
     /// <summary>
-    /// Marker appended to every field the engineer must fill in. IsDefaultRoomName also falls back
+    /// Marker appended to every field the engineer must fill in. DatoOCompletar also falls back
     /// to Textos.Completar.
     /// </summary>
     private const string Completar = "[completar]";
@@ -68,11 +68,11 @@ public class MemoriaEstructurasCommand : ComandoSeguro
         var rebar = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Rebar).WhereElementIsNotElementType().ToElements();
         // A floor is kept if its structural flag is 1 or its thickness is at least 0.12 m, because
         // Espesor returns metres. Floors whose type name makes
-        // PlantasArquitecturaCommand.IsDefaultRoomName return true are dropped.
-        var losas = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>().Where(l => l.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL)?.AsInteger() == 1 || Espesor(l) >= 0.12).Where(l => !PlantasArquitecturaCommand.IsDefaultRoomName(doc.GetElement(l.GetTypeId())?.Name)).ToList();
+        // PlantasArquitecturaCommand.HasExclusionPrefix return true are dropped.
+        var losas = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>().Where(l => l.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL)?.AsInteger() == 1 || Espesor(l) >= 0.12).Where(l => !PlantasArquitecturaCommand.HasExclusionPrefix(doc.GetElement(l.GetTypeId())?.Name)).ToList();
         // Walls need the structural-significant flag set to 1 and must pass the same type-name
         // check as floors.
-        var muros = new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>().Where(w => w.get_Parameter(BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT)?.AsInteger() == 1 && !PlantasArquitecturaCommand.IsDefaultRoomName(w.WallType?.Name)).ToList();
+        var muros = new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>().Where(w => w.get_Parameter(BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT)?.AsInteger() == 1 && !PlantasArquitecturaCommand.HasExclusionPrefix(w.WallType?.Name)).ToList();
 
         // Walls are not part of this sum, so a model whose only structure is walls ends here.
         if (columnas.Count + porticosBrc.Count + losas.Count + rebar.Count == 0)
@@ -92,8 +92,8 @@ public class MemoriaEstructurasCommand : ComandoSeguro
         word.Titulo("Memoria de estructuras");
         word.Subtitulo("Borrador interno: la estructura debe ser dimensionada, justificada y firmada por el ingeniero estructural y cumplir NSR-10.", 1);
         // Missing or one-character project name and address are written as the completion marker.
-        word.Dato("Proyecto", IsDefaultRoomName(info?.Name));
-        word.Dato("Dirección", IsDefaultRoomName(info?.Address));
+        word.Dato("Proyecto", DatoOCompletar(info?.Name));
+        word.Dato("Dirección", DatoOCompletar(info?.Address));
         word.Dato("Fecha", DateTime.Now.ToString("d MMMM yyyy", Es));
         // Levels are listed from lowest to highest project elevation.
         var niveles = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(n => n.ProjectElevation).ToList();
@@ -192,10 +192,10 @@ public class MemoriaEstructurasCommand : ComandoSeguro
     }
 
     /// <summary>
-    /// Delegates to ElevacionesCommand.IsDefaultRoomName and replaces a null or one-character
+    /// Delegates to ElevacionesCommand.CleanProjectInfo and replaces a null or one-character
     /// result with the completion text.
     /// </summary>
-    internal static string IsDefaultRoomName(string? s) { var v = ElevacionesCommand.IsDefaultRoomName(s); return v == null || v.Length <= 1 ? Textos.Completar : v; }
+    internal static string DatoOCompletar(string? s) { var v = ElevacionesCommand.CleanProjectInfo(s); return v == null || v.Length <= 1 ? Textos.Completar : v; }
 
     /// <summary>
     /// Dimensiones de columnas y vigas en cm, leídas de las aristas de los sólidos de la instancia y
