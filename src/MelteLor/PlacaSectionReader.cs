@@ -59,14 +59,14 @@ public static class PlacaSectionReader {
         + "Modele la placa como pilar estructural (familia de placa, también en L o en T).";
 
     /// <summary>
-    /// Both conditions must hold: fill above 0.9 and a side ratio under 2.5. A 40x60 rectangle
-    /// (fill 1.0, ratio 1.5) is refused, a 25x100 one (ratio 4) is accepted, and an L of fill 0.36
+    /// Both conditions must hold: fill above 0.9 and a side ratio under 2.0. A 40x60 rectangle
+    /// (fill 1.0, ratio 1.5) is refused, a 30x70 one (ratio 2.3) is accepted, and an L of fill 0.36
     /// is accepted whatever its ratio.
     /// </summary>
     private static bool IsCompactRectangle(double fill, double width, double thickness) =>
         fill > 0.9
         && Math.Min(width, thickness) > Tolerance
-        && Math.Max(width, thickness) / Math.Min(width, thickness) < 2.5;
+        && Math.Max(width, thickness) / Math.Min(width, thickness) < 2.0;
 
     /// <summary>
     /// True when <paramref name="element"/> is refused only because its
@@ -226,7 +226,7 @@ public static class PlacaSectionReader {
         var fill = boundingBoxArea > Tolerance ? sectionArea / boundingBoxArea : 1.0;
 
         // A section filling almost all of its bounding box with a side ratio
-        // below 2.5 is a column, not a placa.
+        // below 2.0 is a column, not a placa.
         if (IsCompactRectangle(fill, width, depth)) {
             error = CompactMessage;
             return false;

@@ -129,6 +129,10 @@ public class RebarTests
         Assert.Equal(result.CreatedRebarIds.Count, bars.Count);
         Assert.Contains(bars, b => b.Style == RebarStyle.Standard);
         Assert.All(bars, b => Assert.True(Inside(b, placa.get_BoundingBox(null))));
+
+        // A 70x30 placa (side ratio 2.3) is still read as a placa, not refused as a compact column.
+        var corta = Instance(doc, BuiltInCategory.OST_StructuralColumns, Box(Cm(400), 0, 0, Cm(470), Cm(30), Cm(300)), Cm(70), Cm(30));
+        Assert.True(PlacaSectionReader.TryRead(corta, 4.0, out _, out error), error);
     }
 
     [Fact]
