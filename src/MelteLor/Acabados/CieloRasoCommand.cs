@@ -14,7 +14,8 @@ namespace MelteLor.Acabados
     // ==================================================================
     // Cielo raso de los ambientes seleccionados: bajo la viga más baja o a una
     // altura fija sobre el nivel. Bajo techos inclinados se crean paños con la
-    // pendiente de cada techo. Los ambientes ya cubiertos por un cielo no se tocan.
+    // pendiente de cada techo. Si se respetan los techos existentes, los ambientes ya
+    // cubiertos por un cielo no se tocan.
     // ==================================================================
     [Transaction(TransactionMode.Manual)]
     public class CieloRasoCommand : ComandoSeguro
@@ -223,7 +224,7 @@ namespace MelteLor.Acabados
                     if (bb == null) { avisos.Add($"{amb} → área no colocada."); continue; }
                     double zTope = bb.Max.Z, zNiv = nivel.ProjectElevation;
 
-                    if (existentes.Any(c => IsCoveredBy(room, c, zNiv, zTope))) { avisos.Add($"{amb} → ya está cubierto por un cielo; no se toca."); continue; }
+                    if (respetar && existentes.Any(c => IsCoveredBy(room, c, zNiv, zTope))) { avisos.Add($"{amb} → ya está cubierto por un cielo; no se toca."); continue; }
 
                     var contorno = new List<CurveLoop>();
                     foreach (var sl in room.GetBoundarySegments(bop) ?? new List<IList<BoundarySegment>>())
