@@ -156,7 +156,7 @@ namespace MelteLor.Albanileria
             form.Opcion("Medio ladrillo", "Así se ajusta a lo que mide el muro", new[] { "Lo que pida el hueco – a platina no se entra", "Un tercio", "Medio" }, 0, true);
             form.Nota("Colocar el ladrillo elige solo el tipo de muro y ordena sus capas de fábrica: ladrillo a un lado y mortero y tabicón detrás. Un engrosamiento por debajo de lo que mide el ladrillo se avisa en el informe.");
             form.Seccion("Revisión");
-            form.SiNo("Colocar también las etiquetas del despiece", "Dos marcas por fila y número en el centro de cada pieza, izado en paralelo a la pared.", true);
+            form.SiNo("Crear la vista 3D de los ladrillos", "Vista «" + NombreVista + "»: los muros revestidos quedan ocultos y la caja de sección se ajusta a los ladrillos.", true);
             form.SiNo("Actualizar la tabla de ladrillos de muro", "Una fila por cada muro: metros, número de ladrillos y mortero.", true);
             // The preview callback re-reads the current form values every time it runs, so it
             // always reflects what is on screen, and it lays out only the first MurosEnVista
@@ -245,7 +245,7 @@ namespace MelteLor.Albanileria
                 }
                 // The answer to this checkbox is what decides whether the 3D brick view is created
                 // or refreshed.
-                if (form.LeerSiNo("Colocar también las etiquetas del despiece"))
+                if (form.LeerSiNo("Crear la vista 3D de los ladrillos"))
                 {
                     // Only the walls that produced a layout are hidden in the view; rejected walls
                     // stay visible.
