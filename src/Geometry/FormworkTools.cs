@@ -507,7 +507,7 @@ namespace Geometry
                 {
                     continue;
                 }
-                if (elem is Floor suelo && !(soloEstructurales && IsSlabQualifying(suelo)))
+                if (elem is Floor suelo && soloEstructurales && !IsSlabQualifying(suelo))
                 {
                     continue;
                 }

@@ -103,6 +103,16 @@ public class EncofradoTests
     }
 
     [Fact]
+    public void Vigas_SinTapaDondeLaVigaLlegaAUnaLosa()
+    {
+        var m = new Modelo();
+        var viga = m.Pieza(new Element { Location = new LocationCurve(Line.CreateBound(new XYZ(0, M(0.15), M(3)), new XYZ(M(6), M(0.15), M(3)))) },
+            BuiltInCategory.OST_StructuralFraming, m.Caja(0, 0, 2.4, 6, 0.3, 3));
+        m.Pieza(new Floor(), BuiltInCategory.OST_Floors, m.Caja(6, -1, 2.4, 8, 1.3, 3));
+        Assert.Equal(4, EncofradoVigasCommand.Generar(m.Doc, new List<Element> { viga }, m.Nivel, m.Muro, m.Suelo, new List<string>()));
+    }
+
+    [Fact]
     public void Losas_FondoEnTablerosDe075x240Escalonados()
     {
         var m = new Modelo();
