@@ -46,8 +46,8 @@ namespace Geometry
             BuiltInCategory.OST_Walls,
             BuiltInCategory.OST_Floors,
             BuiltInCategory.OST_GenericModel,
-            BuiltInCategory.OST_Entourage,
-            BuiltInCategory.OST_PlumbingFixtures,
+            BuiltInCategory.OST_StructuralFraming,
+            BuiltInCategory.OST_Stairs,
         };
 
         /// <summary>

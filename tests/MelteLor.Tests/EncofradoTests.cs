@@ -113,6 +113,17 @@ public class EncofradoTests
     }
 
     [Fact]
+    public void Vigas_SinTapasDondeLaVigaLlegaAOtraVigaYAUnaEscalera()
+    {
+        var m = new Modelo();
+        var viga = m.Pieza(new Element { Location = new LocationCurve(Line.CreateBound(new XYZ(0, M(0.15), M(3)), new XYZ(M(6), M(0.15), M(3)))) },
+            BuiltInCategory.OST_StructuralFraming, m.Caja(0, 0, 2.4, 6, 0.3, 3));
+        m.Pieza(new Element(), BuiltInCategory.OST_StructuralFraming, m.Caja(6, -2, 2.4, 6.3, 2, 3));
+        m.Pieza(new Stairs(), BuiltInCategory.OST_Stairs, m.Caja(-1.2, -0.5, 2.4, 0, 0.8, 3));
+        Assert.Equal(3, EncofradoVigasCommand.Generar(m.Doc, new List<Element> { viga }, m.Nivel, m.Muro, m.Suelo, new List<string>()));
+    }
+
+    [Fact]
     public void Losas_FondoEnTablerosDe075x240Escalonados()
     {
         var m = new Modelo();
@@ -143,6 +154,19 @@ public class EncofradoTests
         Assert.Equal(4, m.Muros.Count);
         Assert.Single(m.Suelos);
         Assert.Contains("2 costados, 2 contrapasos, 1 fondos", avisos);
+    }
+
+    [Fact]
+    public void Escaleras_SinContrapasoDondeElTramoLlegaAUnaViga()
+    {
+        var m = new Modelo();
+        double c = Math.Cos(Math.PI / 6), s = Math.Sin(Math.PI / 6), L = M(3), e = M(0.2) / c;
+        var seccion = new List<XYZ> { new(0, 0, 0), new(L * c, 0, L * s), new(L * c, 0, L * s + e), new(0, 0, e) };
+        var escalera = m.Pieza(new Stairs(), BuiltInCategory.OST_Stairs, new Solid(seccion, new XYZ(0, M(1.2), 0)));
+        m.Pieza(new Element(), BuiltInCategory.OST_StructuralFraming, Solid.Box(new XYZ(L * c, M(-0.5), L * s - M(0.3)), new XYZ(L * c + M(0.3), M(1.7), L * s + e)));
+        var avisos = new List<string>();
+        Assert.Equal(4, EncofradoEscalerasCommand.Generar(m.Doc, new List<Element> { escalera }, m.Muro, m.Suelo, m.Nivel, avisos));
+        Assert.Contains("2 costados, 1 contrapasos, 1 fondos", avisos);
     }
 
     [Fact]
