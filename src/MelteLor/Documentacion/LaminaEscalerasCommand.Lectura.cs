@@ -65,9 +65,9 @@ namespace MelteLor.Documentacion
                     : BuildFlight(escalera, sr, esc, avisos);
                 if (t != null) esc.Tramos.Add(t);
             }
-            // Flights are ordered by StartA, ties by lowest elevation, then numbered from 1 in
+            // Flights are ordered by lowest elevation, ties by StartA, then numbered from 1 in
             // that order.
-            esc.Tramos = esc.Tramos.OrderBy(t => t.StartA).ThenBy(t => t.Zmin).ToList();
+            esc.Tramos = esc.Tramos.OrderBy(t => t.Zmin).ThenBy(t => t.StartA).ToList();
             for (int i = 0; i < esc.Tramos.Count; i++) esc.Tramos[i].Numero = i + 1;
 
             // ---------- emparejar descansos con tramos ----------
