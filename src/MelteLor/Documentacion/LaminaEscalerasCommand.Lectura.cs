@@ -190,9 +190,9 @@ namespace MelteLor.Documentacion
 
             List<PlanarFace> caras = solidos.SelectMany(s => s.Faces.OfType<PlanarFace>()).ToList();
             List<XYZ> puntos = GetEdgePoints(solidos);
-            // Garganta is the largest planar face whose normal is within roughly 17 degrees of
-            // horizontal (|Z| < 0.3); it is null when no such face exists.
-            PlanarFace garganta = caras.Where(f => Math.Abs(f.FaceNormal.Z) < 0.3)
+            // Garganta is the largest planar face whose normal points downward (Z < -0.3), the
+            // sloped underside; it is null when no such face exists.
+            PlanarFace garganta = caras.Where(f => f.FaceNormal.Z < -0.3)
                                        .OrderByDescending(f => f.Area).FirstOrDefault();
 
             // Dirección de la rampa: el path del Stairs Run.
