@@ -246,10 +246,10 @@ namespace MelteLor.Documentacion
             }
 
             // If the top tread lies behind the bottom one along hacia, the direction is reversed
-            // and P0/P1 are swapped so the climb always follows Direction.
+            // and P0/P1 are swapped and negated so the climb always follows Direction.
             if (huellas.Count >= 2 && (huellas[huellas.Count - 1].Centro - huellas[0].Centro).DotProduct(hacia) < 0)
             { 
-                hacia = hacia.Negate(); huellas = huellas.Select(h => new StairCenter(h.Elevation, h.Centro, h.EndX, h.StartX)).ToList(); 
+                hacia = hacia.Negate(); huellas = huellas.Select(h => new StairCenter(h.Elevation, h.Centro, -h.EndX, -h.StartX)).ToList(); 
             }
             if (huellas.Count == 0) { avisos.Add($"{esc.Nombre}: tramo {run.Id.Value} sin huellas analizables."); return null; }
 
