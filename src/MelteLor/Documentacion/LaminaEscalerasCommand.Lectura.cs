@@ -65,9 +65,9 @@ namespace MelteLor.Documentacion
                     : BuildFlight(escalera, sr, esc, avisos);
                 if (t != null) esc.Tramos.Add(t);
             }
-            // Flights are ordered by StartA, ties by lowest elevation, then numbered from 1 in
+            // Flights are ordered by lowest elevation, ties by StartA, then numbered from 1 in
             // that order.
-            esc.Tramos = esc.Tramos.OrderBy(t => t.StartA).ThenBy(t => t.Zmin).ToList();
+            esc.Tramos = esc.Tramos.OrderBy(t => t.Zmin).ThenBy(t => t.StartA).ToList();
             for (int i = 0; i < esc.Tramos.Count; i++) esc.Tramos[i].Numero = i + 1;
 
             // ---------- emparejar descansos con tramos ----------
@@ -190,9 +190,9 @@ namespace MelteLor.Documentacion
 
             List<PlanarFace> caras = solidos.SelectMany(s => s.Faces.OfType<PlanarFace>()).ToList();
             List<XYZ> puntos = GetEdgePoints(solidos);
-            // Garganta is the largest planar face whose normal is within roughly 17 degrees of
-            // horizontal (|Z| < 0.3); it is null when no such face exists.
-            PlanarFace garganta = caras.Where(f => Math.Abs(f.FaceNormal.Z) < 0.3)
+            // Garganta is the largest planar face whose normal points downward (Z < -0.3), the
+            // sloped underside; it is null when no such face exists.
+            PlanarFace garganta = caras.Where(f => f.FaceNormal.Z < -0.3)
                                        .OrderByDescending(f => f.Area).FirstOrDefault();
 
             // Dirección de la rampa: el path del Stairs Run.
@@ -246,10 +246,10 @@ namespace MelteLor.Documentacion
             }
 
             // If the top tread lies behind the bottom one along hacia, the direction is reversed
-            // and P0/P1 are swapped so the climb always follows Direction.
+            // and P0/P1 are swapped and negated so the climb always follows Direction.
             if (huellas.Count >= 2 && (huellas[huellas.Count - 1].Centro - huellas[0].Centro).DotProduct(hacia) < 0)
             { 
-                hacia = hacia.Negate(); huellas = huellas.Select(h => new StairCenter(h.Elevation, h.Centro, h.EndX, h.StartX)).ToList(); 
+                hacia = hacia.Negate(); huellas = huellas.Select(h => new StairCenter(h.Elevation, h.Centro, -h.EndX, -h.StartX)).ToList(); 
             }
             if (huellas.Count == 0) { avisos.Add($"{esc.Nombre}: tramo {run.Id.Value} sin huellas analizables."); return null; }
 
