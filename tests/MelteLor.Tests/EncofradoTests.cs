@@ -103,24 +103,22 @@ public class EncofradoTests
     }
 
     [Fact]
-    public void Vigas_SinTapaDondeLaVigaLlegaAUnaLosa()
+    public void Vigas_SinTapasDondeLaVigaLlegaAUnaLosaAOtraVigaOAUnaEscalera()
     {
-        var m = new Modelo();
-        var viga = m.Pieza(new Element { Location = new LocationCurve(Line.CreateBound(new XYZ(0, M(0.15), M(3)), new XYZ(M(6), M(0.15), M(3)))) },
-            BuiltInCategory.OST_StructuralFraming, m.Caja(0, 0, 2.4, 6, 0.3, 3));
-        m.Pieza(new Floor(), BuiltInCategory.OST_Floors, m.Caja(6, -1, 2.4, 8, 1.3, 3));
-        Assert.Equal(4, EncofradoVigasCommand.Generar(m.Doc, new List<Element> { viga }, m.Nivel, m.Muro, m.Suelo, new List<string>()));
-    }
-
-    [Fact]
-    public void Vigas_SinTapasDondeLaVigaLlegaAOtraVigaYAUnaEscalera()
-    {
-        var m = new Modelo();
-        var viga = m.Pieza(new Element { Location = new LocationCurve(Line.CreateBound(new XYZ(0, M(0.15), M(3)), new XYZ(M(6), M(0.15), M(3)))) },
-            BuiltInCategory.OST_StructuralFraming, m.Caja(0, 0, 2.4, 6, 0.3, 3));
-        m.Pieza(new Element(), BuiltInCategory.OST_StructuralFraming, m.Caja(6, -2, 2.4, 6.3, 2, 3));
-        m.Pieza(new Stairs(), BuiltInCategory.OST_Stairs, m.Caja(-1.2, -0.5, 2.4, 0, 0.8, 3));
-        Assert.Equal(3, EncofradoVigasCommand.Generar(m.Doc, new List<Element> { viga }, m.Nivel, m.Muro, m.Suelo, new List<string>()));
+        int Generar(Action<Modelo> vecinos)
+        {
+            var m = new Modelo();
+            var viga = m.Pieza(new Element { Location = new LocationCurve(Line.CreateBound(new XYZ(0, M(0.15), M(3)), new XYZ(M(6), M(0.15), M(3)))) },
+                BuiltInCategory.OST_StructuralFraming, m.Caja(0, 0, 2.4, 6, 0.3, 3));
+            vecinos(m);
+            return EncofradoVigasCommand.Generar(m.Doc, new List<Element> { viga }, m.Nivel, m.Muro, m.Suelo, new List<string>());
+        }
+        Assert.Equal(4, Generar(m => m.Pieza(new Floor(), BuiltInCategory.OST_Floors, m.Caja(6, -1, 2.4, 8, 1.3, 3))));
+        Assert.Equal(3, Generar(m =>
+        {
+            m.Pieza(new Element(), BuiltInCategory.OST_StructuralFraming, m.Caja(6, -2, 2.4, 6.3, 2, 3));
+            m.Pieza(new Stairs(), BuiltInCategory.OST_Stairs, m.Caja(-1.2, -0.5, 2.4, 0, 0.8, 3));
+        }));
     }
 
     [Fact]
