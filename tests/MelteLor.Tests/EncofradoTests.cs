@@ -142,28 +142,27 @@ public class EncofradoTests
     [Fact]
     public void Escaleras_CostadosExtremosYFondoDelTramo()
     {
-        var m = new Modelo();
         // tramo inclinado 30°: sección de 0.20 m de espesor en XZ, 1.2 m de ancho
         double c = Math.Cos(Math.PI / 6), s = Math.Sin(Math.PI / 6), L = M(3), e = M(0.2) / c;
-        var seccion = new List<XYZ> { new(0, 0, 0), new(L * c, 0, L * s), new(L * c, 0, L * s + e), new(0, 0, e) };
-        var escalera = m.Pieza(new Stairs(), BuiltInCategory.OST_Stairs, new Solid(seccion, new XYZ(0, M(1.2), 0)));
-        var avisos = new List<string>();
-        Assert.Equal(5, EncofradoEscalerasCommand.Generar(m.Doc, new List<Element> { escalera }, m.Muro, m.Suelo, m.Nivel, avisos));
-        Assert.Equal(4, m.Muros.Count);
-        Assert.Single(m.Suelos);
+        (Modelo, int, List<string>) Generar(bool vigaArriba)
+        {
+            var m = new Modelo();
+            var seccion = new List<XYZ> { new(0, 0, 0), new(L * c, 0, L * s), new(L * c, 0, L * s + e), new(0, 0, e) };
+            var escalera = m.Pieza(new Stairs(), BuiltInCategory.OST_Stairs, new Solid(seccion, new XYZ(0, M(1.2), 0)));
+            if (vigaArriba)
+                m.Pieza(new Element(), BuiltInCategory.OST_StructuralFraming, Solid.Box(new XYZ(L * c, M(-0.5), L * s - M(0.3)), new XYZ(L * c + M(0.3), M(1.7), L * s + e)));
+            var avisos = new List<string>();
+            return (m, EncofradoEscalerasCommand.Generar(m.Doc, new List<Element> { escalera }, m.Muro, m.Suelo, m.Nivel, avisos), avisos);
+        }
+        var (modelo, piezas, avisos) = Generar(false);
+        Assert.Equal(5, piezas);
+        Assert.Equal(4, modelo.Muros.Count);
+        Assert.Single(modelo.Suelos);
         Assert.Contains("2 costados, 2 contrapasos, 1 fondos", avisos);
-    }
 
-    [Fact]
-    public void Escaleras_SinContrapasoDondeElTramoLlegaAUnaViga()
-    {
-        var m = new Modelo();
-        double c = Math.Cos(Math.PI / 6), s = Math.Sin(Math.PI / 6), L = M(3), e = M(0.2) / c;
-        var seccion = new List<XYZ> { new(0, 0, 0), new(L * c, 0, L * s), new(L * c, 0, L * s + e), new(0, 0, e) };
-        var escalera = m.Pieza(new Stairs(), BuiltInCategory.OST_Stairs, new Solid(seccion, new XYZ(0, M(1.2), 0)));
-        m.Pieza(new Element(), BuiltInCategory.OST_StructuralFraming, Solid.Box(new XYZ(L * c, M(-0.5), L * s - M(0.3)), new XYZ(L * c + M(0.3), M(1.7), L * s + e)));
-        var avisos = new List<string>();
-        Assert.Equal(4, EncofradoEscalerasCommand.Generar(m.Doc, new List<Element> { escalera }, m.Muro, m.Suelo, m.Nivel, avisos));
+        // Donde el tramo llega a una viga no va contrapaso.
+        (_, piezas, avisos) = Generar(true);
+        Assert.Equal(4, piezas);
         Assert.Contains("2 costados, 1 contrapasos, 1 fondos", avisos);
     }
 
